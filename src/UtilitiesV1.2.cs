@@ -1,0 +1,521 @@
+using AddOn.Interfaces.V1;
+using FSharp.Data.Runtime.BaseTypes;
+using IReaverAdapter.V1;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace Addon.Common
+{
+	public static partial class UtilitiesV1
+	{
+		[Serializable]
+		[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+		[DebuggerDisplay("{__DebugDisplay(),nq}")]
+		[CompilationMapping(SourceConstructFlags.SumType)]
+		public abstract partial class LoadParameterMsgs : IEquatable<LoadParameterMsgs>, IStructuralEquatable
+		{
+			/// <summary>
+			/// Internal constructor, so only Load and GetAdapters can derive from this type.
+			/// Callers create messages through NewLoad and NewGetAdapters.
+			/// </summary>
+			[DebuggerNonUserCode]
+			internal LoadParameterMsgs()
+			{
+			}
+
+			[CompilationMapping(SourceConstructFlags.UnionCase, 0)]
+			public static LoadParameterMsgs NewLoad(LoadParametersV1 item)
+			{
+				return new LoadParameterMsgs.Load(item);
+			}
+
+			[DebuggerNonUserCode]
+			[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+			public bool IsLoad
+			{
+				[DebuggerNonUserCode]
+				get
+				{
+					// Tag 0 is Load and tag 1 is GetAdapters. Tag, Equals and GetHashCode must
+					// keep this numbering in step.
+					return this is LoadParameterMsgs.Load;
+				}
+			}
+
+			[CompilationMapping(SourceConstructFlags.UnionCase, 1)]
+			public static LoadParameterMsgs NewGetAdapters(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> item)
+			{
+				// The reply channel receives Some with the current parameters, or None when none
+				// are held, depending on the receiving agent.
+				return new LoadParameterMsgs.GetAdapters(item);
+			}
+
+			[DebuggerNonUserCode]
+			[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+			public bool IsGetAdapters
+			{
+				[DebuggerNonUserCode]
+				get
+				{
+					return this is LoadParameterMsgs.GetAdapters;
+				}
+			}
+
+			[DebuggerNonUserCode]
+			[DebuggerBrowsable(DebuggerBrowsableState.Never)]
+			public int Tag
+			{
+				[DebuggerNonUserCode]
+				get
+				{
+					int result;
+					// Any value that is not GetAdapters is reported as Load (tag 0). A new case
+					// would need an explicit check here and in Equals.
+					if (this is LoadParameterMsgs.GetAdapters)
+					{
+						result = 1;
+					}
+					else
+					{
+						result = 0;
+					}
+					return result;
+				}
+			}
+
+			[SpecialName]
+			[DebuggerNonUserCode]
+			internal object __DebugDisplay()
+			{
+				// The debugger display is limited to 8 levels deep so that nested parameters do
+				// not expand without bound.
+				return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<UtilitiesV1.LoadParameterMsgs, string>>(new PrintfFormat<FSharpFunc<UtilitiesV1.LoadParameterMsgs, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
+			}
+
+			public override string ToString()
+			{
+				return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<UtilitiesV1.LoadParameterMsgs, string>>(new PrintfFormat<FSharpFunc<UtilitiesV1.LoadParameterMsgs, string>, Unit, string, string, UtilitiesV1.LoadParameterMsgs>("%+A")).Invoke(this);
+			}
+
+			public int GetHashCode(IEqualityComparer comp)
+			{
+				// In C#, "this" is never null inside an instance method, so the zero return below
+				// is reached only when the method is called through a null reference from other
+				// languages.
+				if (this != null)
+				{
+					int num = 0;
+					if (this is LoadParameterMsgs.Load)
+					{
+						LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)this;
+						num = 0;
+						// Hash for the Load case: seed 0 for the case tag, mixed with the item's
+						// hash. The constant -1640531527 is 0x9E3779B9 read as a signed int, and
+						// addition wraps around on overflow rather than throwing. Worked example
+						// with an item hash of 10: (0 << 6) + (0 >> 2) = 0, then 10 + 0 = 10, and
+						// -1640531527 + 10 = -1640531517.
+						num = -1640531527 + (load.item.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+						return num;
+					}
+					LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)this;
+					num = 1;
+					// Same mix for GetAdapters, seeded with its tag 1, so (1 << 6) + (1 >> 2) = 64
+					// + 0 = 64. The reply channel is hashed through the generic comparer, so two
+					// messages with the same channel hash the same.
+					num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(comp, getAdapters.item) + ((num << 6) + (num >> 2)));
+					return num;
+				}
+				return 0;
+			}
+
+			public sealed override int GetHashCode()
+			{
+				return this.GetHashCode(LanguagePrimitives.GenericEqualityComparer);
+			}
+
+			public bool Equals(object obj, IEqualityComparer comp)
+			{
+				bool result;
+				if (this != null)
+				{
+					LoadParameterMsgs loadParameterMsgs = obj as LoadParameterMsgs;
+					if (loadParameterMsgs != null)
+					{
+						int thisTag;
+						if (this is LoadParameterMsgs.GetAdapters)
+						{
+							thisTag = 1;
+						}
+						else
+						{
+							thisTag = 0;
+						}
+						int num = thisTag;
+						int otherTag;
+						if (loadParameterMsgs is LoadParameterMsgs.GetAdapters)
+						{
+							otherTag = 1;
+						}
+						else
+						{
+							otherTag = 0;
+						}
+						int num2 = otherTag;
+						// Messages of different cases are never equal, so the casts below are safe
+						// once the tags match.
+						if (num == num2)
+						{
+							LoadParameterMsgs loadParameterMsgs2 = this;
+							if (loadParameterMsgs2 is LoadParameterMsgs.Load)
+							{
+								LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)loadParameterMsgs2;
+								LoadParameterMsgs.Load load2 = (LoadParameterMsgs.Load)loadParameterMsgs;
+								LoadParametersV1 thisItem = load.item;
+								LoadParametersV1 obj2 = load2.item;
+								result = thisItem.Equals(obj2, comp);
+							}
+							else
+							{
+								LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)loadParameterMsgs2;
+								LoadParameterMsgs.GetAdapters getAdapters2 = (LoadParameterMsgs.GetAdapters)loadParameterMsgs;
+								result = LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(comp, getAdapters.item, getAdapters2.item);
+							}
+						}
+						else
+						{
+							result = false;
+						}
+					}
+					else
+					{
+						result = false;
+					}
+				}
+				else
+				{
+					// Reached only for a null receiver. Two nulls then compare equal, and a null
+					// never equals a message.
+					result = (obj == null);
+				}
+				return result;
+			}
+
+			public bool Equals(LoadParameterMsgs obj)
+			{
+				bool result;
+				if (this != null)
+				{
+					if ((object)obj != null)
+					{
+						int thisTag;
+						if (this is LoadParameterMsgs.GetAdapters)
+						{
+							thisTag = 1;
+						}
+						else
+						{
+							thisTag = 0;
+						}
+						int num = thisTag;
+						int otherTag;
+						if (obj is LoadParameterMsgs.GetAdapters)
+						{
+							otherTag = 1;
+						}
+						else
+						{
+							otherTag = 0;
+						}
+						int num2 = otherTag;
+						if (num == num2)
+						{
+							LoadParameterMsgs loadParameterMsgs = this;
+							if (loadParameterMsgs is LoadParameterMsgs.Load)
+							{
+								LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)loadParameterMsgs;
+								LoadParameterMsgs.Load load2 = (LoadParameterMsgs.Load)((object)obj);
+								result = load.item.Equals(load2.item);
+							}
+							else
+							{
+								LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)loadParameterMsgs;
+								LoadParameterMsgs.GetAdapters getAdapters2 = (LoadParameterMsgs.GetAdapters)((object)obj);
+								result = LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(getAdapters.item, getAdapters2.item);
+							}
+						}
+						else
+						{
+							result = false;
+						}
+					}
+					else
+					{
+						result = false;
+					}
+				}
+				else
+				{
+					result = (obj == null);
+				}
+				return result;
+			}
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeHelperV1<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+		{
+			// One context closure is shared by the four steps below and by the body. Each step
+			// receives the same addon, resources, telemetry and logger, so anything it reports is
+			// tied to the same add-on.
+			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
+			FSharpTypeFunc unzipPathExists = new UtilitiesV1.ResumeStateLoader(downloaderResources, initializeOperation);
+			FSharpTypeFunc downloadFile = new UtilitiesV1.ResumeStateSaver(downloaderResources, initializeOperation);
+			FSharpTypeFunc deleteDownloadedFile = new UtilitiesV1.ResumeStateCleaner(downloaderResources, initializeOperation);
+			FSharpTypeFunc unzipFile = new UtilitiesV1.ResumeAppStateUpdater(appstate, downloaderResources, initializeOperation);
+			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
+			try
+			{
+				// Exceptions thrown by the workflow are turned into an EarlyFailure tagged
+				// "failure_download_resume_helper". The method therefore reports failure through
+				// its return value, and the exception does not reach the caller.
+				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeDownloadBody<T>(addon, appstate, downloaderResources, logFunction, initializeOperation, unzipPathExists, downloadFile, deleteDownloadedFile, unzipFile));
+			}
+			catch (Exception exception)
+			{
+				outcome = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(exception, "failure_download_resume_helper"))));
+			}
+			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> fSharpChoice = outcome;
+			// Only an EarlyFailure inside Choice2Of2 is surfaced to the caller. Any other
+			// ChoiceOverload case in Choice2Of2 falls through to the success result below, so a
+			// caller cannot tell it apart from a completed download.
+			if (fSharpChoice.IsChoice2Of2)
+			{
+				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 choice2Of = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)fSharpChoice;
+				if (choice2Of.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
+				{
+					Utilities.ChoiceMessage item = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)choice2Of.Item).item;
+					return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(item);
+				}
+			}
+			return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV1<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources)
+		{
+			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new UtilitiesV1.NoOpTelemetry<T>();
+			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.NoOpLogger<T>();
+			// Telemetry and logging are no-ops here, so this variant reports nothing. Use the
+			// helper variant when progress or failures must be recorded.
+			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
+			FSharpTypeFunc unzipPathExists = new UtilitiesV1.ResumeFileVerifier(downloaderResources, initializeOperation);
+			FSharpTypeFunc downloadFile = new UtilitiesV1.ResumeFileCleaner(downloaderResources, initializeOperation);
+			FSharpTypeFunc deleteDownloadedFile = new UtilitiesV1.ResumeFileMover(downloaderResources, initializeOperation);
+			FSharpTypeFunc unzipFile = new UtilitiesV1.ResumeAppStateWriter(appstate, downloaderResources, initializeOperation);
+			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
+			try
+			{
+				// Same exception mapping as the helper above, so a caller handles both variants
+				// through the Choice result alone.
+				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeCompletionCheck<T>(addon, appstate, downloaderResources, logFunction, initializeOperation, unzipPathExists, downloadFile, deleteDownloadedFile, unzipFile));
+			}
+			catch (Exception exception)
+			{
+				outcome = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(exception, "failure_download_resume_helper"))));
+			}
+			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> fSharpChoice = outcome;
+			if (fSharpChoice.IsChoice2Of2)
+			{
+				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 choice2Of = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)fSharpChoice;
+				if (choice2Of.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
+				{
+					Utilities.ChoiceMessage item = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)choice2Of.Item).item;
+					return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(item);
+				}
+			}
+			return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<Unit, Utilities.ChoiceMessage> ExecuteProcessWithExitCode<T>(T addon, string executablePath, IReaverAdapterV1 reaverAdapter, bool trackAddon)
+		{
+			FSharpChoice<Unit, Utilities.ChoiceMessage> result;
+			try
+			{
+				// Any exception is mapped to a Choice2Of2 tagged "driver_install_failure". Nothing
+				// is thrown to the caller, and this tag is reported even when the failure happens
+				// before the installer is started.
+				result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ProcessExecutionWorkflow<T>(addon, executablePath, reaverAdapter, trackAddon));
+			}
+			catch (Exception exception)
+			{
+				result = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(exception, "driver_install_failure")));
+			}
+			return result;
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileHelperV1<T>(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
+		{
+			// No try/catch here, unlike the download and process helpers. An exception from the
+			// downloader or the appstate propagates to the caller and is not turned into a
+			// ChoiceMessage.
+			return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DownloadPermissionCheck2<T>(telemetryFunction, logFunction, trackAction, addon, downloader, appstate, manifestUrl));
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV1<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
+		{
+			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new UtilitiesV1.ActionLogHandler<T>();
+			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.LogWithAdapters<T>();
+			// Uses built-in telemetry and log handlers instead of caller-supplied functions.
+			// Whether telemetry is actually emitted is decided by trackAction.
+			return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DownloadGuardHandler<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<Unit, Utilities.ChoiceMessage> ServiceTagInCSVHelperV1<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, Utilities.ChoiceMessage>>> retrieveEtag, FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader, FSharpFunc<byte[], FSharpOption<string[]>> decompressCSV, FSharpFunc<string, FSharpFunc<string[], bool>> compareParsedCSV, string csvUrl, string serviceTag, string etagKey, string targetedKey, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logger)
+		{
+			// The caller supplies every stage: etag lookup, download, decompression and matching.
+			// decompressCSV returning None and compareParsedCSV returning false are the cases the
+			// step must treat as a miss or a failure. As with the manifest helpers, exceptions are
+			// not caught here.
+			return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.CsvSyncStep<T>(addon, downloader, appstate, retrieveEtag, csvDownloader, decompressCSV, compareParsedCSV, csvUrl, serviceTag, etagKey, targetedKey, logger));
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<Unit, Utilities.ChoiceMessage> ServiceTagInCSVV1<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string csvUrl, string serviceTag, string etagKey, string targetedKey, bool trackAction)
+		{
+			// The download tracks telemetry only when trackAction is true. Logging always goes
+			// through the fixed handler below.
+			FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> csvDownloader = new UtilitiesV1.CsvDownloadWithTracking<T>(trackAction);
+			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logger = new UtilitiesV1.LogMessageHandler2<T>();
+			return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.CsvDownloadContext<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, logger));
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationHelperV1<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+		{
+			// logFunction is accepted but not passed on to the workflow, so this helper logs
+			// exactly like GetDefaultTranslationV1.
+			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationWorkflow<T>(addon, name, language, defaultLanguage, notificationAssembly));
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV1<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
+		{
+			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationRequest<T>(addon, name, language, defaultLanguage, notificationAssembly));
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonHelperV1<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+		{
+			// Unlike the assembly-based helper, this one does pass logFunction through to the
+			// workflow.
+			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonWorkflow<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction));
+		}
+
+		[CompilationArgumentCounts(new int[]
+		{
+			1,
+			1,
+			1,
+			1,
+			1
+		})]
+		public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV1<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations)
+		{
+			// No-op logger, so failed lookups in the JSON translations produce no log output.
+			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.NoOpTranslationLogger<T>();
+			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonRequest<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction));
+		}
+	}
+}

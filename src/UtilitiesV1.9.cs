@@ -1,0 +1,384 @@
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.IO.Compression;
+using AddOn.Interfaces.V1;
+using FSharp.Data;
+using FSharpx;
+namespace Addon.Common
+{
+    public static partial class UtilitiesV1
+    {
+        internal sealed partial class ResumeDownloadWorkflow : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        {
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal ResumeDownloadWorkflow(UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
+            {
+                this.mDownLoaderHelper = mDownLoaderHelper;
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.expectedFileSize = expectedFileSize;
+                this.requestType = requestType;
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class ResumeDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        {
+            public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            public FSharpOption<long> expectedFileSize;
+            public UtilitiesV1.REQUEST_TYPE requestType;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal ResumeDownloadStep(UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
+            {
+                this.mDownLoaderHelper = mDownLoaderHelper;
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.expectedFileSize = expectedFileSize;
+                this.requestType = requestType;
+            }
+            
+            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit _arg1)
+            {
+                FSharpx.Choice.EitherBuilder builder = Utilities.either;
+                FSharpChoice<Unit, Utilities.ChoiceMessage> result;
+                if (requestType is UtilitiesV1.REQUEST_TYPE._NO_REQUEST)
+                {
+                    result = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
+                }
+                else
+                {
+                    FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>> download = new UtilitiesV1.ResumeDownloadWorkflow(mDownLoaderHelper, appstate, downloaderResources, logAndTrack, expectedFileSize, requestType);
+                    result = download.Invoke(null);
+                }
+                return builder.ReturnFrom<FSharpChoice<Unit, Utilities.ChoiceMessage>>(result);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class ConditionalResumeDownload<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        {
+            public T addon;
+            public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal ConditionalResumeDownload(T addon, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.addon = addon;
+                this.mDownLoaderHelper = mDownLoaderHelper;
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logFunction = logFunction;
+                this.logAndTrack = logAndTrack;
+            }
+            
+            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+            {
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ConditionalDownloadWithResume called with url: %s")).Invoke((downloaderResources.bmz).ToString()));
+                FSharpOption<long> sizeOnDisk = mDownLoaderHelper.GetFileSize(downloaderResources.bnb);
+                FSharpOption<long> expectedSize = OptionModule.Map<string, long>(new UtilitiesV1.StringToFileSize(), appstate.RequestEntry(downloaderResources.bnd));
+                FSharpOption<string> resumeTag = appstate.RequestEntry(downloaderResources.bnc);
+                UtilitiesV1.REQUEST_TYPE request;
+                if (sizeOnDisk != null && expectedSize != null && expectedSize.Value == sizeOnDisk.Value)
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
+                    request = UtilitiesV1.REQUEST_TYPE.NO_REQUEST;
+                }
+                else if (sizeOnDisk != null && resumeTag != null)
+                {
+                    request = UtilitiesV1.REQUEST_TYPE.NewPARTIAL(resumeTag.Value, sizeOnDisk.Value);
+                }
+                else
+                {
+                    request = UtilitiesV1.REQUEST_TYPE.FULL;
+                }
+                FSharpx.Choice.EitherBuilder builder = Utilities.either;
+                FSharpChoice<Unit, Utilities.ChoiceMessage> allowed;
+                if (request is UtilitiesV1.REQUEST_TYPE._NO_REQUEST)
+                {
+                    allowed = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
+                }
+                else
+                {
+                    allowed = UtilitiesV1.DownloadAllowedV1(appstate);
+                }
+                return builder.Bind<Unit, Utilities.ChoiceMessage, Unit>(allowed, new UtilitiesV1.ResumeDownloadStep(mDownLoaderHelper, appstate, downloaderResources, logAndTrack, expectedSize, request));
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class StringFuncWrapper2 : FSharpFunc<String, String>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal StringFuncWrapper2(FSharpFunc<string, string> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override string Invoke(string arg20)
+            {
+                return InnerFunction.Invoke(arg20);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class StringFuncCurried : FSharpFunc<String, FSharpFunc<String, String>>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal StringFuncCurried(FSharpFunc<string, FSharpFunc<string, string>> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override FSharpFunc<string, string> Invoke(string arg10)
+            {
+                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg10);
+                return new UtilitiesV1.StringFuncWrapper2(applied);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class KeyValueToString : FSharpFunc<KeyValuePair<string, string>, string>
+        {
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal KeyValueToString()
+            {
+            }
+            
+            public override string Invoke(KeyValuePair<string, string> kvp)
+            {
+                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringFuncCurried(format), kvp.Key, kvp.Value);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class MetadataToString : FSharpFunc<FSharpMap<string, string>, string>
+        {
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal MetadataToString()
+            {
+            }
+            
+            public override string Invoke(FSharpMap<string, string> meta)
+            {
+                return String.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.KeyValueToString(), meta));
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class StringFuncForwarder3 : FSharpFunc<String, String>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal StringFuncForwarder3(FSharpFunc<string, string> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override string Invoke(string arg20)
+            {
+                return InnerFunction.Invoke(arg20);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class StringFuncCurriedSecond : FSharpFunc<String, FSharpFunc<String, String>>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal StringFuncCurriedSecond(FSharpFunc<string, FSharpFunc<string, string>> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override FSharpFunc<string, string> Invoke(string arg10)
+            {
+                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg10);
+                return new UtilitiesV1.StringFuncForwarder3(applied);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class StringFuncTransform : FSharpFunc<String, String>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal StringFuncTransform(FSharpFunc<string, string> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override string Invoke(string arg30)
+            {
+                return InnerFunction.Invoke(arg30);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class CurriedStringPipeline : FSharpFunc<String, FSharpFunc<String, String>>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal CurriedStringPipeline(FSharpFunc<string, FSharpFunc<string, string>> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override FSharpFunc<string, string> Invoke(string arg20)
+            {
+                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg20);
+                return new UtilitiesV1.StringFuncTransform(applied);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class StringFuncNested : FSharpFunc<String, FSharpFunc<String, FSharpFunc<String, String>>>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal StringFuncNested(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
+            {
+                FSharpFunc<string, FSharpFunc<string, string>> applied = InnerFunction.Invoke(arg10);
+                return new UtilitiesV1.CurriedStringPipeline(applied);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class StringFuncMapper : FSharpFunc<String, String>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal StringFuncMapper(FSharpFunc<string, string> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override string Invoke(string arg20)
+            {
+                return InnerFunction.Invoke(arg20);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class StringFuncCurriedMapper : FSharpFunc<String, FSharpFunc<String, String>>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> InnerFunction;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal StringFuncCurriedMapper(FSharpFunc<string, FSharpFunc<string, string>> InnerFunction)
+            {
+                this.InnerFunction = InnerFunction;
+            }
+            
+            public override FSharpFunc<string, string> Invoke(string arg10)
+            {
+                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg10);
+                return new UtilitiesV1.StringFuncMapper(applied);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class TelemetryLogAction<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
+        {
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Utilities.AddonActionStrings action;
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpOption<string> details;
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpOption<FSharpMap<string, string>> metaData;
+            [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
+            public T addon;
+            
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal TelemetryLogAction(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            {
+                this.action = action;
+                this.details = details;
+                this.metaData = metaData;
+                this.addon = addon;
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class LoadParametersToAdapters2 : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+        {
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal LoadParametersToAdapters2()
+            {
+            }
+            
+            public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV1 p)
+            {
+                return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class GetAdaptersMessageFactory3 : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, UtilitiesV1.LoadParameterMsgs>
+        {
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal GetAdaptersMessageFactory3()
+            {
+            }
+            
+            public override UtilitiesV1.LoadParameterMsgs Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> rc)
+            {
+                return UtilitiesV1.LoadParameterMsgs.NewGetAdapters(rc);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class LogActionInvoker<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+        {
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal LogActionInvoker()
+            {
+            }
+            
+            public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            {
+                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.TelemetryLogAction<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.LoadParametersToAdapters2(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV1.GetAdaptersMessageFactory3(), null)));
+                return null;
+            }
+        }
+    }
+}

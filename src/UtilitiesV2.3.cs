@@ -1,0 +1,638 @@
+using AddOn.Interfaces.V1;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Core.CompilerServices;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+
+namespace Addon.Common
+{
+    public static partial class UtilitiesV2
+    {
+        internal sealed partial class ResumeFolderCleaner<T> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>>
+        {
+            /// <summary>
+            /// Clears a half-finished download folder for one request; returns Choice1Of2 when the
+            /// folder is gone or was never there, and an EarlyFailure holding the exception
+            /// otherwise.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(Guid requestGuid)
+            {
+                // The details map holds the single pair request_guid and the id text, built lazily
+                // from the sequence below when the map is constructed.
+                FSharpMap<string, string> details = new FSharpMap<string, string>(new aht(requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> arg = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpChoice<Unit, Utilities.ChoiceOverload<T>> result;
+                try
+                {
+                    // A missing folder is not an error: the method skips the delete and logging
+                    // and still returns success.
+                    if (Directory.Exists(downloadContext.downloaderResources.bna))
+                    {
+                        // The delete is recursive, so everything under the resume folder goes, not
+                        // just the partial file.
+                        Directory.Delete(downloadContext.downloaderResources.bna, true);
+                        // Success is logged only when something was actually deleted; the
+                        // no-folder path leaves no log entry.
+                        downloadContext.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(arg).Invoke(Utilities.LogLevel.Info);
+                    }
+                    result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
+                }
+                catch (Exception ex)
+                {
+                    // Any exception from the existence check or the delete is logged as a
+                    // FileDelete failure, and the same request-id details are attached in both
+                    // outcomes.
+                    downloadContext.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(arg).Invoke(Utilities.LogLevel.Error);
+                    // The exception is wrapped with the fixed tag "DownloadWithResumeHelperV1", so
+                    // the reported source is that name, not this class.
+                    result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// Yields exactly one pair, request_guid and the id formatted with the invariant culture,
+        /// and then ends.
+        /// </summary>
+        [Serializable]
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class RequestGuidPairs : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Guid requestGuid;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public int ProgramCounter;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Tuple<string, string> current;
+
+            public RequestGuidPairs(Guid requestGuid, int programCounter, Tuple<string, string> current)
+            {
+                this.requestGuid = requestGuid;
+                ProgramCounter = programCounter;
+                this.current = current;
+            }
+
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (ProgramCounter)
+                {
+                    case 0:
+                    {
+                        // The counter moves forward before the item is returned, so the next call
+                        // falls through to the end state and yields nothing more.
+                        ProgramCounter = 1;
+                        string item = "request_guid";
+                        // A Guid boxed here is never null and is always IFormattable, so the
+                        // invariant-culture branch is the one taken.
+                        object obj = requestGuid;
+                        string item2;
+                        if (obj == null)
+                        {
+                            item2 = "";
+                        }
+                        else if (obj is IFormattable)
+                        {
+                            IFormattable formattable = (IFormattable)obj;
+                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                        }
+                        else
+                        {
+                            item2 = obj.ToString();
+                        }
+                        current = new Tuple<string, string>(item, item2);
+                        return 1;
+                    }
+                    case 1:
+                        break;
+                }
+                // State 2 is terminal; Close jumps straight to it, and any later call keeps
+                // returning 0 with no current item.
+                ProgramCounter = 2;
+                current = null;
+                return 0;
+            }
+
+            public override void Close()
+            {
+                ProgramCounter = 2;
+            }
+
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                // Each enumeration starts again from state 0, so the same sequence can be
+                // enumerated several times and gives the same single pair each time.
+                return new UtilitiesV2.RequestGuidPairs(requestGuid, 0, null);
+            }
+        }
+
+        /// <summary>
+        /// Yields expected_size, actual_size and request_guid in that order, each formatted with
+        /// the invariant culture so numbers never pick up locale group separators.
+        /// </summary>
+        [Serializable]
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class ResumeSizePairs : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public long expectedLength;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Guid requestGuid;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public long fileSize;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public int ProgramCounter;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Tuple<string, string> current;
+
+            public ResumeSizePairs(long expectedLength, Guid requestGuid, long fileSize, int programCounter, Tuple<string, string> current)
+            {
+                this.expectedLength = expectedLength;
+                this.requestGuid = requestGuid;
+                this.fileSize = fileSize;
+                ProgramCounter = programCounter;
+                this.current = current;
+            }
+
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (ProgramCounter)
+                {
+                    case 0:
+                    {
+                        ProgramCounter = 1;
+                        string item = "expected_size";
+                        // Boxed long values are never null, so the empty-string branch cannot run
+                        // for any of these three items.
+                        object obj = expectedLength;
+                        string item2;
+                        if (obj == null)
+                        {
+                            item2 = "";
+                        }
+                        else if (obj is IFormattable)
+                        {
+                            IFormattable formattable = (IFormattable)obj;
+                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                        }
+                        else
+                        {
+                            item2 = obj.ToString();
+                        }
+                        current = new Tuple<string, string>(item, item2);
+                        return 1;
+                    }
+                    case 1:
+                    {
+                        ProgramCounter = 2;
+                        string item3 = "actual_size";
+                        object obj2 = fileSize;
+                        string item4;
+                        if (obj2 == null)
+                        {
+                            item4 = "";
+                        }
+                        else if (obj2 is IFormattable)
+                        {
+                            IFormattable formattable2 = (IFormattable)obj2;
+                            item4 = formattable2.ToString((string)null, CultureInfo.InvariantCulture);
+                        }
+                        else
+                        {
+                            item4 = obj2.ToString();
+                        }
+                        current = new Tuple<string, string>(item3, item4);
+                        return 1;
+                    }
+                    case 2:
+                    {
+                        ProgramCounter = 3;
+                        string item5 = "request_guid";
+                        object obj3 = requestGuid;
+                        string item6;
+                        if (obj3 == null)
+                        {
+                            item6 = "";
+                        }
+                        else if (obj3 is IFormattable)
+                        {
+                            IFormattable formattable3 = (IFormattable)obj3;
+                            item6 = formattable3.ToString((string)null, CultureInfo.InvariantCulture);
+                        }
+                        else
+                        {
+                            item6 = obj3.ToString();
+                        }
+                        current = new Tuple<string, string>(item5, item6);
+                        return 1;
+                    }
+                    case 3:
+                        break;
+                }
+                // State 4 ends the sequence after the three pairs; Close sets it directly to stop
+                // early.
+                ProgramCounter = 4;
+                current = null;
+                return 0;
+            }
+
+            public override void Close()
+            {
+                ProgramCounter = 4;
+            }
+
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                return new UtilitiesV2.ResumeSizePairs(expectedLength, requestGuid, fileSize, 0, null);
+            }
+        }
+
+        /// <summary>
+        /// Generic factory: Specialize creates a size validator for the requested result type,
+        /// reusing the same resources and logger.
+        /// </summary>
+        [Serializable]
+        internal sealed class DownloadStepThree : FSharpTypeFunc
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal DownloadStepThree(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override object Specialize<T>()
+            {
+                // The validator receives this factory and reads its resources and logger from it,
+                // not from its own copies.
+                return new UtilitiesV2.ResumeSizeValidator<T>(downloaderResources, logAndTrack, this);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ResumeSizeValidator<T> : OptimizedClosures.FSharpFunc<long, Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>>
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public UtilitiesV2.DownloadStepThree factory;
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ResumeSizeValidator(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.DownloadStepThree factory)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.factory = factory;
+            }
+
+            /// <summary>
+            /// Checks the finished file against expectedLength; returns Choice1Of2 on a match,
+            /// otherwise clears the resume folder and returns an EarlyFailure describing both
+            /// sizes.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(long expectedLength, Guid requestGuid)
+            {
+                FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidPairs(requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> msg = FSharpOption<FSharpMap<string, string>>.Some(details);
+                // Reads the length before any try block, so a missing or unreadable target file
+                // throws out of this method instead of becoming an EarlyFailure result like the
+                // folder cleaner produces.
+                long length = new FileInfo(factory.downloaderResources.bnb).Length;
+                // Only an exact byte match counts as success; a file longer than expected fails
+                // the same way as a short one.
+                if (length == expectedLength)
+                {
+                    // Success is logged as a FileWrite with only the request id attached, not the
+                    // sizes.
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(msg).Invoke(Utilities.LogLevel.Info);
+                    return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
+                }
+                try
+                {
+                    // On a size mismatch the whole resume folder is removed with its contents, so
+                    // the next attempt starts from nothing rather than appending to a file of the
+                    // wrong length.
+                    Directory.Delete(factory.downloaderResources.bna, true);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(msg).Invoke(Utilities.LogLevel.Info);
+                }
+                catch (Exception)
+                {
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(msg).Invoke(Utilities.LogLevel.Error);
+                }
+                // The sizes map carries expected_size, actual_size and request_guid, all as
+                // invariant-culture strings; for an expected 1048576 bytes and an actual 524288 it
+                // holds "1048576", "524288" and the id.
+                FSharpMap<string, string> sizes = new FSharpMap<string, string>(new UtilitiesV2.ResumeSizePairs(expectedLength, requestGuid, length, 0, null));
+                // The failure is reported as a FileWrite action with the reason "invalid_size", so
+                // callers see a bad write rather than a delete outcome, even when the delete above
+                // succeeded.
+                return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FileWrite, FSharpOption<string>.Some("invalid_size"), FSharpOption<FSharpMap<string, string>>.Some(sizes)))));
+            }
+        }
+
+        /// <summary>
+        /// Same single request_guid pair as RequestGuidPairs, kept as a separate sequence type.
+        /// </summary>
+        [Serializable]
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class RequestGuidOnlyPairs : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Guid requestGuid;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public int ProgramCounter;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Tuple<string, string> current;
+
+            public RequestGuidOnlyPairs(Guid requestGuid, int programCounter, Tuple<string, string> current)
+            {
+                this.requestGuid = requestGuid;
+                ProgramCounter = programCounter;
+                this.current = current;
+            }
+
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (ProgramCounter)
+                {
+                    case 0:
+                    {
+                        ProgramCounter = 1;
+                        string item = "request_guid";
+                        object obj = requestGuid;
+                        string item2;
+                        if (obj == null)
+                        {
+                            item2 = "";
+                        }
+                        else if (obj is IFormattable)
+                        {
+                            IFormattable formattable = (IFormattable)obj;
+                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                        }
+                        else
+                        {
+                            item2 = obj.ToString();
+                        }
+                        current = new Tuple<string, string>(item, item2);
+                        return 1;
+                    }
+                    case 1:
+                        break;
+                }
+                ProgramCounter = 2;
+                current = null;
+                return 0;
+            }
+
+            public override void Close()
+            {
+                ProgramCounter = 2;
+            }
+
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                return new UtilitiesV2.RequestGuidOnlyPairs(requestGuid, 0, null);
+            }
+        }
+
+        [Serializable]
+        internal sealed class HttpClientFactory : FSharpFunc<HttpClientHandler, HttpClient>
+        {
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal HttpClientFactory()
+            {
+            }
+
+            /// <summary>
+            /// The handler passed in becomes owned by the new client, which disposes it when the
+            /// client is disposed.
+            /// </summary>
+            public override HttpClient Invoke(HttpClientHandler x)
+            {
+                return new HttpClient(x);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ProxyHandlerFactory : FSharpFunc<WebProxy, HttpClientHandler>
+        {
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ProxyHandlerFactory()
+            {
+            }
+
+            /// <summary>
+            /// Sets only the proxy; every other handler setting keeps its default.
+            /// </summary>
+            public override HttpClientHandler Invoke(WebProxy x)
+            {
+                return new HttpClientHandler
+                {
+                    Proxy = x
+                };
+            }
+        }
+
+        /// <summary>
+        /// Generic factory for the resume workflow; Specialize binds the app state, resources and
+        /// logger to the requested result type.
+        /// </summary>
+        [Serializable]
+        internal sealed class DownloadStepFour : FSharpTypeFunc
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal DownloadStepFour(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override object Specialize<T>()
+            {
+                return new UtilitiesV2.ResumeDownloadWorkflow<T>(appstate, downloaderResources, logAndTrack, this);
+            }
+        }
+
+        /// <summary>
+        /// Takes unit and yields either an optional string with an optional length, or an
+        /// EarlyFailure of type T.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeDownloadWorkflow<T> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public UtilitiesV2.DownloadStepFour factory;
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ResumeDownloadWorkflow(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.DownloadStepFour factory)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.factory = factory;
+            }
+        }
+
+        /// <summary>
+        /// Yields a single size pair with the byte count as an invariant-culture string, for
+        /// example "2048" for a 2048-byte file.
+        /// </summary>
+        [Serializable]
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class FileSizePairs : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public long fSize;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public int ProgramCounter;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Tuple<string, string> current;
+
+            public FileSizePairs(long fSize, int programCounter, Tuple<string, string> current)
+            {
+                this.fSize = fSize;
+                ProgramCounter = programCounter;
+                this.current = current;
+            }
+
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (ProgramCounter)
+                {
+                    case 0:
+                    {
+                        ProgramCounter = 1;
+                        string item = "size";
+                        object obj = fSize;
+                        string item2;
+                        if (obj == null)
+                        {
+                            item2 = "";
+                        }
+                        else if (obj is IFormattable)
+                        {
+                            IFormattable formattable = (IFormattable)obj;
+                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                        }
+                        else
+                        {
+                            item2 = obj.ToString();
+                        }
+                        current = new Tuple<string, string>(item, item2);
+                        return 1;
+                    }
+                    case 1:
+                        break;
+                }
+                // After the one pair the sequence is finished; later calls and Close both leave it
+                // in state 2.
+                ProgramCounter = 2;
+                current = null;
+                return 0;
+            }
+
+            public override void Close()
+            {
+                ProgramCounter = 2;
+            }
+
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                return new UtilitiesV2.FileSizePairs(fSize, 0, null);
+            }
+        }
+    }
+}

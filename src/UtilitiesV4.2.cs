@@ -1,0 +1,512 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Net.Http;
+
+using AddOn.Interfaces.V1;
+using Addon.Interfaces.V4;
+
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Core.CompilerServices;
+using Microsoft.FSharp.Control;
+using Microsoft.FSharp.Collections;
+
+
+namespace Addon.Common
+{
+    public static partial class UtilitiesV4
+    {
+        #region Logger level closures
+
+        internal sealed partial class LogErrorClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
+        {
+            internal LogErrorClosure(ILoggerAdapterV1 logger)
+            {
+                this.logger = logger;
+            }
+
+            public override Unit Invoke(string source, int code, string message)
+            {
+                logger.Error(source, code, message);
+                // F# represents the unit value as null, so returning null is the unit result.
+                return null;
+            }
+        }
+
+        [Serializable]
+        internal sealed class LogWarnClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
+        {
+            public ILoggerAdapterV1 logger;
+
+            internal LogWarnClosure(ILoggerAdapterV1 logger)
+            {
+                this.logger = logger;
+            }
+
+            public override Unit Invoke(string source, int code, string message)
+            {
+                logger.Warn(source, code, message);
+                return null;
+            }
+        }
+
+        [Serializable]
+        internal sealed class LogInfoClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
+        {
+            public ILoggerAdapterV1 logger;
+
+            internal LogInfoClosure(ILoggerAdapterV1 logger)
+            {
+                this.logger = logger;
+            }
+
+            public override Unit Invoke(string source, int code, string message)
+            {
+                logger.Info(source, code, message);
+                return null;
+            }
+        }
+
+        [Serializable]
+        internal sealed class LogDebugClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
+        {
+            public ILoggerAdapterV1 logger;
+
+            internal LogDebugClosure(ILoggerAdapterV1 logger)
+            {
+                this.logger = logger;
+            }
+
+            public override Unit Invoke(string source, int code, string message)
+            {
+                logger.Debug(source, code, message);
+                return null;
+            }
+        }
+
+        #endregion
+
+        #region LogMessage Pipelines->UtilitiesV4.logMessage
+
+        /// <summary>
+        /// Writes one stored message to the adapter it is given, at the method matching the stored
+        /// level.
+        /// </summary>
+        [Serializable]
+        internal sealed class LogToAdapter<T> : FSharpFunc<ILoggerAdapterV1, Unit>
+        {
+            public T addon;
+
+            public Utilities.LogLevel level;
+
+            public string msg;
+
+            internal LogToAdapter(T addon, Utilities.LogLevel level, string msg)
+            {
+                this.addon = addon;
+                this.level = level;
+                this.msg = msg;
+            }
+
+            public override Unit Invoke(ILoggerAdapterV1 logger)
+            {
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+                // Checks run in the order error, warning, info. Any other level falls through and
+                // is written as debug.
+                if (level.IsLogError)
+                    log = new LogErrorClosure(logger);
+                else
+                if (level.IsLogWarning)
+                    log = new LogWarnClosure(logger);
+                else
+                if (level.IsLogInfo)
+                    log = new LogInfoClosure(logger);
+                else
+                    log = new LogDebugClosure(logger);
+
+                // The source is the name of type T, not anything read from the addon instance, and
+                // the code is always 0. For a T named StatusChecker the source is "StatusChecker".
+                return log.Invoke(typeof(T).Name, 0, msg);
+            }
+        }
+
+        [Serializable]
+        internal sealed class LoggerAdapterSelector : FSharpFunc<LoadParametersV4, ILoggerAdapterV1>
+        {
+            internal LoggerAdapterSelector()
+            {
+            }
+
+            public override ILoggerAdapterV1 Invoke(LoadParametersV4 p)
+            {
+                // Only the logger adapter is taken from the load parameters.
+                return p.loggerAdapter;
+            }
+        }
+
+        [Serializable]
+        internal sealed class GetAdaptersMessageFactory : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>>, LoadParameterMsgsV4>
+        {
+            internal GetAdaptersMessageFactory()
+            {
+            }
+
+            public override LoadParameterMsgsV4 Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> rc)
+            {
+                // Wraps the reply channel so ParameterStateV4 can answer with the current load
+                // parameters, or None.
+                return LoadParameterMsgsV4.NewGetAdapters(rc);
+            }
+        }
+
+        /// <summary>
+        /// Logs a message for an addon through the logger adapter held in ParameterStateV4. Without
+        /// load parameters the message is not written anywhere.
+        /// </summary>
+        [Serializable]
+        internal sealed class LogMessageFunction<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
+        {
+            internal LogMessageFunction()
+            {
+            }
+
+            public override Unit Invoke(T addon, Utilities.LogLevel level, string msg)
+            {
+                // The GetAdapters request is posted first, and Map then Iterate run on its reply.
+                // If the reply is None, both do nothing, so the message is dropped quietly rather
+                // than failing.
+                OptionModule.Iterate<ILoggerAdapterV1>(
+                    new LogToAdapter<T>(addon, level, msg),
+                    OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(
+                        new LoggerAdapterSelector(),
+                        ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new GetAdaptersMessageFactory(), null)));
+
+                return null;
+            }
+        }
+
+        #endregion
+
+        #region LogMessage Pipelines->UtilitiesV4.prepareAction
+
+        [Serializable]
+        internal sealed class StringTransformClosure : FSharpFunc<string, string>
+        {
+            public FSharpFunc<string, string> InnerFunction;
+
+            internal StringTransformClosure(FSharpFunc<string, string> innerFunction)
+            {
+                this.InnerFunction = innerFunction;
+            }
+
+            public override string Invoke(string value)
+            {
+                return InnerFunction.Invoke(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class CurriedFormatClosure : FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            public FSharpFunc<string, FSharpFunc<string, string>> OuterFunction;
+
+            internal CurriedFormatClosure(FSharpFunc<string, FSharpFunc<string, string>> outerFunction)
+            {
+                this.OuterFunction = outerFunction;
+            }
+
+            /// <summary>
+            /// The format function takes its two strings one at a time. This keeps the partially
+            /// applied result so InvokeFast can supply the second.
+            /// </summary>
+            public override FSharpFunc<string, string> Invoke(string value)
+            {
+                FSharpFunc<string, string> inner = OuterFunction.Invoke(value);
+                return new StringTransformClosure(inner);
+            }
+        }
+
+        /// <summary>
+        /// Sends an action either to telemetry or to the log, depending on bne in the downloader
+        /// resources.
+        /// </summary>
+        [Serializable]
+        internal sealed class TrackAndLogClosure<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>
+        {
+            public T addon;
+
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction;
+
+            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
+
+            internal TrackAndLogClosure(T addon, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+            {
+                this.addon = addon;
+                this.downloaderResources = downloaderResources;
+                this.telemetryFunction = telemetryFunction;
+                this.logFunction = logFunction;
+            }
+
+            public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> description, FSharpOption<FSharpMap<string, string>> metaData, Utilities.LogLevel level)
+            {
+                // When bne is set, the call goes only to the telemetry function, with action,
+                // description, metadata and addon. The level is ignored and nothing is written to
+                // the log.
+                if (this.downloaderResources.bne)
+                    return FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, action, description, metaData, this.addon);
+
+                // Boxing lets the null check and the IFormattable test work for any action value.
+                // Invariant culture keeps the text the same on every machine locale.
+                object boxedAction = action;
+                string actionText;
+                if (boxedAction == null)
+                    actionText = "";
+                else
+                {
+                    IFormattable formattable = boxedAction as IFormattable;
+                    actionText = (formattable != null) ? formattable.ToString(null, CultureInfo.InvariantCulture) : boxedAction.ToString();
+                }
+
+                string msg;
+                // F# represents None as null, so this test is true only for Some.
+                if (description != null)
+                {
+                    // For action text "Scan" and description "timed out" this gives "Scan: timed
+                    // out". With no description the message is just "Scan".
+                    FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    msg = FSharpFunc<string, string>.InvokeFast<string>(new CurriedFormatClosure(format), actionText, description.Value);
+                }
+                else
+                    msg = actionText;
+
+                // logFunction is applied to addon and level first, and the resulting function then
+                // takes the message.
+                return FSharpFunc<T, Utilities.LogLevel>.InvokeFast<FSharpFunc<string, Unit>>(this.logFunction, this.addon, level).Invoke(msg);
+            }
+        }
+
+        #endregion
+
+        #region Request guid sequences
+
+        [Serializable]
+        internal sealed class RequestGuidSequence : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            public Guid requestGuid;
+
+            public int ProgramCounter;
+
+            public Tuple<string, string> current;
+
+            public RequestGuidSequence(Guid requestGuid, int programCounter, Tuple<string, string> current)
+            {
+                this.requestGuid = requestGuid;
+                this.ProgramCounter = programCounter;
+                this.current = current;
+            }
+
+            /// <summary>
+            /// State 0 yields the single pair and moves to 1. State 1 moves to 2 and ends, and
+            /// state 2 always ends. A return of 1 means current holds an item and 0 means the
+            /// sequence is done, so it has exactly one item.
+            /// </summary>
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (ProgramCounter)
+                {
+                    case 1:
+                        ProgramCounter = 2;
+                        break;
+                    case 2:
+                        break;
+                    default:
+                        ProgramCounter = 1;
+                        // A null format means "D": 32 hex digits grouped 8-4-4-4-12 with hyphens,
+                        // 36 characters in all.
+                        current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
+                        return 1;
+                }
+
+                // Cleared at the end so LastGenerated returns null once the sequence is finished.
+                current = null;
+                return 0;
+            }
+
+            public override void Close()
+            {
+                // Moving to the end state makes any later GenerateNext call yield nothing.
+                ProgramCounter = 2;
+            }
+
+            public override bool CheckClose
+            {
+                // There are no finally blocks to run, so Dispose has nothing extra to do.
+                get { return false; }
+            }
+
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                // Each enumeration starts a new instance at state 0 with no current item.
+                // Enumerating twice yields the pair twice, and enumerators never share state.
+                return new RequestGuidSequence(requestGuid, 0, null);
+            }
+        }
+
+        [Serializable]
+        internal sealed class RequestGuidSequenceAlt : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            public Guid requestGuid;
+
+            public int ProgramCounter;
+
+            public Tuple<string, string> current;
+
+            public RequestGuidSequenceAlt(Guid requestGuid, int programCounter, Tuple<string, string> current)
+            {
+                this.requestGuid = requestGuid;
+                this.ProgramCounter = programCounter;
+                this.current = current;
+            }
+
+            /// <summary>
+            /// Same state machine as RequestGuidSequence. Both yield exactly one ("request_guid",
+            /// guid) pair.
+            /// </summary>
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (ProgramCounter)
+                {
+                    case 1:
+                        ProgramCounter = 2;
+                        break;
+                    case 2:
+                        break;
+                    default:
+                        ProgramCounter = 1;
+                        current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
+                        return 1;
+                }
+
+                current = null;
+                return 0;
+            }
+
+            public override void Close()
+            {
+                ProgramCounter = 2;
+            }
+
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                return new RequestGuidSequenceAlt(requestGuid, 0, null);
+            }
+        }
+
+        #endregion
+
+        #region Resume downloader pipelines
+
+        [Serializable]
+        internal sealed class LogAndTrackSpecializer : FSharpTypeFunc
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            internal LogAndTrackSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+
+            /// <summary>
+            /// Each call builds a new handler for the requested type. The handler shares these
+            /// resources and logAndTrack, and gets this specializer as SourceSpecializer.
+            /// </summary>
+            public override object Specialize<TChoice>()
+            {
+                return new HttpResponseHandler<TChoice>(this.downloaderResources, this.logAndTrack, this);
+            }
+        }
+
+        [Serializable]
+        internal sealed partial class HttpResponseHandler<TChoice> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<TChoice>>>
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            public LogAndTrackSpecializer SourceSpecializer;
+
+            internal HttpResponseHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, LogAndTrackSpecializer sourceSpecializer)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.SourceSpecializer = sourceSpecializer;
+            }
+        }
+
+        #endregion
+
+        #region Telemetry Pipelines
+
+        [Serializable]
+        internal sealed class LogAndTrackUnitSpecializer : FSharpTypeFunc
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            internal LogAndTrackUnitSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+
+            /// <summary>
+            /// Each call builds a new GuidUnitHandler for the requested type. It shares these
+            /// resources and logAndTrack, and gets this specializer as SourceSpecializer.
+            /// </summary>
+            public override object Specialize<TChoice>()
+            {
+                return new GuidUnitHandler<TChoice>(this.downloaderResources, this.logAndTrack, this);
+            }
+        }
+
+        [Serializable]
+        internal sealed partial class GuidUnitHandler<TChoice> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>>>
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            public LogAndTrackUnitSpecializer SourceSpecializer;
+
+            internal GuidUnitHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, LogAndTrackUnitSpecializer sourceSpecializer)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.SourceSpecializer = sourceSpecializer;
+            }
+        }
+
+        #endregion
+    }
+}

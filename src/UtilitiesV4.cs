@@ -1,0 +1,660 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.FSharp.Core;
+using Addon.Interfaces.V4;
+using AddOn.Interfaces.V1;
+using Microsoft.FSharp.Control;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using Microsoft.FSharp.Collections;
+
+namespace Addon.Common
+{
+    public static partial class UtilitiesV4
+    {
+
+        public abstract partial class LoadParameterMsgsV4 : IEquatable<LoadParameterMsgsV4>, IStructuralEquatable
+        {
+            /// <summary>
+            /// Equality here is structural: it compares the case and then the payload, never the
+            /// reference identity.
+            /// </summary>
+            public bool Equals(LoadParameterMsgsV4 obj)
+            {
+                if (this != null)
+                {
+                    if (obj != null)
+                    {
+                        // Case tags are 0 for Load and 1 for GetAdapters. Values of different
+                        // cases are never equal, even if their payloads might compare equal.
+                        var tag = this is Load ? 0 : 1;
+                        var otherTag = obj is Load ? 0 : 1;
+                        if (tag == otherTag)
+                        {
+                            var thisLoad = this as Load;
+                            if (thisLoad != null)
+                            {
+                                var otherLoad = obj as Load;
+                                // Load values compare by the stored parameters' own Equals, so two
+                                // Loads are equal when their parameters are equal.
+                                return (thisLoad.item.Equals(otherLoad.item));
+                            }
+                            var thisGetAdapters = this as GetAdapters;
+                            if (thisGetAdapters != null)
+                            {
+                                var otherGetAdapters = obj as GetAdapters;
+                                // Reply channels go through F# generic equality. Two GetAdapters
+                                // messages are therefore equal only as far as their channels
+                                // compare equal under that rule.
+                                return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<
+                                    FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>>>(
+                                    thisGetAdapters.item, otherGetAdapters.item);
+                            }
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                // A null receiver is equal only to a null argument.
+                return (obj == null);
+            }
+
+            public sealed override bool Equals(object obj)
+            {
+                // Any object that is not a LoadParameterMsgsV4, including null, is unequal. The
+                // typed overload decides everything else.
+                var other = obj as LoadParameterMsgsV4;
+                if (other != null)
+                {
+                    return Equals(other);
+                }
+                return false;
+            }
+
+            /// <summary>
+            /// This case holds the parameters that the agent should store from now on.
+            /// </summary>
+            [Serializable]
+            [SpecialName]
+            [DebuggerTypeProxy(typeof(LoadDebugView))]
+            [DebuggerDisplay("{__DebugDisplay(),nq}")]
+            public class Load : LoadParameterMsgsV4
+            {
+                [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+                internal readonly LoadParametersV4 item;
+                [DebuggerNonUserCode]
+                internal Load(LoadParametersV4 item)
+                    : base()
+                {
+                    this.item = item;
+                }
+                [CompilationMapping(SourceConstructFlags.Field, 0, 0)]
+                [DebuggerNonUserCode]
+                public LoadParametersV4 Item
+                {
+                    [DebuggerNonUserCode]
+                    get { return item; }
+                }
+            }
+
+            /// <summary>
+            /// This case asks the agent for its current parameters, and the answer comes back on
+            /// the channel it carries.
+            /// </summary>
+            [Serializable]
+            [SpecialName]
+            [DebuggerTypeProxy(typeof(GetAdaptersDebugView))]
+            [DebuggerDisplay("{__DebugDisplay(),nq}")]
+            public class GetAdapters : LoadParameterMsgsV4
+            {
+                [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+                internal readonly FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> item;
+                [DebuggerNonUserCode]
+                internal GetAdapters(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> item)
+                    : base()
+                {
+                    this.item = item;
+                }
+                [CompilationMapping(SourceConstructFlags.Field, 1, 0)]
+                [DebuggerNonUserCode]
+                public FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> Item
+                {
+                    [DebuggerNonUserCode]
+                    get { return item; }
+                }
+            }
+
+            /// <summary>
+            /// The debugger shows only the payload of a Load, through this view.
+            /// </summary>
+            [SpecialName]
+            internal class LoadDebugView
+            {
+                [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+                internal UtilitiesV4.LoadParameterMsgsV4.Load _obj;
+                [DebuggerNonUserCode]
+                public LoadDebugView(UtilitiesV4.LoadParameterMsgsV4.Load obj)
+                    : base()
+                {
+                    this._obj = obj;
+                }
+
+                [CompilationMapping(SourceConstructFlags.Field, 0, 0)]
+                [DebuggerNonUserCode]
+                public LoadParametersV4 Item
+                {
+                    [DebuggerNonUserCode]
+                    get
+                    {
+                        return this._obj.item;
+                    }
+                }
+            }
+
+            /// <summary>
+            /// The debugger shows only the reply channel of a GetAdapters, through this view.
+            /// </summary>
+            [SpecialName]
+            internal class GetAdaptersDebugView
+            {
+                [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+                internal UtilitiesV4.LoadParameterMsgsV4.GetAdapters _obj;
+                [DebuggerNonUserCode]
+                public GetAdaptersDebugView(UtilitiesV4.LoadParameterMsgsV4.GetAdapters obj)
+                    : base()
+                {
+                    this._obj = obj;
+                }
+
+                [CompilationMapping(SourceConstructFlags.Field, 1, 0)]
+                [DebuggerNonUserCode]
+                public FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> Item
+                {
+                    [DebuggerNonUserCode]
+                    get
+                    {
+                        return this._obj.item;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// This is the agent's body. It starts the receive loop with empty state.
+        /// </summary>
+        [Serializable]
+        internal sealed class MailboxStartClosure : FSharpFunc<FSharpMailboxProcessor<LoadParameterMsgsV4>, FSharpAsync<Unit>>
+        {
+            [DebuggerNonUserCode]
+            internal MailboxStartClosure()
+                : base() { }
+            public override FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(FSharpMailboxProcessor<LoadParameterMsgsV4> inbox)
+            {
+                // The agent starts with no parameters (None), so requests that arrive before the
+                // first Load are answered with None.
+                return CreateDelayedLoadAsync<Microsoft.FSharp.Core.Unit>(inbox, (FSharpOption<LoadParametersV4>)null);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ReceiveHandlerClosure<TResult> : FSharpFunc<LoadParameterMsgsV4, FSharpAsync<TResult>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpMailboxProcessor<LoadParameterMsgsV4> inbox;
+            public FSharpOption<LoadParametersV4> parameters;
+            [DebuggerNonUserCode]
+            internal ReceiveHandlerClosure(FSharpMailboxProcessor<LoadParameterMsgsV4> inbox, FSharpOption<LoadParametersV4> parameters)
+                : base()
+            {
+                this.inbox = inbox;
+                this.parameters = parameters;
+            }
+            /// <summary>
+            /// Each message yields the next wait of the loop, so the agent keeps exactly one
+            /// current state: a GetAdapters request leaves the stored parameters unchanged, and a
+            /// Load replaces them.
+            /// </summary>
+            public override FSharpAsync<TResult> Invoke(LoadParameterMsgsV4 _arg1)
+            {
+                var message = _arg1;
+                var getAdapters = message as LoadParameterMsgsV4.GetAdapters;
+                if (getAdapters != null)
+                {
+                    var rc = getAdapters.item;
+                    // The reply goes out before the loop re-arms, so a caller waiting on the
+                    // channel gets the parameters held at that moment. Before any Load this is
+                    // None, never a default value.
+                    rc.Reply(parameters);
+                    return CreateDelayedLoadAsync<TResult>(inbox, parameters);
+                }
+                else
+                {
+                    // Only two message cases exist, so anything that is not GetAdapters is treated
+                    // as Load. A new case added to LoadParameterMsgsV4 would fail this cast at run
+                    // time.
+                    var load = (LoadParameterMsgsV4.Load)message;
+
+                    var loadParameterSpec = load.item;
+                    // A later Load simply overwrites an earlier one. No merging is done and no
+                    // history is kept.
+                    var newParameters = FSharpOption<LoadParametersV4>.Some(loadParameterSpec);
+                    return CreateDelayedLoadAsync<TResult>(inbox, newParameters);
+                }
+            }
+        }
+
+        /// <summary>
+        /// One turn of the loop: wait for a message, then hand it to the handler that holds this
+        /// turn's state.
+        /// </summary>
+        [Serializable]
+        internal sealed class ReceiveLoopClosure<TResult> : FSharpFunc<Unit, FSharpAsync<TResult>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpMailboxProcessor<LoadParameterMsgsV4> inbox;
+            public FSharpOption<LoadParametersV4> parameters;
+            [DebuggerNonUserCode]
+            internal ReceiveLoopClosure(FSharpMailboxProcessor<LoadParameterMsgsV4> inbox, FSharpOption<LoadParametersV4> parameters)
+                : base()
+            {
+                this.inbox = inbox;
+                this.parameters = parameters;
+            }
+            public override FSharpAsync<TResult> Invoke(Unit unitVar)
+            {
+                // A fresh handler is built for every wait so that it holds the parameters current
+                // at that turn. The closure fields are not shared state that later messages
+                // mutate.
+                var handler = new ReceiveHandlerClosure<TResult>(inbox, parameters);
+                // Passing None as the timeout waits with no time limit, so the loop idles until a
+                // message arrives.
+                return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<LoadParameterMsgsV4, TResult>(
+                    inbox.Receive((FSharpOption<int>)null), handler);
+            }
+        }
+
+        [Serializable]
+        internal sealed class StringPartialA : FSharpFunc<string, string>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> InnerFunc;
+            [DebuggerNonUserCode]
+            internal StringPartialA(FSharpFunc<string, string> innerFunc)
+                : base()
+            {
+                this.InnerFunc = innerFunc;
+            }
+            /// <summary>
+            /// This only forwards to the inner function. Its purpose is to keep the curried shape
+            /// that the second argument expects.
+            /// </summary>
+            public override string Invoke(string argument)
+            {
+                return this.InnerFunc.Invoke(argument);
+            }
+        }
+
+        [Serializable]
+        internal sealed class StringCurryA : FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
+            [DebuggerNonUserCode]
+            internal StringCurryA(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+                : base()
+            {
+                this.FirstStage = firstStage;
+            }
+            /// <summary>
+            /// Applying the first argument returns a function that still waits for the second
+            /// string.
+            /// </summary>
+            public override FSharpFunc<string, string> Invoke(string argument)
+            {
+                var partial = this.FirstStage.Invoke(argument);
+                return (FSharpFunc<string, string>)(new StringPartialA(partial));
+            }
+        }
+
+        /// <summary>
+        /// This formats a single metadata pair.
+        /// </summary>
+        [Serializable]
+        internal sealed class KeyValueToString : FSharpFunc<KeyValuePair<string, string>, string>
+        {
+            [DebuggerNonUserCode]
+            internal KeyValueToString()
+                : base() { }
+            public override string Invoke(KeyValuePair<string, string> kvp)
+            {
+                // The format "%s: %s" takes key then value, so the pair ("os", "win") becomes "os:
+                // win".
+                var format = new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, 
+                    Unit, string, string, Tuple<
+                        string, 
+                        string>>("%s: %s");
+                var formatter = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, 
+                    FSharpFunc<string, string>>>(format);
+                var curried = new StringCurryA((FSharpFunc<string, FSharpFunc<string, string>>)formatter);
+                // The format is applied to the key and the value in a single call. StringCurryA
+                // only adds wrapping around the partial application, so the text comes out the
+                // same as calling the formatter directly.
+                return FSharpFunc<string, string>.InvokeFast(curried, kvp.Key, kvp.Value);
+            }
+        }
+
+        /// <summary>
+        /// This flattens a metadata map into one line of text for logging.
+        /// </summary>
+        [Serializable]
+        internal sealed class MetaMapToString : FSharpFunc<FSharpMap<string, string>, string>
+        {
+            [DebuggerNonUserCode]
+            internal MetaMapToString()
+                : base() { }
+            public override string Invoke(FSharpMap<string, string> meta)
+            {
+                // Pairs come out in the map's key order, since an F# map enumerates its keys
+                // sorted. The same metadata therefore always yields the same string.
+                var pairs = SeqModule.Map<KeyValuePair<string, string>, string>(new KeyValueToString(), (IEnumerable<KeyValuePair<string, string>>)meta);
+                var separator = ";";
+                // Entries are joined with ";" and no space. {a=1, b=2} gives "a: 1;b: 2", a single
+                // entry has no separator, and an empty map gives "".
+                var joined = string.Join(separator, pairs);
+                return joined;
+            }
+        }
+
+        [Serializable]
+        internal sealed class StringPartialB : FSharpFunc<string, string>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> InnerFunc;
+            [DebuggerNonUserCode]
+            internal StringPartialB(FSharpFunc<string, string> innerFunc)
+                : base()
+            {
+                this.InnerFunc = innerFunc;
+            }
+            public override string Invoke(string argument)
+            {
+                return this.InnerFunc.Invoke(argument);
+            }
+        }
+
+
+        [Serializable]
+        internal sealed class StringCurryB : FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
+            [DebuggerNonUserCode]
+            internal StringCurryB(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+                : base()
+            {
+                this.FirstStage = firstStage;
+            }
+            /// <summary>
+            /// This is the same two-stage application, used by another two-argument string format.
+            /// </summary>
+            public override FSharpFunc<string, string> Invoke(string argument)
+            {
+                var partial = this.FirstStage.Invoke(argument);
+                return (FSharpFunc<string, string>)(new StringPartialB(partial));
+            }
+        }
+
+
+        [Serializable]
+        internal sealed class StringPartialC : FSharpFunc<string, string>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> InnerFunc;
+            [DebuggerNonUserCode]
+            internal StringPartialC(FSharpFunc<string, string> innerFunc)
+                : base()
+            {
+                this.InnerFunc = innerFunc;
+            }
+            public override string Invoke(string argument)
+            {
+                return this.InnerFunc.Invoke(argument);
+            }
+        }
+
+        [Serializable]
+        internal sealed class StringCurryC : FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
+            [DebuggerNonUserCode]
+            internal StringCurryC(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+                : base()
+            {
+                this.FirstStage = firstStage;
+            }
+            /// <summary>
+            /// This is the second stage of the three-argument chain that StringCurryD starts.
+            /// </summary>
+            public override FSharpFunc<string, string> Invoke(string argument)
+            {
+                var partial = this.FirstStage.Invoke(argument);
+                return (FSharpFunc<string, string>)(new StringPartialC(partial));
+            }
+        }
+
+        [Serializable]
+        internal sealed class StringCurryD : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> FirstStage;
+            [DebuggerNonUserCode]
+            internal StringCurryD(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> firstStage)
+                : base()
+            {
+                this.FirstStage = firstStage;
+            }
+            /// <summary>
+            /// After the first string, the result still takes two more strings, which StringCurryC
+            /// then supplies one at a time.
+            /// </summary>
+            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string argument)
+            {
+                var partial = this.FirstStage.Invoke(argument);
+                return (FSharpFunc<string, FSharpFunc<string, string>>)(new StringCurryC(partial));
+            }
+        }
+
+
+
+        [Serializable]
+        internal sealed class StringPartialD : FSharpFunc<string, string>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, string> InnerFunc;
+            [DebuggerNonUserCode]
+            internal StringPartialD(FSharpFunc<string, string> innerFunc)
+                : base()
+            {
+                this.InnerFunc = innerFunc;
+            }
+            public override string Invoke(string argument)
+            {
+                return this.InnerFunc.Invoke(argument);
+            }
+        }
+
+
+        [Serializable]
+        internal sealed class StringCurryE : FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
+            [DebuggerNonUserCode]
+            internal StringCurryE(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+                : base()
+            {
+                this.FirstStage = firstStage;
+            }
+            /// <summary>
+            /// This is a two-stage application for another two-string format.
+            /// </summary>
+            public override FSharpFunc<string, string> Invoke(string argument)
+            {
+                var partial = this.FirstStage.Invoke(argument);
+                return (FSharpFunc<string, string>)(new StringPartialD(partial));
+            }
+        }
+
+        [Serializable]
+        internal sealed class ActionLogClosure<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
+        {
+            public Utilities.AddonActionStrings action;
+            public FSharpOption<string> details;
+            public FSharpOption<FSharpMap<string, string>> metaData;
+            public T addon;
+            [DebuggerNonUserCode]
+            internal ActionLogClosure(Utilities.AddonActionStrings action,
+                FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData,
+                T addon)
+                : base()
+            {
+                this.action = action;
+                this.details = details;
+                this.metaData = metaData;
+                this.addon = addon;
+            }
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+            {
+                var telemetry = tupledArg.Item1;
+                var logger = tupledArg.Item2;
+                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+            }
+        }
+
+        [Serializable]
+        internal sealed class ParametersToAdapters : FSharpFunc<LoadParametersV4, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+        {
+            [DebuggerNonUserCode]
+            internal ParametersToAdapters()
+                : base() { }
+            public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV4 p)
+            {
+                // Only the telemetry adapter and logger adapter are taken from the parameters, in
+                // that order. Callers that unpack the tuple rely on Item1 being telemetry and
+                // Item2 being the logger.
+                var adapters = new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
+                return adapters;
+            }
+        }
+
+        [Serializable]
+        internal sealed class NewGetAdaptersFactory : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>>, LoadParameterMsgsV4>
+        {
+            [DebuggerNonUserCode]
+            internal NewGetAdaptersFactory()
+                : base() { }
+            public override LoadParameterMsgsV4 Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> rc)
+            {
+                // This wraps a reply channel into a request message, so that the agent can be
+                // asked for its parameters through a post-and-reply call.
+                return LoadParameterMsgsV4.NewGetAdapters(rc);
+            }
+        }
+
+        [Serializable]
+        internal sealed class LoggerErrorClosure : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit>
+        {
+            public ILoggerAdapterV1 logger;
+            [DebuggerNonUserCode]
+            internal LoggerErrorClosure(ILoggerAdapterV1 logger)
+                : base()
+            {
+                this.logger = logger;
+            }
+            /// <summary>
+            /// The source, line and text are forwarded unchanged to the logger's Error method.
+            /// Returning null is how F# represents unit.
+            /// </summary>
+            public override Unit Invoke(string source, int line, string text)
+            {
+                this.logger.Error(source, line, text);
+                return (Unit)null;
+            }
+        }
+
+        [Serializable]
+        internal sealed class LoggerWarnClosure : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit>
+        {
+            public ILoggerAdapterV1 logger;
+            [DebuggerNonUserCode]
+            internal LoggerWarnClosure(ILoggerAdapterV1 logger)
+                : base()
+            {
+                this.logger = logger;
+            }
+            /// <summary>
+            /// This passes the arguments straight through at warning level, the same way the error
+            /// closure does.
+            /// </summary>
+            public override Unit Invoke(string source, int line, string text)
+            {
+                this.logger.Warn(source, line, text);
+                return (Unit)null;
+            }
+        }
+
+
+        [Serializable]
+        internal sealed class LoggerInfoClosure : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit>
+        {
+            public ILoggerAdapterV1 logger;
+            [DebuggerNonUserCode]
+            internal LoggerInfoClosure(ILoggerAdapterV1 logger)
+                : base()
+            {
+                this.logger = logger;
+            }
+            /// <summary>
+            /// This passes the arguments straight through at info level.
+            /// </summary>
+            public override Unit Invoke(string source, int line, string text)
+            {
+                this.logger.Info(source, line, text);
+                return (Unit)null;
+            }
+        }
+
+        [Serializable]
+        internal sealed class LoggerDebugClosure : OptimizedClosures.FSharpFunc<string, int, string, Microsoft.FSharp.Core.Unit>
+        {
+            public ILoggerAdapterV1 logger;
+            [DebuggerNonUserCode]
+            internal LoggerDebugClosure(ILoggerAdapterV1 logger)
+                : base()
+            {
+                this.logger = logger;
+            }
+            /// <summary>
+            /// This passes the arguments straight through at debug level.
+            /// </summary>
+            public override Unit Invoke(string source, int line, string text)
+            {
+                this.logger.Debug(source, line, text);
+                return (Unit)null;
+            }
+        }
+
+        [Serializable]
+        internal sealed partial class LogRequest<T> : FSharpFunc<ILoggerAdapterV1, Microsoft.FSharp.Core.Unit>
+        {
+            public T addon;
+
+            public Utilities.LogLevel level;
+
+            public string msg;
+        }
+    }
+}

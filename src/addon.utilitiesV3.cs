@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Control;
+
+using AddOn.Interfaces.V1;
+using FSharpx.Control;
+
+using System.Net.Http;
+using FSharpx;
+using System.Security.Policy;
+
+using FSharp.Data;
+using System.Globalization;
+using AddOn.Interfaces.Common;
+using Microsoft.FSharp.Core.CompilerServices;
+using System.IO.Compression;
+
+using LogAndTrackFunc = Microsoft.FSharp.Core.FSharpFunc<Utilities.AddonActionStrings, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string, string>>, Microsoft.FSharp.Core.FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>>;
+using UnitChoice = Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceOverload<Microsoft.FSharp.Core.Unit>>;
+
+namespace Addon.Common
+{
+    public static partial class UtilitiesV3
+    {
+        internal sealed partial class ETagPairSequence : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                // Like RequestMetadataSequence, each enumeration starts over from position 0 with
+                // no current pair.
+                return new ETagPairSequence(requestGuid, etag, 0, null);
+            }
+        }
+
+        /// <summary>
+        /// Yields the "size" and "request_guid" metadata pairs
+        /// </summary>
+        [Serializable]
+        internal sealed class RequestMetadataSequence : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            /// <summary>
+            /// Fields are public and the class is serializable so the sequence state can be copied
+            /// and restarted intact.
+            /// </summary>
+            public Guid requestGuid;
+            public long size;
+            public int Position;
+            public Tuple<string, string> current;
+
+            public RequestMetadataSequence(Guid requestGuid, long size, int position, Tuple<string, string> current)
+            {
+                this.requestGuid = requestGuid;
+                this.size = size;
+                this.Position = position;
+                this.current = current;
+            }
+
+            /// <summary>
+            /// This is a state machine over Position. 0 yields "size", 1 yields "request_guid", and
+            /// 2 ends the sequence and moves to 3. 3 stays ended, so the sequence holds exactly two
+            /// pairs.
+            /// </summary>
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (Position)
+                {
+                    case 1:
+                        Position = 2;
+                        current = new Tuple<string, string>("request_guid", requestGuid.ToString());
+                        return 1;
+                    case 2:
+                        Position = 3;
+                        current = null;
+                        return 0;
+                    case 3:
+                        current = null;
+                        return 0;
+                    default:
+                        Position = 1;
+                        // Invariant culture keeps the logged size free of culture-specific
+                        // formatting, so 1048576 is always written as "1048576".
+                        current = new Tuple<string, string>("size", size.ToString(CultureInfo.InvariantCulture));
+                        return 1;
+                }
+            }
+
+            /// <summary>
+            /// Closing jumps to the ended state, so no further pairs are produced.
+            /// </summary>
+            public override void Close()
+            {
+                Position = 3;
+            }
+
+            /// <summary>
+            /// There are no resources to release, so no close check is needed.
+            /// </summary>
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            /// <summary>
+            /// Each enumeration restarts at position 0 with no current pair, so the sequence can be
+            /// read more than once, as building the map does.
+            /// </summary>
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                return new RequestMetadataSequence(requestGuid, size, 0, null);
+            }
+        }
+
+        /// <summary>
+        /// Logs the completed download with the response status
+        /// </summary>
+        [Serializable]
+        internal sealed class DownloadCompleteLogger : FSharpFunc<Unit, UnitChoice>
+        {
+            public LogAndTrackFunc logAndTrack;
+            public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+            public HttpResponseMessage response;
+
+            /// <summary>
+            /// The response is kept so its status code can be read when the completion is logged.
+            /// </summary>
+            internal DownloadCompleteLogger(LogAndTrackFunc logAndTrack, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
+            {
+                this.logAndTrack = logAndTrack;
+                this.defaultMetaData = defaultMetaData;
+                this.response = response;
+            }
+
+            public override UnitChoice Invoke(Unit unitArg)
+            {
+                // The status name is lowercased for the log, so HttpStatusCode.OK is logged as
+                // "ok" and NotFound as "notfound".
+                logAndTrack.Invoke(Utilities.AddonActionStrings.DownloadComplete).Invoke(FSharpOption<string>.Some(response.StatusCode.ToString().ToLowerInvariant())).Invoke(defaultMetaData).Invoke(Utilities.LogLevel.Info);
+                // Unit is represented by null in F# interop, so this returns the success branch
+                // with no value.
+                return Utilities.either.Return<Unit, Utilities.ChoiceOverload<Unit>>(null);
+            }
+        }
+
+        /// <summary>
+        /// Verifies the written file, recording the written size when the response had no content length
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeDownloadContinuation : FSharpFunc<long, UnitChoice>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc verifyFile;
+            public Guid requestGuid;
+            public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+            public HttpResponseMessage response;
+            public FSharpOption<long> headerContentLength;
+
+            /// <summary>
+            /// Every dependency is captured at construction, because the instance is passed to a
+            /// bind and invoked later with only the written size.
+            /// </summary>
+            internal ResumeDownloadContinuation(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response, FSharpOption<long> headerContentLength)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.verifyFile = verifyFile;
+                this.requestGuid = requestGuid;
+                this.defaultMetaData = defaultMetaData;
+                this.response = response;
+                this.headerContentLength = headerContentLength;
+            }
+
+            private UnitChoice Verify(long expectedSize)
+            {
+                // Verification is a generic type function; it is instantiated at Unit here, and
+                // the cast must match that instance's curried shape of size, then request guid.
+                var verify = (FSharpFunc<long, FSharpFunc<Guid, UnitChoice>>)verifyFile.Specialize<Unit>();
+                return verify.Invoke(expectedSize).Invoke(requestGuid);
+            }
+
+            /// <summary>
+            /// writtenSize is the byte count the write helper reported for the file on disk.
+            /// </summary>
+            public override UnitChoice Invoke(long writtenSize)
+            {
+                UnitChoice verified;
+                // With a Content-Length header, SizeLogger has already stored the header size, so
+                // the file is checked against what the server announced rather than what was
+                // written.
+                if (headerContentLength != null)
+                {
+                    verified = Verify(headerContentLength.Value);
+                }
+                else
+                {
+                    // Without a header there is nothing stored yet, so the written byte count
+                    // becomes the recorded size and also the expected size.
+                    var sizeMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestMetadataSequence(requestGuid, writtenSize, 0, null)));
+                    logAndTrack.Invoke(Utilities.AddonActionStrings.SetAppstateValue).Invoke(FSharpOption<string>.Some("size")).Invoke(sizeMetaData).Invoke(Utilities.LogLevel.Info);
+                    // The size is stored with invariant culture so it reads back the same whatever
+                    // the current culture is.
+                    appstate.AddEntry(downloaderResources.bnd, writtenSize.ToString(CultureInfo.InvariantCulture));
+                    verified = Verify(writtenSize);
+                }
+                // The completion log is bound after verification, so it runs only when
+                // verification returns the success choice.
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(verified, new DownloadCompleteLogger(logAndTrack, defaultMetaData, response));
+            }
+        }
+
+        /// <summary>
+        /// Records the content length and etag of the response, then writes the response to disk
+        /// </summary>
+        [Serializable]
+        internal sealed class EtagRecordingContinuation : FSharpFunc<Unit, UnitChoice>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc writeHelper;
+            public FSharpTypeFunc verifyFile;
+            public Guid requestGuid;
+            public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+            public HttpResponseMessage response;
+
+            /// <summary>
+            /// The captured write and verify helpers are handed on to the continuations built in
+            /// Invoke.
+            /// </summary>
+            internal EtagRecordingContinuation(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.writeHelper = writeHelper;
+                this.verifyFile = verifyFile;
+                this.requestGuid = requestGuid;
+                this.defaultMetaData = defaultMetaData;
+                this.response = response;
+            }
+
+            public override UnitChoice Invoke(Unit unitArg)
+            {
+                // A missing Content-Length header becomes None, and SizeLogger is then skipped.
+                FSharpOption<long> headerContentLength = Microsoft.FSharp.Core.OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
+                // Size and etag are stored before the write, so they are already in app state even
+                // if writing the body fails.
+                Microsoft.FSharp.Core.OptionModule.Iterate<long>(new SizeLogger(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
+
+                var etagHeader = response.Headers.ETag;
+                string etag_value = etagHeader == null ? null : etagHeader.Tag;
+                // A missing header and an empty tag are treated alike: the etag is logged as
+                // "missing" and nothing is stored under bnc.
+                if (String.IsNullOrEmpty(etag_value))
+                    logAndTrack.Invoke(Utilities.AddonActionStrings.FailureRetrieveEtag).Invoke(FSharpOption<string>.Some("missing")).Invoke(defaultMetaData).Invoke(Utilities.LogLevel.Info);
+                else
+                {
+                    var metadataetag = new FSharpMap<string, string>(new ETagPairSequence(requestGuid, etag_value, 0, null));
+                    logAndTrack.Invoke(Utilities.AddonActionStrings.SetAppstateValue).Invoke(FSharpOption<string>.Some("etag")).Invoke(FSharpOption<FSharpMap<string, string>>.Some(metadataetag)).Invoke(Utilities.LogLevel.Info);
+                    // The tag is stored exactly as the header gives it, including the surrounding
+                    // quotes of an entity tag.
+                    appstate.AddEntry(downloaderResources.bnc, etag_value);
+                }
+
+                // The write helper is a generic type function instantiated at Unit; it takes the
+                // response and request guid and yields the written byte count or a failure.
+                var write = (FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)writeHelper.Specialize<Unit>();
+                var written = write.Invoke(response).Invoke(requestGuid);
+                // The header length is passed on so the continuation can choose its size source; a
+                // write failure short-circuits, and verification never runs.
+                return Utilities.either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(written, new ResumeDownloadContinuation(appstate, downloaderResources, logAndTrack, verifyFile, requestGuid, defaultMetaData, response, headerContentLength));
+            }
+        }
+
+        [Serializable]
+        internal sealed partial class FailedDownloadCleanup : FSharpFunc<Unit, UnitChoice>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc writeHelper;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public FSharpTypeFunc verifyFile;
+            public Guid requestGuid;
+            public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+            public HttpResponseMessage response;
+
+            internal FailedDownloadCleanup(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.writeHelper = writeHelper;
+                this.tryDeleteBaseDir = tryDeleteBaseDir;
+                this.verifyFile = verifyFile;
+                this.requestGuid = requestGuid;
+                this.defaultMetaData = defaultMetaData;
+                this.response = response;
+            }
+        }
+    }
+}
