@@ -22,17 +22,17 @@ namespace Addon.Common
                     // ranged request when the server ignores Range, so a resume attempt may end up
                     // here too.
                     case System.Net.HttpStatusCode.OK:
-                        result = Utilities.RunDelayed<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.CleanupRetryStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.CleanupRetryStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
                         break;
                     // 206 is the resumed case. Only this handler gets cachedContentLength and
                     // cachedEtag.
                     case System.Net.HttpStatusCode.PartialContent:
-                        result = Utilities.RunDelayed<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.PartialContentStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.PartialContentStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
                         break;
                     // 416 means the requested start offset cannot be served for the resource as it
                     // now stands on the server.
                     case System.Net.HttpStatusCode.RequestedRangeNotSatisfiable:
-                        result = Utilities.RunDelayed<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.RangeNotSatisfiableStep(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.RangeNotSatisfiableStep(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
                         break;
                     default:
                         // Any other status ends the chain as an early failure tagged
@@ -133,7 +133,7 @@ namespace Addon.Common
                 // The dispatcher receives the cached length and ETag so the 206 handler can check
                 // the reply against them.
                 FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc = new UtilitiesV2.ResponseStatusDispatcher(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, option);
-                return Utilities.BindValue<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, response, fsFunc);
+                return Utilities.UseResource<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, response, fsFunc);
             }
         }
 
@@ -185,7 +185,7 @@ namespace Addon.Common
                 // The client is new for each call, so the default headers that ClientRequestSender
                 // adds never pile up across attempts.
                 FSharpFunc<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc = new UtilitiesV2.ClientRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, guid);
-                return Utilities.BindValue<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, client, fsFunc);
+                return Utilities.UseResource<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, client, fsFunc);
             }
         }
 
@@ -232,9 +232,9 @@ namespace Addon.Common
 
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit)
             {
-                // The stored ETag is read from app state under the AppStateCachedFile key. F# None
+                // The stored ETag is read from app state under the EtagEntryKey key. F# None
                 // is null at runtime, so a null result means no ETag was saved.
-                FSharpOption<string> cachedEtag = this.appstate.RequestEntry(this.downloaderResources.AppStateCachedFile);
+                FSharpOption<string> cachedEtag = this.appstate.RequestEntry(this.downloaderResources.EtagEntryKey);
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
                 FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> choice;
                 // A ranged resume is attempted only when both an ETag and a local file size are
@@ -246,7 +246,7 @@ namespace Addon.Common
                     // PartialRequestBuilder may return a failure instead of a PARTIAL request. The
                     // Bind below then passes that failure on without creating a client or sending
                     // anything.
-                    choice = Utilities.RunDelayed<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.PartialRequestBuilder(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, number, str));
+                    choice = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.PartialRequestBuilder(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, number, str));
                 }
                 else
                 {

@@ -87,17 +87,17 @@ namespace Addon.Common
                     case HttpStatusCode.OK:
                         // A 200 can answer a ranged request too, when the server ignores Range, so
                         // it is always handled as a fresh full download.
-                        result = Utilities.bmp<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new DeleteBaseDirContinuation(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestGuid, this.defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new DeleteBaseDirContinuation(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestGuid, this.defaultMetaData, response));
                         break;
                     case HttpStatusCode.PartialContent:
                         // Only the 206 path gets the cached length and ETag, so the resumed bytes
                         // can be checked against what was stored earlier.
-                        result = Utilities.bmp<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new PartialResponseHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, this.defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new PartialResponseHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, this.defaultMetaData, response));
                         break;
                     case HttpStatusCode.RequestedRangeNotSatisfiable:
                         // A 416 means the stored offset is no longer valid for the file; this path
                         // gets no writer or verifier, only the base-dir delete.
-                        result = Utilities.bmp<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new RangeNotSatisfiableHandler(this.appstate, this.downloaderResources, this.tryDeleteBaseDir, this.requestGuid, this.defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new RangeNotSatisfiableHandler(this.appstate, this.downloaderResources, this.tryDeleteBaseDir, this.requestGuid, this.defaultMetaData, response));
                         break;
                     default:
                         // Any other status ends the download with DownloadComplete and the
@@ -195,10 +195,10 @@ namespace Addon.Common
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
                 // ResponseHeadersRead completes once headers arrive, leaving the body unread on
                 // the stream for the handlers to consume.
-                FSharpAsync<HttpResponseMessage> responseAsync = FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(this.downloaderResources.bmz, HttpCompletionOption.ResponseHeadersRead));
+                FSharpAsync<HttpResponseMessage> responseAsync = FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(this.downloaderResources.ResumeUriToDownload, HttpCompletionOption.ResponseHeadersRead));
                 // RunSynchronously blocks this thread until the headers are in; a network failure
                 // surfaces here as an exception, not as a Choice.
-                return Utilities.bmq<HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, FSharpAsync.RunSynchronously<HttpResponseMessage>(responseAsync, null, null), new ResponseStatusHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, defaultMetaData));
+                return Utilities.UseResource<HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, FSharpAsync.RunSynchronously<HttpResponseMessage>(responseAsync, null, null), new ResponseStatusHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, defaultMetaData));
             }
         }
 
@@ -254,7 +254,7 @@ namespace Addon.Common
                 FSharpOption<HttpClient> proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new NewHttpClientHandler(), OptionModule.Map<WebProxy, HttpClientHandler>(new ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(this.appstate)));
                 // The HttpClient fallback is built before DefaultValue runs, so one is created
                 // even when a proxied client exists; it is then not used.
-                return Utilities.bmq<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new SendDownloadRequest2(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));
+                return Utilities.UseResource<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new SendDownloadRequest2(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));
             }
         }
 

@@ -103,7 +103,7 @@ namespace Addon.Common
                     FSharpOption<FSharpMap<string, string>> meta = FSharpOption<FSharpMap<string, string>>.Some(newMetaData);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), meta, Utilities.LogLevel.Info);
                     IAppStateDataStoreAdapterV1 store = this.appstate;
-                    string bnd = this.downloaderResources.bnd;
+                    string bnd = this.downloaderResources.ContentLengthEntryKey;
                     // Invariant culture keeps the stored size a plain digit string, e.g. 1048576
                     // with no group separators, so it reads back the same whatever the machine's
                     // locale.
@@ -193,9 +193,9 @@ namespace Addon.Common
                     FSharpOption<string> detail = FSharpOption<string>.Some("etag");
                     FSharpOption<FSharpMap<string, string>> etagMeta = meta;
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(log, action, detail, etagMeta, Utilities.LogLevel.Info);
-                    // The tag goes under the bnc key before the body is written, so if the write
+                    // The tag goes under the EtagEntryKey key before the body is written, so if the write
                     // is interrupted the stored tag still describes the response that was started.
-                    this.appstate.AddEntry(this.downloaderResources.bnc, tag);
+                    this.appstate.AddEntry(this.downloaderResources.EtagEntryKey, tag);
                 }
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
                 // The helper is generic and is instantiated at Unit. The cast must match the shape

@@ -82,7 +82,7 @@ namespace Addon.Common
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), etagMetaDataOption, LogLevel.Info);
           // The tag is stored before the body is written, so it is kept even if writing or
           // checking the file fails afterwards.
-          appstate.AddEntry(downloaderResources.EtagKey, etag);
+          appstate.AddEntry(downloaderResources.EtagEntryKey, etag);
         }
         EitherBuilder builder;
         builder = Utilities.either;
@@ -210,17 +210,17 @@ namespace Addon.Common
           case HttpStatusCode.OK:
             // A full answer restarts the download: clear the folder, capture ETag and size, write
             // and check.
-            result = Utilities.RunDelayed<Unit, ChoiceOverload<Unit>>(Utilities.either, new DeleteBaseDirStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
+            result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new DeleteBaseDirStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
             break;
           case HttpStatusCode.PartialContent:
             // A 206 answer resumes, and only this branch receives the cached length and tag, which
             // the resume step can compare against the server's answer.
-            result = Utilities.RunDelayed<Unit, ChoiceOverload<Unit>>(Utilities.either, new PartialContentStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
+            result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new PartialContentStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
             break;
           case HttpStatusCode.RequestedRangeNotSatisfiable:
             // A 416 answer means the stored offset is beyond the file on the server, so this
             // branch clears the download folder.
-            result = Utilities.RunDelayed<Unit, ChoiceOverload<Unit>>(Utilities.either, new RangeNotSatisfiableStep(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
+            result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new RangeNotSatisfiableStep(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
             break;
           default:
             AddonActionStrings action;
@@ -322,7 +322,7 @@ namespace Addon.Common
         FSharpAsync<HttpResponseMessage> responseTask;
         // ResponseHeadersRead returns as soon as headers arrive, so the body is not buffered in
         // memory and can be streamed by the write step.
-        responseTask = FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(downloaderResources.DownloadUrl, HttpCompletionOption.ResponseHeadersRead));
+        responseTask = FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(downloaderResources.ResumeUriToDownload, HttpCompletionOption.ResponseHeadersRead));
         // The request blocks the calling thread until headers arrive. The response is disposed by
         // UseResource after the router returns, so all reading of its body must finish inside the
         // routed steps.

@@ -56,10 +56,10 @@ namespace Addon.Common
                 // step.
                 if (cachedEtag != null && fileSizeOption != null)
                 {
-                    // RunDelayed defers the ResumeRequestDecider so it only runs inside the either
+                    // RunEither defers the ResumeRequestDecider so it only runs inside the either
                     // workflow, and its Choice2Of2 outcome short-circuits the HTTP client creation
                     // below.
-                    requestType = Utilities.RunDelayed<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new ResumeRequestDecider(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value));
+                    requestType = Utilities.RunEither<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new ResumeRequestDecider(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value));
                 }
                 else
                 {
@@ -164,7 +164,7 @@ namespace Addon.Common
             /// </summary>
             public override DownloadStepResult Invoke(Unit unitVar)
             {
-                var message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.UrlSource).ToString());
+                var message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.ResumeUriToDownload).ToString());
                 logFunction.Invoke(addon).Invoke(Utilities.LogLevel.Info).Invoke(message);
 
                 // Read once here and passed down the chain instead of being read again in later

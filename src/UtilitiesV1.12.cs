@@ -7,7 +7,7 @@ using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Collections;
 using AddOn.Interfaces.V1;
-using Utilities;
+using static Addon.Common.Utilities;
 
 namespace Addon.Common
 {

@@ -193,7 +193,7 @@ namespace Addon.Common
                     // The size is saved in invariant culture so a later resume can parse it
                     // regardless of the machine's locale, e.g. 1048576 never becomes "1,048,576"
                     // or "1.048.576".
-                    appstate.AddEntry(downloaderResources.SizeKey, size.ToString(null, CultureInfo.InvariantCulture));
+                    appstate.AddEntry(downloaderResources.ContentLengthEntryKey, size.ToString(null, CultureInfo.InvariantCulture));
                     verified = Verify(size);
                 }
                 // Completion is logged only when verification succeeds; a failure choice from
@@ -252,7 +252,7 @@ namespace Addon.Common
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), FSharpOption<FSharpMap<string, string>>.Some(metaData), Utilities.LogLevel.Info);
                     // The etag is stored as the header gives it, including any quotes and without
                     // a weak marker, since only Tag is taken from the header value.
-                    appstate.AddEntry(downloaderResources.EtagKey, etag);
+                    appstate.AddEntry(downloaderResources.EtagEntryKey, etag);
                 }
 
                 // The write step runs after the size and etag have been recorded in app state, so

@@ -50,7 +50,7 @@ namespace Addon.Common
                     FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> c = logFunction;
                     T d = addon;
                     Utilities.LogLevel e = Utilities.LogLevel.Info;
-                    FSharpFunc<string, FSharpFunc<string, string>> a = PrintfModule.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // The log text is "<action>: <url>", for example "DownloadStart: " followed by
                     // manifestUrl.
                     FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(c, d, e, FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringPairFormatFunc(a), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
@@ -214,7 +214,7 @@ namespace Addon.Common
             public override string Invoke(KeyValuePair<string, string> kvp)
             {
                 // The format is parsed again on every call, once per map entry.
-                FSharpFunc<string, FSharpFunc<string, string>> a = PrintfModule.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                 // Key first, then value, matching the two %s slots.
                 return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.PrefixedStringFactory(a), kvp.Key, kvp.Value);
             }

@@ -237,7 +237,7 @@ namespace Addon.Common
                     {
                         // hostedEtag is passed down so that the ETag written after the check is
                         // the one read here, before the download.
-                        result = Utilities.bmp<Unit, Utilities.ChoiceMessage>(either, new CsvDownloadStep<T>(addon, downloader, appstate, csvDownloader, decompressCSV, compareParsedCSV, csvUrl, serviceTag, etagKey, targetedKey, hostedEtag));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(either, new CsvDownloadStep<T>(addon, downloader, appstate, csvDownloader, decompressCSV, compareParsedCSV, csvUrl, serviceTag, etagKey, targetedKey, hostedEtag));
                     }
                 }
                 return either.ReturnFrom(result);

@@ -139,7 +139,7 @@ namespace Addon.Common
                 FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction = new LogFunctionWriter<T>();
                 // The chain is built lazily and starts only when the builder invokes it. Nothing
                 // is checked or downloaded before that point.
-                return Utilities.bmp<byte[], ChoiceMessage>(Utilities.either,
+                return Utilities.RunEither<byte[], ChoiceMessage>(Utilities.either,
                                                             new DownloadGate<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
             }
         }

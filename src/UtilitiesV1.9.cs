@@ -88,10 +88,10 @@ namespace Addon.Common
             
             public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
             {
-                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ConditionalDownloadWithResume called with url: %s")).Invoke((downloaderResources.bmz).ToString()));
-                FSharpOption<long> sizeOnDisk = mDownLoaderHelper.GetFileSize(downloaderResources.bnb);
-                FSharpOption<long> expectedSize = OptionModule.Map<string, long>(new UtilitiesV1.StringToFileSize(), appstate.RequestEntry(downloaderResources.bnd));
-                FSharpOption<string> resumeTag = appstate.RequestEntry(downloaderResources.bnc);
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ConditionalDownloadWithResume called with url: %s")).Invoke((downloaderResources.ResumeUriToDownload).ToString()));
+                FSharpOption<long> sizeOnDisk = mDownLoaderHelper.GetFileSize(downloaderResources.OutputFilePath);
+                FSharpOption<long> expectedSize = OptionModule.Map<string, long>(new UtilitiesV1.StringToFileSize(), appstate.RequestEntry(downloaderResources.ContentLengthEntryKey));
+                FSharpOption<string> resumeTag = appstate.RequestEntry(downloaderResources.EtagEntryKey);
                 UtilitiesV1.REQUEST_TYPE request;
                 if (sizeOnDisk != null && expectedSize != null && expectedSize.Value == sizeOnDisk.Value)
                 {

@@ -60,7 +60,7 @@ namespace Addon.Common {
                 1})]
         public static void LogAddonHelperV1<T>(T addon, Utilities.LogLevel level, string msg, AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
             FSharpFunc<string, FSharpFunc<int, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> logFunction;
-            // Tag 1 is debug, 2 is info and 3 is error. Any other tag falls through to the
+            // Tag 1 is warn, 2 is info and 3 is debug. Any other tag (error, verbose) falls through to the
             // logger's error entry, so an unknown level still reaches the log.
             switch (level.Tag) {
                 case 1:
@@ -168,7 +168,7 @@ namespace Addon.Common {
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> UpdateMaxAttemptsHelperV1<T>(T addon, bool trackAction, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string maxAttemptKey, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction) {
             // The telemetry function is passed in so callers can record the attempt event.
             // UpdateMaxAttemptsV1 passes a no-op instead.
-            return Utilities.bmp(Utilities.either, new Common.UtilitiesV1.AttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, telemetryFunction));
+            return Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.AttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, telemetryFunction));
         }
         
         [CompilationArgumentCounts(new int[] {
@@ -179,7 +179,7 @@ namespace Addon.Common {
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> UpdateMaxAttemptsV1<T>(T addon, bool trackAction, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string maxAttemptKey) {
             // A no-op telemetry function, so this overload never sends a max-attempts event.
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> teleFunction = new Common.UtilitiesV1.NoopTelemetryFunction<T>();
-            return Utilities.bmp(Utilities.either, new Common.UtilitiesV1.MaxAttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, teleFunction));
+            return Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.MaxAttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, teleFunction));
         }
 
         public static FSharpList<IReaverAdapter.V1.DeviceV1> FlattenDeviceTreeV1(IReaverAdapter.V1.DeviceV1 device) {
@@ -350,7 +350,7 @@ namespace Addon.Common {
                 1, 
                 1})]
         public static FSharpChoice<string, Utilities.ChoiceMessage> DownloadFileV1<T>(T addon, AddOn.Interfaces.V1.IDownloaderV1 downloader, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, System.Threading.CancellationToken cancellationToken, string destDir, string destFullPath, string installerUrl, bool trackAction) {
-            return Utilities.bmp(Utilities.either, new Common.UtilitiesV1.DownloadFileAction<T>(addon, downloader, appstate, cancellationToken, destDir, destFullPath, installerUrl, trackAction));
+            return Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.DownloadFileAction<T>(addon, downloader, appstate, cancellationToken, destDir, destFullPath, installerUrl, trackAction));
         }
         
         /// <summary>
@@ -450,7 +450,7 @@ namespace Addon.Common {
             try {
                 // Any exception from the resume download is turned into an Except choice tagged
                 // failure_download_resume_helper, so this method does not throw to the addon.
-                results = Utilities.bmp(Utilities.either, new Common.UtilitiesV1.ConditionalResumeDownload<T>(addon, mDownLoaderHelper, appstate, downloaderResources, logFunction, logTeleAction));
+                results = Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.ConditionalResumeDownload<T>(addon, mDownLoaderHelper, appstate, downloaderResources, logFunction, logTeleAction));
             }
             catch (Exception exn) {
                 // The tag matches the one in ConditionalDownloadWithResumeV1, so failures from
@@ -474,7 +474,7 @@ namespace Addon.Common {
             try {
                 // Exceptions are caught here as well, so callers always get a Choice back and
                 // never an exception.
-                results = Utilities.bmp(Utilities.either, new Common.UtilitiesV1.ResumeDownloadWithState<T>(addon, appstate, downloaderResources, downloadResumeHelper, altDefLogger, logTeleAction));
+                results = Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.ResumeDownloadWithState<T>(addon, appstate, downloaderResources, downloadResumeHelper, altDefLogger, logTeleAction));
             }
             catch (Exception exn) {
                 results = FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new System.Tuple<Exception, string>(exn, "failure_download_resume_helper")));

@@ -215,9 +215,9 @@ namespace Addon.Common
                 FSharpOption<FSharpMap<string, string>> metaData,
                 Utilities.LogLevel level)
             {
-                // When bne is set, the event goes only to telemetry and nothing is logged. The
+                // When useTelemetry is set, the event goes only to telemetry and nothing is logged. The
                 // level is not used on that path.
-                if (downloaderResources.bne)
+                if (downloaderResources.useTelemetry)
                     return FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(telemetryFunction, action, description, metaData, addon);
 
                 string actionText = Convert.ToString(action, CultureInfo.InvariantCulture);
@@ -412,14 +412,14 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
             }
 
-            public override object Specialize<a>()
+            public override object Specialize<T>()
             {
-                return new ResumeFolderCleaner<a>(downloaderResources, logAndTrack, this);
+                return new ResumeFolderCleaner<T>(downloaderResources, logAndTrack, this);
             }
         }
 
         [Serializable]
-        internal sealed partial class ResumeFolderCleaner<a> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<a>>>
+        internal sealed partial class ResumeFolderCleaner<T> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>>
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;

@@ -343,7 +343,7 @@ namespace Addon.Common
                 // Reads the length before any try block, so a missing or unreadable target file
                 // throws out of this method instead of becoming an EarlyFailure result like the
                 // folder cleaner produces.
-                long length = new FileInfo(factory.downloaderResources.bnb).Length;
+                long length = new FileInfo(factory.downloaderResources.OutputFilePath).Length;
                 // Only an exact byte match counts as success; a file longer than expected fails
                 // the same way as a short one.
                 if (length == expectedLength)

@@ -38,7 +38,7 @@ namespace Addon.Common
     [Serializable]
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
     [DebuggerDisplay("{__DebugDisplay(),nq}")]
-    [CompilationMapping(SourceConstructFlags.UnionType)]
+    [CompilationMapping(SourceConstructFlags.SumType)]
     public abstract partial class LoadParameterMsgsV2 : IEquatable<LoadParameterMsgsV2>, IStructuralEquatable
     {
       [DebuggerNonUserCode]
@@ -381,7 +381,7 @@ namespace Addon.Common
       {
         // Runner failures come back as Choice2Of2; only exceptions that escape the runner reach
         // the catch below.
-        result = Utilities.bmp<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ResumeDownloadRunner<T>(addon, appstate, downloaderResources, dlrh, log, track2));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ResumeDownloadRunner<T>(addon, appstate, downloaderResources, dlrh, log, track2));
       }
       catch (Exception ex)
       {
@@ -427,7 +427,7 @@ namespace Addon.Common
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
       try
       {
-        result = Utilities.bmp<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.DownloadWithResumeRunner<T>(addon, appstate, downloaderResources, log, track2, testPath0, testPath, testPath2, conditionalDownload));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.DownloadWithResumeRunner<T>(addon, appstate, downloaderResources, log, track2, testPath0, testPath, testPath2, conditionalDownload));
       }
       catch (Exception ex)
       {
@@ -484,7 +484,7 @@ namespace Addon.Common
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.ManifestLogSink<T>();
       // Unlike the resume downloads, this call has no catch, so an exception thrown by the runner
       // reaches the caller.
-      return Utilities.bmp<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ManifestDownloadRunner<T>(trackAction, addon, downloader, appstate, manifestUrl, track, log));
+      return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ManifestDownloadRunner<T>(trackAction, addon, downloader, appstate, manifestUrl, track, log));
     }
 
     /// <summary>
@@ -516,7 +516,7 @@ namespace Addon.Common
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.CsvLogSink<T>();
       // This has no catch either; exceptions from the download, the CSV matching or the app state
       // update propagate to the caller.
-      return Utilities.bmp<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.CsvServiceTagRunner<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, manifestDownloader, log));
+      return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.CsvServiceTagRunner<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, manifestDownloader, log));
     }
 
     /// <summary>
@@ -540,7 +540,7 @@ namespace Addon.Common
     {
       // The result is Choice1Of2 with the translation, or Choice2Of2 with the error message built
       // by the runner.
-      return Utilities.bmp<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.TranslationRunner<T>(addon, name, language, defaultLanguage, notificationAssembly));
+      return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.TranslationRunner<T>(addon, name, language, defaultLanguage, notificationAssembly));
     }
 
     /// <summary>
@@ -565,7 +565,7 @@ namespace Addon.Common
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.TranslationLogSink<T>();
       // Same contract as GetDefaultTranslationV2, but the translations come from the given JSON
       // documents instead of an embedded assembly resource.
-      return Utilities.bmp<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.JsonTranslationRunner<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
+      return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.JsonTranslationRunner<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
     }
   }
 }

@@ -1,5 +1,5 @@
 using AddOn.Interfaces.V1;
-using Utilities;
+using static Addon.Common.Utilities;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -241,9 +241,9 @@ namespace Addon.Common {
             }
 
             public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> description, FSharpOption<FSharpMap<string, string>> metaData, Utilities.LogLevel level) {
-                // When the bne flag on the downloader resources is set, the call goes to telemetry
+                // When the useTelemetry flag on the downloader resources is set, the call goes to telemetry
                 // only and nothing is logged, so the level argument has no effect on that path.
-                if (this.downloaderResources.bne) {
+                if (this.downloaderResources.useTelemetry) {
                     return FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, action, description, metaData, this.addon);
                 }
 

@@ -1,7 +1,6 @@
 namespace Addon.Common
 {
   using AddOn.Interfaces.V1;
-  using FSharpx.Choice;
   using Microsoft.FSharp.Collections;
   using Microsoft.FSharp.Core;
   using System;
@@ -16,8 +15,8 @@ namespace Addon.Common
       {
         // The state entries are cleared first, so they are removed whatever the folder deletion
         // returns.
-        appstate.RemoveEntry(downloaderResources.primaryStateKey);
-        appstate.RemoveEntry(downloaderResources.secondaryStateKey);
+        appstate.RemoveEntry(downloaderResources.EtagEntryKey);
+        appstate.RemoveEntry(downloaderResources.ContentLengthEntryKey);
         FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> deleteBaseDir =
           (FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)tryDeleteBaseDir.Specialize<Unit>();
         // BaseDirDeletedStep runs only when the deletion result is Choice1Of2. Otherwise the
@@ -79,8 +78,8 @@ namespace Addon.Common
       {
         // Both saved state entries are removed before the folder is deleted, so they are gone even
         // when the deletion then fails.
-        appstate.RemoveEntry(downloaderResources.primaryStateKey);
-        appstate.RemoveEntry(downloaderResources.secondaryStateKey);
+        appstate.RemoveEntry(downloaderResources.EtagEntryKey);
+        appstate.RemoveEntry(downloaderResources.ContentLengthEntryKey);
         FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> deleteBaseDir =
           (FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)tryDeleteBaseDir.Specialize<Unit>();
         // The mismatch failure is only reached if deleting the folder succeeds. If deletion fails,

@@ -81,7 +81,7 @@ namespace Addon.Common
           // A changed tag means the partial data on disk belongs to another version of the file,
           // so the reset step runs before anything is written; its failure short-circuits the bind
           // below and the size step never runs.
-          result = Utilities.bmp<Unit, ChoiceOverload<Unit>>(Utilities.either, new Addon.Common.UtilitiesV3.ys(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
+          result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new Addon.Common.UtilitiesV3.ys(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
         }
         else
         {
@@ -422,7 +422,7 @@ namespace Addon.Common
       {
         IAppStateDataStoreAdapterV1 store = appstate;
         // The size is kept under the key given by the downloader resources, as a string.
-        string entryKey = downloaderResources.bnd;
+        string entryKey = downloaderResources.ContentLengthEntryKey;
         object value = x;
         string text;
         if (value != null)

@@ -113,13 +113,13 @@ namespace Addon.Common
                 OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
                 // Checks run in the order error, warning, info. Any other level falls through and
                 // is written as debug.
-                if (level.IsLogError)
+                if (level.IsError)
                     log = new LogErrorClosure(logger);
                 else
-                if (level.IsLogWarning)
+                if (level.IsWarn)
                     log = new LogWarnClosure(logger);
                 else
-                if (level.IsLogInfo)
+                if (level.IsInfo)
                     log = new LogInfoClosure(logger);
                 else
                     log = new LogDebugClosure(logger);
@@ -227,7 +227,7 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Sends an action either to telemetry or to the log, depending on bne in the downloader
+        /// Sends an action either to telemetry or to the log, depending on useTelemetry in the downloader
         /// resources.
         /// </summary>
         [Serializable]
@@ -251,10 +251,10 @@ namespace Addon.Common
 
             public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> description, FSharpOption<FSharpMap<string, string>> metaData, Utilities.LogLevel level)
             {
-                // When bne is set, the call goes only to the telemetry function, with action,
+                // When useTelemetry is set, the call goes only to the telemetry function, with action,
                 // description, metadata and addon. The level is ignored and nothing is written to
                 // the log.
-                if (this.downloaderResources.bne)
+                if (this.downloaderResources.useTelemetry)
                     return FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, action, description, metaData, this.addon);
 
                 // Boxing lets the null check and the IFormattable test work for any action value.

@@ -100,7 +100,7 @@ namespace Addon.Common
                     Utilities.AddonActionStrings action = Utilities.AddonActionStrings.SetAppstateValue;
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, action, FSharpOption<string>.Some("size"), metaData, Utilities.LogLevel.Info);
                     IAppStateDataStoreAdapterV1 store = this.appstate;
-                    string sizeKey = this.downloaderResources.SizeKey;
+                    string sizeKey = this.downloaderResources.ContentLengthEntryKey;
                     // Boxing a long never yields null, so only the IFormattable branch can run for
                     // this value.
                     object boxedSize = bytesWritten;
@@ -200,7 +200,7 @@ namespace Addon.Common
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAction, action, FSharpOption<string>.Some("etag"), metaData, Utilities.LogLevel.Info);
                     // The ETag is stored before the body is written. The tag is kept exactly as
                     // the header gives it.
-                    this.appstate.AddEntry(this.downloaderResources.EtagKey, tag);
+                    this.appstate.AddEntry(this.downloaderResources.EtagEntryKey, tag);
                 }
                 EitherBuilder either = Utilities.either;
                 FSharpTypeFunc write = this.writeHelper;

@@ -14,6 +14,25 @@ namespace Addon.Common
 {
     public static partial class UtilitiesV4
     {
+        /// <summary>
+        /// Parameter inbox of the V4 helpers; it answers None until the host posts a Load.
+        /// </summary>
+        [CompilationMapping(SourceConstructFlags.Value)]
+        public static FSharpMailboxProcessor<LoadParameterMsgsV4> ParameterStateV4
+        {
+            get
+            {
+                return g.k.Common.UtilitiesV5.LoadMailbox;
+            }
+        }
+
+        /// <summary>
+        /// Delay postpones the receive loop until the returned async is started.
+        /// </summary>
+        internal static FSharpAsync<TResult> CreateDelayedLoadAsync<TResult>(FSharpMailboxProcessor<LoadParameterMsgsV4> inbox, FSharpOption<LoadParametersV4> parameters)
+        {
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new ReceiveLoopClosure<TResult>(inbox, parameters));
+        }
 
         public abstract partial class LoadParameterMsgsV4 : IEquatable<LoadParameterMsgsV4>, IStructuralEquatable
         {

@@ -13,12 +13,11 @@ using System.Security.Policy;
 
 using FSharp.Data;
 using System.Globalization;
-using AddOn.Interfaces.Common;
 using Microsoft.FSharp.Core.CompilerServices;
 using System.IO.Compression;
 
-using LogAndTrackFunc = Microsoft.FSharp.Core.FSharpFunc<Utilities.AddonActionStrings, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string, string>>, Microsoft.FSharp.Core.FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>>;
-using UnitChoice = Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceOverload<Microsoft.FSharp.Core.Unit>>;
+using LogAndTrackFunc = Microsoft.FSharp.Core.FSharpFunc<Addon.Common.Utilities.AddonActionStrings, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<string>, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpOption<Microsoft.FSharp.Collections.FSharpMap<string, string>>, Microsoft.FSharp.Core.FSharpFunc<Addon.Common.Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>>;
+using UnitChoice = Microsoft.FSharp.Core.FSharpChoice<Microsoft.FSharp.Core.Unit, Addon.Common.Utilities.ChoiceOverload<Microsoft.FSharp.Core.Unit>>;
 
 namespace Addon.Common
 {
@@ -208,7 +207,7 @@ namespace Addon.Common
                     logAndTrack.Invoke(Utilities.AddonActionStrings.SetAppstateValue).Invoke(FSharpOption<string>.Some("size")).Invoke(sizeMetaData).Invoke(Utilities.LogLevel.Info);
                     // The size is stored with invariant culture so it reads back the same whatever
                     // the current culture is.
-                    appstate.AddEntry(downloaderResources.bnd, writtenSize.ToString(CultureInfo.InvariantCulture));
+                    appstate.AddEntry(downloaderResources.ContentLengthEntryKey, writtenSize.ToString(CultureInfo.InvariantCulture));
                     verified = Verify(writtenSize);
                 }
                 // The completion log is bound after verification, so it runs only when
@@ -259,7 +258,7 @@ namespace Addon.Common
                 var etagHeader = response.Headers.ETag;
                 string etag_value = etagHeader == null ? null : etagHeader.Tag;
                 // A missing header and an empty tag are treated alike: the etag is logged as
-                // "missing" and nothing is stored under bnc.
+                // "missing" and nothing is stored under EtagEntryKey.
                 if (String.IsNullOrEmpty(etag_value))
                     logAndTrack.Invoke(Utilities.AddonActionStrings.FailureRetrieveEtag).Invoke(FSharpOption<string>.Some("missing")).Invoke(defaultMetaData).Invoke(Utilities.LogLevel.Info);
                 else
@@ -268,7 +267,7 @@ namespace Addon.Common
                     logAndTrack.Invoke(Utilities.AddonActionStrings.SetAppstateValue).Invoke(FSharpOption<string>.Some("etag")).Invoke(FSharpOption<FSharpMap<string, string>>.Some(metadataetag)).Invoke(Utilities.LogLevel.Info);
                     // The tag is stored exactly as the header gives it, including the surrounding
                     // quotes of an entity tag.
-                    appstate.AddEntry(downloaderResources.bnc, etag_value);
+                    appstate.AddEntry(downloaderResources.EtagEntryKey, etag_value);
                 }
 
                 // The write helper is a generic type function instantiated at Unit; it takes the

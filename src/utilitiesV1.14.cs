@@ -19,14 +19,14 @@ namespace Addon.Common {
             /// on-disk size, then binds that choice into CreateHttpClient.
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit) {
-                FSharpOption<string> etag = appstate.RequestEntry(downloaderResources.EtagKey);
+                FSharpOption<string> etag = appstate.RequestEntry(downloaderResources.EtagEntryKey);
                 FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> requestType;
                 // A ranged request needs both a stored ETag and a non-empty file on disk. Without
                 // either, the whole file is requested again.
                 if (etag != null && fileSizeOption != null) {
-                    // The RangeRequestBuilder is run through EitherDelay, so building the ranged
+                    // The RangeRequestBuilder is run through RunEither, so building the ranged
                     // request can itself yield a failure choice.
-                    requestType = Utilities.EitherDelay<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new RangeRequestBuilder(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, etag.Value));
+                    requestType = Utilities.RunEither<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new RangeRequestBuilder(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, etag.Value));
                 } else {
                     requestType = FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(REQUEST_TYPE.FULL);
                 }
@@ -110,14 +110,14 @@ namespace Addon.Common {
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit) {
                 // The URL is logged through ToString, so a null Url throws here before any check
                 // runs.
-                string message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.Url).ToString());
+                string message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.ResumeUriToDownload).ToString());
                 FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, message);
 
-                FSharpOption<string> contentLength = appstate.RequestEntry(downloaderResources.ContentLengthKey);
+                FSharpOption<string> contentLength = appstate.RequestEntry(downloaderResources.ContentLengthEntryKey);
 
                 FSharpOption<long> fileSize = null;
-                if (File.Exists(downloaderResources.FilePath)) {
-                    long length = new FileInfo(downloaderResources.FilePath).Length;
+                if (File.Exists(downloaderResources.OutputFilePath)) {
+                    long length = new FileInfo(downloaderResources.OutputFilePath).Length;
                     // An empty file counts as absent, so it can neither match a stored length of
                     // "0" nor trigger a ranged request.
                     if (length != 0L) {

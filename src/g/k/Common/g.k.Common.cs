@@ -1,21 +1,84 @@
 namespace g.k.Common
 {
-    using global::Addon.Common.UtilitiesV5;
+    using static global::Addon.Common.UtilitiesV4;
     using global::Microsoft.FSharp.Control;
     using global::Microsoft.FSharp.Core;
     using global::System.Diagnostics;
 
+    using global::AddOn.Interfaces.V1;
+    using global::IReaverAdapter.V1;
+    using V1 = global::Addon.Common.UtilitiesV1;
+    using V2 = global::Addon.Common.UtilitiesV2;
+    using V3 = global::Addon.Common.UtilitiesV3;
+    using ChoiceMessage = global::Addon.Common.Utilities.ChoiceMessage;
+    using ProxySettings = global::Addon.Common.Utilities.ProxySettings;
+
+    internal static class UtilitiesV1
+    {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal static readonly FSharpMailboxProcessor<V1.LoadParameterMsgs> bml;
+        static UtilitiesV1()
+        {
+            // One V1 mailbox per AppDomain; it answers None until the host posts a Load.
+            bml = FSharpMailboxProcessor<V1.LoadParameterMsgs>.Start(new V1.MailboxLoopStart(), default(FSharpOption<global::System.Threading.CancellationToken>));
+        }
+    }
+
+    internal static class UtilitiesV2
+    {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal static readonly FSharpMailboxProcessor<V2.LoadParameterMsgsV2> bls;
+        internal static readonly FSharpFunc<DeviceV1, global::Microsoft.FSharp.Collections.FSharpList<DeviceV1>> blt;
+        internal static readonly FSharpFunc<DevicePropertyV1, global::Microsoft.FSharp.Collections.FSharpList<DevicePropertyV1>> blu;
+        internal static readonly FSharpFunc<string, FSharpFunc<DeviceV1, FSharpOption<string>>> blv;
+        internal static readonly FSharpFunc<FSharpOption<DeviceV1>, FSharpOption<string>> blw;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, ChoiceMessage>> blx;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<ProxySettings>> bly;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<global::System.Net.WebProxy>> blz;
+        internal static readonly FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>> bma;
+        static UtilitiesV2()
+        {
+            // The V2 values are the V1 functions, so both versions behave alike.
+            bls = FSharpMailboxProcessor<V2.LoadParameterMsgsV2>.Start(new V2.MailboxLoopStart(), default(FSharpOption<global::System.Threading.CancellationToken>));
+            blt = new V1.DeviceToListFunc();
+            blu = new V1.DevicePropertyFlattener();
+            blv = FuncConvert.FromFunc<string, DeviceV1, FSharpOption<string>>(V1.FindDeviceTreePropV1);
+            blw = FuncConvert.FromFunc<FSharpOption<DeviceV1>, FSharpOption<string>>(V1.GetServiceTagV1);
+            blx = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, ChoiceMessage>>(V1.DownloadAllowedV1);
+            bly = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpOption<ProxySettings>>(V1.GetProxySettingsV1);
+            blz = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpOption<global::System.Net.WebProxy>>(V1.CreateWebProxyV1);
+            bma = FuncConvert.FromFunc<string, IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>(V1.ETagRequestV1);
+        }
+    }
+
+    internal static class UtilitiesV3
+    {
+        internal static readonly FSharpMailboxProcessor<V3.LoadParameterMsgsV3> ParameterStateV3;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, ChoiceMessage>> DownloadAllowedV3;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<ProxySettings>> GetProxySettingsV3;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<global::System.Net.WebProxy>> CreateWebProxyV3;
+        internal static readonly FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>> ETagRequestV3;
+        static UtilitiesV3()
+        {
+            ParameterStateV3 = FSharpMailboxProcessor<V3.LoadParameterMsgsV3>.Start(new V3.MailboxLoopFunc(), default(FSharpOption<global::System.Threading.CancellationToken>));
+            DownloadAllowedV3 = V2.DownloadAllowedV2;
+            GetProxySettingsV3 = V2.GetProxySettingsV2;
+            CreateWebProxyV3 = V2.CreateWebProxyV2;
+            ETagRequestV3 = V2.ETagRequestV2;
+        }
+    }
+
     internal static class UtilitiesV5
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpMailboxProcessor<LoadParameterMsgsV5> LoadMailbox;
+        internal static readonly FSharpMailboxProcessor<LoadParameterMsgsV4> LoadMailbox;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static int LoadCount;
         static UtilitiesV5()
         {
             // The static constructor runs once per AppDomain, so only one agent exists and all
             // loads go through its single queue in order; no cancellation token is passed.
-            LoadMailbox = FSharpMailboxProcessor<LoadParameterMsgsV5>.Start(new MailboxLoop(), default(FSharpOption<global::System.Threading.CancellationToken>));
+            LoadMailbox = FSharpMailboxProcessor<LoadParameterMsgsV4>.Start(new MailboxStartClosure(), default(FSharpOption<global::System.Threading.CancellationToken>));
         }
     }
 }
