@@ -89,7 +89,29 @@ namespace Addon.Common
 
             public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
             {
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+                ILoggerAdapterV1 logger = tupledArg.Item2;
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new UtilitiesV1.MetadataJoiner(), metaData);
+                // No details are written as empty text.
+                string detailsText = details != null ? details.Value : "";
+                // With metadata the log reads "<action>: <details> - k1: v1;k2: v2", without it
+                // "<action>: <details>".
+                if (metaText != null)
+                {
+                    FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new UtilitiesV1.StringCurryPartial(format), action.ToString(), detailsText, metaText.Value));
+                }
+                else
+                {
+                    FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringSinkPartial(format), action.ToString(), detailsText));
+                }
+                // Telemetry gets the metadata map itself, not the joined text used for the log.
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
             }
         }
 
@@ -290,7 +312,19 @@ namespace Addon.Common
 
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> writer;
+                // Warn, Info and Debug each have their own writer; any other level goes to Error.
+                switch (level.Tag)
+                {
+                    case Utilities.LogLevel.Tags.Warn: writer = new LoggerWarnWriter(logger); break;
+                    case Utilities.LogLevel.Tags.Info: writer = new LoggerInfoWriter(logger); break;
+                    case Utilities.LogLevel.Tags.Debug: writer = new LoggerDebugWriter(logger); break;
+                    default: writer = new LoggerErrorWriter(logger); break;
+                }
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return writer.Invoke(id, version, msg);
             }
         }
 

@@ -76,9 +76,11 @@ namespace Addon.Common {
                     logFunction = new Common.UtilitiesV1.LoggerErrorInvoker(logger);
                     break;
             }
-            // Every log level lands here, so the handler picked above is never called and each
-            // call throws NotSupportedException.
-            throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+            // The chosen handler gets the add-on's Id and Version, then the message.
+            dynamic source = addon;
+            string id = (string)source.Id;
+            int version = (int)source.Version;
+            FSharpFunc<string, int>.InvokeFast<string, Microsoft.FSharp.Core.Unit>(logFunction, id, version, msg);
         }
         
         /// <summary>

@@ -89,7 +89,7 @@ namespace Addon.Common
 
         /// <summary>
         /// Picks the logger method for the level, then writes the message tagged with the addon's
-        /// Id.
+        /// Id and Version.
         /// </summary>
         [Serializable]
         internal sealed class LogMessageAction<T> : FSharpFunc<ILoggerAdapterV1, Unit>
@@ -119,11 +119,13 @@ namespace Addon.Common
                     default: logMethod = new ErrorLogClosure(logger); break;
                 }
 
-                // The addon is read through dynamic, so T must expose a string Id property at run
-                // time. Otherwise the binder throws here rather than at compile time.
+                // The addon is read through dynamic, so T must expose a string Id and an int
+                // Version at run time. Otherwise the binder throws here rather than at compile
+                // time.
                 dynamic source = addon;
-                string id = source.Id;
-                return logMethod.Invoke(id, id.Length, msg);
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return logMethod.Invoke(id, version, msg);
             }
         }
 

@@ -167,7 +167,221 @@ namespace Addon.Common
         // non-null value.
         return obj == null;
       }
+
+      public bool Equals(LoadParameterMsgsV2 obj)
+      {
+        if (this != null)
+        {
+          if ((object)obj != null)
+          {
+            int num = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            int num2 = obj is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            if (num == num2)
+            {
+              if (this is LoadParameterMsgsV2.Load)
+              {
+                LoadParameterMsgsV2.Load load = (LoadParameterMsgsV2.Load)this;
+                LoadParameterMsgsV2.Load load2 = (LoadParameterMsgsV2.Load)obj;
+                return load.item.Equals(load2.item);
+              }
+              LoadParameterMsgsV2.GetAdapters getAdapters = (LoadParameterMsgsV2.GetAdapters)this;
+              LoadParameterMsgsV2.GetAdapters getAdapters2 = (LoadParameterMsgsV2.GetAdapters)obj;
+              // Reply channels have no equality of their own; F# generic equality compares them.
+              return LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>>(getAdapters.item, getAdapters2.item);
+            }
+            return false;
+          }
+          return false;
+        }
+        return obj == null;
+      }
+
+      /// <summary>
+      /// Sealed so subclasses cannot change object equality. Anything that is not a
+      /// LoadParameterMsgsV2, including null, is unequal.
+      /// </summary>
+      public sealed override bool Equals(object obj)
+      {
+        LoadParameterMsgsV2 other = obj as LoadParameterMsgsV2;
+        if (other != null)
+        {
+          return Equals(other);
+        }
+        return false;
+      }
+
+      /// <summary>
+      /// Settings for the agent to hold from now on.
+      /// </summary>
+      [Serializable]
+      [SpecialName]
+      [DebuggerTypeProxy(typeof(LoadParameterMsgsV2.LoadDebugProxy))]
+      [DebuggerDisplay("{__DebugDisplay(),nq}")]
+      public class Load : LoadParameterMsgsV2
+      {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal readonly LoadParametersV2 item;
+        [DebuggerNonUserCode]
+        internal Load(LoadParametersV2 item)
+        {
+          this.item = item;
+        }
+        [CompilationMapping(SourceConstructFlags.Field, 0, 0)]
+        public LoadParametersV2 Item { [DebuggerNonUserCode] get { return item; } }
+      }
+
+      /// <summary>
+      /// Asks the agent for its settings; the answer, or None before any Load, comes back on the
+      /// channel.
+      /// </summary>
+      [Serializable]
+      [SpecialName]
+      [DebuggerTypeProxy(typeof(LoadParameterMsgsV2.GetAdaptersDebugProxy))]
+      [DebuggerDisplay("{__DebugDisplay(),nq}")]
+      public class GetAdapters : LoadParameterMsgsV2
+      {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal readonly FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>> item;
+        [DebuggerNonUserCode]
+        internal GetAdapters(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>> item)
+        {
+          this.item = item;
+        }
+        [CompilationMapping(SourceConstructFlags.Field, 1, 0)]
+        public FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>> Item { [DebuggerNonUserCode] get { return item; } }
+      }
+
+      /// <summary>
+      /// Debugger view of a Load message, showing only Item.
+      /// </summary>
+      [SpecialName]
+      internal class LoadDebugProxy
+      {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal LoadParameterMsgsV2.Load _obj;
+        [DebuggerNonUserCode]
+        public LoadDebugProxy(LoadParameterMsgsV2.Load obj)
+        {
+          _obj = obj;
+        }
+        [CompilationMapping(SourceConstructFlags.Field, 0, 0)]
+        public LoadParametersV2 Item { [DebuggerNonUserCode] get { return _obj.item; } }
+      }
+
+      /// <summary>
+      /// Debugger view of a GetAdapters message, showing only its reply channel.
+      /// </summary>
+      [SpecialName]
+      internal class GetAdaptersDebugProxy
+      {
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        internal LoadParameterMsgsV2.GetAdapters _obj;
+        [DebuggerNonUserCode]
+        public GetAdaptersDebugProxy(LoadParameterMsgsV2.GetAdapters obj)
+        {
+          _obj = obj;
+        }
+        [CompilationMapping(SourceConstructFlags.Field, 1, 0)]
+        public FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>> Item { [DebuggerNonUserCode] get { return _obj.item; } }
+      }
     }
+
+    /// <summary>
+    /// Body handed to the V2 mailbox. It starts the receive loop with no settings loaded.
+    /// </summary>
+    [Serializable]
+    internal sealed class MailboxLoopStart : FSharpFunc<FSharpMailboxProcessor<LoadParameterMsgsV2>, FSharpAsync<Unit>>
+    {
+      [DebuggerNonUserCode]
+      internal MailboxLoopStart()
+      {
+      }
+
+      public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<LoadParameterMsgsV2> inbox)
+      {
+        // The agent starts with None (null), so GetAdapters answers None until a Load arrives.
+        return UtilitiesV2.CreateParameterStateWorkflow<Unit>(inbox, null);
+      }
+    }
+
+    /// <summary>
+    /// Handles one received message and returns the loop continued with the resulting settings.
+    /// </summary>
+    [Serializable]
+    internal sealed class ReceiveDispatch<TResult> : FSharpFunc<LoadParameterMsgsV2, FSharpAsync<TResult>>
+    {
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpMailboxProcessor<LoadParameterMsgsV2> inbox;
+      public FSharpOption<LoadParametersV2> parameters;
+
+      [DebuggerNonUserCode]
+      internal ReceiveDispatch(FSharpMailboxProcessor<LoadParameterMsgsV2> inbox, FSharpOption<LoadParametersV2> parameters)
+      {
+        this.inbox = inbox;
+        this.parameters = parameters;
+      }
+
+      public override FSharpAsync<TResult> Invoke(LoadParameterMsgsV2 message)
+      {
+        LoadParameterMsgsV2.GetAdapters getAdapters = message as LoadParameterMsgsV2.GetAdapters;
+        if (getAdapters != null)
+        {
+          // A read: the reply goes out before the loop re-arms, and the held settings pass on
+          // unchanged.
+          getAdapters.item.Reply(parameters);
+          return UtilitiesV2.CreateParameterStateWorkflow<TResult>(inbox, parameters);
+        }
+        // The union has two cases, so anything that is not GetAdapters is a Load. The newest Load
+        // replaces the held settings.
+        LoadParameterMsgsV2.Load load = (LoadParameterMsgsV2.Load)message;
+        return UtilitiesV2.CreateParameterStateWorkflow<TResult>(inbox, FSharpOption<LoadParametersV2>.Some(load.item));
+      }
+    }
+
+    /// <summary>
+    /// Invoking this waits for the next message and hands it to ReceiveDispatch with the settings
+    /// held so far.
+    /// </summary>
+    [Serializable]
+    internal sealed class ParameterLoadWorkflow<TResult> : FSharpFunc<Unit, FSharpAsync<TResult>>
+    {
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpMailboxProcessor<LoadParameterMsgsV2> inbox;
+      public FSharpOption<LoadParametersV2> parameters;
+
+      [DebuggerNonUserCode]
+      internal ParameterLoadWorkflow(FSharpMailboxProcessor<LoadParameterMsgsV2> inbox, FSharpOption<LoadParametersV2> parameters)
+      {
+        this.inbox = inbox;
+        this.parameters = parameters;
+      }
+
+      public override FSharpAsync<TResult> Invoke(Unit unitVar)
+      {
+        // Takes one message per step, with no timeout; the settings travel in the arguments of
+        // the next step, not in shared fields.
+        return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<LoadParameterMsgsV2, TResult>(inbox.Receive(null), new UtilitiesV2.ReceiveDispatch<TResult>(inbox, parameters));
+      }
+    }
+
+    /// <summary>
+    /// Takes the telemetry and logger adapters out of the loaded parameters as a pair, telemetry
+    /// first; it is used with Option.map.
+    /// </summary>
+    [Serializable]
+    internal sealed class TelemetryAdapterSelector : FSharpFunc<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+    {
+      [DebuggerNonUserCode]
+      internal TelemetryAdapterSelector()
+      {
+      }
+
+      public override Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> Invoke(LoadParametersV2 p)
+      {
+        return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
+      }
+    }
+
 
     /// <summary>
     /// Parameter inbox
@@ -209,7 +423,7 @@ namespace Addon.Common
     {
       // PostAndReply blocks the calling thread until the mailbox answers; if no parameters have
       // been loaded yet the reply is None and nothing is logged.
-      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.TelemetryDispatch<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.TelemetryAdapterSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.ParameterStateRequest(), null)));
+      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.TelemetryActionWorker<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.TelemetryAdapterSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
     }
 
     /// <summary>
@@ -229,7 +443,7 @@ namespace Addon.Common
     {
       // This blocks on the mailbox reply like the telemetry call; a None reply means no logger is
       // set, and the message is dropped without error.
-      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LoggerDispatch<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.LoggerStateRequest(), null)));
+      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogMessageAction<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector2(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
     }
 
     /// <summary>

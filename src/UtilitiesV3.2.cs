@@ -359,6 +359,54 @@ namespace Addon.Common
             }
         }
 
+        /// <summary>
+        /// Holds the action, details, metadata and add-on until the telemetry and logger adapters
+        /// are known, then writes the action to the log and tracks it.
+        /// </summary>
+        [Serializable]
+        internal sealed class AddonActionHandler<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
+        {
+            public AddonActionStrings action;
+            public FSharpOption<string> details;
+            public FSharpOption<FSharpMap<string, string>> metaData;
+            public T addon;
+
+            internal AddonActionHandler(AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            {
+                this.action = action;
+                this.details = details;
+                this.metaData = metaData;
+                this.addon = addon;
+            }
+
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+            {
+                ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+                ILoggerAdapterV1 logger = tupledArg.Item2;
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                FSharpOption<string> metaText = OptionModule.Map(new MetaDataJoiner(), metaData);
+                // No details are written as empty text.
+                string detailsText = details != null ? details.Value : "";
+                // With metadata the log reads "<action>: <details> - k1: v1;k2: v2", without it
+                // "<action>: <details>".
+                if (metaText != null)
+                {
+                    var format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new StringCurryStepFull(format), action.ToString(), detailsText, metaText.Value));
+                }
+                else
+                {
+                    var format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new StringCurryStepFour(format), action.ToString(), detailsText));
+                }
+                // Telemetry gets the metadata map itself, not the joined text used for the log.
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
+            }
+        }
+
         [Serializable]
         internal sealed class LoadParametersToAdapters : FSharpFunc<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
         {
@@ -419,6 +467,12 @@ namespace Addon.Common
             internal LoggerHolderFunc(ILoggerAdapterV1 logger)
             {
                 this.logger = logger;
+            }
+
+            public override Unit Invoke(string message, int errorCode, string details)
+            {
+                logger.Warn(message, errorCode, details);
+                return null;
             }
         }
 

@@ -33,7 +33,7 @@ namespace Addon.Common {
             /// without error.
             /// </summary>
             public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) {
-                Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV3.xe<T>(action, details, metaData, addon), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV3.xf(), UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(
+                Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV3.AddonActionHandler<T>(action, details, metaData, addon), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV3.LoadParametersToAdapters(), UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(
                     new UtilitiesV3.GetAdaptersMessageFactory2(), null)));
                 // F# unit is represented as null.
                 return null;

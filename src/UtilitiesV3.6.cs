@@ -45,7 +45,7 @@ namespace Addon.Common
 
         /// <summary>
         /// This looks up both adapters from the shared parameter agent and hands the pair, with the
-        /// action details, to AdapterPairAction. The lookup happens on every call, so adapters
+        /// action details, to AddonActionHandler. The lookup happens on every call, so adapters
         /// stored later are picked up.
         /// </summary>
         [Serializable]
@@ -70,7 +70,7 @@ namespace Addon.Common
                 // nothing and the telemetry is dropped without an error.
                 FSharpOption<LoadParametersV3> parameters = ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetAdaptersMessageFactory(), null);
                 FSharpOption<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>> adapters = OptionModule.Map<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AdapterPairExtractor(), parameters);
-                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AdapterPairAction<T>(action, details, metaData, addon), adapters);
+                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new AddonActionHandler<T>(action, details, metaData, addon), adapters);
                 // A null return is Unit from C#.
                 return null;
             }
@@ -187,9 +187,11 @@ namespace Addon.Common
                 {
                     writer = new ErrorLogWriter(logger);
                 }
-                // The code argument is always 0 here, and msg is passed as the sole argument to
-                // "%s".
-                writer.Invoke("%s", 0, msg);
+                // The message is written with the add-on's Id and Version.
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                writer.Invoke(id, version, msg);
                 return null;
             }
         }

@@ -48,10 +48,10 @@ namespace Addon.Common
     public static void LogAddonV3<T>(T addon, Utilities.LogLevel level, string msg)
     {
       OptionModule.Iterate<ILoggerAdapterV1>(
-          new LogAddonHandler<T>(addon, level, msg),
+          new LogLevelDispatcher<T>(addon, level, msg),
           OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(
-              new LoadParametersToLogger(),
-              ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetLoggerAdaptersFactory(), null)));
+              new LoggerAdapterExtractor(),
+              ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetLoggerAdaptersMessageFactory(), null)));
     }
 
     public static FSharpList<DeviceV3> FlattenDeviceTreeV3(DeviceV3 device)

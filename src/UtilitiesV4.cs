@@ -34,8 +34,161 @@ namespace Addon.Common
             return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new ReceiveLoopClosure<TResult>(inbox, parameters));
         }
 
+        /// <summary>
+        /// Writes the action to the log and sends it to telemetry, through the adapters loaded in
+        /// ParameterStateV4. Before any Load the event is dropped without error.
+        /// </summary>
+        /// <param name="action">The action to track</param>
+        /// <param name="details">Optional details text</param>
+        /// <param name="metaData">Optional metadata map</param>
+        /// <param name="addon">The add-on whose Id and Version go with the event</param>
+        [CompilationArgumentCounts(new int[] { 1, 1, 1, 1 })]
+        public static void TelemetryAddonActionV4<T>(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+        {
+            OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
+                new ActionLogClosure<T>(action, details, metaData, addon),
+                OptionModule.Map<LoadParametersV4, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
+                    new ParametersToAdapters(),
+                    ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new NewGetAdaptersFactory(), null)));
+        }
+
+        /// <summary>
+        /// Logs the message at the given level through the logger loaded in ParameterStateV4.
+        /// Before any Load the message is dropped without error.
+        /// </summary>
+        /// <param name="addon">The add-on whose Id and Version go with the message</param>
+        /// <param name="level">Error, Warn, Info or Debug; any other level is written as Error</param>
+        /// <param name="msg">Message to log</param>
+        [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
+        public static void LogAddonV4<T>(T addon, Utilities.LogLevel level, string msg)
+        {
+            OptionModule.Iterate<ILoggerAdapterV1>(
+                new LogRequest<T>(addon, level, msg),
+                OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(
+                    new LoggerAdapterSelector(),
+                    ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new GetAdaptersMessageFactory(), null)));
+        }
+
+        /// <summary>
+        /// Messages of the V4 parameter agent: Load stores parameters, GetAdapters asks for them.
+        /// </summary>
+        [Serializable]
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [DebuggerDisplay("{__DebugDisplay(),nq}")]
+        [CompilationMapping(SourceConstructFlags.SumType)]
         public abstract partial class LoadParameterMsgsV4 : IEquatable<LoadParameterMsgsV4>, IStructuralEquatable
         {
+            /// <summary>
+            /// Internal, so only Load and GetAdapters derive from this type. Callers create
+            /// messages through NewLoad and NewGetAdapters.
+            /// </summary>
+            [DebuggerNonUserCode]
+            internal LoadParameterMsgsV4()
+            {
+            }
+
+            [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
+            public static LoadParameterMsgsV4 NewLoad(LoadParametersV4 item)
+            {
+                return new Load(item);
+            }
+
+            [DebuggerNonUserCode]
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public bool IsLoad
+            {
+                [DebuggerNonUserCode]
+                get { return this is Load; }
+            }
+
+            [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
+            public static LoadParameterMsgsV4 NewGetAdapters(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>> item)
+            {
+                return new GetAdapters(item);
+            }
+
+            [DebuggerNonUserCode]
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public bool IsGetAdapters
+            {
+                [DebuggerNonUserCode]
+                get { return this is GetAdapters; }
+            }
+
+            /// <summary>
+            /// 0 for Load and 1 for GetAdapters; Equals and GetHashCode use the same numbering.
+            /// </summary>
+            [DebuggerNonUserCode]
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public int Tag
+            {
+                [DebuggerNonUserCode]
+                get { return this is GetAdapters ? 1 : 0; }
+            }
+
+            [SpecialName]
+            [DebuggerNonUserCode]
+            internal object __DebugDisplay()
+            {
+                return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<LoadParameterMsgsV4, string>>(new PrintfFormat<FSharpFunc<LoadParameterMsgsV4, string>, Unit, string, string, string>("%+0.8A")).Invoke(this);
+            }
+
+            public override string ToString()
+            {
+                return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<LoadParameterMsgsV4, string>>(new PrintfFormat<FSharpFunc<LoadParameterMsgsV4, string>, Unit, string, string, LoadParameterMsgsV4>("%+A")).Invoke(this);
+            }
+
+            public int GetHashCode(IEqualityComparer comp)
+            {
+                if (this != null)
+                {
+                    int num;
+                    Load load = this as Load;
+                    if (load != null)
+                    {
+                        num = 0;
+                        // The case tag is mixed with the payload's hash, as for every F# union.
+                        return -1640531527 + (load.item.GetHashCode(comp) + ((num << 6) + (num >> 2)));
+                    }
+                    GetAdapters getAdapters = (GetAdapters)this;
+                    num = 1;
+                    return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>>>(comp, getAdapters.item) + ((num << 6) + (num >> 2)));
+                }
+                return 0;
+            }
+
+            public sealed override int GetHashCode()
+            {
+                return this.GetHashCode(LanguagePrimitives.GenericEqualityComparer);
+            }
+
+            public bool Equals(object obj, IEqualityComparer comp)
+            {
+                if (this != null)
+                {
+                    LoadParameterMsgsV4 other = obj as LoadParameterMsgsV4;
+                    if (other != null)
+                    {
+                        // Different cases are never equal, so the casts below are safe once the
+                        // tags match.
+                        int tag = this is GetAdapters ? 1 : 0;
+                        int otherTag = other is GetAdapters ? 1 : 0;
+                        if (tag == otherTag)
+                        {
+                            Load load = this as Load;
+                            if (load != null)
+                            {
+                                return load.item.Equals(((Load)other).item, comp);
+                            }
+                            return LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV4>>>(comp, ((GetAdapters)this).item, ((GetAdapters)other).item);
+                        }
+                        return false;
+                    }
+                    return false;
+                }
+                return obj == null;
+            }
+
             /// <summary>
             /// Equality here is structural: it compares the case and then the payload, never the
             /// reference identity.
@@ -549,7 +702,29 @@ namespace Addon.Common
             {
                 var telemetry = tupledArg.Item1;
                 var logger = tupledArg.Item2;
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                var metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaMapToString(), metaData);
+                // No details are written as empty text.
+                var detailsText = details != null ? details.Value : "";
+                // With metadata the log reads "<action>: <details> - k1: v1;k2: v2", without it
+                // "<action>: <details>".
+                if (metaText != null)
+                {
+                    var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(
+                        new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new StringCurryD(format), action.ToString(), detailsText, metaText.Value));
+                }
+                else
+                {
+                    var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(
+                        new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringCurryE(format), action.ToString(), detailsText));
+                }
+                // Telemetry gets the metadata map itself, not the joined text used for the log.
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return (Unit)null;
             }
         }
 
@@ -674,6 +849,36 @@ namespace Addon.Common
             public Utilities.LogLevel level;
 
             public string msg;
+
+            [DebuggerNonUserCode]
+            internal LogRequest(T addon, Utilities.LogLevel level, string msg)
+                : base()
+            {
+                this.addon = addon;
+                this.level = level;
+                this.msg = msg;
+            }
+
+            /// <summary>
+            /// Writes the stored message with the add-on's Id and Version at the method matching
+            /// the stored level; any level other than Warn, Info or Debug is written as Error.
+            /// </summary>
+            public override Unit Invoke(ILoggerAdapterV1 logger)
+            {
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> log;
+                if (level.IsWarn)
+                    log = new LoggerWarnClosure(logger);
+                else if (level.IsInfo)
+                    log = new LoggerInfoClosure(logger);
+                else if (level.IsDebug)
+                    log = new LoggerDebugClosure(logger);
+                else
+                    log = new LoggerErrorClosure(logger);
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return log.Invoke(id, version, msg);
+            }
         }
     }
 }

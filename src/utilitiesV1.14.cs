@@ -283,6 +283,10 @@ namespace Addon.Common {
         internal sealed partial class ReplyChannelFunction : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs> {
             internal ReplyChannelFunction() {
             }
+
+            public override LoadParameterMsgs Invoke(FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> rc) {
+                return LoadParameterMsgs.NewGetAdapters(rc);
+            }
         }
     }
 }
