@@ -167,6 +167,23 @@ namespace Addon.Common
                 this.level = level;
                 this.msg = msg;
             }
+            public override Unit Invoke(ILoggerAdapterV1 logger)
+            {
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> write;
+                // Warn, Info and Debug each map to their own method. Every other level goes to
+                // Error.
+                switch (level.Tag)
+                {
+                    case Utilities.LogLevel.Tags.Warn: write = new UtilitiesV1.WarnLogFunction2(logger); break;
+                    case Utilities.LogLevel.Tags.Info: write = new UtilitiesV1.InfoLogFunction2(logger); break;
+                    case Utilities.LogLevel.Tags.Debug: write = new UtilitiesV1.DebugLogFunction2(logger); break;
+                    default: write = new UtilitiesV1.ErrorLogFunction2(logger); break;
+                }
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return write.Invoke(id, version, msg);
+            }
         }
 
         [Serializable]

@@ -55,7 +55,11 @@ namespace Addon.Common
 
       public override Unit Invoke(ILoggerAdapterV1 logger)
       {
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        dynamic source = this.addon;
+        string id = (string)source.Id;
+        int version = (int)source.Version;
+        logger.Info(id, version, this.msg);
+        return null;
       }
     }
 
@@ -308,7 +312,25 @@ namespace Addon.Common
         // first, logger second.
         ITelemetryAdapterV1 telemetryAdapter = tupledArg.Item1;
         ILoggerAdapterV1 loggerAdapter = tupledArg.Item2;
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        dynamic source = this.addon;
+        string id = (string)source.Id;
+        int version = (int)source.Version;
+        FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner3(), this.metaData);
+        // The log reads "ProcessStart: <executablePath>", followed by " - k1: v1;k2: v2" when
+        // there is metadata.
+        if (metaText != null)
+        {
+          FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
+          loggerAdapter.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new StringTransformCurry(format), this.action.ToString(), this.executablePath, metaText.Value));
+        }
+        else
+        {
+          FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+          loggerAdapter.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringChainPartial(format), this.action.ToString(), this.executablePath));
+        }
+        // Telemetry gets the metadata map itself, not the joined text used for the log.
+        telemetryAdapter.TrackAddonAction(id, version, this.action.ToString(), this.details, this.metaData);
+        return null;
       }
     }
 
@@ -398,7 +420,11 @@ namespace Addon.Common
 
       public override Unit Invoke(ILoggerAdapterV1 logger)
       {
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        dynamic source = this.addon;
+        string id = (string)source.Id;
+        int version = (int)source.Version;
+        logger.Info(id, version, this.msg);
+        return null;
       }
     }
 

@@ -12,8 +12,8 @@ namespace Addon.Common
     public static partial class UtilitiesV1
     {
         /// <summary>
-        /// Closure that sends one tracked action to the telemetry adapter of the pair; the fields
-        /// are captured when it is built and read only when invoked.
+        /// Closure that logs one tracked action and sends it to the telemetry adapter of the pair;
+        /// the fields are captured when it is built and read only when invoked.
         /// </summary>
         [Serializable]
         internal sealed class TrackActionHandler<T> : FSharpFunc<AdapterPair, Unit>
@@ -34,13 +34,32 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Calling this closure always throws NotSupportedException, so every Iterate over a
-            /// Some adapter pair ends in that exception; with None nothing is invoked and no
-            /// exception occurs.
+            /// Logs "ProcessComplete: &lt;exit code&gt;" at Info level (plus " - &lt;metadata&gt;"
+            /// when there is metadata), then sends the action to telemetry.
             /// </summary>
             public override Unit Invoke(AdapterPair adapters)
             {
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                ITelemetryAdapterV1 telemetry = adapters.Item1;
+                ILoggerAdapterV1 logger = adapters.Item2;
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoinerCopy(), metaData);
+                if (metaText != null)
+                {
+                    FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(
+                        new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new StringTransformCurryAlt(format), action.ToString(), DetailsText, metaText.Value));
+                }
+                else
+                {
+                    FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(
+                        new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringChainPartialAlt(format), action.ToString(), DetailsText));
+                }
+                // Telemetry gets the metadata map itself, not the joined text used for the log.
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
             }
         }
 
@@ -130,12 +149,15 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Like TrackActionHandler, this always throws when a logger is present, so the
-            /// non-telemetry branch throws whenever the parameter state holds a logger.
+            /// Writes the message at Info level with the add-on's Id and Version.
             /// </summary>
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                logger.Info(id, version, msg);
+                return null;
             }
         }
 

@@ -412,7 +412,25 @@ namespace Addon.Common
             {
                 ITelemetryAdapterV1 a = tupledArg.Item1;
                 ILoggerAdapterV1 b = tupledArg.Item2;
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new UtilitiesV1.MetadataJoiner3(), metaData);
+                // With metadata the log reads "<action>: <details> - k1: v1;k2: v2", without it
+                // "<action>: <details>".
+                if (metaText != null)
+                {
+                    FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
+                    b.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new UtilitiesV1.FormatCurryFactory(format), action.ToString(), details.Value, metaText.Value));
+                }
+                else
+                {
+                    FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    b.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringCurryFactory(format), action.ToString(), details.Value));
+                }
+                // Telemetry gets the metadata map itself, not the joined text used for the log.
+                a.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
             }
         }
 

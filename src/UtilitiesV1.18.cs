@@ -90,6 +90,22 @@ namespace Addon.Common {
             
             [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
             public string msg;
+            
+            public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> write;
+                // Warn, Info and Debug each map to their own method. Every other level goes to
+                // Error.
+                switch (this.level.Tag) {
+                    case Addon.Common.Utilities.LogLevel.Tags.Warn: write = new WarnLogClosure(logger); break;
+                    case Addon.Common.Utilities.LogLevel.Tags.Info: write = new InfoLogClosure(logger); break;
+                    case Addon.Common.Utilities.LogLevel.Tags.Debug: write = new DebugLogClosure(logger); break;
+                    default: write = new ErrorLogWriter(logger); break;
+                }
+                dynamic source = this.addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return write.Invoke(id, version, this.msg);
+            }
         }
         
         [Serializable()]

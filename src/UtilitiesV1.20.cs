@@ -168,6 +168,24 @@ namespace Addon.Common
                 this.level = level;
                 this.msg = msg;
             }
+
+            public override Unit Invoke(ILoggerAdapterV1 logger)
+            {
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> write;
+                // Warn, Info and Debug each map to their own method. Every other level goes to
+                // Error.
+                switch (level.Tag)
+                {
+                    case Utilities.LogLevel.Tags.Warn: write = new WarnLogWriter(logger); break;
+                    case Utilities.LogLevel.Tags.Info: write = new InfoLogWriter(logger); break;
+                    case Utilities.LogLevel.Tags.Debug: write = new DebugLogWriter(logger); break;
+                    default: write = new ErrorLogWriter2(logger); break;
+                }
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return write.Invoke(id, version, msg);
+            }
         }
 
         [Serializable]

@@ -264,7 +264,10 @@ namespace Addon.Common
                 {
                     write = new DebugLogFunction(logger);
                 }
-                throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return write.Invoke(id, version, msg);
             }
         }
 

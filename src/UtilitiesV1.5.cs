@@ -142,14 +142,32 @@ namespace Addon.Common
       }
 
       /// <summary>
-      /// Receives the telemetry and logger pair from the loaded parameters. This body always
-      /// throws, so any caller that reaches it fails.
+      /// Receives the telemetry and logger pair from the loaded parameters, logs the action at
+      /// Info level and sends it to telemetry.
       /// </summary>
       public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
       {
         ITelemetryAdapterV1 a = tupledArg.Item1;
         ILoggerAdapterV1 b = tupledArg.Item2;
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        dynamic source = this.addon;
+        string id = (string)source.Id;
+        int version = (int)source.Version;
+        FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetadataJoiner2(), this.metaData);
+        // With metadata the log reads "<action>: <details> - k1: v1;k2: v2", without it
+        // "<action>: <details>".
+        if (metaText != null)
+        {
+          FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
+          b.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringFuncThreeArg(format), this.action.ToString(), this.details.Value, metaText.Value));
+        }
+        else
+        {
+          FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+          b.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new CurriedStringFuncForwarder(format), this.action.ToString(), this.details.Value));
+        }
+        // Telemetry gets the metadata map itself, not the joined text used for the log.
+        a.TrackAddonAction(id, version, this.action.ToString(), this.details, this.metaData);
+        return null;
       }
     }
 
@@ -375,8 +393,7 @@ namespace Addon.Common
     }
 
     /// <summary>
-    /// Writes a message that holds the current system info hash. This body always throws when it is
-    /// invoked.
+    /// Writes a message that holds the current system info hash at Info level.
     /// </summary>
     [Serializable]
     internal sealed class LogCurrentSysInfoHash<T> : FSharpFunc<ILoggerAdapterV1, Unit>
@@ -393,7 +410,11 @@ namespace Addon.Common
 
       public override Unit Invoke(ILoggerAdapterV1 logger)
       {
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        dynamic source = this.addon;
+        string id = (string)source.Id;
+        int version = (int)source.Version;
+        logger.Info(id, version, this.msg);
+        return null;
       }
     }
 
@@ -432,8 +453,7 @@ namespace Addon.Common
     }
 
     /// <summary>
-    /// Writes a message that holds the cached system info hash. This body always throws when it is
-    /// invoked.
+    /// Writes a message that holds the cached system info hash at Info level.
     /// </summary>
     [Serializable]
     internal sealed class LogCachedSysInfoHash<T> : FSharpFunc<ILoggerAdapterV1, Unit>
@@ -450,7 +470,11 @@ namespace Addon.Common
 
       public override Unit Invoke(ILoggerAdapterV1 logger)
       {
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        dynamic source = this.addon;
+        string id = (string)source.Id;
+        int version = (int)source.Version;
+        logger.Info(id, version, this.msg);
+        return null;
       }
     }
 

@@ -256,6 +256,39 @@ namespace Addon.Common
                 this.details = details;
                 this.metaData = metaData;
             }
+
+            /// <summary>
+            /// Logs the start at Info level as "DownloadStart: &lt;installerUrl&gt;" (plus
+            /// " - &lt;metadata&gt;" when there is metadata), then sends it to telemetry.
+            /// </summary>
+            public override Unit Invoke(Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1> tupledArg)
+            {
+                AddOn.Interfaces.V1.ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+                AddOn.Interfaces.V1.ILoggerAdapterV1 logger = tupledArg.Item2;
+                dynamic source = this.addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                FSharpOption<string> metaText = OptionModule.Map(new UtilitiesV1.MetaDataJoiner(), this.metaData);
+                if (metaText != null)
+                {
+                    var fn3 = ExtraTopLevelOperators.PrintFormatToString
+                        (new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string,
+                            Tuple<string, string, string>>("%s: %s - %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.TripleStringCurry(fn3),
+                        this.action.ToString(), this.installerUrl, metaText.Value));
+                }
+                else
+                {
+                    var fn2 = ExtraTopLevelOperators.PrintFormatToString
+                        (new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string,
+                            Tuple<string, string>>("%s: %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.StringCurryOuter(fn2),
+                        this.action.ToString(), this.installerUrl));
+                }
+                // Telemetry gets the metadata map itself, not the joined text used for the log.
+                telemetry.TrackAddonAction(id, version, this.action.ToString(), this.details, this.metaData);
+                return null;
+            }
         }
 
         [Serializable]
@@ -355,6 +388,15 @@ namespace Addon.Common
             {
                 this.addon = addon;
                 this.msg = msg;
+            }
+
+            public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger)
+            {
+                dynamic source = this.addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                logger.Info(id, version, this.msg);
+                return null;
             }
         }
 

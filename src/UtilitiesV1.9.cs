@@ -336,6 +336,31 @@ namespace Addon.Common
                 this.metaData = metaData;
                 this.addon = addon;
             }
+            
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+            {
+                ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+                ILoggerAdapterV1 logger = tupledArg.Item2;
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new UtilitiesV1.MetadataToString(), metaData);
+                // With metadata the log reads "<action>: <details> - k1: v1;k2: v2", without it
+                // "<action>: <details>".
+                if (metaText != null)
+                {
+                    FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new UtilitiesV1.StringFuncNested(format), action.ToString(), details.Value, metaText.Value));
+                }
+                else
+                {
+                    FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringFuncCurriedMapper(format), action.ToString(), details.Value));
+                }
+                // Telemetry gets the metadata map itself, not the joined text used for the log.
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                return null;
+            }
         }
 
         [global::System.Serializable]

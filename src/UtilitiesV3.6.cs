@@ -187,10 +187,10 @@ namespace Addon.Common
                 {
                     writer = new ErrorLogWriter(logger);
                 }
-                // The code argument is always 0 here, and msg is passed as the sole argument to
-                // "%s".
-                writer.Invoke("%s", 0, msg);
-                return null;
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return writer.Invoke(id, version, msg);
             }
         }
 

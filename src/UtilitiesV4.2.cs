@@ -20,6 +20,8 @@ namespace Addon.Common
 
         internal sealed partial class LogErrorClosure : OptimizedClosures.FSharpFunc<string, int, string, Unit>
         {
+            public ILoggerAdapterV1 logger;
+
             internal LogErrorClosure(ILoggerAdapterV1 logger)
             {
                 this.logger = logger;
@@ -124,9 +126,10 @@ namespace Addon.Common
                 else
                     log = new LogDebugClosure(logger);
 
-                // The source is the name of type T, not anything read from the addon instance, and
-                // the code is always 0. For a T named StatusChecker the source is "StatusChecker".
-                return log.Invoke(typeof(T).Name, 0, msg);
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return log.Invoke(id, version, msg);
             }
         }
 

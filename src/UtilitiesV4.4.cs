@@ -130,6 +130,26 @@ namespace Addon.Common
                 this.level = level;
                 this.msg = msg;
             }
+            
+            /// <summary>
+            /// Writes the message with the add-on's Id and Version: Warn, Info and Debug go to
+            /// their own method, every other level to Error.
+            /// </summary>
+            public override Unit Invoke(ILoggerAdapterV1 logger)
+            {
+                OptimizedClosures.FSharpFunc<string, int, string, Unit> write;
+                switch (level.Tag)
+                {
+                    case Utilities.LogLevel.Tags.Warn: write = new LogWarnClosure(logger); break;
+                    case Utilities.LogLevel.Tags.Info: write = new InfoLogClosure(logger); break;
+                    case Utilities.LogLevel.Tags.Debug: write = new DebugLogClosure(logger); break;
+                    default: write = new LogErrorClosure(logger); break;
+                }
+                dynamic source = addon;
+                string id = (string)source.Id;
+                int version = (int)source.Version;
+                return write.Invoke(id, version, msg);
+            }
         }
         
         /// <summary>
