@@ -187,12 +187,10 @@ namespace Addon.Common
                 {
                     writer = new ErrorLogWriter(logger);
                 }
-                // The message is written with the add-on's Id and Version.
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
-                writer.Invoke(id, version, msg);
-                return null;
+                return writer.Invoke(id, version, msg);
             }
         }
 
