@@ -329,6 +329,15 @@ namespace Addon.Common
             internal ParseBoolEntry()
             {
             }
+
+            /// <summary>
+            /// "true" or "false" in any letter case gives Some; any other text gives None, the same
+            /// as a missing key.
+            /// </summary>
+            public override FSharpOption<bool> Invoke(string s)
+            {
+                return Utilities.StringToBool(s);
+            }
         }
 
         internal sealed class StringPipelineForwarder : FSharpFunc<string, string>

@@ -363,6 +363,15 @@ namespace Addon.Common
       internal DeviceToListFunc()
       {
       }
+
+      /// <summary>
+      /// Flattens one child with its whole subtree, so the collect over the children keeps the
+      /// pre-order of FlattenDeviceTreeV1.
+      /// </summary>
+      public override FSharpList<IReaverAdapter.V1.DeviceV1> Invoke(IReaverAdapter.V1.DeviceV1 device)
+      {
+        return UtilitiesV1.FlattenDeviceTreeV1(device);
+      }
     }
 
     [Serializable]
@@ -371,6 +380,11 @@ namespace Addon.Common
       [DebuggerNonUserCode]
       internal DevicePropertyToListFunc()
       {
+      }
+
+      public override FSharpList<IReaverAdapter.V1.DevicePropertyV1> Invoke(IReaverAdapter.V1.DevicePropertyV1 property)
+      {
+        return UtilitiesV1.FlattenPropertyTreeV1(property);
       }
     }
 
@@ -555,6 +569,14 @@ namespace Addon.Common
       [DebuggerNonUserCode]
       internal DeviceToPropFunc()
       {
+      }
+
+      /// <summary>
+      /// Looks the service tag up in the tree under the given root device.
+      /// </summary>
+      public override FSharpOption<string> Invoke(IReaverAdapter.V1.DeviceV1 device)
+      {
+        return UtilitiesV1.FindDeviceTreePropV1(UtilitiesV1.ServiceTagPropertyKey, device);
       }
     }
   }

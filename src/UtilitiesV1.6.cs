@@ -20,6 +20,15 @@ namespace Addon.Common
             {
                 this.reaver = reaver;
             }
+
+            /// <summary>
+            /// Asks the reaver for its version each time it is called; None when the reaver gives
+            /// none.
+            /// </summary>
+            public override FSharpOption<Version> Invoke(Unit unitVar)
+            {
+                return this.reaver.GetVersion();
+            }
         }
 
         [Serializable]
@@ -439,6 +448,16 @@ namespace Addon.Common
                 this.destFullPath = destFullPath;
                 this.installerUrl = installerUrl;
                 this.downloadProgressCallback = downloadProgressCallback;
+            }
+
+            /// <summary>
+            /// Starts the downloader's file download when the async runs and turns its completion
+            /// value into true (done) or false (cancelled, failed or no completion value).
+            /// </summary>
+            public override FSharpAsync<bool> Invoke(Unit unitVar)
+            {
+                FSharpAsyncBuilder b = ExtraTopLevelOperators.DefaultAsyncBuilder;
+                return b.Bind(this.downloader.DownloadFile(this.installerUrl, this.destFullPath, this.downloadProgressCallback), new DownloadSucceededCheck());
             }
         }
 

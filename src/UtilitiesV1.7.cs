@@ -434,9 +434,14 @@ namespace Addon.Common
 
             public override FSharpOption<int> Invoke(string str)
             {
-                // This always returns Some. Text that is not a valid 32-bit integer throws instead
-                // of giving None.
-                return FSharpOption<int>.Some(LanguagePrimitives.ParseInt32(str));
+                // Text that is not a valid 32-bit integer gives None, so the proxy settings are
+                // still returned, only without a port.
+                int port;
+                if (int.TryParse(str, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out port))
+                {
+                    return FSharpOption<int>.Some(port);
+                }
+                return null;
             }
         }
 

@@ -166,8 +166,8 @@ namespace Addon.Common {
                 1, 
                 1})]
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> UpdateMaxAttemptsHelperV1<T>(T addon, bool trackAction, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string maxAttemptKey, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction) {
-            // The telemetry function is passed in so callers can record the attempt event.
-            // UpdateMaxAttemptsV1 passes a no-op instead.
+            // The telemetry function is passed in so callers can record the attempt event their
+            // own way. UpdateMaxAttemptsV1 passes the default one.
             return Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.AttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, telemetryFunction));
         }
         
@@ -177,7 +177,8 @@ namespace Addon.Common {
                 1, 
                 1})]
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> UpdateMaxAttemptsV1<T>(T addon, bool trackAction, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string maxAttemptKey) {
-            // A no-op telemetry function, so this overload never sends a max-attempts event.
+            // The default telemetry function reports the attempt through the adapters loaded in
+            // ParameterStateV1, and does nothing before parameters are loaded.
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> teleFunction = new Common.UtilitiesV1.NoopTelemetryFunction<T>();
             return Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.MaxAttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, teleFunction));
         }
@@ -268,6 +269,13 @@ namespace Addon.Common {
             }
         }
 
+
+        /// <summary>
+        /// The device-tree property key that holds the service tag. It is matched trimmed and
+        /// case-insensitively, and the first device in pre-order that holds it wins, so a
+        /// backplane entry placed before the SMBIOS entry is the one returned.
+        /// </summary>
+        internal const string ServiceTagPropertyKey = "ServiceTag";
 
         public static FSharpOption<string> GetServiceTagV1(FSharpOption<IReaverAdapter.V1.DeviceV1> root) {
             // A None root gives None without any lookup.

@@ -293,9 +293,30 @@ namespace Addon.Common
     })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> BuildLocalDestinationPathV2(IReaverAdapterV2 reaver, string suffix)
     {
-      // The path rule is shared with the V1 helper, and only the way the base folder is taken from
+      // The path rule is shared with the V1 helper, and only the way the version is taken from
       // the IReaverAdapterV2 differs.
-      return Utilities.BuildLocalDestinationPathHelper(new UtilitiesV2.ReaverDestinationPath(reaver), suffix);
+      return Utilities.BuildLocalDestinationPathHelper(new UtilitiesV2.VersionProvider(reaver), suffix);
+    }
+
+    /// <summary>
+    /// Gives the reaver's version for the destination path, as UtilitiesV1.VersionProvider does
+    /// for IReaverAdapterV1.
+    /// </summary>
+    [Serializable]
+    internal sealed class VersionProvider : FSharpFunc<Unit, FSharpOption<Version>>
+    {
+      public IReaverAdapterV2 reaver;
+
+      [DebuggerNonUserCode]
+      internal VersionProvider(IReaverAdapterV2 reaver)
+      {
+        this.reaver = reaver;
+      }
+
+      public override FSharpOption<Version> Invoke(Unit unitVar)
+      {
+        return this.reaver.GetVersion();
+      }
     }
 
     /// <summary>

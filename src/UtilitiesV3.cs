@@ -65,7 +65,7 @@ namespace Addon.Common
     public static FSharpList<DevicePropertyV3> FlattenPropertyTreeV3(DevicePropertyV3 property)
     {
       // Same pre-order shape as the device flattening, starting with the given property itself.
-      return FSharpList<DevicePropertyV3>.Cons(property, SeqModule.ToList<DevicePropertyV3>(SeqModule.Collect<DevicePropertyV3, FSharpList<DevicePropertyV3>, DevicePropertyV3>(new FlattenPropertyChild(), property.properties)))
+      return FSharpList<DevicePropertyV3>.Cons(property, SeqModule.ToList<DevicePropertyV3>(SeqModule.Collect<DevicePropertyV3, FSharpList<DevicePropertyV3>, DevicePropertyV3>(new FlattenDeviceProperties(), property.properties)))
       ;
     }
 
@@ -81,8 +81,8 @@ namespace Addon.Common
       // children.
       if (result == null)
       {
-        // The fold starts from None. How each child's result is combined is decided by
-        // FindInChildDevice.
+        // The fold starts from None. The first child in order that gives a value wins, and the
+        // later children are not searched.
         return SeqModule.Fold<DeviceV3, FSharpOption<DevicePropertyValueV3>>(new FindInChildDevice(key), null, device.children);
       }
       // A matched property can carry several values, and only the first is returned. An empty
@@ -103,7 +103,137 @@ namespace Addon.Common
     [CompilationArgumentCounts(new int[] { 1, 1 })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> BuildLocalDestinationPathV3(IReaverAdapter.V3.IReaverAdapterV3 reaver, string suffix)
     {
-      return Utilities.BuildLocalDestinationPathHelper(new GetReaverDevice(reaver), suffix);
+      return Utilities.BuildLocalDestinationPathHelper(new VersionProvider(reaver), suffix);
+    }
+
+    /// <summary>
+    /// Flattens one child device with its whole subtree, keeping the pre-order of
+    /// FlattenDeviceTreeV3.
+    /// </summary>
+    [Serializable]
+    internal sealed class FlattenDeviceChild : FSharpFunc<DeviceV3, FSharpList<DeviceV3>>
+    {
+      [DebuggerNonUserCode]
+      internal FlattenDeviceChild()
+      {
+      }
+
+      public override FSharpList<DeviceV3> Invoke(DeviceV3 device)
+      {
+        return FlattenDeviceTreeV3(device);
+      }
+    }
+
+    /// <summary>
+    /// Flattens one property with its nested properties, for FlattenPropertyTreeV3 and for the
+    /// key search in FindDeviceTreePropV3.
+    /// </summary>
+    [Serializable]
+    internal sealed class FlattenDeviceProperties : FSharpFunc<DevicePropertyV3, FSharpList<DevicePropertyV3>>
+    {
+      [DebuggerNonUserCode]
+      internal FlattenDeviceProperties()
+      {
+      }
+
+      public override FSharpList<DevicePropertyV3> Invoke(DevicePropertyV3 property)
+      {
+        return FlattenPropertyTreeV3(property);
+      }
+    }
+
+    [Serializable]
+    internal sealed class PropertyNameMatches : FSharpFunc<DevicePropertyV3, bool>
+    {
+      public string key;
+
+      [DebuggerNonUserCode]
+      internal PropertyNameMatches(string key)
+      {
+        this.key = key;
+      }
+
+      public override bool Invoke(DevicePropertyV3 prop)
+      {
+        // Both sides are trimmed and lowered with invariant culture, as in the V1 search.
+        return string.Equals(prop.key.Trim().ToLowerInvariant(), this.key.Trim().ToLowerInvariant());
+      }
+    }
+
+    /// <summary>
+    /// Folds over a device's children and keeps the first value found for the key.
+    /// </summary>
+    [Serializable]
+    internal sealed class FindInChildDevice : OptimizedClosures.FSharpFunc<FSharpOption<DevicePropertyValueV3>, DeviceV3, FSharpOption<DevicePropertyValueV3>>
+    {
+      public string key;
+
+      [DebuggerNonUserCode]
+      internal FindInChildDevice(string key)
+      {
+        this.key = key;
+      }
+
+      public override FSharpOption<DevicePropertyValueV3> Invoke(FSharpOption<DevicePropertyValueV3> prevState, DeviceV3 nextChild)
+      {
+        if (prevState == null)
+        {
+          return FindDeviceTreePropV3(this.key, nextChild);
+        }
+        return prevState;
+      }
+    }
+
+    [Serializable]
+    internal sealed class PropertyValueToString : FSharpFunc<DevicePropertyValueV3, string>
+    {
+      [DebuggerNonUserCode]
+      internal PropertyValueToString()
+      {
+      }
+
+      public override string Invoke(DevicePropertyValueV3 value)
+      {
+        return value.StringValue;
+      }
+    }
+
+    [Serializable]
+    internal sealed class FindServiceTagProperty : FSharpFunc<DeviceV3, FSharpOption<DevicePropertyValueV3>>
+    {
+      [DebuggerNonUserCode]
+      internal FindServiceTagProperty()
+      {
+      }
+
+      /// <summary>
+      /// Looks the service tag up under the same key as GetServiceTagV1.
+      /// </summary>
+      public override FSharpOption<DevicePropertyValueV3> Invoke(DeviceV3 device)
+      {
+        return FindDeviceTreePropV3(UtilitiesV1.ServiceTagPropertyKey, device);
+      }
+    }
+
+    /// <summary>
+    /// Gives the reaver's version for the destination path, as UtilitiesV1.VersionProvider does
+    /// for IReaverAdapterV1.
+    /// </summary>
+    [Serializable]
+    internal sealed class VersionProvider : FSharpFunc<Unit, FSharpOption<Version>>
+    {
+      public IReaverAdapterV3 reaver;
+
+      [DebuggerNonUserCode]
+      internal VersionProvider(IReaverAdapterV3 reaver)
+      {
+        this.reaver = reaver;
+      }
+
+      public override FSharpOption<Version> Invoke(Unit unitVar)
+      {
+        return this.reaver.GetVersion();
+      }
     }
 
     [CompilationMapping(SourceConstructFlags.Value)]
