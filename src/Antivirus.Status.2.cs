@@ -583,12 +583,26 @@ public static class AntivirusStatus
 
 	}
 
+	/// <summary>
+	/// Picks the antivirus products out of the flattened device tree. The host gives each
+	/// installed antivirus product a device of its own, named after the product (for example
+	/// "Windows Defender Antivirus"), and that name is the one the notice shows.
+	/// </summary>
 	[Serializable]
-	internal sealed partial class DeviceFilterStart:FSharpFunc<DeviceV3,bool>
+	internal sealed class DeviceFilterStart:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
 		internal DeviceFilterStart()
 		{
+		}
+
+		/// <summary>
+		/// True when the device's name, lower-cased with the invariant culture, contains
+		/// "antivirus", so any casing matches. A device with no name is not an antivirus product.
+		/// </summary>
+		public override bool Invoke(DeviceV3 d)
+		{
+			return d.name!=null && new AntivirusStatus.LowerCaseInvariant().Invoke(d.name).Contains("antivirus");
 		}
 
 	}
@@ -628,11 +642,21 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed partial class DeviceFilterDisabled:FSharpFunc<DeviceV3,bool>
+	internal sealed class DeviceFilterDisabled:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
 		internal DeviceFilterDisabled()
 		{
+		}
+
+		/// <summary>
+		/// True when the device has an "onaccessscanningenabled" property at any depth of its
+		/// property tree, whatever its values. Only such devices can be told enabled or disabled.
+		/// </summary>
+		public override bool Invoke(DeviceV3 d)
+		{
+			// Keys are lower-cased before the ordinal comparison, so any casing matches.
+			return SeqModule.Contains<string>("onaccessscanningenabled",SeqModule.Map<DevicePropertyV3,string>((FSharpFunc<DevicePropertyV3,string>) (new AntivirusStatus.LowerCaseKey()),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>((FSharpFunc<DevicePropertyV3,FSharpList<DevicePropertyV3>>) (new AntivirusStatus.FlattenPropertyTree()),d.properties)));
 		}
 
 	}
@@ -759,11 +783,21 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed partial class DeviceFilterOutOfDate:FSharpFunc<DeviceV3,bool>
+	internal sealed class DeviceFilterOutOfDate:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
 		internal DeviceFilterOutOfDate()
 		{
+		}
+
+		/// <summary>
+		/// True when the device has a "programuptodate" property at any depth of its property
+		/// tree, whatever its values. Only such devices are checked for being out of date.
+		/// </summary>
+		public override bool Invoke(DeviceV3 d)
+		{
+			// Keys are lower-cased before the ordinal comparison, so any casing matches.
+			return SeqModule.Contains<string>("programuptodate",SeqModule.Map<DevicePropertyV3,string>((FSharpFunc<DevicePropertyV3,string>) (new AntivirusStatus.LowerCasePropertyKey()),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>((FSharpFunc<DevicePropertyV3,FSharpList<DevicePropertyV3>>) (new AntivirusStatus.FlattenPropertyTreeItems()),d.properties)));
 		}
 
 	}
