@@ -25,7 +25,7 @@ namespace Addon.Common
                 // Bind only runs the header handler when tryDeleteBaseDir succeeds for this
                 // request id; a failed delete short-circuits, so nothing is written on top of
                 // leftover partial data.
-                return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)func.Specialize<Unit>()).Invoke(item), new ResumeDownloadHeaderHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this._arg6));
+                return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)func.Specialize<Unit>()).Invoke(item), new ResumeDownloadHeaderHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response));
             }
         }
 
@@ -92,12 +92,12 @@ namespace Addon.Common
                     case HttpStatusCode.PartialContent:
                         // Only the 206 path gets the cached length and ETag, so the resumed bytes
                         // can be checked against what was stored earlier.
-                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new PartialResponseHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, this.defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.EtagFromCache(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, this.defaultMetaData, response));
                         break;
                     case HttpStatusCode.RequestedRangeNotSatisfiable:
                         // A 416 means the stored offset is no longer valid for the file; this path
                         // gets no writer or verifier, only the base-dir delete.
-                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new RangeNotSatisfiableHandler(this.appstate, this.downloaderResources, this.tryDeleteBaseDir, this.requestGuid, this.defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.ResumeCleanupContinuation(this.appstate, this.downloaderResources, this.tryDeleteBaseDir, this.requestGuid, this.defaultMetaData, response));
                         break;
                     default:
                         // Any other status ends the download with DownloadComplete and the
@@ -168,7 +168,7 @@ namespace Addon.Common
                 client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
                 // The default metadata carries the request id; it is also passed on to the
                 // response handlers, so their log entries match this start entry.
-                FSharpMap<string, string> value = new FSharpMap<string, string>(new RequestMetadataPairs(this.requestGuid, 0, null));
+                FSharpMap<string, string> value = new FSharpMap<string, string>(new RequestGuidSequence(this.requestGuid, 0, null));
                 FSharpOption<FSharpMap<string, string>> defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(value);
                 // Only a PARTIAL request adds a Range header; any other request type downloads
                 // from byte zero.
@@ -183,7 +183,7 @@ namespace Addon.Common
                     // already there; it works because CreateHttpClient gives every call a new
                     // client.
                     client.DefaultRequestHeaders.Add("Range", range);
-                    FSharpMap<string, string> value2 = new FSharpMap<string, string>(new PartialRequestMetadataPairs(this.requestGuid, item, 0, null));
+                    FSharpMap<string, string> value2 = new FSharpMap<string, string>(new RangeStartMetadataPairs(this.requestGuid, item, 0, null));
                     // The partial start entry is logged with the offset in its metadata and the
                     // reason "get_partial", unlike the full request below.
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(this.logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(value2), Utilities.LogLevel.Info);
@@ -251,7 +251,7 @@ namespace Addon.Common
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
                 // When CreateWebProxyV1 yields no proxy, the option stays None and the plain
                 // HttpClient below is used with default settings.
-                FSharpOption<HttpClient> proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new NewHttpClientHandler(), OptionModule.Map<WebProxy, HttpClientHandler>(new ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(this.appstate)));
+                FSharpOption<HttpClient> proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(this.appstate)));
                 // The HttpClient fallback is built before DefaultValue runs, so one is created
                 // even when a proxied client exists; it is then not used.
                 return Utilities.UseResource<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new SendDownloadRequest2(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));

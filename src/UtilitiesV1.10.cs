@@ -64,7 +64,7 @@ namespace Addon.Common
         // Content-Length is optional on a response, so the stored size is written only when the
         // header is present; with it absent nothing is stored and the later check gets None.
         contentLength = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
-        OptionModule.Iterate<long>(new StoreContentLengthAction(appstate, downloaderResources, logAndTrack, requestGuid), contentLength);
+        OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(appstate, downloaderResources, logAndTrack, requestGuid), contentLength);
         string etag;
         // A response without an ETag header yields null here, and an empty tag is treated the same
         // way: it is logged as a retrieval failure and no version tag is stored.
@@ -76,7 +76,7 @@ namespace Addon.Common
         else
         {
           FSharpMap<string, string> etagMetaData;
-          etagMetaData = new FSharpMap<string, string>(new EtagMetadataPairs(requestGuid, etag, 0, null));
+          etagMetaData = new FSharpMap<string, string>(new EtagEntries(requestGuid, etag, 0, null));
           FSharpOption<FSharpMap<string, string>> etagMetaDataOption;
           etagMetaDataOption = FSharpOption<FSharpMap<string, string>>.Some(etagMetaData);
           FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), etagMetaDataOption, LogLevel.Info);
@@ -97,7 +97,7 @@ namespace Addon.Common
         // The body is written first; the check step runs only when the write returns Choice1Of2,
         // and a write failure is returned unchanged. The content length read above, which may be
         // None, is handed to the check.
-        return builder.Bind<long, ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>)writeFunc.Specialize<Unit>(), responseArg, guid), new VerifyDownloadedFileStep(appstate, downloaderResources, logAndTrack, verifyFile, requestGuid, defaultMetaData, response, contentLength));
+        return builder.Bind<long, ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>)writeFunc.Specialize<Unit>(), responseArg, guid), new ResumeDownloadSizeHandler(appstate, downloaderResources, logAndTrack, verifyFile, requestGuid, defaultMetaData, response, contentLength));
       }
     }
 
@@ -215,12 +215,12 @@ namespace Addon.Common
           case HttpStatusCode.PartialContent:
             // A 206 answer resumes, and only this branch receives the cached length and tag, which
             // the resume step can compare against the server's answer.
-            result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new PartialContentStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
+            result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.EtagFromCache(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
             break;
           case HttpStatusCode.RequestedRangeNotSatisfiable:
             // A 416 answer means the stored offset is beyond the file on the server, so this
             // branch clears the download folder.
-            result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new RangeNotSatisfiableStep(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
+            result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.ResumeCleanupContinuation(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
             break;
           default:
             AddonActionStrings action;
@@ -293,7 +293,7 @@ namespace Addon.Common
         FSharpMap<string, string> requestMetaData;
         // Every log entry for this request carries the same request guid, so one attempt can be
         // followed across all its telemetry events.
-        requestMetaData = new FSharpMap<string, string>(new RequestGuidMetadataPairs(requestGuid, 0, null));
+        requestMetaData = new FSharpMap<string, string>(new RequestGuidSequence(requestGuid, 0, null));
         FSharpOption<FSharpMap<string, string>> defaultMetaData;
         defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(requestMetaData);
         REQUEST_TYPE.PARTIAL partialRequest;
@@ -376,7 +376,7 @@ namespace Addon.Common
         FSharpOption<HttpClient> proxiedClient;
         // When a proxy is configured in app state, the client is built on a handler using it;
         // otherwise a plain HttpClient with default settings is used.
-        proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new HttpClientFromHandler(), OptionModule.Map<WebProxy, HttpClientHandler>(new HandlerFromProxy(), UtilitiesV1.CreateWebProxyV1(appstate)));
+        proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(appstate)));
         // The client is disposed when the step ends, whether it succeeds or fails, so each attempt
         // opens its own connection.
         return Utilities.UseResource<HttpClient, FSharpChoice<Unit, ChoiceOverload<Unit>>>(builder, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new SendDownloadRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));

@@ -72,6 +72,87 @@ namespace Addon.Common
         }
 
         /// <summary>
+        /// Decides how to go on with a file that is partly on disk and has a cached ETag: sends
+        /// requestHeader (HEAD) and compares its ETag and Content-Length with the cached ETag and
+        /// the size on disk.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeRequestDecider : FSharpFunc<Unit, FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc requestHeader;
+            public long fileSize;
+            public string cachedEtag;
+
+            internal ResumeRequestDecider(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc requestHeader, long fileSize, string cachedEtag)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.requestHeader = requestHeader;
+                this.fileSize = fileSize;
+                this.cachedEtag = cachedEtag;
+            }
+
+            public override FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
+            {
+                var head = (FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>>>)requestHeader.Specialize<Unit>();
+                // A failed HEAD request ends the chain with its EarlyFailure; no GET is sent.
+                return Utilities.either.Bind<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>, REQUEST_TYPE>(head.Invoke(null), new ResumeRequestChoice(logAndTrack, fileSize, cachedEtag));
+            }
+        }
+
+        /// <summary>
+        /// Picks the request type from the HEAD answer (ETag option, Content-Length option).
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeRequestChoice : FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<long>>, FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
+        {
+            public LogAndTrackFunc logAndTrack;
+            public long fileSize;
+            public string cachedEtag;
+
+            internal ResumeRequestChoice(LogAndTrackFunc logAndTrack, long fileSize, string cachedEtag)
+            {
+                this.logAndTrack = logAndTrack;
+                this.fileSize = fileSize;
+                this.cachedEtag = cachedEtag;
+            }
+
+            public override FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Tuple<FSharpOption<string>, FSharpOption<long>> header)
+            {
+                FSharpOption<string> headEtag = header.Item1;
+                FSharpOption<long> headLength = header.Item2;
+                // A missing or changed ETag means the bytes on disk belong to another version of
+                // the file, so the whole file is requested again.
+                if (headEtag == null || !string.Equals(headEtag.Value, cachedEtag))
+                {
+                    return Utilities.either.Return<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(REQUEST_TYPE.FULL);
+                }
+                if (headLength != null)
+                {
+                    if (fileSize == headLength.Value)
+                    {
+                        // Same version and already at full length: nothing to download.
+                        // EarlySuccess stops the chain before the GET, as the file-on-disk check
+                        // does.
+                        logAndTrack.Invoke(Utilities.AddonActionStrings.Verification).Invoke(FSharpOption<string>.Some("file_on_disk")).Invoke(null).Invoke(Utilities.LogLevel.Info);
+                        return FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
+                    }
+                    if (fileSize > headLength.Value)
+                    {
+                        // A file longer than the remote one cannot be resumed.
+                        return Utilities.either.Return<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(REQUEST_TYPE.FULL);
+                    }
+                }
+                // Same version and shorter (or no length given): resume from the size on disk.
+                return Utilities.either.Return<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(REQUEST_TYPE.NewPARTIAL(cachedEtag, fileSize));
+            }
+        }
+
+        /// <summary>
         /// Second step of the chain, between the file-on-disk check and request selection.
         /// </summary>
         [Serializable]

@@ -449,6 +449,43 @@ namespace Addon.Common
                 // A back reference to the verifier that created this handler.
                 owner = verifier;
             }
+
+            /// <summary>
+            /// Writes the response body to OutputFilePath, creating its folder, and returns the
+            /// number of bytes written. A 206 body is appended to the bytes already on disk; any
+            /// other body replaces the file. A failure is logged and returned as EarlyFailure.
+            /// </summary>
+            public override FSharpChoice<long, Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid)
+            {
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV1.RequestGuidSequence(requestGuid, 0, null)));
+                try
+                {
+                    string filePath = downloaderResources.OutputFilePath;
+                    string folder = System.IO.Path.GetDirectoryName(filePath);
+                    if (!string.IsNullOrEmpty(folder))
+                    {
+                        System.IO.Directory.CreateDirectory(folder);
+                    }
+                    System.IO.FileMode mode = response.StatusCode == System.Net.HttpStatusCode.PartialContent ? System.IO.FileMode.Append : System.IO.FileMode.Create;
+                    long written;
+                    // The body is streamed to the file; the response itself is disposed by the
+                    // caller once the chain returns.
+                    using (System.IO.Stream body = FSharpAsync.RunSynchronously<System.IO.Stream>(FSharpAsync.AwaitTask<System.IO.Stream>(response.Content.ReadAsStreamAsync()), null, null))
+                    using (System.IO.FileStream file = new System.IO.FileStream(filePath, mode, System.IO.FileAccess.Write, System.IO.FileShare.None))
+                    {
+                        long start = file.Position;
+                        body.CopyTo(file);
+                        written = file.Position - start;
+                    }
+                    FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, AddonActionStrings.FileWrite, FSharpOption<string>.Some("success"), metaData, Utilities.LogLevel.Info);
+                    return FSharpChoice<long, Utilities.ChoiceOverload<T>>.NewChoice1Of2(written);
+                }
+                catch (Exception ex)
+                {
+                    FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, AddonActionStrings.FileWrite, FSharpOption<string>.Some("failure"), metaData, Utilities.LogLevel.Error);
+                    return FSharpChoice<long, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
+            }
         }
 
         [Serializable]
@@ -468,6 +505,243 @@ namespace Addon.Common
                 this.requestGuid = requestGuid;
                 this.stateIndex = stateIndex;
                 this.current = current;
+            }
+            /// <summary>
+            /// Same one-item state machine as RequestGuidSequence: state 0 yields the request_guid
+            /// pair, and the sequence then ends.
+            /// </summary>
+            public override int GenerateNext(ref System.Collections.Generic.IEnumerable<System.Tuple<string, string>> next)
+            {
+                switch (this.stateIndex)
+                {
+                    case 1:
+                        this.stateIndex = 2;
+                        break;
+                    case 2:
+                        break;
+                    default:
+                        this.stateIndex = 1;
+                        this.current = new System.Tuple<string, string>("request_guid", this.requestGuid.ToString(null, System.Globalization.CultureInfo.InvariantCulture));
+                        return 1;
+                }
+                this.current = null;
+                return 0;
+            }
+            public override void Close()
+            {
+                this.stateIndex = 2;
+            }
+            public override bool CheckClose
+            {
+                get
+                {
+                    return false;
+                }
+            }
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override System.Tuple<string, string> LastGenerated
+            {
+                get
+                {
+                    return this.current;
+                }
+            }
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override System.Collections.Generic.IEnumerator<System.Tuple<string, string>> GetFreshEnumerator()
+            {
+                return new UtilitiesV1.RequestGuidSequenceState(this.requestGuid, 0, (Tuple<string, string>)null);
+            }
+        }
+
+        /// <summary>
+        /// The tryDeleteBaseDir of DownloadWithResumeV1 and DownloadWithResumeHelperV1: gives a
+        /// step that deletes the base folder (bna) for one request.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeFileCleaner : Microsoft.FSharp.Core.FSharpTypeFunc
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ResumeFileCleaner(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override object Specialize<T>()
+            {
+                return (object)new UtilitiesV1.ResumeBaseDirCleaner<T>(downloaderResources, logAndTrack);
+            }
+        }
+        [Serializable]
+        internal sealed class ResumeBaseDirCleaner<T> : Microsoft.FSharp.Core.FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>>
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ResumeBaseDirCleaner(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+            /// <summary>
+            /// Deletes the base folder with everything in it. A missing folder is success and is
+            /// not logged; a failure is logged and returned as EarlyFailure.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(Guid requestGuid)
+            {
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV1.RequestGuidSequenceState(requestGuid, 0, null)));
+                try
+                {
+                    if (System.IO.Directory.Exists(downloaderResources.bna))
+                    {
+                        System.IO.Directory.Delete(downloaderResources.bna, true);
+                        FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), metaData, Utilities.LogLevel.Info);
+                    }
+                    return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
+                }
+                catch (Exception ex)
+                {
+                    FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, AddonActionStrings.FileDelete, FSharpOption<string>.Some("failure"), metaData, Utilities.LogLevel.Error);
+                    return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
+            }
+        }
+
+        /// <summary>
+        /// The verifyFile of the V1 resume downloads: gives a step that checks the size of the
+        /// written file.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeFileSizeCheck : Microsoft.FSharp.Core.FSharpTypeFunc
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ResumeFileSizeCheck(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override object Specialize<T>()
+            {
+                return (object)new UtilitiesV1.ResumeFileSizeValidator<T>(downloaderResources, logAndTrack);
+            }
+        }
+        [Serializable]
+        internal sealed class ResumeFileSizeValidator<T> : OptimizedClosures.FSharpFunc<long, Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>>
+        {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ResumeFileSizeValidator(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+            /// <summary>
+            /// Succeeds when the file on disk has exactly expectedLength bytes. Otherwise the base
+            /// folder is deleted, so the next attempt starts from nothing, and FileWrite
+            /// "invalid_size" is returned with both sizes.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(long expectedLength, Guid requestGuid)
+            {
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV1.RequestGuidSequence(requestGuid, 0, null)));
+                long length = new System.IO.FileInfo(downloaderResources.OutputFilePath).Length;
+                if (length == expectedLength)
+                {
+                    FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, AddonActionStrings.FileWrite, FSharpOption<string>.Some("success"), metaData, Utilities.LogLevel.Info);
+                    return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
+                }
+                try
+                {
+                    System.IO.Directory.Delete(downloaderResources.bna, true);
+                    FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), metaData, Utilities.LogLevel.Info);
+                }
+                catch (Exception)
+                {
+                    FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, AddonActionStrings.FileDelete, FSharpOption<string>.Some("failure"), metaData, Utilities.LogLevel.Error);
+                }
+                FSharpMap<string, string> sizes = new FSharpMap<string, string>(new UtilitiesV2.ResumeSizePairs(expectedLength, requestGuid, length, 0, null));
+                return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FileWrite, FSharpOption<string>.Some("invalid_size"), FSharpOption<FSharpMap<string, string>>.Some(sizes)))));
+            }
+        }
+
+        /// <summary>
+        /// The requestHeader of the V1 resume downloads: gives a step that sends a HEAD request
+        /// for the download's URL.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeHeadRequest : Microsoft.FSharp.Core.FSharpTypeFunc
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ResumeHeadRequest(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override object Specialize<T>()
+            {
+                return (object)new UtilitiesV1.ResumeHeadRequestWorkflow<T>(appstate, downloaderResources, logAndTrack);
+            }
+        }
+        [Serializable]
+        internal sealed class ResumeHeadRequestWorkflow<T> : Microsoft.FSharp.Core.FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal ResumeHeadRequestWorkflow(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+            /// <summary>
+            /// Sends HEAD for ResumeUriToDownload, through the app-state proxy when one is set, and
+            /// returns the ETag and the Content-Length, each None when the answer has none. A
+            /// failed request or a status other than 2xx gives EarlyFailure FailureRetrieveEtag.
+            /// </summary>
+            public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>> Invoke(Unit unitVar)
+            {
+                try
+                {
+                    FSharpOption<HttpClient> proxiedClient = OptionModule.Map<System.Net.Http.HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<System.Net.WebProxy, System.Net.Http.HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                    using (HttpClient client = proxiedClient == null ? new HttpClient() : proxiedClient.Value)
+                    {
+                        client.DefaultRequestHeaders.ConnectionClose = true;
+                        client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                        using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, downloaderResources.ResumeUriToDownload))
+                        using (HttpResponseMessage response = FSharpAsync.RunSynchronously<HttpResponseMessage>(FSharpAsync.AwaitTask<HttpResponseMessage>(client.SendAsync(request)), null, null))
+                        {
+                            response.EnsureSuccessStatusCode();
+                            string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                            // An empty tag counts as no tag, as in the download steps.
+                            FSharpOption<string> etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
+                            FSharpOption<long> contentLength = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
+                            return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etag, contentLength));
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new[] { new Tuple<string, string>("exception", ex.Message) }));
+                    return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("head_request"), metaData))));
+                }
             }
         }
     }

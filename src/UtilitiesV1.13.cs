@@ -21,6 +21,59 @@ namespace Addon.Common
     {
         internal sealed partial class EtagEntries : GeneratedSequenceBase<Tuple<string, string>>
         {
+            public Guid requestGuid;
+            public string etag;
+            public int State;
+            public Tuple<string, string> current;
+
+            public EtagEntries(Guid requestGuid, string etag, int state, Tuple<string, string> current)
+            {
+                this.requestGuid = requestGuid;
+                this.etag = etag;
+                this.State = state;
+                this.current = current;
+            }
+
+            /// <summary>
+            /// Yields exactly two pairs, request_guid first and then etag, and returns 0 on every
+            /// call after that.
+            /// </summary>
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (State)
+                {
+                    case 0:
+                        State = 1;
+                        current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
+                        return 1;
+                    case 1:
+                        State = 2;
+                        // The tag is kept as the header gives it, quotes included.
+                        current = new Tuple<string, string>("etag", etag);
+                        return 1;
+                    default:
+                        State = 3;
+                        current = null;
+                        return 0;
+                }
+            }
+
+            public override void Close()
+            {
+                State = 3;
+            }
+
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            [DebuggerNonUserCode]
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
             [DebuggerNonUserCode]
             public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
             {
@@ -105,6 +158,69 @@ namespace Addon.Common
                 // Every enumeration starts over from state 0 with the same captured values, so the
                 // sequence can be read more than once with the same result.
                 return new RequestMetadataEntries(requestGuid, size, 0, null);
+            }
+        }
+
+        /// <summary>
+        /// The metadata of a ranged request's start entry: request_guid, then range_start, the
+        /// byte offset the Range header starts at.
+        /// </summary>
+        [Serializable]
+        internal sealed class RangeStartMetadataPairs : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            public Guid requestGuid;
+            public long rangeStart;
+            public int State;
+            public Tuple<string, string> current;
+
+            public RangeStartMetadataPairs(Guid requestGuid, long rangeStart, int state, Tuple<string, string> current)
+            {
+                this.requestGuid = requestGuid;
+                this.rangeStart = rangeStart;
+                this.State = state;
+                this.current = current;
+            }
+
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (State)
+                {
+                    case 0:
+                        State = 1;
+                        current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
+                        return 1;
+                    case 1:
+                        State = 2;
+                        // Invariant culture, so 1048576 is logged as "1048576".
+                        current = new Tuple<string, string>("range_start", rangeStart.ToString(null, CultureInfo.InvariantCulture));
+                        return 1;
+                    default:
+                        State = 3;
+                        current = null;
+                        return 0;
+                }
+            }
+
+            public override void Close()
+            {
+                State = 3;
+            }
+
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            [DebuggerNonUserCode]
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            [DebuggerNonUserCode]
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                return new RangeStartMetadataPairs(requestGuid, rangeStart, 0, null);
             }
         }
 
@@ -236,7 +352,7 @@ namespace Addon.Common
                 // ResumeDownloadSizeHandler verify against the byte count written and store that
                 // count as the size instead of the header value.
                 FSharpOption<long> headerContentLength = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
-                OptionModule.Iterate<long>(new ContentLengthRecorder(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
+                OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
 
                 EntityTagHeaderValue etagHeader = response.Headers.ETag;
                 string etag = etagHeader == null ? null : etagHeader.Tag;

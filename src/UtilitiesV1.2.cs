@@ -281,18 +281,18 @@ namespace Addon.Common
 			// One context closure is shared by the four steps below and by the body. Each step
 			// receives the same addon, resources, telemetry and logger, so anything it reports is
 			// tied to the same add-on.
-			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
-			FSharpTypeFunc unzipPathExists = new UtilitiesV1.ResumeStateLoader(downloaderResources, initializeOperation);
-			FSharpTypeFunc downloadFile = new UtilitiesV1.ResumeStateSaver(downloaderResources, initializeOperation);
-			FSharpTypeFunc deleteDownloadedFile = new UtilitiesV1.ResumeStateCleaner(downloaderResources, initializeOperation);
-			FSharpTypeFunc unzipFile = new UtilitiesV1.ResumeAppStateUpdater(appstate, downloaderResources, initializeOperation);
+			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
+			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, initializeOperation);
+			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV1.ResumeFileCleaner(downloaderResources, initializeOperation);
+			FSharpTypeFunc verifyFile = new UtilitiesV1.ResumeFileSizeCheck(downloaderResources, initializeOperation);
+			FSharpTypeFunc requestHeader = new UtilitiesV1.ResumeHeadRequest(appstate, downloaderResources, initializeOperation);
 			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
 			try
 			{
 				// Exceptions thrown by the workflow are turned into an EarlyFailure tagged
 				// "failure_download_resume_helper". The method therefore reports failure through
 				// its return value, and the exception does not reach the caller.
-				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeDownloadBody<T>(addon, appstate, downloaderResources, logFunction, initializeOperation, unzipPathExists, downloadFile, deleteDownloadedFile, unzipFile));
+				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeDownloadBody<T>(addon, appstate, downloaderResources, logFunction, initializeOperation, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
 			}
 			catch (Exception exception)
 			{
@@ -324,19 +324,20 @@ namespace Addon.Common
 		{
 			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new UtilitiesV1.NoOpTelemetry<T>();
 			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.NoOpLogger<T>();
-			// Telemetry and logging are no-ops here, so this variant reports nothing. Use the
-			// helper variant when progress or failures must be recorded.
+			// The default telemetry and log functions report through the adapters loaded into
+			// ParameterStateV1; before a Load they report nothing. Use the helper variant to pass
+			// other functions.
 			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
-			FSharpTypeFunc unzipPathExists = new UtilitiesV1.ResumeFileVerifier(downloaderResources, initializeOperation);
-			FSharpTypeFunc downloadFile = new UtilitiesV1.ResumeFileCleaner(downloaderResources, initializeOperation);
-			FSharpTypeFunc deleteDownloadedFile = new UtilitiesV1.ResumeFileMover(downloaderResources, initializeOperation);
-			FSharpTypeFunc unzipFile = new UtilitiesV1.ResumeAppStateWriter(appstate, downloaderResources, initializeOperation);
+			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, initializeOperation);
+			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV1.ResumeFileCleaner(downloaderResources, initializeOperation);
+			FSharpTypeFunc verifyFile = new UtilitiesV1.ResumeFileSizeCheck(downloaderResources, initializeOperation);
+			FSharpTypeFunc requestHeader = new UtilitiesV1.ResumeHeadRequest(appstate, downloaderResources, initializeOperation);
 			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
 			try
 			{
 				// Same exception mapping as the helper above, so a caller handles both variants
 				// through the Choice result alone.
-				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeCompletionCheck<T>(addon, appstate, downloaderResources, logFunction, initializeOperation, unzipPathExists, downloadFile, deleteDownloadedFile, unzipFile));
+				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeCompletionCheck<T>(addon, appstate, downloaderResources, logFunction, initializeOperation, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
 			}
 			catch (Exception exception)
 			{

@@ -479,6 +479,31 @@ namespace Addon.Common{
 	      }
 	    }
     
+        /// <summary>
+        /// The file operations of a resumable download, so ConditionalDownloadWithResumeHelperV1
+        /// can be given another implementation. DefaultDownloadResumeHelper works on the local
+        /// file system.
+        /// </summary>
+        [CompilationMapping(SourceConstructFlags.ObjectType)]
+        public interface IDownloadResumeHelper{
+            /// <summary>
+            /// Deletes dirPath with everything in it. A missing directory counts as success.
+            /// </summary>
+            FSharpChoice<Unit,Utilities.ChoiceMessage> TryDeleteDirectory(
+                Guid guid,
+                string dirPath,
+                FSharpFunc<Utilities.AddonActionStrings,
+                    FSharpFunc<FSharpOption_string,
+                        FSharpFunc<FSharpOption<FSharpMap>,
+                            FSharpFunc<Utilities.LogLevel,
+                                Unit>>>>  logAndTrack);
+
+            /// <summary>
+            /// The size in bytes of the file at filePath, or None when there is no such file.
+            /// </summary>
+            FSharpOption<long> GetFileSize(string filePath);
+        }
+
         [Serializable,CompilationMapping(SourceConstructFlags.ObjectType)]
         public partial class DefaultDownloadResumeHelper: IDownloadResumeHelper{
             /// <summary>
@@ -530,6 +555,17 @@ namespace Addon.Common{
                         Utilities.ChoiceMessage.NewExcept(new Tuple<Exception,string>(e, "ConditionalDownloadWithResumeHelperV1")));
                 }
 
+            }
+
+            /// <summary>
+            /// Returns Some length for an existing file, an empty one included, and None when the
+            /// file does not exist.
+            /// </summary>
+            FSharpOption<long> IDownloadResumeHelper.GetFileSize(string filePath){
+                if (File.Exists(filePath)) {
+                    return FSharpOption<long>.Some(new FileInfo(filePath).Length);
+                }
+                return null;
             }
         }
 

@@ -15,6 +15,13 @@ namespace Addon.Common
     {
         internal sealed partial class ResumeDownloadWorkflow : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
+            public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            public FSharpOption<long> expectedFileSize;
+            public UtilitiesV1.REQUEST_TYPE requestType;
+
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
             internal ResumeDownloadWorkflow(UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpOption<long> expectedFileSize, UtilitiesV1.REQUEST_TYPE requestType)
             {
@@ -24,6 +31,103 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
                 this.expectedFileSize = expectedFileSize;
                 this.requestType = requestType;
+            }
+
+            /// <summary>
+            /// Runs a FULL or PARTIAL download with the steps of DownloadWithResumeV1, except that
+            /// the base folder is deleted through the helper. A PARTIAL request is checked first
+            /// with a HEAD request: a changed ETag turns it into FULL, and a file already at full
+            /// length ends without a GET.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+            {
+                FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, logAndTrack);
+                FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV1.HelperBaseDirCleaner(mDownLoaderHelper, downloaderResources, logAndTrack);
+                FSharpTypeFunc verifyFile = new UtilitiesV1.ResumeFileSizeCheck(downloaderResources, logAndTrack);
+                FSharpTypeFunc requestHeader = new UtilitiesV1.ResumeHeadRequest(appstate, downloaderResources, logAndTrack);
+                // The 206 step reads the expected size as the stored text, so the parsed size is
+                // turned back into invariant text.
+                FSharpOption<string> cachedContentLength = expectedFileSize == null ? null : FSharpOption<string>.Some(expectedFileSize.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                FSharpOption<string> cachedEtag;
+                FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> request;
+                if (requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL)
+                {
+                    UtilitiesV1.REQUEST_TYPE.PARTIAL partial = (UtilitiesV1.REQUEST_TYPE.PARTIAL)requestType;
+                    cachedEtag = FSharpOption<string>.Some(partial.item1);
+                    request = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeRequestDecider(appstate, downloaderResources, logAndTrack, requestHeader, partial.item2, partial.item1));
+                }
+                else
+                {
+                    cachedEtag = null;
+                    request = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(requestType);
+                }
+                FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome = Utilities.either.Bind<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>, Unit>(request, new UtilitiesV1.CreateHttpClient(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
+                // As in DownloadWithResumeHelperV1, only an EarlyFailure is a failure; an
+                // EarlySuccess means the file was already complete.
+                if (outcome.IsChoice2Of2)
+                {
+                    Utilities.ChoiceOverload<Unit> stop = ((FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)outcome).Item;
+                    if (stop is Utilities.ChoiceOverload<Unit>.EarlyFailure)
+                    {
+                        return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(((Utilities.ChoiceOverload<Unit>.EarlyFailure)stop).item);
+                    }
+                }
+                return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
+            }
+        }
+
+        /// <summary>
+        /// The tryDeleteBaseDir of ResumeDownloadWorkflow: gives a step that deletes the base
+        /// folder through the download resume helper.
+        /// </summary>
+        [global::System.Serializable]
+        internal sealed class HelperBaseDirCleaner : FSharpTypeFunc
+        {
+            public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal HelperBaseDirCleaner(UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.mDownLoaderHelper = mDownLoaderHelper;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            public override object Specialize<T>()
+            {
+                return new UtilitiesV1.HelperBaseDirCleanup<T>(mDownLoaderHelper, downloaderResources, logAndTrack);
+            }
+        }
+
+        [global::System.Serializable]
+        internal sealed class HelperBaseDirCleanup<T> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>>
+        {
+            public UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+            internal HelperBaseDirCleanup(UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            {
+                this.mDownLoaderHelper = mDownLoaderHelper;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+
+            /// <summary>
+            /// Deletes the base folder (bna); the helper's failure message becomes an EarlyFailure.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(Guid requestGuid)
+            {
+                FSharpChoice<Unit, Utilities.ChoiceMessage> deleted = mDownLoaderHelper.TryDeleteDirectory(requestGuid, downloaderResources.bna, logAndTrack);
+                if (deleted.IsChoice2Of2)
+                {
+                    return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(((FSharpChoice<Unit, Utilities.ChoiceMessage>.Choice2Of2)deleted).Item));
+                }
+                return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
             }
         }
 
@@ -90,7 +194,7 @@ namespace Addon.Common
             {
                 FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("ConditionalDownloadWithResume called with url: %s")).Invoke((downloaderResources.ResumeUriToDownload).ToString()));
                 FSharpOption<long> sizeOnDisk = mDownLoaderHelper.GetFileSize(downloaderResources.OutputFilePath);
-                FSharpOption<long> expectedSize = OptionModule.Map<string, long>(new UtilitiesV1.StringToFileSize(), appstate.RequestEntry(downloaderResources.ContentLengthEntryKey));
+                FSharpOption<long> expectedSize = OptionModule.Map<string, long>(new UtilitiesV3.ContentLengthParser(), appstate.RequestEntry(downloaderResources.ContentLengthEntryKey));
                 FSharpOption<string> resumeTag = appstate.RequestEntry(downloaderResources.EtagEntryKey);
                 UtilitiesV1.REQUEST_TYPE request;
                 if (sizeOnDisk != null && expectedSize != null && expectedSize.Value == sizeOnDisk.Value)

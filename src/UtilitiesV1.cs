@@ -445,7 +445,7 @@ namespace Addon.Common {
                 1, 
                 1})]
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> ConditionalDownloadWithResumeHelperV1<T>(T addon, UtilitiesV1.IDownloadResumeHelper mDownLoaderHelper, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> logFunction) {
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logTeleAction = new Common.UtilitiesV1.ResumeTelemetryWrapper<T>(addon, downloaderResources, telemetryFunction, logFunction);
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logTeleAction = new Common.UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
             FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> results;
             try {
                 // Any exception from the resume download is turned into an Except choice tagged
@@ -464,17 +464,18 @@ namespace Addon.Common {
                 1, 
                 1})]
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> ConditionalDownloadWithResumeV1<T>(T addon, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources) {
-            // The default helper and the no-op logger below stand in for the injectable pieces of
-            // the helper variant. The flow is the same, with default dependencies.
+            // The default helper and the default telemetry and log functions below stand in for
+            // the injectable pieces of the helper variant. The flow is the same, with default
+            // dependencies; the defaults report through the adapters loaded into ParameterStateV1.
             UtilitiesV1.IDownloadResumeHelper downloadResumeHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> altTeleAction = new Common.UtilitiesV1.LogActionInvoker<T>();
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> altDefLogger = new Common.UtilitiesV1.NoopResumeLogger<T>();
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logTeleAction = new Common.UtilitiesV1.ResumeTelemetryLogging<T>(addon, downloaderResources, altTeleAction, altDefLogger);
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> altDefLogger = new Common.UtilitiesV1.NoOpLogger<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logTeleAction = new Common.UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, altTeleAction, altDefLogger);
             FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> results;
             try {
                 // Exceptions are caught here as well, so callers always get a Choice back and
                 // never an exception.
-                results = Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.ResumeDownloadWithState<T>(addon, appstate, downloaderResources, downloadResumeHelper, altDefLogger, logTeleAction));
+                results = Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.ConditionalResumeDownload<T>(addon, downloadResumeHelper, appstate, downloaderResources, altDefLogger, logTeleAction));
             }
             catch (Exception exn) {
                 results = FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new System.Tuple<Exception, string>(exn, "failure_download_resume_helper")));

@@ -24,9 +24,9 @@ namespace Addon.Common {
                 // A ranged request needs both a stored ETag and a non-empty file on disk. Without
                 // either, the whole file is requested again.
                 if (etag != null && fileSizeOption != null) {
-                    // The RangeRequestBuilder is run through RunEither, so building the ranged
+                    // The ResumeRequestDecider is run through RunEither, so deciding on the ranged
                     // request can itself yield a failure choice.
-                    requestType = Utilities.RunEither<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new RangeRequestBuilder(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, etag.Value));
+                    requestType = Utilities.RunEither<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new ResumeRequestDecider(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, etag.Value));
                 } else {
                     requestType = FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(REQUEST_TYPE.FULL);
                 }
