@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using Addon.Common;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
+using Microsoft.FSharp.Core.CompilerServices;
 
 namespace Addon.Common
 {
@@ -27,12 +31,12 @@ namespace Addon.Common
                     // 206 is the resumed case. Only this handler gets cachedContentLength and
                     // cachedEtag.
                     case System.Net.HttpStatusCode.PartialContent:
-                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.PartialContentStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.EtagFromCache(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
                         break;
                     // 416 means the requested start offset cannot be served for the resource as it
                     // now stands on the server.
                     case System.Net.HttpStatusCode.RequestedRangeNotSatisfiable:
-                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.RangeNotSatisfiableStep(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.ResumeCleanupContinuation(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
                         break;
                     default:
                         // Any other status ends the chain as an early failure tagged
@@ -103,7 +107,7 @@ namespace Addon.Common
                 client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
                 // The GUID-only metadata is built once. It is used both for the full-download
                 // start entry and as the default metadata handed to the response handlers.
-                FSharpMap<string, string> item = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidHeaderPairs(requestGuid, 0, null));
+                FSharpMap<string, string> item = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidTupleSequence(requestGuid, 0, null));
                 FSharpOption<FSharpMap<string, string>> option = FSharpOption<FSharpMap<string, string>>.Some(item);
                 if (requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL)
                 {
@@ -134,6 +138,80 @@ namespace Addon.Common
                 // the reply against them.
                 FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc = new UtilitiesV2.ResponseStatusDispatcher(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, option);
                 return Utilities.UseResource<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, response, fsFunc);
+            }
+        }
+
+        /// <summary>
+        /// Yields request_guid and then range_start, the offset of a ranged request, each
+        /// formatted with the invariant culture; for a resume from 1048576 bytes the second pair is
+        /// ("range_start", "1048576").
+        /// </summary>
+        [Serializable]
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        [CompilationMapping(SourceConstructFlags.Closure)]
+        internal sealed class PartialRequestHeaderPairs : GeneratedSequenceBase<Tuple<string, string>>
+        {
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public System.Guid requestGuid;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public long rangeStart;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public int ProgramCounter;
+
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public Tuple<string, string> current;
+
+            public PartialRequestHeaderPairs(System.Guid requestGuid, long rangeStart, int programCounter, Tuple<string, string> current)
+            {
+                this.requestGuid = requestGuid;
+                this.rangeStart = rangeStart;
+                ProgramCounter = programCounter;
+                this.current = current;
+            }
+
+            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
+            {
+                switch (ProgramCounter)
+                {
+                    case 0:
+                        ProgramCounter = 1;
+                        current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
+                        return 1;
+                    case 1:
+                        ProgramCounter = 2;
+                        current = new Tuple<string, string>("range_start", rangeStart.ToString(CultureInfo.InvariantCulture));
+                        return 1;
+                    case 2:
+                        break;
+                }
+                // State 3 ends the sequence after the two pairs; Close sets it directly.
+                ProgramCounter = 3;
+                current = null;
+                return 0;
+            }
+
+            public override void Close()
+            {
+                ProgramCounter = 3;
+            }
+
+            public override bool CheckClose
+            {
+                get { return false; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override Tuple<string, string> LastGenerated
+            {
+                get { return current; }
+            }
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
+            {
+                return new UtilitiesV2.PartialRequestHeaderPairs(requestGuid, rangeStart, 0, null);
             }
         }
 
@@ -180,7 +258,7 @@ namespace Addon.Common
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
                 // A proxy-backed client is built only when CreateWebProxyV1 returns Some. With no
                 // proxy configured, the plain HttpClient below is used.
-                FSharpOption<System.Net.Http.HttpClient> option1 = OptionModule.Map<System.Net.Http.HttpClientHandler, System.Net.Http.HttpClient>(new UtilitiesV2.ClientFromHandler(), OptionModule.Map<WebProxy, System.Net.Http.HttpClientHandler>(new UtilitiesV2.HandlerFromProxy(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                FSharpOption<System.Net.Http.HttpClient> option1 = OptionModule.Map<System.Net.Http.HttpClientHandler, System.Net.Http.HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, System.Net.Http.HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(appstate)));
                 System.Net.Http.HttpClient client = OptionModule.DefaultValue<System.Net.Http.HttpClient>(new System.Net.Http.HttpClient(), option1);
                 // The client is new for each call, so the default headers that ClientRequestSender
                 // adds never pile up across attempts.
@@ -243,9 +321,9 @@ namespace Addon.Common
                 {
                     long number = this.fileSizeOption.Value;
                     string str = cachedEtag.Value;
-                    // PartialRequestBuilder may return a failure instead of a PARTIAL request. The
-                    // Bind below then passes that failure on without creating a client or sending
-                    // anything.
+                    // PartialRequestBuilder may return a failure, or EarlySuccess for a file that
+                    // is already whole, instead of a request type. The Bind below then passes it
+                    // on without creating a client or sending anything.
                     choice = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.PartialRequestBuilder(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, number, str));
                 }
                 else
@@ -256,6 +334,102 @@ namespace Addon.Common
                 // always see whatever ETag app state holds.
                 FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc1 = new UtilitiesV2.HttpClientFactory2(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag);
                 return either.Bind<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>, Unit>(choice, fsFunc1);
+            }
+        }
+
+        /// <summary>
+        /// Asks the server for the current ETag and length with a HEAD request (requestHeader) and
+        /// decides from the answer whether the local partial file can be resumed.
+        /// </summary>
+        [Serializable]
+        internal sealed class PartialRequestBuilder : FSharpFunc<Unit, FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
+        {
+            public AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpTypeFunc requestHeader;
+            /// <summary>
+            /// Size of the local partial file in bytes, never zero.
+            /// </summary>
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public long fileSize;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public string cachedEtag;
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal PartialRequestBuilder(AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc requestHeader, long fileSize, string cachedEtag)
+            {
+                this.appstate                             =  appstate;
+                this.downloaderResources                  =  downloaderResources;
+                this.logAndTrack                          =  logAndTrack;
+                this.requestHeader                        =  requestHeader;
+                this.fileSize                             =  fileSize;
+                this.cachedEtag                           =  cachedEtag;
+            }
+
+            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit)
+            {
+                FSharpx.Choice.EitherBuilder either = Utilities.either;
+                // requestHeader is generic like the other helpers and is instantiated at Unit; it
+                // gives the server's ETag and Content-Length, each optional.
+                FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>>> head = (FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>>>)this.requestHeader.Specialize<Unit>();
+                // A failed HEAD request is passed on as it is, so nothing is downloaded.
+                return either.Bind<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>, UtilitiesV1.REQUEST_TYPE>(head.Invoke(null), new UtilitiesV2.RequestTypeFromHeader(this.logAndTrack, this.fileSize, this.cachedEtag));
+            }
+        }
+
+        /// <summary>
+        /// Receives the ETag and length from the HEAD request and picks the request type.
+        /// </summary>
+        [Serializable]
+        internal sealed class RequestTypeFromHeader : FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<long>>, FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
+        {
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public long fileSize;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public string cachedEtag;
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal RequestTypeFromHeader(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, long fileSize, string cachedEtag)
+            {
+                this.logAndTrack                          =  logAndTrack;
+                this.fileSize                             =  fileSize;
+                this.cachedEtag                           =  cachedEtag;
+            }
+
+            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Tuple<FSharpOption<string>, FSharpOption<long>> header)
+            {
+                FSharpOption<string> etag = header.Item1;
+                FSharpOption<long> contentLength = header.Item2;
+                FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> choice;
+                // The local bytes belong to the server's file only while its ETag is still the
+                // cached one (ordinal comparison, quotes included). A changed or missing ETag
+                // starts over with a full download.
+                if (etag != null && string.Equals(etag.Value, this.cachedEtag))
+                {
+                    if (contentLength != null && contentLength.Value == this.fileSize)
+                    {
+                        // The file is already whole. EarlySuccess sits on the Choice2Of2 side, so
+                        // no client is made and nothing is sent.
+                        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
+                        choice = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
+                    }
+                    else
+                    {
+                        // Resumes from the local size. A local file longer than the server's is
+                        // left to the server, which answers such a range with 416.
+                        choice = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.NewPARTIAL(this.cachedEtag, this.fileSize));
+                    }
+                }
+                else
+                {
+                    choice = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL);
+                }
+                return Utilities.either.ReturnFrom<FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>(choice);
             }
         }
 
@@ -291,6 +465,102 @@ namespace Addon.Common
                 this.requestHeader                        =  requestHeader;
                 this.cachedContentLength                  =  cachedContentLength;
                 this.fileSizeOption                       =  fileSizeOption;
+            }
+
+            /// <summary>
+            /// Runs after the file-on-disk check and before the request type is chosen, so a
+            /// refused download sends nothing, not even the HEAD request.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit)
+            {
+                FSharpChoice<Unit, Utilities.ChoiceMessage> allowed = UtilitiesV1.DownloadAllowedV1(this.appstate);
+                FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> permission;
+                FSharpChoice<Unit, Utilities.ChoiceMessage>.Choice2Of2 refused = allowed as FSharpChoice<Unit, Utilities.ChoiceMessage>.Choice2Of2;
+                if (refused != null)
+                {
+                    // The refusal message (DownloadNotEnabled) is wrapped as EarlyFailure, which
+                    // stops the chain here.
+                    permission = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(refused.Item));
+                }
+                else
+                {
+                    permission = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(null);
+                }
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(permission, new UtilitiesV2.RequestTypeResolver(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestHeader, this.cachedContentLength, this.fileSizeOption));
+            }
+        }
+
+        /// <summary>
+        /// Entry of the resumable download of DownloadWithResumeV2: logs the URL, takes the cached
+        /// Content-Length and the local file size once, and ends early when the file on disk is
+        /// already complete. The addon and logFunction are used only for the opening log line.
+        /// </summary>
+        [Serializable]
+        internal sealed class DownloadWithResumeRunner<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        {
+            public T addon;
+            public AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpTypeFunc writeHelper;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpTypeFunc tryDeleteBaseDir;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpTypeFunc verifyFile;
+            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+            public FSharpTypeFunc requestHeader;
+
+            [System.Diagnostics.DebuggerNonUserCode]
+            internal DownloadWithResumeRunner(T addon, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader)
+            {
+                this.addon                                =  addon;
+                this.appstate                             =  appstate;
+                this.downloaderResources                  =  downloaderResources;
+                this.logFunction                          =  logFunction;
+                this.logAndTrack                          =  logAndTrack;
+                this.writeHelper                          =  writeHelper;
+                this.tryDeleteBaseDir                     =  tryDeleteBaseDir;
+                this.verifyFile                           =  verifyFile;
+                this.requestHeader                        =  requestHeader;
+            }
+
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit)
+            {
+                string message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResume called with url: %s")).Invoke(this.downloaderResources.ResumeUriToDownload.ToString());
+                FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, message);
+                // Read once here and passed down the chain; only the 206 handler uses it.
+                FSharpOption<string> cachedContentLength = this.appstate.RequestEntry(this.downloaderResources.ContentLengthEntryKey);
+                // A missing or empty file leaves the size None, so a resume never starts at byte
+                // zero.
+                FSharpOption<long> fileSizeOption = null;
+                if (File.Exists(this.downloaderResources.OutputFilePath))
+                {
+                    long fileLength = new FileInfo(this.downloaderResources.OutputFilePath).Length;
+                    if (fileLength != 0L)
+                    {
+                        fileSizeOption = FSharpOption<long>.Some(fileLength);
+                    }
+                }
+                FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> fileOnDiskCheck;
+                // The download is skipped when the cached Content-Length equals the size of the
+                // file on disk, e.g. cached "1048576" and a 1048576-byte file. ParseInt64 throws
+                // on a cached value that is not a number.
+                if (cachedContentLength != null && fileSizeOption != null && LanguagePrimitives.ParseInt64(cachedContentLength.Value) == fileSizeOption.Value)
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
+                    // EarlySuccess sits on the Choice2Of2 side, so the Bind below stops the
+                    // chain before the permission check and any request.
+                    fileOnDiskCheck = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
+                }
+                else
+                {
+                    fileOnDiskCheck = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(null);
+                }
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(fileOnDiskCheck, new UtilitiesV2.ResumeDownloadStep(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestHeader, cachedContentLength, fileSizeOption));
             }
         }
     }

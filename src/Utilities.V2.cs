@@ -13,12 +13,24 @@ namespace Addon.Common
     {
         internal sealed partial class DownloadCompleteLogger : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+
+            /// <summary>
+            /// Kept so its status code can be read when the completion is logged.
+            /// </summary>
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public HttpResponseMessage response;
+
             [DebuggerNonUserCode]
             internal DownloadCompleteLogger(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
             {
                 this.logAndTrack = logAndTrack;
                 this.defaultMetaData = defaultMetaData;
-                this._arg6 = response;
+                this.response = response;
             }
 
             /// <summary>
@@ -29,7 +41,7 @@ namespace Addon.Common
             {
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> log = this.logAndTrack;
                 Utilities.AddonActionStrings action = Utilities.AddonActionStrings.DownloadComplete;
-                HttpStatusCode statusCode = this._arg6.StatusCode;
+                HttpStatusCode statusCode = this.response.StatusCode;
                 // The status enum name is lowercased for the log, e.g. HttpStatusCode.OK gives
                 // "ok" and PartialContent gives "partialcontent". A status code with no enum name
                 // comes out as its number.
@@ -96,21 +108,21 @@ namespace Addon.Common
                 }
                 else
                 {
-                    // The announced length was already stored by HeaderContentLengthRecorder
-                    // before the body was written, so this branch stores the size only when the
-                    // header was absent and nothing has been recorded yet.
-                    FSharpMap<string, string> newMetaData = new FSharpMap<string, string>(new UtilitiesV2.SizeMetaDataEntries(this.requestGuid, writtenLength, 0, null));
+                    // The announced length was already stored by SizeLogger before the body was
+                    // written, so this branch stores the size only when the header was absent and
+                    // nothing has been recorded yet.
+                    FSharpMap<string, string> newMetaData = new FSharpMap<string, string>(new UtilitiesV3.RequestMetadataSequence(this.requestGuid, writtenLength, 0, null));
                     FSharpOption<FSharpMap<string, string>> meta = FSharpOption<FSharpMap<string, string>>.Some(newMetaData);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), meta, Utilities.LogLevel.Info);
                     IAppStateDataStoreAdapterV1 store = this.appstate;
-                    string bnd = this.downloaderResources.ContentLengthEntryKey;
+                    string sizeKey = this.downloaderResources.ContentLengthEntryKey;
                     // Invariant culture keeps the stored size a plain digit string, e.g. 1048576
                     // with no group separators, so it reads back the same whatever the machine's
                     // locale.
                     string size = writtenLength.ToString(CultureInfo.InvariantCulture);
-                    // The size goes under the bnd key before verification runs, so it is kept even
-                    // when the file then fails the size check.
-                    store.AddEntry(bnd, size);
+                    // The size goes under the ContentLengthEntryKey key before verification runs,
+                    // so it is kept even when the file then fails the size check.
+                    store.AddEntry(sizeKey, size);
                     FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>> verify = (FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)this.verifyFile.Specialize<Unit>();
                     choice = FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(verify, writtenLength, this.requestGuid);
                 }
@@ -169,7 +181,7 @@ namespace Addon.Common
                 FSharpOption<long> headerContentLength = OptionModule.OfNullable<long>(this.response.Content.Headers.ContentLength);
                 // Iterate does nothing when the header is absent, so no size entry is stored in
                 // that case.
-                OptionModule.Iterate<long>(new UtilitiesV2.HeaderContentLengthRecorder(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid), headerContentLength);
+                OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid), headerContentLength);
                 // ETag is optional on a response; a null header and a null tag both end up as null
                 // here.
                 string tag = this.response.Headers.ETag == null ? null : this.response.Headers.ETag.Tag;
@@ -186,7 +198,7 @@ namespace Addon.Common
                 }
                 else
                 {
-                    FSharpMap<string, string> newMetaData = new FSharpMap<string, string>(new UtilitiesV2.EtagMetaDataEntries(this.requestGuid, tag, 0, null));
+                    FSharpMap<string, string> newMetaData = new FSharpMap<string, string>(new UtilitiesV3.ETagPairSequence(this.requestGuid, tag, 0, null));
                     meta = FSharpOption<FSharpMap<string, string>>.Some(newMetaData);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> log = this.logAndTrack;
                     Utilities.AddonActionStrings action = Utilities.AddonActionStrings.SetAppstateValue;

@@ -186,6 +186,25 @@ namespace Addon.Common
         }
 
         /// <summary>
+        /// Telemetry-shaped function (action, details, metadata, add-on) for the resumable
+        /// downloads. It hands the call to TelemetryAddonActionV2, which reaches whatever adapters
+        /// are loaded at the time of the call.
+        /// </summary>
+        [Serializable]
+        internal sealed class DownloadTelemetrySink<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+        {
+            internal DownloadTelemetrySink()
+            {
+            }
+
+            public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            {
+                UtilitiesV2.TelemetryAddonActionV2<T>(action, details, metaData, addon);
+                return null;
+            }
+        }
+
+        /// <summary>
         /// Sends one download event either to telemetry or to the log, using the addon, resources
         /// and functions captured when it was built.
         /// </summary>
@@ -338,6 +357,42 @@ namespace Addon.Common
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
                 this.owner = owner;
+            }
+
+            /// <summary>
+            /// Appends the response body to the output file, creating its folder first, and
+            /// returns the number of bytes written. Any exception becomes an EarlyFailure.
+            /// </summary>
+            public override FSharpChoice<long, Utilities.ChoiceOverload<a>> Invoke(HttpResponseMessage response, Guid requestGuid)
+            {
+                FSharpMap<string, string> details = new FSharpMap<string, string>(new RequestGuidTupleSequence(requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
+                try
+                {
+                    string outputFilePath = owner.downloaderResources.OutputFilePath;
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(outputFilePath)));
+                    long written;
+                    // The body is streamed, not buffered: the GET completed on the headers. A
+                    // connection cut off midway throws out of CopyTo, and the bytes already
+                    // copied stay in the file for the next attempt to resume from.
+                    using (System.IO.Stream body = FSharpAsync.RunSynchronously<System.IO.Stream>(FSharpAsync.AwaitTask<System.IO.Stream>(response.Content.ReadAsStreamAsync()), null, null))
+                    using (System.IO.FileStream file = new System.IO.FileStream(outputFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
+                    {
+                        // Append mode starts at the end of the file, so a 206 body follows the
+                        // bytes already there; on a 200 the download folder (bna) was deleted first.
+                        long start = file.Position;
+                        body.CopyTo(file);
+                        written = file.Position - start;
+                    }
+                    owner.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
+                    return FSharpChoice<long, Utilities.ChoiceOverload<a>>.NewChoice1Of2(written);
+                }
+                catch (Exception ex)
+                {
+                    owner.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
+                    // Same fixed tag as the folder cleaner of this chain.
+                    return FSharpChoice<long, Utilities.ChoiceOverload<a>>.NewChoice2Of2(Utilities.ChoiceOverload<a>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
             }
         }
 

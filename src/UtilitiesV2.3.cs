@@ -24,7 +24,7 @@ namespace Addon.Common
             {
                 // The details map holds the single pair request_guid and the id text, built lazily
                 // from the sequence below when the map is constructed.
-                FSharpMap<string, string> details = new FSharpMap<string, string>(new aht(requestGuid, 0, null));
+                FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidTupleGenerator(requestGuid, 0, null));
                 FSharpOption<FSharpMap<string, string>> arg = FSharpOption<FSharpMap<string, string>>.Some(details);
                 FSharpChoice<Unit, Utilities.ChoiceOverload<T>> result;
                 try
@@ -548,6 +548,52 @@ namespace Addon.Common
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
                 this.factory = factory;
+            }
+
+            /// <summary>
+            /// Sends a HEAD request for the download URL and returns the server's ETag and
+            /// Content-Length, each None when the header is absent. A failed request or a status
+            /// other than 2xx becomes an EarlyFailure tagged FailureRetrieveEtag.
+            /// </summary>
+            public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>> Invoke(Unit unitVar)
+            {
+                Guid requestGuid = Guid.NewGuid();
+                FSharpOption<FSharpMap<string, string>> defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.RequestGuidOnlyPairs(requestGuid, 0, null)));
+                try
+                {
+                    // Same client as the GET: proxy-backed when CreateWebProxyV1 returns Some,
+                    // plain otherwise.
+                    FSharpOption<HttpClient> proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(factory.appstate)));
+                    using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient))
+                    {
+                        client.DefaultRequestHeaders.ConnectionClose = true;
+                        client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                        using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, factory.downloaderResources.ResumeUriToDownload))
+                        using (HttpResponseMessage response = Microsoft.FSharp.Control.FSharpAsync.RunSynchronously<HttpResponseMessage>(Microsoft.FSharp.Control.FSharpAsync.AwaitTask<HttpResponseMessage>(client.SendAsync(request)), null, null))
+                        {
+                            if (!response.IsSuccessStatusCode)
+                            {
+                                // The status name in lower case, e.g. NotFound gives "notfound".
+                                return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some(response.StatusCode.ToString().ToLowerInvariant()), defaultMetaData))));
+                            }
+                            // Tag keeps the quotes, the same form the 200 handler stores, so the
+                            // two compare directly. An empty tag counts as missing.
+                            string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                            FSharpOption<string> etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
+                            FSharpOption<long> contentLength = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
+                            if (contentLength != null)
+                            {
+                                factory.logAndTrack.Invoke(Utilities.AddonActionStrings.Verification).Invoke(FSharpOption<string>.Some("head")).Invoke(FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new UtilitiesV2.FileSizePairs(contentLength.Value, 0, null)))).Invoke(Utilities.LogLevel.Info);
+                            }
+                            return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etag, contentLength));
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // The exception message is the detail, e.g. a refused connection.
+                    return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some(ex.Message), defaultMetaData))));
+                }
             }
         }
 

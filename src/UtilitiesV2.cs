@@ -371,17 +371,17 @@ namespace Addon.Common
       // A new default resume helper is made on every call, so no resume state is held across calls
       // by this method.
       UtilitiesV1.IDownloadResumeHelper dlrh = new UtilitiesV1.DefaultDownloadResumeHelper();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.TelemetrySink<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.LogSink<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.DownloadTelemetrySink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
       // track2 binds the addon, resources and both sinks so that later steps only supply the
       // action, details, metadata and log level.
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.ResumeDownloadContext<T>(addon, downloaderResources, track, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.DownloadContext<T>(addon, downloaderResources, track, log);
       FSharpChoice<Unit, Utilities.ChoiceMessage> result;
       try
       {
         // Runner failures come back as Choice2Of2; only exceptions that escape the runner reach
         // the catch below.
-        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ResumeDownloadRunner<T>(addon, appstate, downloaderResources, dlrh, log, track2));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ConditionalResumeDownload<T>(addon, dlrh, appstate, downloaderResources, log, track2));
       }
       catch (Exception ex)
       {
