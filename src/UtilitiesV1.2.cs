@@ -484,7 +484,59 @@ namespace Addon.Common
 		})]
 		public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV1<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
 		{
-			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationRequest<T>(addon, name, language, defaultLanguage, notificationAssembly));
+			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationWorkflow<T>(addon, name, language, defaultLanguage, notificationAssembly));
+		}
+
+		/// <summary>
+		/// Writes the two lines that announce a fallback: Warn "warning: &lt;language&gt;_&lt;name&gt;_missing",
+		/// then Info "Attempting to retrieve default language: &lt;defaultLanguage&gt;" (the same
+		/// lines the add-on writes when it falls back to "en").
+		/// </summary>
+		internal static void LogDefaultLanguageFallback<T>(FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, T addon, string name, string language, string defaultLanguage)
+		{
+			FSharpFunc<string, FSharpFunc<string, string>> missing = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("warning: %s_%s_missing"));
+			FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Warn, FSharpFunc<string, string>.InvokeFast<string>(missing, language, name));
+			FSharpFunc<string, string> retry = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("Attempting to retrieve default language: %s"));
+			FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, retry.Invoke(defaultLanguage));
+		}
+
+		/// <summary>
+		/// Reads name for language from the embedded resources of notificationAssembly
+		/// (Utilities.GetTranslation). Only a DoNotTrigger failure, which means the string is
+		/// missing for that language, falls back to defaultLanguage, after the fallback lines are
+		/// logged through the logger loaded in ParameterStateV1. Any other failure is returned as
+		/// it is, and so is the result of the defaultLanguage lookup: a string missing in both
+		/// gives Choice2Of2 DoNotTrigger ("translation_missing", Some "&lt;defaultLanguage&gt;_&lt;name&gt;").
+		/// </summary>
+		[Serializable]
+		internal sealed class DefaultTranslationWorkflow<T> : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
+		{
+			public T addon;
+			public string name;
+			public string language;
+			public string defaultLanguage;
+			public Assembly notificationAssembly;
+
+			[DebuggerNonUserCode]
+			internal DefaultTranslationWorkflow(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
+			{
+				this.addon = addon;
+				this.name = name;
+				this.language = language;
+				this.defaultLanguage = defaultLanguage;
+				this.notificationAssembly = notificationAssembly;
+			}
+
+			public override FSharpChoice<string, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+			{
+				FSharpChoice<string, Utilities.ChoiceMessage> translation = Utilities.GetTranslation(name, language, notificationAssembly);
+				if (translation.IsChoice2Of2 && ((FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
+				{
+					UtilitiesV1.LogDefaultLanguageFallback<T>(new UtilitiesV1.LogWithAdapters<T>(), addon, name, language, defaultLanguage);
+					return Utilities.GetTranslation(name, defaultLanguage, notificationAssembly);
+				}
+				return translation;
+			}
 		}
 
 		[CompilationArgumentCounts(new int[]
@@ -503,6 +555,84 @@ namespace Addon.Common
 			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonWorkflow<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction));
 		}
 
+		/// <summary>
+		/// Same rules as DefaultTranslationWorkflow, but the strings come from JSON documents and
+		/// the fallback lines go to logFunction. Each document is one flat JSON object that names
+		/// its language and maps string names to texts:
+		/// <c>{ "language": "fr", "Dismiss": "Ignorer" }</c>.
+		/// The language is compared ignoring case, names exactly; the first document of the
+		/// language that holds the name gives the text. No such document, or a null value, is a
+		/// miss: Choice2Of2 DoNotTrigger ("translation_missing", Some "&lt;language&gt;_&lt;name&gt;"),
+		/// as in Utilities.GetTranslation. A value that is not a JSON string, or any exception,
+		/// gives Choice2Of2 Except (exception, "GetTranslationFromJson").
+		/// </summary>
+		[Serializable]
+		internal sealed class DefaultTranslationFromJsonWorkflow<T> : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
+		{
+			public T addon;
+			public string name;
+			public string language;
+			public string defaultLanguage;
+			public IJsonDocument[] jsonTranslations;
+			public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
+
+			[DebuggerNonUserCode]
+			internal DefaultTranslationFromJsonWorkflow(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+			{
+				this.addon = addon;
+				this.name = name;
+				this.language = language;
+				this.defaultLanguage = defaultLanguage;
+				this.jsonTranslations = jsonTranslations;
+				this.logFunction = logFunction;
+			}
+
+			public override FSharpChoice<string, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+			{
+				FSharpChoice<string, Utilities.ChoiceMessage> translation = FindTranslation(language);
+				if (translation.IsChoice2Of2 && ((FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
+				{
+					UtilitiesV1.LogDefaultLanguageFallback<T>(logFunction, addon, name, language, defaultLanguage);
+					return FindTranslation(defaultLanguage);
+				}
+				return translation;
+			}
+
+			private FSharpChoice<string, Utilities.ChoiceMessage> FindTranslation(string lookupLanguage)
+			{
+				try
+				{
+					foreach (IJsonDocument document in jsonTranslations)
+					{
+						FSharp.Data.JsonValue translations = document.JsonValue;
+						FSharpOption<FSharp.Data.JsonValue> documentLanguage = FSharp.Data.JsonExtensions.TryGetProperty(translations, "language");
+						FSharp.Data.JsonValue.String languageText = documentLanguage == null ? null : documentLanguage.Value as FSharp.Data.JsonValue.String;
+						if (languageText == null || !string.Equals(languageText.Item, lookupLanguage, StringComparison.OrdinalIgnoreCase))
+						{
+							continue;
+						}
+						FSharpOption<FSharp.Data.JsonValue> entry = FSharp.Data.JsonExtensions.TryGetProperty(translations, name);
+						if (entry == null || entry.Value.IsNull)
+						{
+							continue;
+						}
+						FSharp.Data.JsonValue.String translated = entry.Value as FSharp.Data.JsonValue.String;
+						if (translated == null)
+						{
+							throw new System.IO.InvalidDataException("The translation \"" + name + "\" for " + lookupLanguage + " is not a JSON string.");
+						}
+						return FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2(translated.Item);
+					}
+					return FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice2Of2(
+						Utilities.ChoiceMessage.NewDoNotTrigger(new Tuple<string, FSharpOption<string>>("translation_missing", FSharpOption<string>.Some(lookupLanguage + "_" + name))));
+				}
+				catch (Exception e)
+				{
+					return FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(e, "GetTranslationFromJson")));
+				}
+			}
+		}
+
 		[CompilationArgumentCounts(new int[]
 		{
 			1,
@@ -513,9 +643,10 @@ namespace Addon.Common
 		})]
 		public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV1<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations)
 		{
-			// No-op logger, so failed lookups in the JSON translations produce no log output.
-			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.NoOpTranslationLogger<T>();
-			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonRequest<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction));
+			// The fallback lines go to the logger loaded in ParameterStateV1, as in
+			// GetDefaultTranslationV1.
+			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.LogWithAdapters<T>();
+			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonWorkflow<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction));
 		}
 	}
 }

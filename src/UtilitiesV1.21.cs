@@ -474,6 +474,84 @@ namespace Addon.Common
             public string targetedKey;
             public FSharpFunc<T, FSharpFunc<IDownloader, FSharpFunc<IAppStateDataStoreAdapter, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> csvDownloader;
             public FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger;
+
+            internal CsvDownloadContext(
+                T addon,
+                IDownloader downloader,
+                IAppStateDataStoreAdapter appstate,
+                string csvUrl,
+                string serviceTag,
+                string etagKey,
+                string targetedKey,
+                FSharpFunc<T, FSharpFunc<IDownloader, FSharpFunc<IAppStateDataStoreAdapter, FSharpFunc<string, FSharpChoice<byte[], ChoiceMessage>>>>> csvDownloader,
+                FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logger)
+            {
+                this.addon = addon;
+                this.downloader = downloader;
+                this.appstate = appstate;
+                this.csvUrl = csvUrl;
+                this.serviceTag = serviceTag;
+                this.etagKey = etagKey;
+                this.targetedKey = targetedKey;
+                this.csvDownloader = csvDownloader;
+                this.logger = logger;
+            }
+
+            /// <summary>
+            /// Entry point of the check with the built-in stages: the hosted ETag comes from
+            /// ETagRequestV1, and the list is unpacked and searched by CsvDownloadAndCheck. Same
+            /// rules as CsvSyncStep: answer from app state when the stored ETag equals the hosted
+            /// one and the targeted flag is present, otherwise download and check again.
+            /// </summary>
+            public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
+            {
+                // Logged on every call, before the ETag request, so the URL appears even when that
+                // request fails.
+                FSharpFunc<T, LogLevel>.InvokeFast<string, Unit>(
+                    logger,
+                    addon,
+                    LogLevel.Info,
+                    ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("CSV URL: %s")).Invoke(csvUrl));
+                var either = Utilities.either;
+                // ETagRequestV1 checks DownloadAllowedV1 first, so with downloads disabled this
+                // takes the same path as an unreachable server.
+                FSharpChoice<string, ChoiceMessage> etagResult = ETagRequestV1(csvUrl, appstate);
+                FSharpChoice<Unit, ChoiceMessage> result;
+                // When the hosted ETag cannot be retrieved, the result falls back to the flag left
+                // by the last completed check: present means success, absent means not_on_csv.
+                if (etagResult.IsChoice2Of2)
+                {
+                    if (appstate.RequestEntry(targetedKey) == null)
+                    {
+                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(
+                            ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpTelemetryOption>(
+                                AddonActionStrings.FailureServiceTagCsv,
+                                FSharpOption<string>.Some("not_on_csv"),
+                                null)));
+                    }
+                    else
+                    {
+                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
+                    }
+                }
+                else
+                {
+                    string hostedEtag = ((FSharpChoice<string, ChoiceMessage>.Choice1Of2)etagResult).Item;
+                    FSharpOption<string> storedEtag = appstate.RequestEntry(etagKey);
+                    FSharpOption<string> storedTargeted = appstate.RequestEntry(targetedKey);
+                    // The download is skipped only when the stored ETag equals the hosted one
+                    // (ordinal, case-sensitive) and the targeted flag exists.
+                    if (storedEtag != null && storedTargeted != null && string.Equals(storedEtag.Value, hostedEtag))
+                    {
+                        result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
+                    }
+                    else
+                    {
+                        result = Utilities.RunEither<Unit, ChoiceMessage>(either, new CsvDownloadAndCheck<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, csvDownloader, hostedEtag));
+                    }
+                }
+                return either.ReturnFrom(result);
+            }
         }
     }
 }

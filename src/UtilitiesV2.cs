@@ -481,10 +481,31 @@ namespace Addon.Common
     public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV2<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
     {
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.ManifestTelemetrySink<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.ManifestLogSink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
       // Unlike the resume downloads, this call has no catch, so an exception thrown by the runner
-      // reaches the caller.
-      return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.ManifestDownloadRunner<T>(trackAction, addon, downloader, appstate, manifestUrl, track, log));
+      // reaches the caller. The chain is the V1 one (allowed check, URL parse, start, download,
+      // complete); DownloadAllowedV2 is DownloadAllowedV1.
+      return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DownloadGuardHandler<T>(trackAction, addon, downloader, appstate, manifestUrl, track, log));
+    }
+
+    /// <summary>
+    /// The default telemetry function of the V2 downloads: TelemetryAddonActionV2, which logs the
+    /// action and tracks it through the adapters loaded in ParameterStateV2 (nothing when none
+    /// are loaded).
+    /// </summary>
+    [Serializable]
+    internal sealed class ManifestTelemetrySink<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+    {
+      [DebuggerNonUserCode]
+      internal ManifestTelemetrySink()
+      {
+      }
+
+      public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+      {
+        UtilitiesV2.TelemetryAddonActionV2<T>(action, details, metaData, addon);
+        return null;
+      }
     }
 
     /// <summary>
@@ -513,10 +534,31 @@ namespace Addon.Common
       // trackAction is captured when the manifest downloader is built, so the CSV fetch goes
       // through the manifest download path with the same tracking choice.
       FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> manifestDownloader = new UtilitiesV2.CsvTelemetrySink<T>(trackAction);
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.CsvLogSink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
       // This has no catch either; exceptions from the download, the CSV matching or the app state
-      // update propagate to the caller.
-      return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.CsvServiceTagRunner<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, manifestDownloader, log));
+      // update propagate to the caller. The check is the V1 one; ETagRequestV2 is ETagRequestV1.
+      return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.CsvDownloadContext<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, manifestDownloader, log));
+    }
+
+    /// <summary>
+    /// The CSV downloader of ServiceTagInCSVV2: DownloadManifestFileV2 with trackAction fixed, so
+    /// the list is fetched, tracked and logged like a manifest.
+    /// </summary>
+    [Serializable]
+    internal sealed class CsvTelemetrySink<T> : OptimizedClosures.FSharpFunc<T, IDownloaderV1, IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], Utilities.ChoiceMessage>>
+    {
+      public bool trackAction;
+
+      [DebuggerNonUserCode]
+      internal CsvTelemetrySink(bool trackAction)
+      {
+        this.trackAction = trackAction;
+      }
+
+      public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
+      {
+        return UtilitiesV2.DownloadManifestFileV2<T>(trackAction, addon, downloader, appstate, manifestUrl);
+      }
     }
 
     /// <summary>
@@ -544,6 +586,42 @@ namespace Addon.Common
     }
 
     /// <summary>
+    /// UtilitiesV1.DefaultTranslationWorkflow with the fallback lines logged through the logger
+    /// loaded in ParameterStateV2.
+    /// </summary>
+    [Serializable]
+    internal sealed class TranslationRunner<T> : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
+    {
+      public T addon;
+      public string name;
+      public string language;
+      public string defaultLanguage;
+      public Assembly notificationAssembly;
+
+      [DebuggerNonUserCode]
+      internal TranslationRunner(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
+      {
+        this.addon = addon;
+        this.name = name;
+        this.language = language;
+        this.defaultLanguage = defaultLanguage;
+        this.notificationAssembly = notificationAssembly;
+      }
+
+      public override FSharpChoice<string, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+      {
+        FSharpChoice<string, Utilities.ChoiceMessage> translation = Utilities.GetTranslation(name, language, notificationAssembly);
+        // Only a missing string (DoNotTrigger) falls back to defaultLanguage.
+        if (translation.IsChoice2Of2 && ((FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
+        {
+          UtilitiesV1.LogDefaultLanguageFallback<T>(new UtilitiesV2.DownloadLogSink<T>(), addon, name, language, defaultLanguage);
+          return Utilities.GetTranslation(name, defaultLanguage, notificationAssembly);
+        }
+        return translation;
+      }
+    }
+
+    /// <summary>
     /// <para>This function retrieves the specific language translation for a given notification based on the language firtly via the <code>Reaver</code> interface followed by calling the <code>GetOverrideTranslation</code> function.</para>
     /// </summary>
     /// <param name="addon">Used to invoke actions and logging on the addon.</param>
@@ -562,10 +640,10 @@ namespace Addon.Common
     })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJson<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations)
     {
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.TranslationLogSink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
       // Same contract as GetDefaultTranslationV2, but the translations come from the given JSON
       // documents instead of an embedded assembly resource.
-      return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV2.JsonTranslationRunner<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
+      return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonWorkflow<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
     }
   }
 }

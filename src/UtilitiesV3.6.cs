@@ -445,6 +445,36 @@ namespace Addon.Common
             public string manifestUrl;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction;
             public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
+
+            internal DownloadContext(bool trackAction, T addon, IDownloaderV1 downloader, string manifestUrl, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+            {
+                this.trackAction = trackAction;
+                this.addon = addon;
+                this.downloader = downloader;
+                this.manifestUrl = manifestUrl;
+                this.telemetryFunction = telemetryFunction;
+                this.logFunction = logFunction;
+            }
+
+            /// <summary>
+            /// Parses manifestUrl as an absolute Uri before anything is reported or downloaded.
+            /// </summary>
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Unit unitVar)
+            {
+                Uri uri;
+                FSharpChoice<Uri, Utilities.ChoiceMessage> parsed;
+                // A relative, empty or malformed URL becomes a Parsing failure with fixed details,
+                // and the start handler is never built.
+                if (Uri.TryCreate(manifestUrl, UriKind.Absolute, out uri))
+                {
+                    parsed = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice1Of2(uri);
+                }
+                else
+                {
+                    parsed = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
+                }
+                return Utilities.either.Bind<Uri, Utilities.ChoiceMessage, byte[]>(parsed, new DownloadStartHandler<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
+            }
         }
     }
 }

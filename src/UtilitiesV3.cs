@@ -231,13 +231,47 @@ namespace Addon.Common
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV3<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
     {
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new ManifestDownloadTelemetry<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new TelemetryDispatcher<T>();
 
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ManifestDownloadLogger<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogToLoggerAdapters<T>();
 
       // trackAction is handed to the body, which decides whether telemetry is sent for this
       // download.
       return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new ManifestDownloadBody<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetry, log));
+    }
+
+    /// <summary>
+    /// Entry of the V3 manifest download: the DownloadAllowedV3 check, then DownloadContext
+    /// (URL parse, start, download, complete). A refused download returns DownloadNotEnabled
+    /// and nothing else runs.
+    /// </summary>
+    [Serializable]
+    internal sealed class ManifestDownloadBody<T> : FSharpFunc<Unit, FSharpChoice<byte[], Utilities.ChoiceMessage>>
+    {
+      public bool trackAction;
+      public T addon;
+      public IDownloaderV1 downloader;
+      public IAppStateDataStoreAdapterV1 appstate;
+      public string manifestUrl;
+      public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction;
+      public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
+
+      [DebuggerNonUserCode]
+      internal ManifestDownloadBody(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+      {
+        this.trackAction = trackAction;
+        this.addon = addon;
+        this.downloader = downloader;
+        this.appstate = appstate;
+        this.manifestUrl = manifestUrl;
+        this.telemetryFunction = telemetryFunction;
+        this.logFunction = logFunction;
+      }
+
+      public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Unit unitVar)
+      {
+        return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, byte[]>(UtilitiesV3.DownloadAllowedV3.Invoke(appstate), new DownloadContext<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
+      }
     }
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1, 1, 1, 1 })]
@@ -249,9 +283,30 @@ namespace Addon.Common
       downloadManifest = new ServiceTagManifestDownload<T>(trackAction);
 
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log;
-      log = new ServiceTagLogger<T>();
+      log = new LogToLoggerAdapters<T>();
 
-      return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new ServiceTagInCsvBody<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, downloadManifest, log));
+      // The check is the V1 one; ETagRequestV3 is ETagRequestV1.
+      return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.CsvDownloadContext<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, downloadManifest, log));
+    }
+
+    /// <summary>
+    /// The CSV downloader of ServiceTagInCSVV3: DownloadManifestFileV3 with trackAction fixed.
+    /// </summary>
+    [Serializable]
+    internal sealed class ServiceTagManifestDownload<T> : OptimizedClosures.FSharpFunc<T, IDownloaderV1, IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], Utilities.ChoiceMessage>>
+    {
+      public bool trackAction;
+
+      [DebuggerNonUserCode]
+      internal ServiceTagManifestDownload(bool trackAction)
+      {
+        this.trackAction = trackAction;
+      }
+
+      public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
+      {
+        return UtilitiesV3.DownloadManifestFileV3<T>(trackAction, addon, downloader, appstate, manifestUrl);
+      }
     }
 
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
@@ -260,12 +315,48 @@ namespace Addon.Common
       return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
     }
 
+    /// <summary>
+    /// UtilitiesV1.DefaultTranslationWorkflow with the fallback lines logged through the logger
+    /// loaded in ParameterStateV3.
+    /// </summary>
+    [Serializable]
+    internal sealed class DefaultTranslationBody<T> : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
+    {
+      public T addon;
+      public string name;
+      public string language;
+      public string defaultLanguage;
+      public Assembly notificationAssembly;
+
+      [DebuggerNonUserCode]
+      internal DefaultTranslationBody(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly)
+      {
+        this.addon = addon;
+        this.name = name;
+        this.language = language;
+        this.defaultLanguage = defaultLanguage;
+        this.notificationAssembly = notificationAssembly;
+      }
+
+      public override FSharpChoice<string, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+      {
+        FSharpChoice<string, Utilities.ChoiceMessage> translation = Utilities.GetTranslation(name, language, notificationAssembly);
+        // Only a missing string (DoNotTrigger) falls back to defaultLanguage.
+        if (translation.IsChoice2Of2 && ((FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
+        {
+          UtilitiesV1.LogDefaultLanguageFallback<T>(new LogToLoggerAdapters<T>(), addon, name, language, defaultLanguage);
+          return Utilities.GetTranslation(name, defaultLanguage, notificationAssembly);
+        }
+        return translation;
+      }
+    }
+
     [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV3<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations)
     {
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new TranslationLogger<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogToLoggerAdapters<T>();
 
-      return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new DefaultTranslationFromJsonBody<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
+      return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonWorkflow<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
     }
 
     [Serializable]

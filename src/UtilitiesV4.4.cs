@@ -215,6 +215,32 @@ namespace Addon.Common
         }
         
         /// <summary>
+        /// Closure that logs and tracks an add-on action through the currently loaded adapters
+        /// (TelemetryAddonActionV4); the default telemetry function of DownloadManifestFileV4.
+        /// </summary>
+        [Serializable()]
+        internal sealed class TelemetryToAdapters<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+        {
+            
+            /// <summary>
+            /// initializes a new instance of the <see cref="TelemetryToAdapters{T}" /> closure.
+            /// </summary>
+            [DebuggerNonUserCode()]
+            internal TelemetryToAdapters() { }
+            
+            /// <summary>
+            /// execute the closure associated with the type
+            /// </summary>
+            /// <returns>A return value of unit</returns>
+            public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            {
+                // Nothing is logged or tracked while no parameters are loaded.
+                UtilitiesV4.TelemetryAddonActionV4<T>(action, details, metaData, addon);
+                return null;
+            }
+        }
+        
+        /// <summary>
         /// Closure that applies the wrapped function.
         /// </summary>
         [Serializable()]
@@ -725,6 +751,28 @@ namespace Addon.Common
         }
         
         /// <summary>
+        /// Downloads the manifest at manifestUrl as bytes: checks that downloads are allowed
+        /// (DownloadNotEnabled otherwise), parses the URL (Parsing "Failed to parse url"), reports
+        /// the start, downloads (FailureServiceTagCsv "downloading" when the downloader gives
+        /// None) and reports the completion. With trackAction the start and completion go to
+        /// telemetry, otherwise to the log at Info. There is no catch: an exception from the
+        /// downloader or the app state reaches the caller.
+        /// </summary>
+        /// <param name="trackAction">Whether to invoke addon track or not</param>
+        /// <param name="addon">exercise addon actions and logging</param>
+        /// <param name="downloader">downloads the manifest bytes</param>
+        /// <param name="appstate">app state to determine if download is Allowed</param>
+        /// <param name="manifestUrl">URL manifest content</param>
+        /// <returns>either byte content of the file downloaded or a detailed exception</returns>
+        [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
+        public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV4<T>(bool trackAction, T addon, AddOn.Interfaces.V1.IDownloaderV1 downloader, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
+        {
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new UtilitiesV4.TelemetryToAdapters<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV4.LogToAdapters<T>();
+            return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV4.CheckDownloadAllowed<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetryFunction, logFunction));
+        }
+        
+        /// <summary>
         /// Closure that applies the wrapped function.
         /// </summary>
         [Serializable()]
@@ -771,6 +819,26 @@ namespace Addon.Common
             /// </summary>
             [DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStep;
+            
+            /// <summary>
+            /// initializes a new instance of the <see cref="CurriedStringFunctionThird" /> closure.
+            /// </summary>
+            /// <param name="firstStep">the incoming value of closure</param>
+            [DebuggerNonUserCode()]
+            internal CurriedStringFunctionThird(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
+            {
+                this.FirstStep = firstStep;
+            }
+            
+            /// <summary>
+            /// execute the closure associated with the type
+            /// </summary>
+            public override FSharpFunc<string, string> Invoke(string arg10)
+            {
+                // Same two-step application as CurriedStringFunction.
+                FSharpFunc<string, string> fun = this.FirstStep.Invoke(arg10);
+                return new UtilitiesV4.PartialStringFunctionThird(fun);
+            }
         }
     }
 }
