@@ -389,6 +389,49 @@ namespace Addon.Common {
                 this.builder = builder;
             }
 
+            /// <summary>
+            /// Writes the response body to the output file and returns the number of bytes
+            /// written. A 206 answer is appended to the partial file already on disk; any other
+            /// answer starts the file afresh. The folder of the file is created when missing.
+            /// </summary>
+            public override FSharpChoice<long, Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid) {
+                FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV3.RequestGuidSequence(requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpChoice<long, Utilities.ChoiceOverload<T>> result;
+                try {
+                    string outputFilePath = this.downloaderResources.OutputFilePath;
+                    string folder = System.IO.Path.GetDirectoryName(outputFilePath);
+                    if (!string.IsNullOrEmpty(folder)) {
+                        System.IO.Directory.CreateDirectory(folder);
+                    }
+
+                    System.IO.FileMode mode = response.StatusCode == System.Net.HttpStatusCode.PartialContent ? System.IO.FileMode.Append : System.IO.FileMode.Create;
+                    long written = 0L;
+                    // The body is copied as it arrives. If the connection breaks part way, the
+                    // bytes already written stay in the file, so the next attempt can resume
+                    // from them.
+                    using (System.IO.Stream body = FSharpAsync.RunSynchronously<System.IO.Stream>(FSharpAsync.AwaitTask<System.IO.Stream>(response.Content.ReadAsStreamAsync()), null, null))
+                    using (System.IO.FileStream file = new System.IO.FileStream(outputFilePath, mode, System.IO.FileAccess.Write, System.IO.FileShare.None)) {
+                        byte[] buffer = new byte[81920];
+                        int read;
+                        while ((read = body.Read(buffer, 0, buffer.Length)) > 0) {
+                            file.Write(buffer, 0, read);
+                            written += read;
+                        }
+                    }
+
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FileWrite, FSharpOption<string>.Some("success"), metaData, Utilities.LogLevel.Info);
+                    result = FSharpChoice<long, Utilities.ChoiceOverload<T>>.NewChoice1Of2(written);
+                } catch (Exception ex) {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FileWrite, FSharpOption<string>.Some("failure"), metaData, Utilities.LogLevel.Error);
+                    // Tagged like the other resume steps, so the source reads
+                    // "DownloadWithResumeHelperV1".
+                    result = FSharpChoice<long, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
+
+                return result;
+            }
+
             public Utilities.ResumeDownloaderResources downloaderResources;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
@@ -465,6 +508,146 @@ namespace Addon.Common {
             public Utilities.ResumeDownloaderResources downloaderResources;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [DebuggerNonUserCode]
+            internal LogAndTrackTypeShell(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+
+            /// <summary>
+            /// Builds the base-folder cleaner (tryDeleteBaseDir) for the requested result type.
+            /// </summary>
+            [DebuggerNonUserCode]
+            public override object Specialize<T>() {
+                return new UtilitiesV3.ResumeFolderCleaner<T>(this.downloaderResources, this.logAndTrack, this);
+            }
+        }
+
+        [Serializable]
+        internal sealed class ResumeFolderCleaner<T> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>> {
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public UtilitiesV3.LogAndTrackTypeShell downloadContext;
+
+            [DebuggerNonUserCode]
+            internal ResumeFolderCleaner(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.LogAndTrackTypeShell downloadContext) {
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.downloadContext = downloadContext;
+            }
+
+            /// <summary>
+            /// Clears a half-finished download folder for one request; returns Choice1Of2 when the
+            /// folder is gone or was never there, and an EarlyFailure holding the exception
+            /// otherwise.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(Guid requestGuid) {
+                FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV3.RequestGuidTupleSequence(requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> arg = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpChoice<Unit, Utilities.ChoiceOverload<T>> result;
+                try {
+                    // A missing folder is not an error: the delete and the log entry are skipped
+                    // and the result is still success.
+                    if (System.IO.Directory.Exists(this.downloadContext.downloaderResources.bna)) {
+                        // The delete is recursive, so everything under the base folder goes.
+                        System.IO.Directory.Delete(this.downloadContext.downloaderResources.bna, true);
+                        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.downloadContext.logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), arg, Utilities.LogLevel.Info);
+                    }
+
+                    result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
+                } catch (Exception ex) {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.downloadContext.logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("failure"), arg, Utilities.LogLevel.Error);
+                    // The exception is wrapped with the fixed tag "DownloadWithResumeHelperV1",
+                    // the same as the other resume steps.
+                    result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
+
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// Generic factory of the HEAD request (requestHeader); Specialize binds the app state,
+        /// resources and logger to the requested result type.
+        /// </summary>
+        [Serializable]
+        internal sealed class HeadRequestTypeFunc : FSharpTypeFunc {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+
+            [DebuggerNonUserCode]
+            internal HeadRequestTypeFunc(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+            }
+
+            [DebuggerNonUserCode]
+            public override object Specialize<T>() {
+                return new UtilitiesV3.HeadRequestWorkflow<T>(this.appstate, this.downloaderResources, this.logAndTrack, this);
+            }
+        }
+
+        /// <summary>
+        /// Sends a HEAD request for the download URL and yields the server's ETag and
+        /// Content-Length, each None when the header is missing.
+        /// </summary>
+        [Serializable]
+        internal sealed class HeadRequestWorkflow<T> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>> {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
+            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+            public UtilitiesV3.HeadRequestTypeFunc factory;
+
+            [DebuggerNonUserCode]
+            internal HeadRequestWorkflow(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.HeadRequestTypeFunc factory) {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.factory = factory;
+            }
+
+            /// <summary>
+            /// The request goes through the proxy configured in app state, if any. A status other
+            /// than 2xx, or any exception, ends the chain as an early failure tagged
+            /// FailureRetrieveEtag with the detail "head_request_failed"; its metadata holds the
+            /// url and either the lower-cased status name or the exception message.
+            /// </summary>
+            public override FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>> Invoke(Unit unitVar) {
+                string url = this.downloaderResources.ResumeUriToDownload.ToString();
+                Tuple<string, string> failure;
+                try {
+                    FSharpOption<HttpClient> proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<System.Net.WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV3.CreateWebProxyV3.Invoke(this.appstate)));
+                    using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient))
+                    using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Head, this.downloaderResources.ResumeUriToDownload)) {
+                        request.Headers.Add("User-Agent", "MelvaTo Addon");
+                        using (HttpResponseMessage response = FSharpAsync.RunSynchronously<HttpResponseMessage>(FSharpAsync.AwaitTask<HttpResponseMessage>(client.SendAsync(request)), null, null)) {
+                            if (response.IsSuccessStatusCode) {
+                                // The tag keeps its quotes, the same form in which the 200
+                                // handler stores it, so the two compare directly.
+                                string tag = response.Headers.ETag == null ? null : response.Headers.ETag.Tag;
+                                FSharpOption<string> etag = string.IsNullOrEmpty(tag) ? null : FSharpOption<string>.Some(tag);
+                                FSharpOption<long> contentLength = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
+                                return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice1Of2(new Tuple<FSharpOption<string>, FSharpOption<long>>(etag, contentLength));
+                            }
+
+                            failure = new Tuple<string, string>("status", response.StatusCode.ToString().ToLowerInvariant());
+                        }
+                    }
+                } catch (Exception ex) {
+                    failure = new Tuple<string, string>("exception", ex.Message);
+                }
+
+                FSharpMap<string, string> metaData = new FSharpMap<string, string>(new Tuple<string, string>[] { new Tuple<string, string>("url", url), failure });
+                return FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("head_request_failed"), FSharpOption<FSharpMap<string, string>>.Some(metaData)))));
+            }
         }
     }
 }

@@ -11,6 +11,33 @@ namespace Addon.Common
   {
     internal sealed partial class ResumeCleanupContinuation : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
     {
+      public IAppStateDataStoreAdapterV1 appstate;
+      public Utilities.ResumeDownloaderResources downloaderResources;
+      public FSharpTypeFunc tryDeleteBaseDir;
+      public Guid requestGuid;
+      public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+      public HttpResponseMessage response;
+
+      internal ResumeCleanupContinuation(
+        IAppStateDataStoreAdapterV1 appstate,
+        Utilities.ResumeDownloaderResources downloaderResources,
+        FSharpTypeFunc tryDeleteBaseDir,
+        Guid requestGuid,
+        FSharpOption<FSharpMap<string, string>> defaultMetaData,
+        HttpResponseMessage response)
+      {
+        this.appstate = appstate;
+        this.downloaderResources = downloaderResources;
+        this.tryDeleteBaseDir = tryDeleteBaseDir;
+        this.requestGuid = requestGuid;
+        this.defaultMetaData = defaultMetaData;
+        this.response = response;
+      }
+
+      /// <summary>
+      /// The 416 handler: the saved offset no longer fits the file on the server, so the saved
+      /// state and the partial download are dropped and the attempt fails.
+      /// </summary>
       public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
       {
         // The state entries are cleared first, so they are removed whatever the folder deletion
@@ -21,7 +48,32 @@ namespace Addon.Common
           (FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)tryDeleteBaseDir.Specialize<Unit>();
         // BaseDirDeletedStep runs only when the deletion result is Choice1Of2. Otherwise the
         // deletion failure is returned as is.
-        return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(deleteBaseDir.Invoke(requestGuid), new BaseDirDeletedStep(defaultMetaData, _arg6));
+        return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(deleteBaseDir.Invoke(requestGuid), new BaseDirDeletedStep(defaultMetaData, response));
+      }
+    }
+
+    /// <summary>
+    /// The final step of the 416 handler once cleanup has finished. It reports the status so the
+    /// caller sees why nothing was downloaded.
+    /// </summary>
+    internal sealed class BaseDirDeletedStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+    {
+      public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+      public HttpResponseMessage response;
+
+      internal BaseDirDeletedStep(FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
+      {
+        this.defaultMetaData = defaultMetaData;
+        this.response = response;
+      }
+
+      public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
+      {
+        // Always an early failure tagged DownloadComplete with the lower-cased status name, so a
+        // 416 reads "requestedrangenotsatisfiable".
+        return Utilities.either.ReturnFrom<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(
+          FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(
+            Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(response.StatusCode.ToString().ToLowerInvariant()), defaultMetaData)))));
       }
     }
 

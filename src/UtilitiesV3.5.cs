@@ -81,7 +81,7 @@ namespace Addon.Common
           // A changed tag means the partial data on disk belongs to another version of the file,
           // so the reset step runs before anything is written; its failure short-circuits the bind
           // below and the size step never runs.
-          result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new Addon.Common.UtilitiesV3.ys(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
+          result = Utilities.RunEither<Unit, ChoiceOverload<Unit>>(Utilities.either, new Addon.Common.UtilitiesV3.ResumeCleanupStep(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData));
         }
         else
         {
@@ -92,7 +92,7 @@ namespace Addon.Common
 
         // The write and verify step runs after either branch but only when the branch succeeded; a
         // failure from the reset is returned as is.
-        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(result, new Addon.Common.UtilitiesV3.yx(logAndTrack, writeHelper, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response));
+        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(result, new Addon.Common.UtilitiesV3.ContentLengthCheckStep(logAndTrack, writeHelper, verifyFile, cachedContentLength, requestGuid, defaultMetaData, response));
       }
     }
 

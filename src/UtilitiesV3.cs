@@ -149,18 +149,18 @@ namespace Addon.Common
       // A new resume helper is made on every call, so no helper state carries over between
       // downloads.
       helper = new UtilitiesV1.DefaultDownloadResumeHelper();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new ConditionalDownloadTelemetry<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new TelemetryReporter<T>();
 
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ConditionalDownloadLogger<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogWithAdapters<T>();
 
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> @inner = new ConditionalDownloadTracker<T>(addon, downloaderResources, telemetry, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> @inner = new LogAndTrackClosure<T>(addon, downloaderResources, telemetry, log);
 
       FSharpChoice<Unit, Utilities.ChoiceMessage> result;
       try
       {
         // RunEither runs the body under the either builder. The first failure choice the body
         // produces becomes the result.
-        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new ConditionalDownloadBody<T>(addon, appstate, downloaderResources, helper, log, @inner));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ConditionalResumeDownload<T>(addon, helper, appstate, downloaderResources, log, @inner));
       }
       catch (Exception ex)
       {
@@ -180,26 +180,26 @@ namespace Addon.Common
     [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
     public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV3<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources)
     {
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new ResumeDownloadTelemetry<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new TelemetryReporter<T>();
 
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ResumeDownloadLogger<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogWithAdapters<T>();
 
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> @inner = new ResumeDownloadTracker<T>(addon, downloaderResources, telemetry, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> @inner = new LogAndTrackClosure<T>(addon, downloaderResources, telemetry, log);
 
       // These four steps share the same resources and tracker. The order in which the body runs
       // them is set inside DownloadWithResumeBody.
-      FSharpTypeFunc initDownload = new InitDownloadFunc(downloaderResources, @inner);
+      FSharpTypeFunc writeHelper = new LogAndTrackTypeFunction(downloaderResources, @inner);
 
-      FSharpTypeFunc investigateOrReport = new InvestigateOrReportFunc(downloaderResources, @inner);
+      FSharpTypeFunc tryDeleteBaseDir = new LogAndTrackTypeShell(downloaderResources, @inner);
 
-      FSharpTypeFunc finishDownload = new FinishDownloadFunc(downloaderResources, @inner);
+      FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, @inner);
 
-      FSharpTypeFunc investigateOrThrow = new InvestigateOrThrowFunc(appstate, downloaderResources, @inner);
+      FSharpTypeFunc requestHeader = new HeadRequestTypeFunc(appstate, downloaderResources, @inner);
 
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> r;
       try
       {
-        r = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new DownloadWithResumeBody<T>(addon, appstate, downloaderResources, log, @inner, initDownload, investigateOrReport, finishDownload, investigateOrThrow));
+        r = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new DownloadWithResumeBody<T>(addon, appstate, downloaderResources, log, @inner, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
       }
       catch (Exception ex)
       {

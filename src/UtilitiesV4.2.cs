@@ -185,6 +185,29 @@ namespace Addon.Common
             }
         }
 
+        /// <summary>
+        /// Tracks an addon action through the telemetry adapter held in ParameterStateV4, with one
+        /// log line beside it. Without load parameters nothing is sent.
+        /// </summary>
+        [Serializable]
+        internal sealed class TelemetryActionFunction<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+        {
+            internal TelemetryActionFunction()
+            {
+            }
+
+            public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
+            {
+                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
+                    new ActionLogClosure<T>(action, details, metaData, addon),
+                    OptionModule.Map<LoadParametersV4, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
+                        new ParametersToAdapters(),
+                        ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new NewGetAdaptersFactory(), null)));
+
+                return null;
+            }
+        }
+
         #endregion
 
         #region LogMessage Pipelines->UtilitiesV4.prepareAction
@@ -461,6 +484,53 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
                 this.SourceSpecializer = sourceSpecializer;
             }
+
+            /// <summary>
+            /// Writes the response body to the output file and returns the number of bytes
+            /// written. A 206 answer is appended to the partial file already on disk; any other
+            /// answer starts the file afresh. The folder of the file is created when missing.
+            /// </summary>
+            public override FSharpChoice<long, Utilities.ChoiceOverload<TChoice>> Invoke(HttpResponseMessage response, Guid requestGuid)
+            {
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidSequence(requestGuid, 0, null)));
+                FSharpChoice<long, Utilities.ChoiceOverload<TChoice>> result;
+                try
+                {
+                    string outputFilePath = this.downloaderResources.OutputFilePath;
+                    string folder = System.IO.Path.GetDirectoryName(outputFilePath);
+                    if (!string.IsNullOrEmpty(folder))
+                        System.IO.Directory.CreateDirectory(folder);
+
+                    System.IO.FileMode mode = response.StatusCode == System.Net.HttpStatusCode.PartialContent ? System.IO.FileMode.Append : System.IO.FileMode.Create;
+                    long written = 0L;
+                    // The body is copied as it arrives. If the connection breaks part way, the
+                    // bytes already written stay in the file, so the next attempt can resume from
+                    // them.
+                    using (System.IO.Stream body = FSharpAsync.RunSynchronously<System.IO.Stream>(FSharpAsync.AwaitTask<System.IO.Stream>(response.Content.ReadAsStreamAsync()), null, null))
+                    using (System.IO.FileStream file = new System.IO.FileStream(outputFilePath, mode, System.IO.FileAccess.Write, System.IO.FileShare.None))
+                    {
+                        byte[] buffer = new byte[81920];
+                        int read;
+                        while ((read = body.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            file.Write(buffer, 0, read);
+                            written += read;
+                        }
+                    }
+
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FileWrite, FSharpOption<string>.Some("success"), metaData, Utilities.LogLevel.Info);
+                    result = FSharpChoice<long, Utilities.ChoiceOverload<TChoice>>.NewChoice1Of2(written);
+                }
+                catch (Exception ex)
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FileWrite, FSharpOption<string>.Some("failure"), metaData, Utilities.LogLevel.Error);
+                    // Tagged like the other resume steps, so the source reads
+                    // "DownloadWithResumeHelperV1".
+                    result = FSharpChoice<long, Utilities.ChoiceOverload<TChoice>>.NewChoice2Of2(Utilities.ChoiceOverload<TChoice>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
+
+                return result;
+            }
         }
 
         #endregion
@@ -504,6 +574,39 @@ namespace Addon.Common
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
                 this.SourceSpecializer = sourceSpecializer;
+            }
+
+            /// <summary>
+            /// Clears a half-finished download folder for one request; returns Choice1Of2 when the
+            /// folder is gone or was never there, and an EarlyFailure holding the exception
+            /// otherwise.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>> Invoke(Guid requestGuid)
+            {
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidSequenceAlt(requestGuid, 0, null)));
+                FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>> result;
+                try
+                {
+                    // A missing folder is not an error: the delete and the log entry are skipped
+                    // and the result is still success.
+                    if (System.IO.Directory.Exists(this.downloaderResources.bna))
+                    {
+                        // The delete is recursive, so everything under the base folder goes.
+                        System.IO.Directory.Delete(this.downloaderResources.bna, true);
+                        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), metaData, Utilities.LogLevel.Info);
+                    }
+
+                    result = FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>>.NewChoice1Of2(null);
+                }
+                catch (Exception ex)
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("failure"), metaData, Utilities.LogLevel.Error);
+                    // The exception is wrapped with the fixed tag "DownloadWithResumeHelperV1",
+                    // the same as the other resume steps.
+                    result = FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>>.NewChoice2Of2(Utilities.ChoiceOverload<TChoice>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                }
+
+                return result;
             }
         }
 

@@ -305,6 +305,404 @@ namespace Addon.Common
                 this.defaultMetaData = defaultMetaData;
                 this.response = response;
             }
+
+            /// <summary>
+            /// The 200 handler: a full answer restarts the download. The base folder is cleared
+            /// first; only when that succeeds are the size and ETag recorded and the body written.
+            /// </summary>
+            public override UnitChoice Invoke(Unit unitArg)
+            {
+                var deleteBaseDir = (FSharpFunc<Guid, UnitChoice>)tryDeleteBaseDir.Specialize<Unit>();
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(deleteBaseDir.Invoke(requestGuid), new EtagRecordingContinuation(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, response));
+            }
+        }
+
+        /// <summary>
+        /// Routes the GET response by status: 200 starts over, 206 resumes, 416 clears the saved
+        /// state. Any other status ends the chain as an early failure.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeStatusDispatcher : FSharpFunc<HttpResponseMessage, UnitChoice>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc writeHelper;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public FSharpTypeFunc verifyFile;
+            public FSharpOption<string> cachedContentLength;
+            public FSharpOption<string> cachedEtag;
+            public Guid requestGuid;
+            public FSharpOption<FSharpMap<string, string>> defaultMetaData;
+
+            internal ResumeStatusDispatcher(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.writeHelper = writeHelper;
+                this.tryDeleteBaseDir = tryDeleteBaseDir;
+                this.verifyFile = verifyFile;
+                this.cachedContentLength = cachedContentLength;
+                this.cachedEtag = cachedEtag;
+                this.requestGuid = requestGuid;
+                this.defaultMetaData = defaultMetaData;
+            }
+
+            public override UnitChoice Invoke(HttpResponseMessage response)
+            {
+                UnitChoice result;
+                switch (response.StatusCode)
+                {
+                    case System.Net.HttpStatusCode.OK:
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new FailedDownloadCleanup(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
+                        break;
+                    // Only the 206 handler gets the cached length and ETag to check the reply
+                    // against.
+                    case System.Net.HttpStatusCode.PartialContent:
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new EtagFromCache(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData, response));
+                        break;
+                    case System.Net.HttpStatusCode.RequestedRangeNotSatisfiable:
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new ResumeCleanupContinuation(appstate, downloaderResources, tryDeleteBaseDir, requestGuid, defaultMetaData, response));
+                        break;
+                    default:
+                        // Tagged DownloadComplete with the lower-cased status name, so 404 reads
+                        // "notfound".
+                        result = UnitChoice.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(response.StatusCode.ToString().ToLowerInvariant()), defaultMetaData))));
+                        break;
+                }
+                return Utilities.either.ReturnFrom<UnitChoice>(result);
+            }
+        }
+
+        /// <summary>
+        /// Sets the request headers on the client, logs the start, sends the GET and hands the
+        /// reply to ResumeStatusDispatcher.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeRequestSender : FSharpFunc<HttpClient, UnitChoice>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc writeHelper;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public FSharpTypeFunc verifyFile;
+            public FSharpOption<string> cachedContentLength;
+            public FSharpOption<string> cachedEtag;
+            public UtilitiesV1.REQUEST_TYPE requestType;
+            public Guid requestGuid;
+
+            internal ResumeRequestSender(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, UtilitiesV1.REQUEST_TYPE requestType, Guid requestGuid)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.writeHelper = writeHelper;
+                this.tryDeleteBaseDir = tryDeleteBaseDir;
+                this.verifyFile = verifyFile;
+                this.cachedContentLength = cachedContentLength;
+                this.cachedEtag = cachedEtag;
+                this.requestType = requestType;
+                this.requestGuid = requestGuid;
+            }
+
+            public override UnitChoice Invoke(HttpClient client)
+            {
+                client.DefaultRequestHeaders.ConnectionClose = true;
+                client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
+                // Every log entry of this attempt carries the same request guid.
+                var defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidSequence(requestGuid, 0, null)));
+                var partial = requestType as UtilitiesV1.REQUEST_TYPE.PARTIAL;
+                if (partial != null)
+                {
+                    long rangeStart = partial.Item2;
+                    // Open-ended range from the size on disk, so 1048576 gives "bytes=1048576-".
+                    string range = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>("bytes=%i-")).Invoke(rangeStart);
+                    client.DefaultRequestHeaders.Add("Range", range);
+                    // The partial start carries the size on disk as "size" next to the request
+                    // guid.
+                    var partialMetaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new MetadataEntries(requestGuid, rangeStart, 0, null)));
+                    logAndTrack.Invoke(Utilities.AddonActionStrings.DownloadStart).Invoke(FSharpOption<string>.Some("get_partial")).Invoke(partialMetaData).Invoke(Utilities.LogLevel.Info);
+                }
+                else
+                {
+                    logAndTrack.Invoke(Utilities.AddonActionStrings.DownloadStart).Invoke(FSharpOption<string>.Some("get_full")).Invoke(defaultMetaData).Invoke(Utilities.LogLevel.Info);
+                }
+                // ResponseHeadersRead returns once the headers are in, so the body is streamed by
+                // the write step instead of being buffered. A network failure surfaces as an
+                // exception here.
+                var response = FSharpAsync.RunSynchronously<HttpResponseMessage>(FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(downloaderResources.ResumeUriToDownload, HttpCompletionOption.ResponseHeadersRead)), null, null);
+                return Utilities.UseResource<HttpResponseMessage, UnitChoice>(Utilities.either, response, new ResumeStatusDispatcher(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData));
+            }
+        }
+
+        /// <summary>
+        /// Receives the chosen request type, makes a fresh request guid and client (through the
+        /// app-state proxy, if any) and passes both to ResumeRequestSender.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeClientFactory : FSharpFunc<UtilitiesV1.REQUEST_TYPE, UnitChoice>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc writeHelper;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public FSharpTypeFunc verifyFile;
+            public FSharpOption<string> cachedContentLength;
+            public FSharpOption<string> cachedEtag;
+
+            internal ResumeClientFactory(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.writeHelper = writeHelper;
+                this.tryDeleteBaseDir = tryDeleteBaseDir;
+                this.verifyFile = verifyFile;
+                this.cachedContentLength = cachedContentLength;
+                this.cachedEtag = cachedEtag;
+            }
+
+            public override UnitChoice Invoke(UtilitiesV1.REQUEST_TYPE requestType)
+            {
+                Guid requestGuid = Guid.NewGuid();
+                var proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<System.Net.WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV3.CreateWebProxyV3.Invoke(appstate)));
+                // The client is new for each attempt and disposed when the attempt ends.
+                return Utilities.UseResource<HttpClient, UnitChoice>(Utilities.either, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new ResumeRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
+            }
+        }
+
+        /// <summary>
+        /// Chooses the request type from the HEAD answer: the same ETag as the cached one and a
+        /// shorter file on disk resume with PARTIAL; the same ETag and a file already at full
+        /// length need no download; anything else is a FULL download.
+        /// </summary>
+        [Serializable]
+        internal sealed class RequestTypeChooser : FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<long>>, FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
+        {
+            public LogAndTrackFunc logAndTrack;
+            public long sizeOnDisk;
+            public string cachedEtag;
+
+            internal RequestTypeChooser(LogAndTrackFunc logAndTrack, long sizeOnDisk, string cachedEtag)
+            {
+                this.logAndTrack = logAndTrack;
+                this.sizeOnDisk = sizeOnDisk;
+                this.cachedEtag = cachedEtag;
+            }
+
+            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Tuple<FSharpOption<string>, FSharpOption<long>> headers)
+            {
+                FSharpOption<string> remoteEtag = headers.Item1;
+                FSharpOption<long> remoteLength = headers.Item2;
+                // Ordinal comparison of the quoted tags; a missing remote tag never matches.
+                if (remoteEtag != null && string.Equals(remoteEtag.Value, cachedEtag))
+                {
+                    if (remoteLength != null && remoteLength.Value == sizeOnDisk)
+                    {
+                        logAndTrack.Invoke(Utilities.AddonActionStrings.Verification).Invoke(FSharpOption<string>.Some("file_on_disk")).Invoke(null).Invoke(Utilities.LogLevel.Info);
+                        // EarlySuccess travels on the Choice2Of2 side: no GET is sent and the
+                        // download is reported as done.
+                        return FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
+                    }
+                    // Without a length from the server the resume is still tried; a file longer
+                    // than the server's is downloaded again in full.
+                    if (remoteLength == null || sizeOnDisk < remoteLength.Value)
+                    {
+                        return FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.NewPARTIAL(cachedEtag, sizeOnDisk));
+                    }
+                }
+                return FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL);
+            }
+        }
+
+        /// <summary>
+        /// Runs the HEAD request (requestHeader) and lets RequestTypeChooser decide from its
+        /// answer. A failed HEAD request stops the chain before any GET.
+        /// </summary>
+        [Serializable]
+        internal sealed class PartialRequestDecider : FSharpFunc<Unit, FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc requestHeader;
+            public long sizeOnDisk;
+            public string cachedEtag;
+
+            internal PartialRequestDecider(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc requestHeader, long sizeOnDisk, string cachedEtag)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.requestHeader = requestHeader;
+                this.sizeOnDisk = sizeOnDisk;
+                this.cachedEtag = cachedEtag;
+            }
+
+            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitArg)
+            {
+                var head = (FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>>>)requestHeader.Specialize<Unit>();
+                return Utilities.either.Bind<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>, UtilitiesV1.REQUEST_TYPE>(head.Invoke(null), new RequestTypeChooser(logAndTrack, sizeOnDisk, cachedEtag));
+            }
+        }
+
+        /// <summary>
+        /// Picks the request type: a resume is considered only when both a cached ETag and a
+        /// non-empty file on disk exist; otherwise the download is FULL.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumeRequestTypeStep : FSharpFunc<Unit, UnitChoice>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc writeHelper;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public FSharpTypeFunc verifyFile;
+            public FSharpTypeFunc requestHeader;
+            public FSharpOption<string> cachedContentLength;
+            public FSharpOption<long> fileSizeOption;
+
+            internal ResumeRequestTypeStep(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.writeHelper = writeHelper;
+                this.tryDeleteBaseDir = tryDeleteBaseDir;
+                this.verifyFile = verifyFile;
+                this.requestHeader = requestHeader;
+                this.cachedContentLength = cachedContentLength;
+                this.fileSizeOption = fileSizeOption;
+            }
+
+            public override UnitChoice Invoke(Unit unitArg)
+            {
+                FSharpOption<string> cachedEtag = appstate.RequestEntry(downloaderResources.EtagEntryKey);
+                FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> requestType;
+                if (cachedEtag != null && fileSizeOption != null)
+                {
+                    requestType = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new PartialRequestDecider(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value));
+                }
+                else
+                {
+                    requestType = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL);
+                }
+                // The cached ETag, which may be None, goes on to the 206 handler.
+                return Utilities.either.Bind<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>, Unit>(requestType, new ResumeClientFactory(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag));
+            }
+        }
+
+        /// <summary>
+        /// Stops the chain with the DownloadNotEnabled refusal before any request is made when
+        /// downloads are disabled in app state.
+        /// </summary>
+        [Serializable]
+        internal sealed class ResumePermissionStep : FSharpFunc<Unit, UnitChoice>
+        {
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc writeHelper;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public FSharpTypeFunc verifyFile;
+            public FSharpTypeFunc requestHeader;
+            public FSharpOption<string> cachedContentLength;
+            public FSharpOption<long> fileSizeOption;
+
+            internal ResumePermissionStep(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
+            {
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logAndTrack = logAndTrack;
+                this.writeHelper = writeHelper;
+                this.tryDeleteBaseDir = tryDeleteBaseDir;
+                this.verifyFile = verifyFile;
+                this.requestHeader = requestHeader;
+                this.cachedContentLength = cachedContentLength;
+                this.fileSizeOption = fileSizeOption;
+            }
+
+            public override UnitChoice Invoke(Unit unitArg)
+            {
+                UnitChoice permission;
+                var refused = UtilitiesV3.DownloadAllowedV3.Invoke(appstate) as FSharpChoice<Unit, Utilities.ChoiceMessage>.Choice2Of2;
+                if (refused != null)
+                {
+                    permission = UnitChoice.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(refused.Item));
+                }
+                else
+                {
+                    permission = UnitChoice.NewChoice1Of2(null);
+                }
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(permission, new ResumeRequestTypeStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, cachedContentLength, fileSizeOption));
+            }
+        }
+
+        /// <summary>
+        /// Entry of DownloadWithResumeV3: logs the URL, reads the cached Content-Length and the
+        /// size on disk, and ends early when the file on disk already has the cached length.
+        /// </summary>
+        [Serializable]
+        internal sealed class DownloadWithResumeBody<T> : FSharpFunc<Unit, UnitChoice>
+        {
+            public T addon;
+            public IAppStateDataStoreAdapterV1 appstate;
+            public Utilities.ResumeDownloaderResources downloaderResources;
+            public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
+            public LogAndTrackFunc logAndTrack;
+            public FSharpTypeFunc writeHelper;
+            public FSharpTypeFunc tryDeleteBaseDir;
+            public FSharpTypeFunc verifyFile;
+            public FSharpTypeFunc requestHeader;
+
+            internal DownloadWithResumeBody(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader)
+            {
+                this.addon = addon;
+                this.appstate = appstate;
+                this.downloaderResources = downloaderResources;
+                this.logFunction = logFunction;
+                this.logAndTrack = logAndTrack;
+                this.writeHelper = writeHelper;
+                this.tryDeleteBaseDir = tryDeleteBaseDir;
+                this.verifyFile = verifyFile;
+                this.requestHeader = requestHeader;
+            }
+
+            public override UnitChoice Invoke(Unit unitArg)
+            {
+                var message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.ResumeUriToDownload.ToString());
+                logFunction.Invoke(addon).Invoke(Utilities.LogLevel.Info).Invoke(message);
+                var cachedContentLength = appstate.RequestEntry(downloaderResources.ContentLengthEntryKey);
+                // A missing or empty file gives None, so a resume never starts from byte zero.
+                FSharpOption<long> fileSizeOption = null;
+                if (System.IO.File.Exists(downloaderResources.OutputFilePath))
+                {
+                    long fileLength = new System.IO.FileInfo(downloaderResources.OutputFilePath).Length;
+                    if (fileLength != 0L)
+                    {
+                        fileSizeOption = FSharpOption<long>.Some(fileLength);
+                    }
+                }
+                UnitChoice fileOnDiskCheck;
+                // ParseInt64 throws on a cached value that is not a number, so a corrupt entry
+                // fails here rather than falling through to a download.
+                if (cachedContentLength != null && fileSizeOption != null && LanguagePrimitives.ParseInt64(cachedContentLength.Value) == fileSizeOption.Value)
+                {
+                    logAndTrack.Invoke(Utilities.AddonActionStrings.Verification).Invoke(FSharpOption<string>.Some("file_on_disk")).Invoke(null).Invoke(Utilities.LogLevel.Info);
+                    // EarlySuccess stops the chain: nothing is requested and the result is
+                    // success.
+                    fileOnDiskCheck = UnitChoice.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
+                }
+                else
+                {
+                    fileOnDiskCheck = UnitChoice.NewChoice1Of2(null);
+                }
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(fileOnDiskCheck, new ResumePermissionStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader, cachedContentLength, fileSizeOption));
+            }
         }
     }
 }
