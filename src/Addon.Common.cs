@@ -119,7 +119,7 @@ namespace Addon.Common
                     client.DefaultRequestHeaders.Add("Range", range);
                     // Only the partial start entry carries the range start. Later handler entries
                     // get the GUID-only map.
-                    FSharpMap<string, string> partialMetaData = new FSharpMap<string, string>(new UtilitiesV2.PartialRequestHeaderPairs(requestGuid, rangeStart, 0, null));
+                    FSharpMap<string, string> partialMetaData = new FSharpMap<string, string>(new UtilitiesV1.RangeStartMetadataPairs(requestGuid, rangeStart, 0, null));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(partialMetaData), Utilities.LogLevel.Info);
                 }
                 else
@@ -141,79 +141,6 @@ namespace Addon.Common
             }
         }
 
-        /// <summary>
-        /// Yields request_guid and then range_start, the offset of a ranged request, each
-        /// formatted with the invariant culture; for a resume from 1048576 bytes the second pair is
-        /// ("range_start", "1048576").
-        /// </summary>
-        [Serializable]
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-        [CompilationMapping(SourceConstructFlags.Closure)]
-        internal sealed class PartialRequestHeaderPairs : GeneratedSequenceBase<Tuple<string, string>>
-        {
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public System.Guid requestGuid;
-
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public long rangeStart;
-
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public int ProgramCounter;
-
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public Tuple<string, string> current;
-
-            public PartialRequestHeaderPairs(System.Guid requestGuid, long rangeStart, int programCounter, Tuple<string, string> current)
-            {
-                this.requestGuid = requestGuid;
-                this.rangeStart = rangeStart;
-                ProgramCounter = programCounter;
-                this.current = current;
-            }
-
-            public override int GenerateNext(ref IEnumerable<Tuple<string, string>> next)
-            {
-                switch (ProgramCounter)
-                {
-                    case 0:
-                        ProgramCounter = 1;
-                        current = new Tuple<string, string>("request_guid", requestGuid.ToString(null, CultureInfo.InvariantCulture));
-                        return 1;
-                    case 1:
-                        ProgramCounter = 2;
-                        current = new Tuple<string, string>("range_start", rangeStart.ToString(CultureInfo.InvariantCulture));
-                        return 1;
-                    case 2:
-                        break;
-                }
-                // State 3 ends the sequence after the two pairs; Close sets it directly.
-                ProgramCounter = 3;
-                current = null;
-                return 0;
-            }
-
-            public override void Close()
-            {
-                ProgramCounter = 3;
-            }
-
-            public override bool CheckClose
-            {
-                get { return false; }
-            }
-
-            [System.Diagnostics.DebuggerNonUserCode]
-            public override Tuple<string, string> LastGenerated
-            {
-                get { return current; }
-            }
-
-            [System.Diagnostics.DebuggerNonUserCode]
-            public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
-            {
-                return new UtilitiesV2.PartialRequestHeaderPairs(requestGuid, rangeStart, 0, null);
-            }
-        }
 
         /// <summary>
         /// Receives the resolved request type, makes a fresh GUID and client for the attempt, and

@@ -715,7 +715,7 @@ namespace Addon.Common
     })]
     public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV2<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
     {
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.ManifestTelemetrySink<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.DownloadTelemetrySink<T>();
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
       // Unlike the resume downloads, this call has no catch, so an exception thrown by the runner
       // reaches the caller. The chain is the V1 one (allowed check, URL parse, start, download,
@@ -723,25 +723,6 @@ namespace Addon.Common
       return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DownloadGuardHandler<T>(trackAction, addon, downloader, appstate, manifestUrl, track, log));
     }
 
-    /// <summary>
-    /// The default telemetry function of the V2 downloads: TelemetryAddonActionV2, which logs the
-    /// action and tracks it through the adapters loaded in ParameterStateV2 (nothing when none
-    /// are loaded).
-    /// </summary>
-    [Serializable]
-    internal sealed class ManifestTelemetrySink<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
-    {
-      [DebuggerNonUserCode]
-      internal ManifestTelemetrySink()
-      {
-      }
-
-      public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
-      {
-        UtilitiesV2.TelemetryAddonActionV2<T>(action, details, metaData, addon);
-        return null;
-      }
-    }
 
     /// <summary>
     ///  <para>Downloads the CSV containing the system agents specific to the service tag and updates the state data store with the information</para>

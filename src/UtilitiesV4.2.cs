@@ -188,28 +188,6 @@ namespace Addon.Common
             }
         }
 
-        /// <summary>
-        /// Tracks an addon action through the telemetry adapter held in ParameterStateV4, with one
-        /// log line beside it. Without load parameters nothing is sent.
-        /// </summary>
-        [Serializable]
-        internal sealed class TelemetryActionFunction<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
-        {
-            internal TelemetryActionFunction()
-            {
-            }
-
-            public override Unit Invoke(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
-            {
-                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-                    new ActionLogClosure<T>(action, details, metaData, addon),
-                    OptionModule.Map<LoadParametersV4, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(
-                        new ParametersToAdapters(),
-                        ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new NewGetAdaptersFactory(), null)));
-
-                return null;
-            }
-        }
 
         #endregion
 

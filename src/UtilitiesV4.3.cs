@@ -649,7 +649,7 @@ namespace Addon.Common
         [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
         public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV4<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources)
         {
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new UtilitiesV4.TelemetryActionFunction<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new UtilitiesV4.TelemetryToAdapters<T>();
             FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV4.LogMessageFunction<T>();
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV4.TrackAndLogClosure<T>(addon, downloaderResources, telemetry, log);
             FSharpTypeFunc writeHelper = new UtilitiesV4.LogAndTrackSpecializer(downloaderResources, logAndTrack);
