@@ -44,6 +44,9 @@ internal static class Program
             Console.WriteLine("checkTriggering: no notice: " + Failure(trigger));
         }
 
+        FSharpOption<string> serviceTag = UtilitiesV3.GetServiceTagV3(reaver.GetDeviceTree().Item1);
+        Console.WriteLine("GetServiceTagV3: " + (serviceTag == null ? "none" : serviceTag.Value));
+
         TestInterfaces.HtmlState htmlState = new TestInterfaces.HtmlState("Antivirus status", "Your antivirus needs attention.", displayDate);
         FSharpChoice<string, ChoiceMessage> page = addon.buildHtml(loadParameters, notification, typeof(AntivirusStatus).Assembly, htmlState);
         if (page is FSharpChoice<string, ChoiceMessage>.Choice1Of2 html) {
