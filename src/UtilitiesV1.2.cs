@@ -644,10 +644,26 @@ namespace Addon.Common
 		})]
 		public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV1<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations)
 		{
-			// The fallback lines go to the logger loaded in ParameterStateV1, as in
-			// GetDefaultTranslationV1.
-			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.LogWithAdapters<T>();
+			// No-op logger, so failed lookups in the JSON translations produce no log output.
+			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.NoOpTranslationLogger<T>();
 			return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonWorkflow<T>(addon, name, language, defaultLanguage, jsonTranslations, logFunction));
+		}
+
+		/// <summary>
+		/// A log function that writes nothing.
+		/// </summary>
+		[Serializable]
+		internal sealed class NoOpTranslationLogger<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
+		{
+			[DebuggerNonUserCode]
+			internal NoOpTranslationLogger()
+			{
+			}
+
+			public override Unit Invoke(T addon, Utilities.LogLevel level, string msg)
+			{
+				return null;
+			}
 		}
 	}
 }

@@ -68,15 +68,22 @@ namespace Addon.Common.Tests
             Translate translate = Entry(entry, helperLog);
             // GetDefaultTranslationHelperV1 documents that it logs like GetDefaultTranslationV1;
             // GetDefaultTranslationFromJsonHelperV1 logs through the function it is given.
+            // GetDefaultTranslationFromJsonV1 logs nothing.
             StringWriter log = entry == "JsonHelperV1" ? helperLog.Log : captured.Log;
+            bool logs = entry != "JsonV1";
 
             Assert.Equal("Ignorer", Text(translate("Dismiss", "fr")));
             Assert.Equal("", log.ToString());
 
             // Missing in the asked language: the English text, and the fallback is logged.
             Assert.Equal(englishText, Text(translate(missingName, missingLanguage)));
-            Assert.Contains("WARN TestAddon 7 warning: " + missingLanguage + "_" + missingName + "_missing", log.ToString());
-            Assert.Contains("INFO TestAddon 7 Attempting to retrieve default language: en", log.ToString());
+            if (logs) {
+                Assert.Contains("WARN TestAddon 7 warning: " + missingLanguage + "_" + missingName + "_missing", log.ToString());
+                Assert.Contains("INFO TestAddon 7 Attempting to retrieve default language: en", log.ToString());
+            }
+            else {
+                Assert.Equal("", log.ToString());
+            }
 
             // Missing in both: DoNotTrigger ("translation_missing", Some "en_<name>").
             FSharpChoice<string, ChoiceMessage> missing = translate("NoSuchName", "fr");
