@@ -962,7 +962,7 @@ namespace Addon.Common
 
         /// <summary>
         /// Builds the local destination folder of a download as
-        /// &lt;base&gt;/torritix/&lt;reaver version&gt;/&lt;suffix&gt;. The base folder is the
+        /// &lt;base&gt;/&lt;reaver version&gt;/torritix/&lt;suffix&gt;. The base folder is the
         /// ADDON_COMMON_DATA_DIR environment variable when it is set, otherwise the local
         /// application-data folder (the temp folder where there is none). The folder is not
         /// created here.
@@ -971,7 +971,7 @@ namespace Addon.Common
         /// "BuildLocalDestinationPathHelper") for any other failure. Nothing is thrown.
         /// </summary>
         /// <param name="getReaverVersion">Gives the reaver's version, or None.</param>
-        /// <param name="suffix">The download folder name under the version folder.</param>
+        /// <param name="suffix">The download folder name under the torritix folder.</param>
         [CompilationArgumentCounts(new int[] { 1, 1 })]
         public static FSharpChoice<string, ChoiceMessage> BuildLocalDestinationPathHelper(FSharpFunc<Unit, FSharpOption<Version>> getReaverVersion, string suffix)
         {
@@ -994,7 +994,7 @@ namespace Addon.Common
                 }
                 // Each reaver version gets its own folder, so files of an older version are
                 // never picked up by a newer one.
-                return FSharpChoice<string, ChoiceMessage>.NewChoice1Of2(Path.Combine(baseFolder, "torritix", version.Value.ToString(), suffix));
+                return FSharpChoice<string, ChoiceMessage>.NewChoice1Of2(Path.Combine(baseFolder, version.Value.ToString(), "torritix", suffix));
             }
             catch (Exception e)
             {

@@ -29,7 +29,7 @@ namespace Addon.Common.Tests
             string dir = Fixtures.NewTempDir();
             try {
                 Environment.SetEnvironmentVariable("ADDON_COMMON_DATA_DIR", dir);
-                string expected = "ok: " + Path.Combine(dir, "torritix", "1.2.3.4", "dl");
+                string expected = "ok: " + Path.Combine(dir, "1.2.3.4", "torritix", "dl");
                 var v1 = new DeviceInventoryV1("none.json", "en", new Version(1, 2, 3, 4));
                 Assert.Equal(expected, SettingsAndAttemptsTests.Show(UtilitiesV1.BuildLocalDestinationPathV1(v1, "dl")));
                 Assert.Equal(expected, SettingsAndAttemptsTests.Show(UtilitiesV2.BuildLocalDestinationPathV2(v1, "dl")));
