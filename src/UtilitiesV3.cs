@@ -324,7 +324,7 @@ namespace Addon.Common
 
       FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, @inner);
 
-      FSharpTypeFunc requestHeader = new HeadRequestTypeFunc(appstate, downloaderResources, @inner);
+      FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, @inner);
 
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> r;
       try

@@ -655,7 +655,7 @@ namespace Addon.Common
             FSharpTypeFunc writeHelper = new UtilitiesV4.LogAndTrackSpecializer(downloaderResources, logAndTrack);
             FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV4.LogAndTrackUnitSpecializer(downloaderResources, logAndTrack);
             FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
-            FSharpTypeFunc requestHeader = new UtilitiesV3.HeadRequestTypeFunc(appstate, downloaderResources, logAndTrack);
+            FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
             FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> r;
             try
             {
