@@ -248,10 +248,10 @@ namespace Addon.Common
                 {
                     long number = this.fileSizeOption.Value;
                     string str = cachedEtag.Value;
-                    // PartialRequestBuilder may return a failure, or EarlySuccess for a file that
+                    // ResumeRequestDecider may return a failure, or EarlySuccess for a file that
                     // is already whole, instead of a request type. The Bind below then passes it
                     // on without creating a client or sending anything.
-                    choice = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.PartialRequestBuilder(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, number, str));
+                    choice = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeRequestDecider(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, number, str));
                 }
                 else
                 {
@@ -264,101 +264,7 @@ namespace Addon.Common
             }
         }
 
-        /// <summary>
-        /// Asks the server for the current ETag and length with a HEAD request (requestHeader) and
-        /// decides from the answer whether the local partial file can be resumed.
-        /// </summary>
-        [Serializable]
-        internal sealed class PartialRequestBuilder : FSharpFunc<Unit, FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
-        {
-            public AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate;
-            public Utilities.ResumeDownloaderResources downloaderResources;
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public FSharpTypeFunc requestHeader;
-            /// <summary>
-            /// Size of the local partial file in bytes, never zero.
-            /// </summary>
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public long fileSize;
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public string cachedEtag;
 
-            [System.Diagnostics.DebuggerNonUserCode]
-            internal PartialRequestBuilder(AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc requestHeader, long fileSize, string cachedEtag)
-            {
-                this.appstate                             =  appstate;
-                this.downloaderResources                  =  downloaderResources;
-                this.logAndTrack                          =  logAndTrack;
-                this.requestHeader                        =  requestHeader;
-                this.fileSize                             =  fileSize;
-                this.cachedEtag                           =  cachedEtag;
-            }
-
-            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit)
-            {
-                FSharpx.Choice.EitherBuilder either = Utilities.either;
-                // requestHeader is generic like the other helpers and is instantiated at Unit; it
-                // gives the server's ETag and Content-Length, each optional.
-                FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>>> head = (FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>>>)this.requestHeader.Specialize<Unit>();
-                // A failed HEAD request is passed on as it is, so nothing is downloaded.
-                return either.Bind<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>, UtilitiesV1.REQUEST_TYPE>(head.Invoke(null), new UtilitiesV2.RequestTypeFromHeader(this.logAndTrack, this.fileSize, this.cachedEtag));
-            }
-        }
-
-        /// <summary>
-        /// Receives the ETag and length from the HEAD request and picks the request type.
-        /// </summary>
-        [Serializable]
-        internal sealed class RequestTypeFromHeader : FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<long>>, FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
-        {
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public long fileSize;
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public string cachedEtag;
-
-            [System.Diagnostics.DebuggerNonUserCode]
-            internal RequestTypeFromHeader(FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, long fileSize, string cachedEtag)
-            {
-                this.logAndTrack                          =  logAndTrack;
-                this.fileSize                             =  fileSize;
-                this.cachedEtag                           =  cachedEtag;
-            }
-
-            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Tuple<FSharpOption<string>, FSharpOption<long>> header)
-            {
-                FSharpOption<string> etag = header.Item1;
-                FSharpOption<long> contentLength = header.Item2;
-                FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> choice;
-                // The local bytes belong to the server's file only while its ETag is still the
-                // cached one (ordinal comparison, quotes included). A changed or missing ETag
-                // starts over with a full download.
-                if (etag != null && string.Equals(etag.Value, this.cachedEtag))
-                {
-                    if (contentLength != null && contentLength.Value == this.fileSize)
-                    {
-                        // The file is already whole. EarlySuccess sits on the Choice2Of2 side, so
-                        // no client is made and nothing is sent.
-                        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.Verification, FSharpOption<string>.Some("file_on_disk"), null, Utilities.LogLevel.Info);
-                        choice = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
-                    }
-                    else
-                    {
-                        // Resumes from the local size. A local file longer than the server's is
-                        // left to the server, which answers such a range with 416.
-                        choice = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.NewPARTIAL(this.cachedEtag, this.fileSize));
-                    }
-                }
-                else
-                {
-                    choice = FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL);
-                }
-                return Utilities.either.ReturnFrom<FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>(choice);
-            }
-        }
 
         [Serializable]
         internal sealed partial class ResumeDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>

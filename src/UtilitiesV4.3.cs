@@ -502,7 +502,7 @@ namespace Addon.Common
                 FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> requestType;
                 if (cachedEtag != null && this.fileSizeOption != null)
                 {
-                    requestType = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV3.PartialRequestDecider(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, this.fileSizeOption.Value, cachedEtag.Value));
+                    requestType = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeRequestDecider(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, this.fileSizeOption.Value, cachedEtag.Value));
                 }
                 else
                 {

@@ -474,80 +474,7 @@ namespace Addon.Common
             }
         }
 
-        /// <summary>
-        /// Chooses the request type from the HEAD answer: the same ETag as the cached one and a
-        /// shorter file on disk resume with PARTIAL; the same ETag and a file already at full
-        /// length need no download; anything else is a FULL download.
-        /// </summary>
-        [Serializable]
-        internal sealed class RequestTypeChooser : FSharpFunc<Tuple<FSharpOption<string>, FSharpOption<long>>, FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
-        {
-            public LogAndTrackFunc logAndTrack;
-            public long sizeOnDisk;
-            public string cachedEtag;
 
-            internal RequestTypeChooser(LogAndTrackFunc logAndTrack, long sizeOnDisk, string cachedEtag)
-            {
-                this.logAndTrack = logAndTrack;
-                this.sizeOnDisk = sizeOnDisk;
-                this.cachedEtag = cachedEtag;
-            }
-
-            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Tuple<FSharpOption<string>, FSharpOption<long>> headers)
-            {
-                FSharpOption<string> remoteEtag = headers.Item1;
-                FSharpOption<long> remoteLength = headers.Item2;
-                // Ordinal comparison of the quoted tags; a missing remote tag never matches.
-                if (remoteEtag != null && string.Equals(remoteEtag.Value, cachedEtag))
-                {
-                    if (remoteLength != null && remoteLength.Value == sizeOnDisk)
-                    {
-                        logAndTrack.Invoke(Utilities.AddonActionStrings.Verification).Invoke(FSharpOption<string>.Some("file_on_disk")).Invoke(null).Invoke(Utilities.LogLevel.Info);
-                        // EarlySuccess travels on the Choice2Of2 side: no GET is sent and the
-                        // download is reported as done.
-                        return FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlySuccess(null));
-                    }
-                    // Without a length from the server the resume is still tried; a file longer
-                    // than the server's is downloaded again in full.
-                    if (remoteLength == null || sizeOnDisk < remoteLength.Value)
-                    {
-                        return FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.NewPARTIAL(cachedEtag, sizeOnDisk));
-                    }
-                }
-                return FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(UtilitiesV1.REQUEST_TYPE.FULL);
-            }
-        }
-
-        /// <summary>
-        /// Runs the HEAD request (requestHeader) and lets RequestTypeChooser decide from its
-        /// answer. A failed HEAD request stops the chain before any GET.
-        /// </summary>
-        [Serializable]
-        internal sealed class PartialRequestDecider : FSharpFunc<Unit, FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>>
-        {
-            public IAppStateDataStoreAdapterV1 appstate;
-            public Utilities.ResumeDownloaderResources downloaderResources;
-            public LogAndTrackFunc logAndTrack;
-            public FSharpTypeFunc requestHeader;
-            public long sizeOnDisk;
-            public string cachedEtag;
-
-            internal PartialRequestDecider(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc requestHeader, long sizeOnDisk, string cachedEtag)
-            {
-                this.appstate = appstate;
-                this.downloaderResources = downloaderResources;
-                this.logAndTrack = logAndTrack;
-                this.requestHeader = requestHeader;
-                this.sizeOnDisk = sizeOnDisk;
-                this.cachedEtag = cachedEtag;
-            }
-
-            public override FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitArg)
-            {
-                var head = (FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>>>)requestHeader.Specialize<Unit>();
-                return Utilities.either.Bind<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<Unit>, UtilitiesV1.REQUEST_TYPE>(head.Invoke(null), new RequestTypeChooser(logAndTrack, sizeOnDisk, cachedEtag));
-            }
-        }
 
         /// <summary>
         /// Picks the request type: a resume is considered only when both a cached ETag and a
@@ -585,7 +512,7 @@ namespace Addon.Common
                 FSharpChoice<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> requestType;
                 if (cachedEtag != null && fileSizeOption != null)
                 {
-                    requestType = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new PartialRequestDecider(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value));
+                    requestType = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeRequestDecider(appstate, downloaderResources, logAndTrack, requestHeader, fileSizeOption.Value, cachedEtag.Value));
                 }
                 else
                 {
