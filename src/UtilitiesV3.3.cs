@@ -536,55 +536,9 @@ namespace Addon.Common {
             /// </summary>
             [DebuggerNonUserCode]
             public override object Specialize<T>() {
-                return new UtilitiesV3.ResumeFolderCleaner<T>(this.downloaderResources, this.logAndTrack, this);
+                // The cleaner is the V2 one: same folder, same logging.
+                return new UtilitiesV2.DownloadStepTwo(this.downloaderResources, this.logAndTrack).Specialize<T>();
             }
         }
-
-        [Serializable]
-        internal sealed class ResumeFolderCleaner<T> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<T>>> {
-            public Utilities.ResumeDownloaderResources downloaderResources;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public UtilitiesV3.LogAndTrackTypeShell downloadContext;
-
-            [DebuggerNonUserCode]
-            internal ResumeFolderCleaner(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.LogAndTrackTypeShell downloadContext) {
-                this.downloaderResources = downloaderResources;
-                this.logAndTrack = logAndTrack;
-                this.downloadContext = downloadContext;
-            }
-
-            /// <summary>
-            /// Clears a half-finished download folder for one request; returns Choice1Of2 when the
-            /// folder is gone or was never there, and an EarlyFailure holding the exception
-            /// otherwise.
-            /// </summary>
-            public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(Guid requestGuid) {
-                FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV3.RequestGuidTupleSequence(requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> arg = FSharpOption<FSharpMap<string, string>>.Some(details);
-                FSharpChoice<Unit, Utilities.ChoiceOverload<T>> result;
-                try {
-                    // A missing folder is not an error: the delete and the log entry are skipped
-                    // and the result is still success.
-                    if (System.IO.Directory.Exists(this.downloadContext.downloaderResources.bna)) {
-                        // The delete is recursive, so everything under the base folder goes.
-                        System.IO.Directory.Delete(this.downloadContext.downloaderResources.bna, true);
-                        FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.downloadContext.logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("success"), arg, Utilities.LogLevel.Info);
-                    }
-
-                    result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
-                } catch (Exception ex) {
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.downloadContext.logAndTrack, Utilities.AddonActionStrings.FileDelete, FSharpOption<string>.Some("failure"), arg, Utilities.LogLevel.Error);
-                    // The exception is wrapped with the fixed tag "DownloadWithResumeHelperV1",
-                    // the same as the other resume steps.
-                    result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
-                }
-
-                return result;
-            }
-        }
-
-
     }
 }
