@@ -141,7 +141,6 @@ namespace Addon.Common
             }
         }
 
-
         /// <summary>
         /// Receives the resolved request type, makes a fresh GUID and client for the attempt, and
         /// passes both to ClientRequestSender.
@@ -263,8 +262,6 @@ namespace Addon.Common
                 return either.Bind<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>, Unit>(choice, fsFunc1);
             }
         }
-
-
 
         [Serializable]
         internal sealed partial class ResumeDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>

@@ -570,7 +570,5 @@ namespace Addon.Common
             }
         }
 
-
-
     }
 }

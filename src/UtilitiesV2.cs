@@ -382,7 +382,6 @@ namespace Addon.Common
       }
     }
 
-
     /// <summary>
     /// Parameter inbox
     /// </summary>
@@ -722,7 +721,6 @@ namespace Addon.Common
       // complete); DownloadAllowedV2 is DownloadAllowedV1.
       return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DownloadGuardHandler<T>(trackAction, addon, downloader, appstate, manifestUrl, track, log));
     }
-
 
     /// <summary>
     ///  <para>Downloads the CSV containing the system agents specific to the service tag and updates the state data store with the information</para>

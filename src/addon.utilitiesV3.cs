@@ -474,8 +474,6 @@ namespace Addon.Common
             }
         }
 
-
-
         /// <summary>
         /// Picks the request type: a resume is considered only when both a cached ETag and a
         /// non-empty file on disk exist; otherwise the download is FULL.
