@@ -185,7 +185,7 @@ namespace Addon.Common
                 // A proxy-backed client is built only when CreateWebProxyV1 returns Some. With no
                 // proxy configured, the plain HttpClient below is used.
                 FSharpOption<System.Net.Http.HttpClient> option1 = OptionModule.Map<System.Net.Http.HttpClientHandler, System.Net.Http.HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, System.Net.Http.HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(appstate)));
-                System.Net.Http.HttpClient client = OptionModule.DefaultValue<System.Net.Http.HttpClient>(new System.Net.Http.HttpClient(), option1);
+                System.Net.Http.HttpClient client = option1 != null ? option1.Value : new System.Net.Http.HttpClient();
                 // The client is new for each call, so the default headers that ClientRequestSender
                 // adds never pile up across attempts.
                 FSharpFunc<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc = new UtilitiesV2.ClientRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, guid);

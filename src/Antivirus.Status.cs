@@ -252,9 +252,7 @@ namespace Addon.Common
                 // When CreateWebProxyV1 yields no proxy, the option stays None and the plain
                 // HttpClient below is used with default settings.
                 FSharpOption<HttpClient> proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(this.appstate)));
-                // The HttpClient fallback is built before DefaultValue runs, so one is created
-                // even when a proxied client exists; it is then not used.
-                return Utilities.UseResource<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new SendDownloadRequest2(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));
+                return Utilities.UseResource<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, proxiedClient != null ? proxiedClient.Value : new HttpClient(), new SendDownloadRequest2(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));
             }
         }
 

@@ -150,8 +150,8 @@ namespace Addon.Common
 
         /// <summary>
         /// The level a message is logged at: Error (Tag 0), Warn (1), Info (2), Debug (3) and
-        /// Verbose (4). The log dispatchers send Warn, Info and Debug to their own logger methods
-        /// and every other level to Error.
+        /// Verbose (4). The log dispatchers send Warn, Info and Debug to their own logger methods,
+        /// Verbose to Debug and every other level to Error.
         /// </summary>
         [Serializable]
         [CompilationMapping(SourceConstructFlags.SumType)]

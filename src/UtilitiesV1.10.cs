@@ -379,7 +379,7 @@ namespace Addon.Common
         proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(appstate)));
         // The client is disposed when the step ends, whether it succeeds or fails, so each attempt
         // opens its own connection.
-        return Utilities.UseResource<HttpClient, FSharpChoice<Unit, ChoiceOverload<Unit>>>(builder, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new SendDownloadRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
+        return Utilities.UseResource<HttpClient, FSharpChoice<Unit, ChoiceOverload<Unit>>>(builder, proxiedClient != null ? proxiedClient.Value : new HttpClient(), new SendDownloadRequest(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
       }
     }
   }

@@ -170,12 +170,13 @@ namespace Addon.Common
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
                 OptimizedClosures.FSharpFunc<string, int, string, Unit> write;
-                // Warn, Info and Debug each map to their own method. Every other level goes to
-                // Error.
+                // Warn, Info and Debug each map to their own method, Verbose to Debug. Every other
+                // level goes to Error.
                 switch (level.Tag)
                 {
                     case Utilities.LogLevel.Tags.Warn: write = new UtilitiesV1.WarnLogFunction2(logger); break;
                     case Utilities.LogLevel.Tags.Info: write = new UtilitiesV1.InfoLogFunction2(logger); break;
+                    case Utilities.LogLevel.Tags.Verbose:
                     case Utilities.LogLevel.Tags.Debug: write = new UtilitiesV1.DebugLogFunction2(logger); break;
                     default: write = new UtilitiesV1.ErrorLogFunction2(logger); break;
                 }

@@ -93,11 +93,12 @@ namespace Addon.Common {
             
             public override Unit Invoke(AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
                 OptimizedClosures.FSharpFunc<string, int, string, Unit> write;
-                // Warn, Info and Debug each map to their own method. Every other level goes to
-                // Error.
+                // Warn, Info and Debug each map to their own method, Verbose to Debug. Every other
+                // level goes to Error.
                 switch (this.level.Tag) {
                     case Addon.Common.Utilities.LogLevel.Tags.Warn: write = new WarnLogClosure(logger); break;
                     case Addon.Common.Utilities.LogLevel.Tags.Info: write = new InfoLogClosure(logger); break;
+                    case Addon.Common.Utilities.LogLevel.Tags.Verbose:
                     case Addon.Common.Utilities.LogLevel.Tags.Debug: write = new DebugLogClosure(logger); break;
                     default: write = new ErrorLogWriter(logger); break;
                 }

@@ -313,11 +313,13 @@ namespace Addon.Common
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
                 OptimizedClosures.FSharpFunc<string, int, string, Unit> writer;
-                // Warn, Info and Debug each have their own writer; any other level goes to Error.
+                // Warn, Info and Debug each have their own writer, Verbose uses Debug's; any other
+                // level goes to Error.
                 switch (level.Tag)
                 {
                     case Utilities.LogLevel.Tags.Warn: writer = new LoggerWarnWriter(logger); break;
                     case Utilities.LogLevel.Tags.Info: writer = new LoggerInfoWriter(logger); break;
+                    case Utilities.LogLevel.Tags.Verbose:
                     case Utilities.LogLevel.Tags.Debug: writer = new LoggerDebugWriter(logger); break;
                     default: writer = new LoggerErrorWriter(logger); break;
                 }

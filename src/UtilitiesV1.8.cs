@@ -42,8 +42,8 @@ namespace Addon.Common{
                     WebResponse webResponse = webRequest.GetResponse();
                     var eTag = webResponse.Headers["ETag"];
                     // The response is closed before the tag is checked so its connection is
-                    // released on every path. If GetResponse throws, there is no response to
-                    // close.
+                    // released on every path. If GetResponse throws on a non-success status, the
+                    // response that the WebException carries is closed in the catch.
                     webResponse.Close();
                     // A missing header and an empty header are treated the same way. Both become
                     // FailureRetrieveEtag, carrying the url.
@@ -59,6 +59,7 @@ namespace Addon.Common{
                 catch(Exception e){
                     // Any exception lands here and is tagged "EtagRequest", including a
                     // WebException from GetResponse on a non-success status.
+                    (e as WebException)?.Response?.Close();
                     return FSharpChoice<string,Utilities.ChoiceMessage>.NewChoice2Of2(
                         Utilities.ChoiceMessage.NewExcept(new Tuple<Exception,string>(e, "EtagRequest")));
                 }

@@ -60,8 +60,8 @@ namespace Addon.Common {
                 1})]
         public static void LogAddonHelperV1<T>(T addon, Utilities.LogLevel level, string msg, AddOn.Interfaces.V1.ILoggerAdapterV1 logger) {
             FSharpFunc<string, FSharpFunc<int, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> logFunction;
-            // Tag 1 is warn, 2 is info and 3 is debug. Any other tag (error, verbose) falls through to the
-            // logger's error entry, so an unknown level still reaches the log.
+            // Tag 1 is warn, 2 is info, 3 is debug and 4 (verbose) is written as debug. Any other tag
+            // (error) falls through to the logger's error entry, so an unknown level still reaches the log.
             switch (level.Tag) {
                 case 1:
                     logFunction = new Common.UtilitiesV1.DebugLogHandler(logger);
@@ -70,6 +70,7 @@ namespace Addon.Common {
                     logFunction = new Common.UtilitiesV1.InfoLogHandler(logger);
                     break;
                 case 3:
+                case 4:
                     logFunction = new Common.UtilitiesV1.ErrorLogHandler(logger);
                     break;
                 default:

@@ -108,14 +108,14 @@ namespace Addon.Common
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
                 OptimizedClosures.FSharpFunc<string, int, string, Unit> logMethod;
-                // Warn, Info and Debug each map to their own method. Every other tag goes to
-                // Error.
+                // Warn, Info and Debug each map to their own method, Verbose to Debug. Every
+                // other tag goes to Error.
                 switch (level.Tag)
                 {
                     case Utilities.LogLevel.Tags.Warn: logMethod = new WarnLogClosure(logger); break;
                     case Utilities.LogLevel.Tags.Info: logMethod = new InfoLogClosure(logger); break;
-                    case Utilities.LogLevel.Tags.Debug: logMethod = new DebugLogClosure(logger); break;
                     case Utilities.LogLevel.Tags.Verbose:
+                    case Utilities.LogLevel.Tags.Debug: logMethod = new DebugLogClosure(logger); break;
                     default: logMethod = new ErrorLogClosure(logger); break;
                 }
 

@@ -564,7 +564,7 @@ namespace Addon.Common
                     // Same client as the GET: proxy-backed when CreateWebProxyV1 returns Some,
                     // plain otherwise.
                     FSharpOption<HttpClient> proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(factory.appstate)));
-                    using (HttpClient client = OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient))
+                    using (HttpClient client = proxiedClient != null ? proxiedClient.Value : new HttpClient())
                     {
                         client.DefaultRequestHeaders.ConnectionClose = true;
                         client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");

@@ -138,11 +138,12 @@ namespace Addon.Common {
 
             public override Unit Invoke(ILoggerAdapterV1 logger) {
                 OptimizedClosures.FSharpFunc<string, int, string, Unit> write;
-                // Warn, Info and Debug each map to their own method. Every other level goes to
-                // Error.
+                // Warn, Info and Debug each map to their own method, Verbose to Debug. Every other
+                // level goes to Error.
                 switch (this.level.Tag) {
                     case Utilities.LogLevel.Tags.Warn: write = new UtilitiesV3.WarnLogAction(logger); break;
                     case Utilities.LogLevel.Tags.Info: write = new UtilitiesV3.InfoLogAction(logger); break;
+                    case Utilities.LogLevel.Tags.Verbose:
                     case Utilities.LogLevel.Tags.Debug: write = new UtilitiesV3.DebugLogAction(logger); break;
                     default: write = new UtilitiesV3.ErrorLogAction(logger); break;
                 }

@@ -169,8 +169,8 @@ namespace Addon.Common
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
                 OptimizedClosures.FSharpFunc<string, int, string, Unit> writer;
-                // Any level that is not Warn, Info or Debug falls through to Error, so an
-                // unmatched level is still written rather than lost.
+                // Verbose is written as Debug. Any level that is not Warn, Info, Debug or Verbose
+                // falls through to Error, so an unmatched level is still written rather than lost.
                 if (level.IsWarn)
                 {
                     writer = new WarnLogWriter(logger);
@@ -179,7 +179,7 @@ namespace Addon.Common
                 {
                     writer = new InfoLogWriter(logger);
                 }
-                else if (level.IsDebug)
+                else if (level.IsDebug || level.Tag == Utilities.LogLevel.Tags.Verbose)
                 {
                     writer = new DebugLogWriter(logger);
                 }

@@ -455,7 +455,7 @@ namespace Addon.Common
                 Guid requestGuid = Guid.NewGuid();
                 FSharpOption<HttpClient> proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(this.appstate)));
                 // The client is new for each attempt and disposed when the attempt ends.
-                return Utilities.UseResource<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(Utilities.either, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new UtilitiesV4.ResumeRequestSender(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));
+                return Utilities.UseResource<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(Utilities.either, proxiedClient != null ? proxiedClient.Value : new HttpClient(), new UtilitiesV4.ResumeRequestSender(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, requestType, requestGuid));
             }
         }
 

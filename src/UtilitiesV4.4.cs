@@ -133,7 +133,7 @@ namespace Addon.Common
             
             /// <summary>
             /// Writes the message with the add-on's Id and Version: Warn, Info and Debug go to
-            /// their own method, every other level to Error.
+            /// their own method, Verbose to Debug, every other level to Error.
             /// </summary>
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
@@ -142,6 +142,7 @@ namespace Addon.Common
                 {
                     case Utilities.LogLevel.Tags.Warn: write = new LogWarnClosure(logger); break;
                     case Utilities.LogLevel.Tags.Info: write = new InfoLogClosure(logger); break;
+                    case Utilities.LogLevel.Tags.Verbose:
                     case Utilities.LogLevel.Tags.Debug: write = new DebugLogClosure(logger); break;
                     default: write = new LogErrorClosure(logger); break;
                 }

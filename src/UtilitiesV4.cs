@@ -57,7 +57,7 @@ namespace Addon.Common
         /// Before any Load the message is dropped without error.
         /// </summary>
         /// <param name="addon">The add-on whose Id and Version go with the message</param>
-        /// <param name="level">Error, Warn, Info or Debug; any other level is written as Error</param>
+        /// <param name="level">Error, Warn, Info or Debug; Verbose is written as Debug</param>
         /// <param name="msg">Message to log</param>
         [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
         public static void LogAddonV4<T>(T addon, Utilities.LogLevel level, string msg)
@@ -861,7 +861,7 @@ namespace Addon.Common
 
             /// <summary>
             /// Writes the stored message with the add-on's Id and Version at the method matching
-            /// the stored level; any level other than Warn, Info or Debug is written as Error.
+            /// the stored level; Verbose is written as Debug, any other level as Error.
             /// </summary>
             public override Unit Invoke(ILoggerAdapterV1 logger)
             {
@@ -870,7 +870,7 @@ namespace Addon.Common
                     log = new LoggerWarnClosure(logger);
                 else if (level.IsInfo)
                     log = new LoggerInfoClosure(logger);
-                else if (level.IsDebug)
+                else if (level.IsDebug || level.Tag == Utilities.LogLevel.Tags.Verbose)
                     log = new LoggerDebugClosure(logger);
                 else
                     log = new LoggerErrorClosure(logger);

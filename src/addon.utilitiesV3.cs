@@ -470,7 +470,7 @@ namespace Addon.Common
                 Guid requestGuid = Guid.NewGuid();
                 var proxiedClient = OptionModule.Map<HttpClientHandler, HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<System.Net.WebProxy, HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV3.CreateWebProxyV3.Invoke(appstate)));
                 // The client is new for each attempt and disposed when the attempt ends.
-                return Utilities.UseResource<HttpClient, UnitChoice>(Utilities.either, OptionModule.DefaultValue<HttpClient>(new HttpClient(), proxiedClient), new ResumeRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
+                return Utilities.UseResource<HttpClient, UnitChoice>(Utilities.either, proxiedClient != null ? proxiedClient.Value : new HttpClient(), new ResumeRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, requestGuid));
             }
         }
 

@@ -136,7 +136,7 @@ namespace Addon.Common.Tests
             log(Fixtures.Addon, Utilities.LogLevel.Debug, "d");
             log(Fixtures.Addon, Utilities.LogLevel.Verbose, "v");
 
-            Assert.Equal(new[] { "ERROR TestAddon 7 e", "WARN TestAddon 7 w", "INFO TestAddon 7 i", "DEBUG TestAddon 7 d", "ERROR TestAddon 7 v" }, Lines(captured.Log));
+            Assert.Equal(new[] { "ERROR TestAddon 7 e", "WARN TestAddon 7 w", "INFO TestAddon 7 i", "DEBUG TestAddon 7 d", "DEBUG TestAddon 7 v" }, Lines(captured.Log));
         }
 
         [Theory]
