@@ -362,8 +362,9 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Appends the response body to the output file, creating its folder first, and
-            /// returns the number of bytes written. Any exception becomes an EarlyFailure.
+            /// Appends a 206 body to the output file, or writes any other body over it, creating
+            /// its folder first, and returns the number of bytes written. Any exception becomes an
+            /// EarlyFailure.
             /// </summary>
             public override FSharpChoice<long, Utilities.ChoiceOverload<a>> Invoke(HttpResponseMessage response, Guid requestGuid)
             {
@@ -378,10 +379,10 @@ namespace Addon.Common
                     // connection cut off midway throws out of CopyTo, and the bytes already
                     // copied stay in the file for the next attempt to resume from.
                     using (System.IO.Stream body = FSharpAsync.RunSynchronously<System.IO.Stream>(FSharpAsync.AwaitTask<System.IO.Stream>(response.Content.ReadAsStreamAsync()), null, null))
-                    using (System.IO.FileStream file = new System.IO.FileStream(outputFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
+                    using (System.IO.FileStream file = new System.IO.FileStream(outputFilePath, response.StatusCode == System.Net.HttpStatusCode.PartialContent ? System.IO.FileMode.Append : System.IO.FileMode.Create, System.IO.FileAccess.Write))
                     {
-                        // Append mode starts at the end of the file, so a 206 body follows the
-                        // bytes already there; on a 200 the download folder (bna) was deleted first.
+                        // A 206 body is appended after the bytes already there; any other body
+                        // replaces the file, which need not lie in the deleted folder (bna).
                         long start = file.Position;
                         body.CopyTo(file);
                         written = file.Position - start;

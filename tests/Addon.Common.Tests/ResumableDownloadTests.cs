@@ -121,6 +121,18 @@ namespace Addon.Common.Tests
             Assert.Equal("\"v2\"", state.RequestEntry("test.etag").Value);
         }
 
+        [Fact]
+        public void AChangedETagReplacesAFileKeptOutsideTheDownloadFolder()
+        {
+            HalfOnDisk(source.Length);
+            string outside = Path.Combine(Path.GetDirectoryName(bna), "file.bin");
+            File.Move(OutputFile, outside);
+            byte[] changed = source.Reverse().Take(150000).ToArray();
+            string url = server.Serve("file.bin", changed, "\"v2\"");
+            AssertSuccess(UtilitiesV2.DownloadWithResumeV2(Fixtures.Addon, state, new Utilities.ResumeDownloaderResources(new Uri(url), bna, outside, "test.etag", "test.length", false)));
+            Assert.Equal(changed, File.ReadAllBytes(outside));
+        }
+
         [Theory, MemberData(nameof(EntryPoints))]
         public void ARangeNotSatisfiableClearsTheSavedState(string entry)
         {
