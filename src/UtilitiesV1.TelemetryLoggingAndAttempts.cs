@@ -151,11 +151,11 @@ namespace Addon.Common
         /// Forwards a log call to the logger's Error level; the arguments go through unchanged in
         /// their order.
         /// </summary>
-        internal sealed class LoggerErrorInvoker : OptimizedClosures.FSharpFunc<string, int, string, Unit>
+        internal sealed class ErrorLogHandler : OptimizedClosures.FSharpFunc<string, int, string, Unit>
         {
             public ILoggerAdapterV1 logger;
 
-            internal LoggerErrorInvoker(ILoggerAdapterV1 logger)
+            internal ErrorLogHandler(ILoggerAdapterV1 logger)
             {
                 this.logger = logger;
             }
@@ -170,11 +170,11 @@ namespace Addon.Common
             }
         }
 
-        internal sealed class DebugLogHandler : OptimizedClosures.FSharpFunc<string, int, string, Unit>
+        internal sealed class WarnLogHandler : OptimizedClosures.FSharpFunc<string, int, string, Unit>
         {
             public ILoggerAdapterV1 logger;
 
-            internal DebugLogHandler(ILoggerAdapterV1 logger)
+            internal WarnLogHandler(ILoggerAdapterV1 logger)
             {
                 this.logger = logger;
             }
@@ -202,11 +202,11 @@ namespace Addon.Common
             }
         }
 
-        internal sealed class ErrorLogHandler : OptimizedClosures.FSharpFunc<string, int, string, Unit>
+        internal sealed class DebugLogHandler : OptimizedClosures.FSharpFunc<string, int, string, Unit>
         {
             public ILoggerAdapterV1 logger;
 
-            internal ErrorLogHandler(ILoggerAdapterV1 logger)
+            internal DebugLogHandler(ILoggerAdapterV1 logger)
             {
                 this.logger = logger;
             }

@@ -64,17 +64,17 @@ namespace Addon.Common {
             // (error) falls through to the logger's error entry, so an unknown level still reaches the log.
             switch (level.Tag) {
                 case 1:
-                    logFunction = new Common.UtilitiesV1.DebugLogHandler(logger);
+                    logFunction = new Common.UtilitiesV1.WarnLogHandler(logger);
                     break;
                 case 2:
                     logFunction = new Common.UtilitiesV1.InfoLogHandler(logger);
                     break;
                 case 3:
                 case 4:
-                    logFunction = new Common.UtilitiesV1.ErrorLogHandler(logger);
+                    logFunction = new Common.UtilitiesV1.DebugLogHandler(logger);
                     break;
                 default:
-                    logFunction = new Common.UtilitiesV1.LoggerErrorInvoker(logger);
+                    logFunction = new Common.UtilitiesV1.ErrorLogHandler(logger);
                     break;
             }
             // The chosen handler gets the add-on's Id and Version, then the message.
