@@ -63,14 +63,14 @@ namespace Addon.Common {
             // Tag 1 is warn, 2 is info, 3 is debug and 4 (verbose) is written as debug. Any other tag
             // (error) falls through to the logger's error entry, so an unknown level still reaches the log.
             switch (level.Tag) {
-                case 1:
+                case Utilities.LogLevel.Tags.Warn:
                     logFunction = new Common.UtilitiesV1.WarnLogHandler(logger);
                     break;
-                case 2:
+                case Utilities.LogLevel.Tags.Info:
                     logFunction = new Common.UtilitiesV1.InfoLogHandler(logger);
                     break;
-                case 3:
-                case 4:
+                case Utilities.LogLevel.Tags.Debug:
+                case Utilities.LogLevel.Tags.Verbose:
                     logFunction = new Common.UtilitiesV1.DebugLogHandler(logger);
                     break;
                 default:
