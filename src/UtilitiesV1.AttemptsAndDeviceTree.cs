@@ -208,10 +208,10 @@ namespace Addon.Common
     /// when no parameters have been loaded.
     /// </summary>
     [Serializable]
-    internal sealed class NoopTelemetryFunction<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+    internal sealed class MaxAttemptsTelemetryFunction<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
     {
       [DebuggerNonUserCode]
-      internal NoopTelemetryFunction()
+      internal MaxAttemptsTelemetryFunction()
       {
       }
 

@@ -322,8 +322,8 @@ namespace Addon.Common
 		})]
 		public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV1<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources)
 		{
-			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new UtilitiesV1.NoOpTelemetry<T>();
-			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.NoOpLogger<T>();
+			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = new UtilitiesV1.ResumeDownloadTelemetryFunction<T>();
+			FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction = new UtilitiesV1.ResumeDownloadLogFunction<T>();
 			// The default telemetry and log functions report through the adapters loaded into
 			// ParameterStateV1; before a Load they report nothing. Use the helper variant to pass
 			// other functions.

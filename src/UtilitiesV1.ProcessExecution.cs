@@ -299,7 +299,7 @@ namespace Addon.Common
                     FSharpOption<ILoggerAdapterV1> logger = OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(
                         new LoadParametersToLoggerCopy(),
                         ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AdaptersReplyChannelHandlerCopy(), null));
-                    OptionModule.Iterate<ILoggerAdapterV1>(new UnsupportedLoggerCall<T>(addon, message), logger);
+                    OptionModule.Iterate<ILoggerAdapterV1>(new LogProcessStartMessage<T>(addon, message), logger);
                     //End non-telemetry track begin
                 }
 

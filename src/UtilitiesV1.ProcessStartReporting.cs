@@ -37,7 +37,7 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class UnsupportedLoggerCallback<T> : FSharpFunc<ILoggerAdapterV1, Unit>
+    internal sealed class LogMessageCallback<T> : FSharpFunc<ILoggerAdapterV1, Unit>
     {
       /// <summary>
       /// Captured add-on and message for a logger callback.
@@ -47,7 +47,7 @@ namespace Addon.Common
       public string msg;
 
       [DebuggerNonUserCode]
-      internal UnsupportedLoggerCallback(T addon, string msg)
+      internal LogMessageCallback(T addon, string msg)
       {
         this.addon = addon;
         this.msg = msg;
@@ -405,14 +405,14 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class UnsupportedLoggerCall<T> : FSharpFunc<ILoggerAdapterV1, Unit>
+    internal sealed class LogProcessStartMessage<T> : FSharpFunc<ILoggerAdapterV1, Unit>
     {
       public T addon;
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public string msg;
 
       [DebuggerNonUserCode]
-      internal UnsupportedLoggerCall(T addon, string msg)
+      internal LogProcessStartMessage(T addon, string msg)
       {
         this.addon = addon;
         this.msg = msg;

@@ -59,10 +59,10 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class NoOpTelemetry<T> : OptimizedClosures.FSharpFunc<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+        internal sealed class ResumeDownloadTelemetryFunction<T> : OptimizedClosures.FSharpFunc<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
         {
             [System.Diagnostics.DebuggerNonUserCode]
-            internal NoOpTelemetry()
+            internal ResumeDownloadTelemetryFunction()
             {
             }
             public override Unit Invoke(AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon)
@@ -220,15 +220,15 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class NoOpLogger<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
+        internal sealed class ResumeDownloadLogFunction<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
         {
             [System.Diagnostics.DebuggerNonUserCode]
-            internal NoOpLogger()
+            internal ResumeDownloadLogFunction()
             {
             }
             public override Unit Invoke(T addon, Utilities.LogLevel level, string msg)
             {
-                // Same lookup as in NoOpTelemetry, but only the logger adapter is selected. A None
+                // Same lookup as in ResumeDownloadTelemetryFunction, but only the logger adapter is selected. A None
                 // reply from the store means the message is dropped.
                 OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV1.LogLevelDispatcher<T>(addon, level, msg), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(new UtilitiesV1.LoggerAdapterSelector7(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV1.LoggerGetAdaptersMsgFactory(), (FSharpOption<int>)(null))));
                 return null;

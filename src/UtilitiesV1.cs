@@ -182,7 +182,7 @@ namespace Addon.Common {
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> UpdateMaxAttemptsV1<T>(T addon, bool trackAction, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string maxAttemptKey) {
             // The default telemetry function reports the attempt through the adapters loaded in
             // ParameterStateV1, and does nothing before parameters are loaded.
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> teleFunction = new Common.UtilitiesV1.NoopTelemetryFunction<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> teleFunction = new Common.UtilitiesV1.MaxAttemptsTelemetryFunction<T>();
             return Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.MaxAttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, teleFunction));
         }
 
@@ -480,7 +480,7 @@ namespace Addon.Common {
             // dependencies; the defaults report through the adapters loaded into ParameterStateV1.
             UtilitiesV1.IDownloadResumeHelper downloadResumeHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> altTeleAction = new Common.UtilitiesV1.LogActionInvoker<T>();
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> altDefLogger = new Common.UtilitiesV1.NoOpLogger<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> altDefLogger = new Common.UtilitiesV1.ResumeDownloadLogFunction<T>();
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logTeleAction = new Common.UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, altTeleAction, altDefLogger);
             FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> results;
             try {
