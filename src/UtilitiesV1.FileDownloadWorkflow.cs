@@ -199,34 +199,33 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringCurryOuter : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class PairStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> InnerFunc;
 
-            internal StringCurryOuter(FSharpFunc<string, FSharpFunc<string, string>> innerFunc)
+            internal PairStringCurry(FSharpFunc<string, FSharpFunc<string, string>> innerFunc)
             {
                 this.InnerFunc = innerFunc;
             }
 
             /// <summary>
-            /// Two-argument chain ending in TripleStringApplier; despite the name, it consumes only
-            /// two strings.
+            /// Two-argument chain ending in PairStringApplier: it consumes two strings.
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> next = InnerFunc.Invoke(value);
-                return new UtilitiesV1.TripleStringApplier(next);
+                return new UtilitiesV1.PairStringApplier(next);
             }
         }
 
         [Serializable]
-        internal sealed class TripleStringApplier : FSharpFunc<string, string>
+        internal sealed class PairStringApplier : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> InnerFunc;
 
-            internal TripleStringApplier(FSharpFunc<string, string> innerFunc)
+            internal PairStringApplier(FSharpFunc<string, string> innerFunc)
             {
                 this.InnerFunc = innerFunc;
             }
@@ -291,7 +290,7 @@ namespace Addon.Common
                     var fn2 = ExtraTopLevelOperators.PrintFormatToString
                         (new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string,
                             Tuple<string, string>>("%s: %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.StringCurryOuter(fn2),
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.PairStringCurry(fn2),
                         this.action.ToString(), this.installerUrl));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.

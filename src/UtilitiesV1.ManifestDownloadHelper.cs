@@ -160,13 +160,13 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringPrefixer : FSharpFunc<string, string>
+        internal sealed class KeyValueStringForwarder : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> Inner;
 
             [DebuggerNonUserCode]
-            internal StringPrefixer(FSharpFunc<string, string> Inner)
+            internal KeyValueStringForwarder(FSharpFunc<string, string> Inner)
             {
                 this.Inner = Inner;
             }
@@ -181,13 +181,13 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class PrefixedStringFactory : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class KeyValueStringFactory : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> Inner;
 
             [DebuggerNonUserCode]
-            internal PrefixedStringFactory(FSharpFunc<string, FSharpFunc<string, string>> Inner)
+            internal KeyValueStringFactory(FSharpFunc<string, FSharpFunc<string, string>> Inner)
             {
                 this.Inner = Inner;
             }
@@ -199,7 +199,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string arg10)
             {
                 FSharpFunc<string, string> a = Inner.Invoke(arg10);
-                return new UtilitiesV1.StringPrefixer(a);
+                return new UtilitiesV1.KeyValueStringForwarder(a);
             }
         }
 
@@ -216,7 +216,7 @@ namespace Addon.Common
                 // The format is parsed again on every call, once per map entry.
                 FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                 // Key first, then value, matching the two %s slots.
-                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.PrefixedStringFactory(a), kvp.Key, kvp.Value);
+                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.KeyValueStringFactory(a), kvp.Key, kvp.Value);
             }
         }
 
@@ -238,13 +238,13 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringSuffixer : FSharpFunc<string, string>
+        internal sealed class TwoStepStringForwarder : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> Inner;
 
             [DebuggerNonUserCode]
-            internal StringSuffixer(FSharpFunc<string, string> Inner)
+            internal TwoStepStringForwarder(FSharpFunc<string, string> Inner)
             {
                 this.Inner = Inner;
             }
@@ -268,23 +268,23 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Same currying pattern as PrefixedStringFactory: it adds no text of its own.
+            /// Same currying pattern as KeyValueStringFactory: it adds no text of its own.
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string arg10)
             {
                 FSharpFunc<string, string> a = Inner.Invoke(arg10);
-                return new UtilitiesV1.StringSuffixer(a);
+                return new UtilitiesV1.TwoStepStringForwarder(a);
             }
         }
 
         [Serializable]
-        internal sealed class StringTrimmer : FSharpFunc<string, string>
+        internal sealed class ThreeStepStringForwarder : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> Inner;
 
             [DebuggerNonUserCode]
-            internal StringTrimmer(FSharpFunc<string, string> Inner)
+            internal ThreeStepStringForwarder(FSharpFunc<string, string> Inner)
             {
                 this.Inner = Inner;
             }
@@ -311,12 +311,12 @@ namespace Addon.Common
             }
 
             /// <summary>
-            /// Middle layer: it applies the second string and leaves the last one to StringTrimmer.
+            /// Middle layer: it applies the second string and leaves the last one to ThreeStepStringForwarder.
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string arg20)
             {
                 FSharpFunc<string, string> a = Inner.Invoke(arg20);
-                return new UtilitiesV1.StringTrimmer(a);
+                return new UtilitiesV1.ThreeStepStringForwarder(a);
             }
         }
 
@@ -344,13 +344,13 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringCapitalizer : FSharpFunc<string, string>
+        internal sealed class StringCurryForwarder : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> Inner;
 
             [DebuggerNonUserCode]
-            internal StringCapitalizer(FSharpFunc<string, string> Inner)
+            internal StringCurryForwarder(FSharpFunc<string, string> Inner)
             {
                 this.Inner = Inner;
             }
@@ -379,7 +379,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string arg10)
             {
                 FSharpFunc<string, string> a = Inner.Invoke(arg10);
-                return new UtilitiesV1.StringCapitalizer(a);
+                return new UtilitiesV1.StringCurryForwarder(a);
             }
         }
 

@@ -253,11 +253,11 @@ namespace Addon.Common
                 return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay(inner);
             }
         }
-        internal sealed class StringEcho : FSharpFunc<string, string>
+        internal sealed class StringRelay2 : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, string> wrapped;
-            internal StringEcho(FSharpFunc<string, string> wrapped)
+            internal StringRelay2(FSharpFunc<string, string> wrapped)
             {
                 this.wrapped = wrapped;
             }
@@ -267,25 +267,25 @@ namespace Addon.Common
             }
         }
         /// <summary>
-        /// Applies the first argument and wraps the rest in StringEcho.
+        /// Applies the first argument and wraps the rest in StringRelay2.
         /// </summary>
-        internal sealed class StringEchoPartial : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class StringRelayPartial2 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, FSharpFunc<string, string>> wrapped;
-            internal StringEchoPartial(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
+            internal StringRelayPartial2(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
             {
                 this.wrapped = wrapped;
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
                 FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringEcho(inner);
+                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay2(inner);
             }
         }
         /// <summary>
         /// Three-argument curried form. It applies the first argument and wraps the remaining
-        /// two-argument function in StringEchoPartial.
+        /// two-argument function in StringRelayPartial2.
         /// </summary>
         internal sealed class StringCurryPartial : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
         {
@@ -298,15 +298,15 @@ namespace Addon.Common
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg)
             {
                 FSharpFunc<string, FSharpFunc<string, string>> inner = ((FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringEchoPartial(inner);
+                return (FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringRelayPartial2(inner);
             }
         }
 
-        internal sealed class StringSink : FSharpFunc<string, string>
+        internal sealed class StringRelay3 : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, string> wrapped;
-            internal StringSink(FSharpFunc<string, string> wrapped)
+            internal StringRelay3(FSharpFunc<string, string> wrapped)
             {
                 this.wrapped = wrapped;
             }
@@ -316,27 +316,27 @@ namespace Addon.Common
             }
         }
         /// <summary>
-        /// Applies the first argument and wraps the rest in StringSink.
+        /// Applies the first argument and wraps the rest in StringRelay3.
         /// </summary>
-        internal sealed class StringSinkPartial : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class StringRelayPartial3 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, FSharpFunc<string, string>> wrapped;
-            internal StringSinkPartial(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
+            internal StringRelayPartial3(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
             {
                 this.wrapped = wrapped;
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
                 FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringSink(inner);
+                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay3(inner);
             }
         }
-        internal sealed class StringTap : FSharpFunc<string, string>
+        internal sealed class StringRelay4 : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, string> wrapped;
-            internal StringTap(FSharpFunc<string, string> wrapped)
+            internal StringRelay4(FSharpFunc<string, string> wrapped)
             {
                 this.wrapped = wrapped;
             }
@@ -346,20 +346,20 @@ namespace Addon.Common
             }
         }
         /// <summary>
-        /// Applies the first argument and wraps the rest in StringTap.
+        /// Applies the first argument and wraps the rest in StringRelay4.
         /// </summary>
-        internal sealed class StringTapPartial : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class StringRelayPartial4 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, FSharpFunc<string, string>> wrapped;
-            internal StringTapPartial(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
+            internal StringRelayPartial4(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
             {
                 this.wrapped = wrapped;
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
                 FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringTap(inner);
+                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay4(inner);
             }
         }
         internal sealed class KeyValueLabeler : FSharpFunc<KeyValuePair<string, string>, string>
@@ -368,9 +368,9 @@ namespace Addon.Common
             {
                 // Same "%s: %s" format as KeyValueFormatter, key first.
                 FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                // Applies key and value through StringTapPartial, which only forwards, so the
+                // Applies key and value through StringRelayPartial4, which only forwards, so the
                 // output is format(key)(value).
-                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringTapPartial(format), kvp.Key, kvp.Value);
+                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringRelayPartial4(format), kvp.Key, kvp.Value);
             }
         }
         /// <summary>
@@ -413,11 +413,11 @@ namespace Addon.Common
                 return (FSharpFunc<string, string>)new UtilitiesV1.StringLink(inner);
             }
         }
-        internal sealed class StringHold : FSharpFunc<string, string>
+        internal sealed class StringRelay5 : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, string> wrapped;
-            internal StringHold(FSharpFunc<string, string> wrapped)
+            internal StringRelay5(FSharpFunc<string, string> wrapped)
             {
                 this.wrapped = wrapped;
             }
@@ -427,20 +427,20 @@ namespace Addon.Common
             }
         }
         /// <summary>
-        /// Applies the first argument and wraps the rest in StringHold.
+        /// Applies the first argument and wraps the rest in StringRelay5.
         /// </summary>
-        internal sealed class StringHoldPartial : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class StringRelayPartial5 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, FSharpFunc<string, string>> wrapped;
-            internal StringHoldPartial(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
+            internal StringRelayPartial5(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
             {
                 this.wrapped = wrapped;
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
                 FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringHold(inner);
+                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay5(inner);
             }
         }
         [Serializable]

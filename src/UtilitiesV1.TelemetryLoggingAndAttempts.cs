@@ -16,7 +16,7 @@ namespace Addon.Common
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
             {
                 FSharpFunc<string, FSharpFunc<string, string>> curried = InnerCurry.Invoke(arg10);
-                return new StringHoldPartial(curried);
+                return new StringRelayPartial5(curried);
             }
         }
 
@@ -107,7 +107,7 @@ namespace Addon.Common
                 else
                 {
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringSinkPartial(format), action.ToString(), detailsText));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringRelayPartial3(format), action.ToString(), detailsText));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
                 telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
