@@ -309,13 +309,13 @@ namespace Addon.Common
         }
 
         [global::System.Serializable]
-        internal sealed class StringFuncCurriedSecond : FSharpFunc<String, FSharpFunc<String, String>>
+        internal sealed class StringFuncCurried2 : FSharpFunc<String, FSharpFunc<String, String>>
         {
             [global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> InnerFunction;
             
             [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-            internal StringFuncCurriedSecond(FSharpFunc<string, FSharpFunc<string, string>> InnerFunction)
+            internal StringFuncCurried2(FSharpFunc<string, FSharpFunc<string, string>> InnerFunction)
             {
                 this.InnerFunction = InnerFunction;
             }

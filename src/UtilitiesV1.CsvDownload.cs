@@ -288,13 +288,13 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class BoundStringFunctionSecond : Microsoft.FSharp.Core.FSharpFunc<string, string>
+        internal sealed class BoundStringFunction2 : Microsoft.FSharp.Core.FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> innerFunction;
 
             [DebuggerNonUserCode]
-            internal BoundStringFunctionSecond(FSharpFunc<string, string> innerFunction)
+            internal BoundStringFunction2(FSharpFunc<string, string> innerFunction)
             {
                 this.innerFunction = innerFunction;
             }
@@ -306,13 +306,13 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class SecondArgCurryFunction : Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>
+        internal sealed class FirstArgCurryFunction2 : Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> outerFunction;
 
             [DebuggerNonUserCode]
-            internal SecondArgCurryFunction(FSharpFunc<string, FSharpFunc<string, string>> outerFunction)
+            internal FirstArgCurryFunction2(FSharpFunc<string, FSharpFunc<string, string>> outerFunction)
             {
                 this.outerFunction = outerFunction;
             }
@@ -324,7 +324,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string arg10)
             {
                 FSharpFunc<string, string> innerFunction = this.outerFunction.Invoke(arg10);
-                return new UtilitiesV1.BoundStringFunctionSecond(innerFunction);
+                return new UtilitiesV1.BoundStringFunction2(innerFunction);
             }
         }
 
@@ -377,7 +377,7 @@ namespace Addon.Common
                     Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> func = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // Log path: the message is "DownloadComplete: <manifestUrl>" at Info level.
                     // For example, a manifest URL of "u" gives "DownloadComplete: u".
-                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(clo, addon, item, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.SecondArgCurryFunction(func), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
+                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(clo, addon, item, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction2(func), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 }
 
                 // The downloaded bytes are passed on unchanged as the success choice. Recording

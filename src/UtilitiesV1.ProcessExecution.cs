@@ -44,18 +44,18 @@ namespace Addon.Common
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
-                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoinerCopy(), metaData);
+                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner5(), metaData);
                 if (metaText != null)
                 {
                     FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new StringTransformCurryAlt(format), action.ToString(), DetailsText, metaText.Value));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new StringTransformCurry2(format), action.ToString(), DetailsText, metaText.Value));
                 }
                 else
                 {
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringChainPartialAlt(format), action.ToString(), DetailsText));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringChainPartial3(format), action.ToString(), DetailsText));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
                 telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
@@ -282,8 +282,8 @@ namespace Addon.Common
                     FSharpOption<FSharpMap<string, string>> metaData = null;
 
                     FSharpOption<AdapterPair> adapters = OptionModule.Map<LoadParametersV1, AdapterPair>(
-                        new LoadParametersToAdapterPairCopy(),
-                        ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AdaptersReplyChannelFuncCopy(), null));
+                        new LoadParametersToAdapterPair2(),
+                        ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AdaptersReplyChannelFunc2(), null));
                     OptionModule.Iterate<AdapterPair>(new ActionLogInvoker<T>(addon, executablePath, action, details, metaData), adapters);
                     //End telemetry track-begin
                 }
@@ -294,11 +294,11 @@ namespace Addon.Common
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // With "%s: %s" this yields, for example, "ProcessStart: C:\tools\scan.exe".
                     string message = FSharpFunc<string, string>.InvokeFast<string>(
-                        new StringChainPartialCopy(format), Utilities.AddonActionStrings.ProcessStart.ToString(), executablePath);
+                        new StringChainPartial2(format), Utilities.AddonActionStrings.ProcessStart.ToString(), executablePath);
 
                     FSharpOption<ILoggerAdapterV1> logger = OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(
-                        new LoadParametersToLoggerCopy(),
-                        ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AdaptersReplyChannelHandlerCopy(), null));
+                        new LoadParametersToLogger2(),
+                        ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AdaptersReplyChannelHandler2(), null));
                     OptionModule.Iterate<ILoggerAdapterV1>(new LogProcessStartMessage<T>(addon, message), logger);
                     //End non-telemetry track begin
                 }

@@ -335,10 +335,10 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class LoadParametersToAdapterPairCopy : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+    internal sealed class LoadParametersToAdapterPair2 : FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
     {
       [DebuggerNonUserCode]
-      internal LoadParametersToAdapterPairCopy()
+      internal LoadParametersToAdapterPair2()
       {
       }
 
@@ -350,10 +350,10 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class AdaptersReplyChannelFuncCopy : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>
+    internal sealed class AdaptersReplyChannelFunc2 : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>
     {
       [DebuggerNonUserCode]
-      internal AdaptersReplyChannelFuncCopy()
+      internal AdaptersReplyChannelFunc2()
       {
       }
 
@@ -365,13 +365,13 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class StringChainStepCopy : FSharpFunc<string, string>
+    internal sealed class StringChainStep2 : FSharpFunc<string, string>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> wrappedFunc;
 
       [DebuggerNonUserCode]
-      internal StringChainStepCopy(FSharpFunc<string, string> wrappedFunc)
+      internal StringChainStep2(FSharpFunc<string, string> wrappedFunc)
       {
         this.wrappedFunc = wrappedFunc;
       }
@@ -383,24 +383,24 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class StringChainPartialCopy : FSharpFunc<string, FSharpFunc<string, string>>
+    internal sealed class StringChainPartial2 : FSharpFunc<string, FSharpFunc<string, string>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> curriedFunc;
 
       [DebuggerNonUserCode]
-      internal StringChainPartialCopy(FSharpFunc<string, FSharpFunc<string, string>> curriedFunc)
+      internal StringChainPartial2(FSharpFunc<string, FSharpFunc<string, string>> curriedFunc)
       {
         this.curriedFunc = curriedFunc;
       }
 
       /// <summary>
-      /// Applies one string and wraps the rest in StringChainStepCopy.
+      /// Applies one string and wraps the rest in StringChainStep2.
       /// </summary>
       public override FSharpFunc<string, string> Invoke(string value)
       {
         FSharpFunc<string, string> next = this.curriedFunc.Invoke(value);
-        return new StringChainStepCopy(next);
+        return new StringChainStep2(next);
       }
     }
 
@@ -429,10 +429,10 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class LoadParametersToLoggerCopy : FSharpFunc<LoadParametersV1, ILoggerAdapterV1>
+    internal sealed class LoadParametersToLogger2 : FSharpFunc<LoadParametersV1, ILoggerAdapterV1>
     {
       [DebuggerNonUserCode]
-      internal LoadParametersToLoggerCopy()
+      internal LoadParametersToLogger2()
       {
       }
 
@@ -444,10 +444,10 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class AdaptersReplyChannelHandlerCopy : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>
+    internal sealed class AdaptersReplyChannelHandler2 : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>
     {
       [DebuggerNonUserCode]
-      internal AdaptersReplyChannelHandlerCopy()
+      internal AdaptersReplyChannelHandler2()
       {
       }
 
@@ -459,13 +459,13 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class StringTransformStepCopy : FSharpFunc<string, string>
+    internal sealed class StringTransformStep2 : FSharpFunc<string, string>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> wrappedFunc;
 
       [DebuggerNonUserCode]
-      internal StringTransformStepCopy(FSharpFunc<string, string> wrappedFunc)
+      internal StringTransformStep2(FSharpFunc<string, string> wrappedFunc)
       {
         this.wrappedFunc = wrappedFunc;
       }
@@ -480,13 +480,13 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class StringTransformPartialCopy : FSharpFunc<string, FSharpFunc<string, string>>
+    internal sealed class StringTransformPartial2 : FSharpFunc<string, FSharpFunc<string, string>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> curriedFunc;
 
       [DebuggerNonUserCode]
-      internal StringTransformPartialCopy(FSharpFunc<string, FSharpFunc<string, string>> curriedFunc)
+      internal StringTransformPartial2(FSharpFunc<string, FSharpFunc<string, string>> curriedFunc)
       {
         this.curriedFunc = curriedFunc;
       }
@@ -497,15 +497,15 @@ namespace Addon.Common
       public override FSharpFunc<string, string> Invoke(string value)
       {
         FSharpFunc<string, string> next = this.curriedFunc.Invoke(value);
-        return new StringTransformStepCopy(next);
+        return new StringTransformStep2(next);
       }
     }
 
     [Serializable]
-    internal sealed class KeyValuePairFormatterCopy : FSharpFunc<KeyValuePair<string, string>, string>
+    internal sealed class KeyValuePairFormatter6 : FSharpFunc<KeyValuePair<string, string>, string>
     {
       [DebuggerNonUserCode]
-      internal KeyValuePairFormatterCopy()
+      internal KeyValuePairFormatter6()
       {
       }
 
@@ -516,15 +516,15 @@ namespace Addon.Common
         FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
         string key = kvp.Key;
         string obj = kvp.Value;
-        return FSharpFunc<string, string>.InvokeFast<string>(new StringTransformPartialCopy(format), key, obj);
+        return FSharpFunc<string, string>.InvokeFast<string>(new StringTransformPartial2(format), key, obj);
       }
     }
 
     [Serializable]
-    internal sealed class MetaDataJoinerCopy : FSharpFunc<FSharpMap<string, string>, string>
+    internal sealed class MetaDataJoiner5 : FSharpFunc<FSharpMap<string, string>, string>
     {
       [DebuggerNonUserCode]
-      internal MetaDataJoinerCopy()
+      internal MetaDataJoiner5()
       {
       }
 
@@ -532,18 +532,18 @@ namespace Addon.Common
       {
         // Same joining rule as MetaDataJoiner3: ";" with no space, key-ordered entries, and an
         // empty string for an empty map.
-        return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new KeyValuePairFormatterCopy(), meta));
+        return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new KeyValuePairFormatter6(), meta));
       }
     }
 
     [Serializable]
-    internal sealed class StringTransformStepAlt : FSharpFunc<string, string>
+    internal sealed class StringTransformStep3 : FSharpFunc<string, string>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> wrappedFunc;
 
       [DebuggerNonUserCode]
-      internal StringTransformStepAlt(FSharpFunc<string, string> wrappedFunc)
+      internal StringTransformStep3(FSharpFunc<string, string> wrappedFunc)
       {
         this.wrappedFunc = wrappedFunc;
       }
@@ -555,13 +555,13 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class StringTransformPartialAlt : FSharpFunc<string, FSharpFunc<string, string>>
+    internal sealed class StringTransformPartial3 : FSharpFunc<string, FSharpFunc<string, string>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> wrappedFunc;
 
       [DebuggerNonUserCode]
-      internal StringTransformPartialAlt(FSharpFunc<string, FSharpFunc<string, string>> wrappedFunc)
+      internal StringTransformPartial3(FSharpFunc<string, FSharpFunc<string, string>> wrappedFunc)
       {
         this.wrappedFunc = wrappedFunc;
       }
@@ -573,18 +573,18 @@ namespace Addon.Common
       public override FSharpFunc<string, string> Invoke(string value)
       {
         FSharpFunc<string, string> next = this.wrappedFunc.Invoke(value);
-        return new StringTransformStepAlt(next);
+        return new StringTransformStep3(next);
       }
     }
 
     [Serializable]
-    internal sealed class StringTransformCurryAlt : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
+    internal sealed class StringTransformCurry2 : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> curriedFunc;
 
       [DebuggerNonUserCode]
-      internal StringTransformCurryAlt(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> curriedFunc)
+      internal StringTransformCurry2(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> curriedFunc)
       {
         this.curriedFunc = curriedFunc;
       }
@@ -595,18 +595,18 @@ namespace Addon.Common
       public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string value)
       {
         FSharpFunc<string, FSharpFunc<string, string>> next = this.curriedFunc.Invoke(value);
-        return new StringTransformPartialAlt(next);
+        return new StringTransformPartial3(next);
       }
     }
 
     [Serializable]
-    internal sealed class StringChainStepAlt : FSharpFunc<string, string>
+    internal sealed class StringChainStep3 : FSharpFunc<string, string>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, string> wrappedFunc;
 
       [DebuggerNonUserCode]
-      internal StringChainStepAlt(FSharpFunc<string, string> wrappedFunc)
+      internal StringChainStep3(FSharpFunc<string, string> wrappedFunc)
       {
         this.wrappedFunc = wrappedFunc;
       }
@@ -618,13 +618,13 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class StringChainPartialAlt : FSharpFunc<string, FSharpFunc<string, string>>
+    internal sealed class StringChainPartial3 : FSharpFunc<string, FSharpFunc<string, string>>
     {
       [DebuggerBrowsable(DebuggerBrowsableState.Never)]
       public FSharpFunc<string, FSharpFunc<string, string>> curriedFunc;
 
       [DebuggerNonUserCode]
-      internal StringChainPartialAlt(FSharpFunc<string, FSharpFunc<string, string>> curriedFunc)
+      internal StringChainPartial3(FSharpFunc<string, FSharpFunc<string, string>> curriedFunc)
       {
         this.curriedFunc = curriedFunc;
       }
@@ -635,7 +635,7 @@ namespace Addon.Common
       public override FSharpFunc<string, string> Invoke(string value)
       {
         FSharpFunc<string, string> next = this.curriedFunc.Invoke(value);
-        return new StringChainStepAlt(next);
+        return new StringChainStep3(next);
       }
     }
   }

@@ -201,10 +201,10 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class ForwardingStringFuncB : FSharpFunc<string, string> {
+        internal sealed class ForwardingStringFunc2 : FSharpFunc<string, string> {
             public FSharpFunc<string, string> InnerFunction;
 
-            internal ForwardingStringFuncB(FSharpFunc<string, string> innerFunction) {
+            internal ForwardingStringFunc2(FSharpFunc<string, string> innerFunction) {
                 this.InnerFunction = innerFunction;
             }
 
@@ -214,38 +214,38 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class CurriedStringFuncB : FSharpFunc<string, FSharpFunc<string, string>> {
+        internal sealed class CurriedStringFunc3 : FSharpFunc<string, FSharpFunc<string, string>> {
             public FSharpFunc<string, FSharpFunc<string, string>> InnerFunction;
 
-            internal CurriedStringFuncB(FSharpFunc<string, FSharpFunc<string, string>> innerFunction) {
+            internal CurriedStringFunc3(FSharpFunc<string, FSharpFunc<string, string>> innerFunction) {
                 this.InnerFunction = innerFunction;
             }
 
             public override FSharpFunc<string, string> Invoke(string value) {
-                return new ForwardingStringFuncB(InnerFunction.Invoke(value));
+                return new ForwardingStringFunc2(InnerFunction.Invoke(value));
             }
         }
 
         [Serializable]
-        internal sealed class CurriedStringFuncC : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> {
+        internal sealed class CurriedStringFuncThreeArg2 : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> {
             public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> InnerFunction;
 
-            internal CurriedStringFuncC(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> innerFunction) {
+            internal CurriedStringFuncThreeArg2(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> innerFunction) {
                 this.InnerFunction = innerFunction;
             }
 
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string value) {
                 // Three-argument curried form. Each applied argument returns the next wrapper
-                // down, ending in ForwardingStringFuncB.
-                return new CurriedStringFuncB(InnerFunction.Invoke(value));
+                // down, ending in ForwardingStringFunc2.
+                return new CurriedStringFunc3(InnerFunction.Invoke(value));
             }
         }
 
         [Serializable]
-        internal sealed class ForwardingStringFuncC : FSharpFunc<string, string> {
+        internal sealed class ForwardingStringFunc3 : FSharpFunc<string, string> {
             public FSharpFunc<string, string> InnerFunction;
 
-            internal ForwardingStringFuncC(FSharpFunc<string, string> innerFunction) {
+            internal ForwardingStringFunc3(FSharpFunc<string, string> innerFunction) {
                 this.InnerFunction = innerFunction;
             }
 
@@ -255,15 +255,15 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class CurriedStringFuncD : FSharpFunc<string, FSharpFunc<string, string>> {
+        internal sealed class CurriedStringFunc4 : FSharpFunc<string, FSharpFunc<string, string>> {
             public FSharpFunc<string, FSharpFunc<string, string>> InnerFunction;
 
-            internal CurriedStringFuncD(FSharpFunc<string, FSharpFunc<string, string>> innerFunction) {
+            internal CurriedStringFunc4(FSharpFunc<string, FSharpFunc<string, string>> innerFunction) {
                 this.InnerFunction = innerFunction;
             }
 
             public override FSharpFunc<string, string> Invoke(string value) {
-                return new ForwardingStringFuncC(InnerFunction.Invoke(value));
+                return new ForwardingStringFunc3(InnerFunction.Invoke(value));
             }
         }
 

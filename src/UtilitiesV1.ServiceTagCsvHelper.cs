@@ -321,11 +321,11 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringFuncApplierAlt : FSharpFunc<string, string>
+        internal sealed class StringFuncApplier3 : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> Inner;
 
-            internal StringFuncApplierAlt(FSharpFunc<string, string> inner)
+            internal StringFuncApplier3(FSharpFunc<string, string> inner)
             {
                 this.Inner = inner;
             }
@@ -337,14 +337,14 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Same forwarding shape as StringFuncPartial, ending in StringFuncApplierAlt.
+        /// Same forwarding shape as StringFuncPartial, ending in StringFuncApplier3.
         /// </summary>
         [Serializable]
-        internal sealed class StringFuncPartialAlt : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class StringFuncPartial2 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             public FSharpFunc<string, FSharpFunc<string, string>> Func;
 
-            internal StringFuncPartialAlt(FSharpFunc<string, FSharpFunc<string, string>> func)
+            internal StringFuncPartial2(FSharpFunc<string, FSharpFunc<string, string>> func)
             {
                 this.Func = func;
             }
@@ -352,16 +352,16 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> applied = Func.Invoke(value);
-                return new StringFuncApplierAlt(applied);
+                return new StringFuncApplier3(applied);
             }
         }
 
         [Serializable]
-        internal sealed class StringFuncApplierThird : FSharpFunc<string, string>
+        internal sealed class StringFuncApplier4 : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> Inner;
 
-            internal StringFuncApplierThird(FSharpFunc<string, string> inner)
+            internal StringFuncApplier4(FSharpFunc<string, string> inner)
             {
                 this.Inner = inner;
             }
@@ -385,13 +385,13 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> applied = Func.Invoke(value);
-                return new StringFuncApplierThird(applied);
+                return new StringFuncApplier4(applied);
             }
         }
 
         /// <summary>
         /// Three-argument form: each application wraps the partial result, and the last step ends
-        /// in StringFuncApplierThird.
+        /// in StringFuncApplier4.
         /// </summary>
         [Serializable]
         internal sealed class StringFuncCurried3 : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
@@ -411,11 +411,11 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringFuncApplierFourth : FSharpFunc<string, string>
+        internal sealed class StringFuncApplier5 : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> Inner;
 
-            internal StringFuncApplierFourth(FSharpFunc<string, string> inner)
+            internal StringFuncApplier5(FSharpFunc<string, string> inner)
             {
                 this.Inner = inner;
             }
@@ -427,14 +427,14 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Same forwarding shape as StringFuncPartial, ending in StringFuncApplierFourth.
+        /// Same forwarding shape as StringFuncPartial, ending in StringFuncApplier5.
         /// </summary>
         [Serializable]
-        internal sealed class StringFuncPartialFifth : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class StringFuncPartial3 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             public FSharpFunc<string, FSharpFunc<string, string>> Func;
 
-            internal StringFuncPartialFifth(FSharpFunc<string, FSharpFunc<string, string>> func)
+            internal StringFuncPartial3(FSharpFunc<string, FSharpFunc<string, string>> func)
             {
                 this.Func = func;
             }
@@ -442,7 +442,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> applied = Func.Invoke(value);
-                return new StringFuncApplierFourth(applied);
+                return new StringFuncApplier5(applied);
             }
         }
 
@@ -486,7 +486,7 @@ namespace Addon.Common
                 {
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringFuncPartialFifth(format), action.ToString(), details.Value));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringFuncPartial3(format), action.ToString(), details.Value));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
                 telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
