@@ -41,7 +41,7 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
             {
-                FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, logAndTrack);
+                FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, logAndTrack);
                 FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV1.HelperBaseDirCleaner(mDownLoaderHelper, downloaderResources, logAndTrack);
                 FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
                 FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);

@@ -282,7 +282,7 @@ namespace Addon.Common
 			// receives the same addon, resources, telemetry and logger, so anything it reports is
 			// tied to the same add-on.
 			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
-			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, initializeOperation);
+			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, initializeOperation);
 			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, initializeOperation);
 			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, initializeOperation);
 			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, initializeOperation);
@@ -328,7 +328,7 @@ namespace Addon.Common
 			// ParameterStateV1; before a Load they report nothing. Use the helper variant to pass
 			// other functions.
 			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
-			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, initializeOperation);
+			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, initializeOperation);
 			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, initializeOperation);
 			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, initializeOperation);
 			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, initializeOperation);

@@ -22,7 +22,7 @@ namespace Addon.Common{
     /// </summary>
     public static partial class UtilitiesV1
     {
-        internal sealed partial class DownloadStepClosure : FSharpFunc<Unit, FSharpChoice<string,Utilities.ChoiceMessage>>{
+        internal sealed partial class EtagHeadRequest : FSharpFunc<Unit, FSharpChoice<string,Utilities.ChoiceMessage>>{
             /// <summary>
             /// Reads the remote file's ETag. Returns Choice1Of2 with the tag, or Choice2Of2 with a
             /// message when the tag is missing or the request fails. Nothing is thrown to the

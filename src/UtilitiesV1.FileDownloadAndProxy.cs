@@ -363,7 +363,7 @@ namespace Addon.Common
                 int timeout = (int)TimeSpan.FromDays(3d).TotalMilliseconds;
                 // The progress handler is handed to the download workflow and called with each
                 // progress event.
-                FSharpFunc<DownloadProgressChangedEventArgs, Unit> progress = new DownloadProgressReporter();
+                FSharpFunc<DownloadProgressChangedEventArgs, Unit> progress = new IgnoreDownloadProgress();
                 // Delay defers the download until RunWithTimeout starts it. Building this value
                 // performs no network or file work.
                 FSharpAsync<bool> download = ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<bool>(new DownloadWorkflowTracked<T>(addon, downloader, destFullPath, installerUrl, trackAction, progress));
@@ -579,7 +579,7 @@ namespace Addon.Common
         #endregion
 
         [Serializable]
-        internal sealed partial class DownloadStepClosure : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
+        internal sealed partial class EtagHeadRequest : FSharpFunc<Unit, FSharpChoice<string, Utilities.ChoiceMessage>>
         {
             /// <summary>
             /// The URL and app-state store are captured for a later step in the either chain.
@@ -588,7 +588,7 @@ namespace Addon.Common
             public IAppStateDataStoreAdapterV1 appstate;
 
             [DebuggerNonUserCode]
-            internal DownloadStepClosure(string url, IAppStateDataStoreAdapterV1 appstate)
+            internal EtagHeadRequest(string url, IAppStateDataStoreAdapterV1 appstate)
             {
                 this.url = url;
                 this.appstate = appstate;

@@ -48,9 +48,9 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class DownloadProgressReporter : FSharpFunc<DownloadProgressChangedEventArgs, Unit>
+        internal sealed class IgnoreDownloadProgress : FSharpFunc<DownloadProgressChangedEventArgs, Unit>
         {
-            internal DownloadProgressReporter()
+            internal IgnoreDownloadProgress()
             {
             }
 

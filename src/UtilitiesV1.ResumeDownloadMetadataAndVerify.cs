@@ -77,7 +77,7 @@ namespace Addon.Common
             [DebuggerNonUserCode]
             public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
             {
-                // Like RequestMetadataEntries, each enumeration restarts from state 0 with the
+                // Like SizeMetadataEntries, each enumeration restarts from state 0 with the
                 // captured request id and etag.
                 return new EtagEntries(requestGuid, etag, 0, null);
             }
@@ -88,14 +88,14 @@ namespace Addon.Common
         /// is written to app state.
         /// </summary>
         [Serializable]
-        internal sealed class RequestMetadataEntries : GeneratedSequenceBase<Tuple<string, string>>
+        internal sealed class SizeMetadataEntries : GeneratedSequenceBase<Tuple<string, string>>
         {
             public Guid requestGuid;
             public long size;
             public int State;
             public Tuple<string, string> current;
 
-            public RequestMetadataEntries(Guid requestGuid, long size, int state, Tuple<string, string> current)
+            public SizeMetadataEntries(Guid requestGuid, long size, int state, Tuple<string, string> current)
             {
                 this.requestGuid = requestGuid;
                 this.size = size;
@@ -157,7 +157,7 @@ namespace Addon.Common
             {
                 // Every enumeration starts over from state 0 with the same captured values, so the
                 // sequence can be read more than once with the same result.
-                return new RequestMetadataEntries(requestGuid, size, 0, null);
+                return new SizeMetadataEntries(requestGuid, size, 0, null);
             }
         }
 
@@ -304,7 +304,7 @@ namespace Addon.Common
                     // The size entry is stored only on this branch; with a header, the recorder
                     // called from ResumeDownloadHeaderHandler has already recorded the length, so
                     // writing again here would log and store it twice.
-                    FSharpMap<string, string> metaData = new FSharpMap<string, string>(new RequestMetadataEntries(requestGuid, size, 0, null));
+                    FSharpMap<string, string> metaData = new FSharpMap<string, string>(new SizeMetadataEntries(requestGuid, size, 0, null));
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), FSharpOption<FSharpMap<string, string>>.Some(metaData), Utilities.LogLevel.Info);
                     // The size is saved in invariant culture so a later resume can parse it
                     // regardless of the machine's locale, e.g. 1048576 never becomes "1,048,576"

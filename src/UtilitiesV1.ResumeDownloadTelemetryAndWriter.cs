@@ -429,7 +429,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class ResumeFileVerifier : Microsoft.FSharp.Core.FSharpTypeFunc
+        internal sealed class ResumeFileWriter : Microsoft.FSharp.Core.FSharpTypeFunc
         {
             /// <summary>
             /// The resources and logAndTrack are passed on unchanged to every specialized handler.
@@ -438,7 +438,7 @@ namespace Addon.Common
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             [System.Diagnostics.DebuggerNonUserCode]
-            internal ResumeFileVerifier(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal ResumeFileWriter(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -447,7 +447,7 @@ namespace Addon.Common
             public override object Specialize<T>()
             {
                 // Builds a handler for each type argument. Every handler shares the same resources
-                // and logAndTrack and keeps this verifier as its owner.
+                // and logAndTrack and keeps this writer as its owner.
                 return (object)new UtilitiesV1.DownloadResponseHandler<T>(downloaderResources, logAndTrack, this);
             }
         }
@@ -458,14 +458,14 @@ namespace Addon.Common
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
             public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public ResumeFileVerifier owner;
+            public ResumeFileWriter owner;
             [System.Diagnostics.DebuggerNonUserCode]
-            internal DownloadResponseHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, ResumeFileVerifier verifier)
+            internal DownloadResponseHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, ResumeFileWriter writer)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
-                // A back reference to the verifier that created this handler.
-                owner = verifier;
+                // A back reference to the writer that created this handler.
+                owner = writer;
             }
 
             /// <summary>

@@ -431,7 +431,7 @@ namespace Addon.Common {
         public static FSharpChoice<string, Utilities.ChoiceMessage> ETagRequestV1(string url, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate) {
             // The HEAD request is made only when downloads are allowed. A blocked download returns
             // the DownloadNotEnabled choice and no network call happens.
-            return FSharpx.Choice.bind(new Common.UtilitiesV1.DownloadStepClosure(url, appstate), DownloadAllowedV1(appstate));
+            return FSharpx.Choice.bind(new Common.UtilitiesV1.EtagHeadRequest(url, appstate), DownloadAllowedV1(appstate));
         }
         
         /// <summary>
