@@ -510,7 +510,7 @@ namespace Addon.Common
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
         [System.Runtime.CompilerServices.SpecialName]
         [Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.Closure)]
-        internal sealed partial class RequestGuidSequenceState : Microsoft.FSharp.Core.CompilerServices.GeneratedSequenceBase<System.Tuple<string, string>>
+        internal sealed partial class RequestGuidSequence2 : Microsoft.FSharp.Core.CompilerServices.GeneratedSequenceBase<System.Tuple<string, string>>
         {
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
             public System.Guid requestGuid;
@@ -518,7 +518,7 @@ namespace Addon.Common
             public int stateIndex;
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
             public System.Tuple<string, string> current;
-            public RequestGuidSequenceState(System.Guid requestGuid, int stateIndex, System.Tuple<string, string> current)
+            public RequestGuidSequence2(System.Guid requestGuid, int stateIndex, System.Tuple<string, string> current)
             {
                 this.requestGuid = requestGuid;
                 this.stateIndex = stateIndex;
@@ -567,7 +567,7 @@ namespace Addon.Common
             [System.Diagnostics.DebuggerNonUserCode]
             public override System.Collections.Generic.IEnumerator<System.Tuple<string, string>> GetFreshEnumerator()
             {
-                return new UtilitiesV1.RequestGuidSequenceState(this.requestGuid, 0, (Tuple<string, string>)null);
+                return new UtilitiesV1.RequestGuidSequence2(this.requestGuid, 0, (Tuple<string, string>)null);
             }
         }
 
