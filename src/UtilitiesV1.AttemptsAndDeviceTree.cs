@@ -19,9 +19,9 @@ namespace Addon.Common
       /// Applies the first argument and wraps the function it returns, so the second argument still
       /// goes through a forwarder.
       /// </summary>
-      public override FSharpFunc<string, string> Invoke(string arg10)
+      public override FSharpFunc<string, string> Invoke(string arg)
       {
-        FSharpFunc<string, string> a = this.InnerCurry.Invoke(arg10);
+        FSharpFunc<string, string> a = this.InnerCurry.Invoke(arg);
         return new StringChainForwarder(a);
       }
     }
@@ -40,9 +40,9 @@ namespace Addon.Common
         this.InnerFunction = InnerFunction;
       }
 
-      public override string Invoke(string arg30)
+      public override string Invoke(string arg)
       {
-        return this.InnerFunction.Invoke(arg30);
+        return this.InnerFunction.Invoke(arg);
       }
     }
 
@@ -57,9 +57,9 @@ namespace Addon.Common
         this.InnerFunction = InnerFunction;
       }
 
-      public override FSharpFunc<string, string> Invoke(string arg20)
+      public override FSharpFunc<string, string> Invoke(string arg)
       {
-        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg20);
+        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg);
         return new StringFuncAdapter(a);
       }
     }
@@ -79,9 +79,9 @@ namespace Addon.Common
         this.InnerFunction = InnerFunction;
       }
 
-      public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
+      public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg)
       {
-        FSharpFunc<string, FSharpFunc<string, string>> a = this.InnerFunction.Invoke(arg10);
+        FSharpFunc<string, FSharpFunc<string, string>> a = this.InnerFunction.Invoke(arg);
         return new CurriedStringFuncAdapter(a);
       }
     }
@@ -97,9 +97,9 @@ namespace Addon.Common
         this.InnerFunction = InnerFunction;
       }
 
-      public override string Invoke(string arg20)
+      public override string Invoke(string arg)
       {
-        return this.InnerFunction.Invoke(arg20);
+        return this.InnerFunction.Invoke(arg);
       }
     }
 
@@ -114,9 +114,9 @@ namespace Addon.Common
         this.InnerFunction = InnerFunction;
       }
 
-      public override FSharpFunc<string, string> Invoke(string arg10)
+      public override FSharpFunc<string, string> Invoke(string arg)
       {
-        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg10);
+        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg);
         return new StringFuncForwarder2(a);
       }
     }
@@ -236,9 +236,9 @@ namespace Addon.Common
         this.InnerFunction = InnerFunction;
       }
 
-      public override string Invoke(string arg20)
+      public override string Invoke(string arg)
       {
-        return this.InnerFunction.Invoke(arg20);
+        return this.InnerFunction.Invoke(arg);
       }
     }
 
@@ -256,9 +256,9 @@ namespace Addon.Common
         this.InnerFunction = InnerFunction;
       }
 
-      public override FSharpFunc<string, string> Invoke(string arg10)
+      public override FSharpFunc<string, string> Invoke(string arg)
       {
-        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg10);
+        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg);
         return new StringFuncPassThrough(a);
       }
     }
@@ -284,7 +284,7 @@ namespace Addon.Common
       /// Runs only after the counter has already written the new attempt number to app state, so
       /// telemetry reports a value that is already stored.
       /// </summary>
-      public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(string _arg1)
+      public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(string attemptCount)
       {
         EitherBuilder eitherBuilder = Utilities.either;
         Unit e;
@@ -297,7 +297,7 @@ namespace Addon.Common
           FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s_%s"));
           // The details text is the key and the attempt number joined by an underscore. For
           // example, key "login" on attempt "2" gives "login_2". No metadata is sent.
-          e = FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, setAppstateValue, FSharpOption<string>.Some(FSharpFunc<string, string>.InvokeFast<string>(new CurriedKeyFormatter(a), this.maxAttemptKey, _arg1)), null, this.addon);
+          e = FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, setAppstateValue, FSharpOption<string>.Some(FSharpFunc<string, string>.InvokeFast<string>(new CurriedKeyFormatter(a), this.maxAttemptKey, attemptCount)), null, this.addon);
         }
         else
         {

@@ -152,7 +152,7 @@ namespace Addon.Common
                 this.requestType = requestType;
             }
             
-            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit _arg1)
+            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
             {
                 FSharpx.Choice.EitherBuilder builder = Utilities.either;
                 FSharpChoice<Unit, Utilities.ChoiceMessage> result;
@@ -236,9 +236,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return InnerFunction.Invoke(arg20);
+                return InnerFunction.Invoke(arg);
             }
         }
 
@@ -254,9 +254,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg10);
+                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg);
                 return new UtilitiesV1.StringFuncWrapper2(applied);
             }
         }
@@ -302,9 +302,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return InnerFunction.Invoke(arg20);
+                return InnerFunction.Invoke(arg);
             }
         }
 
@@ -320,9 +320,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg10);
+                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg);
                 return new UtilitiesV1.StringFuncForwarder3(applied);
             }
         }
@@ -339,9 +339,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override string Invoke(string arg30)
+            public override string Invoke(string arg)
             {
-                return InnerFunction.Invoke(arg30);
+                return InnerFunction.Invoke(arg);
             }
         }
 
@@ -357,9 +357,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override FSharpFunc<string, string> Invoke(string arg20)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg20);
+                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg);
                 return new UtilitiesV1.StringFuncTransform(applied);
             }
         }
@@ -376,9 +376,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
+            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg)
             {
-                FSharpFunc<string, FSharpFunc<string, string>> applied = InnerFunction.Invoke(arg10);
+                FSharpFunc<string, FSharpFunc<string, string>> applied = InnerFunction.Invoke(arg);
                 return new UtilitiesV1.CurriedStringPipeline(applied);
             }
         }
@@ -395,9 +395,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return InnerFunction.Invoke(arg20);
+                return InnerFunction.Invoke(arg);
             }
         }
 
@@ -413,9 +413,9 @@ namespace Addon.Common
                 this.InnerFunction = InnerFunction;
             }
             
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg10);
+                FSharpFunc<string, string> applied = InnerFunction.Invoke(arg);
                 return new UtilitiesV1.StringFuncMapper(applied);
             }
         }

@@ -81,10 +81,10 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // The three arguments go to the adapter in the order they are received.
-                logger.Error(arg00, arg10, arg20);
+                logger.Error(id, version, message);
                 return null;
             }
         }
@@ -101,9 +101,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Warn(arg00, arg10, arg20);
+                logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -120,9 +120,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Info(arg00, arg10, arg20);
+                logger.Info(id, version, message);
                 return null;
             }
         }
@@ -139,9 +139,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Debug(arg00, arg10, arg20);
+                logger.Debug(id, version, message);
                 return null;
             }
         }
@@ -258,9 +258,9 @@ namespace Addon.Common
             /// Forwards the second string argument to the function already bound to the first. It
             /// exists so the "%s: %s" formatter can be applied one argument at a time.
             /// </summary>
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return innerFunction.Invoke(arg20);
+                return innerFunction.Invoke(arg);
             }
         }
 
@@ -280,9 +280,9 @@ namespace Addon.Common
             /// Binds the first argument of the two-string formatter and returns a function waiting
             /// for the second.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> innerFunction = this.outerFunction.Invoke(arg10);
+                FSharpFunc<string, string> innerFunction = this.outerFunction.Invoke(arg);
                 return new UtilitiesV1.BoundStringFunction(innerFunction);
             }
         }
@@ -299,9 +299,9 @@ namespace Addon.Common
                 this.innerFunction = innerFunction;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return innerFunction.Invoke(arg20);
+                return innerFunction.Invoke(arg);
             }
         }
 
@@ -321,9 +321,9 @@ namespace Addon.Common
             /// Same currying as FirstArgCurryFunction. It is used by the completion path, while the
             /// other is used by the start path.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> innerFunction = this.outerFunction.Invoke(arg10);
+                FSharpFunc<string, string> innerFunction = this.outerFunction.Invoke(arg);
                 return new UtilitiesV1.BoundStringFunction2(innerFunction);
             }
         }
@@ -360,7 +360,7 @@ namespace Addon.Common
                 this.logFunction = logFunction;
             }
 
-            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(byte[] _arg4)
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(byte[] content)
             {
                 if (trackAction)
                 {
@@ -382,7 +382,7 @@ namespace Addon.Common
 
                 // The downloaded bytes are passed on unchanged as the success choice. Recording
                 // the completion never alters or replaces the result.
-                return Utilities.either.Return<byte[], Utilities.ChoiceMessage>(_arg4);
+                return Utilities.either.Return<byte[], Utilities.ChoiceMessage>(content);
             }
         }
 
@@ -422,7 +422,7 @@ namespace Addon.Common
                 this.logFunction = logFunction;
             }
 
-            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri _arg3)
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri uri)
             {
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
                 FSharpChoice<byte[], Utilities.ChoiceMessage> either3;
@@ -448,7 +448,7 @@ namespace Addon.Common
                 // Action(FailureServiceTagCsv, Some "downloading", no metadata), so the completion
                 // handler runs only when bytes arrived. The start record is already written before
                 // this line, so a failed download leaves a start with no matching completion.
-                either3 = either.Bind(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, Microsoft.FSharp.Core.FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(_arg3)), new UtilitiesV1.DownloadCompleteHandler2<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
+                either3 = either.Bind(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, Microsoft.FSharp.Core.FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(uri)), new UtilitiesV1.DownloadCompleteHandler2<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
                 return either3;
             }
         }

@@ -26,10 +26,10 @@ namespace Addon.Common {
             /// Unit has no value at runtime in F#, so returning null is the normal result for a
             /// logging call.
             /// </summary>
-            public override Unit Invoke(string source, int eventId, string message) {
+            public override Unit Invoke(string id, int version, string message) {
                 // This forwards to the Warn level of the captured adapter. The adapter is fixed
                 // when the closure is built, not looked up per call.
-                this.logger.Warn(source ,eventId ,message);
+                this.logger.Warn(id ,version ,message);
                 return null;
             }
         }
@@ -45,10 +45,10 @@ namespace Addon.Common {
             [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
             public AddOn.Interfaces.V1.ILoggerAdapterV1 logger;
             
-            public override Unit Invoke(string source, int eventId, string message) {
+            public override Unit Invoke(string id, int version, string message) {
                 // This forwards to the Info level of the captured adapter, which is fixed at
                 // construction.
-                this.logger.Info(source ,eventId ,message);
+                this.logger.Info(id ,version ,message);
                 return null;
             }
         }
@@ -64,10 +64,10 @@ namespace Addon.Common {
             [System.Diagnostics.DebuggerBrowsableAttribute(System.Diagnostics.DebuggerBrowsableState.Never)]
             public AddOn.Interfaces.V1.ILoggerAdapterV1 logger;
             
-            public override Unit Invoke(string source, int eventId, string message) {
+            public override Unit Invoke(string id, int version, string message) {
                 // This forwards to the Debug level of the captured adapter, which is fixed at
                 // construction.
-                this.logger.Debug(source ,eventId ,message);
+                this.logger.Debug(id ,version ,message);
                 return null;
             }
         }

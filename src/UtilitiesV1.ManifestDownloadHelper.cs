@@ -34,7 +34,7 @@ namespace Addon.Common
             /// <summary>
             /// Third step: reports the start, then downloads from the parsed Uri.
             /// </summary>
-            public override FSharpChoice<byte[], ChoiceMessage> Invoke(Uri _arg3)
+            public override FSharpChoice<byte[], ChoiceMessage> Invoke(Uri uri)
             {
                 EitherBuilder b = Utilities.either;
                 // Exactly one channel reports the start. With trackAction it goes to telemetry,
@@ -58,7 +58,7 @@ namespace Addon.Common
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv failure with
                 // details "downloading". Bytes go on to the completion step, which gets the same
                 // trackAction, telemetry and log functions as the start.
-                return b.Bind<byte[], ChoiceMessage, byte[]>(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(_arg3)), (FSharpFunc<byte[], FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.DownloadCompleteFunc<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
+                return b.Bind<byte[], ChoiceMessage, byte[]>(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(uri)), (FSharpFunc<byte[], FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.DownloadCompleteFunc<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
             }
         }
 
@@ -92,7 +92,7 @@ namespace Addon.Common
                 this.manifestUrl = manifestUrl;
             }
 
-            public override FSharpChoice<byte[], ChoiceMessage> Invoke(Unit _arg1)
+            public override FSharpChoice<byte[], ChoiceMessage> Invoke(Unit unitVar)
             {
                 EitherBuilder b = Utilities.either;
                 Uri a;
@@ -174,9 +174,9 @@ namespace Addon.Common
             /// <summary>
             /// Passes the second argument through to the partially applied format.
             /// </summary>
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return Inner.Invoke(arg20);
+                return Inner.Invoke(arg);
             }
         }
 
@@ -196,9 +196,9 @@ namespace Addon.Common
             /// Applies the first argument and wraps the partial result. The final string is
             /// whatever Inner returns, unchanged.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> a = Inner.Invoke(arg10);
+                FSharpFunc<string, string> a = Inner.Invoke(arg);
                 return new UtilitiesV1.KeyValueStringForwarder(a);
             }
         }
@@ -249,9 +249,9 @@ namespace Addon.Common
                 this.Inner = Inner;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return Inner.Invoke(arg20);
+                return Inner.Invoke(arg);
             }
         }
 
@@ -270,9 +270,9 @@ namespace Addon.Common
             /// <summary>
             /// Same currying pattern as KeyValueStringFactory: it adds no text of its own.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> a = Inner.Invoke(arg10);
+                FSharpFunc<string, string> a = Inner.Invoke(arg);
                 return new UtilitiesV1.TwoStepStringForwarder(a);
             }
         }
@@ -292,9 +292,9 @@ namespace Addon.Common
             /// <summary>
             /// Last layer: it returns Inner's result as is.
             /// </summary>
-            public override string Invoke(string arg30)
+            public override string Invoke(string arg)
             {
-                return Inner.Invoke(arg30);
+                return Inner.Invoke(arg);
             }
         }
 
@@ -313,9 +313,9 @@ namespace Addon.Common
             /// <summary>
             /// Middle layer: it applies the second string and leaves the last one to ThreeStepStringForwarder.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg20)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> a = Inner.Invoke(arg20);
+                FSharpFunc<string, string> a = Inner.Invoke(arg);
                 return new UtilitiesV1.ThreeStepStringForwarder(a);
             }
         }
@@ -336,9 +336,9 @@ namespace Addon.Common
             /// Outer layer of a three-argument curried format. Each layer applies one string and
             /// wraps what is left.
             /// </summary>
-            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
+            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg)
             {
-                FSharpFunc<string, FSharpFunc<string, string>> a = Inner.Invoke(arg10);
+                FSharpFunc<string, FSharpFunc<string, string>> a = Inner.Invoke(arg);
                 return new UtilitiesV1.ThreeStepStringFactory(a);
             }
         }
@@ -355,9 +355,9 @@ namespace Addon.Common
                 this.Inner = Inner;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return Inner.Invoke(arg20);
+                return Inner.Invoke(arg);
             }
         }
 
@@ -376,9 +376,9 @@ namespace Addon.Common
             /// <summary>
             /// Two-argument curried wrapper. The output equals Inner applied to both strings.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> a = Inner.Invoke(arg10);
+                FSharpFunc<string, string> a = Inner.Invoke(arg);
                 return new UtilitiesV1.StringCurryForwarder(a);
             }
         }
@@ -506,10 +506,10 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // Arguments are passed to the logger in the order received: string, int, string.
-                logger.Error(arg00, arg10, arg20);
+                logger.Error(id, version, message);
                 return null;
             }
         }

@@ -47,7 +47,7 @@ namespace Addon.Common
             /// Last decision step: picks the request type from the cached ETag and local file size,
             /// then hands off to CreateHttpClientForRequest.
             /// </summary>
-            public override DownloadStepResult Invoke(Unit _arg2)
+            public override DownloadStepResult Invoke(Unit unitVar)
             {
                 var cachedEtag = appstate.RequestEntry(downloaderResources.EtagEntryKey);
                 FSharpChoice<REQUEST_TYPE, Utilities.ChoiceOverload<Unit>> requestType;
@@ -185,7 +185,7 @@ namespace Addon.Common
             /// Runs after the file-on-disk check and before request selection, so a refused
             /// download never reaches the network step.
             /// </summary>
-            public override DownloadStepResult Invoke(Unit _arg1)
+            public override DownloadStepResult Invoke(Unit unitVar)
             {
                 var allowedToDownload = UtilitiesV1.DownloadAllowedV1(appstate);
                 DownloadStepResult permission;

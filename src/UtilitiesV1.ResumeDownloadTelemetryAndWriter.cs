@@ -86,11 +86,11 @@ namespace Addon.Common
             {
                 this.logger = logger;
             }
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // All three arguments are forwarded unchanged and in order. The same holds for the
                 // Warn, Info and Debug wrappers below.
-                logger.Error(arg00, arg10, arg20);
+                logger.Error(id, version, message);
                 return null;
             }
         }
@@ -105,10 +105,10 @@ namespace Addon.Common
             {
                 this.logger = logger;
             }
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // Like ErrorLogFunction2, but at warning level.
-                logger.Warn(arg00, arg10, arg20);
+                logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -123,10 +123,10 @@ namespace Addon.Common
             {
                 this.logger = logger;
             }
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // Like ErrorLogFunction2, but at info level.
-                logger.Info(arg00, arg10, arg20);
+                logger.Info(id, version, message);
                 return null;
             }
         }
@@ -141,10 +141,10 @@ namespace Addon.Common
             {
                 this.logger = logger;
             }
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // Like ErrorLogFunction2, but at debug level.
-                logger.Debug(arg00, arg10, arg20);
+                logger.Debug(id, version, message);
                 return null;
             }
         }
@@ -245,11 +245,11 @@ namespace Addon.Common
             {
                 this.innerFunction = innerFunction;
             }
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
                 // Applies the last argument of a curried two-argument formatter to which the first
                 // argument is already bound.
-                return innerFunction.Invoke(arg20);
+                return innerFunction.Invoke(arg);
             }
         }
 
@@ -263,11 +263,11 @@ namespace Addon.Common
             {
                 this.outerFunction = outerFunction;
             }
-            public override Microsoft.FSharp.Core.FSharpFunc<string, string> Invoke(string arg10)
+            public override Microsoft.FSharp.Core.FSharpFunc<string, string> Invoke(string arg)
             {
                 // Binds the first argument and returns a wrapper that waits for the second. For
                 // "%s: %s", "A" then "b" gives "A: b".
-                Microsoft.FSharp.Core.FSharpFunc<string, string> applied = outerFunction.Invoke(arg10);
+                Microsoft.FSharp.Core.FSharpFunc<string, string> applied = outerFunction.Invoke(arg);
                 return new UtilitiesV1.StringFormatPartial(applied);
             }
         }

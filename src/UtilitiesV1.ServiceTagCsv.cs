@@ -158,9 +158,9 @@ namespace Addon.Common
             /// Forwards to the adapter's Error method. The returned null is the Unit value that F#
             /// expects from a function that returns nothing.
             /// </summary>
-            public override Unit Invoke(string name, int id, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Error(name, id, message);
+                logger.Error(id, version, message);
                 return null;
             }
         }
@@ -178,9 +178,9 @@ namespace Addon.Common
             /// <summary>
             /// Forwards to the adapter's Warn method, with null standing for Unit.
             /// </summary>
-            public override Unit Invoke(string name, int id, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Warn(name, id, message);
+                logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -198,9 +198,9 @@ namespace Addon.Common
             /// <summary>
             /// Forwards to the adapter's Info method, with null standing for Unit.
             /// </summary>
-            public override Unit Invoke(string name, int id, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Info(name, id, message);
+                logger.Info(id, version, message);
                 return null;
             }
         }
@@ -218,9 +218,9 @@ namespace Addon.Common
             /// <summary>
             /// Forwards to the adapter's Debug method, with null standing for Unit.
             /// </summary>
-            public override Unit Invoke(string name, int id, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Debug(name, id, message);
+                logger.Debug(id, version, message);
                 return null;
             }
         }

@@ -13,9 +13,9 @@ namespace Addon.Common
     {
         internal sealed partial class StringCurryOuterWrapper : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
         {
-            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg10)
+            public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg)
             {
-                FSharpFunc<string, FSharpFunc<string, string>> curried = InnerCurry.Invoke(arg10);
+                FSharpFunc<string, FSharpFunc<string, string>> curried = InnerCurry.Invoke(arg);
                 return new StringRelayPartial5(curried);
             }
         }
@@ -33,9 +33,9 @@ namespace Addon.Common
                 this.Inner = inner;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return Inner.Invoke(arg20);
+                return Inner.Invoke(arg);
             }
         }
 
@@ -52,9 +52,9 @@ namespace Addon.Common
                 this.InnerCurry = innerCurry;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> applied = InnerCurry.Invoke(arg10);
+                FSharpFunc<string, string> applied = InnerCurry.Invoke(arg);
                 return new StringFuncForwarder(applied);
             }
         }
@@ -163,9 +163,9 @@ namespace Addon.Common
             /// <summary>
             /// Returns null because that is the F# unit value expected from the closure.
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Error(arg00, arg10, arg20);
+                logger.Error(id, version, message);
                 return null;
             }
         }
@@ -179,9 +179,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Warn(arg00, arg10, arg20);
+                logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -195,9 +195,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Info(arg00, arg10, arg20);
+                logger.Info(id, version, message);
                 return null;
             }
         }
@@ -211,9 +211,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Debug(arg00, arg10, arg20);
+                logger.Debug(id, version, message);
                 return null;
             }
         }
@@ -230,9 +230,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Error(arg00, arg10, arg20);
+                logger.Error(id, version, message);
                 return null;
             }
         }
@@ -249,9 +249,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Warn(arg00, arg10, arg20);
+                logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -268,9 +268,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Info(arg00, arg10, arg20);
+                logger.Info(id, version, message);
                 return null;
             }
         }
@@ -287,9 +287,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Debug(arg00, arg10, arg20);
+                logger.Debug(id, version, message);
                 return null;
             }
         }
@@ -385,9 +385,9 @@ namespace Addon.Common
                 this.Inner = inner;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return Inner.Invoke(arg20);
+                return Inner.Invoke(arg);
             }
         }
 
@@ -403,9 +403,9 @@ namespace Addon.Common
                 this.InnerCurry = innerCurry;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> applied = InnerCurry.Invoke(arg10);
+                FSharpFunc<string, string> applied = InnerCurry.Invoke(arg);
                 return new StringPipelineForwarder(applied);
             }
         }
@@ -540,9 +540,9 @@ namespace Addon.Common
                 this.Inner = inner;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return Inner.Invoke(arg20);
+                return Inner.Invoke(arg);
             }
         }
 
@@ -559,9 +559,9 @@ namespace Addon.Common
                 this.InnerCurry = innerCurry;
             }
 
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> applied = InnerCurry.Invoke(arg10);
+                FSharpFunc<string, string> applied = InnerCurry.Invoke(arg);
                 return new KeyValueFormatForwarder(applied);
             }
         }
@@ -613,9 +613,9 @@ namespace Addon.Common
                 this.Inner = inner;
             }
 
-            public override string Invoke(string arg20)
+            public override string Invoke(string arg)
             {
-                return Inner.Invoke(arg20);
+                return Inner.Invoke(arg);
             }
         }
 
