@@ -500,53 +500,36 @@ namespace Addon.Common
             /// </summary>
             public override FSharpOption<WebProxy> Invoke(Utilities.ProxySettings proxySettings)
             {
-                FSharpOption<string> fSharpOption3;
-
                 FSharpOption<string> url = proxySettings.url;
                 FSharpOption<int> port = proxySettings.port;
                 FSharpOption<string> username = proxySettings.username;
                 FSharpOption<string> password = proxySettings.password;
                 if (url != null)
                 {
-                    FSharpOption<string> fSharpOption4 = url;
                     if (port != null)
                     {
-                        FSharpOption<int> fSharpOption5 = port;
                         if (username == null)
                         {
                             if (password != null)
                             {
-                                fSharpOption3 = password;
-                                string value = fSharpOption4.Value;
-                                int num = fSharpOption5.Value;
-                                string value1 = fSharpOption3.Value;
                                 // UseDefaultCredentials is turned off so the explicit credential
                                 // set here is used, not the process account's.
-                                return new FSharpOption<WebProxy>(new WebProxy(value, num) { UseDefaultCredentials = false, Credentials = new NetworkCredential("", value1) });
+                                return new FSharpOption<WebProxy>(new WebProxy(url.Value, port.Value) { UseDefaultCredentials = false, Credentials = new NetworkCredential("", password.Value) });
                             }
                             else
                             {
-                                return new FSharpOption<WebProxy>(new WebProxy(fSharpOption4.Value, fSharpOption5.Value));
+                                return new FSharpOption<WebProxy>(new WebProxy(url.Value, port.Value));
                             }
                         }
                         else
                         {
-                            fSharpOption3 = username;
                             if (password == null)
                             {
-                                string str = fSharpOption3.Value;
-                                string value2 = fSharpOption4.Value;
-                                int num1 = fSharpOption5.Value;
-                                return new FSharpOption<WebProxy>(new WebProxy(value2, num1) { UseDefaultCredentials = false, Credentials = new NetworkCredential(str, "") });
+                                return new FSharpOption<WebProxy>(new WebProxy(url.Value, port.Value) { UseDefaultCredentials = false, Credentials = new NetworkCredential(username.Value, "") });
                             }
                             else
                             {
-                                FSharpOption<string> fSharpOption6 = password;
-                                string str1 = fSharpOption3.Value;
-                                string value3 = fSharpOption4.Value;
-                                int num2 = fSharpOption5.Value;
-                                string str2 = fSharpOption6.Value;
-                                return new FSharpOption<WebProxy>(new WebProxy(value3, num2) { UseDefaultCredentials = false, Credentials = new NetworkCredential(str1, str2) });
+                                return new FSharpOption<WebProxy>(new WebProxy(url.Value, port.Value) { UseDefaultCredentials = false, Credentials = new NetworkCredential(username.Value, password.Value) });
                             }
                         }
                     }
