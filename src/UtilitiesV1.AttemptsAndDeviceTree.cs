@@ -292,12 +292,10 @@ namespace Addon.Common
         // on the stored count.
         if (this.trackAction)
         {
-          FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction = this.telemetryFunction;
-          Utilities.AddonActionStrings setAppstateValue = Utilities.AddonActionStrings.SetAppstateValue;
           FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s_%s"));
           // The details text is the key and the attempt number joined by an underscore. For
           // example, key "login" on attempt "2" gives "login_2". No metadata is sent.
-          e = FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, setAppstateValue, FSharpOption<string>.Some(FSharpFunc<string, string>.InvokeFast<string>(new CurriedKeyFormatter(a), this.maxAttemptKey, attemptCount)), null, this.addon);
+          e = FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some(FSharpFunc<string, string>.InvokeFast<string>(new CurriedKeyFormatter(a), this.maxAttemptKey, attemptCount)), null, this.addon);
         }
         else
         {
@@ -340,17 +338,16 @@ namespace Addon.Common
         FSharpChoice<string, Utilities.ChoiceMessage> a;
         if (fSharpOption != null)
         {
-          FSharpOption<string> fSharpOption2 = fSharpOption;
           // Matching is exact and ordinal, so a stored " 2" or "02" counts as spent and fails on
           // this call.
-          if (string.Equals(fSharpOption2.Value, "1"))
+          if (string.Equals(fSharpOption.Value, "1"))
           {
             this.appstate.AddEntry(this.maxAttemptKey, "2");
             a = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2("2");
           }
           else
           {
-            if (string.Equals(fSharpOption2.Value, "2"))
+            if (string.Equals(fSharpOption.Value, "2"))
             {
               this.appstate.AddEntry(this.maxAttemptKey, "3");
               a = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2("3");
@@ -580,10 +577,9 @@ namespace Addon.Common
         {
           return UtilitiesV1.FindDeviceTreePropV1(this.key, nextChild);
         }
-        FSharpOption<string> fSharpOption = prevState;
         // Builds a new Some around the value it already found, so what a caller receives is an
         // equal option, not the same instance.
-        return FSharpOption<string>.Some(fSharpOption.Value);
+        return FSharpOption<string>.Some(prevState.Value);
       }
     }
 

@@ -20,12 +20,10 @@ namespace Addon.Common
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
             {
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
-                FSharpTypeFunc func = this.tryDeleteBaseDir;
-                Guid item = this.requestGuid;
                 // Bind only runs the header handler when tryDeleteBaseDir succeeds for this
                 // request id; a failed delete short-circuits, so nothing is written on top of
                 // leftover partial data.
-                return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)func.Specialize<Unit>()).Invoke(item), new ResumeDownloadHeaderHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response));
+                return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)this.tryDeleteBaseDir.Specialize<Unit>()).Invoke(this.requestGuid), new ResumeDownloadHeaderHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response));
             }
         }
 

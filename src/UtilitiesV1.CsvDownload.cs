@@ -371,13 +371,10 @@ namespace Addon.Common
                 }
                 else
                 {
-                    Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.FSharpFunc<string, Unit>>> clo = this.logFunction;
-                    T addon = this.addon;
-                    Utilities.LogLevel item = Utilities.LogLevel.Info;
                     Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> func = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // Log path: the message is "DownloadComplete: <manifestUrl>" at Info level.
                     // For example, a manifest URL of "u" gives "DownloadComplete: u".
-                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(clo, addon, item, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction2(func), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
+                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(this.logFunction, this.addon, Utilities.LogLevel.Info, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction2(func), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 }
 
                 // The downloaded bytes are passed on unchanged as the success choice. Recording
@@ -425,7 +422,6 @@ namespace Addon.Common
             public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri uri)
             {
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
-                FSharpChoice<byte[], Utilities.ChoiceMessage> either3;
                 if (this.trackAction)
                 {
                     // The details carry the manifestUrl string field rather than the Uri argument,
@@ -434,22 +430,18 @@ namespace Addon.Common
                 }
                 else
                 {
-                    Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.FSharpFunc<string, Unit>>> clo = this.logFunction;
-                    T addon = this.addon;
-                    Utilities.LogLevel item = Utilities.LogLevel.Info;
                     Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> func = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // Log path: the message is "DownloadStart: <manifestUrl>" at Info level. The
                     // enum case name comes from ToString, so renaming the case changes the logged
                     // text.
-                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(clo, addon, item, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction(func), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
+                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(this.logFunction, this.addon, Utilities.LogLevel.Info, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction(func), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
                 }
 
                 // Download step: a None from DownloadByteArray becomes the error choice
                 // Action(FailureServiceTagCsv, Some "downloading", no metadata), so the completion
                 // handler runs only when bytes arrived. The start record is already written before
                 // this line, so a failed download leaves a start with no matching completion.
-                either3 = either.Bind(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, Microsoft.FSharp.Core.FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(uri)), new UtilitiesV1.DownloadCompleteHandler2<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
-                return either3;
+                return either.Bind(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, Microsoft.FSharp.Core.FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(uri)), new UtilitiesV1.DownloadCompleteHandler2<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
             }
         }
     }

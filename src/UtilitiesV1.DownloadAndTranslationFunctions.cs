@@ -298,13 +298,12 @@ namespace Addon.Common
 			{
 				outcome = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(exception, "failure_download_resume_helper"))));
 			}
-			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> fSharpChoice = outcome;
 			// Only an EarlyFailure inside Choice2Of2 is surfaced to the caller. Any other
 			// ChoiceOverload case in Choice2Of2 falls through to the success result below, so a
 			// caller cannot tell it apart from a completed download.
-			if (fSharpChoice.IsChoice2Of2)
+			if (outcome.IsChoice2Of2)
 			{
-				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 choice2Of = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)fSharpChoice;
+				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 choice2Of = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)outcome;
 				if (choice2Of.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
 				{
 					Utilities.ChoiceMessage item = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)choice2Of.Item).item;
@@ -343,10 +342,9 @@ namespace Addon.Common
 			{
 				outcome = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(exception, "failure_download_resume_helper"))));
 			}
-			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> fSharpChoice = outcome;
-			if (fSharpChoice.IsChoice2Of2)
+			if (outcome.IsChoice2Of2)
 			{
-				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 choice2Of = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)fSharpChoice;
+				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 choice2Of = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)outcome;
 				if (choice2Of.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
 				{
 					Utilities.ChoiceMessage item = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)choice2Of.Item).item;

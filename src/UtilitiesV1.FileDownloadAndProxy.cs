@@ -451,7 +451,7 @@ namespace Addon.Common
                 // The directory is created before the permission check, so it exists even when the
                 // download is refused. CreateDirectory does nothing if the directory is already
                 // there.
-                DirectoryInfo directoryInfo = Directory.CreateDirectory(destDir);
+                Directory.CreateDirectory(destDir);
                 // The download workflow runs only if DownloadAllowedV1 gives Choice1Of2. Otherwise
                 // its Choice2Of2 message is returned as is.
                 return Utilities.either.Bind<Unit, Utilities.ChoiceMessage, string>(UtilitiesV1.DownloadAllowedV1(appstate), new DownloadInstallerWorkflow<T>(addon, downloader, cancellationToken, destFullPath, installerUrl, trackAction));

@@ -281,14 +281,10 @@ namespace Addon.Common {
                     FSharpFunc<Addon.Common.Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Addon.Common.Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 }
                 else {
-                    Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.FSharpFunc<Addon.Common.Utilities.LogLevel, Microsoft.FSharp.Core.FSharpFunc<string, Unit>>> logFunction = this.logFunction;
-                    T addon = this.addon;
-                    Addon.Common.Utilities.LogLevel info = Addon.Common.Utilities.LogLevel.Info;
                     // The format takes two strings in order, the action name and then the URL. A
                     // URL of "x/m.json" logs as "DownloadComplete: x/m.json".
                     Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, System.Tuple<string, string>>("%s: %s"));
-                    Addon.Common.Utilities.AddonActionStrings downloadComplete = Addon.Common.Utilities.AddonActionStrings.DownloadComplete;
-                    FSharpFunc<T, Addon.Common.Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, info, FSharpFunc<string, string>.InvokeFast<string>(new ComposedFormatFunction(format), downloadComplete.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Addon.Common.Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Addon.Common.Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new ComposedFormatFunction(format), Addon.Common.Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 }
                 // The downloaded bytes are returned unchanged as the success value. Reporting has
                 // no effect on the result.
@@ -338,16 +334,12 @@ namespace Addon.Common {
                     FSharpFunc<Addon.Common.Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Addon.Common.Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 }
                 else {
-                    T addon = this.addon;
-                    Microsoft.FSharp.Core.FSharpFunc<T, Microsoft.FSharp.Core.FSharpFunc<Addon.Common.Utilities.LogLevel, Microsoft.FSharp.Core.FSharpFunc<string, Unit>>> logFunction = this.logFunction;
-                    Addon.Common.Utilities.LogLevel info = Addon.Common.Utilities.LogLevel.Info;
                     // This is the same two-string format as the completion path. A URL of
                     // "x/m.json" logs as "DownloadStart: x/m.json".
                     Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, System.Tuple<string, string>>("%s: %s"));
-                    Addon.Common.Utilities.AddonActionStrings downloadStart = Addon.Common.Utilities.AddonActionStrings.DownloadStart;
                     // The curried format is applied to the action name and then the URL before the
                     // result is handed to the log function with Info level.
-                    FSharpFunc<T, Addon.Common.Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, info, FSharpFunc<string, string>.InvokeFast<string>(new FormatStringFunction(format), downloadStart.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Addon.Common.Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Addon.Common.Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new FormatStringFunction(format), Addon.Common.Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
                 }
                 // The downloader returns an option. OptionToChoice turns None into a
                 // FailureServiceTagCsv action tagged "downloading". Some bytes go on to

@@ -47,13 +47,10 @@ namespace Addon.Common
                 }
                 else
                 {
-                    FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> c = logFunction;
-                    T d = addon;
-                    Utilities.LogLevel e = Utilities.LogLevel.Info;
                     FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // The log text is "<action>: <url>", for example "DownloadStart: " followed by
                     // manifestUrl.
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(c, d, e, FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringPairFormatFunc(a), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringPairFormatFunc(a), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
                 }
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv failure with
                 // details "downloading". Bytes go on to the completion step, which gets the same

@@ -151,12 +151,10 @@ namespace Addon.Common
         // The format string "%s: %s" takes two curried string arguments, the key first and then
         // the value. For key "a" and value "1" the result is "a: 1".
         FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-        string key = kvp.Key;
-        string obj = kvp.Value;
         // InvokeFast applies key and value in one call. The wrapper first takes the key and
         // returns a one-argument function that then takes the value, so the order key-then-value
         // must match the order of the two "%s" holes.
-        return FSharpFunc<string, string>.InvokeFast<string>(new StringCurriedPartial(format), key, obj);
+        return FSharpFunc<string, string>.InvokeFast<string>(new StringCurriedPartial(format), kvp.Key, kvp.Value);
       }
     }
 
@@ -514,9 +512,7 @@ namespace Addon.Common
         // Same "%s: %s" layout as KeyValuePairFormatter5, so both joiners render metadata
         // identically. Key "x" with value "y" gives "x: y".
         FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-        string key = kvp.Key;
-        string obj = kvp.Value;
-        return FSharpFunc<string, string>.InvokeFast<string>(new StringTransformPartial2(format), key, obj);
+        return FSharpFunc<string, string>.InvokeFast<string>(new StringTransformPartial2(format), kvp.Key, kvp.Value);
       }
     }
 

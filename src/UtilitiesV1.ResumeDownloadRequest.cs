@@ -86,18 +86,10 @@ namespace Addon.Common
         }
         EitherBuilder builder;
         builder = Utilities.either;
-        FSharpTypeFunc writeFunc;
-        writeFunc = writeHelper;
-        HttpResponseMessage currentResponse;
-        currentResponse = response;
-        Guid guid;
-        guid = requestGuid;
-        HttpResponseMessage responseArg;
-        responseArg = currentResponse;
         // The body is written first; the check step runs only when the write returns Choice1Of2,
         // and a write failure is returned unchanged. The content length read above, which may be
         // None, is handed to the check.
-        return builder.Bind<long, ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>)writeFunc.Specialize<Unit>(), responseArg, guid), new ResumeDownloadSizeHandler(appstate, downloaderResources, logAndTrack, verifyFile, requestGuid, defaultMetaData, response, contentLength));
+        return builder.Bind<long, ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, ChoiceOverload<Unit>>>>)writeHelper.Specialize<Unit>(), response, requestGuid), new ResumeDownloadSizeHandler(appstate, downloaderResources, logAndTrack, verifyFile, requestGuid, defaultMetaData, response, contentLength));
       }
     }
 
@@ -144,14 +136,10 @@ namespace Addon.Common
       {
         EitherBuilder builder;
         builder = Utilities.either;
-        FSharpTypeFunc deleteFunc;
-        deleteFunc = tryDeleteBaseDir;
-        Guid guid;
-        guid = requestGuid;
         // The download folder is cleared before any body is written, so a full 200 answer never
         // appends to bytes left over from an earlier partial attempt. If clearing fails, the ETag
         // capture and write never run.
-        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)deleteFunc.Specialize<Unit>()).Invoke(guid), new EtagCaptureStep(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, response));
+        return builder.Bind<Unit, ChoiceOverload<Unit>, Unit>(((FSharpFunc<Guid, FSharpChoice<Unit, ChoiceOverload<Unit>>>)tryDeleteBaseDir.Specialize<Unit>()).Invoke(requestGuid), new EtagCaptureStep(appstate, downloaderResources, logAndTrack, writeHelper, verifyFile, requestGuid, defaultMetaData, response));
       }
     }
 

@@ -368,8 +368,7 @@ namespace Addon.Common
                 }
                 // ReturnFrom hands the already-built choice back unchanged. This keeps the result
                 // inside the either workflow without wrapping it a second time.
-                var choice = Utilities.either.ReturnFrom(tuple);
-                return choice;
+                return Utilities.either.ReturnFrom(tuple);
             }
         }
 
