@@ -21,8 +21,8 @@ namespace Addon.Common
       /// </summary>
       public override FSharpFunc<string, string> Invoke(string arg)
       {
-        FSharpFunc<string, string> a = this.InnerCurry.Invoke(arg);
-        return new StringChainForwarder(a);
+        FSharpFunc<string, string> applied = this.InnerCurry.Invoke(arg);
+        return new StringChainForwarder(applied);
       }
     }
 
@@ -59,8 +59,8 @@ namespace Addon.Common
 
       public override FSharpFunc<string, string> Invoke(string arg)
       {
-        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg);
-        return new StringFuncAdapter(a);
+        FSharpFunc<string, string> applied = this.InnerFunction.Invoke(arg);
+        return new StringFuncAdapter(applied);
       }
     }
 
@@ -81,8 +81,8 @@ namespace Addon.Common
 
       public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg)
       {
-        FSharpFunc<string, FSharpFunc<string, string>> a = this.InnerFunction.Invoke(arg);
-        return new CurriedStringFuncAdapter(a);
+        FSharpFunc<string, FSharpFunc<string, string>> applied = this.InnerFunction.Invoke(arg);
+        return new CurriedStringFuncAdapter(applied);
       }
     }
 
@@ -116,8 +116,8 @@ namespace Addon.Common
 
       public override FSharpFunc<string, string> Invoke(string arg)
       {
-        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg);
-        return new StringFuncForwarder2(a);
+        FSharpFunc<string, string> applied = this.InnerFunction.Invoke(arg);
+        return new StringFuncForwarder2(applied);
       }
     }
 
@@ -147,8 +147,8 @@ namespace Addon.Common
       /// </summary>
       public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
       {
-        ITelemetryAdapterV1 a = tupledArg.Item1;
-        ILoggerAdapterV1 b = tupledArg.Item2;
+        ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+        ILoggerAdapterV1 logger = tupledArg.Item2;
         dynamic source = this.addon;
         string id = (string)source.Id;
         int version = (int)source.Version;
@@ -158,15 +158,15 @@ namespace Addon.Common
         if (metaText != null)
         {
           FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
-          b.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringFuncThreeArg(format), this.action.ToString(), this.details.Value, metaText.Value));
+          logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new CurriedStringFuncThreeArg(format), this.action.ToString(), this.details.Value, metaText.Value));
         }
         else
         {
           FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-          b.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new CurriedStringFuncForwarder(format), this.action.ToString(), this.details.Value));
+          logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new CurriedStringFuncForwarder(format), this.action.ToString(), this.details.Value));
         }
         // Telemetry gets the metadata map itself, not the joined text used for the log.
-        a.TrackAddonAction(id, version, this.action.ToString(), this.details, this.metaData);
+        telemetry.TrackAddonAction(id, version, this.action.ToString(), this.details, this.metaData);
         return null;
       }
     }
@@ -258,8 +258,8 @@ namespace Addon.Common
 
       public override FSharpFunc<string, string> Invoke(string arg)
       {
-        FSharpFunc<string, string> a = this.InnerFunction.Invoke(arg);
-        return new StringFuncPassThrough(a);
+        FSharpFunc<string, string> applied = this.InnerFunction.Invoke(arg);
+        return new StringFuncPassThrough(applied);
       }
     }
 
@@ -287,21 +287,21 @@ namespace Addon.Common
       public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(string attemptCount)
       {
         EitherBuilder eitherBuilder = Utilities.either;
-        Unit e;
+        Unit result;
         // With tracking off the check still succeeds and returns unit, so the result depends only
         // on the stored count.
         if (this.trackAction)
         {
-          FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s_%s"));
+          FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s_%s"));
           // The details text is the key and the attempt number joined by an underscore. For
           // example, key "login" on attempt "2" gives "login_2". No metadata is sent.
-          e = FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some(FSharpFunc<string, string>.InvokeFast<string>(new CurriedKeyFormatter(a), this.maxAttemptKey, attemptCount)), null, this.addon);
+          result = FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some(FSharpFunc<string, string>.InvokeFast<string>(new CurriedKeyFormatter(format), this.maxAttemptKey, attemptCount)), null, this.addon);
         }
         else
         {
-          e = null;
+          result = null;
         }
-        return eitherBuilder.Return<Unit, Utilities.ChoiceMessage>(e);
+        return eitherBuilder.Return<Unit, Utilities.ChoiceMessage>(result);
       }
     }
 
@@ -334,40 +334,40 @@ namespace Addon.Common
         // The stored count moves "1" to "2" to "3", and any other stored value ends the chain with
         // MaxAttemptsReached. With no entry yet the count starts at "1", so the third call returns
         // "3" and the fourth call fails.
-        FSharpOption<string> fSharpOption = this.appstate.RequestEntry(this.maxAttemptKey);
-        FSharpChoice<string, Utilities.ChoiceMessage> a;
-        if (fSharpOption != null)
+        FSharpOption<string> storedAttempt = this.appstate.RequestEntry(this.maxAttemptKey);
+        FSharpChoice<string, Utilities.ChoiceMessage> attempt;
+        if (storedAttempt != null)
         {
           // Matching is exact and ordinal, so a stored " 2" or "02" counts as spent and fails on
           // this call.
-          if (string.Equals(fSharpOption.Value, "1"))
+          if (string.Equals(storedAttempt.Value, "1"))
           {
             this.appstate.AddEntry(this.maxAttemptKey, "2");
-            a = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2("2");
+            attempt = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2("2");
           }
           else
           {
-            if (string.Equals(fSharpOption.Value, "2"))
+            if (string.Equals(storedAttempt.Value, "2"))
             {
               this.appstate.AddEntry(this.maxAttemptKey, "3");
-              a = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2("3");
+              attempt = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2("3");
             }
             else
             {
               // The stored value is left as it is here, so every later call also fails until
               // something else clears or rewrites the entry.
-              a = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.MaxAttemptsReached, null, null)));
+              attempt = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.MaxAttemptsReached, null, null)));
             }
           }
         }
         else
         {
           this.appstate.AddEntry(this.maxAttemptKey, "1");
-          a = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2("1");
+          attempt = FSharpChoice<string, Utilities.ChoiceMessage>.NewChoice1Of2("1");
         }
         // Bind runs the telemetry step only on the success branch. The attempt number is then
         // handed on as the string to append to the key.
-        return eitherBuilder.Bind<string, Utilities.ChoiceMessage, Unit>(a, new TrackedAttemptCheck<T>(this.addon, this.trackAction, this.maxAttemptKey, this.telemetryFunction));
+        return eitherBuilder.Bind<string, Utilities.ChoiceMessage, Unit>(attempt, new TrackedAttemptCheck<T>(this.addon, this.trackAction, this.maxAttemptKey, this.telemetryFunction));
       }
     }
 

@@ -166,25 +166,25 @@ namespace Addon.Common
                 client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
                 // The default metadata carries the request id; it is also passed on to the
                 // response handlers, so their log entries match this start entry.
-                FSharpMap<string, string> value = new FSharpMap<string, string>(new RequestGuidSequence(this.requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(value);
+                FSharpMap<string, string> requestMetaData = new FSharpMap<string, string>(new RequestGuidSequence(this.requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(requestMetaData);
                 // Only a PARTIAL request adds a Range header; any other request type downloads
                 // from byte zero.
                 if (this.requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL)
                 {
                     UtilitiesV1.REQUEST_TYPE.PARTIAL partial = (UtilitiesV1.REQUEST_TYPE.PARTIAL)this.requestType;
-                    long item = partial.item2;
+                    long rangeStart = partial.item2;
                     // Open-ended range from the stored offset to the end, e.g. item2 = 1048576
                     // gives "bytes=1048576-".
-                    string range = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>("bytes=%i-")).Invoke(item);
+                    string range = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<long, string>>(new PrintfFormat<FSharpFunc<long, string>, Unit, string, string, long>("bytes=%i-")).Invoke(rangeStart);
                     // Headers go on DefaultRequestHeaders, where Add throws for a header that is
                     // already there; it works because CreateHttpClient gives every call a new
                     // client.
                     client.DefaultRequestHeaders.Add("Range", range);
-                    FSharpMap<string, string> value2 = new FSharpMap<string, string>(new RangeStartMetadataPairs(this.requestGuid, item, 0, null));
+                    FSharpMap<string, string> rangeMetaData = new FSharpMap<string, string>(new RangeStartMetadataPairs(this.requestGuid, rangeStart, 0, null));
                     // The partial start entry is logged with the offset in its metadata and the
                     // reason "get_partial", unlike the full request below.
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(this.logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(value2), Utilities.LogLevel.Info);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast(this.logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_partial"), FSharpOption<FSharpMap<string, string>>.Some(rangeMetaData), Utilities.LogLevel.Info);
                 }
                 else
                 {

@@ -371,10 +371,10 @@ namespace Addon.Common
                 }
                 else
                 {
-                    Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> func = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> format = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // Log path: the message is "DownloadComplete: <manifestUrl>" at Info level.
                     // For example, a manifest URL of "u" gives "DownloadComplete: u".
-                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(this.logFunction, this.addon, Utilities.LogLevel.Info, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction2(func), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
+                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(this.logFunction, this.addon, Utilities.LogLevel.Info, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction2(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 }
 
                 // The downloaded bytes are passed on unchanged as the success choice. Recording
@@ -430,11 +430,11 @@ namespace Addon.Common
                 }
                 else
                 {
-                    Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> func = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> format = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // Log path: the message is "DownloadStart: <manifestUrl>" at Info level. The
                     // enum case name comes from ToString, so renaming the case changes the logged
                     // text.
-                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(this.logFunction, this.addon, Utilities.LogLevel.Info, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction(func), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
+                    Microsoft.FSharp.Core.FSharpFunc<T, Utilities.LogLevel>.InvokeFast(this.logFunction, this.addon, Utilities.LogLevel.Info, Microsoft.FSharp.Core.FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.FirstArgCurryFunction(format), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
                 }
 
                 // Download step: a None from DownloadByteArray becomes the error choice

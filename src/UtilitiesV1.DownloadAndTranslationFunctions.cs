@@ -111,26 +111,26 @@ namespace Addon.Common
 				// languages.
 				if (this != null)
 				{
-					int num = 0;
+					int hash = 0;
 					if (this is LoadParameterMsgs.Load)
 					{
 						LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)this;
-						num = 0;
+						hash = 0;
 						// Hash for the Load case: seed 0 for the case tag, mixed with the item's
 						// hash. The constant -1640531527 is 0x9E3779B9 read as a signed int, and
 						// addition wraps around on overflow rather than throwing. Worked example
 						// with an item hash of 10: (0 << 6) + (0 >> 2) = 0, then 10 + 0 = 10, and
 						// -1640531527 + 10 = -1640531517.
-						num = -1640531527 + (load.item.GetHashCode(comp) + ((num << 6) + (num >> 2)));
-						return num;
+						hash = -1640531527 + (load.item.GetHashCode(comp) + ((hash << 6) + (hash >> 2)));
+						return hash;
 					}
 					LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)this;
-					num = 1;
+					hash = 1;
 					// Same mix for GetAdapters, seeded with its tag 1, so (1 << 6) + (1 >> 2) = 64
 					// + 0 = 64. The reply channel is hashed through the generic comparer, so two
 					// messages with the same channel hash the same.
-					num = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(comp, getAdapters.item) + ((num << 6) + (num >> 2)));
-					return num;
+					hash = -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(comp, getAdapters.item) + ((hash << 6) + (hash >> 2)));
+					return hash;
 				}
 				return 0;
 			}
@@ -145,8 +145,8 @@ namespace Addon.Common
 				bool result;
 				if (this != null)
 				{
-					LoadParameterMsgs loadParameterMsgs = obj as LoadParameterMsgs;
-					if (loadParameterMsgs != null)
+					LoadParameterMsgs other = obj as LoadParameterMsgs;
+					if (other != null)
 					{
 						int thisTag;
 						if (this is LoadParameterMsgs.GetAdapters)
@@ -159,7 +159,7 @@ namespace Addon.Common
 						}
 						int num = thisTag;
 						int otherTag;
-						if (loadParameterMsgs is LoadParameterMsgs.GetAdapters)
+						if (other is LoadParameterMsgs.GetAdapters)
 						{
 							otherTag = 1;
 						}
@@ -172,20 +172,20 @@ namespace Addon.Common
 						// once the tags match.
 						if (num == num2)
 						{
-							LoadParameterMsgs loadParameterMsgs2 = this;
-							if (loadParameterMsgs2 is LoadParameterMsgs.Load)
+							LoadParameterMsgs thisMsg = this;
+							if (thisMsg is LoadParameterMsgs.Load)
 							{
-								LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)loadParameterMsgs2;
-								LoadParameterMsgs.Load load2 = (LoadParameterMsgs.Load)loadParameterMsgs;
+								LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)thisMsg;
+								LoadParameterMsgs.Load otherLoad = (LoadParameterMsgs.Load)other;
 								LoadParametersV1 thisItem = load.item;
-								LoadParametersV1 obj2 = load2.item;
-								result = thisItem.Equals(obj2, comp);
+								LoadParametersV1 otherItem = otherLoad.item;
+								result = thisItem.Equals(otherItem, comp);
 							}
 							else
 							{
-								LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)loadParameterMsgs2;
-								LoadParameterMsgs.GetAdapters getAdapters2 = (LoadParameterMsgs.GetAdapters)loadParameterMsgs;
-								result = LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(comp, getAdapters.item, getAdapters2.item);
+								LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)thisMsg;
+								LoadParameterMsgs.GetAdapters otherGetAdapters = (LoadParameterMsgs.GetAdapters)other;
+								result = LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(comp, getAdapters.item, otherGetAdapters.item);
 							}
 						}
 						else
@@ -236,18 +236,18 @@ namespace Addon.Common
 						int num2 = otherTag;
 						if (num == num2)
 						{
-							LoadParameterMsgs loadParameterMsgs = this;
-							if (loadParameterMsgs is LoadParameterMsgs.Load)
+							LoadParameterMsgs thisMsg = this;
+							if (thisMsg is LoadParameterMsgs.Load)
 							{
-								LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)loadParameterMsgs;
-								LoadParameterMsgs.Load load2 = (LoadParameterMsgs.Load)((object)obj);
-								result = load.item.Equals(load2.item);
+								LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)thisMsg;
+								LoadParameterMsgs.Load otherLoad = (LoadParameterMsgs.Load)((object)obj);
+								result = load.item.Equals(otherLoad.item);
 							}
 							else
 							{
-								LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)loadParameterMsgs;
-								LoadParameterMsgs.GetAdapters getAdapters2 = (LoadParameterMsgs.GetAdapters)((object)obj);
-								result = LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(getAdapters.item, getAdapters2.item);
+								LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)thisMsg;
+								LoadParameterMsgs.GetAdapters otherGetAdapters = (LoadParameterMsgs.GetAdapters)((object)obj);
+								result = LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(getAdapters.item, otherGetAdapters.item);
 							}
 						}
 						else
@@ -303,11 +303,11 @@ namespace Addon.Common
 			// caller cannot tell it apart from a completed download.
 			if (outcome.IsChoice2Of2)
 			{
-				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 choice2Of = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)outcome;
-				if (choice2Of.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
+				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 failure = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)outcome;
+				if (failure.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
 				{
-					Utilities.ChoiceMessage item = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)choice2Of.Item).item;
-					return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(item);
+					Utilities.ChoiceMessage message = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)failure.Item).item;
+					return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(message);
 				}
 			}
 			return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
@@ -344,11 +344,11 @@ namespace Addon.Common
 			}
 			if (outcome.IsChoice2Of2)
 			{
-				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 choice2Of = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)outcome;
-				if (choice2Of.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
+				FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 failure = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)outcome;
+				if (failure.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
 				{
-					Utilities.ChoiceMessage item = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)choice2Of.Item).item;
-					return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(item);
+					Utilities.ChoiceMessage message = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)failure.Item).item;
+					return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(message);
 				}
 			}
 			return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);

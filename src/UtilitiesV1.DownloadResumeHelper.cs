@@ -166,25 +166,25 @@ namespace Addon.Common{
 	        if(this == null){
 	          return obj == null;
 	        	}
-	        REQUEST_TYPE obj1 = obj as REQUEST_TYPE;
-	        if(obj1 == null){
+	        REQUEST_TYPE other = obj as REQUEST_TYPE;
+	        if(other == null){
 	          return false;
 	        	}
 	        // Both sides are reduced to their case number first. Different cases are never equal,
 	        // and FULL and NO_REQUEST carry no data to compare.
 	        switch (!(this is _NO_REQUEST) ? (!(this is PARTIAL) ? 0 : 1) : 2){
 	          case 0:
-	            switch (!(obj1 is _NO_REQUEST) ? (!(obj1 is PARTIAL) ? 0 : 1) : 2){
+	            switch (!(other is _NO_REQUEST) ? (!(other is PARTIAL) ? 0 : 1) : 2){
 	              case 0:
 	                return true;
 	              default:
 	                return false;
 	            	}
 	          case 1:
-	            switch (!(obj1 is _NO_REQUEST) ? (!(obj1 is PARTIAL) ? 0 : 1) : 2){
+	            switch (!(other is _NO_REQUEST) ? (!(other is PARTIAL) ? 0 : 1) : 2){
 	              case 1:
 	                PARTIAL partial1 = (PARTIAL) this;
-	                PARTIAL partial2 = (PARTIAL) obj1;
+	                PARTIAL partial2 = (PARTIAL) other;
 	                // string.Equals is ordinal and case-sensitive, and two null strings count as
 	                // equal. The long is checked only when the strings match.
 	                if (string.Equals(partial1.item1, partial2.item1))
@@ -196,7 +196,7 @@ namespace Addon.Common{
 	                return false;
 	            	}
 	          default:
-	            switch (!(obj1 is _NO_REQUEST) ? (!(obj1 is PARTIAL) ? 0 : 1) : 2){
+	            switch (!(other is _NO_REQUEST) ? (!(other is PARTIAL) ? 0 : 1) : 2){
 	              case 2:
 	                return true;
 	              default:
@@ -305,22 +305,22 @@ namespace Addon.Common{
 	                PARTIAL partial2 = (PARTIAL) obj;
 	                // PARTIAL values sort by ordinal string comparison first, then by the long.
 	                // CompareOrdinal may return any magnitude, not just -1 or 1.
-	                var compare_first = System.String.CompareOrdinal(partial1.item1, partial2.item1);
-	                if (compare_first < 0)
+	                var item1Comparison = System.String.CompareOrdinal(partial1.item1, partial2.item1);
+	                if (item1Comparison < 0)
 	                {
-	                    return compare_first;
+	                    return item1Comparison;
 	                }
-	                if (compare_first > 0)
+	                if (item1Comparison > 0)
 	                {
-	                    return compare_first;
+	                    return item1Comparison;
 	                }
-	                var num1 = partial1.item2;
-	                var num2 = partial2.item2;
-	                if (num1 < num2)
+	                var thisItem2 = partial1.item2;
+	                var otherItem2 = partial2.item2;
+	                if (thisItem2 < otherItem2)
 	                {
 	                    return -1;
 	                }
-	                return num1 > num2 ? 1 : 0;
+	                return thisItem2 > otherItem2 ? 1 : 0;
 	              default:
 	                return 1 - obj.Tag;
 	            	}
@@ -341,7 +341,7 @@ namespace Addon.Common{
 	      }
 
 	      public int CompareTo(object obj, System.Collections.IComparer comp){
-	        var obj1 = (REQUEST_TYPE) obj;
+	        var other = (REQUEST_TYPE) obj;
 	        if(this == null){
 	          return !((REQUEST_TYPE) obj == null) ? -1 : 0;
 	        	}
@@ -350,42 +350,42 @@ namespace Addon.Common{
 	        	}
 	        switch (!(this is _NO_REQUEST) ? (!(this is PARTIAL) ? 0 : 1) : 2){
 	          case 0:
-	            switch (!(obj1 is _NO_REQUEST) ? (!(obj1 is PARTIAL) ? 0 : 1) : 2){
+	            switch (!(other is _NO_REQUEST) ? (!(other is PARTIAL) ? 0 : 1) : 2){
 	              case 0:
 	                return 0;
 	              default:
-	                return 0 - obj1.Tag;
+	                return 0 - other.Tag;
 	            	}
 	          case 1:
-	            switch (!(obj1 is _NO_REQUEST) ? (!(obj1 is PARTIAL) ? 0 : 1) : 2){
+	            switch (!(other is _NO_REQUEST) ? (!(other is PARTIAL) ? 0 : 1) : 2){
 	              case 1:
 	                PARTIAL partial1 = (PARTIAL) this;
-	                PARTIAL partial2 = (PARTIAL) obj1;
-	                int compare_first = string.CompareOrdinal(partial1.item1, partial2.item1);
-	                if (compare_first < 0)
+	                PARTIAL partial2 = (PARTIAL) other;
+	                int item1Comparison = string.CompareOrdinal(partial1.item1, partial2.item1);
+	                if (item1Comparison < 0)
 	                {
-	                    return compare_first;
+	                    return item1Comparison;
 	                }
-	                if (compare_first > 0)
+	                if (item1Comparison > 0)
 	                {
-	                    return compare_first;
+	                    return item1Comparison;
 	                }
-	                var num1 = partial1.item2;
-	                var num2 = partial2.item2;
-	                if (num1 < num2)
+	                var thisItem2 = partial1.item2;
+	                var otherItem2 = partial2.item2;
+	                if (thisItem2 < otherItem2)
 	                {
 	                    return -1;
 	                }
-	                return num1 > num2 ? 1 : 0;
+	                return thisItem2 > otherItem2 ? 1 : 0;
 	              default:
-	                return 1 - obj1.Tag;
+	                return 1 - other.Tag;
 	            	}
 	          default:
-	            switch (!(obj1 is _NO_REQUEST) ? (!(obj1 is PARTIAL) ? 0 : 1) : 2){
+	            switch (!(other is _NO_REQUEST) ? (!(other is PARTIAL) ? 0 : 1) : 2){
 	              case 2:
 	                return 0;
 	              default:
-	                return 2 - obj1.Tag;
+	                return 2 - other.Tag;
 	          }
 	        }
 	      }

@@ -112,12 +112,12 @@ namespace Addon.Common
             {
                 // A new formatter is built on every call. The "%s: %s" format takes the key, then
                 // the value. For example, key "a" and value "b" give "a: b".
-                var fn1 = ExtraTopLevelOperators.PrintFormatToString
+                var format = ExtraTopLevelOperators.PrintFormatToString
                     (new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string,
                         Tuple<string, string>>("%s: %s"));
                 // InvokeFast applies both arguments in one call, passing through the curried
                 // wrapper.
-                return FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.StringFuncCurry(fn1), kvp.Key,
+                return FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.StringFuncCurry(format), kvp.Key,
                     kvp.Value);
             }
         }
@@ -279,18 +279,18 @@ namespace Addon.Common
                 FSharpOption<string> metaText = OptionModule.Map(new UtilitiesV1.MetaDataJoiner(), this.metaData);
                 if (metaText != null)
                 {
-                    var fn3 = ExtraTopLevelOperators.PrintFormatToString
+                    var format = ExtraTopLevelOperators.PrintFormatToString
                         (new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string,
                             Tuple<string, string, string>>("%s: %s - %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.TripleStringCurry(fn3),
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.TripleStringCurry(format),
                         this.action.ToString(), this.installerUrl, metaText.Value));
                 }
                 else
                 {
-                    var fn2 = ExtraTopLevelOperators.PrintFormatToString
+                    var format = ExtraTopLevelOperators.PrintFormatToString
                         (new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string,
                             Tuple<string, string>>("%s: %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.PairStringCurry(fn2),
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.PairStringCurry(format),
                         this.action.ToString(), this.installerUrl));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
@@ -497,8 +497,8 @@ namespace Addon.Common
             /// </summary>
             public override FSharpAsync<bool> Invoke(Unit unitVar)
             {
-                FSharpAsyncBuilder b = ExtraTopLevelOperators.DefaultAsyncBuilder;
-                return b.Bind(this.downloader.DownloadFile(this.installerUrl, this.destFullPath, this.downloadProgressCallback), new DownloadSucceededCheck());
+                FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+                return builder.Bind(this.downloader.DownloadFile(this.installerUrl, this.destFullPath, this.downloadProgressCallback), new DownloadSucceededCheck());
             }
         }
 
@@ -534,8 +534,8 @@ namespace Addon.Common
             /// </summary>
             public override FSharpAsync<bool> Invoke(Unit unitVar)
             {
-                FSharpAsyncBuilder b = ExtraTopLevelOperators.DefaultAsyncBuilder;
-                FSharpAsync<Unit> m;
+                FSharpAsyncBuilder builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
+                FSharpAsync<Unit> reportStart;
                 if (this.trackAction)
                 {
                     Utilities.AddonActionStrings action = Utilities.AddonActionStrings.DownloadStart;
@@ -551,28 +551,28 @@ namespace Addon.Common
                         OptionModule.Map(new UtilitiesV1.LoadParametersToAdapters(), UtilitiesV1.ParameterStateV1.PostAndReply(new GetAdaptersMessageFactory2(), null)));
                     // Zero is a unit async that does nothing, so both branches hand Combine the
                     // same shape of first step.
-                    m = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                    reportStart = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 else
                 {
-                    var fn = ExtraTopLevelOperators.PrintFormatToString
+                    var format = ExtraTopLevelOperators.PrintFormatToString
                         (new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string,
                             Tuple<string, string>>("%s: %s"));
                     // The result is the action name, then ": ", then the installer URL, with
                     // nothing trimmed or escaped.
-                    string msg = FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.ActionUrlFormatter(fn),
+                    string msg = FSharpFunc<string, string>.InvokeFast(new UtilitiesV1.ActionUrlFormatter(format),
                         Utilities.AddonActionStrings.DownloadStart.ToString(), this.installerUrl);
                     // As with telemetry, a None reply means the message is dropped silently and
                     // the download is not blocked.
                     OptionModule.Iterate(new UtilitiesV1.LoggerMessageAction<T>(this.addon, msg),
                         OptionModule.Map(new UtilitiesV1.LoggerAdapterSelector2(), UtilitiesV1.ParameterStateV1.PostAndReply(new GetAdaptersMessageBuilder(), null)));
-                    m = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+                    reportStart = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }
                 // Combine runs the unit step first, then the delayed download. Delay defers
                 // building DownloadWorkflowNoTrack until the combined async runs. The adapter
                 // request and the record or log call above have already happened by the time this
                 // method returns.
-                return b.Combine(m, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new DownloadWorkflowNoTrack<T>(this.addon, this.downloader, this.destFullPath, this.installerUrl, this.downloadProgressCallback)));
+                return builder.Combine(reportStart, ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(new DownloadWorkflowNoTrack<T>(this.addon, this.downloader, this.destFullPath, this.installerUrl, this.downloadProgressCallback)));
             }
         }
 

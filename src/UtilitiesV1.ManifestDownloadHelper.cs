@@ -36,7 +36,7 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<byte[], ChoiceMessage> Invoke(Uri uri)
             {
-                EitherBuilder b = Utilities.either;
+                EitherBuilder builder = Utilities.either;
                 // Exactly one channel reports the start. With trackAction it goes to telemetry,
                 // otherwise to the log at Info, never both.
                 if (trackAction)
@@ -47,15 +47,15 @@ namespace Addon.Common
                 }
                 else
                 {
-                    FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // The log text is "<action>: <url>", for example "DownloadStart: " followed by
                     // manifestUrl.
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringPairFormatFunc(a), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringPairFormatFunc(format), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
                 }
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv failure with
                 // details "downloading". Bytes go on to the completion step, which gets the same
                 // trackAction, telemetry and log functions as the start.
-                return b.Bind<byte[], ChoiceMessage, byte[]>(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(uri)), (FSharpFunc<byte[], FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.DownloadCompleteFunc<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
+                return builder.Bind<byte[], ChoiceMessage, byte[]>(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(uri)), (FSharpFunc<byte[], FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.DownloadCompleteFunc<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
             }
         }
 
@@ -91,25 +91,25 @@ namespace Addon.Common
 
             public override FSharpChoice<byte[], ChoiceMessage> Invoke(Unit unitVar)
             {
-                EitherBuilder b = Utilities.either;
-                Uri a;
-                FSharpChoice<Uri, ChoiceMessage> c;
+                EitherBuilder builder = Utilities.either;
+                Uri uri;
+                FSharpChoice<Uri, ChoiceMessage> parsedUrl;
                 // UriKind.Absolute rejects relative paths. A null, empty or relative manifestUrl
                 // takes the failure branch and does not throw.
-                if (Uri.TryCreate(manifestUrl, UriKind.Absolute, out a))
+                if (Uri.TryCreate(manifestUrl, UriKind.Absolute, out uri))
                 {
-                    c = FSharpChoice<Uri, ChoiceMessage>.NewChoice1Of2(a);
+                    parsedUrl = FSharpChoice<Uri, ChoiceMessage>.NewChoice1Of2(uri);
                 }
                 else
                 {
                     // The failure carries the Parsing action with fixed details and no metadata,
                     // and the download step is never built.
-                    c = FSharpChoice<Uri, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
+                    parsedUrl = FSharpChoice<Uri, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
                 }
                 // The closure gets the raw manifestUrl string as well as the parsed Uri. Start and
                 // finish are reported with the string as configured, while the download itself
                 // uses the Uri.
-                return b.Bind<Uri, ChoiceMessage, byte[]>(c, (FSharpFunc<Uri, FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.DownloadRequestFunc<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
+                return builder.Bind<Uri, ChoiceMessage, byte[]>(parsedUrl, (FSharpFunc<Uri, FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.DownloadRequestFunc<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
             }
         }
 
@@ -148,11 +148,11 @@ namespace Addon.Common
 
             public override FSharpChoice<byte[], ChoiceMessage> Invoke(Unit unitVar)
             {
-                EitherBuilder both = Utilities.either;
+                EitherBuilder builder = Utilities.either;
                 // Steps run in a fixed order: permission check, then URL parse, then download. The
                 // FSharpx either Bind stops at the first Choice2Of2, so a refused download never
                 // parses the URL, logs a start or touches the downloader.
-                return both.Bind<Unit, ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), (FSharpFunc<Unit, FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.ManifestUrlParser<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
+                return builder.Bind<Unit, ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), (FSharpFunc<Unit, FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.ManifestUrlParser<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
             }
         }
 
@@ -195,8 +195,8 @@ namespace Addon.Common
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> a = Inner.Invoke(arg);
-                return new UtilitiesV1.KeyValueStringForwarder(a);
+                FSharpFunc<string, string> applied = Inner.Invoke(arg);
+                return new UtilitiesV1.KeyValueStringForwarder(applied);
             }
         }
 
@@ -211,9 +211,9 @@ namespace Addon.Common
             public override string Invoke(KeyValuePair<string, string> kvp)
             {
                 // The format is parsed again on every call, once per map entry.
-                FSharpFunc<string, FSharpFunc<string, string>> a = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                 // Key first, then value, matching the two %s slots.
-                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.KeyValueStringFactory(a), kvp.Key, kvp.Value);
+                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.KeyValueStringFactory(format), kvp.Key, kvp.Value);
             }
         }
 
@@ -269,8 +269,8 @@ namespace Addon.Common
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> a = Inner.Invoke(arg);
-                return new UtilitiesV1.TwoStepStringForwarder(a);
+                FSharpFunc<string, string> applied = Inner.Invoke(arg);
+                return new UtilitiesV1.TwoStepStringForwarder(applied);
             }
         }
 
@@ -312,8 +312,8 @@ namespace Addon.Common
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> a = Inner.Invoke(arg);
-                return new UtilitiesV1.ThreeStepStringForwarder(a);
+                FSharpFunc<string, string> applied = Inner.Invoke(arg);
+                return new UtilitiesV1.ThreeStepStringForwarder(applied);
             }
         }
 
@@ -335,8 +335,8 @@ namespace Addon.Common
             /// </summary>
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg)
             {
-                FSharpFunc<string, FSharpFunc<string, string>> a = Inner.Invoke(arg);
-                return new UtilitiesV1.ThreeStepStringFactory(a);
+                FSharpFunc<string, FSharpFunc<string, string>> applied = Inner.Invoke(arg);
+                return new UtilitiesV1.ThreeStepStringFactory(applied);
             }
         }
 
@@ -375,8 +375,8 @@ namespace Addon.Common
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> a = Inner.Invoke(arg);
-                return new UtilitiesV1.StringCurryForwarder(a);
+                FSharpFunc<string, string> applied = Inner.Invoke(arg);
+                return new UtilitiesV1.StringCurryForwarder(applied);
             }
         }
 
@@ -407,8 +407,8 @@ namespace Addon.Common
 
             public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
             {
-                ITelemetryAdapterV1 a = tupledArg.Item1;
-                ILoggerAdapterV1 b = tupledArg.Item2;
+                ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+                ILoggerAdapterV1 logger = tupledArg.Item2;
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
@@ -418,15 +418,15 @@ namespace Addon.Common
                 if (metaText != null)
                 {
                     FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
-                    b.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new UtilitiesV1.FormatCurryFactory(format), action.ToString(), details.Value, metaText.Value));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new UtilitiesV1.FormatCurryFactory(format), action.ToString(), details.Value, metaText.Value));
                 }
                 else
                 {
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    b.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringCurryFactory(format), action.ToString(), details.Value));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringCurryFactory(format), action.ToString(), details.Value));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
-                a.TrackAddonAction(id, version, action.ToString(), details, metaData);
+                telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
                 return null;
             }
         }

@@ -120,8 +120,8 @@ namespace Addon.Common
                 // GetAdapters is a read. It is answered with the option held so far, which is None
                 // until the first Load has been handled.
                 if (message is LoadParameterMsgs.GetAdapters) {
-                    LoadParameterMsgs.GetAdapters _get_adapters_ = (LoadParameterMsgs.GetAdapters)message;
-                    FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> channel = _get_adapters_.item;
+                    LoadParameterMsgs.GetAdapters getAdaptersMsg = (LoadParameterMsgs.GetAdapters)message;
+                    FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>> channel = getAdaptersMsg.item;
                     // The reply is sent before the next loop step is built, so a caller blocked on
                     // this channel gets its answer now rather than after the next message. The
                     // held settings pass on unchanged, so a read never alters state.
@@ -132,8 +132,8 @@ namespace Addon.Common
                     // Any message that is not GetAdapters is cast to Load. A further subclass of
                     // LoadParameterMsgs would throw InvalidCastException here, so a new message
                     // kind needs its own branch above.
-                    LoadParameterMsgs.Load _load_ = (LoadParameterMsgs.Load)message;
-                    LoadParametersV1 load = _load_.item;
+                    LoadParameterMsgs.Load loadMsg = (LoadParameterMsgs.Load)message;
+                    LoadParametersV1 load = loadMsg.item;
                     // Each Load replaces the held settings, so the newest one wins. A null item is
                     // still wrapped as Some, and later replies are then Some(null), not None.
                     return UtilitiesV1.LoadParametersAsync<TResult>(inbox, (FSharpOption<LoadParametersV1>)new FSharpOption<LoadParametersV1>(load));

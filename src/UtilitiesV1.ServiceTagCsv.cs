@@ -344,7 +344,7 @@ namespace Addon.Common
 
             public override FSharpChoice<Unit, ChoiceMessage> Invoke(string[] parsedCsv)
             {
-                FSharpChoice<Unit, ChoiceMessage> tuple;
+                FSharpChoice<Unit, ChoiceMessage> result;
                 // The etag is stored whether or not the tag is found. This records that the hosted
                 // list was checked even when the device is not targeted. Only the match branch
                 // sets the targeted key.
@@ -352,14 +352,14 @@ namespace Addon.Common
                 {
                     appstate.AddEntry(etagKey, hostedEtag);
                     appstate.AddEntry(targetedKey, "true");
-                    tuple = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
+                    result = FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2(null);
                 }
                 else
                 {
                     appstate.AddEntry(etagKey, hostedEtag);
                     // A tag missing from the list is reported as a failure, not as an empty
                     // success, so any step bound after this one is skipped.
-                    tuple = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple
+                    result = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewAction(new Tuple
                                                                    <AddonActionStrings, FSharpOption<string>,
                                                                        FSharpTelemetryOption>(
                                                                             AddonActionStrings.FailureServiceTagCsv,
@@ -368,7 +368,7 @@ namespace Addon.Common
                 }
                 // ReturnFrom hands the already-built choice back unchanged. This keeps the result
                 // inside the either workflow without wrapping it a second time.
-                return Utilities.either.ReturnFrom(tuple);
+                return Utilities.either.ReturnFrom(result);
             }
         }
 

@@ -479,14 +479,14 @@ namespace Addon.Common {
             // the injectable pieces of the helper variant. The flow is the same, with default
             // dependencies; the defaults report through the adapters loaded into ParameterStateV1.
             UtilitiesV1.IDownloadResumeHelper downloadResumeHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> altTeleAction = new Common.UtilitiesV1.LogActionInvoker<T>();
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> altDefLogger = new Common.UtilitiesV1.ResumeDownloadLogFunction<T>();
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logTeleAction = new Common.UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, altTeleAction, altDefLogger);
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction = new Common.UtilitiesV1.LogActionInvoker<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Microsoft.FSharp.Core.Unit>>> logFunction = new Common.UtilitiesV1.ResumeDownloadLogFunction<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Microsoft.FSharp.Core.Unit>>>> logTeleAction = new Common.UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
             FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> results;
             try {
                 // Exceptions are caught here as well, so callers always get a Choice back and
                 // never an exception.
-                results = Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.ConditionalResumeDownload<T>(addon, downloadResumeHelper, appstate, downloaderResources, altDefLogger, logTeleAction));
+                results = Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.ConditionalResumeDownload<T>(addon, downloadResumeHelper, appstate, downloaderResources, logFunction, logTeleAction));
             }
             catch (Exception exn) {
                 results = FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new System.Tuple<Exception, string>(exn, "failure_download_resume_helper")));
