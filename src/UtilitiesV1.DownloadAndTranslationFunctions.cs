@@ -157,7 +157,6 @@ namespace Addon.Common
 						{
 							thisTag = 0;
 						}
-						int num = thisTag;
 						int otherTag;
 						if (other is LoadParameterMsgs.GetAdapters)
 						{
@@ -167,10 +166,9 @@ namespace Addon.Common
 						{
 							otherTag = 0;
 						}
-						int num2 = otherTag;
 						// Messages of different cases are never equal, so the casts below are safe
 						// once the tags match.
-						if (num == num2)
+						if (thisTag == otherTag)
 						{
 							LoadParameterMsgs thisMsg = this;
 							if (thisMsg is LoadParameterMsgs.Load)
@@ -223,7 +221,6 @@ namespace Addon.Common
 						{
 							thisTag = 0;
 						}
-						int num = thisTag;
 						int otherTag;
 						if (obj is LoadParameterMsgs.GetAdapters)
 						{
@@ -233,8 +230,7 @@ namespace Addon.Common
 						{
 							otherTag = 0;
 						}
-						int num2 = otherTag;
-						if (num == num2)
+						if (thisTag == otherTag)
 						{
 							LoadParameterMsgs thisMsg = this;
 							if (thisMsg is LoadParameterMsgs.Load)
