@@ -98,7 +98,7 @@ namespace Addon.Common
             public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<LoadParameterMsgs> inbox)
             {
                 // The agent starts with None, so GetAdapters answers None until a Load arrives.
-                return UtilitiesV1.LoadParametersAsync<Unit>(inbox, (FSharpOption<LoadParametersV1>)null);
+                return UtilitiesV1.LoadParametersAsync<Unit>(inbox, null);
             }
         }
 
@@ -136,7 +136,7 @@ namespace Addon.Common
                     LoadParametersV1 load = loadMsg.item;
                     // Each Load replaces the held settings, so the newest one wins. A null item is
                     // still wrapped as Some, and later replies are then Some(null), not None.
-                    return UtilitiesV1.LoadParametersAsync<TResult>(inbox, (FSharpOption<LoadParametersV1>)new FSharpOption<LoadParametersV1>(load));
+                    return UtilitiesV1.LoadParametersAsync<TResult>(inbox, new FSharpOption<LoadParametersV1>(load));
                 }
             }
         }
@@ -159,7 +159,7 @@ namespace Addon.Common
                 // Takes exactly one message per step. With no timeout argument, Receive waits
                 // under the mailbox's DefaultTimeout. The settings are carried in the arguments of
                 // the next step, not in shared fields.
-                return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<LoadParameterMsgs, TResult>(inbox.Receive((FSharpOption<int>)null), (FSharpFunc<LoadParameterMsgs, FSharpAsync<TResult>>)new UtilitiesV1.ReceiveDispatch<TResult>(inbox, parameters));
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<LoadParameterMsgs, TResult>(inbox.Receive(null), new UtilitiesV1.ReceiveDispatch<TResult>(inbox, parameters));
             }
         }
 
@@ -176,7 +176,7 @@ namespace Addon.Common
             }
             public override string Invoke(string arg)
             {
-                return ((FSharpFunc<string, string>)this.wrapped).Invoke(arg);
+                return this.wrapped.Invoke(arg);
             }
         }
         /// <summary>
@@ -193,8 +193,8 @@ namespace Addon.Common
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringPassthrough(inner);
+                FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
+                return new UtilitiesV1.StringPassthrough(inner);
             }
         }
 
@@ -204,10 +204,10 @@ namespace Addon.Common
             {
                 // Curried formatter taking key, then value. For key "port" and value "8080" it
                 // gives "port: 8080".
-                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                 // InvokeFast applies key and value in one call. StringPartialApply only forwards
                 // to the formatter, so the result equals format(key)(value).
-                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringPartialApply(format), kvp.Key, kvp.Value);
+                return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringPartialApply(format), kvp.Key, kvp.Value);
             }
         }
         /// <summary>
@@ -219,7 +219,7 @@ namespace Addon.Common
             {
                 // Pairs are joined with ";" and no space, in the map's key order. For [b→2; a→1]
                 // the text is "a: 1;b: 2", and an empty map gives "".
-                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>((FSharpFunc<KeyValuePair<string, string>, string>)new UtilitiesV1.KeyValueFormatter(), (IEnumerable<KeyValuePair<string, string>>)meta));
+                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.KeyValueFormatter(), meta));
             }
         }
         internal sealed class StringRelay : FSharpFunc<string, string>
@@ -232,7 +232,7 @@ namespace Addon.Common
             }
             public override string Invoke(string arg)
             {
-                return ((FSharpFunc<string, string>)this.wrapped).Invoke(arg);
+                return this.wrapped.Invoke(arg);
             }
         }
         /// <summary>
@@ -249,8 +249,8 @@ namespace Addon.Common
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay(inner);
+                FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
+                return new UtilitiesV1.StringRelay(inner);
             }
         }
         internal sealed class StringRelay2 : FSharpFunc<string, string>
@@ -263,7 +263,7 @@ namespace Addon.Common
             }
             public override string Invoke(string arg)
             {
-                return ((FSharpFunc<string, string>)this.wrapped).Invoke(arg);
+                return this.wrapped.Invoke(arg);
             }
         }
         /// <summary>
@@ -279,8 +279,8 @@ namespace Addon.Common
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay2(inner);
+                FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
+                return new UtilitiesV1.StringRelay2(inner);
             }
         }
         /// <summary>
@@ -297,8 +297,8 @@ namespace Addon.Common
             }
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string arg)
             {
-                FSharpFunc<string, FSharpFunc<string, string>> inner = ((FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringRelayPartial2(inner);
+                FSharpFunc<string, FSharpFunc<string, string>> inner = this.wrapped.Invoke(arg);
+                return new UtilitiesV1.StringRelayPartial2(inner);
             }
         }
 
@@ -312,7 +312,7 @@ namespace Addon.Common
             }
             public override string Invoke(string arg)
             {
-                return ((FSharpFunc<string, string>)this.wrapped).Invoke(arg);
+                return this.wrapped.Invoke(arg);
             }
         }
         /// <summary>
@@ -328,8 +328,8 @@ namespace Addon.Common
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay3(inner);
+                FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
+                return new UtilitiesV1.StringRelay3(inner);
             }
         }
         internal sealed class StringRelay4 : FSharpFunc<string, string>
@@ -342,7 +342,7 @@ namespace Addon.Common
             }
             public override string Invoke(string arg)
             {
-                return ((FSharpFunc<string, string>)this.wrapped).Invoke(arg);
+                return this.wrapped.Invoke(arg);
             }
         }
         /// <summary>
@@ -358,8 +358,8 @@ namespace Addon.Common
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay4(inner);
+                FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
+                return new UtilitiesV1.StringRelay4(inner);
             }
         }
         internal sealed class KeyValueLabeler : FSharpFunc<KeyValuePair<string, string>, string>
@@ -367,10 +367,10 @@ namespace Addon.Common
             public override string Invoke(KeyValuePair<string, string> kvp)
             {
                 // Same "%s: %s" format as KeyValueFormatter, key first.
-                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                 // Applies key and value through StringRelayPartial4, which only forwards, so the
                 // output is format(key)(value).
-                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringRelayPartial4(format), kvp.Key, kvp.Value);
+                return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringRelayPartial4(format), kvp.Key, kvp.Value);
             }
         }
         /// <summary>
@@ -380,7 +380,7 @@ namespace Addon.Common
         {
             public override string Invoke(FSharpMap<string, string> meta)
             {
-                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>((FSharpFunc<KeyValuePair<string, string>, string>)new UtilitiesV1.KeyValueLabeler(), (IEnumerable<KeyValuePair<string, string>>)meta));
+                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.KeyValueLabeler(), meta));
             }
         }
         internal sealed class StringLink : FSharpFunc<string, string>
@@ -393,7 +393,7 @@ namespace Addon.Common
             }
             public override string Invoke(string arg)
             {
-                return ((FSharpFunc<string, string>)this.wrapped).Invoke(arg);
+                return this.wrapped.Invoke(arg);
             }
         }
         /// <summary>
@@ -409,8 +409,8 @@ namespace Addon.Common
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringLink(inner);
+                FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
+                return new UtilitiesV1.StringLink(inner);
             }
         }
         internal sealed class StringRelay5 : FSharpFunc<string, string>
@@ -423,7 +423,7 @@ namespace Addon.Common
             }
             public override string Invoke(string arg)
             {
-                return ((FSharpFunc<string, string>)this.wrapped).Invoke(arg);
+                return this.wrapped.Invoke(arg);
             }
         }
         /// <summary>
@@ -439,8 +439,8 @@ namespace Addon.Common
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
-                FSharpFunc<string, string> inner = ((FSharpFunc<string, FSharpFunc<string, string>>)this.wrapped).Invoke(arg);
-                return (FSharpFunc<string, string>)new UtilitiesV1.StringRelay5(inner);
+                FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
+                return new UtilitiesV1.StringRelay5(inner);
             }
         }
         [Serializable]
