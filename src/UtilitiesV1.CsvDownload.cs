@@ -64,7 +64,7 @@ namespace Addon.Common
                 // and logger pair. If the store replies None, no handler runs and the action is
                 // silently dropped. PostAndReply blocks until the store replies, because the
                 // timeout is None.
-                OptionModule.Iterate(new AdapterPairHandler<T>(action, details, metaData, addon), OptionModule.Map(new LoadParamsToAdapters3(), ParameterStateV1.PostAndReply(new GetAdaptersMsgFactory(), (FSharpOption<int>)null)));
+                OptionModule.Iterate(new AdapterPairHandler<T>(action, details, metaData, addon), OptionModule.Map(new LoadParamsToAdapters3(), ParameterStateV1.PostAndReply(new GetAdaptersMsgFactory(), null)));
                 return null;
             }
         }
@@ -237,7 +237,7 @@ namespace Addon.Common
             {
                 // Same lookup as the telemetry path, but only the logger adapter is taken. When
                 // the store holds no parameters, the message is dropped without any error.
-                OptionModule.Iterate(new LogDispatchHandler<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterSelector5(), ParameterStateV1.PostAndReply(new GetAdaptersMsgSource(), (FSharpOption<int>)null)));
+                OptionModule.Iterate(new LogDispatchHandler<T>(addon, level, msg), OptionModule.Map(new LoggerAdapterSelector5(), ParameterStateV1.PostAndReply(new GetAdaptersMsgSource(), null)));
                 return null;
             }
         }

@@ -306,7 +306,7 @@ namespace Addon.Common
 					return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(message);
 				}
 			}
-			return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
+			return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
 		}
 
 		[CompilationArgumentCounts(new int[]
@@ -347,7 +347,7 @@ namespace Addon.Common
 					return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(message);
 				}
 			}
-			return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2((Unit)null);
+			return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
 		}
 
 		[CompilationArgumentCounts(new int[]

@@ -43,19 +43,19 @@ namespace Addon.Common
                 {
                     // The null metadata argument is the F# None, so this telemetry event carries
                     // no key/value pairs.
-                    FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, AddonActionStrings.DownloadStart, FSharpOption<string>.Some(manifestUrl), (FSharpOption<FSharpMap<string, string>>)null, addon);
+                    FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(telemetryFunction, AddonActionStrings.DownloadStart, FSharpOption<string>.Some(manifestUrl), null, addon);
                 }
                 else
                 {
-                    FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                    FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // The log text is "<action>: <url>", for example "DownloadStart: " followed by
                     // manifestUrl.
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.StringPairFormatFunc(format), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.StringPairFormatFunc(format), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl));
                 }
                 // A None from DownloadByteArray becomes a FailureServiceTagCsv failure with
                 // details "downloading". Bytes go on to the completion step, which gets the same
                 // trackAction, telemetry and log functions as the start.
-                return builder.Bind<byte[], ChoiceMessage, byte[]>(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(uri)), (FSharpFunc<byte[], FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.DownloadCompleteFunc<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
+                return builder.Bind<byte[], ChoiceMessage, byte[]>(Utilities.OptionToChoice<ChoiceMessage, byte[]>(ChoiceMessage.NewAction(new Tuple<AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), downloader.DownloadByteArray(uri)), new UtilitiesV1.DownloadCompleteFunc<T>(telemetryFunction, logFunction, trackAction, addon, manifestUrl));
             }
         }
 
@@ -109,7 +109,7 @@ namespace Addon.Common
                 // The closure gets the raw manifestUrl string as well as the parsed Uri. Start and
                 // finish are reported with the string as configured, while the download itself
                 // uses the Uri.
-                return builder.Bind<Uri, ChoiceMessage, byte[]>(parsedUrl, (FSharpFunc<Uri, FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.DownloadRequestFunc<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
+                return builder.Bind<Uri, ChoiceMessage, byte[]>(parsedUrl, new UtilitiesV1.DownloadRequestFunc<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
             }
         }
 
@@ -152,7 +152,7 @@ namespace Addon.Common
                 // Steps run in a fixed order: permission check, then URL parse, then download. The
                 // FSharpx either Bind stops at the first Choice2Of2, so a refused download never
                 // parses the URL, logs a start or touches the downloader.
-                return builder.Bind<Unit, ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), (FSharpFunc<Unit, FSharpChoice<byte[], ChoiceMessage>>)new UtilitiesV1.ManifestUrlParser<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
+                return builder.Bind<Unit, ChoiceMessage, byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), new UtilitiesV1.ManifestUrlParser<T>(telemetryFunction, logFunction, trackAction, addon, downloader, manifestUrl));
             }
         }
 
@@ -211,9 +211,9 @@ namespace Addon.Common
             public override string Invoke(KeyValuePair<string, string> kvp)
             {
                 // The format is parsed again on every call, once per map entry.
-                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>((PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>)new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                 // Key first, then value, matching the two %s slots.
-                return FSharpFunc<string, string>.InvokeFast<string>((FSharpFunc<string, FSharpFunc<string, string>>)new UtilitiesV1.KeyValueStringFactory(format), kvp.Key, kvp.Value);
+                return FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV1.KeyValueStringFactory(format), kvp.Key, kvp.Value);
             }
         }
 
@@ -230,7 +230,7 @@ namespace Addon.Common
                 // FSharpMap enumerates in key order, so the output is stable. For example, {b=2,
                 // a=1} gives "a: 1;b: 2". An empty map gives an empty string, and there is no
                 // trailing separator.
-                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>((FSharpFunc<KeyValuePair<string, string>, string>)new UtilitiesV1.KeyValueFormatter3(), (IEnumerable<KeyValuePair<string, string>>)meta));
+                return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.KeyValueFormatter3(), meta));
             }
         }
 
@@ -480,7 +480,7 @@ namespace Addon.Common
                 // Asks the ParameterStateV1 agent for the loaded parameters and waits for the
                 // reply. The null timeout means no limit is passed. If the agent answers None, no
                 // adapters are picked and the call does nothing.
-                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>)new UtilitiesV1.ActionLogDispatcher<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>((FSharpFunc<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>)new UtilitiesV1.LoadParametersAdapterSelector(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>, LoadParameterMsgs>)new UtilitiesV1.GetAdaptersMessageFactory4(), (FSharpOption<int>)null)));
+                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.ActionLogDispatcher<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.LoadParametersAdapterSelector(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV1.GetAdaptersMessageFactory4(), null)));
                 // F# unit is null when seen from C#.
                 return null;
             }

@@ -110,7 +110,7 @@ namespace Addon.Common {
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit) {
                 // The URL is logged through ToString, so a null Url throws here before any check
                 // runs.
-                string message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.ResumeUriToDownload).ToString());
+                string message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.ResumeUriToDownload.ToString());
                 FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, message);
 
                 FSharpOption<string> contentLength = appstate.RequestEntry(downloaderResources.ContentLengthEntryKey);

@@ -245,7 +245,7 @@ namespace Addon.Common
             /// </summary>
             public override DownloadStepResult Invoke(Unit unitVar)
             {
-                var message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(((object)downloaderResources.ResumeUriToDownload).ToString());
+                var message = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, string>>(new PrintfFormat<FSharpFunc<string, string>, Unit, string, string, string>("DownloadWithResumed called with url: %s")).Invoke(downloaderResources.ResumeUriToDownload.ToString());
                 logFunction.Invoke(addon).Invoke(Utilities.LogLevel.Info).Invoke(message);
 
                 // Read once here and passed down the chain instead of being read again in later

@@ -70,7 +70,7 @@ namespace Addon.Common
                 // Asks the parameter store for the load parameters, passing no timeout, so the
                 // caller waits for the reply. If the store replies None, nothing is reported.
                 // Otherwise both adapters are paired and handed to TelemetryLogAction2.
-                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.TelemetryLogAction2<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.LoadParametersToAdapters4(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV1.GetAdaptersMsgFactory2(), (FSharpOption<int>)(null))));
+                OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.TelemetryLogAction2<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV1, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.LoadParametersToAdapters4(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV1.GetAdaptersMsgFactory2(), null)));
                 // F# represents unit as null, so null is the only return value.
                 return null;
             }
@@ -230,7 +230,7 @@ namespace Addon.Common
             {
                 // Same lookup as in ResumeDownloadTelemetryFunction, but only the logger adapter is selected. A None
                 // reply from the store means the message is dropped.
-                OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV1.LogLevelDispatcher<T>(addon, level, msg), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(new UtilitiesV1.LoggerAdapterSelector7(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV1.LoggerGetAdaptersMsgFactory(), (FSharpOption<int>)(null))));
+                OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV1.LogLevelDispatcher<T>(addon, level, msg), OptionModule.Map<LoadParametersV1, ILoggerAdapterV1>(new UtilitiesV1.LoggerAdapterSelector7(), UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new UtilitiesV1.LoggerGetAdaptersMsgFactory(), null)));
                 return null;
             }
         }
@@ -424,7 +424,7 @@ namespace Addon.Common
             {
                 // Every fresh enumerator starts at state 0 with the same guid, so enumerating
                 // again yields the same pair again.
-                return new UtilitiesV1.RequestGuidSequence(this.requestGuid, 0, (Tuple<string, string>)null);
+                return new UtilitiesV1.RequestGuidSequence(this.requestGuid, 0, null);
             }
         }
 
@@ -448,7 +448,7 @@ namespace Addon.Common
             {
                 // Builds a handler for each type argument. Every handler shares the same resources
                 // and logAndTrack and keeps this writer as its owner.
-                return (object)new UtilitiesV1.DownloadResponseHandler<T>(downloaderResources, logAndTrack, this);
+                return new UtilitiesV1.DownloadResponseHandler<T>(downloaderResources, logAndTrack, this);
             }
         }
         [Serializable]
@@ -567,7 +567,7 @@ namespace Addon.Common
             [System.Diagnostics.DebuggerNonUserCode]
             public override System.Collections.Generic.IEnumerator<System.Tuple<string, string>> GetFreshEnumerator()
             {
-                return new UtilitiesV1.RequestGuidSequence2(this.requestGuid, 0, (Tuple<string, string>)null);
+                return new UtilitiesV1.RequestGuidSequence2(this.requestGuid, 0, null);
             }
         }
 

@@ -50,7 +50,7 @@ namespace Addon.Common {
         public static void TelemetryAddonActionV1<T>(Utilities.AddonActionStrings action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metaData, T addon) {
             // Telemetry is sent only when the parameter mailbox answers Some. Before parameters
             // are loaded, the event is dropped without notice and no error is raised.
-            OptionModule.Iterate(new Common.UtilitiesV1.TelemetryActionWorker<T>(action, details, metaData, addon), OptionModule.Map(new Common.UtilitiesV1.LoadParametersToAdaptersMapper(), ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(new Common.UtilitiesV1.GetAdaptersReplyFactory(), ((FSharpOption<int>)(null)))));
+            OptionModule.Iterate(new Common.UtilitiesV1.TelemetryActionWorker<T>(action, details, metaData, addon), OptionModule.Map(new Common.UtilitiesV1.LoadParametersToAdaptersMapper(), ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(new Common.UtilitiesV1.GetAdaptersReplyFactory(), null)));
         }
         
         [CompilationArgumentCounts(new int[] {
@@ -99,7 +99,7 @@ namespace Addon.Common {
         public static void LogAddonV1<T>(T addon, Utilities.LogLevel level, string msg) {
             // The message is dropped when no parameters are loaded, which is how a missing logger
             // adapter is handled without failing.
-            OptionModule.Iterate(new Common.UtilitiesV1.LogAddonToLoggers<T>(addon, level, msg), OptionModule.Map(new Common.UtilitiesV1.LoggerAdapterSelector(), ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(new Common.UtilitiesV1.GetAdaptersRequestFactory(), ((FSharpOption<int>)(null)))));
+            OptionModule.Iterate(new Common.UtilitiesV1.LogAddonToLoggers<T>(addon, level, msg), OptionModule.Map(new Common.UtilitiesV1.LoggerAdapterSelector(), ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(new Common.UtilitiesV1.GetAdaptersRequestFactory(), null)));
         }
         
         /// <summary>
@@ -228,12 +228,12 @@ namespace Addon.Common {
             // The hash is logged through the logger adapter only when the parameter mailbox has
             // loaded parameters. If the reply is None, nothing is logged and the compare still
             // runs.
-            OptionModule.Iterate(new Common.UtilitiesV1.LogCurrentSysInfoHash<T>(addon, message), OptionModule.Map(new Common.UtilitiesV1.LoggerFromParamsFunc(), ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(new Common.UtilitiesV1.GetAdaptersReplyFunc(), ((FSharpOption<int>)(null)))));
+            OptionModule.Iterate(new Common.UtilitiesV1.LogCurrentSysInfoHash<T>(addon, message), OptionModule.Map(new Common.UtilitiesV1.LoggerFromParamsFunc(), ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(new Common.UtilitiesV1.GetAdaptersReplyFunc(), null)));
             FSharpOption<string> oldHash = appstate.RequestEntry(addonHashKey);
             // %A prints the whole option, so the log shows "None" when no hash is stored and "Some
             // \"...\"" otherwise.
             message = Microsoft.FSharp.Core.ExtraTopLevelOperators.PrintFormatToString(new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<FSharpOption<string>, string>, Microsoft.FSharp.Core.Unit, string, string, FSharpOption<string>>("Cached sysinfo hash: %A")).Invoke(oldHash);
-            OptionModule.Iterate(new Common.UtilitiesV1.LogCachedSysInfoHash<T>(addon, message), OptionModule.Map(new Common.UtilitiesV1.LoggerFromParamsSelector(), ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(new Common.UtilitiesV1.GetAdaptersReplyHandler(), ((FSharpOption<int>)(null)))));
+            OptionModule.Iterate(new Common.UtilitiesV1.LogCachedSysInfoHash<T>(addon, message), OptionModule.Map(new Common.UtilitiesV1.LoggerFromParamsSelector(), ParameterStateV1.PostAndReply<FSharpOption<AddOn.Interfaces.V1.LoadParametersV1>>(new Common.UtilitiesV1.GetAdaptersReplyHandler(), null)));
             // With no cached hash, the code falls through and stores the current one, so the first
             // call for a key always reports a change.
             if ((oldHash != null)) {
