@@ -22,7 +22,7 @@ namespace Addon.Common
                 // The "%s: %s" format takes the key first and the value second.
                 FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                 // InvokeFast applies both curried arguments in one call.
-                return FSharpFunc<string, string>.InvokeFast<string>(new PathStringCurry(format), kvp.Key, kvp.Value);
+                return FSharpFunc<string, string>.InvokeFast<string>(new KeyValueStringCurry(format), kvp.Key, kvp.Value);
             }
         }
 

@@ -577,12 +577,12 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class PathStringApplier : FSharpFunc<string, string>
+        internal sealed class KeyValueStringApplier : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> InnerFunc;
 
-            internal PathStringApplier(FSharpFunc<string, string> innerFunc)
+            internal KeyValueStringApplier(FSharpFunc<string, string> innerFunc)
             {
                 this.InnerFunc = innerFunc;
             }
@@ -594,24 +594,24 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class PathStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class KeyValueStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> InnerFunc;
 
-            internal PathStringCurry(FSharpFunc<string, FSharpFunc<string, string>> innerFunc)
+            internal KeyValueStringCurry(FSharpFunc<string, FSharpFunc<string, string>> innerFunc)
             {
                 this.InnerFunc = innerFunc;
             }
 
             /// <summary>
             /// Same two-step currying pattern: the first string is applied here, the second by
-            /// PathStringApplier.
+            /// KeyValueStringApplier.
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> next = InnerFunc.Invoke(value);
-                return new UtilitiesV1.PathStringApplier(next);
+                return new UtilitiesV1.KeyValueStringApplier(next);
             }
         }
     }

@@ -205,10 +205,10 @@ namespace Addon.Common {
         }
         
         [Serializable()]
-        internal sealed class ComposedStringFunction : FSharpFunc<string, string> {
+        internal sealed class InnerStringFunction2 : FSharpFunc<string, string> {
             
             [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-            internal ComposedStringFunction(Microsoft.FSharp.Core.FSharpFunc<string, string> innerFunction) {
+            internal InnerStringFunction2(Microsoft.FSharp.Core.FSharpFunc<string, string> innerFunction) {
                 this.innerFunction = innerFunction;
             }
             
@@ -224,10 +224,10 @@ namespace Addon.Common {
         }
         
         [Serializable()]
-        internal sealed class ComposedFormatFunction : FSharpFunc<string, FSharpFunc<string, string>> {
+        internal sealed class FormatStringFunction2 : FSharpFunc<string, FSharpFunc<string, string>> {
             
             [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-            internal ComposedFormatFunction(Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> outerFunction) {
+            internal FormatStringFunction2(Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> outerFunction) {
                 this.outerFunction = outerFunction;
             }
             
@@ -240,7 +240,7 @@ namespace Addon.Common {
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string value) {
                 Microsoft.FSharp.Core.FSharpFunc<string, string> innerFunction = this.outerFunction.Invoke(value);
-                return new ComposedStringFunction(innerFunction);
+                return new InnerStringFunction2(innerFunction);
             }
         }
         
@@ -284,7 +284,7 @@ namespace Addon.Common {
                     // The format takes two strings in order, the action name and then the URL. A
                     // URL of "x/m.json" logs as "DownloadComplete: x/m.json".
                     Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Core.FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, System.Tuple<string, string>>("%s: %s"));
-                    FSharpFunc<T, Addon.Common.Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Addon.Common.Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new ComposedFormatFunction(format), Addon.Common.Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Addon.Common.Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Addon.Common.Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new FormatStringFunction2(format), Addon.Common.Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 }
                 // The downloaded bytes are returned unchanged as the success value. Reporting has
                 // no effect on the result.

@@ -383,11 +383,11 @@ namespace Addon.Common
                 return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new UtilitiesV1.KeyValueLabeler(), meta));
             }
         }
-        internal sealed class StringLink : FSharpFunc<string, string>
+        internal sealed class StringRelay6 : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, string> wrapped;
-            internal StringLink(FSharpFunc<string, string> wrapped)
+            internal StringRelay6(FSharpFunc<string, string> wrapped)
             {
                 this.wrapped = wrapped;
             }
@@ -397,20 +397,20 @@ namespace Addon.Common
             }
         }
         /// <summary>
-        /// Applies the first argument and wraps the rest in StringLink.
+        /// Applies the first argument and wraps the rest in StringRelay6.
         /// </summary>
-        internal sealed class StringLinkPartial : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class StringRelayPartial6 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, FSharpFunc<string, string>> wrapped;
-            internal StringLinkPartial(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
+            internal StringRelayPartial6(FSharpFunc<string, FSharpFunc<string, string>> wrapped)
             {
                 this.wrapped = wrapped;
             }
             public override FSharpFunc<string, string> Invoke(string arg)
             {
                 FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
-                return new UtilitiesV1.StringLink(inner);
+                return new UtilitiesV1.StringRelay6(inner);
             }
         }
         internal sealed class StringRelay5 : FSharpFunc<string, string>

@@ -353,11 +353,11 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class ApplyStringInnerFunc : FSharpFunc<string, string>
+        internal sealed class ApplyStringFunc2 : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> InnerFunc;
 
-            internal ApplyStringInnerFunc(FSharpFunc<string, string> innerFunc)
+            internal ApplyStringFunc2(FSharpFunc<string, string> innerFunc)
             {
                 this.InnerFunc = innerFunc;
             }
@@ -369,11 +369,11 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringPairFormatInnerFunc : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class StringPairFormatFunc2 : FSharpFunc<string, FSharpFunc<string, string>>
         {
             public FSharpFunc<string, FSharpFunc<string, string>> OuterFunc;
 
-            internal StringPairFormatInnerFunc(FSharpFunc<string, FSharpFunc<string, string>> outerFunc)
+            internal StringPairFormatFunc2(FSharpFunc<string, FSharpFunc<string, string>> outerFunc)
             {
                 this.OuterFunc = outerFunc;
             }
@@ -381,7 +381,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> applied = OuterFunc.Invoke(value);
-                return new ApplyStringInnerFunc(applied);
+                return new ApplyStringFunc2(applied);
             }
         }
 
@@ -435,7 +435,7 @@ namespace Addon.Common
                     // With "%s: %s" the message is "DownloadComplete: " followed by the manifest
                     // URL, logged at Info level.
                     string message = FSharpFunc<string, string>.InvokeFast<string>(
-                        new StringPairFormatInnerFunc(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), manifestUrl);
+                        new StringPairFormatFunc2(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), manifestUrl);
                     FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, message);
                     // End non-telemetry track complete
                 }
