@@ -277,18 +277,18 @@ namespace Addon.Common
 			// One context closure is shared by the four steps below and by the body. Each step
 			// receives the same addon, resources, telemetry and logger, so anything it reports is
 			// tied to the same add-on.
-			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
-			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, initializeOperation);
-			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, initializeOperation);
-			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, initializeOperation);
-			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, initializeOperation);
+			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
+			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, logAndTrack);
+			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, logAndTrack);
+			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
+			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
 			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
 			try
 			{
 				// Exceptions thrown by the workflow are turned into an EarlyFailure tagged
 				// "failure_download_resume_helper". The method therefore reports failure through
 				// its return value, and the exception does not reach the caller.
-				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeDownloadBody<T>(addon, appstate, downloaderResources, logFunction, initializeOperation, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
+				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeDownloadBody<T>(addon, appstate, downloaderResources, logFunction, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
 			}
 			catch (Exception exception)
 			{
@@ -322,17 +322,17 @@ namespace Addon.Common
 			// The default telemetry and log functions report through the adapters loaded into
 			// ParameterStateV1; before a Load they report nothing. Use the helper variant to pass
 			// other functions.
-			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
-			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, initializeOperation);
-			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, initializeOperation);
-			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, initializeOperation);
-			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, initializeOperation);
+			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
+			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, logAndTrack);
+			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, logAndTrack);
+			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
+			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
 			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
 			try
 			{
 				// Same exception mapping as the helper above, so a caller handles both variants
 				// through the Choice result alone.
-				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeCompletionCheck<T>(addon, appstate, downloaderResources, logFunction, initializeOperation, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
+				outcome = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeCompletionCheck<T>(addon, appstate, downloaderResources, logFunction, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
 			}
 			catch (Exception exception)
 			{

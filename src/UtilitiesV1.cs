@@ -182,8 +182,8 @@ namespace Addon.Common {
         public static FSharpChoice<Microsoft.FSharp.Core.Unit, Utilities.ChoiceMessage> UpdateMaxAttemptsV1<T>(T addon, bool trackAction, AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, string maxAttemptKey) {
             // The default telemetry function reports the attempt through the adapters loaded in
             // ParameterStateV1, and does nothing before parameters are loaded.
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> teleFunction = new Common.UtilitiesV1.MaxAttemptsTelemetryFunction<T>();
-            return Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.MaxAttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, teleFunction));
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Microsoft.FSharp.Core.Unit>>>> telemetryFunction = new Common.UtilitiesV1.MaxAttemptsTelemetryFunction<T>();
+            return Utilities.RunEither(Utilities.either, new Common.UtilitiesV1.MaxAttemptCounter<T>(addon, trackAction, appstate, maxAttemptKey, telemetryFunction));
         }
 
         public static FSharpList<IReaverAdapter.V1.DeviceV1> FlattenDeviceTreeV1(IReaverAdapter.V1.DeviceV1 device) {
