@@ -210,7 +210,7 @@ namespace Addon.Common
 				bool result;
 				if (this != null)
 				{
-					if ((object)obj != null)
+					if (obj != null)
 					{
 						int thisTag;
 						if (this is LoadParameterMsgs.GetAdapters)
@@ -236,13 +236,13 @@ namespace Addon.Common
 							if (thisMsg is LoadParameterMsgs.Load)
 							{
 								LoadParameterMsgs.Load load = (LoadParameterMsgs.Load)thisMsg;
-								LoadParameterMsgs.Load otherLoad = (LoadParameterMsgs.Load)((object)obj);
+								LoadParameterMsgs.Load otherLoad = (LoadParameterMsgs.Load)obj;
 								result = load.item.Equals(otherLoad.item);
 							}
 							else
 							{
 								LoadParameterMsgs.GetAdapters getAdapters = (LoadParameterMsgs.GetAdapters)thisMsg;
-								LoadParameterMsgs.GetAdapters otherGetAdapters = (LoadParameterMsgs.GetAdapters)((object)obj);
+								LoadParameterMsgs.GetAdapters otherGetAdapters = (LoadParameterMsgs.GetAdapters)obj;
 								result = LanguagePrimitives.HashCompare.GenericEqualityERIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>>(getAdapters.item, otherGetAdapters.item);
 							}
 						}

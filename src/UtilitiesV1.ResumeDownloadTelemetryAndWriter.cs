@@ -323,7 +323,7 @@ namespace Addon.Common
                 string message;
                 // An F# None option is null at runtime, so a null check is the test for a missing
                 // description.
-                if ((object)description != null)
+                if (description != null)
                 {
                     // With actionText "Start" and description "resumed", the message is "Start:
                     // resumed".
