@@ -123,9 +123,9 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class MetaDataJoiner : FSharpFunc<FSharpMap<string, string>, string>
+        internal sealed class MetadataJoiner4 : FSharpFunc<FSharpMap<string, string>, string>
         {
-            internal MetaDataJoiner()
+            internal MetadataJoiner4()
             {
             }
 
@@ -276,7 +276,7 @@ namespace Addon.Common
                 dynamic source = this.addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
-                FSharpOption<string> metaText = OptionModule.Map(new UtilitiesV1.MetaDataJoiner(), this.metaData);
+                FSharpOption<string> metaText = OptionModule.Map(new UtilitiesV1.MetadataJoiner4(), this.metaData);
                 if (metaText != null)
                 {
                     var format = ExtraTopLevelOperators.PrintFormatToString

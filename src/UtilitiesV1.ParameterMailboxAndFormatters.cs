@@ -166,11 +166,11 @@ namespace Addon.Common
         /// <summary>
         /// Forwards the last argument unchanged to the wrapped function.
         /// </summary>
-        internal sealed class StringPassthrough : FSharpFunc<string, string>
+        internal sealed class StringPassThrough3 : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)] 
             public FSharpFunc<string, string> wrapped;
-            internal StringPassthrough(FSharpFunc<string, string> wrapped)
+            internal StringPassThrough3(FSharpFunc<string, string> wrapped)
             {
                 this.wrapped = wrapped;
             }
@@ -194,7 +194,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string arg)
             {
                 FSharpFunc<string, string> inner = this.wrapped.Invoke(arg);
-                return new UtilitiesV1.StringPassthrough(inner);
+                return new UtilitiesV1.StringPassThrough3(inner);
             }
         }
 

@@ -44,7 +44,7 @@ namespace Addon.Common
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
-                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner5(), metaData);
+                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetadataJoiner8(), metaData);
                 if (metaText != null)
                 {
                     FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(

@@ -159,10 +159,10 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class MetaDataJoiner3 : FSharpFunc<FSharpMap<string, string>, string>
+    internal sealed class MetadataJoiner6 : FSharpFunc<FSharpMap<string, string>, string>
     {
       [DebuggerNonUserCode]
-      internal MetaDataJoiner3()
+      internal MetadataJoiner6()
       {
       }
 
@@ -313,7 +313,7 @@ namespace Addon.Common
         dynamic source = this.addon;
         string id = (string)source.Id;
         int version = (int)source.Version;
-        FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner3(), this.metaData);
+        FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetadataJoiner6(), this.metaData);
         // The log reads "ProcessStart: <executablePath>", followed by " - k1: v1;k2: v2" when
         // there is metadata.
         if (metaText != null)
@@ -517,16 +517,16 @@ namespace Addon.Common
     }
 
     [Serializable]
-    internal sealed class MetaDataJoiner5 : FSharpFunc<FSharpMap<string, string>, string>
+    internal sealed class MetadataJoiner8 : FSharpFunc<FSharpMap<string, string>, string>
     {
       [DebuggerNonUserCode]
-      internal MetaDataJoiner5()
+      internal MetadataJoiner8()
       {
       }
 
       public override string Invoke(FSharpMap<string, string> meta)
       {
-        // Same joining rule as MetaDataJoiner3: ";" with no space, key-ordered entries, and an
+        // Same joining rule as MetadataJoiner6: ";" with no space, key-ordered entries, and an
         // empty string for an empty map.
         return string.Join(";", SeqModule.Map<KeyValuePair<string, string>, string>(new KeyValuePairFormatter6(), meta));
       }

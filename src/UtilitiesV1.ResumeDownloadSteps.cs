@@ -339,9 +339,9 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class MetaDataJoiner2 : FSharpFunc<FSharpMap<string, string>, string>
+        internal sealed class MetadataJoiner5 : FSharpFunc<FSharpMap<string, string>, string>
         {
-            internal MetaDataJoiner2()
+            internal MetadataJoiner5()
             {
             }
 
@@ -483,7 +483,7 @@ namespace Addon.Common
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
-                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner2(), metaData);
+                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetadataJoiner5(), metaData);
                 // With metadata the log reads "<action>: <details> - k1: v1;k2: v2", without it
                 // "<action>: <details>".
                 if (metaText != null)

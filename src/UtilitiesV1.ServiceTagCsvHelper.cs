@@ -305,9 +305,9 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class MetaDataJoiner4 : FSharpFunc<FSharpMap<string, string>, string>
+        internal sealed class MetadataJoiner7 : FSharpFunc<FSharpMap<string, string>, string>
         {
-            internal MetaDataJoiner4()
+            internal MetadataJoiner7()
             {
             }
 
@@ -473,7 +473,7 @@ namespace Addon.Common
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
-                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetaDataJoiner4(), metaData);
+                FSharpOption<string> metaText = OptionModule.Map<FSharpMap<string, string>, string>(new MetadataJoiner7(), metaData);
                 // With metadata the log reads "<action>: <details> - k1: v1;k2: v2", without it
                 // "<action>: <details>".
                 if (metaText != null)
