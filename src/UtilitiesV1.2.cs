@@ -283,9 +283,9 @@ namespace Addon.Common
 			// tied to the same add-on.
 			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
 			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, initializeOperation);
-			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, initializeOperation);
-			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, initializeOperation);
-			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, initializeOperation);
+			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.ResumeFolderCleanerFactory(downloaderResources, initializeOperation);
+			FSharpTypeFunc verifyFile = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, initializeOperation);
+			FSharpTypeFunc requestHeader = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, initializeOperation);
 			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
 			try
 			{
@@ -329,9 +329,9 @@ namespace Addon.Common
 			// other functions.
 			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> initializeOperation = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
 			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, initializeOperation);
-			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, initializeOperation);
-			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, initializeOperation);
-			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, initializeOperation);
+			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.ResumeFolderCleanerFactory(downloaderResources, initializeOperation);
+			FSharpTypeFunc verifyFile = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, initializeOperation);
+			FSharpTypeFunc requestHeader = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, initializeOperation);
 			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
 			try
 			{

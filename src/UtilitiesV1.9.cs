@@ -43,8 +43,8 @@ namespace Addon.Common
             {
                 FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileVerifier(downloaderResources, logAndTrack);
                 FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV1.HelperBaseDirCleaner(mDownLoaderHelper, downloaderResources, logAndTrack);
-                FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
-                FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
+                FSharpTypeFunc verifyFile = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, logAndTrack);
+                FSharpTypeFunc requestHeader = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, logAndTrack);
                 // The 206 step reads the expected size as the stored text, so the parsed size is
                 // turned back into invariant text.
                 FSharpOption<string> cachedContentLength = expectedFileSize == null ? null : FSharpOption<string>.Some(expectedFileSize.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));

@@ -323,12 +323,12 @@ namespace Addon.Common
         /// this step's resources and logAndTrack.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadStepOne : FSharpTypeFunc
+        internal sealed class ResponseHandlerFactory : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            internal DownloadStepOne(
+            internal ResponseHandlerFactory(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
@@ -349,12 +349,12 @@ namespace Addon.Common
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            public DownloadStepOne owner;
+            public ResponseHandlerFactory owner;
 
             internal ResponseHandler(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack,
-                DownloadStepOne owner)
+                ResponseHandlerFactory owner)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -457,12 +457,12 @@ namespace Addon.Common
         /// resources and logAndTrack.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadStepTwo : FSharpTypeFunc
+        internal sealed class ResumeFolderCleanerFactory : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            internal DownloadStepTwo(
+            internal ResumeFolderCleanerFactory(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
@@ -481,12 +481,12 @@ namespace Addon.Common
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            public DownloadStepTwo downloadContext;
+            public ResumeFolderCleanerFactory downloadContext;
 
             internal ResumeFolderCleaner(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack,
-                DownloadStepTwo downloadContext)
+                ResumeFolderCleanerFactory downloadContext)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;

@@ -289,7 +289,7 @@ namespace Addon.Common
         /// reusing the same resources and logger.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadStepThree : FSharpTypeFunc
+        internal sealed class ResumeSizeValidatorFactory : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
@@ -297,7 +297,7 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal DownloadStepThree(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal ResumeSizeValidatorFactory(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -321,10 +321,10 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public UtilitiesV2.DownloadStepThree factory;
+            public UtilitiesV2.ResumeSizeValidatorFactory factory;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal ResumeSizeValidator(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.DownloadStepThree factory)
+            internal ResumeSizeValidator(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.ResumeSizeValidatorFactory factory)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -500,7 +500,7 @@ namespace Addon.Common
         /// logger to the requested result type.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadStepFour : FSharpTypeFunc
+        internal sealed class EtagHeadRequestFactory : FSharpTypeFunc
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -510,7 +510,7 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal DownloadStepFour(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal EtagHeadRequestFactory(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -539,10 +539,10 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public UtilitiesV2.DownloadStepFour factory;
+            public UtilitiesV2.EtagHeadRequestFactory factory;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal ResumeDownloadWorkflow(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.DownloadStepFour factory)
+            internal ResumeDownloadWorkflow(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.EtagHeadRequestFactory factory)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;

@@ -654,10 +654,10 @@ namespace Addon.Common
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.DownloadContext<T>(addon, downloaderResources, track, log);
       // The four step functions are built up front from the same resources and tracker, then
       // handed to the runner, which decides their order of use.
-      FSharpTypeFunc testPath0 = new UtilitiesV2.DownloadStepOne(downloaderResources, track2);
-      FSharpTypeFunc testPath = new UtilitiesV2.DownloadStepTwo(downloaderResources, track2);
-      FSharpTypeFunc testPath2 = new UtilitiesV2.DownloadStepThree(downloaderResources, track2);
-      FSharpTypeFunc conditionalDownload = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, track2);
+      FSharpTypeFunc testPath0 = new UtilitiesV2.ResponseHandlerFactory(downloaderResources, track2);
+      FSharpTypeFunc testPath = new UtilitiesV2.ResumeFolderCleanerFactory(downloaderResources, track2);
+      FSharpTypeFunc testPath2 = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, track2);
+      FSharpTypeFunc conditionalDownload = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, track2);
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
       try
       {

@@ -538,7 +538,7 @@ namespace Addon.Common {
             [DebuggerNonUserCode]
             public override object Specialize<T>() {
                 // The cleaner is the V2 one: same folder, same logging.
-                return new UtilitiesV2.DownloadStepTwo(this.downloaderResources, this.logAndTrack).Specialize<T>();
+                return new UtilitiesV2.ResumeFolderCleanerFactory(this.downloaderResources, this.logAndTrack).Specialize<T>();
             }
         }
     }

@@ -322,9 +322,9 @@ namespace Addon.Common
 
       FSharpTypeFunc tryDeleteBaseDir = new LogAndTrackTypeShell(downloaderResources, @inner);
 
-      FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, @inner);
+      FSharpTypeFunc verifyFile = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, @inner);
 
-      FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, @inner);
+      FSharpTypeFunc requestHeader = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, @inner);
 
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> r;
       try
