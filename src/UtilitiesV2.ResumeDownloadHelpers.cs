@@ -496,7 +496,7 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Generic factory for the resume workflow; Specialize binds the app state, resources and
+        /// Generic factory for the ETag HEAD request; Specialize binds the app state, resources and
         /// logger to the requested result type.
         /// </summary>
         [Serializable]
@@ -520,7 +520,7 @@ namespace Addon.Common
             [System.Diagnostics.DebuggerNonUserCode]
             public override object Specialize<T>()
             {
-                return new UtilitiesV2.ResumeDownloadWorkflow<T>(appstate, downloaderResources, logAndTrack, this);
+                return new UtilitiesV2.EtagHeadRequest<T>(appstate, downloaderResources, logAndTrack, this);
             }
         }
 
@@ -529,7 +529,7 @@ namespace Addon.Common
         /// EarlyFailure of type T.
         /// </summary>
         [Serializable]
-        internal sealed class ResumeDownloadWorkflow<T> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>>
+        internal sealed class EtagHeadRequest<T> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -542,7 +542,7 @@ namespace Addon.Common
             public UtilitiesV2.EtagHeadRequestFactory factory;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal ResumeDownloadWorkflow(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.EtagHeadRequestFactory factory)
+            internal EtagHeadRequest(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.EtagHeadRequestFactory factory)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
