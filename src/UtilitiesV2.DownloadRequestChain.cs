@@ -26,7 +26,7 @@ namespace Addon.Common
                     // ranged request when the server ignores Range, so a resume attempt may end up
                     // here too.
                     case System.Net.HttpStatusCode.OK:
-                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.CleanupRetryStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.FullResponseHandler(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
                         break;
                     // 206 is the resumed case. Only this handler gets cachedContentLength and
                     // cachedEtag.
@@ -52,7 +52,7 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// Receives the HttpClient built by HttpClientFactory2. It sets the request headers, logs
+        /// Receives the HttpClient built by RequestAttemptStarter. It sets the request headers, logs
         /// the start, sends the GET and hands the reply to ResponseStatusDispatcher.
         /// </summary>
         [Serializable]
@@ -146,7 +146,7 @@ namespace Addon.Common
         /// passes both to ClientRequestSender.
         /// </summary>
         [Serializable]
-        internal sealed class HttpClientFactory2 : FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed class RequestAttemptStarter : FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -164,7 +164,7 @@ namespace Addon.Common
             public FSharpOption<string> cachedEtag;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal HttpClientFactory2(AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
+            internal RequestAttemptStarter(AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag)
             {
                 this.appstate                             =  appstate;
                 this.downloaderResources                  =  downloaderResources;
@@ -195,7 +195,7 @@ namespace Addon.Common
 
         /// <summary>
         /// Entry of the send chain. It decides between a full and a ranged request from the cached
-        /// ETag and local file size, then hands the result to HttpClientFactory2.
+        /// ETag and local file size, then hands the result to RequestAttemptStarter.
         /// </summary>
         [Serializable]
         internal sealed class RequestTypeResolver : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
@@ -258,13 +258,13 @@ namespace Addon.Common
                 }
                 // cachedEtag is forwarded even when the request is FULL, so the response handlers
                 // always see whatever ETag app state holds.
-                FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc1 = new UtilitiesV2.HttpClientFactory2(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag);
+                FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc1 = new UtilitiesV2.RequestAttemptStarter(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag);
                 return either.Bind<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>, Unit>(choice, fsFunc1);
             }
         }
 
         [Serializable]
-        internal sealed partial class ResumeDownloadStep : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed partial class DownloadPermissionCheck : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -284,7 +284,7 @@ namespace Addon.Common
             public FSharpOption<long> fileSizeOption;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal ResumeDownloadStep(AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
+            internal DownloadPermissionCheck(AddOn.Interfaces.V1.IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpTypeFunc requestHeader, FSharpOption<string> cachedContentLength, FSharpOption<long> fileSizeOption)
             {
                 this.appstate                             =  appstate;
                 this.downloaderResources                  =  downloaderResources;
@@ -390,7 +390,7 @@ namespace Addon.Common
                 {
                     fileOnDiskCheck = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice1Of2(null);
                 }
-                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(fileOnDiskCheck, new UtilitiesV2.ResumeDownloadStep(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestHeader, cachedContentLength, fileSizeOption));
+                return Utilities.either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(fileOnDiskCheck, new UtilitiesV2.DownloadPermissionCheck(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.requestHeader, cachedContentLength, fileSizeOption));
             }
         }
     }
