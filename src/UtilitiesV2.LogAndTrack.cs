@@ -133,9 +133,9 @@ namespace Addon.Common
         /// Takes the logger adapter out of the loaded parameters; it is used with Option.map.
         /// </summary>
         [Serializable]
-        internal sealed class LoggerAdapterSelector2 : FSharpFunc<LoadParametersV2, ILoggerAdapterV1>
+        internal sealed class LoggerAdapterSelector : FSharpFunc<LoadParametersV2, ILoggerAdapterV1>
         {
-            internal LoggerAdapterSelector2()
+            internal LoggerAdapterSelector()
             {
             }
 
@@ -167,9 +167,9 @@ namespace Addon.Common
         /// to whichever adapter the parameter state holds at that moment.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadLogSink<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
+        internal sealed class AddonLogSink<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
         {
-            internal DownloadLogSink()
+            internal AddonLogSink()
             {
             }
 
@@ -179,7 +179,7 @@ namespace Addon.Common
                 // timeout means there is no time limit. A None reply leaves the logger None, so
                 // the message is silently dropped.
                 FSharpOption<ILoggerAdapterV1> logger = OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(
-                    new LoggerAdapterSelector2(),
+                    new LoggerAdapterSelector(),
                     UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new GetAdaptersMessageFactory(), null));
                 // This runs only when a logger was found.
                 OptionModule.Iterate<ILoggerAdapterV1>(new LogMessageAction<T>(addon, level, msg), logger);
@@ -193,9 +193,9 @@ namespace Addon.Common
         /// are loaded at the time of the call.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadTelemetrySink<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+        internal sealed class AddonTelemetrySink<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
         {
-            internal DownloadTelemetrySink()
+            internal AddonTelemetrySink()
             {
             }
 
@@ -211,14 +211,14 @@ namespace Addon.Common
         /// and functions captured when it was built.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadContext<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>
+        internal sealed class LogAndTrackClosure<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>
         {
             public T addon;
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction;
             public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
 
-            internal DownloadContext(
+            internal LogAndTrackClosure(
                 T addon,
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction,

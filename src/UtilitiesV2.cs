@@ -442,7 +442,7 @@ namespace Addon.Common
     {
       // This blocks on the mailbox reply like the telemetry call; a None reply means no logger is
       // set, and the message is dropped without error.
-      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogMessageAction<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector2(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
+      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogMessageAction<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
     }
 
     /// <summary>
@@ -605,11 +605,11 @@ namespace Addon.Common
       // A new default resume helper is made on every call, so no resume state is held across calls
       // by this method.
       UtilitiesV1.IDownloadResumeHelper dlrh = new UtilitiesV1.DefaultDownloadResumeHelper();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.DownloadTelemetrySink<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.AddonTelemetrySink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
       // track2 binds the addon, resources and both sinks so that later steps only supply the
       // action, details, metadata and log level.
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.DownloadContext<T>(addon, downloaderResources, track, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.LogAndTrackClosure<T>(addon, downloaderResources, track, log);
       FSharpChoice<Unit, Utilities.ChoiceMessage> result;
       try
       {
@@ -649,9 +649,9 @@ namespace Addon.Common
     })]
     public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV2<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources)
     {
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.DownloadTelemetrySink<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.DownloadContext<T>(addon, downloaderResources, track, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.AddonTelemetrySink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.LogAndTrackClosure<T>(addon, downloaderResources, track, log);
       // The four step functions are built up front from the same resources and tracker, then
       // handed to the runner, which decides their order of use.
       FSharpTypeFunc testPath0 = new UtilitiesV2.ResponseHandlerFactory(downloaderResources, track2);
@@ -714,8 +714,8 @@ namespace Addon.Common
     })]
     public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV2<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
     {
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.DownloadTelemetrySink<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.AddonTelemetrySink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
       // Unlike the resume downloads, this call has no catch, so an exception thrown by the runner
       // reaches the caller. The chain is the V1 one (allowed check, URL parse, start, download,
       // complete); DownloadAllowedV2 is DownloadAllowedV1.
@@ -747,8 +747,8 @@ namespace Addon.Common
     {
       // trackAction is captured when the manifest downloader is built, so the CSV fetch goes
       // through the manifest download path with the same tracking choice.
-      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> manifestDownloader = new UtilitiesV2.CsvTelemetrySink<T>(trackAction);
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
+      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> manifestDownloader = new UtilitiesV2.ManifestDownloader<T>(trackAction);
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
       // This has no catch either; exceptions from the download, the CSV matching or the app state
       // update propagate to the caller. The check is the V1 one; ETagRequestV2 is ETagRequestV1.
       return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.CsvDownloadContext<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, manifestDownloader, log));
@@ -759,12 +759,12 @@ namespace Addon.Common
     /// the list is fetched, tracked and logged like a manifest.
     /// </summary>
     [Serializable]
-    internal sealed class CsvTelemetrySink<T> : OptimizedClosures.FSharpFunc<T, IDownloaderV1, IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], Utilities.ChoiceMessage>>
+    internal sealed class ManifestDownloader<T> : OptimizedClosures.FSharpFunc<T, IDownloaderV1, IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], Utilities.ChoiceMessage>>
     {
       public bool trackAction;
 
       [DebuggerNonUserCode]
-      internal CsvTelemetrySink(bool trackAction)
+      internal ManifestDownloader(bool trackAction)
       {
         this.trackAction = trackAction;
       }
@@ -828,7 +828,7 @@ namespace Addon.Common
         // Only a missing string (DoNotTrigger) falls back to defaultLanguage.
         if (translation.IsChoice2Of2 && ((FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
         {
-          UtilitiesV1.LogDefaultLanguageFallback<T>(new UtilitiesV2.DownloadLogSink<T>(), addon, name, language, defaultLanguage);
+          UtilitiesV1.LogDefaultLanguageFallback<T>(new UtilitiesV2.AddonLogSink<T>(), addon, name, language, defaultLanguage);
           return Utilities.GetTranslation(name, defaultLanguage, notificationAssembly);
         }
         return translation;
@@ -854,7 +854,7 @@ namespace Addon.Common
     })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJson<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations)
     {
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
       // Same contract as GetDefaultTranslationV2, but the translations come from the given JSON
       // documents instead of an embedded assembly resource.
       return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonWorkflow<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
