@@ -336,29 +336,29 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
             }
 
-            public override object Specialize<a>()
+            public override object Specialize<T>()
             {
                 // A new handler is created on each call to Specialize, and this step is passed in
-                // as its owner.
-                return new ResponseHandler<a>(downloaderResources, logAndTrack, this);
+                // as its factory.
+                return new ResponseHandler<T>(downloaderResources, logAndTrack, this);
             }
         }
 
         [Serializable]
-        internal sealed partial class ResponseHandler<a> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<a>>>
+        internal sealed partial class ResponseHandler<T> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<T>>>
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            public ResponseHandlerFactory owner;
+            public ResponseHandlerFactory factory;
 
             internal ResponseHandler(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack,
-                ResponseHandlerFactory owner)
+                ResponseHandlerFactory factory)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
-                this.owner = owner;
+                this.factory = factory;
             }
 
             /// <summary>
@@ -366,13 +366,13 @@ namespace Addon.Common
             /// its folder first, and returns the number of bytes written. Any exception becomes an
             /// EarlyFailure.
             /// </summary>
-            public override FSharpChoice<long, Utilities.ChoiceOverload<a>> Invoke(HttpResponseMessage response, Guid requestGuid)
+            public override FSharpChoice<long, Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid)
             {
                 FSharpMap<string, string> details = new FSharpMap<string, string>(new RequestGuidTupleSequence(requestGuid, 0, null));
                 FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
                 try
                 {
-                    string outputFilePath = owner.downloaderResources.OutputFilePath;
+                    string outputFilePath = factory.downloaderResources.OutputFilePath;
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(outputFilePath)));
                     long written;
                     // The body is streamed, not buffered: the GET completed on the headers. A
@@ -387,14 +387,14 @@ namespace Addon.Common
                         body.CopyTo(file);
                         written = file.Position - start;
                     }
-                    owner.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
-                    return FSharpChoice<long, Utilities.ChoiceOverload<a>>.NewChoice1Of2(written);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
+                    return FSharpChoice<long, Utilities.ChoiceOverload<T>>.NewChoice1Of2(written);
                 }
                 catch (Exception ex)
                 {
-                    owner.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
                     // Same fixed tag as the folder cleaner of this chain.
-                    return FSharpChoice<long, Utilities.ChoiceOverload<a>>.NewChoice2Of2(Utilities.ChoiceOverload<a>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                    return FSharpChoice<long, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
                 }
             }
         }
@@ -481,16 +481,16 @@ namespace Addon.Common
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            public ResumeFolderCleanerFactory downloadContext;
+            public ResumeFolderCleanerFactory factory;
 
             internal ResumeFolderCleaner(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack,
-                ResumeFolderCleanerFactory downloadContext)
+                ResumeFolderCleanerFactory factory)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
-                this.downloadContext = downloadContext;
+                this.factory = factory;
             }
         }
     }

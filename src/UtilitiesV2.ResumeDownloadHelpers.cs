@@ -31,14 +31,14 @@ namespace Addon.Common
                 {
                     // A missing folder is not an error: the method skips the delete and logging
                     // and still returns success.
-                    if (Directory.Exists(downloadContext.downloaderResources.bna))
+                    if (Directory.Exists(factory.downloaderResources.bna))
                     {
                         // The delete is recursive, so everything under the resume folder goes, not
                         // just the partial file.
-                        Directory.Delete(downloadContext.downloaderResources.bna, true);
+                        Directory.Delete(factory.downloaderResources.bna, true);
                         // Success is logged only when something was actually deleted; the
                         // no-folder path leaves no log entry.
-                        downloadContext.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(arg).Invoke(Utilities.LogLevel.Info);
+                        factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(arg).Invoke(Utilities.LogLevel.Info);
                     }
                     result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
                 }
@@ -47,7 +47,7 @@ namespace Addon.Common
                     // Any exception from the existence check or the delete is logged as a
                     // FileDelete failure, and the same request-id details are attached in both
                     // outcomes.
-                    downloadContext.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(arg).Invoke(Utilities.LogLevel.Error);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(arg).Invoke(Utilities.LogLevel.Error);
                     // The exception is wrapped with the fixed tag "DownloadWithResumeHelperV1", so
                     // the reported source is that name, not this class.
                     result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
