@@ -107,8 +107,8 @@ namespace Addon.Common
                 client.DefaultRequestHeaders.Add("User-Agent", "MelvaTo Addon");
                 // The GUID-only metadata is built once. It is used both for the full-download
                 // start entry and as the default metadata handed to the response handlers.
-                FSharpMap<string, string> item = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidTupleSequence(requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> option = FSharpOption<FSharpMap<string, string>>.Some(item);
+                FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidTupleSequence(requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> defaultMetaData = FSharpOption<FSharpMap<string, string>>.Some(details);
                 if (requestType is UtilitiesV1.REQUEST_TYPE.PARTIAL)
                 {
                     UtilitiesV1.REQUEST_TYPE.PARTIAL partial = (UtilitiesV1.REQUEST_TYPE.PARTIAL)requestType;
@@ -124,20 +124,20 @@ namespace Addon.Common
                 }
                 else
                 {
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_full"), option, Utilities.LogLevel.Info);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some("get_full"), defaultMetaData, Utilities.LogLevel.Info);
                 }
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
                 // ResponseHeadersRead makes GetAsync complete once the headers arrive, leaving the
                 // body unbuffered for the status handlers to read.
-                FSharpAsync<System.Net.Http.HttpResponseMessage> fsAsync = FSharpAsync.AwaitTask<System.Net.Http.HttpResponseMessage>(client.GetAsync(this.downloaderResources.ResumeUriToDownload, System.Net.Http.HttpCompletionOption.ResponseHeadersRead));
+                FSharpAsync<System.Net.Http.HttpResponseMessage> getResponse = FSharpAsync.AwaitTask<System.Net.Http.HttpResponseMessage>(client.GetAsync(this.downloaderResources.ResumeUriToDownload, System.Net.Http.HttpCompletionOption.ResponseHeadersRead));
                 // Blocks until the headers are in. A network failure or timeout surfaces here as
                 // an exception, not as a Choice2Of2 failure, because nothing in this method
                 // catches it.
-                System.Net.Http.HttpResponseMessage response = FSharpAsync.RunSynchronously<System.Net.Http.HttpResponseMessage>(fsAsync, null, null);
+                System.Net.Http.HttpResponseMessage response = FSharpAsync.RunSynchronously<System.Net.Http.HttpResponseMessage>(getResponse, null, null);
                 // The dispatcher receives the cached length and ETag so the 206 handler can check
                 // the reply against them.
-                FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc = new UtilitiesV2.ResponseStatusDispatcher(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, option);
-                return Utilities.UseResource<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, response, fsFunc);
+                FSharpFunc<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> dispatch = new UtilitiesV2.ResponseStatusDispatcher(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestGuid, defaultMetaData);
+                return Utilities.UseResource<System.Net.Http.HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, response, dispatch);
             }
         }
 
@@ -184,12 +184,12 @@ namespace Addon.Common
                 FSharpx.Choice.EitherBuilder either = Utilities.either;
                 // A proxy-backed client is built only when CreateWebProxyV1 returns Some. With no
                 // proxy configured, the plain HttpClient below is used.
-                FSharpOption<System.Net.Http.HttpClient> option1 = OptionModule.Map<System.Net.Http.HttpClientHandler, System.Net.Http.HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, System.Net.Http.HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(appstate)));
-                System.Net.Http.HttpClient client = option1 != null ? option1.Value : new System.Net.Http.HttpClient();
+                FSharpOption<System.Net.Http.HttpClient> proxiedClient = OptionModule.Map<System.Net.Http.HttpClientHandler, System.Net.Http.HttpClient>(new UtilitiesV2.HttpClientFactory(), OptionModule.Map<WebProxy, System.Net.Http.HttpClientHandler>(new UtilitiesV2.ProxyHandlerFactory(), UtilitiesV1.CreateWebProxyV1(appstate)));
+                System.Net.Http.HttpClient client = proxiedClient != null ? proxiedClient.Value : new System.Net.Http.HttpClient();
                 // The client is new for each call, so the default headers that ClientRequestSender
                 // adds never pile up across attempts.
-                FSharpFunc<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc = new UtilitiesV2.ClientRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, guid);
-                return Utilities.UseResource<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, client, fsFunc);
+                FSharpFunc<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> sendRequest = new UtilitiesV2.ClientRequestSender(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag, requestType, guid);
+                return Utilities.UseResource<System.Net.Http.HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(either, client, sendRequest);
             }
         }
 
@@ -245,12 +245,12 @@ namespace Addon.Common
                 // known. If either is missing, the request falls back to a full download.
                 if (cachedEtag != null && this.fileSizeOption != null)
                 {
-                    long number = this.fileSizeOption.Value;
-                    string str = cachedEtag.Value;
+                    long fileSize = this.fileSizeOption.Value;
+                    string etag = cachedEtag.Value;
                     // ResumeRequestDecider may return a failure, or EarlySuccess for a file that
                     // is already whole, instead of a request type. The Bind below then passes it
                     // on without creating a client or sending anything.
-                    choice = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeRequestDecider(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, number, str));
+                    choice = Utilities.RunEither<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV1.ResumeRequestDecider(this.appstate, this.downloaderResources, this.logAndTrack, this.requestHeader, fileSize, etag));
                 }
                 else
                 {
@@ -258,8 +258,8 @@ namespace Addon.Common
                 }
                 // cachedEtag is forwarded even when the request is FULL, so the response handlers
                 // always see whatever ETag app state holds.
-                FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> fsFunc1 = new UtilitiesV2.RequestAttemptStarter(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag);
-                return either.Bind<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>, Unit>(choice, fsFunc1);
+                FSharpFunc<UtilitiesV1.REQUEST_TYPE, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> startAttempt = new UtilitiesV2.RequestAttemptStarter(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, cachedContentLength, cachedEtag);
+                return either.Bind<UtilitiesV1.REQUEST_TYPE, Utilities.ChoiceOverload<Unit>, Unit>(choice, startAttempt);
             }
         }
 

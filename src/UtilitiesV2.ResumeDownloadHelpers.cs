@@ -25,7 +25,7 @@ namespace Addon.Common
                 // The details map holds the single pair request_guid and the id text, built lazily
                 // from the sequence below when the map is constructed.
                 FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidTupleGenerator(requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> arg = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
                 FSharpChoice<Unit, Utilities.ChoiceOverload<T>> result;
                 try
                 {
@@ -38,7 +38,7 @@ namespace Addon.Common
                         Directory.Delete(factory.downloaderResources.bna, true);
                         // Success is logged only when something was actually deleted; the
                         // no-folder path leaves no log entry.
-                        factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(arg).Invoke(Utilities.LogLevel.Info);
+                        factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
                     }
                     result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
                 }
@@ -47,7 +47,7 @@ namespace Addon.Common
                     // Any exception from the existence check or the delete is logged as a
                     // FileDelete failure, and the same request-id details are attached in both
                     // outcomes.
-                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(arg).Invoke(Utilities.LogLevel.Error);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
                     // The exception is wrapped with the fixed tag "DownloadWithResumeHelperV1", so
                     // the reported source is that name, not this class.
                     result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
@@ -339,7 +339,7 @@ namespace Addon.Common
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(long expectedLength, Guid requestGuid)
             {
                 FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidPairs(requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> msg = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
                 // Reads the length before any try block, so a missing or unreadable target file
                 // throws out of this method instead of becoming an EarlyFailure result like the
                 // folder cleaner produces.
@@ -350,7 +350,7 @@ namespace Addon.Common
                 {
                     // Success is logged as a FileWrite with only the request id attached, not the
                     // sizes.
-                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(msg).Invoke(Utilities.LogLevel.Info);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
                     return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
                 }
                 try
@@ -359,11 +359,11 @@ namespace Addon.Common
                     // the next attempt starts from nothing rather than appending to a file of the
                     // wrong length.
                     Directory.Delete(factory.downloaderResources.bna, true);
-                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(msg).Invoke(Utilities.LogLevel.Info);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
                 }
                 catch (Exception)
                 {
-                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(msg).Invoke(Utilities.LogLevel.Error);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
                 }
                 // The sizes map carries expected_size, actual_size and request_guid, all as
                 // invariant-culture strings; for an expected 1048576 bytes and an actual 524288 it
@@ -469,9 +469,9 @@ namespace Addon.Common
             /// The handler passed in becomes owned by the new client, which disposes it when the
             /// client is disposed.
             /// </summary>
-            public override HttpClient Invoke(HttpClientHandler x)
+            public override HttpClient Invoke(HttpClientHandler handler)
             {
-                return new HttpClient(x);
+                return new HttpClient(handler);
             }
         }
 
@@ -486,11 +486,11 @@ namespace Addon.Common
             /// <summary>
             /// Sets only the proxy; every other handler setting keeps its default.
             /// </summary>
-            public override HttpClientHandler Invoke(WebProxy x)
+            public override HttpClientHandler Invoke(WebProxy proxy)
             {
                 return new HttpClientHandler
                 {
-                    Proxy = x
+                    Proxy = proxy
                 };
             }
         }

@@ -604,18 +604,18 @@ namespace Addon.Common
     {
       // A new default resume helper is made on every call, so no resume state is held across calls
       // by this method.
-      UtilitiesV1.IDownloadResumeHelper dlrh = new UtilitiesV1.DefaultDownloadResumeHelper();
+      UtilitiesV1.IDownloadResumeHelper downloadResumeHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.AddonTelemetrySink<T>();
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
-      // track2 binds the addon, resources and both sinks so that later steps only supply the
+      // logAndTrack binds the addon, resources and both sinks so that later steps only supply the
       // action, details, metadata and log level.
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.LogAndTrackClosure<T>(addon, downloaderResources, track, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV2.LogAndTrackClosure<T>(addon, downloaderResources, track, log);
       FSharpChoice<Unit, Utilities.ChoiceMessage> result;
       try
       {
         // Runner failures come back as Choice2Of2; only exceptions that escape the runner reach
         // the catch below.
-        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ConditionalResumeDownload<T>(addon, dlrh, appstate, downloaderResources, log, track2));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ConditionalResumeDownload<T>(addon, downloadResumeHelper, appstate, downloaderResources, log, logAndTrack));
       }
       catch (Exception ex)
       {
@@ -651,17 +651,17 @@ namespace Addon.Common
     {
       FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.AddonTelemetrySink<T>();
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.LogAndTrackClosure<T>(addon, downloaderResources, track, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV2.LogAndTrackClosure<T>(addon, downloaderResources, track, log);
       // The four step functions are built up front from the same resources and tracker, then
       // handed to the runner, which decides their order of use.
-      FSharpTypeFunc testPath0 = new UtilitiesV2.ResponseHandlerFactory(downloaderResources, track2);
-      FSharpTypeFunc testPath = new UtilitiesV2.ResumeFolderCleanerFactory(downloaderResources, track2);
-      FSharpTypeFunc testPath2 = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, track2);
-      FSharpTypeFunc conditionalDownload = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, track2);
+      FSharpTypeFunc writeHelper = new UtilitiesV2.ResponseHandlerFactory(downloaderResources, logAndTrack);
+      FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.ResumeFolderCleanerFactory(downloaderResources, logAndTrack);
+      FSharpTypeFunc verifyFile = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, logAndTrack);
+      FSharpTypeFunc requestHeader = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, logAndTrack);
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
       try
       {
-        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.DownloadWithResumeRunner<T>(addon, appstate, downloaderResources, log, track2, testPath0, testPath, testPath2, conditionalDownload));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.DownloadWithResumeRunner<T>(addon, appstate, downloaderResources, log, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
       }
       catch (Exception ex)
       {
