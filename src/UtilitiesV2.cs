@@ -111,20 +111,20 @@ namespace Addon.Common
         // a null receiver equals only null.
         if (this != null)
         {
-          int num = 0;
+          int getAdaptersTag = 0;
           if (this is LoadParameterMsgsV2.Load)
           {
             LoadParameterMsgsV2.Load load = (LoadParameterMsgsV2.Load)this;
-            int num2 = 0;
-            // The hash uses the fixed mixing constant plus the case index; with num2 = 0 the shift
+            int loadTag = 0;
+            // The hash uses the fixed mixing constant plus the case index; with loadTag = 0 the shift
             // term is 0, so a Load hashes as -1640531527 plus the hash of its item.
-            return -1640531527 + (load.item.GetHashCode(comp) + ((num2 << 6) + (num2 >> 2)));
+            return -1640531527 + (load.item.GetHashCode(comp) + ((loadTag << 6) + (loadTag >> 2)));
           }
           LoadParameterMsgsV2.GetAdapters getAdapters = (LoadParameterMsgsV2.GetAdapters)this;
-          num = 1;
+          getAdaptersTag = 1;
           // The case index 1 adds (1 << 6) + (1 >> 2) = 64 to the mix, so GetAdapters hashes
           // differently from a Load whose item gives the same hash.
-          return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>>(comp, getAdapters.item) + ((num << 6) + (num >> 2)));
+          return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>>(comp, getAdapters.item) + ((getAdaptersTag << 6) + (getAdaptersTag >> 2)));
         }
         return 0;
       }
@@ -141,9 +141,9 @@ namespace Addon.Common
           {
             // The case indexes are compared first; only when both values are the same case are the
             // casts below safe, since the union has exactly two cases.
-            int num = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
-            int num2 = other is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
-            if (num == num2)
+            int thisTag = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            int otherTag = other is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            if (thisTag == otherTag)
             {
               if (this is LoadParameterMsgsV2.Load)
               {
@@ -174,9 +174,9 @@ namespace Addon.Common
         {
           if ((object)obj != null)
           {
-            int num = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
-            int num2 = obj is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
-            if (num == num2)
+            int thisTag = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            int otherTag = obj is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            if (thisTag == otherTag)
             {
               if (this is LoadParameterMsgsV2.Load)
               {
