@@ -102,7 +102,7 @@ namespace Addon.Common
                         else if (obj is IFormattable)
                         {
                             IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                            item2 = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -198,7 +198,7 @@ namespace Addon.Common
                         else if (obj is IFormattable)
                         {
                             IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                            item2 = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -220,7 +220,7 @@ namespace Addon.Common
                         else if (obj2 is IFormattable)
                         {
                             IFormattable formattable2 = (IFormattable)obj2;
-                            item4 = formattable2.ToString((string)null, CultureInfo.InvariantCulture);
+                            item4 = formattable2.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -242,7 +242,7 @@ namespace Addon.Common
                         else if (obj3 is IFormattable)
                         {
                             IFormattable formattable3 = (IFormattable)obj3;
-                            item6 = formattable3.ToString((string)null, CultureInfo.InvariantCulture);
+                            item6 = formattable3.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -417,7 +417,7 @@ namespace Addon.Common
                         else if (obj is IFormattable)
                         {
                             IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                            item2 = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -639,7 +639,7 @@ namespace Addon.Common
                         else if (obj is IFormattable)
                         {
                             IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                            item2 = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {

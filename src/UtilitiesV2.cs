@@ -172,7 +172,7 @@ namespace Addon.Common
       {
         if (this != null)
         {
-          if ((object)obj != null)
+          if (obj != null)
           {
             int thisTag = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
             int otherTag = obj is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
