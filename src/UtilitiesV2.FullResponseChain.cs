@@ -39,13 +39,10 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
             {
-                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> log = this.logAndTrack;
-                Utilities.AddonActionStrings action = Utilities.AddonActionStrings.DownloadComplete;
-                HttpStatusCode statusCode = this.response.StatusCode;
                 // The status enum name is lowercased for the log, e.g. HttpStatusCode.OK gives
                 // "ok" and PartialContent gives "partialcontent". A status code with no enum name
                 // comes out as its number.
-                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(log, action, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), this.defaultMetaData, Utilities.LogLevel.Info);
+                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.response.StatusCode.ToString().ToLowerInvariant()), this.defaultMetaData, Utilities.LogLevel.Info);
                 // F#'s unit value is represented as null, so this returns a success with no
                 // payload.
                 return Utilities.either.Return<Unit, Utilities.ChoiceOverload<Unit>>(null);
@@ -114,15 +111,13 @@ namespace Addon.Common
                     FSharpMap<string, string> newMetaData = new FSharpMap<string, string>(new UtilitiesV3.RequestMetadataSequence(this.requestGuid, writtenLength, 0, null));
                     FSharpOption<FSharpMap<string, string>> meta = FSharpOption<FSharpMap<string, string>>.Some(newMetaData);
                     FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), meta, Utilities.LogLevel.Info);
-                    IAppStateDataStoreAdapterV1 store = this.appstate;
-                    string sizeKey = this.downloaderResources.ContentLengthEntryKey;
                     // Invariant culture keeps the stored size a plain digit string, e.g. 1048576
                     // with no group separators, so it reads back the same whatever the machine's
                     // locale.
                     string size = writtenLength.ToString(CultureInfo.InvariantCulture);
                     // The size goes under the ContentLengthEntryKey key before verification runs,
                     // so it is kept even when the file then fails the size check.
-                    store.AddEntry(sizeKey, size);
+                    this.appstate.AddEntry(this.downloaderResources.ContentLengthEntryKey, size);
                     FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>> verify = (FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)this.verifyFile.Specialize<Unit>();
                     choice = FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(verify, writtenLength, this.requestGuid);
                 }
@@ -185,26 +180,17 @@ namespace Addon.Common
                 // ETag is optional on a response; a null header and a null tag both end up as null
                 // here.
                 string tag = this.response.Headers.ETag == null ? null : this.response.Headers.ETag.Tag;
-                FSharpOption<FSharpMap<string, string>> meta;
                 // An empty tag is treated like a missing one. It is logged as a failure at Info
                 // level, but the download still goes on without a stored tag.
                 if (string.IsNullOrEmpty(tag))
                 {
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> log = this.logAndTrack;
-                    Utilities.AddonActionStrings action = Utilities.AddonActionStrings.FailureRetrieveEtag;
-                    FSharpOption<string> detail = FSharpOption<string>.Some("missing");
-                    meta = this.defaultMetaData;
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(log, action, detail, meta, Utilities.LogLevel.Info);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), this.defaultMetaData, Utilities.LogLevel.Info);
                 }
                 else
                 {
                     FSharpMap<string, string> newMetaData = new FSharpMap<string, string>(new UtilitiesV3.ETagPairSequence(this.requestGuid, tag, 0, null));
-                    meta = FSharpOption<FSharpMap<string, string>>.Some(newMetaData);
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> log = this.logAndTrack;
-                    Utilities.AddonActionStrings action = Utilities.AddonActionStrings.SetAppstateValue;
-                    FSharpOption<string> detail = FSharpOption<string>.Some("etag");
-                    FSharpOption<FSharpMap<string, string>> etagMeta = meta;
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(log, action, detail, etagMeta, Utilities.LogLevel.Info);
+                    FSharpOption<FSharpMap<string, string>> meta = FSharpOption<FSharpMap<string, string>>.Some(newMetaData);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), meta, Utilities.LogLevel.Info);
                     // The tag goes under the EtagEntryKey key before the body is written, so if the write
                     // is interrupted the stored tag still describes the response that was started.
                     this.appstate.AddEntry(this.downloaderResources.EtagEntryKey, tag);
@@ -214,11 +200,9 @@ namespace Addon.Common
                 // it returns, taking a response and a Guid and giving the written length or an
                 // error.
                 FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>> write = (FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)this.writeHelper.Specialize<Unit>();
-                HttpResponseMessage message = this.response;
-                Guid guid = this.requestGuid;
                 // ContentLengthHandler runs only if the write succeeded. A failed write skips
                 // verification and the completion log.
-                return either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>(write, message, guid), new UtilitiesV2.ContentLengthHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response, headerContentLength));
+                return either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>(write, this.response, this.requestGuid), new UtilitiesV2.ContentLengthHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response, headerContentLength));
             }
         }
 
@@ -274,11 +258,10 @@ namespace Addon.Common
                 // tryDeleteBaseDir is generic like the other helpers, and Specialize at Unit must
                 // agree with the cast to a function from Guid to a result.
                 FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> deleteBaseDir = (FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)this.tryDeleteBaseDir.Specialize<Unit>();
-                Guid guid = this.requestGuid;
                 // If the folder cannot be deleted, Bind returns that error and
                 // ResponseHeaderProcessor never runs. In that case no size or tag is stored and no
                 // body is written.
-                return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(deleteBaseDir.Invoke(guid), new UtilitiesV2.ResponseHeaderProcessor(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response));
+                return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(deleteBaseDir.Invoke(this.requestGuid), new UtilitiesV2.ResponseHeaderProcessor(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response));
             }
         }
 

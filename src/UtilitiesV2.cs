@@ -149,9 +149,7 @@ namespace Addon.Common
               {
                 LoadParameterMsgsV2.Load load = (LoadParameterMsgsV2.Load)this;
                 LoadParameterMsgsV2.Load load2 = (LoadParameterMsgsV2.Load)other;
-                LoadParametersV2 loadParametersV = load.item;
-                LoadParametersV2 other2 = load2.item;
-                return loadParametersV.Equals(other2, comp);
+                return load.item.Equals(load2.item, comp);
               }
               LoadParameterMsgsV2.GetAdapters getAdapters = (LoadParameterMsgsV2.GetAdapters)this;
               LoadParameterMsgsV2.GetAdapters getAdapters2 = (LoadParameterMsgsV2.GetAdapters)other;
@@ -674,18 +672,16 @@ namespace Addon.Common
         // Choice2Of2 exactly like a failure returned by the runner.
         result = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(error, "failure_download_resume_helper"))));
       }
-      FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome = result;
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 failure;
       // Only an EarlyFailure inside Choice2Of2 is passed back to the caller as an error; every
       // other outcome, including other ChoiceOverload cases, is reported as success.
-      if ((failure = (outcome as FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)) != null)
+      if ((failure = (result as FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)) != null)
       {
         Utilities.ChoiceOverload<Unit> overload = failure.Item;
         if (overload is Utilities.ChoiceOverload<Unit>.EarlyFailure)
         {
           Utilities.ChoiceOverload<Unit>.EarlyFailure earlyFailure = (Utilities.ChoiceOverload<Unit>.EarlyFailure)overload;
-          Utilities.ChoiceMessage item = earlyFailure.item;
-          return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(item);
+          return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(earlyFailure.item);
         }
       }
       // Reached on Choice1Of2 and on any Choice2Of2 that is not EarlyFailure, so callers see a
