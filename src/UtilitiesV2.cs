@@ -367,10 +367,10 @@ namespace Addon.Common
     /// first; it is used with Option.map.
     /// </summary>
     [Serializable]
-    internal sealed class TelemetryAdapterSelector : FSharpFunc<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+    internal sealed class AdapterPairSelector : FSharpFunc<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
     {
       [DebuggerNonUserCode]
-      internal TelemetryAdapterSelector()
+      internal AdapterPairSelector()
       {
       }
 
@@ -420,7 +420,7 @@ namespace Addon.Common
     {
       // PostAndReply blocks the calling thread until the mailbox answers; if no parameters have
       // been loaded yet the reply is None and nothing is logged.
-      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.TelemetryActionWorker<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.TelemetryAdapterSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
+      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.TelemetryActionWorker<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.AdapterPairSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
     }
 
     /// <summary>
