@@ -90,25 +90,25 @@ namespace Addon.Common
                         // The counter moves forward before the item is returned, so the next call
                         // falls through to the end state and yields nothing more.
                         ProgramCounter = 1;
-                        string item = "request_guid";
+                        string key = "request_guid";
                         // A Guid boxed here is never null and is always IFormattable, so the
                         // invariant-culture branch is the one taken.
-                        object obj = requestGuid;
-                        string item2;
-                        if (obj == null)
+                        object boxed = requestGuid;
+                        string text;
+                        if (boxed == null)
                         {
-                            item2 = "";
+                            text = "";
                         }
-                        else if (obj is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString(null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item2 = obj.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item, item2);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 1:
@@ -186,69 +186,69 @@ namespace Addon.Common
                     case 0:
                     {
                         ProgramCounter = 1;
-                        string item = "expected_size";
+                        string key = "expected_size";
                         // Boxed long values are never null, so the empty-string branch cannot run
                         // for any of these three items.
-                        object obj = expectedLength;
-                        string item2;
-                        if (obj == null)
+                        object boxed = expectedLength;
+                        string text;
+                        if (boxed == null)
                         {
-                            item2 = "";
+                            text = "";
                         }
-                        else if (obj is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString(null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item2 = obj.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item, item2);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 1:
                     {
                         ProgramCounter = 2;
-                        string item3 = "actual_size";
-                        object obj2 = fileSize;
-                        string item4;
-                        if (obj2 == null)
+                        string key = "actual_size";
+                        object boxed = fileSize;
+                        string text;
+                        if (boxed == null)
                         {
-                            item4 = "";
+                            text = "";
                         }
-                        else if (obj2 is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable2 = (IFormattable)obj2;
-                            item4 = formattable2.ToString(null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item4 = obj2.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item3, item4);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 2:
                     {
                         ProgramCounter = 3;
-                        string item5 = "request_guid";
-                        object obj3 = requestGuid;
-                        string item6;
-                        if (obj3 == null)
+                        string key = "request_guid";
+                        object boxed = requestGuid;
+                        string text;
+                        if (boxed == null)
                         {
-                            item6 = "";
+                            text = "";
                         }
-                        else if (obj3 is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable3 = (IFormattable)obj3;
-                            item6 = formattable3.ToString(null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item6 = obj3.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item5, item6);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 3:
@@ -407,23 +407,23 @@ namespace Addon.Common
                     case 0:
                     {
                         ProgramCounter = 1;
-                        string item = "request_guid";
-                        object obj = requestGuid;
-                        string item2;
-                        if (obj == null)
+                        string key = "request_guid";
+                        object boxed = requestGuid;
+                        string text;
+                        if (boxed == null)
                         {
-                            item2 = "";
+                            text = "";
                         }
-                        else if (obj is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString(null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item2 = obj.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item, item2);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 1:
@@ -629,23 +629,23 @@ namespace Addon.Common
                     case 0:
                     {
                         ProgramCounter = 1;
-                        string item = "size";
-                        object obj = fSize;
-                        string item2;
-                        if (obj == null)
+                        string key = "size";
+                        object boxed = fSize;
+                        string text;
+                        if (boxed == null)
                         {
-                            item2 = "";
+                            text = "";
                         }
-                        else if (obj is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString(null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item2 = obj.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item, item2);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 1:
