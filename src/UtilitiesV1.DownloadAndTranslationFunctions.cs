@@ -279,9 +279,9 @@ namespace Addon.Common
 			// tied to the same add-on.
 			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
 			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, logAndTrack);
-			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, logAndTrack);
-			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
-			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
+			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.ResumeFolderCleanerFactory(downloaderResources, logAndTrack);
+			FSharpTypeFunc verifyFile = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, logAndTrack);
+			FSharpTypeFunc requestHeader = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, logAndTrack);
 			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
 			try
 			{
@@ -324,9 +324,9 @@ namespace Addon.Common
 			// other functions.
 			FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV1.ResumeDownloadTelemetryContext<T>(addon, downloaderResources, telemetryFunction, logFunction);
 			FSharpTypeFunc writeHelper = new UtilitiesV1.ResumeFileWriter(downloaderResources, logAndTrack);
-			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.DownloadStepTwo(downloaderResources, logAndTrack);
-			FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
-			FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
+			FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.ResumeFolderCleanerFactory(downloaderResources, logAndTrack);
+			FSharpTypeFunc verifyFile = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, logAndTrack);
+			FSharpTypeFunc requestHeader = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, logAndTrack);
 			FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome;
 			try
 			{

@@ -111,20 +111,20 @@ namespace Addon.Common
         // a null receiver equals only null.
         if (this != null)
         {
-          int num = 0;
+          int getAdaptersTag = 0;
           if (this is LoadParameterMsgsV2.Load)
           {
             LoadParameterMsgsV2.Load load = (LoadParameterMsgsV2.Load)this;
-            int num2 = 0;
-            // The hash uses the fixed mixing constant plus the case index; with num2 = 0 the shift
+            int loadTag = 0;
+            // The hash uses the fixed mixing constant plus the case index; with loadTag = 0 the shift
             // term is 0, so a Load hashes as -1640531527 plus the hash of its item.
-            return -1640531527 + (load.item.GetHashCode(comp) + ((num2 << 6) + (num2 >> 2)));
+            return -1640531527 + (load.item.GetHashCode(comp) + ((loadTag << 6) + (loadTag >> 2)));
           }
           LoadParameterMsgsV2.GetAdapters getAdapters = (LoadParameterMsgsV2.GetAdapters)this;
-          num = 1;
+          getAdaptersTag = 1;
           // The case index 1 adds (1 << 6) + (1 >> 2) = 64 to the mix, so GetAdapters hashes
           // differently from a Load whose item gives the same hash.
-          return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>>(comp, getAdapters.item) + ((num << 6) + (num >> 2)));
+          return -1640531527 + (LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV2>>>(comp, getAdapters.item) + ((getAdaptersTag << 6) + (getAdaptersTag >> 2)));
         }
         return 0;
       }
@@ -141,17 +141,15 @@ namespace Addon.Common
           {
             // The case indexes are compared first; only when both values are the same case are the
             // casts below safe, since the union has exactly two cases.
-            int num = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
-            int num2 = other is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
-            if (num == num2)
+            int thisTag = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            int otherTag = other is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            if (thisTag == otherTag)
             {
               if (this is LoadParameterMsgsV2.Load)
               {
                 LoadParameterMsgsV2.Load load = (LoadParameterMsgsV2.Load)this;
                 LoadParameterMsgsV2.Load load2 = (LoadParameterMsgsV2.Load)other;
-                LoadParametersV2 loadParametersV = load.item;
-                LoadParametersV2 other2 = load2.item;
-                return loadParametersV.Equals(other2, comp);
+                return load.item.Equals(load2.item, comp);
               }
               LoadParameterMsgsV2.GetAdapters getAdapters = (LoadParameterMsgsV2.GetAdapters)this;
               LoadParameterMsgsV2.GetAdapters getAdapters2 = (LoadParameterMsgsV2.GetAdapters)other;
@@ -172,11 +170,11 @@ namespace Addon.Common
       {
         if (this != null)
         {
-          if ((object)obj != null)
+          if (obj != null)
           {
-            int num = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
-            int num2 = obj is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
-            if (num == num2)
+            int thisTag = this is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            int otherTag = obj is LoadParameterMsgsV2.GetAdapters ? 1 : 0;
+            if (thisTag == otherTag)
             {
               if (this is LoadParameterMsgsV2.Load)
               {
@@ -369,10 +367,10 @@ namespace Addon.Common
     /// first; it is used with Option.map.
     /// </summary>
     [Serializable]
-    internal sealed class TelemetryAdapterSelector : FSharpFunc<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
+    internal sealed class AdapterPairSelector : FSharpFunc<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>
     {
       [DebuggerNonUserCode]
-      internal TelemetryAdapterSelector()
+      internal AdapterPairSelector()
       {
       }
 
@@ -422,7 +420,7 @@ namespace Addon.Common
     {
       // PostAndReply blocks the calling thread until the mailbox answers; if no parameters have
       // been loaded yet the reply is None and nothing is logged.
-      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.TelemetryActionWorker<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.TelemetryAdapterSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
+      OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV1.TelemetryActionWorker<T>(action, details, metaData, addon), OptionModule.Map<LoadParametersV2, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV2.AdapterPairSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
     }
 
     /// <summary>
@@ -442,7 +440,7 @@ namespace Addon.Common
     {
       // This blocks on the mailbox reply like the telemetry call; a None reply means no logger is
       // set, and the message is dropped without error.
-      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogMessageAction<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector2(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
+      OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV2.LogMessageAction<T>(addon, level, msg), OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(new UtilitiesV2.LoggerAdapterSelector(), UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new UtilitiesV2.GetAdaptersMessageFactory(), null)));
     }
 
     /// <summary>
@@ -604,18 +602,18 @@ namespace Addon.Common
     {
       // A new default resume helper is made on every call, so no resume state is held across calls
       // by this method.
-      UtilitiesV1.IDownloadResumeHelper dlrh = new UtilitiesV1.DefaultDownloadResumeHelper();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.DownloadTelemetrySink<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
-      // track2 binds the addon, resources and both sinks so that later steps only supply the
+      UtilitiesV1.IDownloadResumeHelper downloadResumeHelper = new UtilitiesV1.DefaultDownloadResumeHelper();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.AddonTelemetrySink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
+      // logAndTrack binds the addon, resources and both sinks so that later steps only supply the
       // action, details, metadata and log level.
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.DownloadContext<T>(addon, downloaderResources, track, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV2.LogAndTrackClosure<T>(addon, downloaderResources, track, log);
       FSharpChoice<Unit, Utilities.ChoiceMessage> result;
       try
       {
         // Runner failures come back as Choice2Of2; only exceptions that escape the runner reach
         // the catch below.
-        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ConditionalResumeDownload<T>(addon, dlrh, appstate, downloaderResources, log, track2));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ConditionalResumeDownload<T>(addon, downloadResumeHelper, appstate, downloaderResources, log, logAndTrack));
       }
       catch (Exception ex)
       {
@@ -649,19 +647,19 @@ namespace Addon.Common
     })]
     public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV2<T>(T addon, IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources)
     {
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.DownloadTelemetrySink<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> track2 = new UtilitiesV2.DownloadContext<T>(addon, downloaderResources, track, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.AddonTelemetrySink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV2.LogAndTrackClosure<T>(addon, downloaderResources, track, log);
       // The four step functions are built up front from the same resources and tracker, then
       // handed to the runner, which decides their order of use.
-      FSharpTypeFunc testPath0 = new UtilitiesV2.DownloadStepOne(downloaderResources, track2);
-      FSharpTypeFunc testPath = new UtilitiesV2.DownloadStepTwo(downloaderResources, track2);
-      FSharpTypeFunc testPath2 = new UtilitiesV2.DownloadStepThree(downloaderResources, track2);
-      FSharpTypeFunc conditionalDownload = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, track2);
+      FSharpTypeFunc writeHelper = new UtilitiesV2.ResponseHandlerFactory(downloaderResources, logAndTrack);
+      FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV2.ResumeFolderCleanerFactory(downloaderResources, logAndTrack);
+      FSharpTypeFunc verifyFile = new UtilitiesV2.ResumeSizeValidatorFactory(downloaderResources, logAndTrack);
+      FSharpTypeFunc requestHeader = new UtilitiesV2.EtagHeadRequestFactory(appstate, downloaderResources, logAndTrack);
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
       try
       {
-        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.DownloadWithResumeRunner<T>(addon, appstate, downloaderResources, log, track2, testPath0, testPath, testPath2, conditionalDownload));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV2.DownloadWithResumeRunner<T>(addon, appstate, downloaderResources, log, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
       }
       catch (Exception ex)
       {
@@ -674,18 +672,16 @@ namespace Addon.Common
         // Choice2Of2 exactly like a failure returned by the runner.
         result = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(error, "failure_download_resume_helper"))));
       }
-      FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> outcome = result;
       FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 failure;
       // Only an EarlyFailure inside Choice2Of2 is passed back to the caller as an error; every
       // other outcome, including other ChoiceOverload cases, is reported as success.
-      if ((failure = (outcome as FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)) != null)
+      if ((failure = (result as FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)) != null)
       {
         Utilities.ChoiceOverload<Unit> overload = failure.Item;
         if (overload is Utilities.ChoiceOverload<Unit>.EarlyFailure)
         {
           Utilities.ChoiceOverload<Unit>.EarlyFailure earlyFailure = (Utilities.ChoiceOverload<Unit>.EarlyFailure)overload;
-          Utilities.ChoiceMessage item = earlyFailure.item;
-          return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(item);
+          return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(earlyFailure.item);
         }
       }
       // Reached on Choice1Of2 and on any Choice2Of2 that is not EarlyFailure, so callers see a
@@ -714,8 +710,8 @@ namespace Addon.Common
     })]
     public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV2<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl)
     {
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.DownloadTelemetrySink<T>();
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> track = new UtilitiesV2.AddonTelemetrySink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
       // Unlike the resume downloads, this call has no catch, so an exception thrown by the runner
       // reaches the caller. The chain is the V1 one (allowed check, URL parse, start, download,
       // complete); DownloadAllowedV2 is DownloadAllowedV1.
@@ -747,8 +743,8 @@ namespace Addon.Common
     {
       // trackAction is captured when the manifest downloader is built, so the CSV fetch goes
       // through the manifest download path with the same tracking choice.
-      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> manifestDownloader = new UtilitiesV2.CsvTelemetrySink<T>(trackAction);
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
+      FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> manifestDownloader = new UtilitiesV2.ManifestDownloader<T>(trackAction);
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
       // This has no catch either; exceptions from the download, the CSV matching or the app state
       // update propagate to the caller. The check is the V1 one; ETagRequestV2 is ETagRequestV1.
       return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.CsvDownloadContext<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, manifestDownloader, log));
@@ -759,12 +755,12 @@ namespace Addon.Common
     /// the list is fetched, tracked and logged like a manifest.
     /// </summary>
     [Serializable]
-    internal sealed class CsvTelemetrySink<T> : OptimizedClosures.FSharpFunc<T, IDownloaderV1, IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], Utilities.ChoiceMessage>>
+    internal sealed class ManifestDownloader<T> : OptimizedClosures.FSharpFunc<T, IDownloaderV1, IAppStateDataStoreAdapterV1, string, FSharpChoice<byte[], Utilities.ChoiceMessage>>
     {
       public bool trackAction;
 
       [DebuggerNonUserCode]
-      internal CsvTelemetrySink(bool trackAction)
+      internal ManifestDownloader(bool trackAction)
       {
         this.trackAction = trackAction;
       }
@@ -828,7 +824,7 @@ namespace Addon.Common
         // Only a missing string (DoNotTrigger) falls back to defaultLanguage.
         if (translation.IsChoice2Of2 && ((FSharpChoice<string, Utilities.ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
         {
-          UtilitiesV1.LogDefaultLanguageFallback<T>(new UtilitiesV2.DownloadLogSink<T>(), addon, name, language, defaultLanguage);
+          UtilitiesV1.LogDefaultLanguageFallback<T>(new UtilitiesV2.AddonLogSink<T>(), addon, name, language, defaultLanguage);
           return Utilities.GetTranslation(name, defaultLanguage, notificationAssembly);
         }
         return translation;
@@ -854,7 +850,7 @@ namespace Addon.Common
     })]
     public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJson<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations)
     {
-      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.DownloadLogSink<T>();
+      FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV2.AddonLogSink<T>();
       // Same contract as GetDefaultTranslationV2, but the translations come from the given JSON
       // documents instead of an embedded assembly resource.
       return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.DefaultTranslationFromJsonWorkflow<T>(addon, name, language, defaultLanguage, jsonTranslations, log));

@@ -25,20 +25,20 @@ namespace Addon.Common
                 // The details map holds the single pair request_guid and the id text, built lazily
                 // from the sequence below when the map is constructed.
                 FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidTupleGenerator(requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> arg = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
                 FSharpChoice<Unit, Utilities.ChoiceOverload<T>> result;
                 try
                 {
                     // A missing folder is not an error: the method skips the delete and logging
                     // and still returns success.
-                    if (Directory.Exists(downloadContext.downloaderResources.bna))
+                    if (Directory.Exists(factory.downloaderResources.bna))
                     {
                         // The delete is recursive, so everything under the resume folder goes, not
                         // just the partial file.
-                        Directory.Delete(downloadContext.downloaderResources.bna, true);
+                        Directory.Delete(factory.downloaderResources.bna, true);
                         // Success is logged only when something was actually deleted; the
                         // no-folder path leaves no log entry.
-                        downloadContext.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(arg).Invoke(Utilities.LogLevel.Info);
+                        factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
                     }
                     result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
                 }
@@ -47,7 +47,7 @@ namespace Addon.Common
                     // Any exception from the existence check or the delete is logged as a
                     // FileDelete failure, and the same request-id details are attached in both
                     // outcomes.
-                    downloadContext.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(arg).Invoke(Utilities.LogLevel.Error);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
                     // The exception is wrapped with the fixed tag "DownloadWithResumeHelperV1", so
                     // the reported source is that name, not this class.
                     result = FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
@@ -90,25 +90,25 @@ namespace Addon.Common
                         // The counter moves forward before the item is returned, so the next call
                         // falls through to the end state and yields nothing more.
                         ProgramCounter = 1;
-                        string item = "request_guid";
+                        string key = "request_guid";
                         // A Guid boxed here is never null and is always IFormattable, so the
                         // invariant-culture branch is the one taken.
-                        object obj = requestGuid;
-                        string item2;
-                        if (obj == null)
+                        object boxed = requestGuid;
+                        string text;
+                        if (boxed == null)
                         {
-                            item2 = "";
+                            text = "";
                         }
-                        else if (obj is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item2 = obj.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item, item2);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 1:
@@ -186,69 +186,69 @@ namespace Addon.Common
                     case 0:
                     {
                         ProgramCounter = 1;
-                        string item = "expected_size";
+                        string key = "expected_size";
                         // Boxed long values are never null, so the empty-string branch cannot run
                         // for any of these three items.
-                        object obj = expectedLength;
-                        string item2;
-                        if (obj == null)
+                        object boxed = expectedLength;
+                        string text;
+                        if (boxed == null)
                         {
-                            item2 = "";
+                            text = "";
                         }
-                        else if (obj is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item2 = obj.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item, item2);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 1:
                     {
                         ProgramCounter = 2;
-                        string item3 = "actual_size";
-                        object obj2 = fileSize;
-                        string item4;
-                        if (obj2 == null)
+                        string key = "actual_size";
+                        object boxed = fileSize;
+                        string text;
+                        if (boxed == null)
                         {
-                            item4 = "";
+                            text = "";
                         }
-                        else if (obj2 is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable2 = (IFormattable)obj2;
-                            item4 = formattable2.ToString((string)null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item4 = obj2.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item3, item4);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 2:
                     {
                         ProgramCounter = 3;
-                        string item5 = "request_guid";
-                        object obj3 = requestGuid;
-                        string item6;
-                        if (obj3 == null)
+                        string key = "request_guid";
+                        object boxed = requestGuid;
+                        string text;
+                        if (boxed == null)
                         {
-                            item6 = "";
+                            text = "";
                         }
-                        else if (obj3 is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable3 = (IFormattable)obj3;
-                            item6 = formattable3.ToString((string)null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item6 = obj3.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item5, item6);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 3:
@@ -289,7 +289,7 @@ namespace Addon.Common
         /// reusing the same resources and logger.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadStepThree : FSharpTypeFunc
+        internal sealed class ResumeSizeValidatorFactory : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
@@ -297,7 +297,7 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal DownloadStepThree(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal ResumeSizeValidatorFactory(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -321,10 +321,10 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public UtilitiesV2.DownloadStepThree factory;
+            public UtilitiesV2.ResumeSizeValidatorFactory factory;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal ResumeSizeValidator(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.DownloadStepThree factory)
+            internal ResumeSizeValidator(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.ResumeSizeValidatorFactory factory)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -339,7 +339,7 @@ namespace Addon.Common
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<T>> Invoke(long expectedLength, Guid requestGuid)
             {
                 FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV2.RequestGuidPairs(requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> msg = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
                 // Reads the length before any try block, so a missing or unreadable target file
                 // throws out of this method instead of becoming an EarlyFailure result like the
                 // folder cleaner produces.
@@ -350,7 +350,7 @@ namespace Addon.Common
                 {
                     // Success is logged as a FileWrite with only the request id attached, not the
                     // sizes.
-                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(msg).Invoke(Utilities.LogLevel.Info);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
                     return FSharpChoice<Unit, Utilities.ChoiceOverload<T>>.NewChoice1Of2(null);
                 }
                 try
@@ -359,11 +359,11 @@ namespace Addon.Common
                     // the next attempt starts from nothing rather than appending to a file of the
                     // wrong length.
                     Directory.Delete(factory.downloaderResources.bna, true);
-                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(msg).Invoke(Utilities.LogLevel.Info);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
                 }
                 catch (Exception)
                 {
-                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(msg).Invoke(Utilities.LogLevel.Error);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileDelete).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
                 }
                 // The sizes map carries expected_size, actual_size and request_guid, all as
                 // invariant-culture strings; for an expected 1048576 bytes and an actual 524288 it
@@ -407,23 +407,23 @@ namespace Addon.Common
                     case 0:
                     {
                         ProgramCounter = 1;
-                        string item = "request_guid";
-                        object obj = requestGuid;
-                        string item2;
-                        if (obj == null)
+                        string key = "request_guid";
+                        object boxed = requestGuid;
+                        string text;
+                        if (boxed == null)
                         {
-                            item2 = "";
+                            text = "";
                         }
-                        else if (obj is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item2 = obj.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item, item2);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 1:
@@ -469,9 +469,9 @@ namespace Addon.Common
             /// The handler passed in becomes owned by the new client, which disposes it when the
             /// client is disposed.
             /// </summary>
-            public override HttpClient Invoke(HttpClientHandler x)
+            public override HttpClient Invoke(HttpClientHandler handler)
             {
-                return new HttpClient(x);
+                return new HttpClient(handler);
             }
         }
 
@@ -486,21 +486,21 @@ namespace Addon.Common
             /// <summary>
             /// Sets only the proxy; every other handler setting keeps its default.
             /// </summary>
-            public override HttpClientHandler Invoke(WebProxy x)
+            public override HttpClientHandler Invoke(WebProxy proxy)
             {
                 return new HttpClientHandler
                 {
-                    Proxy = x
+                    Proxy = proxy
                 };
             }
         }
 
         /// <summary>
-        /// Generic factory for the resume workflow; Specialize binds the app state, resources and
+        /// Generic factory for the ETag HEAD request; Specialize binds the app state, resources and
         /// logger to the requested result type.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadStepFour : FSharpTypeFunc
+        internal sealed class EtagHeadRequestFactory : FSharpTypeFunc
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -510,7 +510,7 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal DownloadStepFour(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal EtagHeadRequestFactory(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -520,7 +520,7 @@ namespace Addon.Common
             [System.Diagnostics.DebuggerNonUserCode]
             public override object Specialize<T>()
             {
-                return new UtilitiesV2.ResumeDownloadWorkflow<T>(appstate, downloaderResources, logAndTrack, this);
+                return new UtilitiesV2.EtagHeadRequest<T>(appstate, downloaderResources, logAndTrack, this);
             }
         }
 
@@ -529,7 +529,7 @@ namespace Addon.Common
         /// EarlyFailure of type T.
         /// </summary>
         [Serializable]
-        internal sealed class ResumeDownloadWorkflow<T> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>>
+        internal sealed class EtagHeadRequest<T> : FSharpFunc<Unit, FSharpChoice<Tuple<FSharpOption<string>, FSharpOption<long>>, Utilities.ChoiceOverload<T>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
 
@@ -539,10 +539,10 @@ namespace Addon.Common
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public UtilitiesV2.DownloadStepFour factory;
+            public UtilitiesV2.EtagHeadRequestFactory factory;
 
             [System.Diagnostics.DebuggerNonUserCode]
-            internal ResumeDownloadWorkflow(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.DownloadStepFour factory)
+            internal EtagHeadRequest(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV2.EtagHeadRequestFactory factory)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -629,23 +629,23 @@ namespace Addon.Common
                     case 0:
                     {
                         ProgramCounter = 1;
-                        string item = "size";
-                        object obj = fSize;
-                        string item2;
-                        if (obj == null)
+                        string key = "size";
+                        object boxed = fSize;
+                        string text;
+                        if (boxed == null)
                         {
-                            item2 = "";
+                            text = "";
                         }
-                        else if (obj is IFormattable)
+                        else if (boxed is IFormattable)
                         {
-                            IFormattable formattable = (IFormattable)obj;
-                            item2 = formattable.ToString((string)null, CultureInfo.InvariantCulture);
+                            IFormattable formattable = (IFormattable)boxed;
+                            text = formattable.ToString(null, CultureInfo.InvariantCulture);
                         }
                         else
                         {
-                            item2 = obj.ToString();
+                            text = boxed.ToString();
                         }
-                        current = new Tuple<string, string>(item, item2);
+                        current = new Tuple<string, string>(key, text);
                         return 1;
                     }
                     case 1:

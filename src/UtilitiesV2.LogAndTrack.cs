@@ -133,9 +133,9 @@ namespace Addon.Common
         /// Takes the logger adapter out of the loaded parameters; it is used with Option.map.
         /// </summary>
         [Serializable]
-        internal sealed class LoggerAdapterSelector2 : FSharpFunc<LoadParametersV2, ILoggerAdapterV1>
+        internal sealed class LoggerAdapterSelector : FSharpFunc<LoadParametersV2, ILoggerAdapterV1>
         {
-            internal LoggerAdapterSelector2()
+            internal LoggerAdapterSelector()
             {
             }
 
@@ -167,9 +167,9 @@ namespace Addon.Common
         /// to whichever adapter the parameter state holds at that moment.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadLogSink<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
+        internal sealed class AddonLogSink<T> : OptimizedClosures.FSharpFunc<T, Utilities.LogLevel, string, Unit>
         {
-            internal DownloadLogSink()
+            internal AddonLogSink()
             {
             }
 
@@ -179,7 +179,7 @@ namespace Addon.Common
                 // timeout means there is no time limit. A None reply leaves the logger None, so
                 // the message is silently dropped.
                 FSharpOption<ILoggerAdapterV1> logger = OptionModule.Map<LoadParametersV2, ILoggerAdapterV1>(
-                    new LoggerAdapterSelector2(),
+                    new LoggerAdapterSelector(),
                     UtilitiesV2.ParameterStateV2.PostAndReply<FSharpOption<LoadParametersV2>>(new GetAdaptersMessageFactory(), null));
                 // This runs only when a logger was found.
                 OptionModule.Iterate<ILoggerAdapterV1>(new LogMessageAction<T>(addon, level, msg), logger);
@@ -193,9 +193,9 @@ namespace Addon.Common
         /// are loaded at the time of the call.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadTelemetrySink<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
+        internal sealed class AddonTelemetrySink<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, T, Unit>
         {
-            internal DownloadTelemetrySink()
+            internal AddonTelemetrySink()
             {
             }
 
@@ -211,14 +211,14 @@ namespace Addon.Common
         /// and functions captured when it was built.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadContext<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>
+        internal sealed class LogAndTrackClosure<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>
         {
             public T addon;
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction;
             public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
 
-            internal DownloadContext(
+            internal LogAndTrackClosure(
                 T addon,
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction,
@@ -323,12 +323,12 @@ namespace Addon.Common
         /// this step's resources and logAndTrack.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadStepOne : FSharpTypeFunc
+        internal sealed class ResponseHandlerFactory : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            internal DownloadStepOne(
+            internal ResponseHandlerFactory(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
@@ -336,29 +336,29 @@ namespace Addon.Common
                 this.logAndTrack = logAndTrack;
             }
 
-            public override object Specialize<a>()
+            public override object Specialize<T>()
             {
                 // A new handler is created on each call to Specialize, and this step is passed in
-                // as its owner.
-                return new ResponseHandler<a>(downloaderResources, logAndTrack, this);
+                // as its factory.
+                return new ResponseHandler<T>(downloaderResources, logAndTrack, this);
             }
         }
 
         [Serializable]
-        internal sealed partial class ResponseHandler<a> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<a>>>
+        internal sealed partial class ResponseHandler<T> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<T>>>
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            public DownloadStepOne owner;
+            public ResponseHandlerFactory factory;
 
             internal ResponseHandler(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack,
-                DownloadStepOne owner)
+                ResponseHandlerFactory factory)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
-                this.owner = owner;
+                this.factory = factory;
             }
 
             /// <summary>
@@ -366,13 +366,13 @@ namespace Addon.Common
             /// its folder first, and returns the number of bytes written. Any exception becomes an
             /// EarlyFailure.
             /// </summary>
-            public override FSharpChoice<long, Utilities.ChoiceOverload<a>> Invoke(HttpResponseMessage response, Guid requestGuid)
+            public override FSharpChoice<long, Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid)
             {
                 FSharpMap<string, string> details = new FSharpMap<string, string>(new RequestGuidTupleSequence(requestGuid, 0, null));
                 FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
                 try
                 {
-                    string outputFilePath = owner.downloaderResources.OutputFilePath;
+                    string outputFilePath = factory.downloaderResources.OutputFilePath;
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(outputFilePath)));
                     long written;
                     // The body is streamed, not buffered: the GET completed on the headers. A
@@ -387,14 +387,14 @@ namespace Addon.Common
                         body.CopyTo(file);
                         written = file.Position - start;
                     }
-                    owner.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
-                    return FSharpChoice<long, Utilities.ChoiceOverload<a>>.NewChoice1Of2(written);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("success")).Invoke(metaData).Invoke(Utilities.LogLevel.Info);
+                    return FSharpChoice<long, Utilities.ChoiceOverload<T>>.NewChoice1Of2(written);
                 }
                 catch (Exception ex)
                 {
-                    owner.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
+                    factory.logAndTrack.Invoke(Utilities.AddonActionStrings.FileWrite).Invoke(FSharpOption<string>.Some("failure")).Invoke(metaData).Invoke(Utilities.LogLevel.Error);
                     // Same fixed tag as the folder cleaner of this chain.
-                    return FSharpChoice<long, Utilities.ChoiceOverload<a>>.NewChoice2Of2(Utilities.ChoiceOverload<a>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
+                    return FSharpChoice<long, Utilities.ChoiceOverload<T>>.NewChoice2Of2(Utilities.ChoiceOverload<T>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "DownloadWithResumeHelperV1"))));
                 }
             }
         }
@@ -457,12 +457,12 @@ namespace Addon.Common
         /// resources and logAndTrack.
         /// </summary>
         [Serializable]
-        internal sealed class DownloadStepTwo : FSharpTypeFunc
+        internal sealed class ResumeFolderCleanerFactory : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            internal DownloadStepTwo(
+            internal ResumeFolderCleanerFactory(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
@@ -481,16 +481,16 @@ namespace Addon.Common
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
-            public DownloadStepTwo downloadContext;
+            public ResumeFolderCleanerFactory factory;
 
             internal ResumeFolderCleaner(
                 Utilities.ResumeDownloaderResources downloaderResources,
                 FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack,
-                DownloadStepTwo downloadContext)
+                ResumeFolderCleanerFactory factory)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
-                this.downloadContext = downloadContext;
+                this.factory = factory;
             }
         }
     }
