@@ -77,7 +77,7 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// This forwards format, code and message unchanged to the logger's Error method. The other
+        /// This forwards source, code and message unchanged to the logger's Error method. The other
         /// writers differ only in the method they call.
         /// </summary>
         [Serializable]
@@ -90,9 +90,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string format, int code, string message)
+            public override Unit Invoke(string source, int code, string message)
             {
-                logger.Error(format, code, message);
+                logger.Error(source, code, message);
                 return null;
             }
         }
@@ -107,9 +107,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string format, int code, string message)
+            public override Unit Invoke(string source, int code, string message)
             {
-                logger.Warn(format, code, message);
+                logger.Warn(source, code, message);
                 return null;
             }
         }
@@ -124,9 +124,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string format, int code, string message)
+            public override Unit Invoke(string source, int code, string message)
             {
-                logger.Info(format, code, message);
+                logger.Info(source, code, message);
                 return null;
             }
         }
@@ -141,9 +141,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string format, int code, string message)
+            public override Unit Invoke(string source, int code, string message)
             {
-                logger.Debug(format, code, message);
+                logger.Debug(source, code, message);
                 return null;
             }
         }

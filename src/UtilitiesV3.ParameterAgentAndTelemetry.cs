@@ -447,31 +447,31 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string message, int errorCode, string details)
+            public override Unit Invoke(string source, int code, string message)
             {
                 // Passes the arguments through unchanged. Unit is represented as null, so
                 // returning null is the normal unit result.
-                logger.Error(message, errorCode, details);
+                logger.Error(source, code, message);
                 return null;
             }
         }
 
         [Serializable]
-        internal sealed partial class LoggerHolderFunc : OptimizedClosures.FSharpFunc<string, int, string, Unit>
+        internal sealed partial class LoggerWarnFunc : OptimizedClosures.FSharpFunc<string, int, string, Unit>
         {
             /// <summary>
             /// Holds the logger that the three-argument invocation uses.
             /// </summary>
             public ILoggerAdapterV1 logger;
 
-            internal LoggerHolderFunc(ILoggerAdapterV1 logger)
+            internal LoggerWarnFunc(ILoggerAdapterV1 logger)
             {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string message, int errorCode, string details)
+            public override Unit Invoke(string source, int code, string message)
             {
-                logger.Warn(message, errorCode, details);
+                logger.Warn(source, code, message);
                 return null;
             }
         }

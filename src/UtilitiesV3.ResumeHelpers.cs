@@ -53,8 +53,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20) {
-                this.logger.Error(arg00, arg10, arg20);
+            public override Unit Invoke(string source, int code, string message) {
+                this.logger.Error(source, code, message);
                 return null;
             }
         }
@@ -72,8 +72,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20) {
-                this.logger.Warn(arg00, arg10, arg20);
+            public override Unit Invoke(string source, int code, string message) {
+                this.logger.Warn(source, code, message);
                 return null;
             }
         }
@@ -91,8 +91,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20) {
-                this.logger.Info(arg00, arg10, arg20);
+            public override Unit Invoke(string source, int code, string message) {
+                this.logger.Info(source, code, message);
                 return null;
             }
         }
@@ -110,8 +110,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20) {
-                this.logger.Debug(arg00, arg10, arg20);
+            public override Unit Invoke(string source, int code, string message) {
+                this.logger.Debug(source, code, message);
                 return null;
             }
         }
