@@ -256,11 +256,11 @@ namespace Addon.Common
         /// This wrapper only forwards its string to the partially applied formatter.
         /// </summary>
         [Serializable]
-        internal sealed class SuffixStageInvoker : FSharpFunc<string, string>
+        internal sealed class DownloadStartLineForwarder : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> SecondStage;
 
-            internal SuffixStageInvoker(FSharpFunc<string, string> secondStage)
+            internal DownloadStartLineForwarder(FSharpFunc<string, string> secondStage)
             {
                 SecondStage = secondStage;
             }
@@ -276,11 +276,11 @@ namespace Addon.Common
         /// second argument can be supplied by InvokeFast.
         /// </summary>
         [Serializable]
-        internal sealed class PrefixStageApplier : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class DownloadStartLineCurryStep : FSharpFunc<string, FSharpFunc<string, string>>
         {
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
 
-            internal PrefixStageApplier(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+            internal DownloadStartLineCurryStep(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
             {
                 FirstStage = firstStage;
             }
@@ -288,20 +288,20 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> next = FirstStage.Invoke(value);
-                return new SuffixStageInvoker(next);
+                return new DownloadStartLineForwarder(next);
             }
         }
 
         /// <summary>
-        /// This has the same behaviour as SuffixStageInvoker. It is a separate type for the
+        /// This has the same behaviour as DownloadStartLineForwarder. It is a separate type for the
         /// completion path.
         /// </summary>
         [Serializable]
-        internal sealed class SuffixStageInvokerTwo : FSharpFunc<string, string>
+        internal sealed class DownloadCompleteLineForwarder : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> SecondStage;
 
-            internal SuffixStageInvokerTwo(FSharpFunc<string, string> secondStage)
+            internal DownloadCompleteLineForwarder(FSharpFunc<string, string> secondStage)
             {
                 SecondStage = secondStage;
             }
@@ -313,15 +313,15 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// This has the same behaviour as PrefixStageApplier and is used for the completion
+        /// This has the same behaviour as DownloadStartLineCurryStep and is used for the completion
         /// message.
         /// </summary>
         [Serializable]
-        internal sealed class PrefixStageApplierTwo : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class DownloadCompleteLineCurryStep : FSharpFunc<string, FSharpFunc<string, string>>
         {
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
 
-            internal PrefixStageApplierTwo(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+            internal DownloadCompleteLineCurryStep(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
             {
                 FirstStage = firstStage;
             }
@@ -329,7 +329,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 FSharpFunc<string, string> next = FirstStage.Invoke(value);
-                return new SuffixStageInvokerTwo(next);
+                return new DownloadCompleteLineForwarder(next);
             }
         }
 
@@ -371,7 +371,7 @@ namespace Addon.Common
                     // gives that name, a colon and a space, then the URL. For example, a URL of
                     // "m.json" gives "<name>: m.json".
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    string line = FSharpFunc<string, string>.InvokeFast<string>(new PrefixStageApplierTwo(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), manifestUrl);
+                    string line = FSharpFunc<string, string>.InvokeFast<string>(new DownloadCompleteLineCurryStep(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), manifestUrl);
                     FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, line);
                 }
                 // The bytes are returned unchanged, wrapped as the success side of the Choice.
@@ -415,7 +415,7 @@ namespace Addon.Common
                 else
                 {
                     FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    string line = FSharpFunc<string, string>.InvokeFast<string>(new PrefixStageApplier(format), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl);
+                    string line = FSharpFunc<string, string>.InvokeFast<string>(new DownloadStartLineCurryStep(format), Utilities.AddonActionStrings.DownloadStart.ToString(), manifestUrl);
                     FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(logFunction, addon, Utilities.LogLevel.Info, line);
                 }
                 // The failure value is built on every call, before the download runs, but it only

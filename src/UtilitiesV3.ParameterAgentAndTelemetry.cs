@@ -179,6 +179,73 @@ namespace Addon.Common
         }
 
         [Serializable]
+        internal sealed class KeyValueForwarder : FSharpFunc<string, string>
+        {
+            public FSharpFunc<string, string> Inner;
+
+            internal KeyValueForwarder(FSharpFunc<string, string> inner)
+            {
+                Inner = inner;
+            }
+
+            public override string Invoke(string value)
+            {
+                return Inner.Invoke(value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class KeyValueCurryStep : FSharpFunc<string, FSharpFunc<string, string>>
+        {
+            public FSharpFunc<string, FSharpFunc<string, string>> Inner;
+
+            internal KeyValueCurryStep(FSharpFunc<string, FSharpFunc<string, string>> inner)
+            {
+                Inner = inner;
+            }
+
+            /// <summary>
+            /// Wraps the partially applied printf function so that the second string argument goes
+            /// through KeyValueForwarder.
+            /// </summary>
+            public override FSharpFunc<string, string> Invoke(string value)
+            {
+                return new KeyValueForwarder(Inner.Invoke(value));
+            }
+        }
+
+        [Serializable]
+        internal sealed class KeyValueFormatter : FSharpFunc<KeyValuePair<string, string>, string>
+        {
+            internal KeyValueFormatter()
+            {
+            }
+
+            public override string Invoke(KeyValuePair<string, string> kvp)
+            {
+                // The format is rebuilt on each call. For a pair ("env", "prod") it yields "env:
+                // prod".
+                var format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
+                return FSharpFunc<string, string>.InvokeFast(new KeyValueCurryStep(format), kvp.Key, kvp.Value);
+            }
+        }
+
+        [Serializable]
+        internal sealed class MetaDataJoiner : FSharpFunc<FSharpMap<string, string>, string>
+        {
+            internal MetaDataJoiner()
+            {
+            }
+
+            public override string Invoke(FSharpMap<string, string> meta)
+            {
+                // Map enumerates in key order, so {b=2; a=1} becomes "a: 1;b: 2". An empty map
+                // gives an empty string. Values that contain ';' are not escaped.
+                return string.Join(";", SeqModule.Map(new KeyValueFormatter(), (IEnumerable<KeyValuePair<string, string>>)meta));
+            }
+        }
+
+        [Serializable]
         internal sealed class StringForwarder : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> Inner;
@@ -204,10 +271,6 @@ namespace Addon.Common
                 Inner = inner;
             }
 
-            /// <summary>
-            /// Wraps the partially applied printf function so that the second string argument goes
-            /// through StringForwarder.
-            /// </summary>
             public override FSharpFunc<string, string> Invoke(string value)
             {
                 return new StringForwarder(Inner.Invoke(value));
@@ -215,42 +278,11 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class KeyValueFormatter : FSharpFunc<KeyValuePair<string, string>, string>
-        {
-            internal KeyValueFormatter()
-            {
-            }
-
-            public override string Invoke(KeyValuePair<string, string> kvp)
-            {
-                // The format is rebuilt on each call. For a pair ("env", "prod") it yields "env:
-                // prod".
-                var format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                return FSharpFunc<string, string>.InvokeFast(new StringCurryStep(format), kvp.Key, kvp.Value);
-            }
-        }
-
-        [Serializable]
-        internal sealed class MetaDataJoiner : FSharpFunc<FSharpMap<string, string>, string>
-        {
-            internal MetaDataJoiner()
-            {
-            }
-
-            public override string Invoke(FSharpMap<string, string> meta)
-            {
-                // Map enumerates in key order, so {b=2; a=1} becomes "a: 1;b: 2". An empty map
-                // gives an empty string. Values that contain ';' are not escaped.
-                return string.Join(";", SeqModule.Map(new KeyValueFormatter(), (IEnumerable<KeyValuePair<string, string>>)meta));
-            }
-        }
-
-        [Serializable]
-        internal sealed class StringForwarderTwo : FSharpFunc<string, string>
+        internal sealed class ActionMetaLineForwarder : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> Inner;
 
-            internal StringForwarderTwo(FSharpFunc<string, string> inner)
+            internal ActionMetaLineForwarder(FSharpFunc<string, string> inner)
             {
                 Inner = inner;
             }
@@ -262,59 +294,27 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringCurryStepTwo : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class ActionMetaLineDetailsStep : FSharpFunc<string, FSharpFunc<string, string>>
         {
             public FSharpFunc<string, FSharpFunc<string, string>> Inner;
 
-            internal StringCurryStepTwo(FSharpFunc<string, FSharpFunc<string, string>> inner)
+            internal ActionMetaLineDetailsStep(FSharpFunc<string, FSharpFunc<string, string>> inner)
             {
                 Inner = inner;
             }
 
             public override FSharpFunc<string, string> Invoke(string value)
             {
-                return new StringForwarderTwo(Inner.Invoke(value));
+                return new ActionMetaLineForwarder(Inner.Invoke(value));
             }
         }
 
         [Serializable]
-        internal sealed class StringForwarderThree : FSharpFunc<string, string>
-        {
-            public FSharpFunc<string, string> Inner;
-
-            internal StringForwarderThree(FSharpFunc<string, string> inner)
-            {
-                Inner = inner;
-            }
-
-            public override string Invoke(string value)
-            {
-                return Inner.Invoke(value);
-            }
-        }
-
-        [Serializable]
-        internal sealed class StringCurryStepThree : FSharpFunc<string, FSharpFunc<string, string>>
-        {
-            public FSharpFunc<string, FSharpFunc<string, string>> Inner;
-
-            internal StringCurryStepThree(FSharpFunc<string, FSharpFunc<string, string>> inner)
-            {
-                Inner = inner;
-            }
-
-            public override FSharpFunc<string, string> Invoke(string value)
-            {
-                return new StringForwarderThree(Inner.Invoke(value));
-            }
-        }
-
-        [Serializable]
-        internal sealed class StringCurryStepFull : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
+        internal sealed class ActionMetaLineCurryStep : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
         {
             public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> Inner;
 
-            internal StringCurryStepFull(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> inner)
+            internal ActionMetaLineCurryStep(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> inner)
             {
                 Inner = inner;
             }
@@ -322,17 +322,17 @@ namespace Addon.Common
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string value)
             {
                 // The three-argument curry chain peels off one string per step, and
-                // StringCurryStepThree takes the next.
-                return new StringCurryStepThree(Inner.Invoke(value));
+                // ActionMetaLineDetailsStep takes the next.
+                return new ActionMetaLineDetailsStep(Inner.Invoke(value));
             }
         }
 
         [Serializable]
-        internal sealed class StringForwarderFour : FSharpFunc<string, string>
+        internal sealed class ActionLineForwarder : FSharpFunc<string, string>
         {
             public FSharpFunc<string, string> Inner;
 
-            internal StringForwarderFour(FSharpFunc<string, string> inner)
+            internal ActionLineForwarder(FSharpFunc<string, string> inner)
             {
                 Inner = inner;
             }
@@ -344,18 +344,18 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringCurryStepFour : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class ActionLineCurryStep : FSharpFunc<string, FSharpFunc<string, string>>
         {
             public FSharpFunc<string, FSharpFunc<string, string>> Inner;
 
-            internal StringCurryStepFour(FSharpFunc<string, FSharpFunc<string, string>> inner)
+            internal ActionLineCurryStep(FSharpFunc<string, FSharpFunc<string, string>> inner)
             {
                 Inner = inner;
             }
 
             public override FSharpFunc<string, string> Invoke(string value)
             {
-                return new StringForwarderFour(Inner.Invoke(value));
+                return new ActionLineForwarder(Inner.Invoke(value));
             }
         }
 
@@ -394,12 +394,12 @@ namespace Addon.Common
                 if (metaText != null)
                 {
                     var format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new StringCurryStepFull(format), action.ToString(), detailsText, metaText.Value));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new ActionMetaLineCurryStep(format), action.ToString(), detailsText, metaText.Value));
                 }
                 else
                 {
                     var format = ExtraTopLevelOperators.PrintFormatToString(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new StringCurryStepFour(format), action.ToString(), detailsText));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast(new ActionLineCurryStep(format), action.ToString(), detailsText));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
                 telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);

@@ -200,12 +200,12 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class PartialStringFunction : FSharpFunc<string, string> {
+        internal sealed class LogAndTrackLineForwarder : FSharpFunc<string, string> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> innerFunction;
 
             [DebuggerNonUserCode]
-            internal PartialStringFunction(FSharpFunc<string, string> innerFunction) {
+            internal LogAndTrackLineForwarder(FSharpFunc<string, string> innerFunction) {
                 this.innerFunction = innerFunction;
             }
 
@@ -218,12 +218,12 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class CurriedStringFunction : FSharpFunc<string, FSharpFunc<string, string>> {
+        internal sealed class LogAndTrackLineCurryStep : FSharpFunc<string, FSharpFunc<string, string>> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> outerFunction;
 
             [DebuggerNonUserCode]
-            internal CurriedStringFunction(FSharpFunc<string, FSharpFunc<string, string>> outerFunction) {
+            internal LogAndTrackLineCurryStep(FSharpFunc<string, FSharpFunc<string, string>> outerFunction) {
                 this.outerFunction = outerFunction;
             }
 
@@ -232,7 +232,7 @@ namespace Addon.Common {
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string arg10) {
                 FSharpFunc<string, string> a = this.outerFunction.Invoke(arg10);
-                return new UtilitiesV3.PartialStringFunction(a);
+                return new UtilitiesV3.LogAndTrackLineForwarder(a);
             }
         }
 
@@ -287,7 +287,7 @@ namespace Addon.Common {
                     FSharpFunc<string, FSharpFunc<string, string>> msgPrependFormat = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // The printf result is wrapped so the two strings can be applied one at a
                     // time.
-                    CurriedStringFunction r = new UtilitiesV3.CurriedStringFunction(msgPrependFormat);
+                    LogAndTrackLineCurryStep r = new UtilitiesV3.LogAndTrackLineCurryStep(msgPrependFormat);
                     message = FSharpFunc<string, string>.InvokeFast<string>(r, actionText, descriptionValue);
                 } else {
                     message = actionText;
