@@ -108,7 +108,7 @@ namespace Addon.Common
                 }
                 else
                 {
-                    // The announced length was already stored by SizeLogger before the body was
+                    // The announced length was already stored by SizeRecorder before the body was
                     // written, so this branch stores the size only when the header was absent and
                     // nothing has been recorded yet.
                     FSharpMap<string, string> newMetaData = new FSharpMap<string, string>(new UtilitiesV3.RequestMetadataSequence(this.requestGuid, writtenLength, 0, null));
@@ -181,7 +181,7 @@ namespace Addon.Common
                 FSharpOption<long> headerContentLength = OptionModule.OfNullable<long>(this.response.Content.Headers.ContentLength);
                 // Iterate does nothing when the header is absent, so no size entry is stored in
                 // that case.
-                OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid), headerContentLength);
+                OptionModule.Iterate<long>(new UtilitiesV3.SizeRecorder(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid), headerContentLength);
                 // ETag is optional on a response; a null header and a null tag both end up as null
                 // here.
                 string tag = this.response.Headers.ETag == null ? null : this.response.Headers.ETag.Tag;

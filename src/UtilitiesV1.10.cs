@@ -64,7 +64,7 @@ namespace Addon.Common
         // Content-Length is optional on a response, so the stored size is written only when the
         // header is present; with it absent nothing is stored and the later check gets None.
         contentLength = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
-        OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(appstate, downloaderResources, logAndTrack, requestGuid), contentLength);
+        OptionModule.Iterate<long>(new UtilitiesV3.SizeRecorder(appstate, downloaderResources, logAndTrack, requestGuid), contentLength);
         string etag;
         // A response without an ETag header yields null here, and an empty tag is treated the same
         // way: it is logged as a retrieval failure and no version tag is stored.

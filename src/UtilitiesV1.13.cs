@@ -352,7 +352,7 @@ namespace Addon.Common
                 // ResumeDownloadSizeHandler verify against the byte count written and store that
                 // count as the size instead of the header value.
                 FSharpOption<long> headerContentLength = OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
-                OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
+                OptionModule.Iterate<long>(new UtilitiesV3.SizeRecorder(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
 
                 EntityTagHeaderValue etagHeader = response.Headers.ETag;
                 string etag = etagHeader == null ? null : etagHeader.Tag;

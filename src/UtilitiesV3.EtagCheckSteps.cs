@@ -397,7 +397,7 @@ namespace Addon.Common
     /// metadata.
     /// </summary>
     [Serializable]
-    internal sealed class SizeLogger : FSharpFunc<long, Unit>
+    internal sealed class SizeRecorder : FSharpFunc<long, Unit>
     {
       public IAppStateDataStoreAdapterV1 appstate;
 
@@ -410,7 +410,7 @@ namespace Addon.Common
       public Guid requestGuid;
 
       [global::System.Diagnostics.DebuggerNonUserCode]
-      internal SizeLogger(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, Guid requestGuid)
+      internal SizeRecorder(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, Guid requestGuid)
       {
         this.appstate = appstate;
         this.downloaderResources = downloaderResources;

@@ -192,7 +192,7 @@ namespace Addon.Common
             public override UnitChoice Invoke(long writtenSize)
             {
                 UnitChoice verified;
-                // With a Content-Length header, SizeLogger has already stored the header size, so
+                // With a Content-Length header, SizeRecorder has already stored the header size, so
                 // the file is checked against what the server announced rather than what was
                 // written.
                 if (headerContentLength != null)
@@ -249,11 +249,11 @@ namespace Addon.Common
 
             public override UnitChoice Invoke(Unit unitArg)
             {
-                // A missing Content-Length header becomes None, and SizeLogger is then skipped.
+                // A missing Content-Length header becomes None, and SizeRecorder is then skipped.
                 FSharpOption<long> headerContentLength = Microsoft.FSharp.Core.OptionModule.OfNullable<long>(response.Content.Headers.ContentLength);
                 // Size and etag are stored before the write, so they are already in app state even
                 // if writing the body fails.
-                Microsoft.FSharp.Core.OptionModule.Iterate<long>(new SizeLogger(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
+                Microsoft.FSharp.Core.OptionModule.Iterate<long>(new SizeRecorder(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
 
                 var etagHeader = response.Headers.ETag;
                 string etag_value = etagHeader == null ? null : etagHeader.Tag;
@@ -281,7 +281,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class FailedDownloadCleanup : FSharpFunc<Unit, UnitChoice>
+        internal sealed partial class FullDownloadRestartStep : FSharpFunc<Unit, UnitChoice>
         {
             public IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -293,7 +293,7 @@ namespace Addon.Common
             public FSharpOption<FSharpMap<string, string>> defaultMetaData;
             public HttpResponseMessage response;
 
-            internal FailedDownloadCleanup(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
+            internal FullDownloadRestartStep(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, LogAndTrackFunc logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData, HttpResponseMessage response)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -355,7 +355,7 @@ namespace Addon.Common
                 switch (response.StatusCode)
                 {
                     case System.Net.HttpStatusCode.OK:
-                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new FailedDownloadCleanup(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
+                        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new FullDownloadRestartStep(appstate, downloaderResources, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestGuid, defaultMetaData, response));
                         break;
                     // Only the 206 handler gets the cached length and ETag to check the reply
                     // against.

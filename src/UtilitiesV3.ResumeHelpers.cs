@@ -376,16 +376,16 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class LogAndTrackTypeFunction : FSharpTypeFunc {
+        internal sealed class WriteHelperTypeFunc : FSharpTypeFunc {
             [DebuggerNonUserCode]
-            internal LogAndTrackTypeFunction(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
+            internal WriteHelperTypeFunc(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
             }
 
             [DebuggerNonUserCode]
             public override object Specialize<T>() {
-                return new UtilitiesV3.ResponseHandler<T>(this.downloaderResources, this.logAndTrack, this);
+                return new UtilitiesV3.ResponseFileWriter<T>(this.downloaderResources, this.logAndTrack, this);
             }
 
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -398,9 +398,9 @@ namespace Addon.Common {
         /// builder that made it. Its result is either a long or a ChoiceOverload&lt;T&gt;.
         /// </summary>
         [Serializable]
-        internal sealed class ResponseHandler<T> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<T>>> {
+        internal sealed class ResponseFileWriter<T> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<T>>> {
             [DebuggerNonUserCode]
-            internal ResponseHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.LogAndTrackTypeFunction builder) {
+            internal ResponseFileWriter(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.WriteHelperTypeFunc builder) {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
                 this.builder = builder;
@@ -453,7 +453,7 @@ namespace Addon.Common {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public UtilitiesV3.LogAndTrackTypeFunction builder;
+            public UtilitiesV3.WriteHelperTypeFunc builder;
         }
 
         /// <summary>
@@ -521,13 +521,13 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed partial class LogAndTrackTypeShell : FSharpTypeFunc {
+        internal sealed partial class TryDeleteBaseDirTypeFunc : FSharpTypeFunc {
             public Utilities.ResumeDownloaderResources downloaderResources;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [DebuggerNonUserCode]
-            internal LogAndTrackTypeShell(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
+            internal TryDeleteBaseDirTypeFunc(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
             }

@@ -318,9 +318,9 @@ namespace Addon.Common
 
       // These four steps share the same resources and tracker. The order in which the body runs
       // them is set inside DownloadWithResumeBody.
-      FSharpTypeFunc writeHelper = new LogAndTrackTypeFunction(downloaderResources, @inner);
+      FSharpTypeFunc writeHelper = new WriteHelperTypeFunc(downloaderResources, @inner);
 
-      FSharpTypeFunc tryDeleteBaseDir = new LogAndTrackTypeShell(downloaderResources, @inner);
+      FSharpTypeFunc tryDeleteBaseDir = new TryDeleteBaseDirTypeFunc(downloaderResources, @inner);
 
       FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, @inner);
 

@@ -89,7 +89,7 @@ namespace Addon.Common
                 EitherBuilder either = Utilities.either;
                 FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> verifyResult;
                 // When the response carried a Content-Length, that header value is the expected
-                // size. The size entry was already stored by SizeLogger before
+                // size. The size entry was already stored by SizeRecorder before
                 // writing, so nothing is stored here.
                 if (this.headerContentLength != null)
                 {
@@ -193,7 +193,7 @@ namespace Addon.Common
                 // The header length is stored before the body is written. The same option is then
                 // handed to StoreContentLengthStep, which decides there whether to verify against
                 // it or against the written count.
-                OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid), castLength);
+                OptionModule.Iterate<long>(new UtilitiesV3.SizeRecorder(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid), castLength);
                 // An absent ETag header and an empty tag are both treated as missing.
                 string tag = this.response.Headers.ETag == null ? null : this.response.Headers.ETag.Tag;
                 // A missing ETag is logged as FailureRetrieveEtag, but the download still
