@@ -169,9 +169,9 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class GetAdaptersMessageFactoryDefault : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>, UtilitiesV3.LoadParameterMsgsV3> {
+        internal sealed class GetAdaptersMessageFactory3 : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>, UtilitiesV3.LoadParameterMsgsV3> {
             [DebuggerNonUserCode]
-            internal GetAdaptersMessageFactoryDefault() {
+            internal GetAdaptersMessageFactory3() {
             }
 
             /// <summary>
@@ -194,7 +194,7 @@ namespace Addon.Common {
             /// </summary>
             public override Unit Invoke(T addon, Utilities.LogLevel level, string msg) {
                 Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV3.LogMessageAction<T>(addon, level, msg), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(
-                    new UtilitiesV3.LoggerAdapterSelector(), UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new UtilitiesV3.GetAdaptersMessageFactoryDefault(), null)));
+                    new UtilitiesV3.LoggerAdapterSelector(), UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new UtilitiesV3.GetAdaptersMessageFactory3(), null)));
                 return null;
             }
         }
