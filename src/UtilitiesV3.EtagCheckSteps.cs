@@ -418,12 +418,12 @@ namespace Addon.Common
         this.requestGuid = requestGuid;
       }
 
-      public override Unit Invoke(long x)
+      public override Unit Invoke(long size)
       {
         IAppStateDataStoreAdapterV1 store = appstate;
         // The size is kept under the key given by the downloader resources, as a string.
         string entryKey = downloaderResources.ContentLengthEntryKey;
-        object value = x;
+        object value = size;
         string text;
         if (value != null)
         {
@@ -449,7 +449,7 @@ namespace Addon.Common
         store.AddEntry(entryKey, text);
         // Building a map from the sequence enumerates it once; a duplicate key would keep only one
         // value, but the two keys here differ.
-        FSharpMap<string, string> metaData = new FSharpMap<string, string>(new Addon.Common.UtilitiesV3.MetadataEntries(requestGuid, x, 0, null));
+        FSharpMap<string, string> metaData = new FSharpMap<string, string>(new Addon.Common.UtilitiesV3.MetadataEntries(requestGuid, size, 0, null));
         // Logged at Info with "size" as the detail and the size plus request_guid as metadata.
         return FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), FSharpOption<FSharpMap<string, string>>.Some(metaData), LogLevel.Info);
       }

@@ -379,10 +379,10 @@ namespace Addon.Common
                 this.addon = addon;
             }
 
-            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
             {
-                ITelemetryAdapterV1 telemetry = tupledArg.Item1;
-                ILoggerAdapterV1 logger = tupledArg.Item2;
+                ITelemetryAdapterV1 telemetry = adapters.Item1;
+                ILoggerAdapterV1 logger = adapters.Item2;
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;

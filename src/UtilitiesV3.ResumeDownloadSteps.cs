@@ -256,18 +256,18 @@ namespace Addon.Common
                 Microsoft.FSharp.Core.OptionModule.Iterate<long>(new SizeRecorder(appstate, downloaderResources, logAndTrack, requestGuid), headerContentLength);
 
                 var etagHeader = response.Headers.ETag;
-                string etag_value = etagHeader == null ? null : etagHeader.Tag;
+                string etagValue = etagHeader == null ? null : etagHeader.Tag;
                 // A missing header and an empty tag are treated alike: the etag is logged as
                 // "missing" and nothing is stored under EtagEntryKey.
-                if (String.IsNullOrEmpty(etag_value))
+                if (String.IsNullOrEmpty(etagValue))
                     logAndTrack.Invoke(Utilities.AddonActionStrings.FailureRetrieveEtag).Invoke(FSharpOption<string>.Some("missing")).Invoke(defaultMetaData).Invoke(Utilities.LogLevel.Info);
                 else
                 {
-                    var metadataetag = new FSharpMap<string, string>(new ETagPairSequence(requestGuid, etag_value, 0, null));
-                    logAndTrack.Invoke(Utilities.AddonActionStrings.SetAppstateValue).Invoke(FSharpOption<string>.Some("etag")).Invoke(FSharpOption<FSharpMap<string, string>>.Some(metadataetag)).Invoke(Utilities.LogLevel.Info);
+                    var etagMetaData = new FSharpMap<string, string>(new ETagPairSequence(requestGuid, etagValue, 0, null));
+                    logAndTrack.Invoke(Utilities.AddonActionStrings.SetAppstateValue).Invoke(FSharpOption<string>.Some("etag")).Invoke(FSharpOption<FSharpMap<string, string>>.Some(etagMetaData)).Invoke(Utilities.LogLevel.Info);
                     // The tag is stored exactly as the header gives it, including the surrounding
                     // quotes of an entity tag.
-                    appstate.AddEntry(downloaderResources.EtagEntryKey, etag_value);
+                    appstate.AddEntry(downloaderResources.EtagEntryKey, etagValue);
                 }
 
                 // The write helper is a generic type function instantiated at Unit; it takes the

@@ -212,8 +212,8 @@ namespace Addon.Common {
             /// <summary>
             /// Passes its argument straight to the wrapped one-argument function.
             /// </summary>
-            public override string Invoke(string arg20) {
-                return this.innerFunction.Invoke(arg20);
+            public override string Invoke(string value) {
+                return this.innerFunction.Invoke(value);
             }
         }
 
@@ -230,9 +230,9 @@ namespace Addon.Common {
             /// <summary>
             /// Applies the first string and wraps the remaining one-argument function.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10) {
-                FSharpFunc<string, string> a = this.outerFunction.Invoke(arg10);
-                return new UtilitiesV3.LogAndTrackLineForwarder(a);
+            public override FSharpFunc<string, string> Invoke(string value) {
+                FSharpFunc<string, string> next = this.outerFunction.Invoke(value);
+                return new UtilitiesV3.LogAndTrackLineForwarder(next);
             }
         }
 
@@ -287,8 +287,8 @@ namespace Addon.Common {
                     FSharpFunc<string, FSharpFunc<string, string>> msgPrependFormat = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // The printf result is wrapped so the two strings can be applied one at a
                     // time.
-                    LogAndTrackLineCurryStep r = new UtilitiesV3.LogAndTrackLineCurryStep(msgPrependFormat);
-                    message = FSharpFunc<string, string>.InvokeFast<string>(r, actionText, descriptionValue);
+                    LogAndTrackLineCurryStep curryStep = new UtilitiesV3.LogAndTrackLineCurryStep(msgPrependFormat);
+                    message = FSharpFunc<string, string>.InvokeFast<string>(curryStep, actionText, descriptionValue);
                 } else {
                     message = actionText;
                 }
@@ -412,8 +412,8 @@ namespace Addon.Common {
             /// answer starts the file afresh. The folder of the file is created when missing.
             /// </summary>
             public override FSharpChoice<long, Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid) {
-                FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV3.RequestGuidSequence(requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpMap<string, string> requestMetaData = new FSharpMap<string, string>(new UtilitiesV3.RequestGuidSequence(requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(requestMetaData);
                 FSharpChoice<long, Utilities.ChoiceOverload<T>> result;
                 try {
                     string outputFilePath = this.downloaderResources.OutputFilePath;

@@ -283,14 +283,14 @@ namespace Addon.Common
 
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogWithAdapters<T>();
 
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> @inner = new LogAndTrackClosure<T>(addon, downloaderResources, telemetry, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new LogAndTrackClosure<T>(addon, downloaderResources, telemetry, log);
 
       FSharpChoice<Unit, Utilities.ChoiceMessage> result;
       try
       {
         // RunEither runs the body under the either builder. The first failure choice the body
         // produces becomes the result.
-        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ConditionalResumeDownload<T>(addon, helper, appstate, downloaderResources, log, @inner));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV1.ConditionalResumeDownload<T>(addon, helper, appstate, downloaderResources, log, logAndTrack));
       }
       catch (Exception ex)
       {
@@ -314,22 +314,22 @@ namespace Addon.Common
 
       FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogWithAdapters<T>();
 
-      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> @inner = new LogAndTrackClosure<T>(addon, downloaderResources, telemetry, log);
+      FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new LogAndTrackClosure<T>(addon, downloaderResources, telemetry, log);
 
       // These four steps share the same resources and tracker. The order in which the body runs
       // them is set inside DownloadWithResumeBody.
-      FSharpTypeFunc writeHelper = new WriteHelperTypeFunc(downloaderResources, @inner);
+      FSharpTypeFunc writeHelper = new WriteHelperTypeFunc(downloaderResources, logAndTrack);
 
-      FSharpTypeFunc tryDeleteBaseDir = new TryDeleteBaseDirTypeFunc(downloaderResources, @inner);
+      FSharpTypeFunc tryDeleteBaseDir = new TryDeleteBaseDirTypeFunc(downloaderResources, logAndTrack);
 
-      FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, @inner);
+      FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
 
-      FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, @inner);
+      FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
 
-      FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> r;
+      FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
       try
       {
-        r = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new DownloadWithResumeBody<T>(addon, appstate, downloaderResources, log, @inner, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
+        result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new DownloadWithResumeBody<T>(addon, appstate, downloaderResources, log, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
       }
       catch (Exception ex)
       {
@@ -337,19 +337,19 @@ namespace Addon.Common
         Exception error = (Exception)wrapped;
         // Exceptions are stored as an EarlyFailure. The check below then turns them into a plain
         // failure result, the same as failures the body reports itself.
-        r = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(error, "failure_download_resume_helper"))));
+        result = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(error, "failure_download_resume_helper"))));
       }
 
       // Only an EarlyFailure is reported as failure. Any other second-choice outcome falls through
       // and is returned as success, so a new failure case must be mapped here or it will read as a
       // finished download.
-      if (r is FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)
+      if (result is FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)
       {
-        FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 v = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)(r);
+        FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 failure = (FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2)(result);
 
-        if (v.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
+        if (failure.Item is Utilities.ChoiceOverload<Unit>.EarlyFailure)
         {
-          Utilities.ChoiceMessage item = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)(v.Item)).item;
+          Utilities.ChoiceMessage item = ((Utilities.ChoiceOverload<Unit>.EarlyFailure)(failure.Item)).item;
 
           return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(item);
         }
@@ -582,19 +582,19 @@ namespace Addon.Common
           int _unionCaseTag = 0;
           if (this is LoadParameterMsgsV3.Load)
           {
-            Addon.Common.UtilitiesV3.LoadParameterMsgsV3.Load people = (Addon.Common.UtilitiesV3.LoadParameterMsgsV3.Load)(this);
+            Addon.Common.UtilitiesV3.LoadParameterMsgsV3.Load load = (Addon.Common.UtilitiesV3.LoadParameterMsgsV3.Load)(this);
             _unionCaseTag = 0;
             // The case tag is mixed into the item's hash, which keeps the two cases from colliding
             // as easily when their items hash the same.
-            return (int)(-1640531527 + (((people.item.GetHashCode(comp) + (_unionCaseTag << 6)) + (_unionCaseTag >> 2))));
+            return (int)(-1640531527 + (((load.item.GetHashCode(comp) + (_unionCaseTag << 6)) + (_unionCaseTag >> 2))));
           }
           else
           {
-            Addon.Common.UtilitiesV3.LoadParameterMsgsV3.GetAdapters people = (Addon.Common.UtilitiesV3.LoadParameterMsgsV3.GetAdapters)(this);
+            Addon.Common.UtilitiesV3.LoadParameterMsgsV3.GetAdapters getAdapters = (Addon.Common.UtilitiesV3.LoadParameterMsgsV3.GetAdapters)(this);
             _unionCaseTag = 1;
             // A reply channel has no structural equality of its own, so it is hashed through the
             // generic comparer.
-            return (int)(-1640531527 + (((LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>>(comp, people.item) + (_unionCaseTag << 6)) + (_unionCaseTag >> 2))));
+            return (int)(-1640531527 + (((LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>>(comp, getAdapters.item) + (_unionCaseTag << 6)) + (_unionCaseTag >> 2))));
           }
         }
         return (int)0;
