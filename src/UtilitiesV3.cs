@@ -513,7 +513,7 @@ namespace Addon.Common
         [DebuggerNonUserCode]
         get
         {
-          return (bool)(this is LoadParameterMsgsV3.Load);
+          return this is LoadParameterMsgsV3.Load;
         }
       }
 
@@ -530,7 +530,7 @@ namespace Addon.Common
         [DebuggerNonUserCode]
         get
         {
-          return (bool)(this is LoadParameterMsgsV3.GetAdapters);
+          return this is LoadParameterMsgsV3.GetAdapters;
         }
       }
 
@@ -552,7 +552,7 @@ namespace Addon.Common
           {
             _unionCaseTag = 0;
           }
-          return (int)_unionCaseTag;
+          return _unionCaseTag;
         }
       }
 
@@ -564,20 +564,20 @@ namespace Addon.Common
         // This is used only for debugger display. It prints the case and its item with a nesting
         // depth limit.
         debugFormat = new PrintfFormat<FSharpFunc<LoadParameterMsgsV3, string>, Unit, string, string, string>("%+0.8A");
-        return (object)ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<LoadParameterMsgsV3, string>>((PrintfFormat<FSharpFunc<LoadParameterMsgsV3, string>, Unit, string, string>)debugFormat).Invoke(this);
+        return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<LoadParameterMsgsV3, string>>(debugFormat).Invoke(this);
       }
 
       public override string ToString()
       {
         PrintfFormat<FSharpFunc<LoadParameterMsgsV3, string>, Unit, string, string, LoadParameterMsgsV3> format;
         format = new PrintfFormat<FSharpFunc<LoadParameterMsgsV3, string>, Unit, string, string, LoadParameterMsgsV3>("%+A");
-        return (string)ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<LoadParameterMsgsV3, string>>((PrintfFormat<FSharpFunc<LoadParameterMsgsV3, string>, Unit, string, string>)format).Invoke(this);
+        return ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<LoadParameterMsgsV3, string>>(format).Invoke(this);
       }
 
       public int GetHashCode(IEqualityComparer comp)
       {
         // Inside an instance method this is never null, so the trailing 0 is never reached.
-        if ((bool)(this != null))
+        if (this != null)
         {
           int _unionCaseTag = 0;
           if (this is LoadParameterMsgsV3.Load)
@@ -586,7 +586,7 @@ namespace Addon.Common
             _unionCaseTag = 0;
             // The case tag is mixed into the item's hash, which keeps the two cases from colliding
             // as easily when their items hash the same.
-            return (int)(-1640531527 + (((load.item.GetHashCode(comp) + (_unionCaseTag << 6)) + (_unionCaseTag >> 2))));
+            return -1640531527 + (((load.item.GetHashCode(comp) + (_unionCaseTag << 6)) + (_unionCaseTag >> 2)));
           }
           else
           {
@@ -594,17 +594,17 @@ namespace Addon.Common
             _unionCaseTag = 1;
             // A reply channel has no structural equality of its own, so it is hashed through the
             // generic comparer.
-            return (int)(-1640531527 + (((LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>>(comp, getAdapters.item) + (_unionCaseTag << 6)) + (_unionCaseTag >> 2))));
+            return -1640531527 + (((LanguagePrimitives.HashCompare.GenericHashWithComparerIntrinsic<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>>(comp, getAdapters.item) + (_unionCaseTag << 6)) + (_unionCaseTag >> 2)));
           }
         }
-        return (int)0;
+        return 0;
       }
 
       public sealed override int GetHashCode()
       {
         // The parameterless overload uses the structural generic comparer, so it agrees with the
         // comparer-based hash.
-        return (int)GetHashCode(LanguagePrimitives.GenericEqualityComparer);
+        return GetHashCode(LanguagePrimitives.GenericEqualityComparer);
       }
     }
   }
