@@ -420,7 +420,6 @@ namespace Addon.Common
 
       public override Unit Invoke(long size)
       {
-        IAppStateDataStoreAdapterV1 store = appstate;
         // The size is kept under the key given by the downloader resources, as a string.
         string entryKey = downloaderResources.ContentLengthEntryKey;
         object value = size;
@@ -446,7 +445,7 @@ namespace Addon.Common
 
         // The entry is written before logging, so a logged SetAppstateValue means the store call
         // has already returned.
-        store.AddEntry(entryKey, text);
+        appstate.AddEntry(entryKey, text);
         // Building a map from the sequence enumerates it once; a duplicate key would keep only one
         // value, but the two keys here differ.
         FSharpMap<string, string> metaData = new FSharpMap<string, string>(new Addon.Common.UtilitiesV3.MetadataEntries(requestGuid, size, 0, null));

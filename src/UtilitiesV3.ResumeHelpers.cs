@@ -278,12 +278,11 @@ namespace Addon.Common {
                     actionText = box != null ? box.ToString() : "";
                 }
 
-                FSharpOption<string> option = description;
                 // With a description the line reads "action: description". For example, action
                 // text "Install" and description "disk full" give "Install: disk full". Without a
                 // description the line is the action text alone.
-                if (option != null) {
-                    string descriptionValue = option.Value;
+                if (description != null) {
+                    string descriptionValue = description.Value;
                     FSharpFunc<string, FSharpFunc<string, string>> msgPrependFormat = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // The printf result is wrapped so the two strings can be applied one at a
                     // time.
