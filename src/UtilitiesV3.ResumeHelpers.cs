@@ -393,7 +393,7 @@ namespace Addon.Common {
         }
 
         /// <summary>
-        /// Holds what a response handler needs: the downloader resources, logAndTrack and the
+        /// Holds what the response file writer needs: the downloader resources, logAndTrack and the
         /// builder that made it. Its result is either a long or a ChoiceOverload&lt;T&gt;.
         /// </summary>
         [Serializable]
