@@ -53,8 +53,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20) {
-                this.logger.Error(arg00, arg10, arg20);
+            public override Unit Invoke(string source, int code, string message) {
+                this.logger.Error(source, code, message);
                 return null;
             }
         }
@@ -72,8 +72,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20) {
-                this.logger.Warn(arg00, arg10, arg20);
+            public override Unit Invoke(string source, int code, string message) {
+                this.logger.Warn(source, code, message);
                 return null;
             }
         }
@@ -91,8 +91,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20) {
-                this.logger.Info(arg00, arg10, arg20);
+            public override Unit Invoke(string source, int code, string message) {
+                this.logger.Info(source, code, message);
                 return null;
             }
         }
@@ -110,8 +110,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string arg00, int arg10, string arg20) {
-                this.logger.Debug(arg00, arg10, arg20);
+            public override Unit Invoke(string source, int code, string message) {
+                this.logger.Debug(source, code, message);
                 return null;
             }
         }
@@ -169,9 +169,9 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class GetAdaptersMessageFactoryDefault : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>, UtilitiesV3.LoadParameterMsgsV3> {
+        internal sealed class GetAdaptersMessageFactory3 : FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>, UtilitiesV3.LoadParameterMsgsV3> {
             [DebuggerNonUserCode]
-            internal GetAdaptersMessageFactoryDefault() {
+            internal GetAdaptersMessageFactory3() {
             }
 
             /// <summary>
@@ -194,45 +194,45 @@ namespace Addon.Common {
             /// </summary>
             public override Unit Invoke(T addon, Utilities.LogLevel level, string msg) {
                 Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV3.LogMessageAction<T>(addon, level, msg), Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(
-                    new UtilitiesV3.LoggerAdapterSelector(), UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new UtilitiesV3.GetAdaptersMessageFactoryDefault(), null)));
+                    new UtilitiesV3.LoggerAdapterSelector(), UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new UtilitiesV3.GetAdaptersMessageFactory3(), null)));
                 return null;
             }
         }
 
         [Serializable]
-        internal sealed class PartialStringFunction : FSharpFunc<string, string> {
+        internal sealed class LogAndTrackLineForwarder : FSharpFunc<string, string> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> innerFunction;
 
             [DebuggerNonUserCode]
-            internal PartialStringFunction(FSharpFunc<string, string> innerFunction) {
+            internal LogAndTrackLineForwarder(FSharpFunc<string, string> innerFunction) {
                 this.innerFunction = innerFunction;
             }
 
             /// <summary>
             /// Passes its argument straight to the wrapped one-argument function.
             /// </summary>
-            public override string Invoke(string arg20) {
-                return this.innerFunction.Invoke(arg20);
+            public override string Invoke(string value) {
+                return this.innerFunction.Invoke(value);
             }
         }
 
         [Serializable]
-        internal sealed class CurriedStringFunction : FSharpFunc<string, FSharpFunc<string, string>> {
+        internal sealed class LogAndTrackLineCurryStep : FSharpFunc<string, FSharpFunc<string, string>> {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> outerFunction;
 
             [DebuggerNonUserCode]
-            internal CurriedStringFunction(FSharpFunc<string, FSharpFunc<string, string>> outerFunction) {
+            internal LogAndTrackLineCurryStep(FSharpFunc<string, FSharpFunc<string, string>> outerFunction) {
                 this.outerFunction = outerFunction;
             }
 
             /// <summary>
             /// Applies the first string and wraps the remaining one-argument function.
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10) {
-                FSharpFunc<string, string> a = this.outerFunction.Invoke(arg10);
-                return new UtilitiesV3.PartialStringFunction(a);
+            public override FSharpFunc<string, string> Invoke(string value) {
+                FSharpFunc<string, string> next = this.outerFunction.Invoke(value);
+                return new UtilitiesV3.LogAndTrackLineForwarder(next);
             }
         }
 
@@ -278,17 +278,16 @@ namespace Addon.Common {
                     actionText = box != null ? box.ToString() : "";
                 }
 
-                FSharpOption<string> option = description;
                 // With a description the line reads "action: description". For example, action
                 // text "Install" and description "disk full" give "Install: disk full". Without a
                 // description the line is the action text alone.
-                if (option != null) {
-                    string descriptionValue = option.Value;
+                if (description != null) {
+                    string descriptionValue = description.Value;
                     FSharpFunc<string, FSharpFunc<string, string>> msgPrependFormat = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // The printf result is wrapped so the two strings can be applied one at a
                     // time.
-                    CurriedStringFunction r = new UtilitiesV3.CurriedStringFunction(msgPrependFormat);
-                    message = FSharpFunc<string, string>.InvokeFast<string>(r, actionText, descriptionValue);
+                    LogAndTrackLineCurryStep curryStep = new UtilitiesV3.LogAndTrackLineCurryStep(msgPrependFormat);
+                    message = FSharpFunc<string, string>.InvokeFast<string>(curryStep, actionText, descriptionValue);
                 } else {
                     message = actionText;
                 }
@@ -376,16 +375,16 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed class LogAndTrackTypeFunction : FSharpTypeFunc {
+        internal sealed class WriteHelperTypeFunc : FSharpTypeFunc {
             [DebuggerNonUserCode]
-            internal LogAndTrackTypeFunction(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
+            internal WriteHelperTypeFunc(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
             }
 
             [DebuggerNonUserCode]
             public override object Specialize<T>() {
-                return new UtilitiesV3.ResponseHandler<T>(this.downloaderResources, this.logAndTrack, this);
+                return new UtilitiesV3.ResponseFileWriter<T>(this.downloaderResources, this.logAndTrack, this);
             }
 
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -394,13 +393,13 @@ namespace Addon.Common {
         }
 
         /// <summary>
-        /// Holds what a response handler needs: the downloader resources, logAndTrack and the
+        /// Holds what the response file writer needs: the downloader resources, logAndTrack and the
         /// builder that made it. Its result is either a long or a ChoiceOverload&lt;T&gt;.
         /// </summary>
         [Serializable]
-        internal sealed class ResponseHandler<T> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<T>>> {
+        internal sealed class ResponseFileWriter<T> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<T>>> {
             [DebuggerNonUserCode]
-            internal ResponseHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.LogAndTrackTypeFunction builder) {
+            internal ResponseFileWriter(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, UtilitiesV3.WriteHelperTypeFunc builder) {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
                 this.builder = builder;
@@ -412,8 +411,8 @@ namespace Addon.Common {
             /// answer starts the file afresh. The folder of the file is created when missing.
             /// </summary>
             public override FSharpChoice<long, Utilities.ChoiceOverload<T>> Invoke(HttpResponseMessage response, Guid requestGuid) {
-                FSharpMap<string, string> details = new FSharpMap<string, string>(new UtilitiesV3.RequestGuidSequence(requestGuid, 0, null));
-                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(details);
+                FSharpMap<string, string> requestMetaData = new FSharpMap<string, string>(new UtilitiesV3.RequestGuidSequence(requestGuid, 0, null));
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(requestMetaData);
                 FSharpChoice<long, Utilities.ChoiceOverload<T>> result;
                 try {
                     string outputFilePath = this.downloaderResources.OutputFilePath;
@@ -453,7 +452,7 @@ namespace Addon.Common {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-            public UtilitiesV3.LogAndTrackTypeFunction builder;
+            public UtilitiesV3.WriteHelperTypeFunc builder;
         }
 
         /// <summary>
@@ -521,13 +520,13 @@ namespace Addon.Common {
         }
 
         [Serializable]
-        internal sealed partial class LogAndTrackTypeShell : FSharpTypeFunc {
+        internal sealed partial class TryDeleteBaseDirTypeFunc : FSharpTypeFunc {
             public Utilities.ResumeDownloaderResources downloaderResources;
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
             [DebuggerNonUserCode]
-            internal LogAndTrackTypeShell(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
+            internal TryDeleteBaseDirTypeFunc(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack) {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
             }

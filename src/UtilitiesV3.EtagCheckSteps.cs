@@ -397,7 +397,7 @@ namespace Addon.Common
     /// metadata.
     /// </summary>
     [Serializable]
-    internal sealed class SizeLogger : FSharpFunc<long, Unit>
+    internal sealed class SizeRecorder : FSharpFunc<long, Unit>
     {
       public IAppStateDataStoreAdapterV1 appstate;
 
@@ -410,7 +410,7 @@ namespace Addon.Common
       public Guid requestGuid;
 
       [global::System.Diagnostics.DebuggerNonUserCode]
-      internal SizeLogger(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, Guid requestGuid)
+      internal SizeRecorder(IAppStateDataStoreAdapterV1 appstate, ResumeDownloaderResources downloaderResources, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<LogLevel, Unit>>>> logAndTrack, Guid requestGuid)
       {
         this.appstate = appstate;
         this.downloaderResources = downloaderResources;
@@ -418,12 +418,11 @@ namespace Addon.Common
         this.requestGuid = requestGuid;
       }
 
-      public override Unit Invoke(long x)
+      public override Unit Invoke(long size)
       {
-        IAppStateDataStoreAdapterV1 store = appstate;
         // The size is kept under the key given by the downloader resources, as a string.
         string entryKey = downloaderResources.ContentLengthEntryKey;
-        object value = x;
+        object value = size;
         string text;
         if (value != null)
         {
@@ -446,10 +445,10 @@ namespace Addon.Common
 
         // The entry is written before logging, so a logged SetAppstateValue means the store call
         // has already returned.
-        store.AddEntry(entryKey, text);
+        appstate.AddEntry(entryKey, text);
         // Building a map from the sequence enumerates it once; a duplicate key would keep only one
         // value, but the two keys here differ.
-        FSharpMap<string, string> metaData = new FSharpMap<string, string>(new Addon.Common.UtilitiesV3.MetadataEntries(requestGuid, x, 0, null));
+        FSharpMap<string, string> metaData = new FSharpMap<string, string>(new Addon.Common.UtilitiesV3.MetadataEntries(requestGuid, size, 0, null));
         // Logged at Info with "size" as the detail and the size plus request_guid as metadata.
         return FSharpFunc<AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, LogLevel, Unit>(logAndTrack, AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), FSharpOption<FSharpMap<string, string>>.Some(metaData), LogLevel.Info);
       }
