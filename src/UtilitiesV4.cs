@@ -769,12 +769,12 @@ namespace Addon.Common
                 this.logger = logger;
             }
             /// <summary>
-            /// The source, line and text are forwarded unchanged to the logger's Error method.
+            /// The source, code and message are forwarded unchanged to the logger's Error method.
             /// Returning null is how F# represents unit.
             /// </summary>
-            public override Unit Invoke(string source, int line, string text)
+            public override Unit Invoke(string source, int code, string message)
             {
-                this.logger.Error(source, line, text);
+                this.logger.Error(source, code, message);
                 return (Unit)null;
             }
         }
@@ -793,9 +793,9 @@ namespace Addon.Common
             /// This passes the arguments straight through at warning level, the same way the error
             /// closure does.
             /// </summary>
-            public override Unit Invoke(string source, int line, string text)
+            public override Unit Invoke(string source, int code, string message)
             {
-                this.logger.Warn(source, line, text);
+                this.logger.Warn(source, code, message);
                 return (Unit)null;
             }
         }
@@ -814,9 +814,9 @@ namespace Addon.Common
             /// <summary>
             /// This passes the arguments straight through at info level.
             /// </summary>
-            public override Unit Invoke(string source, int line, string text)
+            public override Unit Invoke(string source, int code, string message)
             {
-                this.logger.Info(source, line, text);
+                this.logger.Info(source, code, message);
                 return (Unit)null;
             }
         }
@@ -834,9 +834,9 @@ namespace Addon.Common
             /// <summary>
             /// This passes the arguments straight through at debug level.
             /// </summary>
-            public override Unit Invoke(string source, int line, string text)
+            public override Unit Invoke(string source, int code, string message)
             {
-                this.logger.Debug(source, line, text);
+                this.logger.Debug(source, code, message);
                 return (Unit)null;
             }
         }
