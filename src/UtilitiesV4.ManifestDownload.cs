@@ -265,7 +265,7 @@ namespace Addon.Common
         /// Closure that applies the wrapped function.
         /// </summary>
         [Serializable()]
-        internal sealed class PartialStringFunction : FSharpFunc<string, string>
+        internal sealed class DownloadStartStringPartial : FSharpFunc<string, string>
         {
             
             /// <summary>
@@ -275,11 +275,11 @@ namespace Addon.Common
             public FSharpFunc<string, string> WrappedFunction;
             
             /// <summary>
-            /// initializes a new instance of the <see cref="PartialStringFunction" /> closure.
+            /// initializes a new instance of the <see cref="DownloadStartStringPartial" /> closure.
             /// </summary>
             /// <param name="wrappedFunction">the incoming value of closure</param>
             [DebuggerNonUserCode()]
-            internal PartialStringFunction(FSharpFunc<string, string> wrappedFunction)
+            internal DownloadStartStringPartial(FSharpFunc<string, string> wrappedFunction)
             {
                 // The wrapped function is the formatter after its first string has been applied.
                 this.WrappedFunction = wrappedFunction;
@@ -288,11 +288,11 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override string Invoke(string arg20)
+            public override string Invoke(string argument)
             {
                 // Supplying the second string completes the format and yields the finished
                 // message.
-                return this.WrappedFunction.Invoke(arg20);
+                return this.WrappedFunction.Invoke(argument);
             }
         }
 
@@ -300,7 +300,7 @@ namespace Addon.Common
         /// Closure that applies the first argument of a curried formatter.
         /// </summary>
         [Serializable()]
-        internal sealed class CurriedStringFunction : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class DownloadStartStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             
             /// <summary>
@@ -310,11 +310,11 @@ namespace Addon.Common
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStep;
             
             /// <summary>
-            /// initializes a new instance of the <see cref="CurriedStringFunction" /> closure.
+            /// initializes a new instance of the <see cref="DownloadStartStringCurry" /> closure.
             /// </summary>
             /// <param name="firstStep">the incoming value of closure</param>
             [DebuggerNonUserCode()]
-            internal CurriedStringFunction(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
+            internal DownloadStartStringCurry(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
             {
                 // The formatter is kept uncalled until Invoke receives the first string.
                 this.FirstStep = firstStep;
@@ -323,13 +323,13 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string argument)
             {
-                FSharpFunc<string, string> fun;
+                FSharpFunc<string, string> partial;
                 // Applying the first string yields a function that still waits for the second.
                 // Wrapping it keeps the two-step application the curried format expects.
-                fun = this.FirstStep.Invoke(arg10);
-                return new UtilitiesV4.PartialStringFunction(fun);
+                partial = this.FirstStep.Invoke(argument);
+                return new UtilitiesV4.DownloadStartStringPartial(partial);
             }
         }
         
@@ -337,7 +337,7 @@ namespace Addon.Common
         /// Closure that applies the wrapped function.
         /// </summary>
         [Serializable()]
-        internal sealed class PartialStringFunctionAlt : FSharpFunc<string, string>
+        internal sealed class DownloadCompleteStringPartial : FSharpFunc<string, string>
         {
             
             /// <summary>
@@ -347,11 +347,11 @@ namespace Addon.Common
             public FSharpFunc<string, string> WrappedFunction;
             
             /// <summary>
-            /// initializes a new instance of the <see cref="PartialStringFunctionAlt" /> closure.
+            /// initializes a new instance of the <see cref="DownloadCompleteStringPartial" /> closure.
             /// </summary>
             /// <param name="wrappedFunction">the incoming value of closure</param>
             [DebuggerNonUserCode()]
-            internal PartialStringFunctionAlt(FSharpFunc<string, string> wrappedFunction)
+            internal DownloadCompleteStringPartial(FSharpFunc<string, string> wrappedFunction)
             {
                 // The wrapped function is the completion formatter after its action text has been
                 // applied.
@@ -361,10 +361,10 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override string Invoke(string arg20)
+            public override string Invoke(string argument)
             {
                 // The second string is applied here, which produces the completion message text.
-                return this.WrappedFunction.Invoke(arg20);
+                return this.WrappedFunction.Invoke(argument);
             }
         }
         
@@ -372,7 +372,7 @@ namespace Addon.Common
         /// Closure that applies the first argument of a curried formatter.
         /// </summary>
         [Serializable()]
-        internal sealed class CurriedStringFunctionAlt : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class DownloadCompleteStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             
             /// <summary>
@@ -382,11 +382,11 @@ namespace Addon.Common
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStep;
             
             /// <summary>
-            /// initializes a new instance of the <see cref="CurriedStringFunctionAlt" /> closure.
+            /// initializes a new instance of the <see cref="DownloadCompleteStringCurry" /> closure.
             /// </summary>
             /// <param name="firstStep">the incoming value of closure</param>
             [DebuggerNonUserCode()]
-            internal CurriedStringFunctionAlt(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
+            internal DownloadCompleteStringCurry(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
             {
                 // The completion formatter is kept uncalled until Invoke receives the action text.
                 this.FirstStep = firstStep;
@@ -395,13 +395,13 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string argument)
             {
-                FSharpFunc<string, string> fun;
+                FSharpFunc<string, string> partial;
                 // The first string is applied here, leaving a function that waits for the address.
-                fun = this.FirstStep.Invoke(arg10);
-                // This copy serves the completion message and behaves like CurriedStringFunction.
-                return new UtilitiesV4.PartialStringFunctionAlt(fun);
+                partial = this.FirstStep.Invoke(argument);
+                // This copy serves the completion message and behaves like DownloadStartStringCurry.
+                return new UtilitiesV4.DownloadCompleteStringPartial(partial);
             }
         }
         
@@ -480,7 +480,7 @@ namespace Addon.Common
                     format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // For an address "m.xml" the logged message is the DownloadComplete action's
                     // ToString text followed by ": m.xml".
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.CurriedStringFunctionAlt(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.DownloadCompleteStringCurry(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 }
                 // This is reached only after a successful download. The same array is returned as
                 // the success case, so the bytes pass through untouched.
@@ -576,7 +576,7 @@ namespace Addon.Common
                     format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // For an address "m.xml" this logs the DownloadStart action's ToString text
                     // followed by ": m.xml".
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.CurriedStringFunction(format), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.DownloadStartStringCurry(format), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
                 }
                 // DownloadByteArray returns an option. OptionToChoice turns None into a failure
                 // tagged FailureServiceTagCsv with the detail "downloading", and Bind then skips
@@ -820,11 +820,11 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override string Invoke(string arg20)
+            public override string Invoke(string argument)
             {
-                // This uses the same two-step application as PartialStringFunction: the second
+                // This uses the same two-step application as DownloadStartStringPartial: the second
                 // string finishes the format.
-                return this.WrappedFunction.Invoke(arg20);
+                return this.WrappedFunction.Invoke(argument);
             }
         }
         
@@ -854,11 +854,11 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string argument)
             {
-                // Same two-step application as CurriedStringFunction.
-                FSharpFunc<string, string> fun = this.FirstStep.Invoke(arg10);
-                return new UtilitiesV4.PartialStringFunctionThird(fun);
+                // Same two-step application as DownloadStartStringCurry.
+                FSharpFunc<string, string> partial = this.FirstStep.Invoke(argument);
+                return new UtilitiesV4.PartialStringFunctionThird(partial);
             }
         }
     }

@@ -448,12 +448,12 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringPartialA : FSharpFunc<string, string>
+        internal sealed class KeyValueStringPartial : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> InnerFunc;
             [DebuggerNonUserCode]
-            internal StringPartialA(FSharpFunc<string, string> innerFunc)
+            internal KeyValueStringPartial(FSharpFunc<string, string> innerFunc)
                 : base()
             {
                 this.InnerFunc = innerFunc;
@@ -469,12 +469,12 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringCurryA : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class KeyValueStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
             [DebuggerNonUserCode]
-            internal StringCurryA(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+            internal KeyValueStringCurry(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
                 : base()
             {
                 this.FirstStage = firstStage;
@@ -486,7 +486,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new StringPartialA(partial));
+                return (FSharpFunc<string, string>)(new KeyValueStringPartial(partial));
             }
         }
 
@@ -509,8 +509,8 @@ namespace Addon.Common
                         string>>("%s: %s");
                 var formatter = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, 
                     FSharpFunc<string, string>>>(format);
-                var curried = new StringCurryA((FSharpFunc<string, FSharpFunc<string, string>>)formatter);
-                // The format is applied to the key and the value in a single call. StringCurryA
+                var curried = new KeyValueStringCurry((FSharpFunc<string, FSharpFunc<string, string>>)formatter);
+                // The format is applied to the key and the value in a single call. KeyValueStringCurry
                 // only adds wrapping around the partial application, so the text comes out the
                 // same as calling the formatter directly.
                 return FSharpFunc<string, string>.InvokeFast(curried, kvp.Key, kvp.Value);
@@ -580,12 +580,12 @@ namespace Addon.Common
 
 
         [Serializable]
-        internal sealed class StringPartialC : FSharpFunc<string, string>
+        internal sealed class ActionMetaStringPartial : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> InnerFunc;
             [DebuggerNonUserCode]
-            internal StringPartialC(FSharpFunc<string, string> innerFunc)
+            internal ActionMetaStringPartial(FSharpFunc<string, string> innerFunc)
                 : base()
             {
                 this.InnerFunc = innerFunc;
@@ -597,57 +597,57 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringCurryC : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class ActionMetaStringCurryInner : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
             [DebuggerNonUserCode]
-            internal StringCurryC(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+            internal ActionMetaStringCurryInner(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
                 : base()
             {
                 this.FirstStage = firstStage;
             }
             /// <summary>
-            /// This is the second stage of the three-argument chain that StringCurryD starts.
+            /// This is the second stage of the three-argument chain that ActionMetaStringCurry starts.
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new StringPartialC(partial));
+                return (FSharpFunc<string, string>)(new ActionMetaStringPartial(partial));
             }
         }
 
         [Serializable]
-        internal sealed class StringCurryD : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
+        internal sealed class ActionMetaStringCurry : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> FirstStage;
             [DebuggerNonUserCode]
-            internal StringCurryD(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> firstStage)
+            internal ActionMetaStringCurry(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> firstStage)
                 : base()
             {
                 this.FirstStage = firstStage;
             }
             /// <summary>
-            /// After the first string, the result still takes two more strings, which StringCurryC
+            /// After the first string, the result still takes two more strings, which ActionMetaStringCurryInner
             /// then supplies one at a time.
             /// </summary>
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, FSharpFunc<string, string>>)(new StringCurryC(partial));
+                return (FSharpFunc<string, FSharpFunc<string, string>>)(new ActionMetaStringCurryInner(partial));
             }
         }
 
 
 
         [Serializable]
-        internal sealed class StringPartialD : FSharpFunc<string, string>
+        internal sealed class ActionStringPartial : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> InnerFunc;
             [DebuggerNonUserCode]
-            internal StringPartialD(FSharpFunc<string, string> innerFunc)
+            internal ActionStringPartial(FSharpFunc<string, string> innerFunc)
                 : base()
             {
                 this.InnerFunc = innerFunc;
@@ -660,12 +660,12 @@ namespace Addon.Common
 
 
         [Serializable]
-        internal sealed class StringCurryE : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class ActionStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
             [DebuggerNonUserCode]
-            internal StringCurryE(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+            internal ActionStringCurry(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
                 : base()
             {
                 this.FirstStage = firstStage;
@@ -676,7 +676,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new StringPartialD(partial));
+                return (FSharpFunc<string, string>)(new ActionStringPartial(partial));
             }
         }
 
@@ -714,13 +714,13 @@ namespace Addon.Common
                 {
                     var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new StringCurryD(format), action.ToString(), detailsText, metaText.Value));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new ActionMetaStringCurry(format), action.ToString(), detailsText, metaText.Value));
                 }
                 else
                 {
                     var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringCurryE(format), action.ToString(), detailsText));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new ActionStringCurry(format), action.ToString(), detailsText));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
                 telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
