@@ -364,7 +364,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class RequestGuidSequenceAlt : GeneratedSequenceBase<Tuple<string, string>>
+        internal sealed class BaseDirDeleterGuidSequence : GeneratedSequenceBase<Tuple<string, string>>
         {
             public Guid requestGuid;
 
@@ -372,7 +372,7 @@ namespace Addon.Common
 
             public Tuple<string, string> current;
 
-            public RequestGuidSequenceAlt(Guid requestGuid, int programCounter, Tuple<string, string> current)
+            public BaseDirDeleterGuidSequence(Guid requestGuid, int programCounter, Tuple<string, string> current)
             {
                 this.requestGuid = requestGuid;
                 this.ProgramCounter = programCounter;
@@ -419,7 +419,7 @@ namespace Addon.Common
 
             public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
             {
-                return new RequestGuidSequenceAlt(requestGuid, 0, null);
+                return new BaseDirDeleterGuidSequence(requestGuid, 0, null);
             }
         }
 
@@ -428,13 +428,13 @@ namespace Addon.Common
         #region Resume downloader pipelines
 
         [Serializable]
-        internal sealed class LogAndTrackSpecializer : FSharpTypeFunc
+        internal sealed class ResponseFileWriterSpecializer : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            internal LogAndTrackSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal ResponseFileWriterSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -446,20 +446,20 @@ namespace Addon.Common
             /// </summary>
             public override object Specialize<TChoice>()
             {
-                return new HttpResponseHandler<TChoice>(this.downloaderResources, this.logAndTrack, this);
+                return new ResponseFileWriter<TChoice>(this.downloaderResources, this.logAndTrack, this);
             }
         }
 
         [Serializable]
-        internal sealed partial class HttpResponseHandler<TChoice> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<TChoice>>>
+        internal sealed partial class ResponseFileWriter<TChoice> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<TChoice>>>
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            public LogAndTrackSpecializer SourceSpecializer;
+            public ResponseFileWriterSpecializer SourceSpecializer;
 
-            internal HttpResponseHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, LogAndTrackSpecializer sourceSpecializer)
+            internal ResponseFileWriter(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, ResponseFileWriterSpecializer sourceSpecializer)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -519,38 +519,38 @@ namespace Addon.Common
         #region Telemetry Pipelines
 
         [Serializable]
-        internal sealed class LogAndTrackUnitSpecializer : FSharpTypeFunc
+        internal sealed class BaseDirDeleterSpecializer : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            internal LogAndTrackUnitSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal BaseDirDeleterSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
             }
 
             /// <summary>
-            /// Each call builds a new GuidUnitHandler for the requested type. It shares these
+            /// Each call builds a new BaseDirDeleter for the requested type. It shares these
             /// resources and logAndTrack, and gets this specializer as SourceSpecializer.
             /// </summary>
             public override object Specialize<TChoice>()
             {
-                return new GuidUnitHandler<TChoice>(this.downloaderResources, this.logAndTrack, this);
+                return new BaseDirDeleter<TChoice>(this.downloaderResources, this.logAndTrack, this);
             }
         }
 
         [Serializable]
-        internal sealed partial class GuidUnitHandler<TChoice> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>>>
+        internal sealed partial class BaseDirDeleter<TChoice> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>>>
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            public LogAndTrackUnitSpecializer SourceSpecializer;
+            public BaseDirDeleterSpecializer SourceSpecializer;
 
-            internal GuidUnitHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, LogAndTrackUnitSpecializer sourceSpecializer)
+            internal BaseDirDeleter(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, BaseDirDeleterSpecializer sourceSpecializer)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -564,7 +564,7 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>> Invoke(Guid requestGuid)
             {
-                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidSequenceAlt(requestGuid, 0, null)));
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new BaseDirDeleterGuidSequence(requestGuid, 0, null)));
                 FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>> result;
                 try
                 {

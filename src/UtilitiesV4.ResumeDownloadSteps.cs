@@ -652,8 +652,8 @@ namespace Addon.Common
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new UtilitiesV4.TelemetryToAdapters<T>();
             FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV4.LogMessageFunction<T>();
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV4.TrackAndLogClosure<T>(addon, downloaderResources, telemetry, log);
-            FSharpTypeFunc writeHelper = new UtilitiesV4.LogAndTrackSpecializer(downloaderResources, logAndTrack);
-            FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV4.LogAndTrackUnitSpecializer(downloaderResources, logAndTrack);
+            FSharpTypeFunc writeHelper = new UtilitiesV4.ResponseFileWriterSpecializer(downloaderResources, logAndTrack);
+            FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV4.BaseDirDeleterSpecializer(downloaderResources, logAndTrack);
             FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
             FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
             FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> r;
