@@ -462,7 +462,7 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(byte[] _arg4)
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(byte[] manifestBytes)
             {
                 FSharpChoice<byte[], Utilities.ChoiceMessage> results;
                 // trackAction picks exactly one sink. When it is true the completion goes to
@@ -484,7 +484,7 @@ namespace Addon.Common
                 }
                 // This is reached only after a successful download. The same array is returned as
                 // the success case, so the bytes pass through untouched.
-                results = Utilities.either.Return<byte[], Utilities.ChoiceMessage>(_arg4);
+                results = Utilities.either.Return<byte[], Utilities.ChoiceMessage>(manifestBytes);
                 // The result is the success case carrying the downloaded bytes.
                 return results;
             }
@@ -554,7 +554,7 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri _arg3)
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri manifestUri)
             {
                 FSharpx.Choice.EitherBuilder either;
                 FSharpChoice<byte[], Utilities.ChoiceMessage> results;
@@ -582,7 +582,7 @@ namespace Addon.Common
                 // tagged FailureServiceTagCsv with the detail "downloading", and Bind then skips
                 // DownloadCompleteHandler. Only Some(bytes) reaches the completion step, so a
                 // failed download leaves a start record with no matching completion.
-                results = either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), (FSharpOption<FSharpMap<string, string>>)null)), this.downloader.DownloadByteArray(_arg3)), new UtilitiesV4.DownloadCompleteHandler<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
+                results = either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), (FSharpOption<FSharpMap<string, string>>)null)), this.downloader.DownloadByteArray(manifestUri)), new UtilitiesV4.DownloadCompleteHandler<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
                 // This is either the completion handler's success with the bytes or the failure
                 // produced by OptionToChoice.
                 return results;
@@ -653,7 +653,7 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Unit _arg1)
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Unit unitVar)
             {
                 FSharpx.Choice.EitherBuilder either;
                 Uri manifestUri;

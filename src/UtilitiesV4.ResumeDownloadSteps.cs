@@ -189,11 +189,11 @@ namespace Addon.Common
             {
                 // ContentLength is a nullable long. OfNullable turns a missing header into None,
                 // so the handler below simply does nothing in that case.
-                FSharpOption<long> castLength = OptionModule.OfNullable<long>(this.response.Content.Headers.ContentLength);
+                FSharpOption<long> headerContentLength = OptionModule.OfNullable<long>(this.response.Content.Headers.ContentLength);
                 // The header length is stored before the body is written. The same option is then
                 // handed to StoreContentLengthStep, which decides there whether to verify against
                 // it or against the written count.
-                OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid), castLength);
+                OptionModule.Iterate<long>(new UtilitiesV3.SizeLogger(this.appstate, this.downloaderResources, this.logAndTrack, this.requestGuid), headerContentLength);
                 // An absent ETag header and an empty tag are both treated as missing.
                 string tag = this.response.Headers.ETag == null ? null : this.response.Headers.ETag.Tag;
                 // A missing ETag is logged as FailureRetrieveEtag, but the download still
@@ -222,7 +222,7 @@ namespace Addon.Common
                 // Specialize<Unit>() fixes the generic helper's type argument so it can be called
                 // with the response and request id. A write failure stops the chain before any
                 // size is stored or any verification runs.
-                return either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)write.Specialize<Unit>(), message, guid), new UtilitiesV4.StoreContentLengthStep(this.appstate, this.downloaderResources, this.logAndTrack, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response, castLength));
+                return either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)write.Specialize<Unit>(), message, guid), new UtilitiesV4.StoreContentLengthStep(this.appstate, this.downloaderResources, this.logAndTrack, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response, headerContentLength));
             }
         }
 
@@ -656,19 +656,19 @@ namespace Addon.Common
             FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV4.BaseDirDeleterSpecializer(downloaderResources, logAndTrack);
             FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
             FSharpTypeFunc requestHeader = new UtilitiesV2.DownloadStepFour(appstate, downloaderResources, logAndTrack);
-            FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> r;
+            FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> result;
             try
             {
-                r = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV4.DownloadWithResumeBody<T>(addon, appstate, downloaderResources, log, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
+                result = Utilities.RunEither<Unit, Utilities.ChoiceOverload<Unit>>(Utilities.either, new UtilitiesV4.DownloadWithResumeBody<T>(addon, appstate, downloaderResources, log, logAndTrack, writeHelper, tryDeleteBaseDir, verifyFile, requestHeader));
             }
             catch (Exception ex)
             {
                 object wrapped = ex is System.Runtime.CompilerServices.RuntimeWrappedException ? ((System.Runtime.CompilerServices.RuntimeWrappedException)ex).WrappedException : ex;
-                r = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>((Exception)wrapped, "failure_download_resume_helper"))));
+                result = FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.NewChoice2Of2(Utilities.ChoiceOverload<Unit>.NewEarlyFailure(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>((Exception)wrapped, "failure_download_resume_helper"))));
             }
             // Only an EarlyFailure is a failure; an EarlySuccess (file already on disk) is
             // success like a finished download.
-            FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 stopped = r as FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2;
+            FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2 stopped = result as FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>.Choice2Of2;
             if (stopped != null)
             {
                 Utilities.ChoiceOverload<Unit>.EarlyFailure failure = stopped.Item as Utilities.ChoiceOverload<Unit>.EarlyFailure;

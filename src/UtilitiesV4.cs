@@ -388,9 +388,8 @@ namespace Addon.Common
             /// current state: a GetAdapters request leaves the stored parameters unchanged, and a
             /// Load replaces them.
             /// </summary>
-            public override FSharpAsync<TResult> Invoke(LoadParameterMsgsV4 _arg1)
+            public override FSharpAsync<TResult> Invoke(LoadParameterMsgsV4 message)
             {
-                var message = _arg1;
                 var getAdapters = message as LoadParameterMsgsV4.GetAdapters;
                 if (getAdapters != null)
                 {
