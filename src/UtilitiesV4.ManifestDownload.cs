@@ -230,7 +230,7 @@ namespace Addon.Common
                 // Then Map picks the logger adapter, and Iterate hands it to the dispatcher. When
                 // the reply is None, because no parameters are loaded, Map and Iterate both skip
                 // and the message is dropped without an error.
-                OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV4.LogLevelDispatcher<T>(addon, level, msg), OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(new UtilitiesV4.LoggerAdapterSelector2(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new UtilitiesV4.GetAdaptersMessageFactory2(), (FSharpOption<int>)null)));
+                OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV4.LogLevelDispatcher<T>(addon, level, msg), OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(new UtilitiesV4.LoggerAdapterSelector2(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new UtilitiesV4.GetAdaptersMessageFactory2(), null)));
                 return null;
             }
         }
@@ -471,7 +471,7 @@ namespace Addon.Common
                 {
                     // The address is the telemetry detail. None for the map means no extra
                     // properties are attached.
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), (FSharpOption<FSharpMap<string, string>>)null, this.addon);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 }
                 else
                 {
@@ -567,7 +567,7 @@ namespace Addon.Common
                 {
                     // This runs before DownloadByteArray is called, so the start is recorded even
                     // for downloads that later fail.
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), (FSharpOption<FSharpMap<string, string>>)null, this.addon);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 }
                 else
                 {
@@ -582,7 +582,7 @@ namespace Addon.Common
                 // tagged FailureServiceTagCsv with the detail "downloading", and Bind then skips
                 // DownloadCompleteHandler. Only Some(bytes) reaches the completion step, so a
                 // failed download leaves a start record with no matching completion.
-                results = either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), (FSharpOption<FSharpMap<string, string>>)null)), this.downloader.DownloadByteArray(manifestUri)), new UtilitiesV4.DownloadCompleteHandler<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
+                results = either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(manifestUri)), new UtilitiesV4.DownloadCompleteHandler<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
                 // This is either the completion handler's success with the bytes or the failure
                 // produced by OptionToChoice.
                 return results;
@@ -673,7 +673,7 @@ namespace Addon.Common
                 {
                     // This failure reaches the caller through Bind unchanged. DownloadStartHandler
                     // is never invoked, so no start is recorded and no download is attempted.
-                    @out = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), (FSharpOption<FSharpMap<string, string>>)null)));
+                    @out = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
                 }
                 // The download step runs only for a parsed Uri. All captured values are passed on
                 // unchanged.

@@ -366,7 +366,7 @@ namespace Addon.Common
             {
                 // The agent starts with no parameters (None), so requests that arrive before the
                 // first Load are answered with None.
-                return CreateDelayedLoadAsync<Microsoft.FSharp.Core.Unit>(inbox, (FSharpOption<LoadParametersV4>)null);
+                return CreateDelayedLoadAsync<Microsoft.FSharp.Core.Unit>(inbox, null);
             }
         }
 
@@ -442,7 +442,7 @@ namespace Addon.Common
                 // Passing None as the timeout waits with no time limit, so the loop idles until a
                 // message arrives.
                 return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<LoadParameterMsgsV4, TResult>(
-                    inbox.Receive((FSharpOption<int>)null), handler);
+                    inbox.Receive(null), handler);
             }
         }
 
@@ -485,7 +485,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new KeyValueStringPartial(partial));
+                return new KeyValueStringPartial(partial);
             }
         }
 
@@ -508,7 +508,7 @@ namespace Addon.Common
                         string>>("%s: %s");
                 var formatter = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, 
                     FSharpFunc<string, string>>>(format);
-                var curried = new KeyValueStringCurry((FSharpFunc<string, FSharpFunc<string, string>>)formatter);
+                var curried = new KeyValueStringCurry(formatter);
                 // The format is applied to the key and the value in a single call. KeyValueStringCurry
                 // only adds wrapping around the partial application, so the text comes out the
                 // same as calling the formatter directly.
@@ -529,7 +529,7 @@ namespace Addon.Common
             {
                 // Pairs come out in the map's key order, since an F# map enumerates its keys
                 // sorted. The same metadata therefore always yields the same string.
-                var pairs = SeqModule.Map<KeyValuePair<string, string>, string>(new KeyValueToString(), (IEnumerable<KeyValuePair<string, string>>)meta);
+                var pairs = SeqModule.Map<KeyValuePair<string, string>, string>(new KeyValueToString(), meta);
                 var separator = ";";
                 // Entries are joined with ";" and no space. {a=1, b=2} gives "a: 1;b: 2", a single
                 // entry has no separator, and an empty map gives "".
@@ -573,7 +573,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new StringPartialB(partial));
+                return new StringPartialB(partial);
             }
         }
 
@@ -612,7 +612,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new ActionMetaStringPartial(partial));
+                return new ActionMetaStringPartial(partial);
             }
         }
 
@@ -634,7 +634,7 @@ namespace Addon.Common
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, FSharpFunc<string, string>>)(new ActionMetaStringCurryInner(partial));
+                return new ActionMetaStringCurryInner(partial);
             }
         }
 
@@ -675,7 +675,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new ActionStringPartial(partial));
+                return new ActionStringPartial(partial);
             }
         }
 
@@ -723,7 +723,7 @@ namespace Addon.Common
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
                 telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
-                return (Unit)null;
+                return null;
             }
         }
 
@@ -774,7 +774,7 @@ namespace Addon.Common
             public override Unit Invoke(string source, int code, string message)
             {
                 this.logger.Error(source, code, message);
-                return (Unit)null;
+                return null;
             }
         }
 
@@ -795,7 +795,7 @@ namespace Addon.Common
             public override Unit Invoke(string source, int code, string message)
             {
                 this.logger.Warn(source, code, message);
-                return (Unit)null;
+                return null;
             }
         }
 
@@ -816,7 +816,7 @@ namespace Addon.Common
             public override Unit Invoke(string source, int code, string message)
             {
                 this.logger.Info(source, code, message);
-                return (Unit)null;
+                return null;
             }
         }
 
@@ -836,7 +836,7 @@ namespace Addon.Common
             public override Unit Invoke(string source, int code, string message)
             {
                 this.logger.Debug(source, code, message);
-                return (Unit)null;
+                return null;
             }
         }
 
