@@ -34,13 +34,10 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unit)
             {
-                FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAction = this.logAndTrack;
-                Utilities.AddonActionStrings action = Utilities.AddonActionStrings.DownloadComplete;
-                HttpStatusCode statusCode = this.response.StatusCode;
                 // The status is logged by enum name in lower case. For example, HttpStatusCode.OK
                 // becomes "ok" and PartialContent becomes "partialcontent". Lower-casing with the
                 // invariant culture keeps the text the same on every machine locale.
-                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAction, action, FSharpOption<string>.Some(statusCode.ToString().ToLowerInvariant()), this.defaultMetaData, Utilities.LogLevel.Info);
+                FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.response.StatusCode.ToString().ToLowerInvariant()), this.defaultMetaData, Utilities.LogLevel.Info);
                 // F# represents unit as null, so this is the success case carrying unit. It lets
                 // the enclosing Bind chain finish as a success.
                 return Utilities.either.Return<Unit, Utilities.ChoiceOverload<Unit>>(null);
@@ -93,14 +90,10 @@ namespace Addon.Common
                 // writing, so nothing is stored here.
                 if (this.headerContentLength != null)
                 {
-                    FSharpOption<long> expectedLength = this.headerContentLength;
-                    FSharpTypeFunc verify = this.verifyFile;
-                    long length = expectedLength.Value;
-                    Guid guid = this.requestGuid;
                     // The file is verified against the server-reported length, not against
                     // bytesWritten. A truncated write therefore shows up as a verification
                     // failure.
-                    verifyResult = FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)verify.Specialize<Unit>(), length, guid);
+                    verifyResult = FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)this.verifyFile.Specialize<Unit>(), this.headerContentLength.Value, this.requestGuid);
                 }
                 else
                 {
@@ -109,11 +102,7 @@ namespace Addon.Common
                     // to compare against.
                     FSharpMap<string, string> sizeMetaData = new FSharpMap<string, string>(new UtilitiesV3.MetadataEntries(this.requestGuid, bytesWritten, 0, null));
                     FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(sizeMetaData);
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = this.logAndTrack;
-                    Utilities.AddonActionStrings action = Utilities.AddonActionStrings.SetAppstateValue;
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAndTrack, action, FSharpOption<string>.Some("size"), metaData, Utilities.LogLevel.Info);
-                    IAppStateDataStoreAdapterV1 store = this.appstate;
-                    string sizeKey = this.downloaderResources.ContentLengthEntryKey;
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("size"), metaData, Utilities.LogLevel.Info);
                     // Boxing a long never yields null, so only the IFormattable branch can run for
                     // this value.
                     object boxedSize = bytesWritten;
@@ -139,12 +128,10 @@ namespace Addon.Common
                     }
                     // The size is saved before verification. It stays in app state even if the
                     // check below fails.
-                    store.AddEntry(sizeKey, sizeText);
-                    FSharpTypeFunc verify = this.verifyFile;
-                    Guid guid = this.requestGuid;
+                    this.appstate.AddEntry(this.downloaderResources.ContentLengthEntryKey, sizeText);
                     // With no header, the file is checked against the count the writer itself
                     // reported. This confirms the file on disk matches what was written.
-                    verifyResult = FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)verify.Specialize<Unit>(), bytesWritten, guid);
+                    verifyResult = FSharpFunc<long, Guid>.InvokeFast<FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<long, FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>>)this.verifyFile.Specialize<Unit>(), bytesWritten, this.requestGuid);
                 }
                 // Completion is logged only when verification returned success. Otherwise the
                 // failure choice passes through unchanged.
@@ -200,29 +187,22 @@ namespace Addon.Common
                 // continues. No ETag entry is written in that case.
                 if (string.IsNullOrEmpty(tag))
                 {
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAction = this.logAndTrack;
-                    Utilities.AddonActionStrings action = Utilities.AddonActionStrings.FailureRetrieveEtag;
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAction, action, FSharpOption<string>.Some("missing"), this.defaultMetaData, Utilities.LogLevel.Info);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.FailureRetrieveEtag, FSharpOption<string>.Some("missing"), this.defaultMetaData, Utilities.LogLevel.Info);
                 }
                 else
                 {
                     FSharpMap<string, string> etagMetaData = new FSharpMap<string, string>(new UtilitiesV3.ETagPairSequence(this.requestGuid, tag, 0, null));
                     FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(etagMetaData);
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAction = this.logAndTrack;
-                    Utilities.AddonActionStrings action = Utilities.AddonActionStrings.SetAppstateValue;
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(logAction, action, FSharpOption<string>.Some("etag"), metaData, Utilities.LogLevel.Info);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>(this.logAndTrack, Utilities.AddonActionStrings.SetAppstateValue, FSharpOption<string>.Some("etag"), metaData, Utilities.LogLevel.Info);
                     // The ETag is stored before the body is written. The tag is kept exactly as
                     // the header gives it.
                     this.appstate.AddEntry(this.downloaderResources.EtagEntryKey, tag);
                 }
                 EitherBuilder either = Utilities.either;
-                FSharpTypeFunc write = this.writeHelper;
-                HttpResponseMessage message = this.response;
-                Guid guid = this.requestGuid;
                 // Specialize<Unit>() fixes the generic helper's type argument so it can be called
                 // with the response and request id. A write failure stops the chain before any
                 // size is stored or any verification runs.
-                return either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)write.Specialize<Unit>(), message, guid), new UtilitiesV4.StoreContentLengthStep(this.appstate, this.downloaderResources, this.logAndTrack, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response, headerContentLength));
+                return either.Bind<long, Utilities.ChoiceOverload<Unit>, Unit>(FSharpFunc<HttpResponseMessage, Guid>.InvokeFast<FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>((FSharpFunc<HttpResponseMessage, FSharpFunc<Guid, FSharpChoice<long, Utilities.ChoiceOverload<Unit>>>>)this.writeHelper.Specialize<Unit>(), this.response, this.requestGuid), new UtilitiesV4.StoreContentLengthStep(this.appstate, this.downloaderResources, this.logAndTrack, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response, headerContentLength));
             }
         }
 
@@ -265,12 +245,10 @@ namespace Addon.Common
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> Invoke(Unit unitVar)
             {
                 EitherBuilder either = Utilities.either;
-                FSharpTypeFunc deleteBaseDir = this.tryDeleteBaseDir;
-                Guid guid = this.requestGuid;
                 // The generic delete helper is specialized at Unit to get a plain function of the
                 // request id.
-                FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> deleteFunc = (FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)deleteBaseDir.Specialize<Unit>();
-                FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> deleteResult = deleteFunc.Invoke(guid);
+                FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>> deleteFunc = (FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>)this.tryDeleteBaseDir.Specialize<Unit>();
+                FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>> deleteResult = deleteFunc.Invoke(this.requestGuid);
                 // If the delete fails, Bind returns that failure and the later steps never run.
                 // The ETag, size and file all stay untouched.
                 return either.Bind<Unit, Utilities.ChoiceOverload<Unit>, Unit>(deleteResult, new UtilitiesV4.ProcessResponseHeadersStep(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.verifyFile, this.requestGuid, this.defaultMetaData, this.response));

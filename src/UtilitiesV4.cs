@@ -533,8 +533,7 @@ namespace Addon.Common
                 var separator = ";";
                 // Entries are joined with ";" and no space. {a=1, b=2} gives "a: 1;b: 2", a single
                 // entry has no separator, and an empty map gives "".
-                var joined = string.Join(separator, pairs);
-                return joined;
+                return string.Join(separator, pairs);
             }
         }
 
@@ -738,8 +737,7 @@ namespace Addon.Common
                 // Only the telemetry adapter and logger adapter are taken from the parameters, in
                 // that order. Callers that unpack the tuple rely on Item1 being telemetry and
                 // Item2 being the logger.
-                var adapters = new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
-                return adapters;
+                return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
             }
         }
 
