@@ -88,7 +88,7 @@ namespace Addon.Common
 
         #endregion
 
-        #region LogMessage Pipelines->UtilitiesV4.logMessage
+        #region Log message pipeline
 
         /// <summary>
         /// Writes one stored message to the adapter it is given, at the method matching the stored
@@ -191,7 +191,7 @@ namespace Addon.Common
 
         #endregion
 
-        #region LogMessage Pipelines->UtilitiesV4.prepareAction
+        #region Action tracking or logging
 
         [Serializable]
         internal sealed class StringTransformClosure : FSharpFunc<string, string>
@@ -516,7 +516,7 @@ namespace Addon.Common
 
         #endregion
 
-        #region Telemetry Pipelines
+        #region Base directory deleter
 
         [Serializable]
         internal sealed class BaseDirDeleterSpecializer : FSharpTypeFunc
