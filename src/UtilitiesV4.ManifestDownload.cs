@@ -661,23 +661,23 @@ namespace Addon.Common
                 // This is the shared either builder, whose Bind skips later steps once a failure
                 // appears.
                 either = Utilities.either;
-                FSharpChoice<Uri, Utilities.ChoiceMessage> @out;
+                FSharpChoice<Uri, Utilities.ChoiceMessage> parsedUri;
                 // Only absolute addresses pass. A relative address or a null string makes
                 // TryCreate return false, and the chain ends with a Parsing failure.
                 if (Uri.TryCreate(this.manifestUrl, UriKind.Absolute, out manifestUri))
                 {
                     // A parsed absolute address continues to the start step.
-                    @out = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice1Of2(manifestUri);
+                    parsedUri = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice1Of2(manifestUri);
                 }
                 else
                 {
                     // This failure reaches the caller through Bind unchanged. DownloadStartHandler
                     // is never invoked, so no start is recorded and no download is attempted.
-                    @out = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
+                    parsedUri = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
                 }
                 // The download step runs only for a parsed Uri. All captured values are passed on
                 // unchanged.
-                results = either.Bind<Uri, Utilities.ChoiceMessage, byte[]>(@out, new UtilitiesV4.DownloadStartHandler<T>(this.trackAction, this.addon, this.downloader, this.manifestUrl, this.telemetryFunction, this.logFunction));
+                results = either.Bind<Uri, Utilities.ChoiceMessage, byte[]>(parsedUri, new UtilitiesV4.DownloadStartHandler<T>(this.trackAction, this.addon, this.downloader, this.manifestUrl, this.telemetryFunction, this.logFunction));
                 // This is either the download chain's result or the Parsing failure from above.
                 return results;
             }

@@ -696,10 +696,10 @@ namespace Addon.Common
                 this.metaData = metaData;
                 this.addon = addon;
             }
-            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
             {
-                var telemetry = tupledArg.Item1;
-                var logger = tupledArg.Item2;
+                var telemetry = adapters.Item1;
+                var logger = adapters.Item2;
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
