@@ -256,7 +256,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed partial class ResponseHeaderHandler : FSharpFunc<HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
+        internal sealed partial class ResponseStatusHandler : FSharpFunc<HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
         {
             public IAppStateDataStoreAdapterV1 appstate;
             public Utilities.ResumeDownloaderResources downloaderResources;
@@ -281,7 +281,7 @@ namespace Addon.Common
             /// means no value was saved for this download.
             /// </summary>
             [DebuggerNonUserCode]
-            internal ResponseHeaderHandler(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData)
+            internal ResponseStatusHandler(IAppStateDataStoreAdapterV1 appstate, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, FSharpTypeFunc writeHelper, FSharpTypeFunc tryDeleteBaseDir, FSharpTypeFunc verifyFile, FSharpOption<string> cachedContentLength, FSharpOption<string> cachedEtag, Guid requestGuid, FSharpOption<FSharpMap<string, string>> defaultMetaData)
             {
                 this.appstate = appstate;
                 this.downloaderResources = downloaderResources;
@@ -328,7 +328,7 @@ namespace Addon.Common
 
         /// <summary>
         /// Sets the request headers on the client, logs the start, sends the GET and hands the
-        /// reply to ResponseHeaderHandler.
+        /// reply to ResponseStatusHandler.
         /// </summary>
         [Serializable]
         internal sealed class ResumeRequestSender : FSharpFunc<HttpClient, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>
@@ -391,7 +391,7 @@ namespace Addon.Common
                 // the write step instead of being buffered. A network failure surfaces as an
                 // exception here.
                 HttpResponseMessage response = Microsoft.FSharp.Control.FSharpAsync.RunSynchronously<HttpResponseMessage>(Microsoft.FSharp.Control.FSharpAsync.AwaitTask<HttpResponseMessage>(client.GetAsync(this.downloaderResources.ResumeUriToDownload, HttpCompletionOption.ResponseHeadersRead)), null, null);
-                return Utilities.UseResource<HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(Utilities.either, response, new UtilitiesV4.ResponseHeaderHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, defaultMetaData));
+                return Utilities.UseResource<HttpResponseMessage, FSharpChoice<Unit, Utilities.ChoiceOverload<Unit>>>(Utilities.either, response, new UtilitiesV4.ResponseStatusHandler(this.appstate, this.downloaderResources, this.logAndTrack, this.writeHelper, this.tryDeleteBaseDir, this.verifyFile, this.cachedContentLength, this.cachedEtag, this.requestGuid, defaultMetaData));
             }
         }
 
@@ -629,7 +629,7 @@ namespace Addon.Common
         {
             FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetry = new UtilitiesV4.TelemetryToAdapters<T>();
             FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new UtilitiesV4.LogMessageFunction<T>();
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV4.TrackAndLogClosure<T>(addon, downloaderResources, telemetry, log);
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack = new UtilitiesV4.TrackOrLogClosure<T>(addon, downloaderResources, telemetry, log);
             FSharpTypeFunc writeHelper = new UtilitiesV4.ResponseFileWriterSpecializer(downloaderResources, logAndTrack);
             FSharpTypeFunc tryDeleteBaseDir = new UtilitiesV4.BaseDirDeleterSpecializer(downloaderResources, logAndTrack);
             FSharpTypeFunc verifyFile = new UtilitiesV2.DownloadStepThree(downloaderResources, logAndTrack);
