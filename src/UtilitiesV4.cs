@@ -366,7 +366,7 @@ namespace Addon.Common
             {
                 // The agent starts with no parameters (None), so requests that arrive before the
                 // first Load are answered with None.
-                return CreateDelayedLoadAsync<Microsoft.FSharp.Core.Unit>(inbox, (FSharpOption<LoadParametersV4>)null);
+                return CreateDelayedLoadAsync<Microsoft.FSharp.Core.Unit>(inbox, null);
             }
         }
 
@@ -388,9 +388,8 @@ namespace Addon.Common
             /// current state: a GetAdapters request leaves the stored parameters unchanged, and a
             /// Load replaces them.
             /// </summary>
-            public override FSharpAsync<TResult> Invoke(LoadParameterMsgsV4 _arg1)
+            public override FSharpAsync<TResult> Invoke(LoadParameterMsgsV4 message)
             {
-                var message = _arg1;
                 var getAdapters = message as LoadParameterMsgsV4.GetAdapters;
                 if (getAdapters != null)
                 {
@@ -443,17 +442,17 @@ namespace Addon.Common
                 // Passing None as the timeout waits with no time limit, so the loop idles until a
                 // message arrives.
                 return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Bind<LoadParameterMsgsV4, TResult>(
-                    inbox.Receive((FSharpOption<int>)null), handler);
+                    inbox.Receive(null), handler);
             }
         }
 
         [Serializable]
-        internal sealed class StringPartialA : FSharpFunc<string, string>
+        internal sealed class KeyValueStringPartial : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> InnerFunc;
             [DebuggerNonUserCode]
-            internal StringPartialA(FSharpFunc<string, string> innerFunc)
+            internal KeyValueStringPartial(FSharpFunc<string, string> innerFunc)
                 : base()
             {
                 this.InnerFunc = innerFunc;
@@ -469,12 +468,12 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringCurryA : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class KeyValueStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
             [DebuggerNonUserCode]
-            internal StringCurryA(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+            internal KeyValueStringCurry(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
                 : base()
             {
                 this.FirstStage = firstStage;
@@ -486,7 +485,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new StringPartialA(partial));
+                return new KeyValueStringPartial(partial);
             }
         }
 
@@ -509,8 +508,8 @@ namespace Addon.Common
                         string>>("%s: %s");
                 var formatter = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, 
                     FSharpFunc<string, string>>>(format);
-                var curried = new StringCurryA((FSharpFunc<string, FSharpFunc<string, string>>)formatter);
-                // The format is applied to the key and the value in a single call. StringCurryA
+                var curried = new KeyValueStringCurry(formatter);
+                // The format is applied to the key and the value in a single call. KeyValueStringCurry
                 // only adds wrapping around the partial application, so the text comes out the
                 // same as calling the formatter directly.
                 return FSharpFunc<string, string>.InvokeFast(curried, kvp.Key, kvp.Value);
@@ -530,12 +529,11 @@ namespace Addon.Common
             {
                 // Pairs come out in the map's key order, since an F# map enumerates its keys
                 // sorted. The same metadata therefore always yields the same string.
-                var pairs = SeqModule.Map<KeyValuePair<string, string>, string>(new KeyValueToString(), (IEnumerable<KeyValuePair<string, string>>)meta);
+                var pairs = SeqModule.Map<KeyValuePair<string, string>, string>(new KeyValueToString(), meta);
                 var separator = ";";
                 // Entries are joined with ";" and no space. {a=1, b=2} gives "a: 1;b: 2", a single
                 // entry has no separator, and an empty map gives "".
-                var joined = string.Join(separator, pairs);
-                return joined;
+                return string.Join(separator, pairs);
             }
         }
 
@@ -574,18 +572,18 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new StringPartialB(partial));
+                return new StringPartialB(partial);
             }
         }
 
 
         [Serializable]
-        internal sealed class StringPartialC : FSharpFunc<string, string>
+        internal sealed class ActionMetaStringPartial : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> InnerFunc;
             [DebuggerNonUserCode]
-            internal StringPartialC(FSharpFunc<string, string> innerFunc)
+            internal ActionMetaStringPartial(FSharpFunc<string, string> innerFunc)
                 : base()
             {
                 this.InnerFunc = innerFunc;
@@ -597,57 +595,57 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class StringCurryC : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class ActionMetaStringCurryInner : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
             [DebuggerNonUserCode]
-            internal StringCurryC(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+            internal ActionMetaStringCurryInner(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
                 : base()
             {
                 this.FirstStage = firstStage;
             }
             /// <summary>
-            /// This is the second stage of the three-argument chain that StringCurryD starts.
+            /// This is the second stage of the three-argument chain that ActionMetaStringCurry starts.
             /// </summary>
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new StringPartialC(partial));
+                return new ActionMetaStringPartial(partial);
             }
         }
 
         [Serializable]
-        internal sealed class StringCurryD : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
+        internal sealed class ActionMetaStringCurry : FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> FirstStage;
             [DebuggerNonUserCode]
-            internal StringCurryD(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> firstStage)
+            internal ActionMetaStringCurry(FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>> firstStage)
                 : base()
             {
                 this.FirstStage = firstStage;
             }
             /// <summary>
-            /// After the first string, the result still takes two more strings, which StringCurryC
+            /// After the first string, the result still takes two more strings, which ActionMetaStringCurryInner
             /// then supplies one at a time.
             /// </summary>
             public override FSharpFunc<string, FSharpFunc<string, string>> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, FSharpFunc<string, string>>)(new StringCurryC(partial));
+                return new ActionMetaStringCurryInner(partial);
             }
         }
 
 
 
         [Serializable]
-        internal sealed class StringPartialD : FSharpFunc<string, string>
+        internal sealed class ActionStringPartial : FSharpFunc<string, string>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, string> InnerFunc;
             [DebuggerNonUserCode]
-            internal StringPartialD(FSharpFunc<string, string> innerFunc)
+            internal ActionStringPartial(FSharpFunc<string, string> innerFunc)
                 : base()
             {
                 this.InnerFunc = innerFunc;
@@ -660,12 +658,12 @@ namespace Addon.Common
 
 
         [Serializable]
-        internal sealed class StringCurryE : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class ActionStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             [DebuggerBrowsable(DebuggerBrowsableState.Never)]
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStage;
             [DebuggerNonUserCode]
-            internal StringCurryE(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
+            internal ActionStringCurry(FSharpFunc<string, FSharpFunc<string, string>> firstStage)
                 : base()
             {
                 this.FirstStage = firstStage;
@@ -676,7 +674,7 @@ namespace Addon.Common
             public override FSharpFunc<string, string> Invoke(string argument)
             {
                 var partial = this.FirstStage.Invoke(argument);
-                return (FSharpFunc<string, string>)(new StringPartialD(partial));
+                return new ActionStringPartial(partial);
             }
         }
 
@@ -698,10 +696,10 @@ namespace Addon.Common
                 this.metaData = metaData;
                 this.addon = addon;
             }
-            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> tupledArg)
+            public override Unit Invoke(Tuple<ITelemetryAdapterV1, ILoggerAdapterV1> adapters)
             {
-                var telemetry = tupledArg.Item1;
-                var logger = tupledArg.Item2;
+                var telemetry = adapters.Item1;
+                var logger = adapters.Item2;
                 dynamic source = addon;
                 string id = (string)source.Id;
                 int version = (int)source.Version;
@@ -714,17 +712,17 @@ namespace Addon.Common
                 {
                     var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, FSharpFunc<string, string>>>, Unit, string, string, Tuple<string, string, string>>("%s: %s - %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new StringCurryD(format), action.ToString(), detailsText, metaText.Value));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string, string>(new ActionMetaStringCurry(format), action.ToString(), detailsText, metaText.Value));
                 }
                 else
                 {
                     var format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(
                         new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
-                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new StringCurryE(format), action.ToString(), detailsText));
+                    logger.Info(id, version, FSharpFunc<string, string>.InvokeFast<string>(new ActionStringCurry(format), action.ToString(), detailsText));
                 }
                 // Telemetry gets the metadata map itself, not the joined text used for the log.
                 telemetry.TrackAddonAction(id, version, action.ToString(), details, metaData);
-                return (Unit)null;
+                return null;
             }
         }
 
@@ -739,8 +737,7 @@ namespace Addon.Common
                 // Only the telemetry adapter and logger adapter are taken from the parameters, in
                 // that order. Callers that unpack the tuple rely on Item1 being telemetry and
                 // Item2 being the logger.
-                var adapters = new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
-                return adapters;
+                return new Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>(p.telemetryAdapter, p.loggerAdapter);
             }
         }
 
@@ -769,13 +766,13 @@ namespace Addon.Common
                 this.logger = logger;
             }
             /// <summary>
-            /// The source, line and text are forwarded unchanged to the logger's Error method.
+            /// The source, code and message are forwarded unchanged to the logger's Error method.
             /// Returning null is how F# represents unit.
             /// </summary>
-            public override Unit Invoke(string source, int line, string text)
+            public override Unit Invoke(string source, int code, string message)
             {
-                this.logger.Error(source, line, text);
-                return (Unit)null;
+                this.logger.Error(source, code, message);
+                return null;
             }
         }
 
@@ -793,10 +790,10 @@ namespace Addon.Common
             /// This passes the arguments straight through at warning level, the same way the error
             /// closure does.
             /// </summary>
-            public override Unit Invoke(string source, int line, string text)
+            public override Unit Invoke(string source, int code, string message)
             {
-                this.logger.Warn(source, line, text);
-                return (Unit)null;
+                this.logger.Warn(source, code, message);
+                return null;
             }
         }
 
@@ -814,10 +811,10 @@ namespace Addon.Common
             /// <summary>
             /// This passes the arguments straight through at info level.
             /// </summary>
-            public override Unit Invoke(string source, int line, string text)
+            public override Unit Invoke(string source, int code, string message)
             {
-                this.logger.Info(source, line, text);
-                return (Unit)null;
+                this.logger.Info(source, code, message);
+                return null;
             }
         }
 
@@ -834,10 +831,10 @@ namespace Addon.Common
             /// <summary>
             /// This passes the arguments straight through at debug level.
             /// </summary>
-            public override Unit Invoke(string source, int line, string text)
+            public override Unit Invoke(string source, int code, string message)
             {
-                this.logger.Debug(source, line, text);
-                return (Unit)null;
+                this.logger.Debug(source, code, message);
+                return null;
             }
         }
 

@@ -88,7 +88,7 @@ namespace Addon.Common
 
         #endregion
 
-        #region LogMessage Pipelines->UtilitiesV4.logMessage
+        #region Log message pipeline
 
         /// <summary>
         /// Writes one stored message to the adapter it is given, at the method matching the stored
@@ -191,7 +191,7 @@ namespace Addon.Common
 
         #endregion
 
-        #region LogMessage Pipelines->UtilitiesV4.prepareAction
+        #region Action tracking or logging
 
         [Serializable]
         internal sealed class StringTransformClosure : FSharpFunc<string, string>
@@ -235,7 +235,7 @@ namespace Addon.Common
         /// resources.
         /// </summary>
         [Serializable]
-        internal sealed class TrackAndLogClosure<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>
+        internal sealed class TrackOrLogClosure<T> : OptimizedClosures.FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>, Utilities.LogLevel, Unit>
         {
             public T addon;
 
@@ -245,7 +245,7 @@ namespace Addon.Common
 
             public FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction;
 
-            internal TrackAndLogClosure(T addon, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
+            internal TrackOrLogClosure(T addon, Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<T, Unit>>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction)
             {
                 this.addon = addon;
                 this.downloaderResources = downloaderResources;
@@ -364,7 +364,7 @@ namespace Addon.Common
         }
 
         [Serializable]
-        internal sealed class RequestGuidSequenceAlt : GeneratedSequenceBase<Tuple<string, string>>
+        internal sealed class BaseDirDeleterGuidSequence : GeneratedSequenceBase<Tuple<string, string>>
         {
             public Guid requestGuid;
 
@@ -372,7 +372,7 @@ namespace Addon.Common
 
             public Tuple<string, string> current;
 
-            public RequestGuidSequenceAlt(Guid requestGuid, int programCounter, Tuple<string, string> current)
+            public BaseDirDeleterGuidSequence(Guid requestGuid, int programCounter, Tuple<string, string> current)
             {
                 this.requestGuid = requestGuid;
                 this.ProgramCounter = programCounter;
@@ -419,7 +419,7 @@ namespace Addon.Common
 
             public override IEnumerator<Tuple<string, string>> GetFreshEnumerator()
             {
-                return new RequestGuidSequenceAlt(requestGuid, 0, null);
+                return new BaseDirDeleterGuidSequence(requestGuid, 0, null);
             }
         }
 
@@ -428,13 +428,13 @@ namespace Addon.Common
         #region Resume downloader pipelines
 
         [Serializable]
-        internal sealed class LogAndTrackSpecializer : FSharpTypeFunc
+        internal sealed class ResponseFileWriterSpecializer : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            internal LogAndTrackSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal ResponseFileWriterSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -446,20 +446,20 @@ namespace Addon.Common
             /// </summary>
             public override object Specialize<TChoice>()
             {
-                return new HttpResponseHandler<TChoice>(this.downloaderResources, this.logAndTrack, this);
+                return new ResponseFileWriter<TChoice>(this.downloaderResources, this.logAndTrack, this);
             }
         }
 
         [Serializable]
-        internal sealed partial class HttpResponseHandler<TChoice> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<TChoice>>>
+        internal sealed partial class ResponseFileWriter<TChoice> : OptimizedClosures.FSharpFunc<HttpResponseMessage, Guid, FSharpChoice<long, Utilities.ChoiceOverload<TChoice>>>
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            public LogAndTrackSpecializer SourceSpecializer;
+            public ResponseFileWriterSpecializer SourceSpecializer;
 
-            internal HttpResponseHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, LogAndTrackSpecializer sourceSpecializer)
+            internal ResponseFileWriter(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, ResponseFileWriterSpecializer sourceSpecializer)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -516,41 +516,41 @@ namespace Addon.Common
 
         #endregion
 
-        #region Telemetry Pipelines
+        #region Base directory deleter
 
         [Serializable]
-        internal sealed class LogAndTrackUnitSpecializer : FSharpTypeFunc
+        internal sealed class BaseDirDeleterSpecializer : FSharpTypeFunc
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            internal LogAndTrackUnitSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
+            internal BaseDirDeleterSpecializer(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
             }
 
             /// <summary>
-            /// Each call builds a new GuidUnitHandler for the requested type. It shares these
+            /// Each call builds a new BaseDirDeleter for the requested type. It shares these
             /// resources and logAndTrack, and gets this specializer as SourceSpecializer.
             /// </summary>
             public override object Specialize<TChoice>()
             {
-                return new GuidUnitHandler<TChoice>(this.downloaderResources, this.logAndTrack, this);
+                return new BaseDirDeleter<TChoice>(this.downloaderResources, this.logAndTrack, this);
             }
         }
 
         [Serializable]
-        internal sealed partial class GuidUnitHandler<TChoice> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>>>
+        internal sealed partial class BaseDirDeleter<TChoice> : FSharpFunc<Guid, FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>>>
         {
             public Utilities.ResumeDownloaderResources downloaderResources;
 
             public FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack;
 
-            public LogAndTrackUnitSpecializer SourceSpecializer;
+            public BaseDirDeleterSpecializer SourceSpecializer;
 
-            internal GuidUnitHandler(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, LogAndTrackUnitSpecializer sourceSpecializer)
+            internal BaseDirDeleter(Utilities.ResumeDownloaderResources downloaderResources, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<FSharpOption<FSharpMap<string, string>>, FSharpFunc<Utilities.LogLevel, Unit>>>> logAndTrack, BaseDirDeleterSpecializer sourceSpecializer)
             {
                 this.downloaderResources = downloaderResources;
                 this.logAndTrack = logAndTrack;
@@ -564,7 +564,7 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>> Invoke(Guid requestGuid)
             {
-                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new RequestGuidSequenceAlt(requestGuid, 0, null)));
+                FSharpOption<FSharpMap<string, string>> metaData = FSharpOption<FSharpMap<string, string>>.Some(new FSharpMap<string, string>(new BaseDirDeleterGuidSequence(requestGuid, 0, null)));
                 FSharpChoice<Unit, Utilities.ChoiceOverload<TChoice>> result;
                 try
                 {

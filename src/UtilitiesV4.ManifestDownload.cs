@@ -43,10 +43,10 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string source, int code, string message)
             {
                 // The three arguments are forwarded to Info in the order they arrive.
-                logger.Info(arg00, arg10, arg20);
+                logger.Info(source, code, message);
                 // F# represents unit as null in compiled code, so null is the normal result here,
                 // not a failure.
                 return null;
@@ -80,11 +80,11 @@ namespace Addon.Common
             /// <summary>
             /// executes the closure encapsulated in the type.
             /// </summary>
-            public override Unit Invoke(string arg00, int arg10, string arg20)
+            public override Unit Invoke(string source, int code, string message)
             {
                 // This is the only difference from InfoLogClosure: the entry goes to Debug instead
                 // of Info.
-                logger.Debug(arg00, arg10, arg20);
+                logger.Debug(source, code, message);
                 // F# unit is null in compiled code, so returning null is the expected result.
                 return null;
             }
@@ -230,7 +230,7 @@ namespace Addon.Common
                 // Then Map picks the logger adapter, and Iterate hands it to the dispatcher. When
                 // the reply is None, because no parameters are loaded, Map and Iterate both skip
                 // and the message is dropped without an error.
-                OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV4.LogLevelDispatcher<T>(addon, level, msg), OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(new UtilitiesV4.LoggerAdapterSelector2(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new UtilitiesV4.GetAdaptersMessageFactory2(), (FSharpOption<int>)null)));
+                OptionModule.Iterate<ILoggerAdapterV1>(new UtilitiesV4.LogLevelDispatcher<T>(addon, level, msg), OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(new UtilitiesV4.LoggerAdapterSelector2(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new UtilitiesV4.GetAdaptersMessageFactory2(), null)));
                 return null;
             }
         }
@@ -265,7 +265,7 @@ namespace Addon.Common
         /// Closure that applies the wrapped function.
         /// </summary>
         [Serializable()]
-        internal sealed class PartialStringFunction : FSharpFunc<string, string>
+        internal sealed class DownloadStartStringPartial : FSharpFunc<string, string>
         {
             
             /// <summary>
@@ -275,11 +275,11 @@ namespace Addon.Common
             public FSharpFunc<string, string> WrappedFunction;
             
             /// <summary>
-            /// initializes a new instance of the <see cref="PartialStringFunction" /> closure.
+            /// initializes a new instance of the <see cref="DownloadStartStringPartial" /> closure.
             /// </summary>
             /// <param name="wrappedFunction">the incoming value of closure</param>
             [DebuggerNonUserCode()]
-            internal PartialStringFunction(FSharpFunc<string, string> wrappedFunction)
+            internal DownloadStartStringPartial(FSharpFunc<string, string> wrappedFunction)
             {
                 // The wrapped function is the formatter after its first string has been applied.
                 this.WrappedFunction = wrappedFunction;
@@ -288,11 +288,11 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override string Invoke(string arg20)
+            public override string Invoke(string argument)
             {
                 // Supplying the second string completes the format and yields the finished
                 // message.
-                return this.WrappedFunction.Invoke(arg20);
+                return this.WrappedFunction.Invoke(argument);
             }
         }
 
@@ -300,7 +300,7 @@ namespace Addon.Common
         /// Closure that applies the first argument of a curried formatter.
         /// </summary>
         [Serializable()]
-        internal sealed class CurriedStringFunction : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class DownloadStartStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             
             /// <summary>
@@ -310,11 +310,11 @@ namespace Addon.Common
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStep;
             
             /// <summary>
-            /// initializes a new instance of the <see cref="CurriedStringFunction" /> closure.
+            /// initializes a new instance of the <see cref="DownloadStartStringCurry" /> closure.
             /// </summary>
             /// <param name="firstStep">the incoming value of closure</param>
             [DebuggerNonUserCode()]
-            internal CurriedStringFunction(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
+            internal DownloadStartStringCurry(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
             {
                 // The formatter is kept uncalled until Invoke receives the first string.
                 this.FirstStep = firstStep;
@@ -323,13 +323,13 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string argument)
             {
-                FSharpFunc<string, string> fun;
+                FSharpFunc<string, string> partial;
                 // Applying the first string yields a function that still waits for the second.
                 // Wrapping it keeps the two-step application the curried format expects.
-                fun = this.FirstStep.Invoke(arg10);
-                return new UtilitiesV4.PartialStringFunction(fun);
+                partial = this.FirstStep.Invoke(argument);
+                return new UtilitiesV4.DownloadStartStringPartial(partial);
             }
         }
         
@@ -337,7 +337,7 @@ namespace Addon.Common
         /// Closure that applies the wrapped function.
         /// </summary>
         [Serializable()]
-        internal sealed class PartialStringFunctionAlt : FSharpFunc<string, string>
+        internal sealed class DownloadCompleteStringPartial : FSharpFunc<string, string>
         {
             
             /// <summary>
@@ -347,11 +347,11 @@ namespace Addon.Common
             public FSharpFunc<string, string> WrappedFunction;
             
             /// <summary>
-            /// initializes a new instance of the <see cref="PartialStringFunctionAlt" /> closure.
+            /// initializes a new instance of the <see cref="DownloadCompleteStringPartial" /> closure.
             /// </summary>
             /// <param name="wrappedFunction">the incoming value of closure</param>
             [DebuggerNonUserCode()]
-            internal PartialStringFunctionAlt(FSharpFunc<string, string> wrappedFunction)
+            internal DownloadCompleteStringPartial(FSharpFunc<string, string> wrappedFunction)
             {
                 // The wrapped function is the completion formatter after its action text has been
                 // applied.
@@ -361,10 +361,10 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override string Invoke(string arg20)
+            public override string Invoke(string argument)
             {
                 // The second string is applied here, which produces the completion message text.
-                return this.WrappedFunction.Invoke(arg20);
+                return this.WrappedFunction.Invoke(argument);
             }
         }
         
@@ -372,7 +372,7 @@ namespace Addon.Common
         /// Closure that applies the first argument of a curried formatter.
         /// </summary>
         [Serializable()]
-        internal sealed class CurriedStringFunctionAlt : FSharpFunc<string, FSharpFunc<string, string>>
+        internal sealed class DownloadCompleteStringCurry : FSharpFunc<string, FSharpFunc<string, string>>
         {
             
             /// <summary>
@@ -382,11 +382,11 @@ namespace Addon.Common
             public FSharpFunc<string, FSharpFunc<string, string>> FirstStep;
             
             /// <summary>
-            /// initializes a new instance of the <see cref="CurriedStringFunctionAlt" /> closure.
+            /// initializes a new instance of the <see cref="DownloadCompleteStringCurry" /> closure.
             /// </summary>
             /// <param name="firstStep">the incoming value of closure</param>
             [DebuggerNonUserCode()]
-            internal CurriedStringFunctionAlt(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
+            internal DownloadCompleteStringCurry(FSharpFunc<string, FSharpFunc<string, string>> firstStep)
             {
                 // The completion formatter is kept uncalled until Invoke receives the action text.
                 this.FirstStep = firstStep;
@@ -395,13 +395,13 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string argument)
             {
-                FSharpFunc<string, string> fun;
+                FSharpFunc<string, string> partial;
                 // The first string is applied here, leaving a function that waits for the address.
-                fun = this.FirstStep.Invoke(arg10);
-                // This copy serves the completion message and behaves like CurriedStringFunction.
-                return new UtilitiesV4.PartialStringFunctionAlt(fun);
+                partial = this.FirstStep.Invoke(argument);
+                // This copy serves the completion message and behaves like DownloadStartStringCurry.
+                return new UtilitiesV4.DownloadCompleteStringPartial(partial);
             }
         }
         
@@ -462,7 +462,7 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(byte[] _arg4)
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(byte[] manifestBytes)
             {
                 FSharpChoice<byte[], Utilities.ChoiceMessage> results;
                 // trackAction picks exactly one sink. When it is true the completion goes to
@@ -471,7 +471,7 @@ namespace Addon.Common
                 {
                     // The address is the telemetry detail. None for the map means no extra
                     // properties are attached.
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), (FSharpOption<FSharpMap<string, string>>)null, this.addon);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadComplete, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 }
                 else
                 {
@@ -480,11 +480,11 @@ namespace Addon.Common
                     format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // For an address "m.xml" the logged message is the DownloadComplete action's
                     // ToString text followed by ": m.xml".
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.CurriedStringFunctionAlt(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.DownloadCompleteStringCurry(format), Utilities.AddonActionStrings.DownloadComplete.ToString(), this.manifestUrl));
                 }
                 // This is reached only after a successful download. The same array is returned as
                 // the success case, so the bytes pass through untouched.
-                results = Utilities.either.Return<byte[], Utilities.ChoiceMessage>(_arg4);
+                results = Utilities.either.Return<byte[], Utilities.ChoiceMessage>(manifestBytes);
                 // The result is the success case carrying the downloaded bytes.
                 return results;
             }
@@ -554,7 +554,7 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri _arg3)
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Uri manifestUri)
             {
                 FSharpx.Choice.EitherBuilder either;
                 FSharpChoice<byte[], Utilities.ChoiceMessage> results;
@@ -567,7 +567,7 @@ namespace Addon.Common
                 {
                     // This runs before DownloadByteArray is called, so the start is recorded even
                     // for downloads that later fail.
-                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), (FSharpOption<FSharpMap<string, string>>)null, this.addon);
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<FSharpOption<FSharpMap<string, string>>, T, Unit>(this.telemetryFunction, Utilities.AddonActionStrings.DownloadStart, FSharpOption<string>.Some(this.manifestUrl), null, this.addon);
                 }
                 else
                 {
@@ -576,13 +576,13 @@ namespace Addon.Common
                     format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"));
                     // For an address "m.xml" this logs the DownloadStart action's ToString text
                     // followed by ": m.xml".
-                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.CurriedStringFunction(format), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.DownloadStartStringCurry(format), Utilities.AddonActionStrings.DownloadStart.ToString(), this.manifestUrl));
                 }
                 // DownloadByteArray returns an option. OptionToChoice turns None into a failure
                 // tagged FailureServiceTagCsv with the detail "downloading", and Bind then skips
                 // DownloadCompleteHandler. Only Some(bytes) reaches the completion step, so a
                 // failed download leaves a start record with no matching completion.
-                results = either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), (FSharpOption<FSharpMap<string, string>>)null)), this.downloader.DownloadByteArray(_arg3)), new UtilitiesV4.DownloadCompleteHandler<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
+                results = either.Bind<byte[], Utilities.ChoiceMessage, byte[]>(Utilities.OptionToChoice<Utilities.ChoiceMessage, byte[]>(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.FailureServiceTagCsv, FSharpOption<string>.Some("downloading"), null)), this.downloader.DownloadByteArray(manifestUri)), new UtilitiesV4.DownloadCompleteHandler<T>(this.trackAction, this.addon, this.manifestUrl, this.telemetryFunction, this.logFunction));
                 // This is either the completion handler's success with the bytes or the failure
                 // produced by OptionToChoice.
                 return results;
@@ -653,7 +653,7 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Unit _arg1)
+            public override FSharpChoice<byte[], Utilities.ChoiceMessage> Invoke(Unit unitVar)
             {
                 FSharpx.Choice.EitherBuilder either;
                 Uri manifestUri;
@@ -661,23 +661,23 @@ namespace Addon.Common
                 // This is the shared either builder, whose Bind skips later steps once a failure
                 // appears.
                 either = Utilities.either;
-                FSharpChoice<Uri, Utilities.ChoiceMessage> @out;
+                FSharpChoice<Uri, Utilities.ChoiceMessage> parsedUri;
                 // Only absolute addresses pass. A relative address or a null string makes
                 // TryCreate return false, and the chain ends with a Parsing failure.
                 if (Uri.TryCreate(this.manifestUrl, UriKind.Absolute, out manifestUri))
                 {
                     // A parsed absolute address continues to the start step.
-                    @out = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice1Of2(manifestUri);
+                    parsedUri = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice1Of2(manifestUri);
                 }
                 else
                 {
                     // This failure reaches the caller through Bind unchanged. DownloadStartHandler
                     // is never invoked, so no start is recorded and no download is attempted.
-                    @out = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), (FSharpOption<FSharpMap<string, string>>)null)));
+                    parsedUri = FSharpChoice<Uri, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewAction(new Tuple<Utilities.AddonActionStrings, FSharpOption<string>, FSharpOption<FSharpMap<string, string>>>(Utilities.AddonActionStrings.Parsing, FSharpOption<string>.Some("Failed to parse url"), null)));
                 }
                 // The download step runs only for a parsed Uri. All captured values are passed on
                 // unchanged.
-                results = either.Bind<Uri, Utilities.ChoiceMessage, byte[]>(@out, new UtilitiesV4.DownloadStartHandler<T>(this.trackAction, this.addon, this.downloader, this.manifestUrl, this.telemetryFunction, this.logFunction));
+                results = either.Bind<Uri, Utilities.ChoiceMessage, byte[]>(parsedUri, new UtilitiesV4.DownloadStartHandler<T>(this.trackAction, this.addon, this.downloader, this.manifestUrl, this.telemetryFunction, this.logFunction));
                 // This is either the download chain's result or the Parsing failure from above.
                 return results;
             }
@@ -820,11 +820,11 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override string Invoke(string arg20)
+            public override string Invoke(string argument)
             {
-                // This uses the same two-step application as PartialStringFunction: the second
+                // This uses the same two-step application as DownloadStartStringPartial: the second
                 // string finishes the format.
-                return this.WrappedFunction.Invoke(arg20);
+                return this.WrappedFunction.Invoke(argument);
             }
         }
         
@@ -854,11 +854,11 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override FSharpFunc<string, string> Invoke(string arg10)
+            public override FSharpFunc<string, string> Invoke(string argument)
             {
-                // Same two-step application as CurriedStringFunction.
-                FSharpFunc<string, string> fun = this.FirstStep.Invoke(arg10);
-                return new UtilitiesV4.PartialStringFunctionThird(fun);
+                // Same two-step application as DownloadStartStringCurry.
+                FSharpFunc<string, string> partial = this.FirstStep.Invoke(argument);
+                return new UtilitiesV4.PartialStringFunctionThird(partial);
             }
         }
     }
