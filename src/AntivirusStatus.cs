@@ -589,10 +589,10 @@ public static class AntivirusStatus
 	/// "Windows Defender Antivirus"), and that name is the one the notice shows.
 	/// </summary>
 	[Serializable]
-	internal sealed class DeviceFilterStart:FSharpFunc<DeviceV3,bool>
+	internal sealed class IsAntivirusDevice:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
-		internal DeviceFilterStart()
+		internal IsAntivirusDevice()
 		{
 		}
 
@@ -642,10 +642,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class DeviceFilterDisabled:FSharpFunc<DeviceV3,bool>
+	internal sealed class HasOnAccessScanningProperty:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
-		internal DeviceFilterDisabled()
+		internal HasOnAccessScanningProperty()
 		{
 		}
 
@@ -783,10 +783,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class DeviceFilterOutOfDate:FSharpFunc<DeviceV3,bool>
+	internal sealed class HasProgramUpToDateProperty:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
-		internal DeviceFilterOutOfDate()
+		internal HasProgramUpToDateProperty()
 		{
 		}
 
@@ -1075,14 +1075,14 @@ public static class AntivirusStatus
 			// The tree is flattened first, so antivirus devices are found at any depth, not only
 			// among the root's children.
 			FSharpList<DeviceV3> allDevices=Addon.Common.UtilitiesV3.FlattenDeviceTreeV3(deviceTree);
-			FSharpList<DeviceV3> antivirusDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.DeviceFilterStart()),allDevices);
-			// NotInstalled means no device at all passed DeviceFilterStart. It takes precedence
+			FSharpList<DeviceV3> antivirusDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.IsAntivirusDevice()),allDevices);
+			// NotInstalled means no device at all passed IsAntivirusDevice. It takes precedence
 			// over every later check, even though the later lists are still computed from an empty
 			// list.
 			bool notInstalled=SeqModule.IsEmpty<DeviceV3>(antivirusDevices);
-			// Devices that fail DeviceFilterDisabled are dropped here. They count as neither
+			// Devices that fail HasOnAccessScanningProperty are dropped here. They count as neither
 			// enabled nor disabled, and they are never checked for being out of date.
-			FSharpList<DeviceV3> foundDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.DeviceFilterDisabled()),antivirusDevices);
+			FSharpList<DeviceV3> foundDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasOnAccessScanningProperty()),antivirusDevices);
 			// Partition keeps the input order within each list. Item1 holds devices with some
 			// "onaccessscanningenabled" value equal to true, and Item2 holds the rest, including
 			// devices whose value is missing or is not a boolean.
@@ -1103,7 +1103,7 @@ public static class AntivirusStatus
 			}
 			// The out-of-date check looks only at enabled devices, so a disabled device that is
 			// also stale is reported only through the Disabled path.
-			FSharpList<DeviceV3> candidates=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.DeviceFilterOutOfDate()),enabledDevices);
+			FSharpList<DeviceV3> candidates=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasProgramUpToDateProperty()),enabledDevices);
 			FSharpList<DeviceV3> outOfDateDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasNotUpToDateProperty()),candidates);
 			bool haveOutOfDate=!SeqModule.IsEmpty<DeviceV3>(outOfDateDevices);
 			// The trigger gets both lists so it can name the first device of whichever condition
