@@ -455,7 +455,7 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class DismissButtonRenderer:FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>
+	internal sealed class DismissTranslator:FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>
 	{
 		public LoadParametersV3 loadParameters;
 		public IToolboxCustomNotificationV3 notification;
@@ -467,7 +467,7 @@ public static class AntivirusStatus
 		public string scriptTemplate;
 
 		[DebuggerNonUserCode]
-		internal DismissButtonRenderer(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification, System.Reflection.Assembly assembly, HtmlState htmlState, string html, string scriptTemplate)
+		internal DismissTranslator(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification, System.Reflection.Assembly assembly, HtmlState htmlState, string html, string scriptTemplate)
 		{
 			this.loadParameters=loadParameters;
 			this.notification=notification;
@@ -537,7 +537,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<string,ChoiceMessage> Invoke(string scriptTemplate)
 		{
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>) (new AntivirusStatus.DismissButtonRenderer(loadParameters,notification,assembly,htmlState,html,scriptTemplate)),NotificationBase.loadResource("Notification.css",assembly));
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>) (new AntivirusStatus.DismissTranslator(loadParameters,notification,assembly,htmlState,html,scriptTemplate)),NotificationBase.loadResource("Notification.css",assembly));
 		}
 
 	}
