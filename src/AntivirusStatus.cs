@@ -95,13 +95,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringFunc:FSharpFunc<string,string>
+	internal sealed class WindowsSecurityWarningFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringFunc(FSharpFunc<string,string> innerFunc)
+		internal WindowsSecurityWarningFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -118,13 +118,13 @@ public static class AntivirusStatus
 	/// output is the same as calling the format directly.
 	/// </summary>
 	[Serializable]
-	internal sealed class CurriedStringFunc:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class WindowsSecurityWarningFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringFunc(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal WindowsSecurityWarningFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -132,7 +132,7 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringFunc(partial);
+			return new AntivirusStatus.WindowsSecurityWarningFormatSecondArg(partial);
 		}
 
 	}
@@ -142,14 +142,14 @@ public static class AntivirusStatus
 	/// was obtained.
 	/// </summary>
 	[Serializable]
-	internal sealed class WarnLogger:FSharpFunc<ILoggerAdapterV1,Unit>
+	internal sealed class WindowsSecurityWarnLogger:FSharpFunc<ILoggerAdapterV1,Unit>
 	{
 		public IToolboxCustomNotificationV3 notification;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string msg;
 
 		[DebuggerNonUserCode]
-		internal WarnLogger(IToolboxCustomNotificationV3 notification, string msg)
+		internal WindowsSecurityWarnLogger(IToolboxCustomNotificationV3 notification, string msg)
 		{
 			this.notification=notification;
 			this.msg=msg;
@@ -164,10 +164,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class LoggerAdapterSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
+	internal sealed class WindowsSecurityWarnLoggerSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
 	{
 		[DebuggerNonUserCode]
-		internal LoggerAdapterSelector()
+		internal WindowsSecurityWarnLoggerSelector()
 		{
 		}
 
@@ -183,10 +183,10 @@ public static class AntivirusStatus
 	/// adapters are available, and callers then skip logging.
 	/// </summary>
 	[Serializable]
-	internal sealed class GetAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
+	internal sealed class WindowsSecurityWarnAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequest()
+		internal WindowsSecurityWarnAdaptersRequest()
 		{
 		}
 
@@ -198,14 +198,14 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class InfoLogger:FSharpFunc<ILoggerAdapterV1,Unit>
+	internal sealed class WindowsSecurityInfoLogger:FSharpFunc<ILoggerAdapterV1,Unit>
 	{
 		public IToolboxCustomNotificationV3 notification;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string msg;
 
 		[DebuggerNonUserCode]
-		internal InfoLogger(IToolboxCustomNotificationV3 notification, string msg)
+		internal WindowsSecurityInfoLogger(IToolboxCustomNotificationV3 notification, string msg)
 		{
 			this.notification=notification;
 			this.msg=msg;
@@ -220,10 +220,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class LoggerAdapterSelectorV1:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
+	internal sealed class WindowsSecurityInfoLoggerSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
 	{
 		[DebuggerNonUserCode]
-		internal LoggerAdapterSelectorV1()
+		internal WindowsSecurityInfoLoggerSelector()
 		{
 		}
 
@@ -235,10 +235,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV1:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
+	internal sealed class WindowsSecurityInfoAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV1()
+		internal WindowsSecurityInfoAdaptersRequest()
 		{
 		}
 
@@ -292,12 +292,12 @@ public static class AntivirusStatus
 				// The warning reads "warning: <language>_WindowsSecurity_missing", for example
 				// "warning: de_WindowsSecurity_missing".
 				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing")));
-				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringFunc(format),language,"WindowsSecurity");
+				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.WindowsSecurityWarningFormat(format),language,"WindowsSecurity");
 				// Logging is skipped when ParameterStateV1 returns None, but the fallback lookup
 				// still runs. The adapters are fetched again for the second log line.
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.WarnLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.LoggerAdapterSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.GetAdaptersRequest()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.WindowsSecurityWarnLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.WindowsSecurityWarnLoggerSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.WindowsSecurityWarnAdaptersRequest()),(FSharpOption<int>) null)));
 				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>((PrintfFormat<FSharpFunc<string,string>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s"))).Invoke("en");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.InfoLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.LoggerAdapterSelectorV1()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.GetAdaptersRequestV1()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.WindowsSecurityInfoLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.WindowsSecurityInfoLoggerSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.WindowsSecurityInfoAdaptersRequest()),(FSharpOption<int>) null)));
 				// If the "en" lookup fails as well, that failure is returned as it is. No further
 				// fallback follows.
 				windowsSecurityText=Addon.Common.Utilities.GetTranslation("WindowsSecurity","en",assembly);
@@ -312,13 +312,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStep:FSharpFunc<string,string>
+	internal sealed class DismissWarningFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStep(FSharpFunc<string,string> innerFunc)
+		internal DismissWarningFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -331,13 +331,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStep:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class DismissWarningFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStep(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal DismissWarningFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -345,20 +345,20 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStep(partial);
+			return new AntivirusStatus.DismissWarningFormatSecondArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class WarnLoggerV1:FSharpFunc<ILoggerAdapterV1,Unit>
+	internal sealed class DismissWarnLogger:FSharpFunc<ILoggerAdapterV1,Unit>
 	{
 		public IToolboxCustomNotificationV3 notification;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string msg;
 
 		[DebuggerNonUserCode]
-		internal WarnLoggerV1(IToolboxCustomNotificationV3 notification, string msg)
+		internal DismissWarnLogger(IToolboxCustomNotificationV3 notification, string msg)
 		{
 			this.notification=notification;
 			this.msg=msg;
@@ -373,10 +373,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class LoggerAdapterSelectorV2:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
+	internal sealed class DismissWarnLoggerSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
 	{
 		[DebuggerNonUserCode]
-		internal LoggerAdapterSelectorV2()
+		internal DismissWarnLoggerSelector()
 		{
 		}
 
@@ -388,10 +388,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV2:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
+	internal sealed class DismissWarnAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV2()
+		internal DismissWarnAdaptersRequest()
 		{
 		}
 
@@ -403,14 +403,14 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class InfoLoggerV1:FSharpFunc<ILoggerAdapterV1,Unit>
+	internal sealed class DismissInfoLogger:FSharpFunc<ILoggerAdapterV1,Unit>
 	{
 		public IToolboxCustomNotificationV3 notification;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string msg;
 
 		[DebuggerNonUserCode]
-		internal InfoLoggerV1(IToolboxCustomNotificationV3 notification, string msg)
+		internal DismissInfoLogger(IToolboxCustomNotificationV3 notification, string msg)
 		{
 			this.notification=notification;
 			this.msg=msg;
@@ -425,10 +425,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class LoggerAdapterSelectorV3:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
+	internal sealed class DismissInfoLoggerSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
 	{
 		[DebuggerNonUserCode]
-		internal LoggerAdapterSelectorV3()
+		internal DismissInfoLoggerSelector()
 		{
 		}
 
@@ -440,10 +440,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV3:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
+	internal sealed class DismissInfoAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV3()
+		internal DismissInfoAdaptersRequest()
 		{
 		}
 
@@ -496,10 +496,10 @@ public static class AntivirusStatus
 			{
 				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing")));
 				// The warning reads "warning: <language>_Dismiss_missing".
-				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStep(format),language,"Dismiss");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.WarnLoggerV1(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.LoggerAdapterSelectorV2()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.GetAdaptersRequestV2()),(FSharpOption<int>) null)));
+				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissWarningFormat(format),language,"Dismiss");
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.DismissWarnLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.DismissWarnLoggerSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.DismissWarnAdaptersRequest()),(FSharpOption<int>) null)));
 				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>((PrintfFormat<FSharpFunc<string,string>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s"))).Invoke("en");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.InfoLoggerV1(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.LoggerAdapterSelectorV3()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.GetAdaptersRequestV3()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.DismissInfoLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.DismissInfoLoggerSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.DismissInfoAdaptersRequest()),(FSharpOption<int>) null)));
 				dismissText=Addon.Common.Utilities.GetTranslation("Dismiss","en",assembly);
 			}
 			else
