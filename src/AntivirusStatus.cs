@@ -1160,13 +1160,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepB:FSharpFunc<string,string>
+	internal sealed class DismissActionMetaPairFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepB(FSharpFunc<string,string> innerFunc)
+		internal DismissActionMetaPairFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1179,13 +1179,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepA:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class DismissActionMetaPairFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepA(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal DismissActionMetaPairFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1193,23 +1193,23 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepB(partial);
+			return new AntivirusStatus.DismissActionMetaPairFormatSecondArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class FormatKeyValuePair:FSharpFunc<KeyValuePair<string,string>,string>
+	internal sealed class DismissActionFormatMetaPair:FSharpFunc<KeyValuePair<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal FormatKeyValuePair()
+		internal DismissActionFormatMetaPair()
 		{
 		}
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
 			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedFormatStepA(format),kvp.Key,kvp.Value);
+			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
 	}
@@ -1219,28 +1219,28 @@ public static class AntivirusStatus
 	/// order, so the output is stable. An empty map gives an empty string.
 	/// </summary>
 	[Serializable]
-	internal sealed class JoinMetaData:FSharpFunc<FSharpMap<string,string>,string>
+	internal sealed class DismissActionJoinMetaData:FSharpFunc<FSharpMap<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal JoinMetaData()
+		internal DismissActionJoinMetaData()
 		{
 		}
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.FormatKeyValuePair()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.DismissActionFormatMetaPair()),(IEnumerable<KeyValuePair<string,string>>) meta));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepC:FSharpFunc<string,string>
+	internal sealed class DismissActionLogWithMetaFormatThirdArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepC(FSharpFunc<string,string> innerFunc)
+		internal DismissActionLogWithMetaFormatThirdArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1253,13 +1253,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepB:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class DismissActionLogWithMetaFormatSecondArg:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepB(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal DismissActionLogWithMetaFormatSecondArg(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1267,7 +1267,7 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepC(partial);
+			return new AntivirusStatus.DismissActionLogWithMetaFormatThirdArg(partial);
 		}
 
 	}
@@ -1277,13 +1277,13 @@ public static class AntivirusStatus
 	/// suffix.
 	/// </summary>
 	[Serializable]
-	internal sealed class CurriedFormatStep:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
+	internal sealed class DismissActionLogWithMetaFormat:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStep(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
+		internal DismissActionLogWithMetaFormat(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1291,19 +1291,19 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
 			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.CurriedStringStepB(partial);
+			return new AntivirusStatus.DismissActionLogWithMetaFormatSecondArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepD:FSharpFunc<string,string>
+	internal sealed class DismissActionLogFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepD(FSharpFunc<string,string> innerFunc)
+		internal DismissActionLogFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1316,13 +1316,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepC:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class DismissActionLogFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepC(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal DismissActionLogFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1330,7 +1330,7 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepD(partial);
+			return new AntivirusStatus.DismissActionLogFormatSecondArg(partial);
 		}
 
 	}
@@ -1364,7 +1364,7 @@ public static class AntivirusStatus
 			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.JoinMetaData()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.DismissActionJoinMetaData()),this.metaData);
 			// With metadata present, the log reads "<action>: dismissed - k1: v1;k2: v2". Without
 			// it, the log reads "<action>: dismissed". The handler always passes no metadata, so
 			// only the second form occurs from it.
@@ -1372,12 +1372,12 @@ public static class AntivirusStatus
 			{
 				string metaJson=metaText.Value;
 				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.CurriedFormatStep(format),this.action.ToString(),"dismissed",metaJson));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.DismissActionLogWithMetaFormat(format),this.action.ToString(),"dismissed",metaJson));
 			}
 			else
 			{
 				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepC(format),this.action.ToString(),"dismissed"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissActionLogFormat(format),this.action.ToString(),"dismissed"));
 			}
 			// Telemetry gets the metadata map itself, not the joined text used for the log.
 			telemetryAdapter.TrackAddonAction(notificationId,notificationVersion,this.action.ToString(),this.details,this.metaData);
@@ -1391,10 +1391,10 @@ public static class AntivirusStatus
 	/// from one snapshot.
 	/// </summary>
 	[Serializable]
-	internal sealed class TelemetryTupleSelector:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
+	internal sealed class DismissActionAdaptersSelector:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
 	{
 		[DebuggerNonUserCode]
-		internal TelemetryTupleSelector()
+		internal DismissActionAdaptersSelector()
 		{
 		}
 
@@ -1410,10 +1410,10 @@ public static class AntivirusStatus
 	/// skip their log line and TrackAddonAction.
 	/// </summary>
 	[Serializable]
-	internal sealed class GetAdaptersRequestV4:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
+	internal sealed class DismissActionAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV4()
+		internal DismissActionAdaptersRequest()
 		{
 		}
 
@@ -1425,13 +1425,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepE:FSharpFunc<string,string>
+	internal sealed class ArchiveActionMetaPairFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepE(FSharpFunc<string,string> innerFunc)
+		internal ArchiveActionMetaPairFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1444,13 +1444,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepD:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ArchiveActionMetaPairFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepD(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ArchiveActionMetaPairFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1458,50 +1458,50 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepE(partial);
+			return new AntivirusStatus.ArchiveActionMetaPairFormatSecondArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class FormatKeyValuePairB:FSharpFunc<KeyValuePair<string,string>,string>
+	internal sealed class ArchiveActionFormatMetaPair:FSharpFunc<KeyValuePair<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal FormatKeyValuePairB()
+		internal ArchiveActionFormatMetaPair()
 		{
 		}
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
 			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepD(format),kvp.Key,kvp.Value);
+			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ArchiveActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class JoinMetaDataB:FSharpFunc<FSharpMap<string,string>,string>
+	internal sealed class ArchiveActionJoinMetaData:FSharpFunc<FSharpMap<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal JoinMetaDataB()
+		internal ArchiveActionJoinMetaData()
 		{
 		}
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.FormatKeyValuePairB()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.ArchiveActionFormatMetaPair()),(IEnumerable<KeyValuePair<string,string>>) meta));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepF:FSharpFunc<string,string>
+	internal sealed class ArchiveActionLogWithMetaFormatThirdArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepF(FSharpFunc<string,string> innerFunc)
+		internal ArchiveActionLogWithMetaFormatThirdArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1514,13 +1514,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepB:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ArchiveActionLogWithMetaFormatSecondArg:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepB(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ArchiveActionLogWithMetaFormatSecondArg(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1528,19 +1528,19 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepF(partial);
+			return new AntivirusStatus.ArchiveActionLogWithMetaFormatThirdArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepC:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
+	internal sealed class ArchiveActionLogWithMetaFormat:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepC(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
+		internal ArchiveActionLogWithMetaFormat(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1548,19 +1548,19 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
 			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.CurriedFormatStepB(partial);
+			return new AntivirusStatus.ArchiveActionLogWithMetaFormatSecondArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepG:FSharpFunc<string,string>
+	internal sealed class ArchiveActionLogFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepG(FSharpFunc<string,string> innerFunc)
+		internal ArchiveActionLogFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1573,13 +1573,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepE:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ArchiveActionLogFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepE(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ArchiveActionLogFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1587,7 +1587,7 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepG(partial);
+			return new AntivirusStatus.ArchiveActionLogFormatSecondArg(partial);
 		}
 
 	}
@@ -1620,17 +1620,17 @@ public static class AntivirusStatus
 			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.JoinMetaDataB()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.ArchiveActionJoinMetaData()),this.metaData);
 			if(metaText!=null)
 			{
 				string metaJson=metaText.Value;
 				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.CurriedFormatStepC(format),this.action.ToString(),"archived",metaJson));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ArchiveActionLogWithMetaFormat(format),this.action.ToString(),"archived",metaJson));
 			}
 			else
 			{
 				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepE(format),this.action.ToString(),"archived"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ArchiveActionLogFormat(format),this.action.ToString(),"archived"));
 			}
 			telemetryAdapter.TrackAddonAction(notificationId,notificationVersion,this.action.ToString(),this.details,this.metaData);
 			return null;
@@ -1639,10 +1639,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class TelemetryTupleSelectorB:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
+	internal sealed class ArchiveActionAdaptersSelector:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
 	{
 		[DebuggerNonUserCode]
-		internal TelemetryTupleSelectorB()
+		internal ArchiveActionAdaptersSelector()
 		{
 		}
 
@@ -1654,10 +1654,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV5:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
+	internal sealed class ArchiveActionAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV5()
+		internal ArchiveActionAdaptersRequest()
 		{
 		}
 
@@ -1669,13 +1669,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepH:FSharpFunc<string,string>
+	internal sealed class ReadActionMetaPairFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepH(FSharpFunc<string,string> innerFunc)
+		internal ReadActionMetaPairFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1688,13 +1688,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepF:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ReadActionMetaPairFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepF(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ReadActionMetaPairFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1702,50 +1702,50 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepH(partial);
+			return new AntivirusStatus.ReadActionMetaPairFormatSecondArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class FormatKeyValuePairC:FSharpFunc<KeyValuePair<string,string>,string>
+	internal sealed class ReadActionFormatMetaPair:FSharpFunc<KeyValuePair<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal FormatKeyValuePairC()
+		internal ReadActionFormatMetaPair()
 		{
 		}
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
 			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepF(format),kvp.Key,kvp.Value);
+			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ReadActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class JoinMetaDataC:FSharpFunc<FSharpMap<string,string>,string>
+	internal sealed class ReadActionJoinMetaData:FSharpFunc<FSharpMap<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal JoinMetaDataC()
+		internal ReadActionJoinMetaData()
 		{
 		}
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.FormatKeyValuePairC()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.ReadActionFormatMetaPair()),(IEnumerable<KeyValuePair<string,string>>) meta));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepI:FSharpFunc<string,string>
+	internal sealed class ReadActionLogWithMetaFormatThirdArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepI(FSharpFunc<string,string> innerFunc)
+		internal ReadActionLogWithMetaFormatThirdArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1758,13 +1758,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepD:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ReadActionLogWithMetaFormatSecondArg:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepD(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ReadActionLogWithMetaFormatSecondArg(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1772,19 +1772,19 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepI(partial);
+			return new AntivirusStatus.ReadActionLogWithMetaFormatThirdArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepE:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
+	internal sealed class ReadActionLogWithMetaFormat:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepE(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
+		internal ReadActionLogWithMetaFormat(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1792,19 +1792,19 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
 			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.CurriedFormatStepD(partial);
+			return new AntivirusStatus.ReadActionLogWithMetaFormatSecondArg(partial);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepJ:FSharpFunc<string,string>
+	internal sealed class ReadActionLogFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepJ(FSharpFunc<string,string> innerFunc)
+		internal ReadActionLogFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1817,13 +1817,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepG:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ReadActionLogFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepG(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ReadActionLogFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1831,7 +1831,7 @@ public static class AntivirusStatus
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
 			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepJ(partial);
+			return new AntivirusStatus.ReadActionLogFormatSecondArg(partial);
 		}
 
 	}
@@ -1864,17 +1864,17 @@ public static class AntivirusStatus
 			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.JoinMetaDataC()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.ReadActionJoinMetaData()),this.metaData);
 			if(metaText!=null)
 			{
 				string metaJson=metaText.Value;
 				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.CurriedFormatStepE(format),this.action.ToString(),"read",metaJson));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ReadActionLogWithMetaFormat(format),this.action.ToString(),"read",metaJson));
 			}
 			else
 			{
 				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepG(format),this.action.ToString(),"read"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ReadActionLogFormat(format),this.action.ToString(),"read"));
 			}
 			telemetryAdapter.TrackAddonAction(notificationId,notificationVersion,this.action.ToString(),this.details,this.metaData);
 			return null;
@@ -1883,10 +1883,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class TelemetryTupleSelectorC:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
+	internal sealed class ReadActionAdaptersSelector:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
 	{
 		[DebuggerNonUserCode]
-		internal TelemetryTupleSelectorC()
+		internal ReadActionAdaptersSelector()
 		{
 		}
 
@@ -1898,10 +1898,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV6:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
+	internal sealed class ReadActionAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV6()
+		internal ReadActionAdaptersRequest()
 		{
 		}
 
@@ -1945,7 +1945,7 @@ public static class AntivirusStatus
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("dismissed");
 				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryDismissAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.TelemetryTupleSelector()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.GetAdaptersRequestV4()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryDismissAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.DismissActionAdaptersSelector()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.DismissActionAdaptersRequest()),(FSharpOption<int>) null)));
 				// The entry is written even if telemetry was skipped. The trigger check removes it
 				// again when the antivirus state changes, so a dismissal lasts only as long as the
 				// current condition.
@@ -1957,7 +1957,7 @@ public static class AntivirusStatus
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("archived");
 				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryArchiveAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.TelemetryTupleSelectorB()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.GetAdaptersRequestV5()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryArchiveAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.ArchiveActionAdaptersSelector()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.ArchiveActionAdaptersRequest()),(FSharpOption<int>) null)));
 				// Archive records no click, only the action telemetry and the "archived" status.
 				appState.AddEntry("notification.Antivirus.Status.Warning.Status","archived");
 				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
@@ -1967,7 +1967,7 @@ public static class AntivirusStatus
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("read");
 				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryReadAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.TelemetryTupleSelectorC()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.GetAdaptersRequestV6()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryReadAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.ReadActionAdaptersSelector()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.ReadActionAdaptersRequest()),(FSharpOption<int>) null)));
 				// "read" is written to the same Status entry, so it replaces an earlier
 				// "dismissed" or "archived" value.
 				appState.AddEntry("notification.Antivirus.Status.Warning.Status","read");
