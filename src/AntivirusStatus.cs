@@ -60,19 +60,19 @@ public static class AntivirusStatus
 		public string html;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string css;
-		public string ScriptSource;
+		public string js;
 		public string language;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string dismissText;
 
 		[DebuggerNonUserCode]
-		internal HtmlTemplateRenderer(LoadParametersV3 loadParameters, HtmlState htmlState, string html, string css, string ScriptSource, string language, string dismissText)
+		internal HtmlTemplateRenderer(LoadParametersV3 loadParameters, HtmlState htmlState, string html, string css, string js, string language, string dismissText)
 		{
 			this.loadParameters=loadParameters;
 			this.htmlState=htmlState;
 			this.html=html;
 			this.css=css;
-			this.ScriptSource=ScriptSource;
+			this.js=js;
 			this.language=language;
 			this.dismissText=dismissText;
 		}
@@ -89,7 +89,7 @@ public static class AntivirusStatus
 			// Body are inserted as they come, with no escaping. The display date is converted to
 			// local time before formatting, so a date stored as UTC shows in the user's time zone,
 			// in the format for this.language.
-			return FSharpChoice<string,ChoiceMessage>.NewChoice1Of2(this.html.Replace("/*{{javascript}}*/",this.ScriptSource).Replace("/*{{css}}*/",this.css).Replace("{{RTL}}",NotificationBase.textDirection(this.loadParameters)).Replace("{{Title}}",this.htmlState.Title).Replace("{{Body}}",this.htmlState.Body).Replace("{{Status_Icon}}","<svg class=\"status_icon\" version=\"1.1\" id=\"Layer_1\" xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" x=\"0px\" y=\"0px\"\n             viewBox=\"0 0 48 48\" style=\"enable-background:new 0 0 48 48;\" xml:space=\"preserve\">\n            <style type=\"text/css\">\n            .st0{fill:#FFFFFF;}\n            .st1{fill-rule:evenodd;clip-rule:evenodd;fill:#FF9900;}\n            </style>\n            <circle class=\"st0\" cx=\"24\" cy=\"24\" r=\"23\"/>\n            <path id=\"warning-1\" class=\"st1\" d=\"M24,38.5c-1.4,0-2.5-1.1-2.5-2.5s1.1-2.5,2.5-2.5s2.5,1.1,2.5,2.5S25.4,38.5,24,38.5z M22,10h4\n            v20h-4V10z M24,0C10.7,0,0,10.7,0,24s10.7,24,24,24s24-10.7,24-24S37.3,0,24,0z\"/>\n            </svg>\n            ").Replace("{{Display_Date}}",this.htmlState.DisplayDate.ToLocalTime().ToString(TestInterfaces.getDateTimeFormat(this.language))).Replace("{{WindowsSecurity}}",windowsSecurityText).Replace("{{Dismiss}}",this.dismissText));
+			return FSharpChoice<string,ChoiceMessage>.NewChoice1Of2(this.html.Replace("/*{{javascript}}*/",this.js).Replace("/*{{css}}*/",this.css).Replace("{{RTL}}",NotificationBase.textDirection(this.loadParameters)).Replace("{{Title}}",this.htmlState.Title).Replace("{{Body}}",this.htmlState.Body).Replace("{{Status_Icon}}","<svg class=\"status_icon\" version=\"1.1\" id=\"Layer_1\" xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" x=\"0px\" y=\"0px\"\n             viewBox=\"0 0 48 48\" style=\"enable-background:new 0 0 48 48;\" xml:space=\"preserve\">\n            <style type=\"text/css\">\n            .st0{fill:#FFFFFF;}\n            .st1{fill-rule:evenodd;clip-rule:evenodd;fill:#FF9900;}\n            </style>\n            <circle class=\"st0\" cx=\"24\" cy=\"24\" r=\"23\"/>\n            <path id=\"warning-1\" class=\"st1\" d=\"M24,38.5c-1.4,0-2.5-1.1-2.5-2.5s1.1-2.5,2.5-2.5s2.5,1.1,2.5,2.5S25.4,38.5,24,38.5z M22,10h4\n            v20h-4V10z M24,0C10.7,0,0,10.7,0,24s10.7,24,24,24s24-10.7,24-24S37.3,0,24,0z\"/>\n            </svg>\n            ").Replace("{{Display_Date}}",this.htmlState.DisplayDate.ToLocalTime().ToString(TestInterfaces.getDateTimeFormat(this.language))).Replace("{{WindowsSecurity}}",windowsSecurityText).Replace("{{Dismiss}}",this.dismissText));
 		}
 
 	}
@@ -576,9 +576,9 @@ public static class AntivirusStatus
 		{
 		}
 
-		public override string Invoke(string c)
+		public override string Invoke(string text)
 		{
-			return c.ToLowerInvariant();
+			return text.ToLowerInvariant();
 		}
 
 	}
@@ -1029,27 +1029,27 @@ public static class AntivirusStatus
 		public override FSharpChoice<TriggerResources,ChoiceMessage> Invoke(AntivirusResult result)
 		{
 			AntivirusStatus.WarningTriggerResolver resolver=new AntivirusStatus.WarningTriggerResolver(appState,result);
-			FSharpChoice<FSharpOption<string>,ChoiceMessage> match;
+			FSharpChoice<FSharpOption<string>,ChoiceMessage> deviceName;
 			// Disabled and OutOfDate need a device to name. If the matching list is empty, the
 			// result becomes DoNotTrigger with a specific reason instead of a warning without a
 			// name.
 			if(result.IsDisabled)
 			{
-				match=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("disabled_device_name_not_found",(FSharpOption<string>) null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>((FSharpFunc<DeviceV3,FSharpOption<string>>) (new AntivirusStatus.DisabledDeviceName()),SeqModule.TryHead<DeviceV3>(this.disabledDevices)));
+				deviceName=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("disabled_device_name_not_found",(FSharpOption<string>) null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>((FSharpFunc<DeviceV3,FSharpOption<string>>) (new AntivirusStatus.DisabledDeviceName()),SeqModule.TryHead<DeviceV3>(this.disabledDevices)));
 			}
 			else if(result.IsOutOfDate)
 			{
-				match=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("outofdate_device_name_not_found",(FSharpOption<string>) null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>((FSharpFunc<DeviceV3,FSharpOption<string>>) (new AntivirusStatus.OutOfDateDeviceName()),SeqModule.TryHead<DeviceV3>(this.outOfDateDevices)));
+				deviceName=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("outofdate_device_name_not_found",(FSharpOption<string>) null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>((FSharpFunc<DeviceV3,FSharpOption<string>>) (new AntivirusStatus.OutOfDateDeviceName()),SeqModule.TryHead<DeviceV3>(this.outOfDateDevices)));
 			}
 			else
 			{
 				// Only NotInstalled reaches this branch in practice. It carries no device name,
 				// and it is still a success so that the resolver runs.
-				match=FSharpChoice<FSharpOption<string>,ChoiceMessage>.NewChoice1Of2((FSharpOption<string>) null);
+				deviceName=FSharpChoice<FSharpOption<string>,ChoiceMessage>.NewChoice1Of2((FSharpOption<string>) null);
 			}
 			// State is written only after a name has been found, so a DoNotTrigger above leaves
 			// LastState and DisplayDate unchanged.
-			return FSharpx.Choice.bind<FSharpOption<string>,TriggerResources,ChoiceMessage>((FSharpFunc<FSharpOption<string>,FSharpChoice<TriggerResources,ChoiceMessage>>)(resolver),match);
+			return FSharpx.Choice.bind<FSharpOption<string>,TriggerResources,ChoiceMessage>((FSharpFunc<FSharpOption<string>,FSharpChoice<TriggerResources,ChoiceMessage>>)(resolver),deviceName);
 		}
 
 	}
@@ -1086,9 +1086,9 @@ public static class AntivirusStatus
 			// Partition keeps the input order within each list. Item1 holds devices with some
 			// "onaccessscanningenabled" value equal to true, and Item2 holds the rest, including
 			// devices whose value is missing or is not a boolean.
-			Tuple<FSharpList<DeviceV3>,FSharpList<DeviceV3>> values=ListModule.Partition<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasEnabledPropertyValue()),foundDevices);
-			FSharpList<DeviceV3> enabledDevices=values.Item1;
-			FSharpList<DeviceV3> disabledDevices=values.Item2;
+			Tuple<FSharpList<DeviceV3>,FSharpList<DeviceV3>> partitioned=ListModule.Partition<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasEnabledPropertyValue()),foundDevices);
+			FSharpList<DeviceV3> enabledDevices=partitioned.Item1;
+			FSharpList<DeviceV3> disabledDevices=partitioned.Item2;
 			bool allDisabled;
 			// allDisabled needs at least one device in the disabled list and none in the enabled
 			// list. With one enabled and two disabled, the result is not Disabled. If both lists
@@ -1358,10 +1358,10 @@ public static class AntivirusStatus
 			this.metaData=metaData;
 		}
 
-		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> tupledArg)
+		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> adapters)
 		{
-			ITelemetryAdapterV1 telemetryAdapter=tupledArg.Item1;
-			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
+			ITelemetryAdapterV1 telemetryAdapter=adapters.Item1;
+			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
 			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.DismissActionJoinMetaData()),this.metaData);
@@ -1370,9 +1370,9 @@ public static class AntivirusStatus
 			// only the second form occurs from it.
 			if(metaText!=null)
 			{
-				string metaJson=metaText.Value;
+				string joinedMeta=metaText.Value;
 				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.DismissActionLogWithMetaFormat(format),this.action.ToString(),"dismissed",metaJson));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.DismissActionLogWithMetaFormat(format),this.action.ToString(),"dismissed",joinedMeta));
 			}
 			else
 			{
@@ -1614,18 +1614,18 @@ public static class AntivirusStatus
 			this.metaData=metaData;
 		}
 
-		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> tupledArg)
+		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> adapters)
 		{
-			ITelemetryAdapterV1 telemetryAdapter=tupledArg.Item1;
-			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
+			ITelemetryAdapterV1 telemetryAdapter=adapters.Item1;
+			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
 			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.ArchiveActionJoinMetaData()),this.metaData);
 			if(metaText!=null)
 			{
-				string metaJson=metaText.Value;
+				string joinedMeta=metaText.Value;
 				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ArchiveActionLogWithMetaFormat(format),this.action.ToString(),"archived",metaJson));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ArchiveActionLogWithMetaFormat(format),this.action.ToString(),"archived",joinedMeta));
 			}
 			else
 			{
@@ -1858,18 +1858,18 @@ public static class AntivirusStatus
 			this.metaData=metaData;
 		}
 
-		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> tupledArg)
+		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> adapters)
 		{
-			ITelemetryAdapterV1 telemetryAdapter=tupledArg.Item1;
-			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
+			ITelemetryAdapterV1 telemetryAdapter=adapters.Item1;
+			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
 			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.ReadActionJoinMetaData()),this.metaData);
 			if(metaText!=null)
 			{
-				string metaJson=metaText.Value;
+				string joinedMeta=metaText.Value;
 				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ReadActionLogWithMetaFormat(format),this.action.ToString(),"read",metaJson));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ReadActionLogWithMetaFormat(format),this.action.ToString(),"read",joinedMeta));
 			}
 			else
 			{
