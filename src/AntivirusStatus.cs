@@ -28,7 +28,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<string,ChoiceMessage> buildHtml(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification, System.Reflection.Assembly assembly, HtmlState htmlState)
 		{
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>) (new AntivirusStatus.ScriptResourceLoader(loadParameters,notification,assembly,htmlState)), NotificationBase.loadResource("Notification.html",assembly));
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(new AntivirusStatus.ScriptResourceLoader(loadParameters,notification,assembly,htmlState), NotificationBase.loadResource("Notification.html",assembly));
 		}
 
 		/// <summary>
@@ -37,7 +37,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<TriggerResources,ChoiceMessage> checkTriggering(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification)
 		{
-			return FSharpx.Choice.bind<IAppStateDataStoreAdapterV1,TriggerResources,ChoiceMessage>((FSharpFunc<IAppStateDataStoreAdapterV1,FSharpChoice<TriggerResources,ChoiceMessage>>) (new AntivirusStatus.TriggerFromDeviceTree(loadParameters)), NotificationBase.getAppstate(loadParameters));
+			return FSharpx.Choice.bind<IAppStateDataStoreAdapterV1,TriggerResources,ChoiceMessage>(new AntivirusStatus.TriggerFromDeviceTree(loadParameters), NotificationBase.getAppstate(loadParameters));
 		}
 
 		/// <summary>
@@ -46,7 +46,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<Unit,ChoiceMessage> handleAction(string notificationEvent, IEnumerable<Tuple<string,string>> arguments, LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification)
 		{
-			return FSharpx.Choice.bind<IAppStateDataStoreAdapterV1,Unit,ChoiceMessage>((FSharpFunc<IAppStateDataStoreAdapterV1,FSharpChoice<Unit,ChoiceMessage>>) (new AntivirusStatus.AntivirusActionHandler(notificationEvent,loadParameters,notification)), NotificationBase.getAppstate(loadParameters));
+			return FSharpx.Choice.bind<IAppStateDataStoreAdapterV1,Unit,ChoiceMessage>(new AntivirusStatus.AntivirusActionHandler(notificationEvent,loadParameters,notification), NotificationBase.getAppstate(loadParameters));
 		}
 
 	}
@@ -287,17 +287,17 @@ public static class AntivirusStatus
 			FSharpChoice<string,ChoiceMessage> translation=Addon.Common.Utilities.GetTranslation("WindowsSecurity",language,assembly);
 			// Only a DoNotTrigger failure, which is taken to mean the string is missing for this
 			// language, falls back to "en". Any other failure is passed on and stops rendering.
-			if(translation.IsChoice2Of2 && ((FSharpChoice<string,ChoiceMessage>.Choice2Of2)(object)translation).Item.IsDoNotTrigger)
+			if(translation.IsChoice2Of2 && ((FSharpChoice<string,ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
 			{
 				// The warning reads "warning: <language>_WindowsSecurity_missing", for example
 				// "warning: de_WindowsSecurity_missing".
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing")));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing"));
 				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.WindowsSecurityWarningFormat(format),language,"WindowsSecurity");
 				// Logging is skipped when ParameterStateV1 returns None, but the fallback lookup
 				// still runs. The adapters are fetched again for the second log line.
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.WindowsSecurityWarnLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.WindowsSecurityWarnLoggerSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.WindowsSecurityWarnAdaptersRequest()),(FSharpOption<int>) null)));
-				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>((PrintfFormat<FSharpFunc<string,string>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s"))).Invoke("en");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.WindowsSecurityInfoLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.WindowsSecurityInfoLoggerSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.WindowsSecurityInfoAdaptersRequest()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new AntivirusStatus.WindowsSecurityWarnLogger(notification,languageMsg),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>(new AntivirusStatus.WindowsSecurityWarnLoggerSelector(),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AntivirusStatus.WindowsSecurityWarnAdaptersRequest(),null)));
+				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s")).Invoke("en");
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new AntivirusStatus.WindowsSecurityInfoLogger(notification,languageMsg),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>(new AntivirusStatus.WindowsSecurityInfoLoggerSelector(),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AntivirusStatus.WindowsSecurityInfoAdaptersRequest(),null)));
 				// If the "en" lookup fails as well, that failure is returned as it is. No further
 				// fallback follows.
 				windowsSecurityText=Addon.Common.Utilities.GetTranslation("WindowsSecurity","en",assembly);
@@ -306,7 +306,7 @@ public static class AntivirusStatus
 			{
 				windowsSecurityText=translation;
 			}
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>)(renderer),windowsSecurityText);
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(renderer,windowsSecurityText);
 		}
 
 	}
@@ -492,21 +492,21 @@ public static class AntivirusStatus
 			FSharpChoice<string,ChoiceMessage> translation=Addon.Common.Utilities.GetTranslation("Dismiss",language,assembly);
 			// This is the same fallback rule as for WindowsSecurity. Only a DoNotTrigger failure
 			// retries with "en"; other failures stop rendering.
-			if(translation.IsChoice2Of2 && ((FSharpChoice<string,ChoiceMessage>.Choice2Of2)(object)translation).Item.IsDoNotTrigger)
+			if(translation.IsChoice2Of2 && ((FSharpChoice<string,ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
 			{
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing")));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing"));
 				// The warning reads "warning: <language>_Dismiss_missing".
 				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissWarningFormat(format),language,"Dismiss");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.DismissWarnLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.DismissWarnLoggerSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.DismissWarnAdaptersRequest()),(FSharpOption<int>) null)));
-				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>((PrintfFormat<FSharpFunc<string,string>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s"))).Invoke("en");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.DismissInfoLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.DismissInfoLoggerSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.DismissInfoAdaptersRequest()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new AntivirusStatus.DismissWarnLogger(notification,languageMsg),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>(new AntivirusStatus.DismissWarnLoggerSelector(),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AntivirusStatus.DismissWarnAdaptersRequest(),null)));
+				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s")).Invoke("en");
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new AntivirusStatus.DismissInfoLogger(notification,languageMsg),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>(new AntivirusStatus.DismissInfoLoggerSelector(),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AntivirusStatus.DismissInfoAdaptersRequest(),null)));
 				dismissText=Addon.Common.Utilities.GetTranslation("Dismiss","en",assembly);
 			}
 			else
 			{
 				dismissText=translation;
 			}
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>)(translator),dismissText);
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(translator,dismissText);
 		}
 
 	}
@@ -537,7 +537,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<string,ChoiceMessage> Invoke(string scriptTemplate)
 		{
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>) (new AntivirusStatus.DismissTranslator(loadParameters,notification,assembly,htmlState,html,scriptTemplate)),NotificationBase.loadResource("Notification.css",assembly));
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(new AntivirusStatus.DismissTranslator(loadParameters,notification,assembly,htmlState,html,scriptTemplate),NotificationBase.loadResource("Notification.css",assembly));
 		}
 
 	}
@@ -563,7 +563,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<string,ChoiceMessage> Invoke(string html)
 		{
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>) (new AntivirusStatus.StylesheetResourceLoader(loadParameters,notification,assembly,htmlState,html)),NotificationBase.loadResource("Notification.js",assembly));
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(new AntivirusStatus.StylesheetResourceLoader(loadParameters,notification,assembly,htmlState,html),NotificationBase.loadResource("Notification.js",assembly));
 		}
 
 	}
@@ -656,7 +656,7 @@ public static class AntivirusStatus
 		public override bool Invoke(DeviceV3 d)
 		{
 			// Keys are lower-cased before the ordinal comparison, so any casing matches.
-			return SeqModule.Contains<string>("onaccessscanningenabled",SeqModule.Map<DevicePropertyV3,string>((FSharpFunc<DevicePropertyV3,string>) (new AntivirusStatus.LowerCaseKey()),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>((FSharpFunc<DevicePropertyV3,FSharpList<DevicePropertyV3>>) (new AntivirusStatus.FlattenPropertyTree()),d.properties)));
+			return SeqModule.Contains<string>("onaccessscanningenabled",SeqModule.Map<DevicePropertyV3,string>(new AntivirusStatus.LowerCaseKey(),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>(new AntivirusStatus.FlattenPropertyTree(),d.properties)));
 		}
 
 	}
@@ -747,7 +747,7 @@ public static class AntivirusStatus
 		{
 			// The key match is case-insensitive because keys are lowercased before the comparison.
 			// Flattening runs before filtering, so nested properties are included.
-			return SeqModule.Exists<DevicePropertyValueV3>((FSharpFunc<DevicePropertyValueV3,bool>) (new AntivirusStatus.HasTrueBoolValue()),SeqModule.Concat<IEnumerable<DevicePropertyValueV3>,DevicePropertyValueV3>(SeqModule.Map<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>((FSharpFunc<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>) (new AntivirusStatus.PropertyValues()),SeqModule.Filter<DevicePropertyV3>((FSharpFunc<DevicePropertyV3,bool>) (new AntivirusStatus.IsOnAccessScanningKey()),SeqModule.Concat<FSharpList<DevicePropertyV3>,DevicePropertyV3>(SeqModule.Map<DevicePropertyV3,FSharpList<DevicePropertyV3>>((FSharpFunc<DevicePropertyV3,FSharpList<DevicePropertyV3>>) (new AntivirusStatus.FlattenDeviceProperties()),d.properties))))));
+			return SeqModule.Exists<DevicePropertyValueV3>(new AntivirusStatus.HasTrueBoolValue(),SeqModule.Concat<IEnumerable<DevicePropertyValueV3>,DevicePropertyValueV3>(SeqModule.Map<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>(new AntivirusStatus.PropertyValues(),SeqModule.Filter<DevicePropertyV3>(new AntivirusStatus.IsOnAccessScanningKey(),SeqModule.Concat<FSharpList<DevicePropertyV3>,DevicePropertyV3>(SeqModule.Map<DevicePropertyV3,FSharpList<DevicePropertyV3>>(new AntivirusStatus.FlattenDeviceProperties(),d.properties))))));
 		}
 
 	}
@@ -797,7 +797,7 @@ public static class AntivirusStatus
 		public override bool Invoke(DeviceV3 d)
 		{
 			// Keys are lower-cased before the ordinal comparison, so any casing matches.
-			return SeqModule.Contains<string>("programuptodate",SeqModule.Map<DevicePropertyV3,string>((FSharpFunc<DevicePropertyV3,string>) (new AntivirusStatus.LowerCasePropertyKey()),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>((FSharpFunc<DevicePropertyV3,FSharpList<DevicePropertyV3>>) (new AntivirusStatus.FlattenPropertyTreeItems()),d.properties)));
+			return SeqModule.Contains<string>("programuptodate",SeqModule.Map<DevicePropertyV3,string>(new AntivirusStatus.LowerCasePropertyKey(),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>(new AntivirusStatus.FlattenPropertyTreeItems(),d.properties)));
 		}
 
 	}
@@ -870,7 +870,7 @@ public static class AntivirusStatus
 		{
 			// Unlike the enabled check, this looks only at the device's top-level properties with
 			// no flattening, so a nested "programuptodate" property is not seen.
-			return SeqModule.Exists<DevicePropertyValueV3>((FSharpFunc<DevicePropertyValueV3,bool>) (new AntivirusStatus.HasFalseBoolValue()),SeqModule.Concat<IEnumerable<DevicePropertyValueV3>,DevicePropertyValueV3>(SeqModule.Map<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>((FSharpFunc<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>) (new AntivirusStatus.PropertyValuesOfProperty()),SeqModule.Filter<DevicePropertyV3>((FSharpFunc<DevicePropertyV3,bool>) (new AntivirusStatus.IsProgramUpToDateKey()),d.properties))));
+			return SeqModule.Exists<DevicePropertyValueV3>(new AntivirusStatus.HasFalseBoolValue(),SeqModule.Concat<IEnumerable<DevicePropertyValueV3>,DevicePropertyValueV3>(SeqModule.Map<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>(new AntivirusStatus.PropertyValuesOfProperty(),SeqModule.Filter<DevicePropertyV3>(new AntivirusStatus.IsProgramUpToDateKey(),d.properties))));
 		}
 
 	}
@@ -1035,21 +1035,21 @@ public static class AntivirusStatus
 			// name.
 			if(result.IsDisabled)
 			{
-				deviceName=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("disabled_device_name_not_found",(FSharpOption<string>) null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>((FSharpFunc<DeviceV3,FSharpOption<string>>) (new AntivirusStatus.DisabledDeviceName()),SeqModule.TryHead<DeviceV3>(this.disabledDevices)));
+				deviceName=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("disabled_device_name_not_found",null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>(new AntivirusStatus.DisabledDeviceName(),SeqModule.TryHead<DeviceV3>(this.disabledDevices)));
 			}
 			else if(result.IsOutOfDate)
 			{
-				deviceName=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("outofdate_device_name_not_found",(FSharpOption<string>) null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>((FSharpFunc<DeviceV3,FSharpOption<string>>) (new AntivirusStatus.OutOfDateDeviceName()),SeqModule.TryHead<DeviceV3>(this.outOfDateDevices)));
+				deviceName=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("outofdate_device_name_not_found",null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>(new AntivirusStatus.OutOfDateDeviceName(),SeqModule.TryHead<DeviceV3>(this.outOfDateDevices)));
 			}
 			else
 			{
 				// Only NotInstalled reaches this branch in practice. It carries no device name,
 				// and it is still a success so that the resolver runs.
-				deviceName=FSharpChoice<FSharpOption<string>,ChoiceMessage>.NewChoice1Of2((FSharpOption<string>) null);
+				deviceName=FSharpChoice<FSharpOption<string>,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			// State is written only after a name has been found, so a DoNotTrigger above leaves
 			// LastState and DisplayDate unchanged.
-			return FSharpx.Choice.bind<FSharpOption<string>,TriggerResources,ChoiceMessage>((FSharpFunc<FSharpOption<string>,FSharpChoice<TriggerResources,ChoiceMessage>>)(resolver),deviceName);
+			return FSharpx.Choice.bind<FSharpOption<string>,TriggerResources,ChoiceMessage>(resolver,deviceName);
 		}
 
 	}
@@ -1075,18 +1075,18 @@ public static class AntivirusStatus
 			// The tree is flattened first, so antivirus devices are found at any depth, not only
 			// among the root's children.
 			FSharpList<DeviceV3> allDevices=Addon.Common.UtilitiesV3.FlattenDeviceTreeV3(deviceTree);
-			FSharpList<DeviceV3> antivirusDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.IsAntivirusDevice()),allDevices);
+			FSharpList<DeviceV3> antivirusDevices=ListModule.Filter<DeviceV3>(new AntivirusStatus.IsAntivirusDevice(),allDevices);
 			// NotInstalled means no device at all passed IsAntivirusDevice. It takes precedence
 			// over every later check, even though the later lists are still computed from an empty
 			// list.
 			bool notInstalled=SeqModule.IsEmpty<DeviceV3>(antivirusDevices);
 			// Devices that fail HasOnAccessScanningProperty are dropped here. They count as neither
 			// enabled nor disabled, and they are never checked for being out of date.
-			FSharpList<DeviceV3> foundDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasOnAccessScanningProperty()),antivirusDevices);
+			FSharpList<DeviceV3> foundDevices=ListModule.Filter<DeviceV3>(new AntivirusStatus.HasOnAccessScanningProperty(),antivirusDevices);
 			// Partition keeps the input order within each list. Item1 holds devices with some
 			// "onaccessscanningenabled" value equal to true, and Item2 holds the rest, including
 			// devices whose value is missing or is not a boolean.
-			Tuple<FSharpList<DeviceV3>,FSharpList<DeviceV3>> partitioned=ListModule.Partition<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasEnabledPropertyValue()),foundDevices);
+			Tuple<FSharpList<DeviceV3>,FSharpList<DeviceV3>> partitioned=ListModule.Partition<DeviceV3>(new AntivirusStatus.HasEnabledPropertyValue(),foundDevices);
 			FSharpList<DeviceV3> enabledDevices=partitioned.Item1;
 			FSharpList<DeviceV3> disabledDevices=partitioned.Item2;
 			bool allDisabled;
@@ -1103,8 +1103,8 @@ public static class AntivirusStatus
 			}
 			// The out-of-date check looks only at enabled devices, so a disabled device that is
 			// also stale is reported only through the Disabled path.
-			FSharpList<DeviceV3> candidates=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasProgramUpToDateProperty()),enabledDevices);
-			FSharpList<DeviceV3> outOfDateDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasNotUpToDateProperty()),candidates);
+			FSharpList<DeviceV3> candidates=ListModule.Filter<DeviceV3>(new AntivirusStatus.HasProgramUpToDateProperty(),enabledDevices);
+			FSharpList<DeviceV3> outOfDateDevices=ListModule.Filter<DeviceV3>(new AntivirusStatus.HasNotUpToDateProperty(),candidates);
 			bool haveOutOfDate=!SeqModule.IsEmpty<DeviceV3>(outOfDateDevices);
 			// The trigger gets both lists so it can name the first device of whichever condition
 			// won. The order within the lists decides which name is shown.
@@ -1124,11 +1124,11 @@ public static class AntivirusStatus
 			}
 			else
 			{
-				antivirusResult=FSharpChoice<AntivirusResult,ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("no_antivirus_error_conditions",(FSharpOption<string>) null)));
+				antivirusResult=FSharpChoice<AntivirusResult,ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("no_antivirus_error_conditions",null)));
 			}
 			// A DoNotTrigger result skips the trigger, so app state is not touched when there is
 			// nothing to warn about.
-			return FSharpx.Choice.bind<AntivirusResult,TriggerResources,ChoiceMessage>((FSharpFunc<AntivirusResult,FSharpChoice<TriggerResources,ChoiceMessage>>)(trigger),antivirusResult);
+			return FSharpx.Choice.bind<AntivirusResult,TriggerResources,ChoiceMessage>(trigger,antivirusResult);
 		}
 
 	}
@@ -1154,7 +1154,7 @@ public static class AntivirusStatus
 			Tuple<FSharpOption<DeviceV3>,FSharpOption<Guid>> deviceTree=loadParameters.reaverAdapter.GetDeviceTree();
 			// A missing device tree stops the check with DoNotTrigger("device_tree_missing"), and
 			// app state is not touched.
-			return FSharpx.Choice.bind<DeviceV3,TriggerResources,ChoiceMessage>((FSharpFunc<DeviceV3,FSharpChoice<TriggerResources,ChoiceMessage>>)(classifier),Addon.Common.Utilities.OptionToChoice<ChoiceMessage,DeviceV3>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("device_tree_missing",(FSharpOption<string>) null)),deviceTree.Item1));
+			return FSharpx.Choice.bind<DeviceV3,TriggerResources,ChoiceMessage>(classifier,Addon.Common.Utilities.OptionToChoice<ChoiceMessage,DeviceV3>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("device_tree_missing",null)),deviceTree.Item1));
 		}
 
 	}
@@ -1208,7 +1208,7 @@ public static class AntivirusStatus
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
+			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
 			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
@@ -1228,7 +1228,7 @@ public static class AntivirusStatus
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.DismissActionFormatMetaPair()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>(new AntivirusStatus.DismissActionFormatMetaPair(),meta));
 		}
 
 	}
@@ -1364,19 +1364,19 @@ public static class AntivirusStatus
 			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.DismissActionJoinMetaData()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>(new AntivirusStatus.DismissActionJoinMetaData(),this.metaData);
 			// With metadata present, the log reads "<action>: dismissed - k1: v1;k2: v2". Without
 			// it, the log reads "<action>: dismissed". The handler always passes no metadata, so
 			// only the second form occurs from it.
 			if(metaText!=null)
 			{
 				string joinedMeta=metaText.Value;
-				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
+				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s"));
 				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.DismissActionLogWithMetaFormat(format),this.action.ToString(),"dismissed",joinedMeta));
 			}
 			else
 			{
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
 				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissActionLogFormat(format),this.action.ToString(),"dismissed"));
 			}
 			// Telemetry gets the metadata map itself, not the joined text used for the log.
@@ -1473,7 +1473,7 @@ public static class AntivirusStatus
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
+			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
 			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ArchiveActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
@@ -1489,7 +1489,7 @@ public static class AntivirusStatus
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.ArchiveActionFormatMetaPair()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>(new AntivirusStatus.ArchiveActionFormatMetaPair(),meta));
 		}
 
 	}
@@ -1620,16 +1620,16 @@ public static class AntivirusStatus
 			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.ArchiveActionJoinMetaData()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>(new AntivirusStatus.ArchiveActionJoinMetaData(),this.metaData);
 			if(metaText!=null)
 			{
 				string joinedMeta=metaText.Value;
-				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
+				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s"));
 				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ArchiveActionLogWithMetaFormat(format),this.action.ToString(),"archived",joinedMeta));
 			}
 			else
 			{
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
 				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ArchiveActionLogFormat(format),this.action.ToString(),"archived"));
 			}
 			telemetryAdapter.TrackAddonAction(notificationId,notificationVersion,this.action.ToString(),this.details,this.metaData);
@@ -1717,7 +1717,7 @@ public static class AntivirusStatus
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
+			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
 			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ReadActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
@@ -1733,7 +1733,7 @@ public static class AntivirusStatus
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.ReadActionFormatMetaPair()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>(new AntivirusStatus.ReadActionFormatMetaPair(),meta));
 		}
 
 	}
@@ -1864,16 +1864,16 @@ public static class AntivirusStatus
 			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.ReadActionJoinMetaData()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>(new AntivirusStatus.ReadActionJoinMetaData(),this.metaData);
 			if(metaText!=null)
 			{
 				string joinedMeta=metaText.Value;
-				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
+				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s"));
 				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ReadActionLogWithMetaFormat(format),this.action.ToString(),"read",joinedMeta));
 			}
 			else
 			{
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
 				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ReadActionLogFormat(format),this.action.ToString(),"read"));
 			}
 			telemetryAdapter.TrackAddonAction(notificationId,notificationVersion,this.action.ToString(),this.details,this.metaData);
@@ -1941,37 +1941,37 @@ public static class AntivirusStatus
 				string notificationId=this.notification.Id;
 				FSharpOption<string> idOption=FSharpOption<string>.Some(notificationId);
 				int notificationVersion=this.notification.Version;
-				telemetryAdapter.TrackClick("button_dismiss","/notifications/details",idOption,FSharpOption<int>.Some(notificationVersion),"navigate",FSharpOption<string>.Some("/notifications/overview"),(FSharpOption<FSharpMap<string,string>>) null);
+				telemetryAdapter.TrackClick("button_dismiss","/notifications/details",idOption,FSharpOption<int>.Some(notificationVersion),"navigate",FSharpOption<string>.Some("/notifications/overview"),null);
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("dismissed");
-				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryDismissAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.DismissActionAdaptersSelector()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.DismissActionAdaptersRequest()),(FSharpOption<int>) null)));
+				FSharpOption<FSharpMap<string,string>> metaData=null;
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.TelemetryDismissAction(notification,action,details,metaData),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.DismissActionAdaptersSelector(),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new AntivirusStatus.DismissActionAdaptersRequest(),null)));
 				// The entry is written even if telemetry was skipped. The trigger check removes it
 				// again when the antivirus state changes, so a dismissal lasts only as long as the
 				// current condition.
 				appState.AddEntry("notification.Antivirus.Status.Warning.Status","dismissed");
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			else if(string.Equals(this.notificationEvent,"archive"))
 			{
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("archived");
-				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryArchiveAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.ArchiveActionAdaptersSelector()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.ArchiveActionAdaptersRequest()),(FSharpOption<int>) null)));
+				FSharpOption<FSharpMap<string,string>> metaData=null;
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.TelemetryArchiveAction(notification,action,details,metaData),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.ArchiveActionAdaptersSelector(),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new AntivirusStatus.ArchiveActionAdaptersRequest(),null)));
 				// Archive records no click, only the action telemetry and the "archived" status.
 				appState.AddEntry("notification.Antivirus.Status.Warning.Status","archived");
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			else if(string.Equals(this.notificationEvent,"read"))
 			{
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("read");
-				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryReadAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.ReadActionAdaptersSelector()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.ReadActionAdaptersRequest()),(FSharpOption<int>) null)));
+				FSharpOption<FSharpMap<string,string>> metaData=null;
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.TelemetryReadAction(notification,action,details,metaData),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.ReadActionAdaptersSelector(),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new AntivirusStatus.ReadActionAdaptersRequest(),null)));
 				// "read" is written to the same Status entry, so it replaces an earlier
 				// "dismissed" or "archived" value.
 				appState.AddEntry("notification.Antivirus.Status.Warning.Status","read");
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			else if(string.Equals(this.notificationEvent,"windows_security"))
 			{
@@ -1981,12 +1981,12 @@ public static class AntivirusStatus
 				string notificationId=this.notification.Id;
 				FSharpOption<string> idOption=FSharpOption<string>.Some(notificationId);
 				int notificationVersion=this.notification.Version;
-				telemetryAdapter.TrackClick("button_windows_security","/notifications/details",idOption,FSharpOption<int>.Some(notificationVersion),"open_url",FSharpOption<string>.Some("ms-settings:windowsdefender"),(FSharpOption<FSharpMap<string,string>>) null);
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				telemetryAdapter.TrackClick("button_windows_security","/notifications/details",idOption,FSharpOption<int>.Some(notificationVersion),"open_url",FSharpOption<string>.Some("ms-settings:windowsdefender"),null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			else
 			{
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 		}
 
