@@ -131,8 +131,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.WindowsSecurityWarningFormatSecondArg(partial);
+			return new AntivirusStatus.WindowsSecurityWarningFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -344,8 +343,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.DismissWarningFormatSecondArg(partial);
+			return new AntivirusStatus.DismissWarningFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -675,9 +673,8 @@ public static class AntivirusStatus
 		/// </summary>
 		public override bool Invoke(DevicePropertyValueV3 pv)
 		{
-			bool expected=true;
 			FSharpOption<bool> boolValue=pv.BoolValue;
-			return boolValue!=null?(boolValue.Value==expected):false;
+			return boolValue!=null?boolValue.Value:false;
 		}
 
 	}
@@ -1192,8 +1189,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.DismissActionMetaPairFormatSecondArg(partial);
+			return new AntivirusStatus.DismissActionMetaPairFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1266,8 +1262,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.DismissActionLogWithMetaFormatThirdArg(partial);
+			return new AntivirusStatus.DismissActionLogWithMetaFormatThirdArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1290,8 +1285,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.DismissActionLogWithMetaFormatSecondArg(partial);
+			return new AntivirusStatus.DismissActionLogWithMetaFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1329,8 +1323,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.DismissActionLogFormatSecondArg(partial);
+			return new AntivirusStatus.DismissActionLogFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1457,8 +1450,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ArchiveActionMetaPairFormatSecondArg(partial);
+			return new AntivirusStatus.ArchiveActionMetaPairFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1527,8 +1519,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ArchiveActionLogWithMetaFormatThirdArg(partial);
+			return new AntivirusStatus.ArchiveActionLogWithMetaFormatThirdArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1547,8 +1538,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ArchiveActionLogWithMetaFormatSecondArg(partial);
+			return new AntivirusStatus.ArchiveActionLogWithMetaFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1586,8 +1576,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ArchiveActionLogFormatSecondArg(partial);
+			return new AntivirusStatus.ArchiveActionLogFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1701,8 +1690,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ReadActionMetaPairFormatSecondArg(partial);
+			return new AntivirusStatus.ReadActionMetaPairFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1771,8 +1759,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ReadActionLogWithMetaFormatThirdArg(partial);
+			return new AntivirusStatus.ReadActionLogWithMetaFormatThirdArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1791,8 +1778,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ReadActionLogWithMetaFormatSecondArg(partial);
+			return new AntivirusStatus.ReadActionLogWithMetaFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1830,8 +1816,7 @@ public static class AntivirusStatus
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ReadActionLogFormatSecondArg(partial);
+			return new AntivirusStatus.ReadActionLogFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
