@@ -28,7 +28,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<string,ChoiceMessage> buildHtml(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification, System.Reflection.Assembly assembly, HtmlState htmlState)
 		{
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>) (new AntivirusStatus.ScriptResourceLoader(loadParameters,notification,assembly,htmlState)), NotificationBase.loadResource("Notification.html",assembly));
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(new AntivirusStatus.ScriptResourceLoader(loadParameters,notification,assembly,htmlState), NotificationBase.loadResource("Notification.html",assembly));
 		}
 
 		/// <summary>
@@ -37,7 +37,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<TriggerResources,ChoiceMessage> checkTriggering(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification)
 		{
-			return FSharpx.Choice.bind<IAppStateDataStoreAdapterV1,TriggerResources,ChoiceMessage>((FSharpFunc<IAppStateDataStoreAdapterV1,FSharpChoice<TriggerResources,ChoiceMessage>>) (new AntivirusStatus.TriggerFromDeviceTree(loadParameters)), NotificationBase.getAppstate(loadParameters));
+			return FSharpx.Choice.bind<IAppStateDataStoreAdapterV1,TriggerResources,ChoiceMessage>(new AntivirusStatus.TriggerFromDeviceTree(loadParameters), NotificationBase.getAppstate(loadParameters));
 		}
 
 		/// <summary>
@@ -46,7 +46,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<Unit,ChoiceMessage> handleAction(string notificationEvent, IEnumerable<Tuple<string,string>> arguments, LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification)
 		{
-			return FSharpx.Choice.bind<IAppStateDataStoreAdapterV1,Unit,ChoiceMessage>((FSharpFunc<IAppStateDataStoreAdapterV1,FSharpChoice<Unit,ChoiceMessage>>) (new AntivirusStatus.AntivirusActionHandler(notificationEvent,loadParameters,notification)), NotificationBase.getAppstate(loadParameters));
+			return FSharpx.Choice.bind<IAppStateDataStoreAdapterV1,Unit,ChoiceMessage>(new AntivirusStatus.AntivirusActionHandler(notificationEvent,loadParameters,notification), NotificationBase.getAppstate(loadParameters));
 		}
 
 	}
@@ -60,19 +60,19 @@ public static class AntivirusStatus
 		public string html;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string css;
-		public string ScriptSource;
+		public string js;
 		public string language;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string dismissText;
 
 		[DebuggerNonUserCode]
-		internal HtmlTemplateRenderer(LoadParametersV3 loadParameters, HtmlState htmlState, string html, string css, string ScriptSource, string language, string dismissText)
+		internal HtmlTemplateRenderer(LoadParametersV3 loadParameters, HtmlState htmlState, string html, string css, string js, string language, string dismissText)
 		{
 			this.loadParameters=loadParameters;
 			this.htmlState=htmlState;
 			this.html=html;
 			this.css=css;
-			this.ScriptSource=ScriptSource;
+			this.js=js;
 			this.language=language;
 			this.dismissText=dismissText;
 		}
@@ -89,19 +89,19 @@ public static class AntivirusStatus
 			// Body are inserted as they come, with no escaping. The display date is converted to
 			// local time before formatting, so a date stored as UTC shows in the user's time zone,
 			// in the format for this.language.
-			return FSharpChoice<string,ChoiceMessage>.NewChoice1Of2(this.html.Replace("/*{{javascript}}*/",this.ScriptSource).Replace("/*{{css}}*/",this.css).Replace("{{RTL}}",NotificationBase.textDirection(this.loadParameters)).Replace("{{Title}}",this.htmlState.Title).Replace("{{Body}}",this.htmlState.Body).Replace("{{Status_Icon}}","<svg class=\"status_icon\" version=\"1.1\" id=\"Layer_1\" xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" x=\"0px\" y=\"0px\"\n             viewBox=\"0 0 48 48\" style=\"enable-background:new 0 0 48 48;\" xml:space=\"preserve\">\n            <style type=\"text/css\">\n            .st0{fill:#FFFFFF;}\n            .st1{fill-rule:evenodd;clip-rule:evenodd;fill:#FF9900;}\n            </style>\n            <circle class=\"st0\" cx=\"24\" cy=\"24\" r=\"23\"/>\n            <path id=\"warning-1\" class=\"st1\" d=\"M24,38.5c-1.4,0-2.5-1.1-2.5-2.5s1.1-2.5,2.5-2.5s2.5,1.1,2.5,2.5S25.4,38.5,24,38.5z M22,10h4\n            v20h-4V10z M24,0C10.7,0,0,10.7,0,24s10.7,24,24,24s24-10.7,24-24S37.3,0,24,0z\"/>\n            </svg>\n            ").Replace("{{Display_Date}}",this.htmlState.DisplayDate.ToLocalTime().ToString(TestInterfaces.getDateTimeFormat(this.language))).Replace("{{WindowsSecurity}}",windowsSecurityText).Replace("{{Dismiss}}",this.dismissText));
+			return FSharpChoice<string,ChoiceMessage>.NewChoice1Of2(this.html.Replace("/*{{javascript}}*/",this.js).Replace("/*{{css}}*/",this.css).Replace("{{RTL}}",NotificationBase.textDirection(this.loadParameters)).Replace("{{Title}}",this.htmlState.Title).Replace("{{Body}}",this.htmlState.Body).Replace("{{Status_Icon}}","<svg class=\"status_icon\" version=\"1.1\" id=\"Layer_1\" xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" x=\"0px\" y=\"0px\"\n             viewBox=\"0 0 48 48\" style=\"enable-background:new 0 0 48 48;\" xml:space=\"preserve\">\n            <style type=\"text/css\">\n            .st0{fill:#FFFFFF;}\n            .st1{fill-rule:evenodd;clip-rule:evenodd;fill:#FF9900;}\n            </style>\n            <circle class=\"st0\" cx=\"24\" cy=\"24\" r=\"23\"/>\n            <path id=\"warning-1\" class=\"st1\" d=\"M24,38.5c-1.4,0-2.5-1.1-2.5-2.5s1.1-2.5,2.5-2.5s2.5,1.1,2.5,2.5S25.4,38.5,24,38.5z M22,10h4\n            v20h-4V10z M24,0C10.7,0,0,10.7,0,24s10.7,24,24,24s24-10.7,24-24S37.3,0,24,0z\"/>\n            </svg>\n            ").Replace("{{Display_Date}}",this.htmlState.DisplayDate.ToLocalTime().ToString(TestInterfaces.getDateTimeFormat(this.language))).Replace("{{WindowsSecurity}}",windowsSecurityText).Replace("{{Dismiss}}",this.dismissText));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringFunc:FSharpFunc<string,string>
+	internal sealed class WindowsSecurityWarningFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringFunc(FSharpFunc<string,string> innerFunc)
+		internal WindowsSecurityWarningFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -118,21 +118,20 @@ public static class AntivirusStatus
 	/// output is the same as calling the format directly.
 	/// </summary>
 	[Serializable]
-	internal sealed class CurriedStringFunc:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class WindowsSecurityWarningFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringFunc(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal WindowsSecurityWarningFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringFunc(partial);
+			return new AntivirusStatus.WindowsSecurityWarningFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -142,14 +141,14 @@ public static class AntivirusStatus
 	/// was obtained.
 	/// </summary>
 	[Serializable]
-	internal sealed class WarnLogger:FSharpFunc<ILoggerAdapterV1,Unit>
+	internal sealed class WindowsSecurityWarnLogger:FSharpFunc<ILoggerAdapterV1,Unit>
 	{
 		public IToolboxCustomNotificationV3 notification;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string msg;
 
 		[DebuggerNonUserCode]
-		internal WarnLogger(IToolboxCustomNotificationV3 notification, string msg)
+		internal WindowsSecurityWarnLogger(IToolboxCustomNotificationV3 notification, string msg)
 		{
 			this.notification=notification;
 			this.msg=msg;
@@ -164,10 +163,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class LoggerAdapterSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
+	internal sealed class WindowsSecurityWarnLoggerSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
 	{
 		[DebuggerNonUserCode]
-		internal LoggerAdapterSelector()
+		internal WindowsSecurityWarnLoggerSelector()
 		{
 		}
 
@@ -183,10 +182,10 @@ public static class AntivirusStatus
 	/// adapters are available, and callers then skip logging.
 	/// </summary>
 	[Serializable]
-	internal sealed class GetAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
+	internal sealed class WindowsSecurityWarnAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequest()
+		internal WindowsSecurityWarnAdaptersRequest()
 		{
 		}
 
@@ -198,14 +197,14 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class InfoLogger:FSharpFunc<ILoggerAdapterV1,Unit>
+	internal sealed class WindowsSecurityInfoLogger:FSharpFunc<ILoggerAdapterV1,Unit>
 	{
 		public IToolboxCustomNotificationV3 notification;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string msg;
 
 		[DebuggerNonUserCode]
-		internal InfoLogger(IToolboxCustomNotificationV3 notification, string msg)
+		internal WindowsSecurityInfoLogger(IToolboxCustomNotificationV3 notification, string msg)
 		{
 			this.notification=notification;
 			this.msg=msg;
@@ -220,10 +219,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class LoggerAdapterSelectorV1:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
+	internal sealed class WindowsSecurityInfoLoggerSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
 	{
 		[DebuggerNonUserCode]
-		internal LoggerAdapterSelectorV1()
+		internal WindowsSecurityInfoLoggerSelector()
 		{
 		}
 
@@ -235,10 +234,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV1:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
+	internal sealed class WindowsSecurityInfoAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV1()
+		internal WindowsSecurityInfoAdaptersRequest()
 		{
 		}
 
@@ -287,17 +286,17 @@ public static class AntivirusStatus
 			FSharpChoice<string,ChoiceMessage> translation=Addon.Common.Utilities.GetTranslation("WindowsSecurity",language,assembly);
 			// Only a DoNotTrigger failure, which is taken to mean the string is missing for this
 			// language, falls back to "en". Any other failure is passed on and stops rendering.
-			if(translation.IsChoice2Of2 && ((FSharpChoice<string,ChoiceMessage>.Choice2Of2)(object)translation).Item.IsDoNotTrigger)
+			if(translation.IsChoice2Of2 && ((FSharpChoice<string,ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
 			{
 				// The warning reads "warning: <language>_WindowsSecurity_missing", for example
 				// "warning: de_WindowsSecurity_missing".
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing")));
-				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringFunc(format),language,"WindowsSecurity");
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing"));
+				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.WindowsSecurityWarningFormat(format),language,"WindowsSecurity");
 				// Logging is skipped when ParameterStateV1 returns None, but the fallback lookup
 				// still runs. The adapters are fetched again for the second log line.
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.WarnLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.LoggerAdapterSelector()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.GetAdaptersRequest()),(FSharpOption<int>) null)));
-				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>((PrintfFormat<FSharpFunc<string,string>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s"))).Invoke("en");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.InfoLogger(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.LoggerAdapterSelectorV1()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.GetAdaptersRequestV1()),(FSharpOption<int>) null)));
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new AntivirusStatus.WindowsSecurityWarnLogger(notification,languageMsg),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>(new AntivirusStatus.WindowsSecurityWarnLoggerSelector(),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AntivirusStatus.WindowsSecurityWarnAdaptersRequest(),null)));
+				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s")).Invoke("en");
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new AntivirusStatus.WindowsSecurityInfoLogger(notification,languageMsg),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>(new AntivirusStatus.WindowsSecurityInfoLoggerSelector(),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AntivirusStatus.WindowsSecurityInfoAdaptersRequest(),null)));
 				// If the "en" lookup fails as well, that failure is returned as it is. No further
 				// fallback follows.
 				windowsSecurityText=Addon.Common.Utilities.GetTranslation("WindowsSecurity","en",assembly);
@@ -306,19 +305,19 @@ public static class AntivirusStatus
 			{
 				windowsSecurityText=translation;
 			}
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>)(renderer),windowsSecurityText);
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(renderer,windowsSecurityText);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStep:FSharpFunc<string,string>
+	internal sealed class DismissWarningFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStep(FSharpFunc<string,string> innerFunc)
+		internal DismissWarningFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -331,34 +330,33 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStep:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class DismissWarningFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStep(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal DismissWarningFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStep(partial);
+			return new AntivirusStatus.DismissWarningFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class WarnLoggerV1:FSharpFunc<ILoggerAdapterV1,Unit>
+	internal sealed class DismissWarnLogger:FSharpFunc<ILoggerAdapterV1,Unit>
 	{
 		public IToolboxCustomNotificationV3 notification;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string msg;
 
 		[DebuggerNonUserCode]
-		internal WarnLoggerV1(IToolboxCustomNotificationV3 notification, string msg)
+		internal DismissWarnLogger(IToolboxCustomNotificationV3 notification, string msg)
 		{
 			this.notification=notification;
 			this.msg=msg;
@@ -373,10 +371,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class LoggerAdapterSelectorV2:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
+	internal sealed class DismissWarnLoggerSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
 	{
 		[DebuggerNonUserCode]
-		internal LoggerAdapterSelectorV2()
+		internal DismissWarnLoggerSelector()
 		{
 		}
 
@@ -388,10 +386,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV2:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
+	internal sealed class DismissWarnAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV2()
+		internal DismissWarnAdaptersRequest()
 		{
 		}
 
@@ -403,14 +401,14 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class InfoLoggerV1:FSharpFunc<ILoggerAdapterV1,Unit>
+	internal sealed class DismissInfoLogger:FSharpFunc<ILoggerAdapterV1,Unit>
 	{
 		public IToolboxCustomNotificationV3 notification;
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public string msg;
 
 		[DebuggerNonUserCode]
-		internal InfoLoggerV1(IToolboxCustomNotificationV3 notification, string msg)
+		internal DismissInfoLogger(IToolboxCustomNotificationV3 notification, string msg)
 		{
 			this.notification=notification;
 			this.msg=msg;
@@ -425,10 +423,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class LoggerAdapterSelectorV3:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
+	internal sealed class DismissInfoLoggerSelector:FSharpFunc<LoadParametersV1,ILoggerAdapterV1>
 	{
 		[DebuggerNonUserCode]
-		internal LoggerAdapterSelectorV3()
+		internal DismissInfoLoggerSelector()
 		{
 		}
 
@@ -440,10 +438,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV3:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
+	internal sealed class DismissInfoAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV3()
+		internal DismissInfoAdaptersRequest()
 		{
 		}
 
@@ -455,7 +453,7 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class DismissButtonRenderer:FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>
+	internal sealed class DismissTranslator:FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>
 	{
 		public LoadParametersV3 loadParameters;
 		public IToolboxCustomNotificationV3 notification;
@@ -467,7 +465,7 @@ public static class AntivirusStatus
 		public string scriptTemplate;
 
 		[DebuggerNonUserCode]
-		internal DismissButtonRenderer(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification, System.Reflection.Assembly assembly, HtmlState htmlState, string html, string scriptTemplate)
+		internal DismissTranslator(LoadParametersV3 loadParameters, IToolboxCustomNotificationV3 notification, System.Reflection.Assembly assembly, HtmlState htmlState, string html, string scriptTemplate)
 		{
 			this.loadParameters=loadParameters;
 			this.notification=notification;
@@ -492,21 +490,21 @@ public static class AntivirusStatus
 			FSharpChoice<string,ChoiceMessage> translation=Addon.Common.Utilities.GetTranslation("Dismiss",language,assembly);
 			// This is the same fallback rule as for WindowsSecurity. Only a DoNotTrigger failure
 			// retries with "en"; other failures stop rendering.
-			if(translation.IsChoice2Of2 && ((FSharpChoice<string,ChoiceMessage>.Choice2Of2)(object)translation).Item.IsDoNotTrigger)
+			if(translation.IsChoice2Of2 && ((FSharpChoice<string,ChoiceMessage>.Choice2Of2)translation).Item.IsDoNotTrigger)
 			{
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing")));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("warning: %s_%s_missing"));
 				// The warning reads "warning: <language>_Dismiss_missing".
-				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStep(format),language,"Dismiss");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.WarnLoggerV1(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.LoggerAdapterSelectorV2()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.GetAdaptersRequestV2()),(FSharpOption<int>) null)));
-				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>((PrintfFormat<FSharpFunc<string,string>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s"))).Invoke("en");
-				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>((FSharpFunc<ILoggerAdapterV1,Unit>) (new AntivirusStatus.InfoLoggerV1(notification,languageMsg)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>((FSharpFunc<LoadParametersV1,ILoggerAdapterV1>) (new AntivirusStatus.LoggerAdapterSelectorV3()),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV1>>,LoadParameterMsgs>) (new AntivirusStatus.GetAdaptersRequestV3()),(FSharpOption<int>) null)));
+				string languageMsg=FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissWarningFormat(format),language,"Dismiss");
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new AntivirusStatus.DismissWarnLogger(notification,languageMsg),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>(new AntivirusStatus.DismissWarnLoggerSelector(),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AntivirusStatus.DismissWarnAdaptersRequest(),null)));
+				languageMsg=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,string>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,string>,Unit,string,string,string>("Attempting to retrieve default language: %s")).Invoke("en");
+				Microsoft.FSharp.Core.OptionModule.Iterate<ILoggerAdapterV1>(new AntivirusStatus.DismissInfoLogger(notification,languageMsg),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,ILoggerAdapterV1>(new AntivirusStatus.DismissInfoLoggerSelector(),Addon.Common.UtilitiesV1.ParameterStateV1.PostAndReply<FSharpOption<LoadParametersV1>>(new AntivirusStatus.DismissInfoAdaptersRequest(),null)));
 				dismissText=Addon.Common.Utilities.GetTranslation("Dismiss","en",assembly);
 			}
 			else
 			{
 				dismissText=translation;
 			}
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>)(translator),dismissText);
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(translator,dismissText);
 		}
 
 	}
@@ -537,7 +535,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<string,ChoiceMessage> Invoke(string scriptTemplate)
 		{
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>) (new AntivirusStatus.DismissButtonRenderer(loadParameters,notification,assembly,htmlState,html,scriptTemplate)),NotificationBase.loadResource("Notification.css",assembly));
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(new AntivirusStatus.DismissTranslator(loadParameters,notification,assembly,htmlState,html,scriptTemplate),NotificationBase.loadResource("Notification.css",assembly));
 		}
 
 	}
@@ -563,7 +561,7 @@ public static class AntivirusStatus
 		/// </summary>
 		public override FSharpChoice<string,ChoiceMessage> Invoke(string html)
 		{
-			return FSharpx.Choice.bind<string,string,ChoiceMessage>((FSharpFunc<string,FSharpChoice<string,ChoiceMessage>>) (new AntivirusStatus.StylesheetResourceLoader(loadParameters,notification,assembly,htmlState,html)),NotificationBase.loadResource("Notification.js",assembly));
+			return FSharpx.Choice.bind<string,string,ChoiceMessage>(new AntivirusStatus.StylesheetResourceLoader(loadParameters,notification,assembly,htmlState,html),NotificationBase.loadResource("Notification.js",assembly));
 		}
 
 	}
@@ -576,9 +574,9 @@ public static class AntivirusStatus
 		{
 		}
 
-		public override string Invoke(string c)
+		public override string Invoke(string text)
 		{
-			return c.ToLowerInvariant();
+			return text.ToLowerInvariant();
 		}
 
 	}
@@ -589,10 +587,10 @@ public static class AntivirusStatus
 	/// "Windows Defender Antivirus"), and that name is the one the notice shows.
 	/// </summary>
 	[Serializable]
-	internal sealed class DeviceFilterStart:FSharpFunc<DeviceV3,bool>
+	internal sealed class IsAntivirusDevice:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
-		internal DeviceFilterStart()
+		internal IsAntivirusDevice()
 		{
 		}
 
@@ -642,10 +640,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class DeviceFilterDisabled:FSharpFunc<DeviceV3,bool>
+	internal sealed class HasOnAccessScanningProperty:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
-		internal DeviceFilterDisabled()
+		internal HasOnAccessScanningProperty()
 		{
 		}
 
@@ -656,7 +654,7 @@ public static class AntivirusStatus
 		public override bool Invoke(DeviceV3 d)
 		{
 			// Keys are lower-cased before the ordinal comparison, so any casing matches.
-			return SeqModule.Contains<string>("onaccessscanningenabled",SeqModule.Map<DevicePropertyV3,string>((FSharpFunc<DevicePropertyV3,string>) (new AntivirusStatus.LowerCaseKey()),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>((FSharpFunc<DevicePropertyV3,FSharpList<DevicePropertyV3>>) (new AntivirusStatus.FlattenPropertyTree()),d.properties)));
+			return SeqModule.Contains<string>("onaccessscanningenabled",SeqModule.Map<DevicePropertyV3,string>(new AntivirusStatus.LowerCaseKey(),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>(new AntivirusStatus.FlattenPropertyTree(),d.properties)));
 		}
 
 	}
@@ -675,9 +673,8 @@ public static class AntivirusStatus
 		/// </summary>
 		public override bool Invoke(DevicePropertyValueV3 pv)
 		{
-			bool expected=true;
 			FSharpOption<bool> boolValue=pv.BoolValue;
-			return boolValue!=null?(boolValue.Value==expected):false;
+			return boolValue!=null?boolValue.Value:false;
 		}
 
 	}
@@ -747,7 +744,7 @@ public static class AntivirusStatus
 		{
 			// The key match is case-insensitive because keys are lowercased before the comparison.
 			// Flattening runs before filtering, so nested properties are included.
-			return SeqModule.Exists<DevicePropertyValueV3>((FSharpFunc<DevicePropertyValueV3,bool>) (new AntivirusStatus.HasTrueBoolValue()),SeqModule.Concat<IEnumerable<DevicePropertyValueV3>,DevicePropertyValueV3>(SeqModule.Map<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>((FSharpFunc<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>) (new AntivirusStatus.PropertyValues()),SeqModule.Filter<DevicePropertyV3>((FSharpFunc<DevicePropertyV3,bool>) (new AntivirusStatus.IsOnAccessScanningKey()),SeqModule.Concat<FSharpList<DevicePropertyV3>,DevicePropertyV3>(SeqModule.Map<DevicePropertyV3,FSharpList<DevicePropertyV3>>((FSharpFunc<DevicePropertyV3,FSharpList<DevicePropertyV3>>) (new AntivirusStatus.FlattenDeviceProperties()),d.properties))))));
+			return SeqModule.Exists<DevicePropertyValueV3>(new AntivirusStatus.HasTrueBoolValue(),SeqModule.Concat<IEnumerable<DevicePropertyValueV3>,DevicePropertyValueV3>(SeqModule.Map<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>(new AntivirusStatus.PropertyValues(),SeqModule.Filter<DevicePropertyV3>(new AntivirusStatus.IsOnAccessScanningKey(),SeqModule.Concat<FSharpList<DevicePropertyV3>,DevicePropertyV3>(SeqModule.Map<DevicePropertyV3,FSharpList<DevicePropertyV3>>(new AntivirusStatus.FlattenDeviceProperties(),d.properties))))));
 		}
 
 	}
@@ -783,10 +780,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class DeviceFilterOutOfDate:FSharpFunc<DeviceV3,bool>
+	internal sealed class HasProgramUpToDateProperty:FSharpFunc<DeviceV3,bool>
 	{
 		[DebuggerNonUserCode]
-		internal DeviceFilterOutOfDate()
+		internal HasProgramUpToDateProperty()
 		{
 		}
 
@@ -797,7 +794,7 @@ public static class AntivirusStatus
 		public override bool Invoke(DeviceV3 d)
 		{
 			// Keys are lower-cased before the ordinal comparison, so any casing matches.
-			return SeqModule.Contains<string>("programuptodate",SeqModule.Map<DevicePropertyV3,string>((FSharpFunc<DevicePropertyV3,string>) (new AntivirusStatus.LowerCasePropertyKey()),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>((FSharpFunc<DevicePropertyV3,FSharpList<DevicePropertyV3>>) (new AntivirusStatus.FlattenPropertyTreeItems()),d.properties)));
+			return SeqModule.Contains<string>("programuptodate",SeqModule.Map<DevicePropertyV3,string>(new AntivirusStatus.LowerCasePropertyKey(),SeqModule.Collect<DevicePropertyV3,FSharpList<DevicePropertyV3>,DevicePropertyV3>(new AntivirusStatus.FlattenPropertyTreeItems(),d.properties)));
 		}
 
 	}
@@ -870,7 +867,7 @@ public static class AntivirusStatus
 		{
 			// Unlike the enabled check, this looks only at the device's top-level properties with
 			// no flattening, so a nested "programuptodate" property is not seen.
-			return SeqModule.Exists<DevicePropertyValueV3>((FSharpFunc<DevicePropertyValueV3,bool>) (new AntivirusStatus.HasFalseBoolValue()),SeqModule.Concat<IEnumerable<DevicePropertyValueV3>,DevicePropertyValueV3>(SeqModule.Map<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>((FSharpFunc<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>) (new AntivirusStatus.PropertyValuesOfProperty()),SeqModule.Filter<DevicePropertyV3>((FSharpFunc<DevicePropertyV3,bool>) (new AntivirusStatus.IsProgramUpToDateKey()),d.properties))));
+			return SeqModule.Exists<DevicePropertyValueV3>(new AntivirusStatus.HasFalseBoolValue(),SeqModule.Concat<IEnumerable<DevicePropertyValueV3>,DevicePropertyValueV3>(SeqModule.Map<DevicePropertyV3,IEnumerable<DevicePropertyValueV3>>(new AntivirusStatus.PropertyValuesOfProperty(),SeqModule.Filter<DevicePropertyV3>(new AntivirusStatus.IsProgramUpToDateKey(),d.properties))));
 		}
 
 	}
@@ -1029,27 +1026,27 @@ public static class AntivirusStatus
 		public override FSharpChoice<TriggerResources,ChoiceMessage> Invoke(AntivirusResult result)
 		{
 			AntivirusStatus.WarningTriggerResolver resolver=new AntivirusStatus.WarningTriggerResolver(appState,result);
-			FSharpChoice<FSharpOption<string>,ChoiceMessage> match;
+			FSharpChoice<FSharpOption<string>,ChoiceMessage> deviceName;
 			// Disabled and OutOfDate need a device to name. If the matching list is empty, the
 			// result becomes DoNotTrigger with a specific reason instead of a warning without a
 			// name.
 			if(result.IsDisabled)
 			{
-				match=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("disabled_device_name_not_found",(FSharpOption<string>) null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>((FSharpFunc<DeviceV3,FSharpOption<string>>) (new AntivirusStatus.DisabledDeviceName()),SeqModule.TryHead<DeviceV3>(this.disabledDevices)));
+				deviceName=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("disabled_device_name_not_found",null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>(new AntivirusStatus.DisabledDeviceName(),SeqModule.TryHead<DeviceV3>(this.disabledDevices)));
 			}
 			else if(result.IsOutOfDate)
 			{
-				match=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("outofdate_device_name_not_found",(FSharpOption<string>) null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>((FSharpFunc<DeviceV3,FSharpOption<string>>) (new AntivirusStatus.OutOfDateDeviceName()),SeqModule.TryHead<DeviceV3>(this.outOfDateDevices)));
+				deviceName=Addon.Common.Utilities.OptionToChoice<ChoiceMessage,FSharpOption<string>>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("outofdate_device_name_not_found",null)),Microsoft.FSharp.Core.OptionModule.Map<DeviceV3,FSharpOption<string>>(new AntivirusStatus.OutOfDateDeviceName(),SeqModule.TryHead<DeviceV3>(this.outOfDateDevices)));
 			}
 			else
 			{
 				// Only NotInstalled reaches this branch in practice. It carries no device name,
 				// and it is still a success so that the resolver runs.
-				match=FSharpChoice<FSharpOption<string>,ChoiceMessage>.NewChoice1Of2((FSharpOption<string>) null);
+				deviceName=FSharpChoice<FSharpOption<string>,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			// State is written only after a name has been found, so a DoNotTrigger above leaves
 			// LastState and DisplayDate unchanged.
-			return FSharpx.Choice.bind<FSharpOption<string>,TriggerResources,ChoiceMessage>((FSharpFunc<FSharpOption<string>,FSharpChoice<TriggerResources,ChoiceMessage>>)(resolver),match);
+			return FSharpx.Choice.bind<FSharpOption<string>,TriggerResources,ChoiceMessage>(resolver,deviceName);
 		}
 
 	}
@@ -1075,20 +1072,20 @@ public static class AntivirusStatus
 			// The tree is flattened first, so antivirus devices are found at any depth, not only
 			// among the root's children.
 			FSharpList<DeviceV3> allDevices=Addon.Common.UtilitiesV3.FlattenDeviceTreeV3(deviceTree);
-			FSharpList<DeviceV3> antivirusDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.DeviceFilterStart()),allDevices);
-			// NotInstalled means no device at all passed DeviceFilterStart. It takes precedence
+			FSharpList<DeviceV3> antivirusDevices=ListModule.Filter<DeviceV3>(new AntivirusStatus.IsAntivirusDevice(),allDevices);
+			// NotInstalled means no device at all passed IsAntivirusDevice. It takes precedence
 			// over every later check, even though the later lists are still computed from an empty
 			// list.
 			bool notInstalled=SeqModule.IsEmpty<DeviceV3>(antivirusDevices);
-			// Devices that fail DeviceFilterDisabled are dropped here. They count as neither
+			// Devices that fail HasOnAccessScanningProperty are dropped here. They count as neither
 			// enabled nor disabled, and they are never checked for being out of date.
-			FSharpList<DeviceV3> foundDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.DeviceFilterDisabled()),antivirusDevices);
+			FSharpList<DeviceV3> foundDevices=ListModule.Filter<DeviceV3>(new AntivirusStatus.HasOnAccessScanningProperty(),antivirusDevices);
 			// Partition keeps the input order within each list. Item1 holds devices with some
 			// "onaccessscanningenabled" value equal to true, and Item2 holds the rest, including
 			// devices whose value is missing or is not a boolean.
-			Tuple<FSharpList<DeviceV3>,FSharpList<DeviceV3>> values=ListModule.Partition<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasEnabledPropertyValue()),foundDevices);
-			FSharpList<DeviceV3> enabledDevices=values.Item1;
-			FSharpList<DeviceV3> disabledDevices=values.Item2;
+			Tuple<FSharpList<DeviceV3>,FSharpList<DeviceV3>> partitioned=ListModule.Partition<DeviceV3>(new AntivirusStatus.HasEnabledPropertyValue(),foundDevices);
+			FSharpList<DeviceV3> enabledDevices=partitioned.Item1;
+			FSharpList<DeviceV3> disabledDevices=partitioned.Item2;
 			bool allDisabled;
 			// allDisabled needs at least one device in the disabled list and none in the enabled
 			// list. With one enabled and two disabled, the result is not Disabled. If both lists
@@ -1103,8 +1100,8 @@ public static class AntivirusStatus
 			}
 			// The out-of-date check looks only at enabled devices, so a disabled device that is
 			// also stale is reported only through the Disabled path.
-			FSharpList<DeviceV3> candidates=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.DeviceFilterOutOfDate()),enabledDevices);
-			FSharpList<DeviceV3> outOfDateDevices=ListModule.Filter<DeviceV3>((FSharpFunc<DeviceV3,bool>) (new AntivirusStatus.HasNotUpToDateProperty()),candidates);
+			FSharpList<DeviceV3> candidates=ListModule.Filter<DeviceV3>(new AntivirusStatus.HasProgramUpToDateProperty(),enabledDevices);
+			FSharpList<DeviceV3> outOfDateDevices=ListModule.Filter<DeviceV3>(new AntivirusStatus.HasNotUpToDateProperty(),candidates);
 			bool haveOutOfDate=!SeqModule.IsEmpty<DeviceV3>(outOfDateDevices);
 			// The trigger gets both lists so it can name the first device of whichever condition
 			// won. The order within the lists decides which name is shown.
@@ -1124,11 +1121,11 @@ public static class AntivirusStatus
 			}
 			else
 			{
-				antivirusResult=FSharpChoice<AntivirusResult,ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("no_antivirus_error_conditions",(FSharpOption<string>) null)));
+				antivirusResult=FSharpChoice<AntivirusResult,ChoiceMessage>.NewChoice2Of2(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("no_antivirus_error_conditions",null)));
 			}
 			// A DoNotTrigger result skips the trigger, so app state is not touched when there is
 			// nothing to warn about.
-			return FSharpx.Choice.bind<AntivirusResult,TriggerResources,ChoiceMessage>((FSharpFunc<AntivirusResult,FSharpChoice<TriggerResources,ChoiceMessage>>)(trigger),antivirusResult);
+			return FSharpx.Choice.bind<AntivirusResult,TriggerResources,ChoiceMessage>(trigger,antivirusResult);
 		}
 
 	}
@@ -1154,19 +1151,19 @@ public static class AntivirusStatus
 			Tuple<FSharpOption<DeviceV3>,FSharpOption<Guid>> deviceTree=loadParameters.reaverAdapter.GetDeviceTree();
 			// A missing device tree stops the check with DoNotTrigger("device_tree_missing"), and
 			// app state is not touched.
-			return FSharpx.Choice.bind<DeviceV3,TriggerResources,ChoiceMessage>((FSharpFunc<DeviceV3,FSharpChoice<TriggerResources,ChoiceMessage>>)(classifier),Addon.Common.Utilities.OptionToChoice<ChoiceMessage,DeviceV3>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("device_tree_missing",(FSharpOption<string>) null)),deviceTree.Item1));
+			return FSharpx.Choice.bind<DeviceV3,TriggerResources,ChoiceMessage>(classifier,Addon.Common.Utilities.OptionToChoice<ChoiceMessage,DeviceV3>(ChoiceMessage.NewDoNotTrigger(new  Tuple<string,FSharpOption<string>>("device_tree_missing",null)),deviceTree.Item1));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepB:FSharpFunc<string,string>
+	internal sealed class DismissActionMetaPairFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepB(FSharpFunc<string,string> innerFunc)
+		internal DismissActionMetaPairFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1179,37 +1176,36 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepA:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class DismissActionMetaPairFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepA(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal DismissActionMetaPairFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepB(partial);
+			return new AntivirusStatus.DismissActionMetaPairFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class FormatKeyValuePair:FSharpFunc<KeyValuePair<string,string>,string>
+	internal sealed class DismissActionFormatMetaPair:FSharpFunc<KeyValuePair<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal FormatKeyValuePair()
+		internal DismissActionFormatMetaPair()
 		{
 		}
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedFormatStepA(format),kvp.Key,kvp.Value);
+			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
+			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
 	}
@@ -1219,28 +1215,28 @@ public static class AntivirusStatus
 	/// order, so the output is stable. An empty map gives an empty string.
 	/// </summary>
 	[Serializable]
-	internal sealed class JoinMetaData:FSharpFunc<FSharpMap<string,string>,string>
+	internal sealed class DismissActionJoinMetaData:FSharpFunc<FSharpMap<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal JoinMetaData()
+		internal DismissActionJoinMetaData()
 		{
 		}
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.FormatKeyValuePair()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>(new AntivirusStatus.DismissActionFormatMetaPair(),meta));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepC:FSharpFunc<string,string>
+	internal sealed class DismissActionLogWithMetaFormatThirdArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepC(FSharpFunc<string,string> innerFunc)
+		internal DismissActionLogWithMetaFormatThirdArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1253,21 +1249,20 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepB:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class DismissActionLogWithMetaFormatSecondArg:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepB(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal DismissActionLogWithMetaFormatSecondArg(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepC(partial);
+			return new AntivirusStatus.DismissActionLogWithMetaFormatThirdArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1277,33 +1272,32 @@ public static class AntivirusStatus
 	/// suffix.
 	/// </summary>
 	[Serializable]
-	internal sealed class CurriedFormatStep:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
+	internal sealed class DismissActionLogWithMetaFormat:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStep(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
+		internal DismissActionLogWithMetaFormat(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.CurriedStringStepB(partial);
+			return new AntivirusStatus.DismissActionLogWithMetaFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepD:FSharpFunc<string,string>
+	internal sealed class DismissActionLogFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepD(FSharpFunc<string,string> innerFunc)
+		internal DismissActionLogFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1316,21 +1310,20 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepC:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class DismissActionLogFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepC(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal DismissActionLogFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepD(partial);
+			return new AntivirusStatus.DismissActionLogFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1358,26 +1351,26 @@ public static class AntivirusStatus
 			this.metaData=metaData;
 		}
 
-		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> tupledArg)
+		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> adapters)
 		{
-			ITelemetryAdapterV1 telemetryAdapter=tupledArg.Item1;
-			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
+			ITelemetryAdapterV1 telemetryAdapter=adapters.Item1;
+			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.JoinMetaData()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>(new AntivirusStatus.DismissActionJoinMetaData(),this.metaData);
 			// With metadata present, the log reads "<action>: dismissed - k1: v1;k2: v2". Without
 			// it, the log reads "<action>: dismissed". The handler always passes no metadata, so
 			// only the second form occurs from it.
 			if(metaText!=null)
 			{
-				string metaJson=metaText.Value;
-				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.CurriedFormatStep(format),this.action.ToString(),"dismissed",metaJson));
+				string joinedMeta=metaText.Value;
+				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.DismissActionLogWithMetaFormat(format),this.action.ToString(),"dismissed",joinedMeta));
 			}
 			else
 			{
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepC(format),this.action.ToString(),"dismissed"));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.DismissActionLogFormat(format),this.action.ToString(),"dismissed"));
 			}
 			// Telemetry gets the metadata map itself, not the joined text used for the log.
 			telemetryAdapter.TrackAddonAction(notificationId,notificationVersion,this.action.ToString(),this.details,this.metaData);
@@ -1391,10 +1384,10 @@ public static class AntivirusStatus
 	/// from one snapshot.
 	/// </summary>
 	[Serializable]
-	internal sealed class TelemetryTupleSelector:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
+	internal sealed class DismissActionAdaptersSelector:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
 	{
 		[DebuggerNonUserCode]
-		internal TelemetryTupleSelector()
+		internal DismissActionAdaptersSelector()
 		{
 		}
 
@@ -1410,10 +1403,10 @@ public static class AntivirusStatus
 	/// skip their log line and TrackAddonAction.
 	/// </summary>
 	[Serializable]
-	internal sealed class GetAdaptersRequestV4:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
+	internal sealed class DismissActionAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV4()
+		internal DismissActionAdaptersRequest()
 		{
 		}
 
@@ -1425,13 +1418,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepE:FSharpFunc<string,string>
+	internal sealed class ArchiveActionMetaPairFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepE(FSharpFunc<string,string> innerFunc)
+		internal ArchiveActionMetaPairFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1444,64 +1437,63 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepD:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ArchiveActionMetaPairFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepD(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ArchiveActionMetaPairFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepE(partial);
+			return new AntivirusStatus.ArchiveActionMetaPairFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class FormatKeyValuePairB:FSharpFunc<KeyValuePair<string,string>,string>
+	internal sealed class ArchiveActionFormatMetaPair:FSharpFunc<KeyValuePair<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal FormatKeyValuePairB()
+		internal ArchiveActionFormatMetaPair()
 		{
 		}
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepD(format),kvp.Key,kvp.Value);
+			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
+			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ArchiveActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class JoinMetaDataB:FSharpFunc<FSharpMap<string,string>,string>
+	internal sealed class ArchiveActionJoinMetaData:FSharpFunc<FSharpMap<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal JoinMetaDataB()
+		internal ArchiveActionJoinMetaData()
 		{
 		}
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.FormatKeyValuePairB()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>(new AntivirusStatus.ArchiveActionFormatMetaPair(),meta));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepF:FSharpFunc<string,string>
+	internal sealed class ArchiveActionLogWithMetaFormatThirdArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepF(FSharpFunc<string,string> innerFunc)
+		internal ArchiveActionLogWithMetaFormatThirdArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1514,53 +1506,51 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepB:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ArchiveActionLogWithMetaFormatSecondArg:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepB(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ArchiveActionLogWithMetaFormatSecondArg(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepF(partial);
+			return new AntivirusStatus.ArchiveActionLogWithMetaFormatThirdArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepC:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
+	internal sealed class ArchiveActionLogWithMetaFormat:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepC(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
+		internal ArchiveActionLogWithMetaFormat(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.CurriedFormatStepB(partial);
+			return new AntivirusStatus.ArchiveActionLogWithMetaFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepG:FSharpFunc<string,string>
+	internal sealed class ArchiveActionLogFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepG(FSharpFunc<string,string> innerFunc)
+		internal ArchiveActionLogFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1573,21 +1563,20 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepE:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ArchiveActionLogFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepE(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ArchiveActionLogFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepG(partial);
+			return new AntivirusStatus.ArchiveActionLogFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1614,23 +1603,23 @@ public static class AntivirusStatus
 			this.metaData=metaData;
 		}
 
-		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> tupledArg)
+		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> adapters)
 		{
-			ITelemetryAdapterV1 telemetryAdapter=tupledArg.Item1;
-			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
+			ITelemetryAdapterV1 telemetryAdapter=adapters.Item1;
+			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.JoinMetaDataB()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>(new AntivirusStatus.ArchiveActionJoinMetaData(),this.metaData);
 			if(metaText!=null)
 			{
-				string metaJson=metaText.Value;
-				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.CurriedFormatStepC(format),this.action.ToString(),"archived",metaJson));
+				string joinedMeta=metaText.Value;
+				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ArchiveActionLogWithMetaFormat(format),this.action.ToString(),"archived",joinedMeta));
 			}
 			else
 			{
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepE(format),this.action.ToString(),"archived"));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ArchiveActionLogFormat(format),this.action.ToString(),"archived"));
 			}
 			telemetryAdapter.TrackAddonAction(notificationId,notificationVersion,this.action.ToString(),this.details,this.metaData);
 			return null;
@@ -1639,10 +1628,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class TelemetryTupleSelectorB:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
+	internal sealed class ArchiveActionAdaptersSelector:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
 	{
 		[DebuggerNonUserCode]
-		internal TelemetryTupleSelectorB()
+		internal ArchiveActionAdaptersSelector()
 		{
 		}
 
@@ -1654,10 +1643,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV5:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
+	internal sealed class ArchiveActionAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV5()
+		internal ArchiveActionAdaptersRequest()
 		{
 		}
 
@@ -1669,13 +1658,13 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepH:FSharpFunc<string,string>
+	internal sealed class ReadActionMetaPairFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepH(FSharpFunc<string,string> innerFunc)
+		internal ReadActionMetaPairFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1688,64 +1677,63 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepF:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ReadActionMetaPairFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepF(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ReadActionMetaPairFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepH(partial);
+			return new AntivirusStatus.ReadActionMetaPairFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class FormatKeyValuePairC:FSharpFunc<KeyValuePair<string,string>,string>
+	internal sealed class ReadActionFormatMetaPair:FSharpFunc<KeyValuePair<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal FormatKeyValuePairC()
+		internal ReadActionFormatMetaPair()
 		{
 		}
 
 		public override string Invoke(KeyValuePair<string,string> kvp)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepF(format),kvp.Key,kvp.Value);
+			FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
+			return FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ReadActionMetaPairFormat(format),kvp.Key,kvp.Value);
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class JoinMetaDataC:FSharpFunc<FSharpMap<string,string>,string>
+	internal sealed class ReadActionJoinMetaData:FSharpFunc<FSharpMap<string,string>,string>
 	{
 		[DebuggerNonUserCode]
-		internal JoinMetaDataC()
+		internal ReadActionJoinMetaData()
 		{
 		}
 
 		public override string Invoke(FSharpMap<string,string> meta)
 		{
-			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>((FSharpFunc<KeyValuePair<string,string>,string>) (new AntivirusStatus.FormatKeyValuePairC()),(IEnumerable<KeyValuePair<string,string>>) meta));
+			return string.Join(";",SeqModule.Map<KeyValuePair<string,string>,string>(new AntivirusStatus.ReadActionFormatMetaPair(),meta));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepI:FSharpFunc<string,string>
+	internal sealed class ReadActionLogWithMetaFormatThirdArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepI(FSharpFunc<string,string> innerFunc)
+		internal ReadActionLogWithMetaFormatThirdArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1758,53 +1746,51 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepD:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ReadActionLogWithMetaFormatSecondArg:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepD(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ReadActionLogWithMetaFormatSecondArg(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepI(partial);
+			return new AntivirusStatus.ReadActionLogWithMetaFormatThirdArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class CurriedFormatStepE:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
+	internal sealed class ReadActionLogWithMetaFormat:FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedFormatStepE(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
+		internal ReadActionLogWithMetaFormat(FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,FSharpFunc<string,string>> Invoke(string value)
 		{
-			FSharpFunc<string,FSharpFunc<string,string>> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.CurriedFormatStepD(partial);
+			return new AntivirusStatus.ReadActionLogWithMetaFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
 
 	[Serializable]
-	internal sealed class ApplyStringStepJ:FSharpFunc<string,string>
+	internal sealed class ReadActionLogFormatSecondArg:FSharpFunc<string,string>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,string> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal ApplyStringStepJ(FSharpFunc<string,string> innerFunc)
+		internal ReadActionLogFormatSecondArg(FSharpFunc<string,string> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
@@ -1817,21 +1803,20 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class CurriedStringStepG:FSharpFunc<string,FSharpFunc<string,string>>
+	internal sealed class ReadActionLogFormat:FSharpFunc<string,FSharpFunc<string,string>>
 	{
 		[DebuggerBrowsableAttribute(DebuggerBrowsableState.Never)]
 		public FSharpFunc<string,FSharpFunc<string,string>> innerFunc;
 
 		[DebuggerNonUserCode]
-		internal CurriedStringStepG(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
+		internal ReadActionLogFormat(FSharpFunc<string,FSharpFunc<string,string>> innerFunc)
 		{
 			this.innerFunc=innerFunc;
 		}
 
 		public override FSharpFunc<string,string> Invoke(string value)
 		{
-			FSharpFunc<string,string> partial=this.innerFunc.Invoke(value);
-			return new AntivirusStatus.ApplyStringStepJ(partial);
+			return new AntivirusStatus.ReadActionLogFormatSecondArg(this.innerFunc.Invoke(value));
 		}
 
 	}
@@ -1858,23 +1843,23 @@ public static class AntivirusStatus
 			this.metaData=metaData;
 		}
 
-		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> tupledArg)
+		public override Unit Invoke(Tuple<ITelemetryAdapterV1,ILoggerAdapterV1> adapters)
 		{
-			ITelemetryAdapterV1 telemetryAdapter=tupledArg.Item1;
-			ILoggerAdapterV1 loggerAdapter=tupledArg.Item2;
+			ITelemetryAdapterV1 telemetryAdapter=adapters.Item1;
+			ILoggerAdapterV1 loggerAdapter=adapters.Item2;
 			string notificationId=this.notification.Id;
 			int notificationVersion=this.notification.Version;
-			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>((FSharpFunc<FSharpMap<string,string>,string>) (new AntivirusStatus.JoinMetaDataC()),this.metaData);
+			FSharpOption<string> metaText=Microsoft.FSharp.Core.OptionModule.Map<FSharpMap<string,string>,string>(new AntivirusStatus.ReadActionJoinMetaData(),this.metaData);
 			if(metaText!=null)
 			{
-				string metaJson=metaText.Value;
-				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.CurriedFormatStepE(format),this.action.ToString(),"read",metaJson));
+				string joinedMeta=metaText.Value;
+				FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,FSharpFunc<string,string>>>,Unit,string,string,Tuple<string,string,string>>("%s: %s - %s"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string,string>(new AntivirusStatus.ReadActionLogWithMetaFormat(format),this.action.ToString(),"read",joinedMeta));
 			}
 			else
 			{
-				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>((PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string>) (new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s")));
-				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.CurriedStringStepG(format),this.action.ToString(),"read"));
+				FSharpFunc<string,FSharpFunc<string,string>> format=PrintfModule.PrintFormatToStringThen<FSharpFunc<string,FSharpFunc<string,string>>>(new Microsoft.FSharp.Core.PrintfFormat<FSharpFunc<string,FSharpFunc<string,string>>,Unit,string,string,Tuple<string,string>>("%s: %s"));
+				loggerAdapter.Info(notificationId,notificationVersion,FSharpFunc<string,string>.InvokeFast<string>(new AntivirusStatus.ReadActionLogFormat(format),this.action.ToString(),"read"));
 			}
 			telemetryAdapter.TrackAddonAction(notificationId,notificationVersion,this.action.ToString(),this.details,this.metaData);
 			return null;
@@ -1883,10 +1868,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class TelemetryTupleSelectorC:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
+	internal sealed class ReadActionAdaptersSelector:FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>
 	{
 		[DebuggerNonUserCode]
-		internal TelemetryTupleSelectorC()
+		internal ReadActionAdaptersSelector()
 		{
 		}
 
@@ -1898,10 +1883,10 @@ public static class AntivirusStatus
 	}
 
 	[Serializable]
-	internal sealed class GetAdaptersRequestV6:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
+	internal sealed class ReadActionAdaptersRequest:FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>
 	{
 		[DebuggerNonUserCode]
-		internal GetAdaptersRequestV6()
+		internal ReadActionAdaptersRequest()
 		{
 		}
 
@@ -1941,37 +1926,37 @@ public static class AntivirusStatus
 				string notificationId=this.notification.Id;
 				FSharpOption<string> idOption=FSharpOption<string>.Some(notificationId);
 				int notificationVersion=this.notification.Version;
-				telemetryAdapter.TrackClick("button_dismiss","/notifications/details",idOption,FSharpOption<int>.Some(notificationVersion),"navigate",FSharpOption<string>.Some("/notifications/overview"),(FSharpOption<FSharpMap<string,string>>) null);
+				telemetryAdapter.TrackClick("button_dismiss","/notifications/details",idOption,FSharpOption<int>.Some(notificationVersion),"navigate",FSharpOption<string>.Some("/notifications/overview"),null);
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("dismissed");
-				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryDismissAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.TelemetryTupleSelector()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.GetAdaptersRequestV4()),(FSharpOption<int>) null)));
+				FSharpOption<FSharpMap<string,string>> metaData=null;
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.TelemetryDismissAction(notification,action,details,metaData),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.DismissActionAdaptersSelector(),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new AntivirusStatus.DismissActionAdaptersRequest(),null)));
 				// The entry is written even if telemetry was skipped. The trigger check removes it
 				// again when the antivirus state changes, so a dismissal lasts only as long as the
 				// current condition.
 				appState.AddEntry("notification.Antivirus.Status.Warning.Status","dismissed");
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			else if(string.Equals(this.notificationEvent,"archive"))
 			{
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("archived");
-				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryArchiveAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.TelemetryTupleSelectorB()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.GetAdaptersRequestV5()),(FSharpOption<int>) null)));
+				FSharpOption<FSharpMap<string,string>> metaData=null;
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.TelemetryArchiveAction(notification,action,details,metaData),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.ArchiveActionAdaptersSelector(),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new AntivirusStatus.ArchiveActionAdaptersRequest(),null)));
 				// Archive records no click, only the action telemetry and the "archived" status.
 				appState.AddEntry("notification.Antivirus.Status.Warning.Status","archived");
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			else if(string.Equals(this.notificationEvent,"read"))
 			{
 				AddonActionStrings action=AddonActionStrings.SetAppstateValue;
 				FSharpOption<string> details=FSharpOption<string>.Some("read");
-				FSharpOption<FSharpMap<string,string>> metaData=(FSharpOption<FSharpMap<string,string>>) null;
-				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,Unit>) (new AntivirusStatus.TelemetryReadAction(notification,action,details,metaData)),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((FSharpFunc<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>) (new AntivirusStatus.TelemetryTupleSelectorC()),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>((FSharpFunc<FSharpAsyncReplyChannel<FSharpOption<LoadParametersV3>>,LoadParameterMsgsV3>) (new AntivirusStatus.GetAdaptersRequestV6()),(FSharpOption<int>) null)));
+				FSharpOption<FSharpMap<string,string>> metaData=null;
+				Microsoft.FSharp.Core.OptionModule.Iterate<Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.TelemetryReadAction(notification,action,details,metaData),Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV3,Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>(new AntivirusStatus.ReadActionAdaptersSelector(),Addon.Common.UtilitiesV3.ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new AntivirusStatus.ReadActionAdaptersRequest(),null)));
 				// "read" is written to the same Status entry, so it replaces an earlier
 				// "dismissed" or "archived" value.
 				appState.AddEntry("notification.Antivirus.Status.Warning.Status","read");
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			else if(string.Equals(this.notificationEvent,"windows_security"))
 			{
@@ -1981,12 +1966,12 @@ public static class AntivirusStatus
 				string notificationId=this.notification.Id;
 				FSharpOption<string> idOption=FSharpOption<string>.Some(notificationId);
 				int notificationVersion=this.notification.Version;
-				telemetryAdapter.TrackClick("button_windows_security","/notifications/details",idOption,FSharpOption<int>.Some(notificationVersion),"open_url",FSharpOption<string>.Some("ms-settings:windowsdefender"),(FSharpOption<FSharpMap<string,string>>) null);
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				telemetryAdapter.TrackClick("button_windows_security","/notifications/details",idOption,FSharpOption<int>.Some(notificationVersion),"open_url",FSharpOption<string>.Some("ms-settings:windowsdefender"),null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 			else
 			{
-				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2((Unit) null);
+				return FSharpChoice<Unit,ChoiceMessage>.NewChoice1Of2(null);
 			}
 		}
 
