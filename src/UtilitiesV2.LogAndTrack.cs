@@ -16,7 +16,7 @@ namespace Addon.Common
 	public static partial class UtilitiesV2
 	{
         /// <summary>
-        /// Passes (source, code, message) to the logger's Error method. Unit is null at runtime, so
+        /// Passes (id, version, message) to the logger's Error method. Unit is null at runtime, so
         /// returning null is the F# unit value.
         /// </summary>
         [Serializable]
@@ -29,9 +29,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Error(source, code, message);
+                logger.Error(id, version, message);
                 return null;
             }
         }
@@ -46,9 +46,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Warn(source, code, message);
+                logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -63,9 +63,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Info(source, code, message);
+                logger.Info(id, version, message);
                 return null;
             }
         }
@@ -80,9 +80,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Debug(source, code, message);
+                logger.Debug(id, version, message);
                 return null;
             }
         }

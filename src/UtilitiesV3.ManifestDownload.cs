@@ -77,7 +77,7 @@ namespace Addon.Common
         }
 
         /// <summary>
-        /// This forwards source, code and message unchanged to the logger's Error method. The other
+        /// This forwards id, version and message unchanged to the logger's Error method. The other
         /// writers differ only in the method they call.
         /// </summary>
         [Serializable]
@@ -90,9 +90,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Error(source, code, message);
+                logger.Error(id, version, message);
                 return null;
             }
         }
@@ -107,9 +107,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Warn(source, code, message);
+                logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -124,9 +124,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Info(source, code, message);
+                logger.Info(id, version, message);
                 return null;
             }
         }
@@ -141,9 +141,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Debug(source, code, message);
+                logger.Debug(id, version, message);
                 return null;
             }
         }

@@ -447,11 +447,11 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // Passes the arguments through unchanged. Unit is represented as null, so
                 // returning null is the normal unit result.
-                logger.Error(source, code, message);
+                logger.Error(id, version, message);
                 return null;
             }
         }
@@ -469,9 +469,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Warn(source, code, message);
+                logger.Warn(id, version, message);
                 return null;
             }
         }

@@ -53,8 +53,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message) {
-                this.logger.Error(source, code, message);
+            public override Unit Invoke(string id, int version, string message) {
+                this.logger.Error(id, version, message);
                 return null;
             }
         }
@@ -72,8 +72,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message) {
-                this.logger.Warn(source, code, message);
+            public override Unit Invoke(string id, int version, string message) {
+                this.logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -91,8 +91,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message) {
-                this.logger.Info(source, code, message);
+            public override Unit Invoke(string id, int version, string message) {
+                this.logger.Info(id, version, message);
                 return null;
             }
         }
@@ -110,8 +110,8 @@ namespace Addon.Common {
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message) {
-                this.logger.Debug(source, code, message);
+            public override Unit Invoke(string id, int version, string message) {
+                this.logger.Debug(id, version, message);
                 return null;
             }
         }

@@ -43,10 +43,10 @@ namespace Addon.Common
             /// <summary>
             /// execute the closure associated with the type
             /// </summary>
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // The three arguments are forwarded to Info in the order they arrive.
-                logger.Info(source, code, message);
+                logger.Info(id, version, message);
                 // F# represents unit as null in compiled code, so null is the normal result here,
                 // not a failure.
                 return null;
@@ -80,11 +80,11 @@ namespace Addon.Common
             /// <summary>
             /// executes the closure encapsulated in the type.
             /// </summary>
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
                 // This is the only difference from InfoLogClosure: the entry goes to Debug instead
                 // of Info.
-                logger.Debug(source, code, message);
+                logger.Debug(id, version, message);
                 // F# unit is null in compiled code, so returning null is the expected result.
                 return null;
             }

@@ -27,9 +27,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Error(source, code, message);
+                logger.Error(id, version, message);
                 // F# represents the unit value as null, so returning null is the unit result.
                 return null;
             }
@@ -45,9 +45,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Warn(source, code, message);
+                logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -62,9 +62,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Info(source, code, message);
+                logger.Info(id, version, message);
                 return null;
             }
         }
@@ -79,9 +79,9 @@ namespace Addon.Common
                 this.logger = logger;
             }
 
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                logger.Debug(source, code, message);
+                logger.Debug(id, version, message);
                 return null;
             }
         }

@@ -766,12 +766,12 @@ namespace Addon.Common
                 this.logger = logger;
             }
             /// <summary>
-            /// The source, code and message are forwarded unchanged to the logger's Error method.
+            /// The id, version and message are forwarded unchanged to the logger's Error method.
             /// Returning null is how F# represents unit.
             /// </summary>
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                this.logger.Error(source, code, message);
+                this.logger.Error(id, version, message);
                 return null;
             }
         }
@@ -790,9 +790,9 @@ namespace Addon.Common
             /// This passes the arguments straight through at warning level, the same way the error
             /// closure does.
             /// </summary>
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                this.logger.Warn(source, code, message);
+                this.logger.Warn(id, version, message);
                 return null;
             }
         }
@@ -811,9 +811,9 @@ namespace Addon.Common
             /// <summary>
             /// This passes the arguments straight through at info level.
             /// </summary>
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                this.logger.Info(source, code, message);
+                this.logger.Info(id, version, message);
                 return null;
             }
         }
@@ -831,9 +831,9 @@ namespace Addon.Common
             /// <summary>
             /// This passes the arguments straight through at debug level.
             /// </summary>
-            public override Unit Invoke(string source, int code, string message)
+            public override Unit Invoke(string id, int version, string message)
             {
-                this.logger.Debug(source, code, message);
+                this.logger.Debug(id, version, message);
                 return null;
             }
         }
