@@ -120,7 +120,7 @@ namespace Addon.Common
             // Equality is by case only; the cases carry no data.
             public bool Equals(AddonActionStrings obj)
             {
-                return (object)obj != null && this._tag == obj._tag;
+                return obj != null && this._tag == obj._tag;
             }
 
             public sealed override bool Equals(object obj)
@@ -214,7 +214,7 @@ namespace Addon.Common
 
             public bool Equals(LogLevel obj)
             {
-                return (object)obj != null && this._tag == obj._tag;
+                return obj != null && this._tag == obj._tag;
             }
 
             public sealed override bool Equals(object obj)
@@ -395,7 +395,7 @@ namespace Addon.Common
                 ChoiceMessage other = obj as ChoiceMessage;
                 // Different cases are never equal, so the casts below are safe once the tags
                 // match. The exception inside Except compares by reference.
-                if ((object)other == null || this.Tag != other.Tag)
+                if (other == null || this.Tag != other.Tag)
                 {
                     return false;
                 }
@@ -530,7 +530,7 @@ namespace Addon.Common
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 ChoiceOverload<T> other = obj as ChoiceOverload<T>;
-                if ((object)other == null || this.Tag != other.Tag)
+                if (other == null || this.Tag != other.Tag)
                 {
                     return false;
                 }
@@ -611,7 +611,7 @@ namespace Addon.Common
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 ProxySettings other = obj as ProxySettings;
-                return (object)other != null
+                return other != null
                     && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, this._url, other._url)
                     && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, this._port, other._port)
                     && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, this._username, other._username)
@@ -705,7 +705,7 @@ namespace Addon.Common
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 ResumeDownloaderResources other = obj as ResumeDownloaderResources;
-                return (object)other != null
+                return other != null
                     && LanguagePrimitives.HashCompare.GenericEqualityWithComparerIntrinsic(comp, this._ResumeUriToDownload, other._ResumeUriToDownload)
                     && string.Equals(this._bna, other._bna)
                     && string.Equals(this._OutputFilePath, other._OutputFilePath)
@@ -761,7 +761,7 @@ namespace Addon.Common
             public bool Equals(object obj, IEqualityComparer comp)
             {
                 AppStateKey other = obj as AppStateKey;
-                return (object)other != null && string.Equals(this._Key, other._Key);
+                return other != null && string.Equals(this._Key, other._Key);
             }
 
             public bool Equals(AppStateKey obj)
@@ -981,7 +981,7 @@ namespace Addon.Common
                 if (version == null || version.Value == null)
                 {
                     return FSharpChoice<string, ChoiceMessage>.NewChoice2Of2(
-                        ChoiceMessage.NewDoNotTrigger(new Tuple<string, FSharpOption<string>>("reaver_version_missing", (FSharpOption<string>)null)));
+                        ChoiceMessage.NewDoNotTrigger(new Tuple<string, FSharpOption<string>>("reaver_version_missing", null)));
                 }
                 string baseFolder = Environment.GetEnvironmentVariable("ADDON_COMMON_DATA_DIR");
                 if (string.IsNullOrWhiteSpace(baseFolder))
