@@ -388,7 +388,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.bls;
+        return g.k.Common.UtilitiesV2.ParameterStateV2;
       }
     }
 
@@ -451,7 +451,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.blt;
+        return g.k.Common.UtilitiesV2.FlattenDeviceTreeV2;
       }
     }
 
@@ -463,7 +463,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.blu;
+        return g.k.Common.UtilitiesV2.FlattenPropertyTreeV2;
       }
     }
 
@@ -475,7 +475,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.blv;
+        return g.k.Common.UtilitiesV2.FindDeviceTreePropV2;
       }
     }
 
@@ -487,7 +487,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.blw;
+        return g.k.Common.UtilitiesV2.GetServiceTagV2;
       }
     }
 
@@ -538,7 +538,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.blx;
+        return g.k.Common.UtilitiesV2.DownloadAllowedV2;
       }
     }
 
@@ -552,7 +552,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.bly;
+        return g.k.Common.UtilitiesV2.GetProxySettingsV2;
       }
     }
 
@@ -564,7 +564,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.blz;
+        return g.k.Common.UtilitiesV2.CreateWebProxyV2;
       }
     }
 
@@ -578,7 +578,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.bma;
+        return g.k.Common.UtilitiesV2.ETagRequestV2;
       }
     }
 

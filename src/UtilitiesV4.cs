@@ -22,7 +22,7 @@ namespace Addon.Common
         {
             get
             {
-                return g.k.Common.UtilitiesV5.LoadMailbox;
+                return g.k.Common.UtilitiesV4.ParameterStateV4;
             }
         }
 

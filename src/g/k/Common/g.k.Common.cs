@@ -16,38 +16,38 @@ namespace g.k.Common
     internal static class UtilitiesV1
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpMailboxProcessor<V1.LoadParameterMsgs> bml;
+        internal static readonly FSharpMailboxProcessor<V1.LoadParameterMsgs> ParameterStateV1;
         static UtilitiesV1()
         {
             // One V1 mailbox per AppDomain; it answers None until the host posts a Load.
-            bml = FSharpMailboxProcessor<V1.LoadParameterMsgs>.Start(new V1.MailboxLoopStart(), default(FSharpOption<global::System.Threading.CancellationToken>));
+            ParameterStateV1 = FSharpMailboxProcessor<V1.LoadParameterMsgs>.Start(new V1.MailboxLoopStart(), default(FSharpOption<global::System.Threading.CancellationToken>));
         }
     }
 
     internal static class UtilitiesV2
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpMailboxProcessor<V2.LoadParameterMsgsV2> bls;
-        internal static readonly FSharpFunc<DeviceV1, global::Microsoft.FSharp.Collections.FSharpList<DeviceV1>> blt;
-        internal static readonly FSharpFunc<DevicePropertyV1, global::Microsoft.FSharp.Collections.FSharpList<DevicePropertyV1>> blu;
-        internal static readonly FSharpFunc<string, FSharpFunc<DeviceV1, FSharpOption<string>>> blv;
-        internal static readonly FSharpFunc<FSharpOption<DeviceV1>, FSharpOption<string>> blw;
-        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, ChoiceMessage>> blx;
-        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<ProxySettings>> bly;
-        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<global::System.Net.WebProxy>> blz;
-        internal static readonly FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>> bma;
+        internal static readonly FSharpMailboxProcessor<V2.LoadParameterMsgsV2> ParameterStateV2;
+        internal static readonly FSharpFunc<DeviceV1, global::Microsoft.FSharp.Collections.FSharpList<DeviceV1>> FlattenDeviceTreeV2;
+        internal static readonly FSharpFunc<DevicePropertyV1, global::Microsoft.FSharp.Collections.FSharpList<DevicePropertyV1>> FlattenPropertyTreeV2;
+        internal static readonly FSharpFunc<string, FSharpFunc<DeviceV1, FSharpOption<string>>> FindDeviceTreePropV2;
+        internal static readonly FSharpFunc<FSharpOption<DeviceV1>, FSharpOption<string>> GetServiceTagV2;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, ChoiceMessage>> DownloadAllowedV2;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<ProxySettings>> GetProxySettingsV2;
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<global::System.Net.WebProxy>> CreateWebProxyV2;
+        internal static readonly FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>> ETagRequestV2;
         static UtilitiesV2()
         {
             // The V2 values are the V1 functions, so both versions behave alike.
-            bls = FSharpMailboxProcessor<V2.LoadParameterMsgsV2>.Start(new V2.MailboxLoopStart(), default(FSharpOption<global::System.Threading.CancellationToken>));
-            blt = new V1.DeviceToListFunc();
-            blu = new V1.DevicePropertyFlattener();
-            blv = FuncConvert.FromFunc<string, DeviceV1, FSharpOption<string>>(V1.FindDeviceTreePropV1);
-            blw = FuncConvert.FromFunc<FSharpOption<DeviceV1>, FSharpOption<string>>(V1.GetServiceTagV1);
-            blx = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, ChoiceMessage>>(V1.DownloadAllowedV1);
-            bly = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpOption<ProxySettings>>(V1.GetProxySettingsV1);
-            blz = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpOption<global::System.Net.WebProxy>>(V1.CreateWebProxyV1);
-            bma = FuncConvert.FromFunc<string, IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>(V1.ETagRequestV1);
+            ParameterStateV2 = FSharpMailboxProcessor<V2.LoadParameterMsgsV2>.Start(new V2.MailboxLoopStart(), default(FSharpOption<global::System.Threading.CancellationToken>));
+            FlattenDeviceTreeV2 = new V1.DeviceToListFunc();
+            FlattenPropertyTreeV2 = new V1.DevicePropertyFlattener();
+            FindDeviceTreePropV2 = FuncConvert.FromFunc<string, DeviceV1, FSharpOption<string>>(V1.FindDeviceTreePropV1);
+            GetServiceTagV2 = FuncConvert.FromFunc<FSharpOption<DeviceV1>, FSharpOption<string>>(V1.GetServiceTagV1);
+            DownloadAllowedV2 = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, ChoiceMessage>>(V1.DownloadAllowedV1);
+            GetProxySettingsV2 = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpOption<ProxySettings>>(V1.GetProxySettingsV1);
+            CreateWebProxyV2 = FuncConvert.FromFunc<IAppStateDataStoreAdapterV1, FSharpOption<global::System.Net.WebProxy>>(V1.CreateWebProxyV1);
+            ETagRequestV2 = FuncConvert.FromFunc<string, IAppStateDataStoreAdapterV1, FSharpChoice<string, ChoiceMessage>>(V1.ETagRequestV1);
         }
     }
 
@@ -68,17 +68,17 @@ namespace g.k.Common
         }
     }
 
-    internal static class UtilitiesV5
+    internal static class UtilitiesV4
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        internal static readonly FSharpMailboxProcessor<LoadParameterMsgsV4> LoadMailbox;
+        internal static readonly FSharpMailboxProcessor<LoadParameterMsgsV4> ParameterStateV4;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         internal static int LoadCount;
-        static UtilitiesV5()
+        static UtilitiesV4()
         {
             // The static constructor runs once per AppDomain, so only one agent exists and all
             // loads go through its single queue in order; no cancellation token is passed.
-            LoadMailbox = FSharpMailboxProcessor<LoadParameterMsgsV4>.Start(new MailboxStartClosure(), default(FSharpOption<global::System.Threading.CancellationToken>));
+            ParameterStateV4 = FSharpMailboxProcessor<LoadParameterMsgsV4>.Start(new MailboxStartClosure(), default(FSharpOption<global::System.Threading.CancellationToken>));
         }
     }
 }
