@@ -23,7 +23,7 @@ namespace Addon.Common {
             get {
                 // Every V1 helper posts to this one shared mailbox, so reads of the loaded
                 // parameters are serialized through it.
-                return g.k.Common.UtilitiesV1.ParameterStateV1;
+                return Startup.UtilitiesV1.ParameterStateV1;
             }
         }
         

@@ -388,7 +388,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.ParameterStateV2;
+        return Startup.UtilitiesV2.ParameterStateV2;
       }
     }
 
@@ -451,7 +451,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.FlattenDeviceTreeV2;
+        return Startup.UtilitiesV2.FlattenDeviceTreeV2;
       }
     }
 
@@ -463,7 +463,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.FlattenPropertyTreeV2;
+        return Startup.UtilitiesV2.FlattenPropertyTreeV2;
       }
     }
 
@@ -475,7 +475,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.FindDeviceTreePropV2;
+        return Startup.UtilitiesV2.FindDeviceTreePropV2;
       }
     }
 
@@ -487,7 +487,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.GetServiceTagV2;
+        return Startup.UtilitiesV2.GetServiceTagV2;
       }
     }
 
@@ -538,7 +538,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.DownloadAllowedV2;
+        return Startup.UtilitiesV2.DownloadAllowedV2;
       }
     }
 
@@ -552,7 +552,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.GetProxySettingsV2;
+        return Startup.UtilitiesV2.GetProxySettingsV2;
       }
     }
 
@@ -564,7 +564,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.CreateWebProxyV2;
+        return Startup.UtilitiesV2.CreateWebProxyV2;
       }
     }
 
@@ -578,7 +578,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV2.ETagRequestV2;
+        return Startup.UtilitiesV2.ETagRequestV2;
       }
     }
 

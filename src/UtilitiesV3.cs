@@ -23,7 +23,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV3.ParameterStateV3;
+        return Startup.UtilitiesV3.ParameterStateV3;
       }
     }
 
@@ -241,7 +241,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV3.DownloadAllowedV3;
+        return Startup.UtilitiesV3.DownloadAllowedV3;
       }
     }
 
@@ -250,7 +250,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV3.GetProxySettingsV3;
+        return Startup.UtilitiesV3.GetProxySettingsV3;
       }
     }
 
@@ -259,7 +259,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV3.CreateWebProxyV3;
+        return Startup.UtilitiesV3.CreateWebProxyV3;
       }
     }
 
@@ -268,7 +268,7 @@ namespace Addon.Common
     {
       get
       {
-        return g.k.Common.UtilitiesV3.ETagRequestV3;
+        return Startup.UtilitiesV3.ETagRequestV3;
       }
     }
 

@@ -22,7 +22,7 @@ namespace Addon.Common
         {
             get
             {
-                return g.k.Common.UtilitiesV4.ParameterStateV4;
+                return Startup.UtilitiesV4.ParameterStateV4;
             }
         }
 

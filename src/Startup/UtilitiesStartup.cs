@@ -1,4 +1,4 @@
-namespace g.k.Common
+namespace Addon.Common.Startup
 {
     using static global::Addon.Common.UtilitiesV4;
     using global::Microsoft.FSharp.Control;
